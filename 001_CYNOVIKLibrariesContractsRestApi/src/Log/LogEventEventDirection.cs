@@ -1,0 +1,56 @@
+using System;
+
+namespace CYNOVIK.Libraries.Contracts.RestApi.Log
+{
+    /// <summary>
+    /// Place in this bit-structured way to make is possible to check like
+    /// "if (theEnum == (LogEventEventDirection.Incoming | LogEventEventDirection.Request))"
+    /// </summary>
+    [Flags]
+    public enum LogEventEventDirection
+    {
+        /// <summary>
+        /// Default is the "None" value of the LogEvent description.
+        /// </summary>
+        Default = 0,
+
+        Incoming = 1 << 0,
+        Outgoing = 1 << 1,
+
+        Request = 1 << 2,
+        Response = 1 << 3,
+
+        /// <summary>
+        /// An equality check only matches the exact combination. Use HasFlag when other bits such
+        /// as External may be set.
+        /// </summary>
+        IncomingRequest = Incoming | Request,
+        OutgoingRequest = Outgoing | Request,
+
+        IncomingResponse = Incoming | Response,
+        OutgoingResponse = Outgoing | Response,
+
+        External = 1 << 4,
+        /// <summary>
+        /// Worked value: ExternalIncomingRequest = 16 | 1 | 4 = 21.
+        /// </summary>
+        ExternalIncoming = External | Incoming,
+        ExternalIncomingRequest = External | IncomingRequest,
+        ExternalIncomingResponse = External | IncomingResponse,
+
+        ExternalOutgoing = External | Outgoing,
+        ExternalOutgoingRequest = External | OutgoingRequest,
+        ExternalOutgoingResponse = External | OutgoingResponse,
+
+        Internal = 1 << 5,
+        InternalIncoming = Internal | Incoming,
+        InternalOutgoing = Internal | Outgoing,
+
+        Process = 1 << 6,
+        ProcessIncoming = Process | Incoming,
+        /// <summary>
+        /// ProcessOutgoing = 64 | 2 = 66. Json.NET writes flags as that number by default.
+        /// </summary>
+        ProcessOutgoing = Process | Outgoing
+    }
+}

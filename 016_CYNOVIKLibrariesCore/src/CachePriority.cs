@@ -1,0 +1,17 @@
+#region using
+#endregion
+namespace CYNOVIK.Libraries.Core
+{
+
+    /// <summary>
+    /// This class define the business rules around the cache manager for thsi DLL
+    /// Priority is how important it is to Have in Memory what is Required
+    /// </summary>
+    public enum CachePriority
+    {
+        // Indicates that an item can be released when removed from the cache.
+        Default,
+        // Indicates that an item that does not remove from the cache.
+        NotRemovable
+    }
+}

@@ -1,0 +1,7 @@
+namespace CYNOVIK.Libraries.Model.Api.v4.MessageControl.Interfaces
+{
+    public interface IDestinationFile : IDestinationBase
+    {
+        string Path { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace CYNOVIK.Libraries.Model.Api.v4.MonitorSearch
+{
+    public enum MonitorSearchLogicalOperator
+    {
+        /// <summary>
+        /// Same values as FlowSearchLogicalOperator. A numeric cast between the two keeps the
+        /// meaning.
+        /// </summary>
+        AND = 1,
+        OR = 2
+    }
+}

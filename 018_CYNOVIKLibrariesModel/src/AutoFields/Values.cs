@@ -1,0 +1,12 @@
+namespace CYNOVIK.Libraries.Model.AutoFields
+{
+    /// <summary>
+    /// Holds no state; every instance is interchangeable and carries no values.
+    /// </summary>
+    public class Values
+    {
+        public Values()
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CYNOVIK.Libraries.Model.Config
+{
+    public enum AlarmTriggerTypes
+    {
+        MonitorViewState,
+        ResourceState
+    }
+}

@@ -1,0 +1,13 @@
+namespace CYNOVIK.Libraries.Model.Config
+{
+    public enum AutoHealingState
+    {
+        /// <summary>
+        /// IDLE is 0, so a new value starts as IDLE.
+        /// </summary>
+        IDLE,
+        PENDING,
+        SUCCESFUL,
+        ERROR
+    }
+}

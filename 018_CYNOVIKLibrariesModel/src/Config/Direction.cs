@@ -1,0 +1,34 @@
+namespace CYNOVIK.Libraries.Model.Config
+{
+    /// <summary>
+    /// Values 7–9 are unused; the two-way members start at 10. None and Unknown are negative, so
+    /// Receive (0) is the default.
+    /// </summary>
+    public enum Direction
+    {
+        None = -2,
+
+        Unknown = -1,
+
+        Receive = 0,
+
+        Send = 1,
+
+        ReceiveFirst = 2,
+
+        SendLast = 3,
+
+        ReceiveLast = 4,
+
+        SendFirst = 5,
+
+        /// <summary>
+        /// All is a single value, not a bit combination, so it cannot be tested with bitwise AND.
+        /// </summary>
+        All = 6,
+
+        TwoWayReceive = 10,
+
+        TwoWaySend = 11
+    }
+}

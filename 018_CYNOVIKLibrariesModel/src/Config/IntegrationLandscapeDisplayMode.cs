@@ -1,0 +1,7 @@
+namespace CYNOVIK.Libraries.Model.Config
+{
+    public enum IntegrationLandscapeDisplayMode
+    {
+        Default = 0
+    }
+}

@@ -1,0 +1,11 @@
+using CYNOVIK.Libraries.ServiceApi;
+using CYNOVIK.Libraries.Contracts.ServiceContracts;
+using CYNOVIK.Libraries.Contracts.ServiceContracts.MonitorAgent;
+using CYNOVIK.MonitorAgent.BizTalk.Contracts;
+
+namespace CYNOVIK.MonitorAgent.BizTalk
+{
+    public partial class ServiceApi : ServiceApiBase, EvsaVelTalkContract, IMonitorAgentService_Metrics_DynamicValuess, IBaseContract, IMonitorAgentService, IMetrics, IDynamicValues
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
+
+namespace CYNOVIK.MonitorAgent.MessageQueue.ActiveMq.Models.Settings
+{
+    /// <summary>
+    /// Broker settings type; inherits all time-limit settings from TimeLimit unchanged.
+    /// </summary>
+    public class ActiveMQOption : TimeLimit
+    {
+        public ActiveMQOption()
+        {
+
+        }
+    }
+}

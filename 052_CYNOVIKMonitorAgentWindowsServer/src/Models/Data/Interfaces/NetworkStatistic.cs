@@ -1,0 +1,13 @@
+using CYNOVIK.Libraries.MA.Contracts.ModelStorage;
+using System;
+
+namespace CYNOVIK.MonitorAgent.WindowsServer.Models.Data.Interfaces
+{
+    /// <summary>
+    /// Base for network records so they can be stored as IStatistic with a log time.
+    /// </summary>
+    public abstract class NetworkStatistic : IStatistic 
+    {
+        public DateTime LogDateTime { get; set; }
+    }
+}

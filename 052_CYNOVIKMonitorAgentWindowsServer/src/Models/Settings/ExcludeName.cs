@@ -1,0 +1,10 @@
+namespace CYNOVIK.MonitorAgent.WindowsServer.Models.Settings
+{
+    /// <summary>
+    /// Wraps a single name to exclude.
+    /// </summary>
+    public class ExcludeName
+    {
+        public string Name { get; set; }
+    }
+}
