@@ -68,6 +68,12 @@ namespace CYNOVIK.Libraries.Packager
             return ((Stream)(output));
         }
 
+        public virtual Dictionary<string, object> DecompressContext(System.Data.SqlTypes.SqlBinary sqlBinary, bool isCompressed)
+        {
+            // The native (not gzip) context is read as DTASpyDecompressor reads it.
+            return isCompressed ? DecompressGzipContext(sqlBinary) : new DTASpyDecompressor().DecompressContext(sqlBinary, false);
+        }
+
         /// <summary>
         /// This will return the decompressed header on a query record
         /// </summary>
