@@ -1,4 +1,4 @@
-using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Azure.Utils.Managers;
 using log4net;
 using Microsoft.WindowsAzure.Storage.Table;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Azure.Utils.Models;
 using CYNOVIK.Libraries.Azure.Utils.Models.LogicApps;
 

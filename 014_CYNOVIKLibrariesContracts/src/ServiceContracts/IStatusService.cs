@@ -1,6 +1,5 @@
 using System;
 using System.ServiceModel;
-using CYNOVIK.Libraries.Contracts.Communication;
 using System.ServiceModel.Web;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 

@@ -73,7 +73,7 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
                 {
                     info = new Information
                     {
-                        Type = TypeEnum.Service,
+                        Type = TypeEnum.WindowsService,
                         Version = _version,
                         Properties = new Dictionary<string, string>()
                     };

@@ -3,6 +3,10 @@ namespace CYNOVIK.Libraries.Model.Config
     public enum AlarmTriggerTypes
     {
         MonitorViewState,
-        ResourceState
+        ResourceState,
+        /// <summary>
+        /// Fires on every pass that touches the monitor view, even without a status change.
+        /// </summary>
+        UdpHighFrequency
     }
 }

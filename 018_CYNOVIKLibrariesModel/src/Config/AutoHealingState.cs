@@ -8,6 +8,12 @@ namespace CYNOVIK.Libraries.Model.Config
         IDLE,
         PENDING,
         SUCCESFUL,
-        ERROR
+        ERROR,
+
+        /// <summary>
+        /// The spellings the monitoring service uses for the same states.
+        /// </summary>
+        Success = SUCCESFUL,
+        Failed = ERROR
     }
 }

@@ -16,6 +16,15 @@ namespace CYNOVIK.Libraries.Model.Config
         EndPoints = 0x00000008,
         Systems = 0x00000010,
         Contracts = 0x00000020,
+        /// <summary>
+        /// Singular spellings of the same bits.
+        /// </summary>
+        Integration = Integrations,
+        Service = Services,
+        MessageType = MessageTypes,
+        EndPoint = EndPoints,
+        System = Systems,
+        Contract = Contracts,
         All = 0x0000003F
     }
 }

@@ -15,6 +15,21 @@ namespace CYNOVIK.Libraries.Model.Config
         DateTime,
         Date,
         Markdown,
-        MermaidDiagram
+        MermaidDiagram,
+
+        /// <summary>
+        /// The storage kinds the data access works with. A file is an attachment, a value
+        /// picked from the field's own table is a select. Static values belong to the meta data;
+        /// a system table holds one default table layout that default table values are picked
+        /// from.
+        /// </summary>
+        File = Attachment,
+        CustomFile = Attachment,
+        StaticTableValue = Select,
+        StaticTableMultipleValue = MultiSelect,
+        Static = MermaidDiagram + 1,
+        SystemTable = MermaidDiagram + 2,
+        DefaultTableValue = MermaidDiagram + 3,
+        DefaultTableMultipleValue = MermaidDiagram + 4
     }
 }

@@ -7,6 +7,13 @@ namespace CYNOVIK.Libraries.Model.Config
     {
         Default,
         Advanced,
-        DisplayFieldConfiguration
+        DisplayFieldConfiguration,
+
+        /// <summary>
+        /// Columns saved on the view itself, and columns taken from a display field configuration.
+        /// </summary>
+        CustomConfiguration = Advanced,
+        Save = Advanced,
+        DisplayColumnsOnDisplayFieldConfiguration = DisplayFieldConfiguration
     }
 }

@@ -10,6 +10,8 @@ namespace CYNOVIK.Libraries.Model.Config
 
         Unknown = -1,
 
+        Undefined = Unknown,
+
         Receive = 0,
 
         Send = 1,
@@ -26,6 +28,15 @@ namespace CYNOVIK.Libraries.Model.Config
         /// All is a single value, not a bit combination, so it cannot be tested with bitwise AND.
         /// </summary>
         All = 6,
+
+        /// <summary>
+        /// A request is the first receive of an interchange and a reply the first send; the
+        /// internal ones are the last.
+        /// </summary>
+        Request = ReceiveFirst,
+        InternalRequest = ReceiveLast,
+        Reply = SendFirst,
+        InternalReply = SendLast,
 
         TwoWayReceive = 10,
 

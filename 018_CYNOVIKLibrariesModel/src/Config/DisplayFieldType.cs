@@ -15,6 +15,15 @@ namespace CYNOVIK.Libraries.Model.Config
 
         ResourceDetail = 10,
 
+        /// <summary>
+        /// Short spellings used by the display field callers.
+        /// </summary>
+        Event = EventDetail,
+        Search = SearchField,
+        Comment = EventComment,
+        SourceCode = Repository,
+        Resources = ResourceDetail,
+
         ResourceDynamicValue = 11
     }
 }

@@ -9,6 +9,10 @@ namespace CYNOVIK.Libraries.Model.Config
         LogView = 0x00000001,
         MonitorView = 0x00000002,
         /// <summary>
+        /// Not supported for display fields, so it is left out of All.
+        /// </summary>
+        ActiveAlert = 0x00000004,
+        /// <summary>
         /// All = LogView | MonitorView (0x3). A new view bit requires updating All.
         /// </summary>
         All = 0x00000003

@@ -8,6 +8,13 @@ namespace CYNOVIK.Libraries.Model.Config
 
         EventComment = 4,
 
+        /// <summary>
+        /// In the monitor search an event's data is its resource detail, and a search field
+        /// filter is on the search field's values.
+        /// </summary>
+        EventData = ResourceDetail,
+        SearchFieldValue = SearchField,
+
         ResourceDetail = 10
     }
 }

@@ -5,10 +5,12 @@ using System;
 namespace CYNOVIK.Libraries.Model.Config
 {
     /// <summary>
-    /// Starts at 1; 0 is not a member, so an unset value matches no data type.
+    /// 0 is None, so an unset value matches no data type.
     /// </summary>
     public enum KnownSearchFieldDataTypes
     {
+        None = 0,
+
         Text = 1,
 
         Integer = 2,
@@ -22,6 +24,24 @@ namespace CYNOVIK.Libraries.Model.Config
         Double = 6,
 
         DateTimeWithOffset = 7,
+
+        /// <summary>
+        /// The spellings the search helpers use for the same data types.
+        /// </summary>
+        NVARCHAR = Text,
+        String = Text,
+        INT = Integer,
+        Int = Integer,
+        BIG_INT = LongInteger,
+        Long = LongInteger,
+        NUMERIC = RealNumberWith2Decimals,
+        Guid = GUID,
+        Real2Decimals = RealNumberWith2Decimals,
+        Float = RealNumberWith2Decimals,
+        FLOAT = Double,
+        DATE_TIME_OFFSET = DateTimeWithOffset,
+        DateTimeOffset = DateTimeWithOffset,
+        MULTIPE = BitwiseInteger,
 
         BitwiseInteger = 8
     }

@@ -18,6 +18,8 @@ namespace CYNOVIK.Libraries.Model.Config
         DateTime = 5,
         String = 6,
         Boolean = 7,
+        Int = Integer,
+        Int64 = Long,
         Decimal = 8
     }
 }

@@ -14,6 +14,14 @@ namespace CYNOVIK.Libraries.Model.Config
         Monthly = 0x00000004,
         Yearly = 0x00000008,
         Fixed_TimeOfDay = 0x00000010,
+        /// <summary>
+        /// Second and Minute are finer intervals; Hour and Day are the other spellings of Hourly
+        /// and Daily.
+        /// </summary>
+        Second = 0x00000040,
+        Minute = 0x00000080,
+        Hour = Hourly,
+        Day = Daily,
         Fixed_DayOfMonth = 0x00000020
     }
 }

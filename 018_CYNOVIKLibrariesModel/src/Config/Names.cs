@@ -103,6 +103,11 @@ namespace CYNOVIK.Libraries.Model.Config
     [Serializable]
     public enum MonitorStatusCode
     {
+        /// <summary>
+        /// No status yet; lower than every status.
+        /// </summary>
+        NotSet = -1,
+
         OK,
 
         WARNING,
@@ -111,6 +116,17 @@ namespace CYNOVIK.Libraries.Model.Config
 
         UNAVAILABLE,
 
-        CONNECTION_ERROR
+        CONNECTION_ERROR,
+
+        /// <summary>
+        /// The spellings the monitoring service uses for the same statuses.
+        /// </summary>
+        Information = OK,
+        Warning = WARNING,
+        Error = ERROR,
+        NotAvailable = UNAVAILABLE,
+        SourceUnavailable = UNAVAILABLE,
+        NoConnectionMonitorAgent = CONNECTION_ERROR,
+        SourceError = CONNECTION_ERROR
     }
 }

@@ -14,6 +14,17 @@ namespace CYNOVIK.Libraries.Model.Config
 
         Months,
 
-        Years
+        Years,
+
+        /// <summary>
+        /// Singular spellings used by callers for the same units.
+        /// </summary>
+        Second = Seconds,
+        Minute = Minutes,
+        Hour = Hours,
+        Day = Days,
+        Week = Weeks,
+        Month = Months,
+        Year = Years
     }
 }

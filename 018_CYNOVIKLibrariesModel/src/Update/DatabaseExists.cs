@@ -1,4 +1,3 @@
-using CYNOVIK.Libraries.Model.Api.Extensions;
 
 namespace CYNOVIK.Libraries.Model.Update
 {

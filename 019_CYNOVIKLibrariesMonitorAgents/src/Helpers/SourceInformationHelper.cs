@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using CYNOVIK.Libraries.MonitorAgents.Models;
-using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Libraries.Common.Assemblies;
 using VALRITO.Libraries.Service.Contracts;
 using Newtonsoft.Json;

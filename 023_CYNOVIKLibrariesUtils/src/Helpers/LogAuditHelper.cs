@@ -31,6 +31,14 @@ namespace CYNOVIK.Libraries.Utils.Helpers
         }
 
         /// <summary>
+        /// Log Audit Helper Constructor for audits with no request source.
+        /// </summary>
+        public LogAuditHelper(string source, string function)
+            : this(source, function, null)
+        {
+        }
+
+        /// <summary>
         /// StartTimer will Alert Stopwatch Class to Start Record.
         /// </summary>
         public void StartTimer()
@@ -73,6 +81,14 @@ namespace CYNOVIK.Libraries.Utils.Helpers
             };
 
             return logAudit;
+        }
+
+        /// <summary>
+        /// An audit at the Information level.
+        /// </summary>
+        public LogAudit CreateLog(string logOperation, LogAuditStatus logAuditStatus)
+        {
+            return CreateLog(logOperation, logAuditStatus, LogAuditLevel.Information);
         }
 
         /// <summary>

@@ -1,8 +1,8 @@
 namespace CYNOVIK.Libraries.Model.Config.Extensions
 {
     using CYNOVIK.Libraries.Model.Config.Interfaces;
-    using System.Collections.Generic;
-    using System.Linq;
+    using global::System.Collections.Generic;
+    using global::System.Linq;
 
     /// <summary>
     /// Static class defining extensions for config items (All clases implementing the generic interface IConfigItem.

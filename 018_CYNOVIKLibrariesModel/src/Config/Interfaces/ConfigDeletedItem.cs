@@ -21,7 +21,7 @@ namespace CYNOVIK.Libraries.Model.Config.Interfaces
         /// DefaultValue only describes the default to serializers and designers; the property
         /// itself still starts as false because bool does.
         /// </summary>
-        [System.ComponentModel.DefaultValue(false)]
+        [global::System.ComponentModel.DefaultValue(false)]
 		public bool IsDeleted 
 		{ 
 			get;

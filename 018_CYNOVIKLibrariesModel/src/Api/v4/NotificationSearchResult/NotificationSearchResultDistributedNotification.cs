@@ -1,6 +1,5 @@
 using CYNOVIK.Libraries.Model.Api.v4.FlowSearchResult;
 using CYNOVIK.Libraries.Model.Api.v4.NotificationSearchResult;
-using CYNOVIK.Libraries.Model.Api.v4.LogDatabase;
 using Newtonsoft.Json;
 using CYNOVIK.Libraries.Model.Log;
 

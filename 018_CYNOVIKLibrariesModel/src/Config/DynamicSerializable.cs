@@ -1,0 +1,12 @@
+using System;
+
+namespace CYNOVIK.Libraries.Model.Config
+{
+    /// <summary>
+    /// Free-form data returned through the v2 API. It is listed as a known type of Item.Data; no member of it is read here.
+    /// </summary>
+    [Serializable]
+    public class DynamicSerializable
+    {
+    }
+}

@@ -1,0 +1,35 @@
+using CYNOVIK.Libraries.Model.Config.Interfaces;
+using CYNOVIK.Libraries.Model.Config.Types;
+using System;
+using System.Collections.Generic;
+
+namespace CYNOVIK.Libraries.Model.Config
+{
+    /// <summary>
+    /// A property of the comments on an event (see EventCommentNames).
+    /// </summary>
+    [Serializable]
+    public class EventComment
+    {
+        #region Public Properties
+
+        public int EventCommentId { get; set; }
+
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+
+        public KnownSearchFieldDataTypes KnownSearchFieldDataType { get; set; }
+
+        #endregion
+
+        #region Public Methods
+
+        public KnownSearchFieldDataTypes GetKnownSearchFieldDataType()
+        {
+            return KnownSearchFieldDataType;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,21 @@
+// Stands in for the Azure Service Bus client (Microsoft.ServiceBus), which no registry serves.
+// The Service Bus relay and messaging service cannot be reached from this machine: this plain
+// stand-in lets the callers run and reports that the service is out of reach.
+using System;
+
+namespace Microsoft.ServiceBus.Messaging
+{
+    public class MessagingException : Exception
+    {
+        public MessagingException(string message, bool isTransient)
+            : base(message)
+        {
+            IsTransient = isTransient;
+        }
+
+        /// <summary>
+        /// True when trying again may succeed.
+        /// </summary>
+        public bool IsTransient { get; private set; }
+    }
+}
