@@ -2,6 +2,7 @@ using CYNOVIK.Libraries.Core.Extensions;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Queries;
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using CYNOVIK.Libraries.Model.Queries.Interfaces;
 using CYNOVIK.Libraries.Core.Interfaces;

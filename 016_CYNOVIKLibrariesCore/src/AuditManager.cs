@@ -5,6 +5,7 @@ using CYNOVIK.Libraries.Model.Api.v4.LogAuditSearch;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Log;
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;

@@ -14,7 +14,7 @@ namespace CYNOVIK.Libraries.Core
 		private CacheEntryRemovedCallback callback;
 
 		public void Add(string cacheKeyName, object cacheItem, CachePriority cachePriority, 
-								double ttlSeconds)
+								double absoluteExpiration)
 		{
 			callback = this.OnCacheEntryRemoved_Callback;
 			
@@ -25,7 +25,7 @@ namespace CYNOVIK.Libraries.Core
 			policy.Priority = cachePriority == CachePriority.Default ? CacheItemPriority.Default : CacheItemPriority.NotRemovable;
 			// The time to live is absolute from the moment of adding; a later read does not extend
 			// it.
-			policy.AbsoluteExpiration = System.DateTimeOffset.Now.AddSeconds(ttlSeconds);
+			policy.AbsoluteExpiration = System.DateTimeOffset.Now.AddSeconds(absoluteExpiration);
 			policy.RemovedCallback = callback;
 
 			cache.Set(cacheKeyName, cacheItem, policy);

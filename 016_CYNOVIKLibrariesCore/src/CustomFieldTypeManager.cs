@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using CYNOVIK.Libraries.DAL;
 using CYNOVIK.Libraries.DAL.Config;
-using CYNOVIK.Libraries.Model.Common;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Core.Interfaces;
 

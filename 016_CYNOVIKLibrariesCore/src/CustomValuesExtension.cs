@@ -18,7 +18,7 @@ namespace CYNOVIK.Libraries.Core
         /// </summary>
         /// <param name="item">The respostory item (logview, flow, stream)</param>
         /// <returns>The logview, stream or flow with the customvalues compressed</returns>
-        public static IRepositoryItem CompressNewCustomValuesFileBase64(this IRepositoryItem item)
+        public static T CompressNewCustomValuesFileBase64<T>(this T item) where T : IRepositoryItem
         {
             // A null CustomMetaDatas list skips both the base64 decode and the compression, and
             // the item comes back unchanged.

@@ -1,6 +1,7 @@
 using CYNOVIK.Libraries.DAL.Config;
 using CYNOVIK.Libraries.Model.Config;
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;

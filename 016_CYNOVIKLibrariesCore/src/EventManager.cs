@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CYNOVIK.Libraries.Model.BizTalkLogAgent;
 using CYNOVIK.Libraries.Model.Log.MessageProcessing;
 using CYNOVIK.Libraries.DAL.Base;
-using CYNOVIK.Libraries.Utils.Interfaces;
 using CYNOVIK.Libraries.DAL.Log;
 using CYNOVIK.Libraries.Model.Api.v1_0;
 using CYNOVIK.Libraries.Model.Config;

@@ -19,9 +19,9 @@ namespace CYNOVIK.Libraries.Core
 			this.connectionString = connectionString;
 			this.domainUser = domainUser;
 
-			this.mathematicalOperatorsManager = new MathematicalOperatorsManager(connectionString);
-			this.logicalOperatorsManager = new LogicalOperatorsManager(connectionString);
-			this.searchFieldsManager = new SearchFieldsManager(connectionString, domainUser);
+			this.mathematicalOperatorsManager = new MathematicalOperatorsManager(connectionString, domainUser);
+			this.logicalOperatorsManager = new LogicalOperatorsManager(connectionString, domainUser);
+			this.searchFieldsManager = new SearchFieldManager(connectionString, domainUser);
 			this.filterManager = new FilterManager(connectionString, domainUser);
 		}
 
@@ -34,7 +34,7 @@ namespace CYNOVIK.Libraries.Core
 		private readonly string domainUser;
 		private MathematicalOperatorsManager mathematicalOperatorsManager;
 		private LogicalOperatorsManager logicalOperatorsManager;
-		private SearchFieldsManager searchFieldsManager;
+		private SearchFieldManager searchFieldsManager;
 		private FilterManager filterManager;
 
 		#endregion

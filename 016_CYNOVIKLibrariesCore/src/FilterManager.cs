@@ -52,7 +52,7 @@ namespace CYNOVIK.Libraries.Core
 			// call.
 			if (filterGroups == null)
 			{
-				filterGroups = new DAL.Config.FilterGroups(connectionString, domainUser).SelectAll(logview);
+				filterGroups = new DAL.Config.FilterGroups(connectionString, domainUser).SelectByLogView(logview.MessageViewId.GetValueOrDefault());
 
 				// Entries live 15 seconds, so other callers can see filters up to 15 seconds old
 				// after a Save, which does not clear this key.

@@ -5,11 +5,9 @@ using VALRITO.Libraries.Common.Generic;
 using CYNOVIK.Libraries.DAL.Config;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Config.Extensions;
-using CYNOVIK.Libraries.Model.Exceptions;
 using System.Linq;
 using CYNOVIK.Libraries.Model.Queries;
 using CYNOVIK.Libraries.Model.Queries.Interfaces;
-using CYNOVIK.Libraries.Model.Queries.Helpers;
 
 namespace CYNOVIK.Libraries.Core
 {

@@ -1,5 +1,6 @@
 using CYNOVIK.Libraries.Model.Config.Interfaces;
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using System.Linq;
 using CYNOVIK.Libraries.Core.Extensions;

@@ -1,4 +1,5 @@
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -6,6 +7,7 @@ using CYNOVIK.Libraries.Core.Extensions;
 using CYNOVIK.Libraries.Core.Interfaces;
 using CYNOVIK.Libraries.DAL.Config;
 using CYNOVIK.Libraries.Model.Config;
+using CYNOVIK.Libraries.Model.Config.Extensions;
 
 namespace CYNOVIK.Libraries.Core
 {

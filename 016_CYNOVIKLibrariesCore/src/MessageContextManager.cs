@@ -1,7 +1,6 @@
 using System;
 
 using CYNOVIK.Libraries.Core.Interfaces;
-using CYNOVIK.Libraries.Model.Api.v1.Message;
 using CYNOVIK.Libraries.Model.Log;
 
 namespace CYNOVIK.Libraries.Core

@@ -63,10 +63,7 @@ namespace CYNOVIK.Libraries.Core
                         // there.
                         if (logDatabasesManager.IsAvailable(logDatabase) && !logDatabase.IsReadOnly)
                         {
-                            // logAuditHelper.CorrelationId must have a value here; a null one
-                            // makes .Value throw, and the catch below then records it as a failed
-                            // audit.
-                            _messageDataDal.DeleteMessageDataRowsForMissingEvents(days, logAgents, logDatabase.Server, logDatabase.Database, logAuditHelper.CorrelationId.Value);
+                            _messageDataDal.DeleteMessageDataRowsForMissingEvents(days, logAgents, logDatabase.Server, logDatabase.Database, (Guid)logAuditHelper.CorrelationId);
                         }
                     }
                 }

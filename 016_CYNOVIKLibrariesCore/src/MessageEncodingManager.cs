@@ -4,6 +4,7 @@ using CYNOVIK.Libraries.Core.Interfaces;
 using CYNOVIK.Libraries.DAL.Config;
 using CYNOVIK.Libraries.Model.Config;
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using System.Runtime.Caching;
 

@@ -9,7 +9,6 @@ using CYNOVIK.Libraries.Model.Config.Extensions;
 using System.Data.SqlClient;
 using System.Collections;
 using System.Transactions;
-using CYNOVIK.Libraries.Model.Exceptions;
 using LazyCache;
 using CYNOVIK.Libraries.DAL;
 

@@ -4,9 +4,7 @@ using System.Linq;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Config.Extensions;
 using CYNOVIK.Libraries.Core.Extensions;
-using Libraries.Common.Caching.Extensions;
 
-using Libraries.Common.Logging;
 
 using LazyCache;
 
@@ -14,8 +12,6 @@ using CYNOVIK.Libraries.Model.Queries;
 using CYNOVIK.Libraries.Model.Queries.Interfaces;
 using CYNOVIK.Libraries.Core.Interfaces;
 
-using CYNOVIK.Libraries.DAL.Generic.Queries;
-using CYNOVIK.Libraries.DAL.Generic.Queries.Interfaces;
 using CYNOVIK.Libraries.DAL.Config;
 
 namespace CYNOVIK.Libraries.Core

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Config.Interfaces;
 using CYNOVIK.Libraries.Core.Interfaces;
-using Libraries.Common.Caching.Extensions;
-using CYNOVIK.Libraries.DAL.Generic.Queries;
 using CYNOVIK.Libraries.DAL.Config;
 
-using Libraries.Common.Logging;
 
 using LazyCache;
 

@@ -1,4 +1,5 @@
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using System.Linq;
 using CYNOVIK.Libraries.DAL.Config;

@@ -2,6 +2,7 @@ using CYNOVIK.Libraries.DAL.Config;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Core.Interfaces;
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using System.Linq;
 using VALRITO.Libraries.Common.Generic;

@@ -1,4 +1,5 @@
 using System;
+using LazyCache;
 using System.Collections.Generic;
 using CYNOVIK.Libraries.Core.Extensions;
 using CYNOVIK.Libraries.Core.Interfaces;

@@ -10,7 +10,7 @@ namespace CYNOVIK.Libraries.Core.Extensions
 		{
 			// The keys are copied to a list first so that removing items does not change the
 			// collection being read.
-			foreach (var itemKey in cache.ObjectCache.Select(kvp => kvp.Key).Where(k => k.StartsWith(filterStart)).ToList())
+			foreach (var itemKey in ((IEnumerable<KeyValuePair<string, object>>)cache.CacheProvider).Select(kvp => kvp.Key).Where(k => k.StartsWith(filterStart)).ToList())
 			{
 				cache.Remove(itemKey);
 			}
@@ -21,7 +21,7 @@ namespace CYNOVIK.Libraries.Core.Extensions
 		/// </summary>
 		public static void Invalidate(this IAppCache cache, List<string> startFilters)
 		{
-			foreach (var itemKey in cache.ObjectCache.Select(kvp => kvp.Key).Where(k =>  startFilters.Any(f => k.StartsWith(f))).ToList())
+			foreach (var itemKey in ((IEnumerable<KeyValuePair<string, object>>)cache.CacheProvider).Select(kvp => kvp.Key).Where(k =>  startFilters.Any(f => k.StartsWith(f))).ToList())
 			{
 				cache.Remove(itemKey);
 			}

@@ -1,6 +1,5 @@
 using VALRITO.Libraries.Common.Cache;
 using VALRITO.Libraries.Common.Generic;
-using IM.Config.Managers;
 using CYNOVIK.Libraries.Model.Config;
 using log4net;
 using LazyCache;

@@ -1,5 +1,4 @@
 using VALRITO.Libraries.Common.Cache;
-using VALRITO.Libraries.Common.Enum;
 using LazyCache;
 
 namespace CYNOVIK.Libraries.Core.Interfaces

@@ -1,5 +1,4 @@
 using CYNOVIK.Libraries.DAL.Base;
-using CYNOVIK.Libraries.DAL.DbContextHandler;
 using CYNOVIK.Libraries.Model.Queries;
 using CYNOVIK.Libraries.Model.Queries.Interfaces;
 using System;

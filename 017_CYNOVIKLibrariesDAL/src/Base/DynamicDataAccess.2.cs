@@ -1,11 +1,8 @@
 using Dapper;
 using CYNOVIK.Libraries.DAL.Helpers;
-using CYNOVIK.Libraries.DAL.Users;
-using CYNOVIK.Libraries.Model.Config.Configs;
 using CYNOVIK.Libraries.Model.Config.Types;
 using CYNOVIK.Libraries.Model.Queries;
 using CYNOVIK.Libraries.Model.Queries.Interfaces;
-using CYNOVIK.Libraries.Model.Resource.User;
 using log4net;
 using System;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@ using CYNOVIK.Libraries.DAL.Base;
 using CYNOVIK.Libraries.DAL.TableTypes;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Config.Comparers;
-using Log4NetAdapter;
 namespace CYNOVIK.Libraries.DAL.Config
 {
     public class DisplayFields : DataAccess

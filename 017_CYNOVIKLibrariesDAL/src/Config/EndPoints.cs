@@ -8,7 +8,6 @@ using Dapper;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.DAL.Base;
 using VALRITO.Libraries.Common.Generic;
-using CYNOVIK.Libraries.DAL.Base.Descriptors;
 
 namespace CYNOVIK.Libraries.DAL.Config
 {

@@ -111,6 +111,19 @@ namespace CYNOVIK.Libraries.DAL.Config
         }
 
         /// <summary>
+        /// Hard-deletes every filter and filter group of the view.
+        /// </summary>
+        public void DeleteFilterGroupsFromView(Int32 logViewId)
+        {
+            WithoutTransaction_Delete(logViewId, default(RestrictionType), null, SelectByLogView(logViewId), Guid.NewGuid());
+        }
+
+        public FilterGroup Insert(FilterGroup filterGroup)
+        {
+            return Insert(filterGroup, Guid.NewGuid());
+        }
+
+        /// <summary>
         /// Gets all the filter links in the nested filter groups
         /// </summary>
         private List<Filter> GetAllFilters(List<FilterGroup> filterGroups)

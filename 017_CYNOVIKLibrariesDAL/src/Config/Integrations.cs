@@ -6,7 +6,6 @@ using CYNOVIK.Libraries.DAL.TableTypes;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Config.Comparers;
 using CYNOVIK.Libraries.Model.Config.Interfaces;
-using CYNOVIK.Libraries.Model.Config.Items.Dependents;
 using CYNOVIK.Libraries.Model.Config.Types;
 using CYNOVIK.Libraries.Model.Queries;
 using CYNOVIK.Libraries.Model.Queries.Interfaces;

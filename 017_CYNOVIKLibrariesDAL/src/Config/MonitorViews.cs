@@ -18,7 +18,7 @@ using CYNOVIK.Libraries.Model.Queries.Interfaces;
 
 namespace CYNOVIK.Libraries.DAL.Config
 {
-    public class MonitorViews : MessageViews
+    public class MonitorViews : Base.MessageViews
     {
         public MonitorViews(string connectionString, string currentUser)
             : base(connectionString, currentUser) { }

@@ -1,7 +1,5 @@
 using VALRITO.Libraries.Common.Generic;
 using CYNOVIK.Libraries.DAL.Base;
-using CYNOVIK.Libraries.DAL.Config.shared;
-using CYNOVIK.Libraries.DAL.Config.Transactional;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Config.Interfaces;
 using CYNOVIK.Libraries.Model.Config.Types;

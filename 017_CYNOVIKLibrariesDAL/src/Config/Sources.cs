@@ -3,6 +3,7 @@ namespace CYNOVIK.Libraries.DAL.Config
     using Dapper;
     using CYNOVIK.Libraries.DAL.Base;
     using CYNOVIK.Libraries.Model.Config;
+    using System = global::System;
     using System;
     using System.Collections.Generic;
     using System.Data;

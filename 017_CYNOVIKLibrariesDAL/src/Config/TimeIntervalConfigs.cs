@@ -17,7 +17,7 @@ namespace CYNOVIK.Libraries.DAL.Config
     {
         private readonly string domainUser;
 
-        public TimeIntervalConfigs()
+        public TimeIntervalConfigs() : base(null)
         {
         }
 

@@ -5,6 +5,7 @@ namespace CYNOVIK.Libraries.DAL.Config
     using Dapper;
 
     using CYNOVIK.Libraries.Model.Config;
+    using System = global::System;
 
     using System.Collections.Generic;
     using System.Data;

@@ -164,7 +164,7 @@ namespace CYNOVIK.Libraries.DAL.Config
         /// <summary>
         /// Marked as an error, so any caller fails to compile; kept only to point to the new name.
         /// </summary>
-        [System.Obsolete("Use SelectById", true)]
+        [global::System.Obsolete("Use SelectById", true)]
         public TimeInterval SelectByKey(int timeIntervalId)
         {
             return SelectById(timeIntervalId);

@@ -11,7 +11,6 @@ using CYNOVIK.Libraries.Model;
 using CYNOVIK.Libraries.Model.Api.v4.FlowEventDetails;
 using FlowSearchResult = CYNOVIK.Libraries.Model.Api.v4.FlowSearchResult;
 using CYNOVIK.Libraries.Model.Config;
-using CYNOVIK.Libraries.Model.Exceptions;
 using CYNOVIK.Libraries.Model.Log;
 using CYNOVIK.Libraries.Model.Log.Search;
 using System.Data.SqlClient;

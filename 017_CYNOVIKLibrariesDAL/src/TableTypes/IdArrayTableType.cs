@@ -24,7 +24,7 @@ namespace CYNOVIK.Libraries.DAL.TableTypes
       return dataTable;
     }
 
-    internal static StringBuilder CreateRaw(List<int> ids, string parameterName)
+    internal static StringBuilder CreateRaw(this List<int> ids, string parameterName)
     {
       var sb = new StringBuilder();
       sb.AppendLine(string.Format("DECLARE {0} [dbo].[IdArrayTableType]", parameterName));

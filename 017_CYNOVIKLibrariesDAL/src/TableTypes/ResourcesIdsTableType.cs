@@ -7,6 +7,7 @@ namespace CYNOVIK.Libraries.DAL.TableTypes
   using System.Text;
   using CYNOVIK.Libraries.Model.Log.MonitorSearch;
   using CYNOVIK.Libraries.Model.Config;
+  using System = global::System;
 
   /// <summary>
   /// Fills [dbo].[ResourcesIdsTableType] either as script text through CreateRaw or as a DataTable

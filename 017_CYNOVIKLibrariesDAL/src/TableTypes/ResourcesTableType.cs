@@ -5,6 +5,7 @@ namespace CYNOVIK.Libraries.DAL.TableTypes
   using Dapper;
   using System.Data.SqlClient;
   using CYNOVIK.Libraries.Model.Config;
+  using System = global::System;
   using CYNOVIK.Libraries.Model.Config.Interfaces;
 
   internal class ResourcesTableType

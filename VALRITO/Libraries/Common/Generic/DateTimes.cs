@@ -61,5 +61,15 @@ namespace VALRITO.Libraries.Common.Generic
         {
             return (int)(dateTime.Ticks % 10 * 100);
         }
+
+        public static int Microseconds(this DateTimeOffset dateTime)
+        {
+            return Microseconds(dateTime.DateTime);
+        }
+
+        public static int Nanoseconds(this DateTimeOffset dateTime)
+        {
+            return Nanoseconds(dateTime.DateTime);
+        }
     }
 }
