@@ -1,13 +1,12 @@
 namespace CYNOVIK.Libraries.ServiceApi
 {
 	using VALRITO.Libraries.Api;
-	using VALRITO.Libraries.Api.Extensions;
+	using VALRITO.Libraries.Api.Extentions;
 	using VALRITO.Libraries.Common.Generic;
 	using VALRITO.Libraries.Service.Contracts;
 	using VALRITO.Models.Generic;
-	using VALRITO.Models.Generic.Api.Collection_Json;
+	using CYNOVIK.Libraries.Model.Api.v2;
 	using VALRITO.Models.Generic.Artifacts;
-	using VALRITO.Models.Generic.Base.Data;
 	using Newtonsoft.Json;
 	using System;
 	using System.IO;

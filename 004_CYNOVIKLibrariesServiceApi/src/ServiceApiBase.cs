@@ -1,17 +1,19 @@
 namespace CYNOVIK.Libraries.ServiceApi
 {
 	using VALRITO.Libraries.Api;
-	using VALRITO.Libraries.Api.Extensions;
+	using VALRITO.Libraries.Api.Extentions;
 	using VALRITO.Libraries.Common.Generic;
 	using VALRITO.Libraries.Service.Contracts;
 	using VALRITO.Libraries.Service.Loggers;
 	using VALRITO.Models.Generic;
-	using VALRITO.Models.Generic.Api.Collection_Json;
+	using CYNOVIK.Libraries.Model.Api.v2;
 	using VALRITO.Models.Generic.Artifacts;
+	using Information = VALRITO.Models.Generic.Artifacts.Information;
 	using VALRITO.Models.Generic.Converters;
 	using VALRITO.Models.Generic.Diagnostics;
 	using VALRITO.Models.Generic.File;
-	using CYNOVIK.Libraries.ServiceApi.Helpers;
+	using CYNOVIK.Libraries.Service.Helpers;
+	using CYNOVIK.Libraries.Utils;
 	using CYNOVIK.Libraries.ServiceApi.Models;
 	using Newtonsoft.Json;
 	using System;
@@ -28,7 +30,6 @@ namespace CYNOVIK.Libraries.ServiceApi
 	using CYNOVIK.Libraries.Contracts.DataContracts;
 	using CYNOVIK.Libraries.Contracts.ServiceContracts;
 	using System.Reflection;
-    using VALRITO.Models.Generic.Base.Data;
 
     /// <summary>
     /// Base for every agent web service. Each endpoint checks the X-ApiKey header and then shapes a
@@ -58,6 +59,21 @@ namespace CYNOVIK.Libraries.ServiceApi
 			this._settings = settings;
 			this._executingDllType = executingDllType;
 		}
+
+        /// <summary>
+        /// Keeps the connection and settings objects that were passed in, so later changes to them
+        /// are seen here.
+        /// </summary>
+        public ServiceApiBase(string version, ref ApiConnection apiConnection, string currentUser,ref IServiceSettings settings)
+            : base(ref settings)
+        {
+            _version = version;
+            _apiConnection = apiConnection;
+            _currentUser = currentUser;
+            _settings = settings;
+            // Without an executing type, Information and DiagnosticsDownload use the derived API's own assembly.
+            _executingDllType = GetType();
+        }
 
 		public bool IsAlive()
 		{
@@ -164,7 +180,7 @@ namespace CYNOVIK.Libraries.ServiceApi
                     information.Properties.Add("BuildInformation", properityInfo.ProductVersion);
 
                     // Add new cache entry 
-                    cache.Add(uri, information, CachePriority.DEFAULT, this._settings.DefaultCacheTime);
+                    cache.Add(uri, information, CachePriority.Default, this._settings.DefaultCacheTime);
                 }
 
                 var collection = CreateCollection_SingleOk(information);
@@ -455,6 +471,49 @@ namespace CYNOVIK.Libraries.ServiceApi
             }
         }
 
+        protected static string ReadFromSettingsFile()
+        {
+            string settingsJson;
+            // Throws if the "SettingsFile" app setting is absent, since ToString() is called on
+            // the looked-up value.
+            using (var stream = new StreamReader(ConfigurationManager.AppSettings["SettingsFile"].ToString()))
+            {
+                settingsJson = stream.ReadToEnd();
+                stream.Close();
+            }
+
+            return settingsJson;
+        }
+
+        protected static void WriteToSettingsFile(string settings)
+        {
+            // Overwrites the whole settings file with the given text; the path comes from the same
+            // "SettingsFile" app setting as the reader.
+            File.WriteAllText(ConfigurationManager.AppSettings["SettingsFile"].ToString(), settings);
+        }
+
+        protected Stream GenerateStreamFromString(string s)
+        {
+            // Null or empty input gives null rather than an empty stream, so callers must check
+            // the result.
+            if (!string.IsNullOrEmpty(s))
+            {
+                var stream = new MemoryStream();
+                // The writer is not disposed because disposing it would also close the returned
+                // stream; Position is reset so the reader starts at the beginning.
+                var writer = new StreamWriter(stream);
+                writer.Write(s);
+                writer.Flush();
+                stream.Position = 0;
+
+                return stream;
+            }
+            else
+            {
+                return null;
+            }
+        }
+
         public ApiCollection Response_Ok(Collection collection)
         {
             collection.Version = this._version;
@@ -572,6 +631,18 @@ namespace CYNOVIK.Libraries.ServiceApi
             }
 
             return CollectionResponseError(HttpStatusCode.NotFound, apiCollection);
+        }
+
+        /// <summary>
+        /// The named template is placed as the single entry in the template's data list before the
+        /// normal ETag response is built.
+        /// </summary>
+        protected ApiCollection Response_Ok_WithTemplate(Collection collection, string templateName)
+        {
+            var template = new Template {data = new List<object> {FileHelper.LoadTemplate(templateName)}};
+            collection.Template = template;
+
+            return Response_Ok_WithEtag(collection);
         }
 
         protected ApiCollection Response_InternalServerError(string code, string title, string message, List<Error> errors = null)

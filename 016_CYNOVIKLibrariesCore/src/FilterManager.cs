@@ -1,3 +1,4 @@
+using VALRITO.Libraries.Api.Extentions;
 using System.Collections.Generic;
 using CYNOVIK.Libraries.Model.Config;
 

@@ -8,6 +8,7 @@ using System.Runtime.Caching;
 using CYNOVIK.Libraries.DAL.Config;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Utils;
+using VALRITO.Libraries.Api.Extentions;
 #endregion
 
 namespace CYNOVIK.Libraries.Core

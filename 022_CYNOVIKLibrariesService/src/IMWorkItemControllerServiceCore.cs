@@ -1,4 +1,4 @@
-using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Libraries.Service.Core;
 using VALRITO.Libraries.Service.Contracts;
 using CYNOVIK.Libraries.Contracts.Helpers;

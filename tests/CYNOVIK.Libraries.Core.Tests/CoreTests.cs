@@ -5,6 +5,7 @@ using System.Text;
 using CYNOVIK.Libraries.Core.Helpers;
 using CYNOVIK.Libraries.Model.Config;
 using LazyCache;
+using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common.Cache;
 using Xunit;
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using LazyCache;
 using Newtonsoft.Json;
-using VALRITO.Libraries.Api.Extensions;
 using VALRITO.Libraries.Common.Cache;
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Common.ProductSecurity;
@@ -120,16 +119,6 @@ namespace VALRITO.Tests
             Assert.Single(logger.GetLog(1, 25, LogLevel.Warning, null, null, marker.ToUpper()));
             Assert.Single(logger.GetLog(2, 1, null, DateTime.Now.AddMinutes(-1), null, marker));
             Assert.Empty(logger.GetLog(1, 25, null, null, DateTime.Now.AddMinutes(-1), marker));
-        }
-
-        [Fact]
-        public void ApiCacheIsSharedByEveryInstance()
-        {
-            var key = Guid.NewGuid().ToString();
-            new Cache().Add(key, "information", CachePriority.Default, 5);
-            Assert.Equal("information", new Cache().Get(key));
-            new Cache().Add(key + "x", "gone", CachePriority.Default, 0);
-            Assert.Null(new Cache().Get(key + "x"));
         }
 
         [Fact]

@@ -1,8 +1,9 @@
 namespace CYNOVIK.Libraries.ServiceApi.Models
 {
 	using System.Collections.Generic;
+	using VALRITO.Models.Generic.Converters;
 
-	public class IProtectedSettingsModel
+	public class IProtectedSettingsModel : IProtectedModel
 	{
 		public Dictionary<string, string> ProtectedValues { get; set; }
 	}

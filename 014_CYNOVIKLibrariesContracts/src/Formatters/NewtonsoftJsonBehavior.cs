@@ -31,7 +31,7 @@ namespace CYNOVIK.Libraries.Contracts.Formatters
 
             var bodyStyle = webInvoke.IsBodyStyleSetExplicitly ? webInvoke.BodyStyle : DefaultBodyStyle;
             bool wrapped = bodyStyle == WebMessageBodyStyle.Wrapped || bodyStyle == WebMessageBodyStyle.WrappedRequest;
-            return new NewtonsoftJsonDispatchFormatter(operation, defaultFormatter, wrapped);
+            return new NewtonsoftJsonDispatchFormatter(operation, defaultFormatter, wrapped, new UriTemplate(webInvoke.UriTemplate ?? operation.Name), endpoint.Address.Uri);
         }
 
         protected override IDispatchMessageFormatter GetReplyDispatchFormatter(OperationDescription operation, ServiceEndpoint endpoint)

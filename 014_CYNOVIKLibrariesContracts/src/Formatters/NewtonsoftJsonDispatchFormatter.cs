@@ -28,16 +28,30 @@ namespace CYNOVIK.Libraries.Contracts.Formatters
         private readonly OperationDescription _operation;
         private readonly IDispatchMessageFormatter _defaultFormatter;
         private readonly bool _wrapped;
+        private readonly UriTemplate _template;
+        private readonly Uri _baseAddress;
 
-        public NewtonsoftJsonDispatchFormatter(OperationDescription operation, IDispatchMessageFormatter defaultFormatter, bool wrapped)
+        public NewtonsoftJsonDispatchFormatter(OperationDescription operation, IDispatchMessageFormatter defaultFormatter, bool wrapped, UriTemplate template = null, Uri baseAddress = null)
         {
             _operation = operation;
             _defaultFormatter = defaultFormatter;
             _wrapped = wrapped;
+            _template = template;
+            _baseAddress = baseAddress;
         }
 
+        /// <summary>
+        /// Mono sets the request's UriTemplateMatch in its own formatter only, so a body read here
+        /// sets it, as the operations read the request URI from it.
+        /// </summary>
         public void DeserializeRequest(Message message, object[] parameters)
         {
+            var request = WebOperationContext.Current.IncomingRequest;
+            if (request.UriTemplateMatch == null && _template != null)
+            {
+                request.UriTemplateMatch = _template.Match(_baseAddress, message.Headers.To);
+            }
+
             object property;
             message.Properties.TryGetValue(WebBodyFormatMessageProperty.Name, out property);
             var format = property is WebBodyFormatMessageProperty ? ((WebBodyFormatMessageProperty)property).Format : WebContentFormat.Default;

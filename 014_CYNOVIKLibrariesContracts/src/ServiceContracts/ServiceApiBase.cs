@@ -11,6 +11,8 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
     using System.Net;
     using CYNOVIK.Libraries.Contracts.DataContracts;
     using CYNOVIK.Libraries.Contracts.Helpers;
+    using CYNOVIK.Libraries.Utils;
+    using VALRITO.Libraries.Api.Extentions;
     using CYNOVIK.Libraries.Model.Api.v2;
     using ApiCollection = CYNOVIK.Libraries.Model.Api.v2.ApiCollection;
 
@@ -230,10 +232,10 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
             OutgoingWebResponseContext outgoingResponse = WebOperationContext.Current.OutgoingResponse;
             outgoingResponse.StatusDescription = null;
             if (!string.IsNullOrEmpty(incomingEtag)
-                && etag.Tag == incomingEtag)
+                && etag == incomingEtag)
             {
                 // Return 304, no body
-                outgoingResponse.Headers.Add("ETag", etag.Tag);
+                outgoingResponse.Headers.Add("ETag", etag);
                 outgoingResponse.ContentType = "application/json";
                 outgoingResponse.StatusCode = HttpStatusCode.NotModified;
 
@@ -244,7 +246,7 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
             else
             {
                 // Return 200, with body
-                outgoingResponse.Headers.Add("ETag", etag.Tag);
+                outgoingResponse.Headers.Add("ETag", etag);
                 outgoingResponse.ContentType = "application/json";
                 outgoingResponse.StatusCode = HttpStatusCode.OK;
 
@@ -373,10 +375,10 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
             OutgoingWebResponseContext outgoingResponse = WebOperationContext.Current.OutgoingResponse;
             outgoingResponse.StatusDescription = null;
             if (!string.IsNullOrEmpty(incomingEtag)
-                && etag.Tag == incomingEtag)
+                && etag == incomingEtag)
             {
                 // Return 304, no body
-                outgoingResponse.Headers.Add("ETag", etag.Tag);
+                outgoingResponse.Headers.Add("ETag", etag);
                 outgoingResponse.ContentType = "application/json";
                 outgoingResponse.StatusCode = HttpStatusCode.NotModified;
 
@@ -387,7 +389,7 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
             else
             {
                 // Return 200, with body
-                outgoingResponse.Headers.Add("ETag", etag.Tag);
+                outgoingResponse.Headers.Add("ETag", etag);
                 outgoingResponse.ContentType = "application/json";
                 outgoingResponse.StatusCode = HttpStatusCode.OK;
 

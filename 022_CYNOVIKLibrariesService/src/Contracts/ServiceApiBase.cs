@@ -12,19 +12,20 @@ using System.Reflection;
 using System.ServiceModel.Web;
 using System.Text;
 using VALRITO.Libraries.Api;
-using VALRITO.Libraries.Api.Extensions;
+using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Loggers;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.Artifacts;
 using VALRITO.Models.Generic.Diagnostics;
 using VALRITO.Models.Generic.File;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.Service.Helpers;
+using CYNOVIK.Libraries.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Collection = VALRITO.Models.Generic.Api.Collection_Json.Collection;
+using Collection = CYNOVIK.Libraries.Model.Api.v2.Collection;
 using LogLevel = VALRITO.Models.Generic.Diagnostics.LogLevel;
 
 namespace CYNOVIK.Libraries.Service.Contracts

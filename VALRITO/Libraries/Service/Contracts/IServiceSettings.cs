@@ -15,6 +15,6 @@ namespace VALRITO.Libraries.Service.Contracts
 
         bool EnableDebugOutput { get; set; }
 
-        int DefaultCacheTime { get; set; }
+        double DefaultCacheTime { get; set; }
     }
 }

@@ -16,8 +16,8 @@ namespace VALRITO.Libraries.Service.Models
         public bool EnableDebugOutput { get; set; }
 
         /// <summary>
-        /// Minutes; 5 unless a service sets its own.
+        /// Seconds an API reply stays cached (Cache.Add); 5 unless a service sets its own.
         /// </summary>
-        public int DefaultCacheTime { get; set; } = 5;
+        public double DefaultCacheTime { get; set; } = 5;
     }
 }

@@ -36,14 +36,18 @@ namespace VALRITO.Models.Generic.Converters
             protectedValues = replacementDictionary;
         }
 
+        /// <summary>
+        /// Only takes part when there are protected values to put in; otherwise the serializer
+        /// reads and writes every string itself, and a text that looks like a date stays as it is.
+        /// </summary>
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(string);
+            return objectType == typeof(string) && protectedValues != null && protectedValues.Count > 0;
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            var value = reader.Value == null ? null : reader.Value.ToString();
+            var value = reader.TokenType == JsonToken.Date ? JsonConvert.ToString(reader.Value).Trim('"') : reader.Value == null ? null : reader.Value.ToString();
             return settings == ProtectedStringConverterSettings.UseReplacementDictionary ? Unmask(value) : value;
         }
 

@@ -1,7 +1,7 @@
 using System.Runtime.Caching;
 using System.Diagnostics;
 
-namespace CYNOVIK.Libraries.Core
+namespace VALRITO.Libraries.Api.Extentions
 {
 	/// <summary>
 	/// Thin wrapper over the shared default MemoryCache, so every instance reads and writes the

@@ -1,6 +1,6 @@
 #region using
 #endregion
-namespace CYNOVIK.Libraries.Core
+namespace VALRITO.Libraries.Api.Extentions
 {
 
     /// <summary>
