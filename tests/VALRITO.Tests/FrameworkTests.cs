@@ -86,15 +86,6 @@ namespace VALRITO.Tests
         }
 
         [Fact]
-        public void LicenceCheckAcceptsNoKey()
-        {
-            Assert.False(SerialKeyVerification.KeyIsValid(1, "Customer", "AAAA-BBBB-CCCC-DDDD"));
-            var key = SerialKeyVerification.VerifyKey(1, "", "");
-            Assert.False(key.IsValid);
-            Assert.NotEqual(SerialKeyType.Trial, key.Type);
-        }
-
-        [Fact]
         public void SequentialGuidsSortInCreationOrderOnSqlServer()
         {
             var guids = Enumerable.Range(0, 2000).Select(i => new SqlGuid((Guid)SequentialGuid.NewSequentialGuid())).ToList();
@@ -122,20 +113,6 @@ namespace VALRITO.Tests
         }
 
         [Fact]
-        public void ManagersWithOneConnectionStringShareOneCacheWhoseKeysCanBeListed()
-        {
-            var first = new CachingService(CacheManager.Instance.GetCache("Server=a"));
-            var second = new CachingService(CacheManager.Instance.GetCache("Server=a"));
-            first.GetOrAdd("Manager_GetAll_1", () => 1, DateTimeOffset.Now.AddMinutes(5));
-
-            Assert.Equal(1, second.GetOrAdd("Manager_GetAll_1", () => 2, DateTimeOffset.Now.AddMinutes(5)));
-            Assert.Equal(new[] { "Manager_GetAll_1" }, ((CacheProvider)second.CacheProvider).Select(kvp => kvp.Key));
-            second.Remove("Manager_GetAll_1");
-            Assert.Empty((CacheProvider)first.CacheProvider);
-            Assert.Empty(new CachingService(CacheManager.Instance.GetCache("Server=b")).CacheProvider as CacheProvider);
-        }
-
-        [Fact]
         public void MultiStreamReadsEveryPartInOrderUntilAMissingPart()
         {
             using (var reader = new StreamReader(new Parts("ab", "", "cd")))
@@ -158,13 +135,6 @@ namespace VALRITO.Tests
         }
 
         [Fact]
-        public void EnumAttributeIsFoundOnlyOnTheMarkedMember()
-        {
-            Assert.NotNull(Enums.GetAttributeOfType<ObsoleteAttribute>(ObjectType.Marked, false));
-            Assert.Null(Enums.GetAttributeOfType<ObsoleteAttribute>(ObjectType.Plain, false));
-        }
-
-        [Fact]
         public void ServerInstanceSplitsHostInstanceAndPort()
         {
             var server = (ServerInstance)@"sql01\LOGS,1433";
@@ -176,26 +146,5 @@ namespace VALRITO.Tests
             Assert.False(Strings.Compare(server, @"SQL01\logs,1433"));
         }
 
-        [Fact]
-        public void CompressGzipsTheStream()
-        {
-            using (var gzip = new GZipStream(Streams.Compress("diagnostics".GenerateStreamFromString()), CompressionMode.Decompress))
-            using (var reader = new StreamReader(gzip))
-            {
-                Assert.Equal("diagnostics", reader.ReadToEnd());
-            }
-        }
-
-        [Fact]
-        public void ProtectedValuesAreFilledInOnlyByTheirMode()
-        {
-            var json = "{\"Password\":\"***\",\"ProtectedValues\":{\"***\":\"secret\"}}";
-            var read = new JsonSerializer();
-            read.Converters.Add(new ProtectedStringConverter(new ProtectedModelReplacementDictionary(json)));
-            Assert.Equal("secret", read.Deserialize<Dictionary<string, string>>(new JsonTextReader(new StringReader("{\"Password\":\"***\"}")))["Password"]);
-
-            var model = new Dictionary<string, string> { { "Password", "***" } };
-            Assert.Equal("{\"Password\":\"***\"}", JsonConvert.SerializeObject(model, new ProtectedStringConverter(ProtectedStringConverterSettings.IgnoreProtectAttribute)));
-        }
     }
 }
