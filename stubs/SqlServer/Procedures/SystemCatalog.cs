@@ -1,0 +1,42 @@
+// Part of the SQL Server stand-in: inline statements on the server's own catalog (sys.databases,
+// msdb.dbo.sysdac_instances, USE) as the installers and the Logging Service send them.
+using System;
+using System.Linq;
+using SqlServer.Engine;
+
+namespace SqlServer.Procedures
+{
+    public sealed class SystemCatalog : ProcedureArea
+    {
+        /// <summary>msdb's table of deployed data-tier applications (written by the SqlPackage stand-in).</summary>
+        public const string DacInstances = "dbo.sysdac_instances";
+
+        public override void Register(Registry r)
+        {
+            // SELECT COUNT(1) FROM sys.databases WHERE name = @name
+            r.Statement(@"SELECT COUNT\((?:1|\*)\) FROM (?:\[?master\]?\.)?\[?sys\]?\.\[?databases\]? WHERE \[?name\]? ?= ?@(?<p>\w+)", call =>
+            {
+                var name = call[call.Match.Groups["p"].Value] as string;
+                call.Result(ResultSet.Scalar("", call.Catalog.Databases.Keys.Count(d => string.Equals(d, name, StringComparison.OrdinalIgnoreCase))));
+            });
+
+            // SELECT [type_version] FROM [msdb].[dbo].[sysdac_instances] WHERE [database_name]=@name
+            r.Statement(@"SELECT \[?type_version\]? FROM (?:\[[^\]]+\]\.)?\[?msdb\]?\.\[?dbo\]?\.\[?sysdac_instances\]? WHERE \[?database_name\]? ?= ?@(?<p>\w+)", call =>
+            {
+                var name = call[call.Match.Groups["p"].Value];
+                var table = call.Catalog.Get("msdb").Table(DacInstances);
+                var rs = new ResultSet();
+                rs.AddColumn("type_version", typeof(string));
+                foreach (var row in table.Where("database_name", name)) rs.Add(row.Get("type_version"));
+                call.Result(rs);
+            });
+
+            // USE [database]
+            r.Statement(@"USE \[?(?<db>[^\]]+)\]?", call =>
+            {
+                var name = call.Match.Groups["db"].Value;
+                call.NewDatabase = call.Catalog.Get(name) ?? throw new SqlErrorException(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+            });
+        }
+    }
+}
