@@ -16,8 +16,10 @@
 // - Seed rows: add Seed/<Database>/<Area>.json, { "schema.Table": [ { "Column": value } ] }; they
 //   are loaded when that database is created (first start without a data file, or SqlPackage).
 //   A folder under Seed/ also makes that database exist from the first start.
-// - An unknown procedure answers error 2812, an unknown statement error 102, so a job that calls
-//   something nobody wrote yet fails loudly.
+// - Inline statements in their plainest shapes (SELECT/INSERT/UPDATE/DELETE on one existing table
+//   with "col = value" conditions, CREATE/DROP DATABASE) need no code: Engine.StatementRule.
+// - An unknown procedure answers error 2812, an unknown statement error 102, a missing table 208,
+//   so a job that calls something nobody wrote yet fails loudly.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -282,9 +282,15 @@ namespace SqlServer.Tds
         {
             call.Name = Regex.Replace(call.Text ?? "", @"\s+", " ").Trim().TrimEnd(';').Trim();
             var handler = _server.Registry.FindStatement(call.Name, out var match);
-            if (handler == null) throw new SqlErrorException(102, "The SQL Server stand-in does not know this statement: " + call.Name);
-            call.Match = match;
-            handler(call);
+            if (handler != null)
+            {
+                call.Match = match;
+                handler(call);
+            }
+            else if (!StatementRule.Run(call))
+            {
+                throw new SqlErrorException(102, "The SQL Server stand-in does not know this statement: " + call.Name);
+            }
         }
 
         private void TransactionManager(byte[] payload, TokenWriter reply)
