@@ -62,7 +62,7 @@ namespace SqlServer.Engine
         public IEnumerable<Parameter> ColumnParameters => Parameters.Where(p => !ControlParameters.Contains(p.Name));
 
         /// <summary>The log database a Log_* procedure works on: the one named by @logDatabaseName, else
-        /// the newest active row of cnfg.LogDatabases, else the connection's database.</summary>
+        /// the active row of cnfg.LogDatabases, else the connection's database.</summary>
         public Database LogDatabase
         {
             get
@@ -72,17 +72,19 @@ namespace SqlServer.Engine
                 {
                     return Catalog.Get(named) ?? throw new SqlErrorException(911, "Database '" + named + "' does not exist. Make sure that the name is entered correctly.");
                 }
-                if (Database.Tables.TryGetValue("cnfg.LogDatabases", out var logDatabases))
-                {
-                    var active = logDatabases.Rows
-                        .Where(r => !Equals(r.Get("IsDeleted"), true) && !Equals(r.Get("IsActive"), false) && !Equals(r.Get("IsReadOnly"), true))
-                        .OrderByDescending(r => r.Get("StartDate") as DateTime? ?? DateTime.MinValue)
-                        .Select(r => Catalog.Get(r.Get("Database") as string))
-                        .FirstOrDefault(d => d != null);
-                    if (active != null) return active;
-                }
-                return Database;
+                var active = ActiveLogDatabase();
+                return (active == null ? null : Catalog.Get(active.Get("Database") as string)) ?? Database;
             }
+        }
+
+        /// <summary>The row of cnfg.LogDatabases in use: not deleted, not read-only, the newest start
+        /// date that has begun (else the newest).</summary>
+        public Row ActiveLogDatabase()
+        {
+            if (!Database.Tables.TryGetValue("cnfg.LogDatabases", out var logDatabases)) return null;
+            var open = logDatabases.Rows.Where(r => !Equals(r.Get("IsDeleted"), true) && !Equals(r.Get("IsReadOnly"), true))
+                .OrderByDescending(r => r.Get("StartDate") as DateTime? ?? DateTime.MinValue).ToList();
+            return open.FirstOrDefault(r => (r.Get("StartDate") as DateTime? ?? DateTime.MinValue) <= DateTime.Now) ?? open.FirstOrDefault();
         }
 
         /// <summary>A table by "&lt;schema&gt;.&lt;Table&gt;"; tables of the Log schema live in the log database.</summary>
@@ -98,6 +100,8 @@ namespace SqlServer.Engine
             return table;
         }
 
+        private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
         /// <summary>Answers with rows of a table, with the referenced rows its registered joins name.</summary>
         public void ResultRows(string tableName, IEnumerable<Row> rows)
         {
@@ -108,39 +112,70 @@ namespace SqlServer.Engine
                 Result(ResultSet.Of(table, rows));
                 return;
             }
-            var rs = new ResultSet();
             var ownId = Registry.IdOf(tableName).Column;
-            var own = table.Columns.Where(c => !joins.Any(j => string.Equals(j.ForeignKey, c, StringComparison.OrdinalIgnoreCase))).ToList();
-            foreach (var c in own) rs.AddColumn(c, table.TypeOf(c));
-            var joined = joins.Select(j =>
+            // Sections: 0 is the row itself; each join adds one. A Split takes its columns from the
+            // section before it.
+            var tables = new List<Table> { table };
+            var sources = new List<int> { 0 };
+            foreach (var j in joins)
             {
-                var t = Table(j.Table);
-                var id = Registry.IdOf(j.Table).Column;
-                var columns = new[] { id }.Concat(t.Columns.Where(c => !string.Equals(c, id, StringComparison.OrdinalIgnoreCase))).ToList();
-                foreach (var c in columns) rs.AddColumn(c, t.TypeOf(c));
-                return new { Join = j, Table = t, Id = id, Columns = columns };
-            }).ToList();
+                sources.Add(j.Columns != null ? sources.Count - 1 : sources.Count);
+                tables.Add(j.Columns != null ? tables[tables.Count - 1] : Table(j.Table));
+            }
+            var columns = new List<List<string>>();
+            for (int i = 0; i < tables.Count; i++)
+            {
+                var j = i == 0 ? null : joins[i - 1];
+                if (j?.Columns != null)
+                {
+                    columns.Add(j.Columns.ToList());
+                    continue;
+                }
+                var id = i == 0 ? ownId : Registry.IdOf(j.Table).Column;
+                var list = new[] { id }.Concat(tables[i].Columns.Where(c => !Same(c, id))).ToList();
+                if (i == 0) list.RemoveAll(c => joins.Any(x => Same(x.ForeignKey, c)));
+                for (int k = i + 1; k < tables.Count && joins[k - 1].Columns != null && sources[k] == i; k++) list.RemoveAll(c => joins[k - 1].Columns.Any(x => Same(x, c)));
+                columns.Add(list);
+            }
+            var rs = new ResultSet();
+            for (int i = 0; i < tables.Count; i++) foreach (var c in columns[i]) rs.AddColumn(c, tables[sources[i]].TypeOf(c));
             foreach (var row in rows)
             {
-                // One result row per combination of the joined rows (a single row of nulls when none).
-                IEnumerable<List<object>> combined = new[] { own.Select(c => row.Get(c)).ToList() };
-                foreach (var j in joined)
+                // One result row per combination of the joined rows (nulls where there is none).
+                IEnumerable<List<Row>> combos = new[] { new List<Row> { row } };
+                for (int i = 1; i < tables.Count; i++)
                 {
-                    List<Row> matches;
-                    if (j.Join.ForeignKey != null)
+                    var j = joins[i - 1];
+                    int section = i;
+                    if (j.Columns != null)
                     {
-                        var key = row.Get(j.Join.ForeignKey);
-                        matches = key == null ? new List<Row>() : j.Table.Where(j.Id, key).Take(1).ToList();
+                        int source = sources[i];
+                        combos = combos.Select(c => c.Concat(new[] { c[source] }).ToList()).ToList();
+                        continue;
+                    }
+                    List<Row> matches;
+                    var id = Registry.IdOf(j.Table).Column;
+                    if (j.ForeignKey != null)
+                    {
+                        var key = row.Get(j.ForeignKey);
+                        matches = key == null ? new List<Row>() : tables[section].Where(id, key).Take(1).ToList();
+                    }
+                    else if (j.LinkTable != null)
+                    {
+                        matches = Table(j.LinkTable).Where(j.ParentColumn, row.Get(ownId))
+                            .Select(link => tables[section].Find(id, link.Get(j.LinkChildColumn))).Where(r => r != null).ToList();
                     }
                     else
                     {
-                        matches = j.Table.Where(j.Join.ParentColumn, row.Get(ownId)).ToList();
+                        matches = tables[section].Where(j.ParentColumn, row.Get(ownId)).ToList();
                     }
                     if (matches.Count == 0) matches.Add(null);
-                    var current = j;
-                    combined = combined.SelectMany(prefix => matches.Select(m => prefix.Concat(current.Columns.Select(c => m?.Get(c))).ToList())).ToList();
+                    combos = combos.SelectMany(c => matches.Select(m => c.Concat(new[] { m }).ToList())).ToList();
                 }
-                foreach (var values in combined) rs.Rows.Add(values.ToArray());
+                foreach (var combo in combos)
+                {
+                    rs.Rows.Add(Enumerable.Range(0, tables.Count).SelectMany(i => columns[i].Select(c => combo[i]?.Get(c))).ToArray());
+                }
             }
             Result(rs);
         }

@@ -141,7 +141,8 @@ namespace SqlServer.Engine
             return new KeyValuePair<string, object>(Unbracket(m.Groups["c"].Value), Value(call, m.Groups["v"].Value));
         }
 
-        private static object Value(Call call, string text)
+        /// <summary>A value of a statement: @parameter, 'text', N'text', number, NULL, GETDATE().</summary>
+        public static object Value(Call call, string text)
         {
             text = text.Trim();
             if (text.StartsWith("@"))

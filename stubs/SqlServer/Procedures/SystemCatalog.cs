@@ -14,16 +14,16 @@ namespace SqlServer.Procedures
         public override void Register(Registry r)
         {
             // SELECT COUNT(1) FROM sys.databases WHERE name = @name
-            r.Statement(@"SELECT COUNT\((?:1|\*)\) FROM (?:\[?master\]?\.)?\[?sys\]?\.\[?databases\]? WHERE \[?name\]? ?= ?@(?<p>\w+)", call =>
+            r.Statement(@"SELECT COUNT\((?:1|\*)\) FROM (?:\[?master\]?\.)?\[?sys\]?\.\[?databases\]? WHERE \[?name\]? ?= ?(?<v>@\w+|N?'[^']*')", call =>
             {
-                var name = call[call.Match.Groups["p"].Value] as string;
+                var name = StatementRule.Value(call, call.Match.Groups["v"].Value) as string;
                 call.Result(ResultSet.Scalar("", call.Catalog.Databases.Keys.Count(d => string.Equals(d, name, StringComparison.OrdinalIgnoreCase))));
             });
 
             // SELECT [type_version] FROM [msdb].[dbo].[sysdac_instances] WHERE [database_name]=@name
-            r.Statement(@"SELECT \[?type_version\]? FROM (?:\[[^\]]+\]\.)?\[?msdb\]?\.\[?dbo\]?\.\[?sysdac_instances\]? WHERE \[?database_name\]? ?= ?@(?<p>\w+)", call =>
+            r.Statement(@"SELECT \[?type_version\]? FROM (?:\[[^\]]+\]\.)?\[?msdb\]?\.\[?dbo\]?\.\[?sysdac_instances\]? WHERE \[?database_name\]? ?= ?(?<v>@\w+|N?'[^']*')", call =>
             {
-                var name = call[call.Match.Groups["p"].Value];
+                var name = StatementRule.Value(call, call.Match.Groups["v"].Value);
                 var table = call.Catalog.Get("msdb").Table(DacInstances);
                 var rs = new ResultSet();
                 rs.AddColumn("type_version", typeof(string));

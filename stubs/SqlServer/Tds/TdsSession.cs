@@ -235,18 +235,18 @@ namespace SqlServer.Tds
                 reply.EnvChange(1, call.NewDatabase.Name, _database.Name);
                 _database = call.NewDatabase;
             }
+            if (call.RowsAffected.HasValue)
+            {
+                ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
+                if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
+                else reply.Done(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
+            }
             foreach (var rs in call.Results)
             {
                 reply.ResultSet(rs);
                 ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
                 if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandSelect, rs.Rows.Count);
                 else reply.Done(status, TokenWriter.CommandSelect, rs.Rows.Count);
-            }
-            if (call.Results.Count == 0 && call.RowsAffected.HasValue)
-            {
-                ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
-                if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
-                else reply.Done(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
             }
         }
 
