@@ -166,12 +166,46 @@ namespace SqlServer.Tds
                         p.Value = raw == null ? null : Encoding.Unicode.GetString(raw);
                         return;
                     }
+                case 0x62:
+                    {
+                        Int();
+                        int len = Int();
+                        p.ClrType = typeof(object);
+                        if (len == 0) { p.Value = null; return; }
+                        int end = Position + len;
+                        byte baseType = Byte();
+                        byte propBytes = Byte();
+                        if (baseType == 0xF3) throw new SqlErrorException(206, "Operand type clash: a table (0xF3) sent as sql_variant for parameter '@" + p.Name + "'; a table-valued parameter must be sent as SqlDbType.Structured.");
+                        var props = Bytes(propBytes);
+                        var data = Bytes(end - Position);
+                        p.Value = VariantValue(baseType, props, data);
+                        return;
+                    }
                 case 0xF3:
                     p.ClrType = typeof(TableValue);
                     p.Value = TableValue();
                     return;
                 default:
-                    throw new InvalidDataException("TDS type 0x" + type.ToString("X2") + " is not read by the SQL Server stand-in");
+                    throw new InvalidDataException("TDS type 0x" + type.ToString("X2") + " is not read by the SQL Server stand-in: " + BitConverter.ToString(_data, Position - 1, Math.Min(64, _data.Length - Position + 1)));
+            }
+        }
+
+        /// <summary>A sql_variant's value: its base type with its properties, then the bare data.</summary>
+        private static object VariantValue(byte baseType, byte[] props, byte[] data)
+        {
+            switch (baseType)
+            {
+                case 0x30: return data[0];
+                case 0x32: return data[0] != 0;
+                case 0x34: return BitConverter.ToInt16(data, 0);
+                case 0x38: return BitConverter.ToInt32(data, 0);
+                case 0x7F: return BitConverter.ToInt64(data, 0);
+                case 0x3E: return BitConverter.ToDouble(data, 0);
+                case 0x3B: return (double)BitConverter.ToSingle(data, 0);
+                case 0x24: return new Guid(data);
+                case 0xE7: case 0xEF: return Encoding.Unicode.GetString(data);
+                case 0xA7: case 0xAF: return Ansi.GetString(data);
+                default: return data;
             }
         }
 

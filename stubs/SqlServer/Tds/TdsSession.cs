@@ -46,7 +46,17 @@ namespace SqlServer.Tds
                                 _database = _server.Catalog.Get(_loginDatabase) ?? _database;
                                 reply.EnvChangeBinary(18, new byte[0], new byte[0]);
                             }
-                            Handle(message, reply);
+                            try
+                            {
+                                Handle(message, reply);
+                            }
+                            catch (Exception ex)
+                            {
+                                // A request the stand-in cannot read: answer an error, keep the connection.
+                                var e = AsSqlError(ex);
+                                reply.Message(true, e.Number, 1, e.Severity, e.Message, null);
+                                reply.Done(StatusBits(TokenWriter.DoneError), 0, 0);
+                            }
                         }
                         finally
                         {
