@@ -3,7 +3,11 @@
 // login; the password is not checked), SQL batches, RPC (procedures by name, sp_executesql,
 // sp_reset_connection), transaction-manager requests (begin/commit/rollback of a local
 // transaction) and attention. Behind it, tables kept per database in memory and saved to a data
-// file, so a restart keeps them.
+// file, so a restart keeps them. The config database is "Gallerel" (Seed/Gallerel); clients use
+// "Server=127.0.0.1,1433;Database=Gallerel;User Id=sa;Password=<any>;Enlist=false": under Mono a
+// connection enlisted in a TransactionScope commits, but the scope's Dispose then throws
+// TransactionAbortedException (Mono's System.Transactions rolls back the SqlClient's clone of the
+// committed transaction), so connections must not enlist.
 //
 // EXTENDING IT (add files, do not edit the existing ones):
 // - Procedures and inline statements: add Procedures/<Area>.cs with a class deriving from

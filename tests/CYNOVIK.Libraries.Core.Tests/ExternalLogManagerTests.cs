@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
-using CYNOVIK.Libraries.Core.Exceptions;
+using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Log;
 using CYNOVIK.Libraries.Utils;
 using Xunit;
@@ -48,8 +48,10 @@ namespace CYNOVIK.Libraries.Core.Tests
 
             var eventId = new ExternalLogManager(_sql.ConnectionString(), "tester").Log(NewEvent(101), body, context);
 
+            var read = new LogSearchManager(_sql.ConnectionString(), "tester").FlowEvent(eventId.Value, new LogDatabase { LogDatabaseId = 1, Server = "127.0.0.1", Database = "Gallerel" }, 10);
+            Assert.Equal("Order received", read.LogText);
+            Assert.Equal("Orders in", read.EndpointName);
             var stored = Rows("Log.Events").Single(r => Equals(r.Get("EventId"), eventId));
-            Assert.Equal("Order received", stored.Get("LogText"));
             var agent = Rows("cnfg.LogAgents").Single(r => Equals(r.Get("LogAgentValueId"), 101L));
             Assert.Equal("Not Set (Value Id 101)", agent.Get("Name"));
             var endPoint = Rows("cnfg.EndPoints").Single(r => Equals(r.Get("EndPointId"), stored.Get("EndPointId")));
