@@ -31,6 +31,9 @@ namespace SqlServer.Procedures
                 call.Result(rs);
             });
 
+            // SET NOCOUNT / ANSI_* / TRANSACTION ISOLATION LEVEL ...: session options the stand-in has no use for.
+            r.Statement(@"SET (?:NOCOUNT|ANSI_\w+|ARITHABORT|QUOTED_IDENTIFIER|CONCAT_NULL_YIELDS_NULL|XACT_ABORT|DEADLOCK_PRIORITY|LOCK_TIMEOUT|TEXTSIZE|DATEFORMAT|LANGUAGE|TRANSACTION ISOLATION LEVEL)\b.*", call => { });
+
             // USE [database]
             r.Statement(@"USE \[?(?<db>[^\]]+)\]?", call =>
             {

@@ -288,19 +288,57 @@ namespace SqlServer.Tds
             else if (!NamingRule.Run(call)) throw SqlErrorException.UnknownProcedure(name);
         }
 
+        /// <summary>Runs each statement of the text (split at ';' outside quotes and brackets) in turn.</summary>
         private void RunStatement(Call call)
         {
-            call.Name = Regex.Replace(call.Text ?? "", @"\s+", " ").Trim().TrimEnd(';').Trim();
-            var handler = _server.Registry.FindStatement(call.Name, out var match);
-            if (handler != null)
+            var statements = SplitStatements(call.Text ?? "");
+            if (statements.Count == 0) statements.Add("");
+            foreach (var text in statements)
             {
-                call.Match = match;
-                handler(call);
+                var one = NewCall();
+                one.Parameters = call.Parameters;
+                one.Text = text;
+                one.Name = Regex.Replace(text, @"\s+", " ").Trim();
+                if (call.NewDatabase != null) one.Database = call.NewDatabase;
+                var handler = _server.Registry.FindStatement(one.Name, out var match);
+                if (handler != null)
+                {
+                    one.Match = match;
+                    handler(one);
+                }
+                else if (!StatementRule.Run(one))
+                {
+                    throw new SqlErrorException(102, "The SQL Server stand-in does not know this statement: " + one.Name);
+                }
+                call.Results.AddRange(one.Results);
+                if (one.RowsAffected.HasValue) call.RowsAffected = (call.RowsAffected ?? 0) + one.RowsAffected;
+                call.NewDatabase = one.NewDatabase ?? call.NewDatabase;
             }
-            else if (!StatementRule.Run(call))
+        }
+
+        private static List<string> SplitStatements(string text)
+        {
+            var parts = new List<string>();
+            var current = new StringBuilder();
+            char quote = '\0';
+            foreach (var ch in text)
             {
-                throw new SqlErrorException(102, "The SQL Server stand-in does not know this statement: " + call.Name);
+                if (quote != '\0')
+                {
+                    if (ch == quote) quote = '\0';
+                }
+                else if (ch == '\'') quote = '\'';
+                else if (ch == '[') quote = ']';
+                else if (ch == ';')
+                {
+                    if (current.ToString().Trim().Length > 0) parts.Add(current.ToString().Trim());
+                    current.Clear();
+                    continue;
+                }
+                current.Append(ch);
             }
+            if (current.ToString().Trim().Length > 0) parts.Add(current.ToString().Trim());
+            return parts;
         }
 
         private void TransactionManager(byte[] payload, TokenWriter reply)
