@@ -2,8 +2,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CYNOVIK.MonitorAgent.WindowsServer.Models
+namespace VALRITO.Models.Generic.Queues
 {
+    /// <summary>
+    /// A thread-safe queue that keeps only the newest Limit items. (Moved here from 052's Models,
+    /// where it stood under the agent's namespace; the BizTalk and Windows Server agents import
+    /// it from this namespace.)
+    /// </summary>
     public class FixedSizedQueue<T>
     {
         private int limit;
@@ -32,7 +37,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Models
             }
         }
 
-        internal void Enqueue(List<T> objs)
+        public void Enqueue(List<T> objs)
         {
             foreach(T item in objs)
             {
