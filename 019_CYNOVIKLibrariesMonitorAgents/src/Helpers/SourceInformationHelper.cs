@@ -20,9 +20,9 @@ namespace CYNOVIK.Libraries.MonitorAgents.Helpers
         /// </summary>
         internal static void WriteSourceInformation(IServiceSettings _settings, string _version, System.Collections.Generic.List<ApiConnection> _apiConnections)
         {
-            // Uses the main module's folder rather than the working directory, which can differ
-            // when run as a service.
-            var path = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            // Uses the program's folder rather than the working directory, which can differ
+            // when run as a service; under Mono the main module is the runtime, not the program.
+            var path = AppDomain.CurrentDomain.BaseDirectory;
 
             var sim = SourceInformationHelper.GenerateModel(_settings, _version, _apiConnections, path);
 
