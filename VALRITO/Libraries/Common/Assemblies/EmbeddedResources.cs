@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using CYNOVIK.Libraries.Model.Api.v2;
 
 namespace VALRITO.Libraries.Common.Assemblies
 {
@@ -25,6 +28,23 @@ namespace VALRITO.Libraries.Common.Assemblies
             {
                 return reader.ReadToEnd();
             }
+        }
+
+        /// <summary>
+        /// A Collection+JSON template whose data is the text of the embedded resource named, e.g.
+        /// an HTML view "Company.Product.Templates.Page.html".
+        /// </summary>
+        public static Template GetTemplate(string resourceName, Assembly assembly)
+        {
+            return GetTemplates(new List<string> { resourceName }, assembly);
+        }
+
+        /// <summary>
+        /// A template whose data holds the text of each embedded resource named, in order.
+        /// </summary>
+        public static Template GetTemplates(List<string> resourceNames, Assembly assembly)
+        {
+            return new Template { data = resourceNames.Select(name => (object)GetString(name, assembly)).ToList() };
         }
     }
 }

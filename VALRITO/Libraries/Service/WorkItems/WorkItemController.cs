@@ -1,15 +1,26 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using VALRITO.Libraries.Service.WorkItems.Base;
 
 namespace VALRITO.Libraries.Service.WorkItems
 {
     /// <summary>
-    /// Holds a service's work items so they can be started and stopped together.
+    /// Holds a service's work items so they can be started, stopped and paused together. Each
+    /// work item added knows its controller, so a run can pause the others while it needs the
+    /// database to itself.
     /// </summary>
     public class WorkItemController
     {
         private readonly object itemsLock = new object();
         private readonly List<KeyValuePair<WorkItem, bool>> workItems = new List<KeyValuePair<WorkItem, bool>>();
+
+        /// <summary>
+        /// Counts the work items not paused by PauseAllExcept: as many as the controller holds,
+        /// down to one (the one running alone) once the others have paused.
+        /// </summary>
+        public CountdownEvent PauseEvent { get; } = new CountdownEvent(0);
 
         /// <summary>
         /// Adds a work item; StartAll starts it only when startWithAll is set. Adding does not
@@ -19,7 +30,49 @@ namespace VALRITO.Libraries.Service.WorkItems
         {
             lock (itemsLock)
             {
+                workItem.workItemController = this;
                 workItems.Add(new KeyValuePair<WorkItem, bool>(workItem, startWithAll));
+                PauseEvent.Reset(workItems.Count);
+            }
+        }
+
+        /// <summary>
+        /// Removes a work item (it is not stopped here).
+        /// </summary>
+        public void RemoveWorkItem(WorkItem workItem)
+        {
+            lock (itemsLock)
+            {
+                workItems.RemoveAll(item => item.Key == workItem);
+                PauseEvent.Reset(workItems.Count);
+            }
+        }
+
+        /// <summary>
+        /// Removes every work item (they are not stopped here).
+        /// </summary>
+        public void RemoveAll()
+        {
+            lock (itemsLock)
+            {
+                workItems.Clear();
+                PauseEvent.Reset(0);
+            }
+        }
+
+        public List<WorkItem> GetWorkItems()
+        {
+            lock (itemsLock)
+            {
+                return workItems.Select(item => item.Key).ToList();
+            }
+        }
+
+        public int CountWorkItems()
+        {
+            lock (itemsLock)
+            {
+                return workItems.Count;
             }
         }
 
@@ -48,6 +101,37 @@ namespace VALRITO.Libraries.Service.WorkItems
             {
                 foreach (var workItem in workItems)
                     workItem.Key.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Pauses every work item but the one given and waits until they have paused, each for
+        /// at most the timeout (by default without limit); a run in progress ends first.
+        /// </summary>
+        public void PauseAllExcept(WorkItem except, TimeSpan? timeout = null)
+        {
+            var others = GetWorkItems().Where(workItem => workItem != except).ToList();
+            foreach (var workItem in others)
+                workItem.Pause();
+
+            foreach (var workItem in others)
+            {
+                if (workItem.HasPaused.WaitOne(timeout ?? Timeout.InfiniteTimeSpan) && PauseEvent.CurrentCount > 1)
+                    PauseEvent.Signal();
+            }
+        }
+
+        /// <summary>
+        /// Resumes every work item but the one given.
+        /// </summary>
+        public void ResumeAllExcept(WorkItem except)
+        {
+            foreach (var workItem in GetWorkItems().Where(workItem => workItem != except))
+                workItem.Resume();
+
+            lock (itemsLock)
+            {
+                PauseEvent.Reset(workItems.Count);
             }
         }
     }
