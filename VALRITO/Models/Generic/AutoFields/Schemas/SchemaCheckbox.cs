@@ -7,11 +7,11 @@ namespace VALRITO.Models.Generic.AutoFields.Schemas
     /// </summary>
     public class SchemaCheckbox : Schema
     {
-        public SchemaCheckbox(string property, string label, string description)
+        public SchemaCheckbox(string name, string label, string help)
         {
-            this.property = property;
+            this.property = name;
             this.label = label;
-            this.description = description;
+            this.description = help;
         }
 
         public string label { get; set; }

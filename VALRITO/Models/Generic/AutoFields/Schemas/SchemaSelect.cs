@@ -10,11 +10,11 @@ namespace VALRITO.Models.Generic.AutoFields.Schemas
     /// </summary>
     public class SchemaSelect : Schema
     {
-        public SchemaSelect(string property, string label, string description, string list)
+        public SchemaSelect(string name, string label, string help, string list)
         {
-            this.property = property;
+            this.property = name;
             this.label = label;
-            this.description = description;
+            this.description = help;
             this.list = list;
         }
 
