@@ -14,7 +14,8 @@
 //   Engine.ProcedureArea; its Register(Registry) is called at start (found by reflection) and may
 //   register procedures by name (registry.Procedure), statements by pattern (registry.Statement),
 //   and tell the general rule about tables: parameter-to-column aliases (registry.Alias), key
-//   columns (registry.Id) and joined reads (registry.Joins).
+//   columns (registry.Id) and joined reads (registry.Joins). A name registered twice stops the
+//   start with an error naming it.
 // - Procedures named <schema>_<Table>_<Verb> with Insert, Update*, Delete, Restore, Select*,
 //   Count* need no code: Engine.NamingRule does them on table "<schema>.<Table>".
 // - Seed rows: add Seed/<Database>/<Area>.json, { "schema.Table": [ { "Column": value } ] }; they

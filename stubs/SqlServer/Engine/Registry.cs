@@ -26,7 +26,7 @@ namespace SqlServer.Engine
         }
 
         /// <summary>A procedure by its name (without schema); runs instead of the naming rule.</summary>
-        public void Procedure(string name, Action<Call> handler) => _procedures[name] = handler;
+        public void Procedure(string name, Action<Call> handler) => Add(_procedures, name, handler, "procedure");
 
         /// <summary>An inline statement (SQL batch or sp_executesql text), matched case-insensitively
         /// on the text with its whitespace folded to single spaces; Call.Match holds the groups.</summary>
@@ -34,14 +34,21 @@ namespace SqlServer.Engine
             _statements.Add(new KeyValuePair<Regex, Action<Call>>(new Regex("^" + pattern + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline), handler));
 
         /// <summary>A procedure parameter written to / filtered on a column of another name.</summary>
-        public void Alias(string table, string parameter, string column) => _aliases[table + "|" + parameter.TrimStart('@')] = column;
+        public void Alias(string table, string parameter, string column) => Add(_aliases, table + "|" + parameter.TrimStart('@'), column, "alias");
 
         /// <summary>The key column of a table when it is not the singular of the table name + "Id" (int).</summary>
-        public void Id(string table, string column, Type type = null) => _ids[table] = new IdColumn { Column = column, Type = type ?? typeof(int) };
+        public void Id(string table, string column, Type type = null) => Add(_ids, table, new IdColumn { Column = column, Type = type ?? typeof(int) }, "key column");
 
         /// <summary>Reads of the table (or, by procedure name, of one procedure) return, after the
         /// row's own columns, the joined rows' columns.</summary>
-        public void Joins(string table, params Join[] joins) => _joins[table] = joins;
+        public void Joins(string table, params Join[] joins) => Add(_joins, table, joins, "joins");
+
+        /// <summary>Two areas registering the same name is a mistake of whoever added the second: say so at start.</summary>
+        private static void Add<T>(Dictionary<string, T> map, string key, T value, string what)
+        {
+            if (map.ContainsKey(key)) throw new InvalidOperationException("The " + what + " '" + key + "' is registered by two procedure areas.");
+            map[key] = value;
+        }
 
         public Action<Call> FindProcedure(string name) => _procedures.TryGetValue(name, out var h) ? h : null;
 
