@@ -20,7 +20,9 @@ namespace CYNOVIK.Libraries.Core.Tests
 
         public SqlServerStandIn Server => _server;
 
-        /// <summary>A connection string of its own per call keeps the managers' shared caches apart.</summary>
+        /// <summary>A connection string of its own per call keeps the managers' shared caches apart.
+        /// Enlist=false as the programs' settings have it: under Mono an enlisted connection's commit
+        /// succeeds but TransactionScope.Dispose then throws (see SqlServerStandIn.cs).</summary>
         public string ConnectionString(string database = "Gallerel")
         {
             return "Server=127.0.0.1," + _server.Port + ";Database=" + database + ";User Id=sa;Password=stand-in;Enlist=false;Application Name=" + Guid.NewGuid();

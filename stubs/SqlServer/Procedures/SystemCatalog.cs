@@ -34,6 +34,12 @@ namespace SqlServer.Procedures
             // SET NOCOUNT / ANSI_* / TRANSACTION ISOLATION LEVEL ...: session options the stand-in has no use for.
             r.Statement(@"SET (?:NOCOUNT|ANSI_\w+|ARITHABORT|QUOTED_IDENTIFIER|CONCAT_NULL_YIELDS_NULL|XACT_ABORT|DEADLOCK_PRIORITY|LOCK_TIMEOUT|TEXTSIZE|DATEFORMAT|LANGUAGE|TRANSACTION ISOLATION LEVEL)\b.*", call => { });
 
+            // Connection checks: SELECT 1, @@VERSION, @@SERVERNAME, DB_NAME() (the version LOGINACK announces).
+            r.Statement(@"SELECT 1", call => call.Result(ResultSet.Scalar("", 1)));
+            r.Statement(@"SELECT @@VERSION", call => call.Result(ResultSet.Scalar("", "Microsoft SQL Server 2014 - 12.0.2000.8 (SQL Server stand-in, TDS 7.4)")));
+            r.Statement(@"SELECT @@SERVERNAME", call => call.Result(ResultSet.Scalar("", Environment.MachineName)));
+            r.Statement(@"SELECT DB_NAME\(\)", call => call.Result(ResultSet.Scalar("", call.Database.Name)));
+
             // USE [database]
             r.Statement(@"USE \[?(?<db>[^\]]+)\]?", call =>
             {
