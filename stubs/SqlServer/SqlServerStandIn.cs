@@ -19,8 +19,9 @@
 // - Procedures named <schema>_<Table>_<Verb> with Insert, Update*, Delete, Restore, Select*,
 //   Count* need no code: Engine.NamingRule does them on table "<schema>.<Table>".
 // - Seed rows: add Seed/<Database>/<Area>.json, { "schema.Table": [ { "Column": value } ] }; they
-//   are loaded when that database is created (first start without a data file, or SqlPackage).
-//   A folder under Seed/ also makes that database exist from the first start.
+//   are loaded when that database is created (first start without a data file, CREATE DATABASE or
+//   SqlPackage), and a file added later at the next start. A folder under Seed/ also makes that
+//   database exist from the first start.
 // - Inline statements in their plainest shapes (SELECT/INSERT/UPDATE/DELETE on one existing table
 //   with "col = value" conditions, CREATE/DROP DATABASE) need no code: Engine.StatementRule.
 // - An unknown procedure answers error 2812, an unknown statement error 102, a missing table 208,

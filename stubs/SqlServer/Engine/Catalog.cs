@@ -1,6 +1,7 @@
 // Part of the SQL Server stand-in: every database of the server, saved to the data file after
 // each request that changed something (so a restart keeps them), and filled from the seed
-// folder (Seed/<Database>/*.json) when a database is created.
+// folder (Seed/<Database>/*.json) when a database is created; a seed file added later is loaded
+// at the next start.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,7 +40,11 @@ namespace SqlServer.Engine
             // The system databases, and every database the seed folder describes, exist from the start.
             var names = new List<string> { "master", "msdb" };
             if (seedFolder != null && Directory.Exists(seedFolder)) names.AddRange(Directory.GetDirectories(seedFolder).Select(Path.GetFileName));
-            foreach (var name in names) if (catalog.Get(name) == null) catalog.Create(name);
+            foreach (var name in names)
+            {
+                if (catalog.Get(name) == null) catalog.Create(name);
+                else catalog.SeedNew(catalog.Get(name));
+            }
             return catalog;
         }
 
@@ -61,12 +66,21 @@ namespace SqlServer.Engine
             var db = new Database(name) { Owner = this };
             Databases[name] = db;
             Dirty = true;
-            var folder = SeedFolder == null ? null : Path.Combine(SeedFolder, name);
-            if (folder != null && Directory.Exists(folder))
-            {
-                foreach (var file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal)) Seed(db, file);
-            }
+            SeedNew(db);
             return db;
+        }
+
+        /// <summary>Loads the seed files of the database not loaded yet (a file added since the data file was written).</summary>
+        private void SeedNew(Database db)
+        {
+            var folder = SeedFolder == null ? null : Path.Combine(SeedFolder, db.Name);
+            if (folder == null || !Directory.Exists(folder)) return;
+            foreach (var file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                if (!db.Seeds.Add(Path.GetFileName(file))) continue;
+                Seed(db, file);
+                Dirty = true;
+            }
         }
 
         /// <summary>A seed file is { "schema.Table": [ { "Column": value, ... }, ... ], ... }; arrays and

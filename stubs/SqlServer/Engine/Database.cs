@@ -10,6 +10,8 @@ namespace SqlServer.Engine
         public string Name;
         public DateTime CreateDate = DateTime.Now;
         public Dictionary<string, Table> Tables = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The seed files (Seed/&lt;database&gt;/*.json) already loaded into it.</summary>
+        public HashSet<string> Seeds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         [NonSerialized] internal Catalog Owner;
 
         public Database(string name)
