@@ -71,5 +71,19 @@ namespace CYNOVIK.Libraries.Core.Tests
             Assert.Single(Rows("cnfg.EndPoints"), r => Equals(r.Get("LogAgentId"), agent.Get("LogAgentId")));
             Assert.Equal(2, Rows("Log.Events").Count(r => Equals(r.Get("AgentSourceId"), 202)));
         }
+
+        [Fact]
+        public void An_event_for_a_deleted_agent_restores_the_agent()
+        {
+            new ExternalLogManager(_sql.ConnectionString(), "tester").Log(NewEvent(404), (byte[])null, null);
+            var agents = new LogAgentManager(_sql.ConnectionString(), "tester");
+            agents.Delete(agents.GetByLogAgentValueId(404), Guid.NewGuid());
+
+            new ExternalLogManager(_sql.ConnectionString(), "tester").Log(NewEvent(404), (byte[])null, null);
+
+            var agent = agents.GetByLogAgentValueId(404);
+            Assert.False(agent.IsDeleted);
+            Assert.Single(Rows("cnfg.LogAgents"), r => Equals(r.Get("LogAgentValueId"), 404L));
+        }
     }
 }
