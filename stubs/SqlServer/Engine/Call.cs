@@ -12,7 +12,11 @@ namespace SqlServer.Engine
     {
         private static readonly HashSet<string> ControlParameters = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "domainUser", "correlationId", "includeDeleted", "numberOfItems", "page", "filter", "orderBy", "basicModel"
+            "domainUser", "correlationId", "includeDeleted", "numberOfItems", "page", "filter", "orderBy", "basicModel",
+            // @s: the search text some SelectAll/CountAll take instead of @filter
+            "s",
+            // The log database a Log_* procedure works on (see LogDatabase)
+            "logServerName", "logDatabaseName",
         };
 
         public Catalog Catalog;

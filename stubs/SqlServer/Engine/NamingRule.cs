@@ -5,7 +5,7 @@
 //   Update*          sets the given columns of the row the key parameter names and returns it
 //   Delete, Restore  set IsDeleted on the row the key parameter names
 //   Select*          returns the rows whose columns equal every column parameter
-//                    (@includeDeleted = 0 leaves out deleted rows; @filter, @numberOfItems/@page)
+//                    (@includeDeleted = 0 leaves out deleted rows; @filter or @s, @numberOfItems/@page)
 //   Count*           returns the number of those rows
 // Any other verb is not known: the caller gets error 2812, as for a missing procedure.
 using System;
@@ -103,7 +103,7 @@ namespace SqlServer.Engine
                 rows = rows.Where(r => Values.Equal(r.Get(column), value));
             }
             if (call.Has("includeDeleted") && !call.Get<bool>("includeDeleted")) rows = rows.Where(r => !Equals(r.Get("IsDeleted"), true));
-            var filter = call["filter"] as string;
+            var filter = (call["filter"] ?? call["s"]) as string;
             if (!string.IsNullOrEmpty(filter)) rows = rows.Where(r => r.Values.OfType<string>().Any(v => v.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0));
             var id = call.Registry.IdOf(table).Column;
             return rows.OrderBy(r => r.Get(id), Comparer<object>.Create(Values.Compare)).ToList();
