@@ -88,11 +88,12 @@ namespace VALRITO.Libraries.Common.Generic
         }
 
         /// <summary>
-        /// Date and time as the culture named writes them ("sv-SE": "2020-05-06 10:15:42").
+        /// Date and time as the culture named writes them, short date and long time ("sv-SE":
+        /// "2020-05-06 10:15:42"); the current culture when the name is empty or unknown.
         /// </summary>
         public static string ToFormatedDateTime(this DateTime dateTime, string cultureName)
         {
-            return dateTime.ToString(CultureInfo.GetCultureInfo(cultureName));
+            return dateTime.ToString("G", Culture(cultureName));
         }
 
         /// <summary>
@@ -100,7 +101,19 @@ namespace VALRITO.Libraries.Common.Generic
         /// </summary>
         public static string ToFormatedShortDate(this DateTime dateTime, string cultureName)
         {
-            return dateTime.ToString("d", CultureInfo.GetCultureInfo(cultureName));
+            return dateTime.ToString("d", Culture(cultureName));
+        }
+
+        private static CultureInfo Culture(string cultureName)
+        {
+            try
+            {
+                return string.IsNullOrEmpty(cultureName) ? CultureInfo.CurrentCulture : CultureInfo.GetCultureInfo(cultureName);
+            }
+            catch (CultureNotFoundException)
+            {
+                return CultureInfo.CurrentCulture;
+            }
         }
 
         /// <summary>

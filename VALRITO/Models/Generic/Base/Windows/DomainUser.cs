@@ -4,70 +4,50 @@ using Newtonsoft.Json;
 namespace VALRITO.Models.Generic.Base.Windows
 {
     /// <summary>
-    /// A Windows account written "DOMAIN\User". It converts to and from its text both ways, and
-    /// settings files hold it as that text.
+    /// A Windows account written "DOMAIN\User" (or just "User"). It converts to and from its text,
+    /// so settings files hold it as a plain JSON string.
     /// </summary>
     [JsonConverter(typeof(DomainUserJsonConverter))]
     public class DomainUser
     {
-        private readonly string value;
+        private readonly string _value;
 
         public DomainUser(string value)
         {
-            this.value = value;
+            _value = value ?? string.Empty;
+        }
+
+        /// <summary>
+        /// The part before the backslash; empty when there is none.
+        /// </summary>
+        public string GetDomain()
+        {
+            var index = _value.IndexOf('\\');
+            return index < 0 ? string.Empty : _value.Substring(0, index);
+        }
+
+        /// <summary>
+        /// The part after the backslash, or the whole text when there is none.
+        /// </summary>
+        public string GetUser()
+        {
+            var index = _value.IndexOf('\\');
+            return index < 0 ? _value : _value.Substring(index + 1);
+        }
+
+        public override string ToString()
+        {
+            return _value;
         }
 
         public static implicit operator string(DomainUser domainUser)
         {
-            return domainUser == null ? null : domainUser.value;
+            return domainUser == null ? null : domainUser._value;
         }
 
         public static implicit operator DomainUser(string value)
         {
             return value == null ? null : new DomainUser(value);
-        }
-
-        /// <summary>
-        /// The part before the backslash; "" when there is none.
-        /// </summary>
-        public string GetDomain()
-        {
-            var separator = value.IndexOf('\\');
-            return separator < 0 ? string.Empty : value.Substring(0, separator);
-        }
-
-        /// <summary>
-        /// The part after the backslash; the whole text when there is none.
-        /// </summary>
-        public string GetUser()
-        {
-            return value.Substring(value.IndexOf('\\') + 1);
-        }
-
-        public override string ToString()
-        {
-            return value;
-        }
-
-        /// <summary>
-        /// Reads and writes a DomainUser as its text.
-        /// </summary>
-        private class DomainUserJsonConverter : JsonConverter
-        {
-            public override bool CanConvert(Type objectType)
-            {
-                return objectType == typeof(DomainUser);
-            }
-
-            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-            {
-                return (DomainUser)(string)reader.Value;
-            }
-
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
-            {
-                writer.WriteValue((string)(DomainUser)value);
-            }
         }
     }
 }
