@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Xml;
+using VALRITO.Libraries.Api.Extentions;
 
 namespace CYNOVIK.MonitorAgent.PerformanceCounter
 {
@@ -34,7 +35,7 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter
         VALRITO.Libraries.Service.Contracts.IServiceSettings _settings;
 
         public ServiceApi(string version, ref CYNOVIK.Libraries.Model.Api.v2.ApiConnection apiConnection, string currentUser, ref VALRITO.Libraries.Service.Contracts.IServiceSettings settings)
-            : base(version, ref apiConnection, currentUser, ref settings)
+            : base(version, ref apiConnection, currentUser, ref settings, typeof(ServiceApi))
         {
             _settings = settings;
             // Fresh keys per instance, so cached configuration is never shared between instances
@@ -239,7 +240,7 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter
             }
             catch
             {
-                return Response_InternalServerError("500");
+                return Response_InternalServerError("500", "Internal Server Error", "");
             }
         }
 
@@ -276,7 +277,7 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter
             }
             catch
             {
-                return Response_InternalServerError("500");
+                return Response_InternalServerError("500", "Internal Server Error", "");
             }
         }
 
@@ -308,6 +309,40 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter
             settings.Settings = (string)jsonRequest.SelectToken("Settings");
 
             return settings;
+        }
+
+        /// <summary>
+        /// The agent has no actions: an empty list for every filter.
+        /// </summary>
+        public override ApiCollection Actions(string filter = "")
+        {
+            if (!IsAuthenticated())
+            {
+                return Response_Unauthorized();
+            }
+
+            return Response_Ok_WithEtag(new Collection() { Version = _version, Items = new List<Item>() });
+        }
+
+        /// <summary>
+        /// Exports the configuration ({Environment, Settings}) as one JSON string.
+        /// </summary>
+        public ApiCollection ExportConfiguration()
+        {
+            if (!IsAuthenticated())
+            {
+                return Response_Unauthorized();
+            }
+
+            return Response_Ok_WithEtag(CreateCollection_SingleOk(((RemoteConfiguration)GetCollectionConfiguration().Items[0].Data).Settings));
+        }
+
+        /// <summary>
+        /// Imports an exported configuration by saving it.
+        /// </summary>
+        public ApiCollection ImportConfiguration(string settings)
+        {
+            return SaveConfiguration(settings);
         }
 
         #endregion
