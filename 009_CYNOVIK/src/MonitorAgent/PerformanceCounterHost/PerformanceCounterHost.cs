@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.ServiceProcess;
 using CYNOVIK.Libraries.MonitorAgents.Core;
+using VALRITO.Models.Generic.Diagnostics;
 
 namespace CYNOVIK.MonitorAgent.PerformanceCounterHost
 {
@@ -32,7 +33,7 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounterHost
                 // setup fails Init before any web service host starts.
                 VerifyEnvironment();
 
-                VerifyIfSettingsFileExsists("SettingsFile");
+                VerifyIfSettingsFileExists("SettingsFile");
 
                 // Connection and settings are passed by ref, so the API can reassign the host's
                 // own fields.
