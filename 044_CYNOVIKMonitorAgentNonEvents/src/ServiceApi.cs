@@ -5,7 +5,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
     using VALRITO.Libraries.Api;
     using VALRITO.Libraries.Common.Generic;
     using VALRITO.Libraries.Service.Contracts;
-    using VALRITO.Models.Generic.Api.Collection_Json;
+    using CYNOVIK.Libraries.Model.Api.v2;
     using CYNOVIK.Libraries.ServiceApi;
     using CYNOVIK.Libraries.ServiceApi.Models;
     using CYNOVIK.MonitorAgent.NonEvents.Contracts;
@@ -24,16 +24,14 @@ namespace CYNOVIK.MonitorAgent.NonEvents
     using System.Text.RegularExpressions;
     using System.ServiceModel;
     using System.ServiceModel.Web;
-    using VALRITO.Models.Generic.Api.Flow;
     using VALRITO.Models.Generic.AutoFields;
-    using CYNOVIK.Libraries.ServiceApi.EnumTypes;
     using VALRITO.Models.Generic.Mustache.Actions;
     using VALRITO.Models.Generic.Mustache.Fields;
     using System.Reflection;
     using VALRITO.Libraries.Common.Assemblies;
     using LazyCache;
+    using VALRITO.Libraries.Common.Cache;
     using CYNOVIK.Libraries.Contracts.ServiceContracts;
-    using CYNOVIK.MonitorAgent.NonEvents.Models.ViewModel;
     using CYNOVIK.Libraries.Model.Config;
     using Newtonsoft.Json.Linq;
     using CYNOVIK.Libraries.Contracts.DataContracts;
@@ -42,6 +40,9 @@ namespace CYNOVIK.MonitorAgent.NonEvents
     using CYNOVIK.Libraries.Model.Api.v4.FlowSearch;
     using CYNOVIK.Libraries.Model.Log;
     using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+    using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
+    using Source = CYNOVIK.Libraries.Contracts.DataContracts.Source;
+    using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
     #endregion
     /// <summary>
     /// Non Events service API class
@@ -511,7 +512,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                         TimespanStart = partialInterval.Start.Time,
                         Type = typeName,
                         FloatingTimeSpan = partialInterval.FloatingTimeSpan,
-                        FloatingTimeSpanTextBoxDisabled = partialInterval.Type != PartialIntervalType.Normal ? true : false,
+                        FloatingTimeSpanTextBoxDisabled = partialInterval.Type != PartialIntervalType.Default ? true : false,
                         EndDayOfWeekTextBoxDisabled = partialInterval.Type == PartialIntervalType.FloatingMultipleDays ? true : false,
                         DaysOfWeek = new
                         {
@@ -909,7 +910,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                 collection.Items = new List<Item>();
                 collection.Items.Add(new Item()
                 {
-                    Data = new VALRITO.Models.Generic.Api.Collection_Json.Error()
+                    Data = new Error()
                     {
                         Message = ex.Message,
                         Title = "Error while checking for missing ACK/NAKs for Log View"
@@ -1245,7 +1246,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                 collection.Items = new List<Item>();
                 collection.Items.Add(new Item()
                 {
-                    Data = new VALRITO.Models.Generic.Api.Collection_Json.Error()
+                    Data = new Error()
                     {
                         Message = ex.Message,
                         Title = "Error while checking for delayed ACK/NAKs for Log View"
@@ -1395,7 +1396,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
             _settings = (ExtendedServiceSettings)settings;
             _configurationCacheKey = Guid.NewGuid().ToString();
             _sourceCacheKey = Guid.NewGuid().ToString();
-            _cache = new CachingService();
+            _cache = new CachingService(new CacheProvider());
         }
         #endregion
 

@@ -16,10 +16,12 @@ using CYNOVIK.MonitorAgent.NonEvents.Models;
 using CYNOVIK.MonitorAgent.NonEvents.Models.Settings;
 using CYNOVIK.MonitorAgent.NonEvents.Models.Settings.Interfaces;
 using VALRITO.Libraries.Common.Time;
-using VALRITO.Libraries.Model;
-using CYNOVIK.Libraries.Contracts.Models;
 using LazyCache;
+using VALRITO.Libraries.Common.Cache;
 using CYNOVIK.Libraries.Model.Config;
+using Source = CYNOVIK.Libraries.Contracts.DataContracts.Source;
+using Resource = CYNOVIK.Libraries.Contracts.DataContracts.Resource;
+using Application = CYNOVIK.Libraries.Contracts.DataContracts.Application;
 
 namespace CYNOVIK.MonitorAgent.NonEvents
 {
@@ -36,7 +38,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
             _settings = settings;
             _settingsModel = settingsModel;
 
-            _cache = new CachingService();
+            _cache = new CachingService(new CacheProvider());
         }
 
         public Source GetSource()
@@ -179,7 +181,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                     resource = new Resource
                     {
                         Name = partialInterval.GetNameToDisplay(nonEventView),
-                        CategoryId = partialInterval.Type == PartialIntervalType.Start ? NonEventsCategories.PartialInterval : NonEventsCategories.PartialFloatingInterval,
+                        CategoryId = partialInterval.Type == PartialIntervalType.Default ? NonEventsCategories.PartialInterval : NonEventsCategories.PartialFloatingInterval,
                         ApplicationId = applicationId,
                         Description = nonEventView.Description,
                         StatusCode = ResourceStatusCode.Ok

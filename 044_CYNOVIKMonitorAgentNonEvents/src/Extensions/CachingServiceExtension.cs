@@ -9,7 +9,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Extensions
         {
             // The matching keys are copied into a list first, so nothing is removed from the cache
             // while it is being enumerated.
-            var contains = cache.ObjectCache.Select(kvp => kvp.Key).Where( k => k.StartsWith(filterStart)).ToList();
+            var contains = ((VALRITO.Libraries.Common.Cache.CacheProvider)cache.CacheProvider).Select(kvp => kvp.Key).Where( k => k.StartsWith(filterStart)).ToList();
 
             foreach (var s in contains)
             {

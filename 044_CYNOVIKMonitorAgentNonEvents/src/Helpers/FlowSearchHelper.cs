@@ -1,5 +1,5 @@
 using VALRITO.Libraries.Api.Extentions;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Model.Api.v4.FlowSearch;
 using CYNOVIK.Libraries.Model.Api.v4.FlowSearchResult;
 using CYNOVIK.MonitorAgent.NonEvents.Models;

@@ -1,8 +1,6 @@
 using VALRITO.Models.Generic.AutoFields.Schemas;
 using VALRITO.Models.Generic.AutoFields.Schemas.Interfaces;
-using VALRITO.Models.Generic.Base.Windows.Impersonation;
 using CYNOVIK.Libraries.Model.Api.v4.FlowSearch;
-using CYNOVIK.Libraries.Model.Formats;
 using CYNOVIK.MonitorAgent.NonEvents.Models.Settings.Interfaces;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,3 @@
-using CYNOVIK.Libraries.Contracts.ReferenceDataContracts;
-
 namespace CYNOVIK.MonitorAgent.NonEvents.Models.Settings.Interfaces
 {
     /// <summary>
