@@ -3,6 +3,7 @@ using CYNOVIK.Libraries.MonitorAgents.Core;
 using CYNOVIK.MonitorAgent.NonEvents;
 using CYNOVIK.MonitorAgent.NonEvents.Models;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 using System;
 using System.ComponentModel;
 using System.Configuration;
@@ -17,6 +18,11 @@ namespace CYNOVIK.MonitorAgent.NonEventsHost
 	public class NonEventHosts : MonitorAgentHostServiceBase
 	{
 		private IContainer components;
+
+		public NonEventHosts() : base("CYNOVIK Monitor Agent - Non Events", typeof(ServiceApi), new ExtendedServiceSettings())
+		{
+			InitializeComponent();
+		}
 
 		public override void Init()
 		{

@@ -237,8 +237,8 @@ namespace CYNOVIK.MonitorAgent.NonEvents
 
         private static Template GetTemplate(string name)
         {
-            Template template = EmbeddedResources.GetTemplate(string.Format("IM.MonitorAgent.NonEvents.Templates.{0}.html", name),
-                Assembly.GetAssembly(typeof(ServiceApi)));
+            Template template = new Template { data = new List<object> { EmbeddedResources.GetString(string.Format("IM.MonitorAgent.NonEvents.Templates.{0}.html", name),
+                Assembly.GetAssembly(typeof(ServiceApi))) } };
 
             return template;
         }
@@ -936,23 +936,23 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                 return false;
             }
 
-            DateTime lastEventDateTime = matchedEvent.LogDateTime;
+            DateTime lastEventDateTime = matchedEvent.LogDateTime.UtcDateTime;
 
-            if (SourceManager.SkipIfStartsOnThisDate(ackNackView, utcTimeNow, matchedEvent.LogDateTime))
+            if (SourceManager.SkipIfStartsOnThisDate(ackNackView, utcTimeNow, matchedEvent.LogDateTime.UtcDateTime))
             {
                 //Skip if starts on this date
                 return true;
             }
 
 
-            DateTime startDateTime = matchedEvent.LogDateTime;
+            DateTime startDateTime = matchedEvent.LogDateTime.UtcDateTime;
 
             GroupDetails detailsEventLog = new GroupDetails() { Events = new List<EventDetails>() };
             detailsEventLog.Values = groupByValues;
             detailsEventLog.Fields = groupByFields;
             detailsEventLog.Events.Add(new EventDetails()
             {
-                LogDateTime = matchedEvent.LogDateTime.ToLocalTime().ToFormatedDateTime(settingsModel.CultureInfo),
+                LogDateTime = matchedEvent.LogDateTime.LocalDateTime.ToFormatedDateTime(settingsModel.CultureInfo),
                 MessageType = new { MessageTypeId = matchedEvent.MessageTypeId, Name = matchedEvent.MessageType == null ? matchedEvent.OriginalMessageTypeName : matchedEvent.MessageType.Name, Href = string.Format(messageTypeUrlFormat, matchedEvent.MessageTypeId) },
                 EndPoint = new { Name = matchedEvent.EndPoint == null ? matchedEvent.EndpointName : matchedEvent.EndPoint.Name, Uri = matchedEvent.EndPoint == null ? matchedEvent.EndpointUri : matchedEvent.EndPoint.URI },
                 SearchFieldValue = groupByValues
@@ -1027,14 +1027,14 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                     string icon = string.Empty;
                     string diff = string.Empty;
 
-                    if (matchedEventEnd.LogDateTime > timeSpanError || matchedEventEnd.LogDateTime > timeSpanWarning)
+                    if (matchedEventEnd.LogDateTime.UtcDateTime > timeSpanError || matchedEventEnd.LogDateTime.UtcDateTime > timeSpanWarning)
                     {
                         note = "Event arrived late";
                         icon = "fa-exclamation-triangle ico-warning";
                         isOk = false;
-                        TimeSpan timeSpanDiff = ScaleDateTimeDifference(startDateTime, matchedEventEnd.LogDateTime);
+                        TimeSpan timeSpanDiff = ScaleDateTimeDifference(startDateTime, matchedEventEnd.LogDateTime.UtcDateTime);
 
-                        if (matchedEventEnd.LogDateTime > timeSpanError)
+                        if (matchedEventEnd.LogDateTime.UtcDateTime > timeSpanError)
                         {
                             timeSpanDiff = timeSpanDiff.Subtract(mEventWarErrTmp.ErrorTimeSpan);
                         }
@@ -1049,7 +1049,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                     detailsEventLog.Events.Add(new EventDetails()
                     {
                         EventIcon = icon,
-                        LogDateTime = matchedEventEnd.LogDateTime.ToLocalTime().ToFormatedDateTime(settingsModel.CultureInfo),
+                        LogDateTime = matchedEventEnd.LogDateTime.LocalDateTime.ToFormatedDateTime(settingsModel.CultureInfo),
                         MessageType = new { MessageTypeId = matchedEventEnd.MessageTypeId, Name = matchedEventEnd.MessageType == null ? matchedEventEnd.OriginalMessageTypeName : matchedEventEnd.MessageType.Name, Href = string.Format(messageTypeUrlFormat, matchedEventEnd.MessageTypeId) },
                         EndPoint = new { Name = matchedEventEnd.EndPoint == null ? matchedEventEnd.EndpointName : matchedEventEnd.EndPoint.Name, Uri = matchedEventEnd.EndPoint == null ? matchedEventEnd.EndpointUri : matchedEventEnd.EndPoint.URI },
                         SearchFieldValue = groupByValues,
@@ -1057,7 +1057,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                         EventTimeDifference = diff
                     });
 
-                    startDateTime = matchedEventEnd.LogDateTime;
+                    startDateTime = matchedEventEnd.LogDateTime.UtcDateTime;
                 }
             }
 
@@ -1103,17 +1103,17 @@ namespace CYNOVIK.MonitorAgent.NonEvents
 
                     if (groupBy.Type == FilterType.EventDetail)
                     {
-                        DisplayField field = flowResultColumns.FirstOrDefault(df => df.DisplayFieldType == DisplayFieldType.EVENTDETAIL && df.EventDetail.EventDetailId == (int)groupBy.Id);
+                        DisplayField field = flowResultColumns.FirstOrDefault(df => df.DisplayFieldType == DisplayFieldType.EventDetail && df.EventDetail.EventDetailId == (int)groupBy.Id);
                         if (field== null)
                         {
                             throw new Exception("The Group by field is no longer available in the Log View, please update the Log View API URI");
                         }
                         groupByDisplayFields.Add(field);
-                        concatenatedFields += field.EventDetail.DisplayName;
+                        concatenatedFields += field.EventDetail.Name;
                     }
                     else if (groupBy.Type == FilterType.SearchField)
                     {
-                        DisplayField field = flowResultColumns.FirstOrDefault(df => df.DisplayFieldType == DisplayFieldType.SEARCHFIELD && df.SearchField.SearchFieldId == (int)groupBy.Id);
+                        DisplayField field = flowResultColumns.FirstOrDefault(df => df.DisplayFieldType == DisplayFieldType.SearchField && df.SearchField.SearchFieldId == (int)groupBy.Id);
                         if (field == null)
                         {
                             throw new Exception("The Group by field is no longer available in the Log View, please update the Log View API URI");
@@ -1273,9 +1273,9 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                 return false;
             }
 
-            DateTime startDateTime = matchedEvent.LogDateTime;
+            DateTime startDateTime = matchedEvent.LogDateTime.UtcDateTime;
 
-            if (SourceManager.SkipIfStartsOnThisDate(ackNackView, utcTimeNow, matchedEvent.LogDateTime))
+            if (SourceManager.SkipIfStartsOnThisDate(ackNackView, utcTimeNow, matchedEvent.LogDateTime.UtcDateTime))
             {
                 //Skip if starts on this date
                 return true;
@@ -1286,7 +1286,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
             detailsEventLog.Fields = groupByFields;
             detailsEventLog.Events.Add(new EventDetails()
             {
-                LogDateTime = matchedEvent.LogDateTime.ToLocalTime().ToFormatedDateTime(settingsModel.CultureInfo),
+                LogDateTime = matchedEvent.LogDateTime.LocalDateTime.ToFormatedDateTime(settingsModel.CultureInfo),
                 MessageType = new { MessageTypeId = matchedEvent.MessageTypeId, Name = matchedEvent.MessageType == null ? matchedEvent.OriginalMessageTypeName : matchedEvent.MessageType.Name, Href = string.Format(messageTypeUrlFormat, matchedEvent.MessageTypeId) },
                 EndPoint = new { Name = matchedEvent.EndPoint == null ? matchedEvent.EndpointName : matchedEvent.EndPoint.Name, Uri = matchedEvent.EndPoint == null ? matchedEvent.EndpointUri : matchedEvent.EndPoint.URI },
                 SearchFieldValue = groupByValues
@@ -1307,17 +1307,17 @@ namespace CYNOVIK.MonitorAgent.NonEvents
 
                 if (matchedEventTmp != null)
                 {
-                    if (matchedEventTmp.LogDateTime > timeSpanError || matchedEventTmp.LogDateTime > timeSpanWarning)
+                    if (matchedEventTmp.LogDateTime.UtcDateTime > timeSpanError || matchedEventTmp.LogDateTime.UtcDateTime > timeSpanWarning)
                     {
                         isOk = false;
                         string icon = "fa-times-circle ico-danger";
 
-                        if (matchedEventTmp.LogDateTime > timeSpanError)//Error
+                        if (matchedEventTmp.LogDateTime.UtcDateTime > timeSpanError)//Error
                         {
                             icon = "fa-times-circle ico-danger";
                             detailsEventLog.Icon = "fa-times-circle ico-danger";
                         }
-                        else if (matchedEventTmp.LogDateTime > timeSpanWarning)//Warning
+                        else if (matchedEventTmp.LogDateTime.UtcDateTime > timeSpanWarning)//Warning
                         {
                             icon = "fa-exclamation-triangle ico-warning";
                             if (string.IsNullOrWhiteSpace(detailsEventLog.Icon))
@@ -1326,7 +1326,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                             }
                         }
 
-                        TimeSpan timeSpanDiff = ScaleDateTimeDifference(startDateTime, matchedEventTmp.LogDateTime);
+                        TimeSpan timeSpanDiff = ScaleDateTimeDifference(startDateTime, matchedEventTmp.LogDateTime.UtcDateTime);
                         if (!hasAddedGroup)
                         {
                             viewModel.Groups.Add(detailsEventLog);
@@ -1335,7 +1335,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                         detailsEventLog.Events.Add(new EventDetails()
                         {
                             EventIcon = icon,
-                            LogDateTime = matchedEventTmp.LogDateTime.ToLocalTime().ToFormatedDateTime(settingsModel.CultureInfo),
+                            LogDateTime = matchedEventTmp.LogDateTime.LocalDateTime.ToFormatedDateTime(settingsModel.CultureInfo),
                             MessageType = new { MessageTypeId = matchedEventTmp.MessageTypeId,Name = matchedEventTmp.MessageType == null ? matchedEventTmp.OriginalMessageTypeName : matchedEventTmp.MessageType.Name, Href = string.Format(messageTypeUrlFormat, matchedEventTmp.MessageTypeId) },
                             EndPoint = new { Name = matchedEventTmp.EndPoint == null ? matchedEventTmp.EndpointName : matchedEventTmp.EndPoint.Name, Uri = matchedEventTmp.EndPoint == null ? matchedEventTmp.EndpointUri : matchedEventTmp.EndPoint.URI },
                             SearchFieldValue = groupByValues,
@@ -1349,13 +1349,13 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                     {
                         detailsEventLog.Events.Add(new EventDetails()
                         {
-                            LogDateTime = matchedEventTmp.LogDateTime.ToLocalTime().ToFormatedDateTime(settingsModel.CultureInfo),
+                            LogDateTime = matchedEventTmp.LogDateTime.LocalDateTime.ToFormatedDateTime(settingsModel.CultureInfo),
                             MessageType = new { MessageTypeId = matchedEventTmp.MessageTypeId, Name = matchedEventTmp.MessageType == null ? matchedEventTmp.OriginalMessageTypeName : matchedEventTmp.MessageType.Name, Href = string.Format(messageTypeUrlFormat, matchedEventTmp.MessageTypeId) },
                             EndPoint = new { Name = matchedEventTmp.EndPoint == null ? matchedEventTmp.EndpointName : matchedEventTmp.EndPoint.Name, Uri = matchedEventTmp.EndPoint == null ? matchedEventTmp.EndpointUri : matchedEventTmp.EndPoint.URI },
                             SearchFieldValue = groupByValues
                         });
                     }
-                    startDateTime = matchedEventTmp.LogDateTime;
+                    startDateTime = matchedEventTmp.LogDateTime.UtcDateTime;
                 }
             }
 
@@ -1365,7 +1365,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
             }
             if (ackNackView.MatchingEvents.Count > 2)
             {
-                TimeSpan timeDiffTotal = ScaleDateTimeDifference(matchedEvent.LogDateTime, startDateTime);
+                TimeSpan timeDiffTotal = ScaleDateTimeDifference(matchedEvent.LogDateTime.UtcDateTime, startDateTime);
                 detailsEventLog.TimeDifferenceTotal = timeDiffTotal.ToReadableString(0);
             }
 

@@ -764,7 +764,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                 return false;
             }
 
-            var firstEventDateTime = currentEvent.LogDateTime;
+            var firstEventDateTime = currentEvent.LogDateTime.UtcDateTime;
 
             bool skip = SkipIfStartsOnThisDate(ackNackView, utcTimeNow, firstEventDateTime);
 
@@ -819,8 +819,8 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                         // A response that arrived late but exists gives only a Warning, even past
                         // the error threshold. The text is returned through logText, and the
                         // caller decides whether to use it.
-                        if (lastEvent.LogDateTime > warningThreshold ||
-                        lastEvent.LogDateTime > errorThreshold)
+                        if (lastEvent.LogDateTime.UtcDateTime > warningThreshold ||
+                        lastEvent.LogDateTime.UtcDateTime > errorThreshold)
                         {
                             if (resource.StatusCode != ResourceStatusCode.Warning)
                             {
@@ -849,7 +849,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
 
                     if (lastEvent != null)
                     {
-                        prevEventDateTime = lastEvent.LogDateTime;
+                        prevEventDateTime = lastEvent.LogDateTime.UtcDateTime;
                     }
                 }
 

@@ -31,7 +31,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
 		public static InternalSearchResult DoFlowSearch(IBaseView view, string flowSearchUri, bool groupByLazyLoading = false)
 		{
 			using (WebClient webClient = NonEventsHelper.CreateWebClient(view)) {
-				VALRITO.Libraries.Api.ApiResponse apiResponse = new VALRITO.Libraries.Api.ApiResponse();
+				ApiResponse apiResponse = new ApiResponse();
 				try {
 					apiResponse.Body = webClient.DownloadString(flowSearchUri);
 				} catch (WebException wex) {
@@ -79,7 +79,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
 		public static long DoFlowSearchCount(IBaseView view, string flowSearchUri)
 		{
 			using (WebClient webClient = NonEventsHelper.CreateWebClient(view)) {
-				VALRITO.Libraries.Api.ApiResponse apiResponse = new VALRITO.Libraries.Api.ApiResponse();
+				ApiResponse apiResponse = new ApiResponse();
 				try {
 					apiResponse.Body = webClient.DownloadString(flowSearchUri);
 				} catch (WebException wex) {
@@ -108,6 +108,14 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
 
 				return pagination.TotalNumberOfItemsAvailable;
 			}
+		}
+
+		/// <summary>
+		/// For counting: no items are asked for, only the pagination's total.
+		/// </summary>
+		public static string FixUri(IBaseView baseView, DateTimeOffset from, DateTimeOffset to)
+		{
+			return FixUri(baseView, from, to, 0);
 		}
 
 		/// <summary>

@@ -33,7 +33,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
 			// Only a cache miss causes a request, made with the view's credentials.
 			if (logView == null) {
 				using (WebClient webClient = NonEventsHelper.CreateWebClient(baseView)) {
-					VALRITO.Libraries.Api.ApiResponse apiResponse = new VALRITO.Libraries.Api.ApiResponse();
+					ApiResponse apiResponse = new ApiResponse();
 					apiResponse.Body = webClient.DownloadString(logViewUriCache);
 					ApiCollection apiCollection = JsonConvert.DeserializeObject<ApiCollection>(apiResponse.Body);
 
@@ -62,7 +62,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
 			List<DisplayField> displayFields = (List<DisplayField>)cache.Get(logViewUriCache);
 			if (displayFields == null) {
 				using (WebClient webClient = NonEventsHelper.CreateWebClient(baseView)) {
-					VALRITO.Libraries.Api.ApiResponse apiResponse = new VALRITO.Libraries.Api.ApiResponse();
+					ApiResponse apiResponse = new ApiResponse();
 					apiResponse.Body = webClient.DownloadString(logViewUriCache);
 					ApiCollection apiCollection = JsonConvert.DeserializeObject<ApiCollection>(apiResponse.Body);
 

@@ -15,7 +15,8 @@ namespace VALRITO.Libraries.Common.Generic
             Millisecond,
             Second,
             Minute,
-            Hour
+            Hour,
+            Day
         }
 
         /// <summary>
@@ -43,6 +44,17 @@ namespace VALRITO.Libraries.Common.Generic
             }
 
             return new DateTime(dateTime.Ticks - dateTime.Ticks % ticks, dateTime.Kind);
+        }
+
+        /// <summary>
+        /// The last tick of the day the time falls in, keeping the Kind (23:59:59.9999999).
+        /// </summary>
+        public static DateTime EndOf(this DateTime dateTime, Unit unit)
+        {
+            if (unit != Unit.Day)
+                throw new ArgumentOutOfRangeException(nameof(unit));
+
+            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 0, 0, 0, dateTime.Kind).AddDays(1).AddTicks(-1);
         }
 
         /// <summary>
