@@ -2,7 +2,7 @@ using VALRITO.Libraries.Api;
 using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common;
 using VALRITO.Libraries.Service.Contracts;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.MonitorAgent.AzureAppServices.Helpers;

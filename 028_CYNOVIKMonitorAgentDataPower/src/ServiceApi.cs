@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 using CYNOVIK.Libraries.ServiceApi.Models;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
@@ -20,8 +21,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
 using Cache = VALRITO.Libraries.Api.Extentions.Cache;
-using Error = VALRITO.Models.Generic.Api.Collection_Json.Error;
-using Template = VALRITO.Models.Generic.Api.Collection_Json.Template;
+using Error = CYNOVIK.Libraries.Model.Api.v2.Error;
+using Template = CYNOVIK.Libraries.Model.Api.v2.Template;
 
 namespace CYNOVIK.MonitorAgent.DataPower
 {

@@ -39,7 +39,7 @@ namespace CYNOVIK.MonitorAgent.LogicApps
             // Runs after the SourceManager is built but before the API and work items get the
             // settings, so they see the upgraded model. The upgrade happens only in memory and
             // nothing is written back to the file.
-            RefreashToLatestVersion((SettingsModel)_settings);
+            RefreashToLatestVersion(ServiceApiBase.ReadFromSettingsFileJson<SettingsModel>());
 
 			// Register Service Api
 			ServiceApi webServiceimplementation = new ServiceApi(ref _sourceManager, _version, ref _apiConnection, _currentUser, ref _settings);

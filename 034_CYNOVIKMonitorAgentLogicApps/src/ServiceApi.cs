@@ -8,7 +8,7 @@ using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common.Assemblies;
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
@@ -18,13 +18,14 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.MonitorAgent.LogicApps.Contracts;
 using CYNOVIK.Libraries.Azure.Utils.Managers;
 using CYNOVIK.Libraries.Azure.Utils.Models.LogicApps;
 using CYNOVIK.MonitorAgent.LogicApps.Helpers;
 using PCLWebUtility;
-using Collection_Json = VALRITO.Models.Generic.Api.Collection_Json;
+using Collection_Json = CYNOVIK.Libraries.Model.Api.v2;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
 
 namespace CYNOVIK.MonitorAgent.LogicApps

@@ -9,13 +9,14 @@ using VALRITO.Libraries.Api;
 using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common.Assemblies;
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.Mustache;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 using CYNOVIK.MonitorAgent.Mule.Contracts;
 using CYNOVIK.MonitorAgent.Mule.Helpers;
 using CYNOVIK.MonitorAgent.Mule.Models;
@@ -34,6 +35,13 @@ namespace CYNOVIK.MonitorAgent.Mule
         private ExtendedServiceSettings _settings;
 
         #endregion
+
+        public ServiceApi(ref SourceManager sourceManager, string version, ref ApiConnection apiConnection, string currentUser, ref VALRITO.Libraries.Service.Contracts.IServiceSettings settings) : base(version, ref apiConnection, currentUser, ref settings, typeof(Core))
+        {
+            _settings = (ExtendedServiceSettings)settings;
+            _sourceManager = sourceManager;
+            _cacheKeyConfiguration = Guid.NewGuid().ToString();
+        }
 
         #region Actions
 

@@ -1,15 +1,5 @@
 namespace CYNOVIK.MonitorAgent.LogicApps.LogApi {
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(ConfigurationName="LogApi.ILogApiService")]
-    public interface ILogApiService {
-        
-        [System.ServiceModel.OperationContractAttribute(Action="IM.Contracts/ILogApiService/LogEvent", ReplyAction="IM.Contracts/ILogApiService/LogEventResponse")]
-        CYNOVIK.Libraries.Contracts.LogApi.Data.LogReceipt LogEvent(CYNOVIK.Libraries.Contracts.LogApi.Data.Event e, int logAgentId);
-        
-        [System.ServiceModel.OperationContractAttribute(Action="IM.Contracts/ILogApiService/LogEvent", ReplyAction="IM.Contracts/ILogApiService/LogEventResponse")]
-        System.Threading.Tasks.Task<CYNOVIK.Libraries.Contracts.LogApi.Data.LogReceipt> LogEventAsync(CYNOVIK.Libraries.Contracts.LogApi.Data.Event e, int logAgentId);
-    }
-    
+    // The service contract of this client is ILogApiService.cs.
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     public class LogApiServiceClient : System.ServiceModel.ClientBase<CYNOVIK.MonitorAgent.LogicApps.LogApi.ILogApiService>, CYNOVIK.MonitorAgent.LogicApps.LogApi.ILogApiService {

@@ -1,4 +1,5 @@
 using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.MonitorAgent.Mule.Models;
 using CYNOVIK.MonitorAgent.Mule.Models.Data;
 using log4net;
@@ -107,6 +108,27 @@ namespace CYNOVIK.MonitorAgent.Mule.Helpers
             log.Info($"{correlationId} Stop Connector {applicationName}");
             var r = apiConnectionManager.PostRequest($"application/{applicationName}/connector/{connectorName}/stop", "");
             return r.StatusCode == HttpStatusCode.OK;
+        }
+
+        /// <summary>
+        /// Restarts the server named by the resource through its management interface, as
+        /// ManagementHelper.RestartServer does over SSH. Success is logged, any other reply is logged
+        /// in full.
+        /// </summary>
+        public static void RestartServer(string server, ExtendedServiceSettings settings)
+        {
+            var mule = getMuleInstance(server, settings);
+            var helper = new MuleManagementHelper(Guid.NewGuid(), mule);
+            log.Info($"{helper.correlationId} Restart Server {server}");
+            var r = helper.apiConnectionManager.PostRequest("restart", "");
+            if (r.StatusCode == HttpStatusCode.OK)
+            {
+                log.Info(String.Format("Mule Server {0} restarted", server));
+            }
+            else
+            {
+                log.Error(String.Format("Problem when restarting Mule Server {0}, Result: {1}", server, r.Body));
+            }
         }
 
         /// <summary>
