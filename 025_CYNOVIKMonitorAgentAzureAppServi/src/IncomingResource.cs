@@ -1,4 +1,3 @@
-using VALRITO.Libraries.Common.Contracts.DataContracts.DangerSignal;
 
 namespace CYNOVIK.MonitorAgent.AzureAppServices
 {

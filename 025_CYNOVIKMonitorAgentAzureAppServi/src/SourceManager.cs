@@ -1,4 +1,3 @@
-using VALRITO.Libraries.Common.Contracts.DataContracts.DangerSignal;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Loggers;
 using CYNOVIK.Libraries.Azure.Utils.Models.WebSites.WebJobs;
@@ -135,19 +134,19 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
             // A job with no recorded run is a warning, not an error.
             if (webJob.latest_run == null)
             {
-                statusCode = DataContract.ResourceStatusCode.statusWarning;
+                statusCode = DataContract.ResourceStatusCode.Warning;
                 logText = "Web Job has never run";
             }
             else if (webJob.latest_run.status == "Success" || webJob.latest_run.status == "Running")
-                statusCode = DataContract.ResourceStatusCode.statusOK;
+                statusCode = DataContract.ResourceStatusCode.Ok;
             else if (webJob.latest_run.status == "Failed")
             {
-                statusCode = DataContract.ResourceStatusCode.statusError;
+                statusCode = DataContract.ResourceStatusCode.Error;
                 logText = "Failed";
             }
             else
             {
-                statusCode = DataContract.ResourceStatusCode.statusError;
+                statusCode = DataContract.ResourceStatusCode.Error;
                 logText = string.Format("Web Job status is {0}", webJob.latest_run.status);
             }
             #endregion initial statuses
@@ -165,7 +164,7 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
             };
 
             // Only OK jobs get the time checks, so a failed status is never masked or overwritten.
-            if (webJob.latest_run != null && statusCode == DataContract.ResourceStatusCode.statusOK)
+            if (webJob.latest_run != null && statusCode == DataContract.ResourceStatusCode.Ok)
             {
                 // Can be null if no configured subscription matches; the evaluators then
                 // dereference it.
@@ -191,7 +190,7 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
 
                 // Skips the duration check once the time frame already gave an error, keeping that
                 // message.
-                if (statusCode < DataContract.ResourceStatusCode.statusError)
+                if (statusCode < DataContract.ResourceStatusCode.Error)
                 {
                     statusCode = EvaluateExpectedDuration(webJob, subscription, out logText);
                     if (statusCode > resource.StatusCode)
@@ -235,17 +234,17 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
             if (GenericDurationError > -1 && jobDuration > GenericDurationError)
             {
                 logText = ERROR_WEBJOB_NOT_IN_EXPECTED_DURATION;
-                return DataContract.ResourceStatusCode.statusError;
+                return DataContract.ResourceStatusCode.Error;
             }
             else if (GenericDurationWarning > -1 && jobDuration > GenericDurationWarning)
             {
                 logText = ERROR_WEBJOB_NOT_IN_EXPECTED_DURATION;
-                return DataContract.ResourceStatusCode.statusWarning;
+                return DataContract.ResourceStatusCode.Warning;
             }
             else
             {
                 logText = "";
-                return DataContract.ResourceStatusCode.statusOK;
+                return DataContract.ResourceStatusCode.Ok;
             }
             #endregion Evaluating duration values
 
@@ -280,17 +279,17 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
                 if (!string.IsNullOrEmpty(GenericTimeSpanError) && lastRun != DateTime.MinValue && lastRun < DateTime.UtcNow.Subtract(TimeSpan.Parse(GenericTimeSpanError)))
                 {
                     logText = ERROR_WEBJOB_NOT_IN_EXPECTED_TIME_FRAME;
-                    return DataContract.ResourceStatusCode.statusError;
+                    return DataContract.ResourceStatusCode.Error;
                 }
                 else if (!string.IsNullOrEmpty(GenericTimeSpanWarning) && lastRun != DateTime.MinValue && lastRun < DateTime.UtcNow.Subtract(TimeSpan.Parse(GenericTimeSpanWarning)))
                 {
                     logText = ERROR_WEBJOB_NOT_IN_EXPECTED_TIME_FRAME;
-                    return DataContract.ResourceStatusCode.statusWarning;
+                    return DataContract.ResourceStatusCode.Warning;
                 }
                 else
                 {
                     logText = "";
-                    return DataContract.ResourceStatusCode.statusOK;
+                    return DataContract.ResourceStatusCode.Ok;
                 }
                 #endregion Evaluating time frame
             }
@@ -305,7 +304,7 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
                 else
                     logText = string.Format("Check the specific Web Jobs configuration of the Warning/Error Time Span for Resource Group: {0}", subscription.ResourceGroup);
 
-                return DataContract.ResourceStatusCode.statusUndefined;
+                return DataContract.ResourceStatusCode.Unknown;
             }
 
         }
@@ -320,12 +319,12 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
             DataContract.ResourceStatusCode statusCode;
 
             if (webJob.status == "Success" || webJob.status == "Running" || webJob.status == "Initializing")
-                statusCode = DataContract.ResourceStatusCode.statusOK;
+                statusCode = DataContract.ResourceStatusCode.Ok;
             else if (webJob.status == "PendingRestart")
-                statusCode = DataContract.ResourceStatusCode.statusOK;
+                statusCode = DataContract.ResourceStatusCode.Ok;
             else
             {
-                statusCode = DataContract.ResourceStatusCode.statusError;
+                statusCode = DataContract.ResourceStatusCode.Error;
                 if (webJob.status == "Stopped")
                     logText = "Stopped";
                 else

@@ -27,6 +27,7 @@ using CYNOVIK.MonitorAgent.LogicApps.Helpers;
 using PCLWebUtility;
 using Collection_Json = CYNOVIK.Libraries.Model.Api.v2;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 
 namespace CYNOVIK.MonitorAgent.LogicApps
 {

@@ -71,7 +71,7 @@ namespace CYNOVIK.MonitorAgent.LogicApps
                     Description = "",
                     LogText = error.LogText,
                     Name = string.Format("Logic Apps in {0}", error.SubscriptionName),
-                    StatusCode = ResourceStatusCode.BUSINESSFAILOVER
+                    StatusCode = ResourceStatusCode.Error
                 });
                 applicationId++;
             }
@@ -83,12 +83,12 @@ namespace CYNOVIK.MonitorAgent.LogicApps
                 //Logic app state refers to whether the Logic app is currently enabled or disabled.
                 if (la.state == "Enabled")
                 {
-                    resourceStatus = ResourceStatusCode.INSERVICE;
+                    resourceStatus = ResourceStatusCode.Ok;
                 }
                 else
                 {
 
-                    resourceStatus = ResourceStatusCode.BUSINESSFAILOVER;
+                    resourceStatus = ResourceStatusCode.Error;
 
                     switch (la.state)
                     {
@@ -130,14 +130,14 @@ namespace CYNOVIK.MonitorAgent.LogicApps
                         Description = string.Format("The last run of the logic app '{0}'.", la.name),
                         LogText = string.Format("Logic app does not yet have a run."),
                         Name = string.Format("{0}", la.name),
-                        StatusCode = ResourceStatusCode.INSERVICE
+                        StatusCode = ResourceStatusCode.Ok
                     });
                 }
                 else
                 {
                     // Any status other than Succeeded, including a run still in progress, is
                     // reported as a failure.
-                    var statusCode = (la.lastRun.status == LogicAppRunStatus.Succeeded) ? ResourceStatusCode.INSERVICE : ResourceStatusCode.BUSINESSFAILOVER;
+                    var statusCode = (la.lastRun.status == LogicAppRunStatus.SUCCEEDED) ? ResourceStatusCode.Ok : ResourceStatusCode.Error;
                     var logtext = string.Empty;                    
                     source.Resources.Add(new Resource()
                     {

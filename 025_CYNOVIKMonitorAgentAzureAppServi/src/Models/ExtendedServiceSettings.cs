@@ -1,4 +1,3 @@
-using VALRITO.Libraries.Common.Contracts.DataContracts.DangerSignal;
 using VALRITO.Libraries.Service.Models;
 using CYNOVIK.MonitorAgent.AzureAppServices.WorkerItems;
 using System.Collections.Generic;

@@ -70,7 +70,7 @@ namespace CYNOVIK.MonitorAgent.Mule.WorkerItems
                     CategoryId = MuleCategories.Server,
                     Name = mule.Name, //resource or instance name
                     Description = "Mule Instance",
-                    StatusCode = ResourceStatusCode.Up,
+                    StatusCode = ResourceStatusCode.Ok,
                 });
 
                 // If this call throws, the catch leaves only the placeholder server and empty
@@ -90,12 +90,12 @@ namespace CYNOVIK.MonitorAgent.Mule.WorkerItems
                 {
                     // Status and logtext are reset for every application, endpoint and connector
                     // so a previous item's Down state never carries over.
-                    status = ResourceStatusCode.Up;
+                    status = ResourceStatusCode.Ok;
                     logtext = string.Empty;
                     // Only an explicit true counts as stopped; any other value is reported Up.
                     if (app.Stopped == true)
                     {
-                        status = ResourceStatusCode.Down;
+                        status = ResourceStatusCode.Error;
                         logtext = "Stopped";
                     }
 
@@ -127,12 +127,12 @@ namespace CYNOVIK.MonitorAgent.Mule.WorkerItems
                         // reported Up.
                         if (endpoint.Connected == false)
                         {
-                            status = ResourceStatusCode.Down;
+                            status = ResourceStatusCode.Error;
                             logtext = "Disconnected";
                         }
                         else
                         {
-                            status = ResourceStatusCode.Up;
+                            status = ResourceStatusCode.Ok;
                         }
                         mule.EndPoints.Add(new Resource()
                         {
@@ -150,7 +150,7 @@ namespace CYNOVIK.MonitorAgent.Mule.WorkerItems
                     foreach (var flow in flows)
                     {
                         logtext = string.Empty;
-                        status = ResourceStatusCode.Up;
+                        status = ResourceStatusCode.Ok;
                         mule.Flows.Add(new Resource()
                         {
                             ApplicationId = id,  //application id
@@ -170,12 +170,12 @@ namespace CYNOVIK.MonitorAgent.Mule.WorkerItems
                         // Up.
                         if (connector.Started == false)
                         {
-                            status = ResourceStatusCode.Down;
+                            status = ResourceStatusCode.Error;
                             logtext = "Stopped";
                         }
                         else
                         {
-                            status = ResourceStatusCode.Up;
+                            status = ResourceStatusCode.Ok;
                         }
                         mule.Connectors.Add(new Resource()
                         {

@@ -1,4 +1,4 @@
-namespace CYNOVIK.Libraries.Azure.Utils.Constants
+namespace CYNOVIK.MonitorAgent.AzureAppServices.Models
 {
     /// <summary>
     /// Sort direction of a listing, such as a web job's run history.
