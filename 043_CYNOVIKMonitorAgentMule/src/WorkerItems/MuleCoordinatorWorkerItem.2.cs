@@ -14,7 +14,7 @@ namespace CYNOVIK.MonitorAgent.Mule.WorkerItems
     /// Runs on a timer and keeps one MuleWorkerItem per active server, in step with the
     /// SourceManager's pending lists.
     /// </summary>
-    public class MuleCoordinatorWorkerItem : WorkItem
+    public partial class MuleCoordinatorWorkerItem
     {
         #region Fields
 

@@ -12,13 +12,11 @@ namespace CYNOVIK.MonitorAgent.Mule.WorkerItems
     /// The coordinator that runs the periodic job for this agent. The work itself happens entirely
     /// in the base class.
     /// </summary>
-    public sealed class MuleCoordinatorWorkerItem : MonitorAgentCoordinatorWorkerItem
+    public sealed partial class MuleCoordinatorWorkerItem : MonitorAgentCoordinatorWorkerItem
     {
 
-        public MuleCoordinatorWorkerItem(ref SourceManager sourceManager, double intervalMs, string currentUser, ref IServiceSettings settings) :
-            base(ref sourceManager, intervalMs, currentUser, ref settings)
-        {
-        }
+        // The constructor, and the run that keeps one MuleWorkerItem per server, are in
+        // MuleCoordinatorWorkerItem.2.cs.
 
         protected override void runWorkItem(WorkItem item, ref List<WorkItemError> exceptions)
         {
