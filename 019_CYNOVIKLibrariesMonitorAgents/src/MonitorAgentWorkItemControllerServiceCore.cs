@@ -30,6 +30,14 @@ namespace CYNOVIK.Libraries.MonitorAgents
             VerifyEnvironment(_settings);
         }
 
+        /// <summary>
+        /// Logs which service is starting: its name, version, environment and user.
+        /// </summary>
+        public void LogInformation()
+        {
+            LogInformation(string.Format("Starting {0} {1} (environment {2}) as {3}", _settings.ServiceName, _version, _settings.Environment, _currentUser));
+        }
+
         public void VerifyIfSettingsFileExists(string appSettingKey = "SettingsFile")
         {
             var path = ConfigurationManager.AppSettings[appSettingKey];

@@ -1,7 +1,6 @@
 using CYNOVIK.Libraries.ServiceApi;
 using CYNOVIK.MonitorAgent.LogicApps.Models.Settings;
 using CYNOVIK.MonitorAgent.LogicApps.WorkerItems;
-using VALRITO.Libraries.Common.String;
 using VALRITO.Libraries.Service.Core;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Common.Time;
@@ -12,7 +11,6 @@ using System.Configuration;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using VALRITO.Libraries.Common.IO;
 using CYNOVIK.MonitorAgent.LogicApps.Models;
 using CYNOVIK.Libraries.MonitorAgents;
 

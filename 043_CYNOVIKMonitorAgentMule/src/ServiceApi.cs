@@ -23,6 +23,7 @@ using CYNOVIK.MonitorAgent.Mule.Models;
 using CYNOVIK.MonitorAgent.Mule.Models.Settings;
 using PCLWebUtility;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 
 namespace CYNOVIK.MonitorAgent.Mule
 {

@@ -74,13 +74,13 @@ namespace CYNOVIK.MonitorAgent.LogicAppsHost
                 // Logs with whatever settings exist so far, then rethrows so the start is reported
                 // as failed. The configuration-error catch differs from the general one only in
                 // its message.
-                ILogger logger = new Log4NetLogger(ref _settings);
+                ILog logger = new Log4NetLogger(ref _settings);
                 logger.LogError("Failed to start the service due to a configuration error", cex);
                 throw;
             }
             catch (Exception ex)
             {
-                ILogger logger = new Log4NetLogger(ref _settings);
+                ILog logger = new Log4NetLogger(ref _settings);
                 logger.LogError("Failed to start the service due to a error", ex);
                 throw;
             }

@@ -15,12 +15,14 @@ namespace VALRITO.Models.Generic.AutoFields.Types
         TAB = Tabs,
         tabs = Tabs,
         tabset = Tabs,
+        TAB_CONTAINER = Tabs,
 
         accordion = Accordion,
         Accordions = Accordion,
         Acordion = Accordion,
         Accordian = Accordion,
         ACCORDION = Accordion,
+        ACCORDION_CONTAINER = Accordion,
 
         Simple = Fields,
         main = Fields
