@@ -86,9 +86,9 @@ namespace CYNOVIK.MonitorAgent.Mule.Tests
         {
             var resources = _agent.Resources();
 
-            Assert.Equal("Up", resources.Single(r => (string)r["Name"] == "orders")["StatusCode"].ToString(), StringComparer.OrdinalIgnoreCase);
+            Assert.Equal("0", resources.Single(r => (string)r["Name"] == "orders")["StatusCode"].ToString());
             var invoices = resources.Single(r => (string)r["Name"] == "invoices");
-            Assert.NotEqual("Up", invoices["StatusCode"].ToString(), StringComparer.OrdinalIgnoreCase);
+            Assert.NotEqual("0", invoices["StatusCode"].ToString());
             Assert.Equal("Stopped", (string)invoices["LogText"]);
             Assert.Equal("Disconnected", (string)resources.Single(r => (string)r["Name"] == "ordersOut")["LogText"]);
         }
