@@ -7,8 +7,7 @@ using VALRITO.Libraries.Api;
 using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Models.Generic;
-using VALRITO.Models.Generic.Api;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.File;
 using VALRITO.Models.Generic.Mustache.Actions;
@@ -102,7 +101,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             return actions;
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection ShowDetails(string resourceName, string categoryName, string applicationName, int page)
+        public ApiCollection ShowDetails(string resourceName, string categoryName, string applicationName, int page)
         {
             try
             {
@@ -116,7 +115,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
                 var applicationId = GetApplicationIdFromName(settingsModel, applicationName);
 
                 collection.Items.Add(
-                            new VALRITO.Models.Generic.Api.Collection_Json.Item
+                            new Item
                             {
                                 Data = CheckLogFileHelper.GetDetails(settingsModel, resourceName, applicationId, 25, page)
                             });
@@ -129,7 +128,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
                 var collection = new Collection();
                 collection.Items = new List<Item>();
                 var execException = new { Message = string.Format("Failed to Show Details '{0}'.\r\n{1}", resourceName, ex.Message) };
-                collection.Items.Add(new VALRITO.Models.Generic.Api.Collection_Json.Item
+                collection.Items.Add(new Item
                 {
                     Data = execException
                 });
@@ -138,7 +137,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection ClearErrors(string resourceName, string categoryName, string applicationName)
+        public ApiCollection ClearErrors(string resourceName, string categoryName, string applicationName)
         {
             try
             {
@@ -167,7 +166,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
                 var collection = new Collection();
                 collection.Items = new List<Item>();
                 var execException = new { Message = string.Format("Failed to Clear Errors '{0}'.\r\n{1}", resourceName, ex.Message) };
-                collection.Items.Add(new VALRITO.Models.Generic.Api.Collection_Json.Item
+                collection.Items.Add(new Item
                 {
                     Data = execException
                 });
@@ -176,7 +175,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection ShowLogFiles(string resourceName, string categoryName, string applicationName, int page)
+        public ApiCollection ShowLogFiles(string resourceName, string categoryName, string applicationName, int page)
         {
             try
             {
@@ -207,7 +206,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection DownloadLogFile(string resourceName, string categoryName, string applicationName, string identifier)
+        public ApiCollection DownloadLogFile(string resourceName, string categoryName, string applicationName, string identifier)
         {
             var json = ReadFromSettingsFile();
             var settingsModel = LoadSettings(json);
@@ -235,7 +234,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection DownloadAllLogFiles(string resourceName, string categoryName, string applicationName, string identifier)
+        public ApiCollection DownloadAllLogFiles(string resourceName, string categoryName, string applicationName, string identifier)
         {
             var json = ReadFromSettingsFile();
             var settingsModel = LoadSettings(json);
@@ -263,7 +262,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             }
         }
 
-        private static VALRITO.Models.Generic.Api.Collection_Json.Template GetTemplate(string name)
+        private static Template GetTemplate(string name)
         {
             return EmbeddedResources.GetTemplate(string.Format("IM.MonitorAgent.LogFileEvents.Templates.{0}.html", name), Assembly.GetAssembly(typeof(ServiceApi)));
         }
@@ -279,7 +278,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             return applicationId;
         }
 
-        public ServiceApi(string version, ref VALRITO.Libraries.Api.ApiConnection apiConnection, string currentUser, ref VALRITO.Libraries.Service.Contracts.IServiceSettings settings)
+        public ServiceApi(string version, ref ApiConnection apiConnection, string currentUser, ref VALRITO.Libraries.Service.Contracts.IServiceSettings settings)
             : base(version, ref apiConnection, currentUser, ref settings, typeof(ServiceApi))
         {
             _settings = settings;
@@ -326,7 +325,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             return Source_Ok_WithEtag(source);
         }
 
-        public override VALRITO.Models.Generic.Api.Collection_Json.ApiCollection Actions(string filter = "")
+        public override ApiCollection Actions(string filter = "")
         {
             if (!IsAuthenticated())
             {
@@ -349,7 +348,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             return Response_Ok_WithEtag(collection);
         }
 
-        public override VALRITO.Models.Generic.Api.Collection_Json.ApiCollection Configuration()
+        public override ApiCollection Configuration()
         {
             try
             {
@@ -366,7 +365,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             }
         }
 
-        public override VALRITO.Models.Generic.Api.Collection_Json.ApiCollection SaveConfiguration(string settings)
+        public override ApiCollection SaveConfiguration(string settings)
         {
             try
             {
