@@ -8,8 +8,8 @@ using CYNOVIK.MonitorAgent.FileFolder.Models.Settings;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
-using VALRITO.Models.Generic.Api.Collection_Json;
-using Collection_Json = VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
+using Collection_Json = CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Libraries.Api;
@@ -108,7 +108,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder
             return actions;
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection LocalFileDetails(string resourceName, string categoryName, string applicationName, int page)
+        public ApiCollection LocalFileDetails(string resourceName, string categoryName, string applicationName, int page)
         {
             try
             {
@@ -150,7 +150,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection SSHFileDetails(string resourceName, string categoryName, string applicationName, int page)
+        public ApiCollection SSHFileDetails(string resourceName, string categoryName, string applicationName, int page)
         {
             try
             {
@@ -189,7 +189,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection SSHLocationEdit(string resourceName, string categoryName, string applicationName)
+        public ApiCollection SSHLocationEdit(string resourceName, string categoryName, string applicationName)
         {
             try
             {
@@ -242,7 +242,199 @@ namespace CYNOVIK.MonitorAgent.FileFolder
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection FTPFileDetails(string resourceName, string categoryName, string applicationName, int page)
+        public ApiCollection SSHLocationSave(string resourceName, string categoryName, string applicationName, string name, string folder, int applicationId, int categoryId, string description, string warningTimeSpan, string errorTimeSpan, string filter, bool includeChildFolders, string excludeChildFolders)
+        {
+            try
+            {
+                SettingsModel settingsModel = LoadSettings(ReadFromSettingsFile());
+
+                SshLocationConfiguration sshLocation = SshLocationsHelper.GetSshLocation(settingsModel, resourceName, GetApplicationIdFromName(settingsModel, applicationName));
+
+                sshLocation.Name = name;
+                SetLocation(sshLocation, folder, applicationId, description, warningTimeSpan, errorTimeSpan, filter, includeChildFolders, excludeChildFolders);
+
+                return SaveLocation(settingsModel, name);
+            }
+            catch (Exception ex)
+            {
+                return Response_InternalServerError("500", "Exception", string.Format("Failed to save the location '{0}'.\r\n{1}", resourceName, ex.Message), null);
+            }
+        }
+
+        public ApiCollection LocalLocationEdit(string resourceName, string categoryName, string applicationName)
+        {
+            try
+            {
+                Collection collection = new Collection();
+                collection.Items = new List<Item>();
+
+                SettingsModel settingsModel = LoadSettings(ReadFromSettingsFile());
+
+                int applicationId = GetApplicationIdFromName(settingsModel, applicationName);
+
+                FolderConfiguration folder = LocalLocationsHelper.GetFolder(settingsModel, resourceName, GetCategoryIdFromName(settingsModel, categoryName), applicationId);
+
+                collection.Items.Add(new Item()
+                {
+                    Data = new
+                    {
+                        Name = folder.Name,
+                        Description = folder.Description,
+                        Applications = CreateViewModelApplicationsList(settingsModel, applicationId, true),
+                        CategoryId = folder.CategoryId,
+                        Folder = folder.Folder,
+                        IncludeChildFolders = folder.IncludeChildFolders ? "checked=\"checked\"" : "",
+                        ReturnAllFileNames = folder.ReturnAllFileNames ? "checked=\"checked\"" : "",
+                        TimeEvaluationType = folder.TimeEvaluationType,
+                        ErrorTimeSpan = folder.ErrorTimeSpan,
+                        WarningTimeSpan = folder.WarningTimeSpan,
+                        ExcludeChildFolders = folder.ExcludeChildFolders,
+                        Filter = folder.Filter
+                    }
+                });
+
+                collection.Template = GetTemplate("LocalLocationEdit");
+
+                return Response_Ok_WithEtag(collection);
+            }
+            catch (Exception ex)
+            {
+                return Response_InternalServerError("500", "Exception", string.Format("Failed to edit the location '{0}'.\r\n{1}", resourceName, ex.Message), null);
+            }
+        }
+
+        public ApiCollection LocalLocationSave(string resourceName, string categoryName, string applicationName, string displayName, string folder, int applicationId, int categoryId, string description, string warningTimeSpan, string errorTimeSpan, string filter, TimeEvaluationType timeEvaluationType, bool returnAllFileNames, bool includeChildFolders, string excludeChildFolders)
+        {
+            try
+            {
+                SettingsModel settingsModel = LoadSettings(ReadFromSettingsFile());
+
+                FolderConfiguration location = LocalLocationsHelper.GetFolder(settingsModel, resourceName, GetCategoryIdFromName(settingsModel, categoryName), GetApplicationIdFromName(settingsModel, applicationName));
+
+                location.Name = displayName;
+                location.CategoryId = categoryId;
+                location.TimeEvaluationType = timeEvaluationType;
+                location.ReturnAllFileNames = returnAllFileNames;
+                SetLocation(location, folder, applicationId, description, warningTimeSpan, errorTimeSpan, filter, includeChildFolders, excludeChildFolders);
+
+                return SaveLocation(settingsModel, displayName);
+            }
+            catch (Exception ex)
+            {
+                return Response_InternalServerError("500", "Exception", string.Format("Failed to save the location '{0}'.\r\n{1}", resourceName, ex.Message), null);
+            }
+        }
+
+        public ApiCollection FTPLocationEdit(string resourceName, string categoryName, string applicationName)
+        {
+            try
+            {
+                Collection collection = new Collection();
+                collection.Items = new List<Item>();
+
+                SettingsModel settingsModel = LoadSettings(ReadFromSettingsFile());
+
+                int applicationId = GetApplicationIdFromName(settingsModel, applicationName);
+
+                FtpLocationConfiguration ftpLocation = FtpLocationsHelper.GetFtpLocation(settingsModel, resourceName, applicationId);
+
+                collection.Items.Add(new Item()
+                {
+                    Data = new
+                    {
+                        Name = ftpLocation.Name,
+                        Description = ftpLocation.Description,
+                        Applications = CreateViewModelApplicationsList(settingsModel, applicationId, true),
+                        Host = ftpLocation.Host,
+                        Folder = ftpLocation.Folder,
+                        IncludeChildFolders = ftpLocation.IncludeChildFolders ? "checked=\"checked\"" : "",
+                        ErrorTimeSpan = ftpLocation.ErrorTimeSpan,
+                        WarningTimeSpan = ftpLocation.WarningTimeSpan,
+                        ExcludeChildFolders = ftpLocation.ExcludeChildFolders,
+                        Filter = ftpLocation.Filter,
+                        Port = ftpLocation.Port,
+                        EncryptionMode = ftpLocation.EncryptionMode,
+                        Username = ftpLocation.Username,
+                        Password = "".PadRight(ftpLocation.Password.Length, '*')
+                    }
+                });
+
+                collection.Template = GetTemplate("FTPLocationEdit");
+
+                return Response_Ok_WithEtag(collection);
+            }
+            catch (Exception ex)
+            {
+                return Response_InternalServerError("500", "Exception", string.Format("Failed to edit the location '{0}'.\r\n{1}", resourceName, ex.Message), null);
+            }
+        }
+
+        public ApiCollection FTPLocationSave(string resourceName, string categoryName, string applicationName, string displayName, string folder, int applicationId, int categoryId, string description, string warningTimeSpan, string errorTimeSpan, string filter, FtpEncryptionMode encryptionMode, bool includeChildFolders, string excludeChildFolders)
+        {
+            try
+            {
+                SettingsModel settingsModel = LoadSettings(ReadFromSettingsFile());
+
+                FtpLocationConfiguration ftpLocation = FtpLocationsHelper.GetFtpLocation(settingsModel, resourceName, GetApplicationIdFromName(settingsModel, applicationName));
+
+                ftpLocation.Name = displayName;
+                ftpLocation.EncryptionMode = encryptionMode;
+                SetLocation(ftpLocation, folder, applicationId, description, warningTimeSpan, errorTimeSpan, filter, includeChildFolders, excludeChildFolders);
+
+                return SaveLocation(settingsModel, displayName);
+            }
+            catch (Exception ex)
+            {
+                return Response_InternalServerError("500", "Exception", string.Format("Failed to save the location '{0}'.\r\n{1}", resourceName, ex.Message), null);
+            }
+        }
+
+        /// <summary>
+        /// The edit forms send the excluded child folders as one text, a folder a line.
+        /// </summary>
+        private static void SetLocation(Models.Interfaces.BaseLocationConfiguration location, string folder, int applicationId, string description, string warningTimeSpan, string errorTimeSpan, string filter, bool includeChildFolders, string excludeChildFolders)
+        {
+            location.Folder = folder;
+            location.ApplicationId = applicationId;
+            location.Description = description;
+            location.WarningTimeSpan = warningTimeSpan;
+            location.ErrorTimeSpan = errorTimeSpan;
+            location.Filter = filter;
+            location.IncludeChildFolders = includeChildFolders;
+            location.ExcludeChildFolders = (excludeChildFolders ?? string.Empty)
+                .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(name => new ExcludeChildFolder { Name = name.Trim() })
+                .ToList();
+        }
+
+        /// <summary>
+        /// Saves an edited location through the same checks as SaveConfiguration.
+        /// </summary>
+        private ApiCollection SaveLocation(SettingsModel settingsModel, string name)
+        {
+            List<Collection_Json.Error> errors;
+
+            if (!VerifyConfiguration(settingsModel, out errors))
+            {
+                return Response_BadRequest("400", "Error in configuration", "Correct the errors and save again", errors);
+            }
+
+            WriteToSettingsFileJson<SettingsModel>(settingsModel);
+
+            new Cache().Remove(_configurationCacheKey);
+
+            return Response_Ok(CreateCollection_SingleOk(new Libraries.ServiceApi.Models.ExecutedActionMessage { StatusOk = true, Message = string.Format("The location '{0}' is saved.", name) }));
+        }
+
+        /// <summary>
+        /// Showing a file's content is in the contract only; the agent offers the download.
+        /// </summary>
+        public ApiCollection FileContent(string resourceName, string categoryName, string applicationName, string file)
+        {
+            return Response_NotImplemented();
+        }
+
+        public ApiCollection FTPFileDetails(string resourceName, string categoryName, string applicationName, int page)
         {
             try
             {
@@ -281,7 +473,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection NFSFileDetails(string resourceName, string categoryName, string applicationName, int page)
+        public ApiCollection NFSFileDetails(string resourceName, string categoryName, string applicationName, int page)
         {
             try
             {
@@ -320,7 +512,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder
             }
         }
 
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection FileDownload(string resourceName, string categoryName, string applicationName, string identifier)
+        public ApiCollection FileDownload(string resourceName, string categoryName, string applicationName, string identifier)
         {
             try
             {

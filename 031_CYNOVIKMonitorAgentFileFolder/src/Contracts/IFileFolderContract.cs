@@ -1,7 +1,7 @@
 using System.Net.FtpClient;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.MonitorAgent.FileFolder.Models;
 

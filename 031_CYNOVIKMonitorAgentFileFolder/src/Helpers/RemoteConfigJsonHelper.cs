@@ -11,7 +11,7 @@ using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.FileFolder.Models;
 using CYNOVIK.MonitorAgent.FileFolder.Models.Settings;
 using Newtonsoft.Json;
-using NFSLibrary.NFSClient;
+using NFSLibrary;
 
 namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
 {
@@ -128,7 +128,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
                     UserId = 0,
                     GroupId = 0,
                     Encoding = NfsEncoding.ASCII,
-                    Version = NFSVersion.v2,
+                    Version = NFSClient.NFSVersion.NFSv2,
                     TimeEvaluationType = TimeEvaluationType.Created
                 });
 
