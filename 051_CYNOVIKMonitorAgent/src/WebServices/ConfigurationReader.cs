@@ -328,13 +328,13 @@ namespace CYNOVIK.MonitorAgent.WebServices
                                     // may be absent.
                                     if (certificate.Enabled)
                                     {
-                                        try { certificate.Source = (SourceType)Enum.Parse(typeof(SourceType), webServices[index].SelectSingleNode("Request/ClientCertificate/Source").InnerText); }
+                                        try { certificate.SourceType = (SourceType)Enum.Parse(typeof(SourceType), webServices[index].SelectSingleNode("Request/ClientCertificate/Source").InnerText); }
                                         catch
                                         {
                                             monitoredWebService.SetError(string.Format("Configuration Error: Could not parse 'Request/ClientCertificate/Source'."));
                                             throw;
                                         }
-                                        if (certificate.Source == SourceType.File)
+                                        if (certificate.SourceType == SourceType.File)
                                         {
                                             try { certificate.File = webServices[index].SelectSingleNode("Request/ClientCertificate/File").InnerText; }
                                             catch
@@ -348,7 +348,7 @@ namespace CYNOVIK.MonitorAgent.WebServices
                                                 throw new FileNotFoundException(string.Format("File '{0}' not found.", certificate.File));
                                             }
                                         }
-                                        else if (certificate.Source == SourceType.Store)
+                                        else if (certificate.SourceType == SourceType.Store)
                                         {
                                             try { certificate.Store.Location = (StoreLocation)Enum.Parse(typeof(StoreLocation), webServices[index].SelectSingleNode("Request/ClientCertificate/Store/Location").InnerText); }
                                             catch

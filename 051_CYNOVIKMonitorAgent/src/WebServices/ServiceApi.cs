@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using VALRITO.Libraries.Api;
 using VALRITO.Libraries.Service.Contracts;
-using VALRITO.Models.Generic.Api.Collection_Json;
-using CYNOVIK.Libraries.Service.Contracts;
+using CYNOVIK.Libraries.Model.Api.v2;
+using CYNOVIK.Libraries.ServiceApi;
 using CYNOVIK.MonitorAgent.WebServices.Models;
 using CYNOVIK.MonitorAgent.WebServices.WorkerItems;
 using VALRITO.Libraries.Api.Extentions;
@@ -44,7 +44,7 @@ namespace CYNOVIK.MonitorAgent.WebServices
             }
             catch
             {
-                return Response_InternalServerError();
+                return Response_InternalServerError("500", "", "");
             }
         }
         

@@ -1,0 +1,9 @@
+using System;
+
+namespace CYNOVIK.MonitorAgent.WebServices.Models.Data.Interfaces
+{
+    public interface IStatistic
+    {
+        DateTime LogDateTime { get; set; }
+    }
+}

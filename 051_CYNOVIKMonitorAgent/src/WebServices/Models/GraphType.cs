@@ -1,0 +1,8 @@
+namespace CYNOVIK.MonitorAgent.WebServices.Models
+{
+    public enum GraphType
+    {
+        Line,
+        Bar
+    }
+}
