@@ -1,0 +1,168 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using CYNOVIK.Libraries.Model.Api.v2;
+using CYNOVIK.MonitorAgent.LogFileEvents.Contracts;
+using CYNOVIK.Tests.Shared;
+using Newtonsoft.Json.Linq;
+using VALRITO.Libraries.Service.Contracts;
+using VALRITO.Libraries.Service.Models;
+using Xunit;
+
+namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
+{
+    /// <summary>
+    /// The agent's jobs through its web API, on log files written here: one order that ended in
+    /// time, one still open past the warning time span and one whose end line reports a failure.
+    /// </summary>
+    public class LogFileEventsApiTests : IDisposable
+    {
+        private const string SettingsFile = "logfileevents.tests.settings.json";
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "cynovik-logfileevents-" + Guid.NewGuid().ToString("N"));
+        private readonly AgentApi _api;
+
+        public LogFileEventsApiTests()
+        {
+            Directory.CreateDirectory(_folder);
+            var now = DateTime.Now;
+            Write("ok.log", Line(now.AddMinutes(-5), "Start order 1"), Line(now.AddMinutes(-4), "End order 1"));
+            Write("late.log", Line(now.AddMinutes(-15), "Start order 2"));
+            Write("failed.log", Line(now.AddMinutes(-5), "Start order 3"), Line(now.AddMinutes(-4), "End order 3 FAILED"));
+
+            File.WriteAllText(SettingsFile, new JObject
+            {
+                ["Environment"] = "Test",
+                ["Version"] = "1.1",
+                ["Applications"] = new JArray(new JObject { ["ApplicationId"] = 1, ["Name"] = "Orders" }),
+                ["LogFileEvents"] = new JArray(Event("Ended in time", "^ok"), Event("Still open", "^late"), Event("Failed", "^failed")),
+                ["LogFileContents"] = new JArray()
+            }.ToString());
+
+            var url = AgentApi.FreeUrl("LogFileEvents");
+            var connection = new ApiConnection(url, AgentApi.Key);
+            IServiceSettings settings = new ServiceSettings { ServiceName = "Log File Events", Environment = "Test" };
+            _api = new AgentApi(url, typeof(ServiceApi), typeof(ILogFileEventsContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
+        }
+
+        [Fact]
+        public void SourceRatesEachEventFromItsLogLines()
+        {
+            var resources = (JArray)_api.Get("source")["Resources"];
+
+            Assert.Equal("OK", Status(resources, "Ended in time"));
+            Assert.Equal("Exception", Status(resources, "Still open"));
+            Assert.Equal("Error", Status(resources, "Failed"));
+        }
+
+        [Fact]
+        public void ShowDetailsListsTheOpenEvent()
+        {
+            var data = _api.Get("ShowDetails?resourceName=Still%20open&categoryName=Log%20File%20Events&applicationName=Orders&page=1")["Collection"]["Items"][0]["Data"];
+
+            Assert.Equal("2", (string)data["Events"][0]["Value"]);
+            Assert.Equal("late.log", (string)data["Events"][0]["StartMatchFilename"]);
+        }
+
+        [Fact]
+        public void ShowLogFilesListsTheMatchingFiles()
+        {
+            var files = _api.Get("ShowLogFiles?resourceName=Failed&categoryName=Log%20File%20Events&applicationName=Orders&page=1")["Collection"]["Items"][0]["Data"]["Files"];
+
+            Assert.Equal(new[] { "failed.log" }, files.Select(f => (string)f["Name"]));
+        }
+
+        [Fact]
+        public void DownloadLogFileGivesTheFileGzipped()
+        {
+            var path = Path.Combine(_folder, "ok.log");
+            var transfer = _api.Get("DownloadLogFile?resourceName=Ended%20in%20time&categoryName=Log%20File%20Events&applicationName=Orders&identifier=" + Uri.EscapeDataString(path))["Collection"]["Items"][0]["Data"];
+
+            using (var gzip = new GZipStream(new MemoryStream(Convert.FromBase64String((string)transfer["Content"])), CompressionMode.Decompress))
+            using (var reader = new StreamReader(gzip))
+                Assert.Equal(File.ReadAllText(path), reader.ReadToEnd());
+        }
+
+        [Fact]
+        public void ClearErrorsStoresTheClearTime()
+        {
+            _api.Post("ClearErrors", new JObject { ["resourceName"] = "Failed", ["categoryName"] = "Log File Events", ["applicationName"] = "Orders" });
+
+            var cleared = JObject.Parse(File.ReadAllText(SettingsFile))["LogFileEvents"].Single(e => (string)e["Name"] == "Failed");
+            Assert.True(DateTimeOffset.Parse((string)cleared["ClearDateTime"]) > DateTimeOffset.Now.AddMinutes(-1));
+        }
+
+        [Fact]
+        public void SaveConfigurationRefusesABadRegularExpression()
+        {
+            var configuration = JObject.Parse(File.ReadAllText(SettingsFile));
+            configuration["LogFileEvents"][0]["Filter"] = "(";
+
+            var answer = _api.Post("SaveConfiguration", configuration.ToString());
+
+            Assert.Equal("Log File Event: Ended in time, filter '(' is not a valid regular expression", (string)answer["Collection"]["Errors"][0]["Message"]);
+            Assert.Equal("^ok", (string)JObject.Parse(File.ReadAllText(SettingsFile))["LogFileEvents"][0]["Filter"]);
+        }
+
+        [Fact]
+        public void ImportedConfigurationIsExported()
+        {
+            var configuration = JObject.Parse((string)_api.Get("exportconfiguration")["Collection"]["Items"][0]["Data"]);
+            configuration["Environment"] = "Production";
+
+            _api.Post("ImportConfiguration", configuration.ToString());
+
+            Assert.Equal("Production", (string)JObject.Parse((string)_api.Get("exportconfiguration")["Collection"]["Items"][0]["Data"])["Environment"]);
+        }
+
+        private JObject Event(string name, string filter)
+        {
+            return new JObject
+            {
+                ["ApplicationId"] = 1,
+                ["Name"] = name,
+                ["Folder"] = _folder,
+                ["WarningTimeSpan"] = "0.00:10:00",
+                ["ErrorTimeSpan"] = "0.00:30:00",
+                ["Filter"] = filter,
+                ["StartMatch"] = Match("Start order"),
+                ["EndMatch"] = Match("End order", "FAILED"),
+                ["IncludeFileByTime"] = "EvaluateAll"
+            };
+        }
+
+        private static JObject Match(string lineContains, string errorIfOnLine = "")
+        {
+            return new JObject
+            {
+                ["LineContains"] = lineContains,
+                ["MatchDate"] = "^(\\d{4}-\\d{2}-\\d{2} \\d{2}:\\d{2}:\\d{2})",
+                ["MatchDateGroups"] = "1",
+                ["MatchValue"] = "order (\\d+)",
+                ["MatchValueGroups"] = "1",
+                ["ErrorIfOnLine"] = errorIfOnLine
+            };
+        }
+
+        private static string Line(DateTime time, string text)
+        {
+            return time.ToString("yyyy-MM-dd HH:mm:ss") + " " + text;
+        }
+
+        private void Write(string name, params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(_folder, name), lines);
+        }
+
+        private static string Status(JArray resources, string name)
+        {
+            return (string)resources.Single(r => (string)r["Name"] == name)["StatusCode"];
+        }
+
+        public void Dispose()
+        {
+            _api.Dispose();
+            Directory.Delete(_folder, true);
+        }
+    }
+}
