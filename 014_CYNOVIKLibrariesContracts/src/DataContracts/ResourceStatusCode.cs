@@ -21,6 +21,13 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         [EnumMember]
         Unknown = 4,
         [EnumMember]
-        Critical = 5
+        Critical = 5,
+
+        // Other names the Log File Events, File Folder and Web Services agents give the same
+        // states (not contract members): a late event, an unreachable server, a failed check.
+        OK = Ok,
+        Exception = Warning,
+        Unreachable = Unavailable,
+        CheckFailed = Unknown
     }
 }

@@ -1,6 +1,7 @@
 namespace CYNOVIK.MonitorAgent.WebServices.Helpers
 {
     using MonitorAgent.WebServices.Models;
+    using VALRITO.Models.Generic.Metrics.DataSet;
 
     /// <summary>
     /// class for data dependent methods

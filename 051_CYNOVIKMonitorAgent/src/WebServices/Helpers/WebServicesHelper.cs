@@ -2,6 +2,7 @@ namespace CYNOVIK.MonitorAgent.WebServices.Helpers
 {
     using Models;
     using Models.Data.Interfaces;
+    using VALRITO.Models.Generic.Metrics.DataSet;
     using System;
 
     #region internal wrappers

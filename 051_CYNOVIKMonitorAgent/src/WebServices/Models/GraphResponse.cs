@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using VALRITO.Models.Generic.Metrics.DataSet;
+using VALRITO.Models.Generic.Metrics.Interfaces;
 
 namespace CYNOVIK.MonitorAgent.WebServices.Models
 {

@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using CYNOVIK.Libraries.Contracts.DataContracts;
+using CYNOVIK.Libraries.Model.Api.v2;
+using CYNOVIK.MonitorAgent.FileFolder.Contracts;
+using CYNOVIK.MonitorAgent.FileFolder.Models;
+using CYNOVIK.Tests.Shared;
+using Newtonsoft.Json.Linq;
+using VALRITO.Libraries.Service.Contracts;
+using Xunit;
+
+namespace CYNOVIK.MonitorAgent.FileFolder.Tests
+{
+    /// <summary>
+    /// The agent's jobs through its web API on folders filled here: local ones, the same kind of
+    /// folders read over SFTP (openssh-server on 127.0.0.1:9122) and FTP (vsftpd on
+    /// 127.0.0.1:9121) as the user cynovikfiles, and an NFS export read through its mount folder.
+    /// In each, "new.txt" is a minute old, "old.txt" 15 minutes (warning after 10) and "stale.txt"
+    /// 25 minutes (error after 20).
+    /// </summary>
+    public class FileFolderApiTests : IDisposable
+    {
+        private const string SettingsFile = "filefolder.tests.settings.json";
+        private const string Root = "/tmp/cynovik-filefolder-tests";
+        private readonly AgentApi _api;
+
+        public FileFolderApiTests()
+        {
+            foreach (var folder in new[] { "fresh", "warning", "error", "sftp", "ftp", "nfs/inbox" })
+                Directory.CreateDirectory(Path.Combine(Root, folder));
+            Write("fresh/new.txt", 1);
+            Write("warning/new.txt", 1);
+            Write("warning/old.txt", 15);
+            Write("error/stale.txt", 25);
+            Write("sftp/new.txt", 1);
+            Write("sftp/stale.txt", 25);
+            Write("ftp/new.txt", 1);
+            Write("ftp/old.txt", 15);
+            Write("nfs/inbox/new.txt", 1);
+
+            File.WriteAllText(SettingsFile, new JObject
+            {
+                ["Environment"] = "Test",
+                ["Version"] = "1.6",
+                ["Applications"] = new JArray(new JObject { ["ApplicationId"] = 1, ["Name"] = "Files" }),
+                ["Categories"] = new JArray(new JObject { ["CategoryId"] = 1, ["Name"] = "Inbound" }),
+                ["Folders"] = new JArray(Location("Fresh", Root + "/fresh", "CategoryId", 1), Location("Warning", Root + "/warning", "CategoryId", 1), Location("Error", Root + "/error", "CategoryId", 1)),
+                ["SSHLocations"] = new JArray(Server(Location("Sftp", Root + "/sftp"), 9122), Server(Location("Closed port", Root + "/sftp"), 9139)),
+                ["FTPLocations"] = new JArray(Server(Location("Ftp", Root + "/ftp"), 9121)),
+                ["NFSLocations"] = new JArray(Location("Nfs", "/srv/nfs/cynovik/inbox", "Host", "127.0.0.1", "Version", 3, "UseIdEnabled", false))
+            }.ToString());
+
+            var url = AgentApi.FreeUrl("FileFolder");
+            var connection = new ApiConnection(url, AgentApi.Key);
+            IServiceSettings settings = new ExtendedServiceSettings { ServiceName = "File Folder", Environment = "Test" };
+            _api = new AgentApi(url, typeof(ServiceApi), typeof(IFileFolderContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
+        }
+
+        [Fact]
+        public void SourceRatesLocalFoldersByTheirOldestFile()
+        {
+            var resources = (JArray)_api.Get("source")["Resources"];
+
+            Assert.Equal(ResourceStatusCode.Ok, Status(resources, "Fresh"));
+            Assert.Equal(ResourceStatusCode.Warning, Status(resources, "Warning"));
+            Assert.Equal(ResourceStatusCode.Critical, Status(resources, "Error"));
+        }
+
+        [Fact]
+        public void SourceReadsSftpFtpAndNfsLocations()
+        {
+            var resources = (JArray)_api.Get("source")["Resources"];
+
+            Assert.Equal(ResourceStatusCode.Critical, Status(resources, "Sftp"));
+            Assert.Equal(ResourceStatusCode.Unavailable, Status(resources, "Closed port"));
+            Assert.Equal(ResourceStatusCode.Warning, Status(resources, "Ftp"));
+            Assert.Equal(ResourceStatusCode.Ok, Status(resources, "Nfs"));
+        }
+
+        [Fact]
+        public void LocalFileDetailsListsTheFilesWithTheirStatus()
+        {
+            var files = Data("LocalFileDetails?resourceName=Warning&categoryName=Inbound&applicationName=Files&page=1")["Files"];
+
+            Assert.Equal(new[] { "old.txt", "new.txt" }, files.Select(f => (string)f["Name"]));
+            Assert.Equal(ResourceStatusCode.Warning, (ResourceStatusCode)(int)files[0]["StatusCode"]);
+        }
+
+        [Fact]
+        public void SftpFileDetailsListsTheRemoteFiles()
+        {
+            var files = Data("SSHFileDetails?resourceName=Sftp&categoryName=SFTP%20(SSH)&applicationName=Files&page=1")["Files"];
+
+            Assert.Equal(new[] { "stale.txt", "new.txt" }, files.Select(f => (string)f["Name"]));
+        }
+
+        [Fact]
+        public void FtpFileDetailsListsTheRemoteFiles()
+        {
+            var files = Data("FTPFileDetails?resourceName=Ftp&categoryName=FTP%2FFTPS&applicationName=Files&page=1")["Files"];
+
+            Assert.Equal(new[] { "old.txt", "new.txt" }, files.Select(f => (string)f["Name"]));
+        }
+
+        [Fact]
+        public void FileDownloadGivesLocalSftpFtpAndNfsFilesGzipped()
+        {
+            Assert.Equal("new.txt", Download("Fresh", "Inbound", Root + "/fresh/new.txt"));
+            Assert.Equal("stale.txt", Download("Sftp", "SFTP (SSH)", Root + "/sftp/stale.txt"));
+            Assert.Equal("old.txt", Download("Ftp", "FTP/FTPS", Root + "/ftp/old.txt"));
+            Assert.Equal("new.txt", Download("Nfs", "NFS", "inbox/new.txt"));
+        }
+
+        [Fact]
+        public void LocalLocationSaveChangesTheFolder()
+        {
+            _api.Post("LocalLocationSave", new JObject
+            {
+                ["resourceName"] = "Error", ["categoryName"] = "Inbound", ["applicationName"] = "Files",
+                ["displayName"] = "Error", ["folder"] = Root + "/error", ["applicationId"] = 1, ["categoryId"] = 1,
+                ["description"] = "", ["warningTimeSpan"] = "0.01:00:00", ["errorTimeSpan"] = "0.02:00:00", ["filter"] = "",
+                ["timeEvaluationType"] = 2, ["returnAllFileNames"] = false, ["includeChildFolders"] = false, ["excludeChildFolders"] = ""
+            });
+
+            var saved = JObject.Parse(File.ReadAllText(SettingsFile))["Folders"].Single(f => (string)f["Name"] == "Error");
+            Assert.Equal("0.01:00:00", (string)saved["WarningTimeSpan"]);
+        }
+
+        [Fact]
+        public void SaveConfigurationRefusesABadTimeSpan()
+        {
+            var configuration = JObject.Parse(File.ReadAllText(SettingsFile));
+            configuration["Folders"][0]["WarningTimeSpan"] = "ten minutes";
+
+            var answer = _api.Post("SaveConfiguration", configuration.ToString());
+
+            Assert.Equal("The Path 'Fresh', timespan ten minutes is not a valid timespan", (string)answer["Collection"]["Errors"][0]["Message"]);
+        }
+
+        [Fact]
+        public void ImportedConfigurationIsExported()
+        {
+            var configuration = JObject.Parse((string)Data("exportconfiguration"));
+            configuration["Environment"] = "Production";
+
+            _api.Post("ImportConfiguration", configuration.ToString());
+
+            Assert.Equal("Production", (string)JObject.Parse((string)Data("exportconfiguration"))["Environment"]);
+        }
+
+        private JToken Data(string operation)
+        {
+            return _api.Get(operation)["Collection"]["Items"][0]["Data"];
+        }
+
+        private string Download(string resourceName, string categoryName, string identifier)
+        {
+            var transfer = Data("FileDownload?resourceName=" + Uri.EscapeDataString(resourceName) + "&categoryName=" + Uri.EscapeDataString(categoryName) + "&applicationName=Files&identifier=" + Uri.EscapeDataString(identifier));
+
+            using (var gzip = new GZipStream(new MemoryStream(Convert.FromBase64String((string)transfer["Content"])), CompressionMode.Decompress))
+            using (var reader = new StreamReader(gzip))
+                Assert.Equal("content of " + transfer["Name"], reader.ReadToEnd());
+
+            return (string)transfer["Name"];
+        }
+
+        private static JObject Location(string name, string folder, params object[] more)
+        {
+            var location = new JObject
+            {
+                ["ApplicationId"] = 1, ["Name"] = name, ["Folder"] = folder, ["Enabled"] = true,
+                ["WarningTimeSpan"] = "0.00:10:00", ["ErrorTimeSpan"] = "0.00:20:00", ["ExcludeChildFolders"] = new JArray(),
+                ["TimeEvaluationType"] = 2
+            };
+            for (var i = 0; i < more.Length; i += 2)
+                location[(string)more[i]] = JToken.FromObject(more[i + 1]);
+            return location;
+        }
+
+        private static JObject Server(JObject location, int port)
+        {
+            location["Host"] = "127.0.0.1";
+            location["Port"] = port;
+            location["Username"] = "cynovikfiles";
+            location["Password"] = "cynovikfiles";
+            return location;
+        }
+
+        private static void Write(string name, int minutesOld)
+        {
+            var path = Path.Combine(Root, name);
+            File.WriteAllText(path, "content of " + Path.GetFileName(path));
+            File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-minutesOld));
+        }
+
+        private static ResourceStatusCode Status(JArray resources, string name)
+        {
+            return (ResourceStatusCode)(int)resources.Single(r => (string)r["Name"] == name)["StatusCode"];
+        }
+
+        public void Dispose()
+        {
+            _api.Dispose();
+            Directory.Delete(Root, true);
+        }
+    }
+}
