@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using CYNOVIK.MonitorAgent.FileFolder.Models.Settings;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
 using CYNOVIK.Libraries.Model.Api.v2;

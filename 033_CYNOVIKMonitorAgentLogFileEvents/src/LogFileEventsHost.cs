@@ -5,6 +5,7 @@ using System.Configuration.Install;
 using CYNOVIK.Libraries.MonitorAgents.Core;
 using CYNOVIK.Libraries.ServiceApi;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 using VALRITO.Libraries.Service.Models;
 
 namespace CYNOVIK.MonitorAgent.LogFileEventsHost

@@ -28,6 +28,7 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         OK = Ok,
         Exception = Warning,
         Unreachable = Unavailable,
+        ConnectionError = Unavailable,
         CheckFailed = Unknown
     }
 }

@@ -4,7 +4,6 @@ using CYNOVIK.MonitorAgent.FileFolder.Models.Interfaces;
 using CYNOVIK.MonitorAgent.FileFolder.Models.Settings;
 using CYNOVIK.MonitorAgent.FileFolder.Models.ViewModels;
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Libraries.Common.Mustache;
 using VALRITO.Models.Generic.File;
 using VALRITO.Models.Generic.Mustache.ViewModels;
 using log4net;

@@ -14,7 +14,6 @@ using System.IO.Compression;
 using System.Linq;
 using FileFormat = VALRITO.Models.Generic.File.FileFormat;
 using VALRITO.Models.Generic.File;
-using VALRITO.Libraries.Common.Mustache;
 
 namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
 {

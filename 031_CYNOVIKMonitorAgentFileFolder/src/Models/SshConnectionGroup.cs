@@ -1,6 +1,5 @@
 using CYNOVIK.MonitorAgent.FileFolder.Models.Settings;
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Libraries.Common.Windows;
 
 namespace CYNOVIK.MonitorAgent.FileFolder.Models
 {

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using CYNOVIK.MonitorAgent.WebServices.Models;
 using VALRITO.Libraries.Service.Contracts;
@@ -8,7 +10,8 @@ namespace CYNOVIK.MonitorAgent.WebServices.WorkerItems
 {
     /// <summary>
     /// Keeps one WebRequestWorkerItem running for each web service of the configuration that
-    /// could be read; RunNow reads the settings file again and starts the workers anew.
+    /// could be read. When the settings file has changed since it was read (a saved
+    /// configuration runs the coordinator at once), it is read again and the workers start anew.
     /// </summary>
     public class WebRequestCoordinatorWorkerItem : WorkItem
     {
@@ -17,6 +20,7 @@ namespace CYNOVIK.MonitorAgent.WebServices.WorkerItems
         private SourceManager _sourceManager;
         private IServiceSettings _settings;
         private List<WebRequestWorkerItem> _workers = new List<WebRequestWorkerItem>();
+        private DateTime _settingsFileTime = DateTime.MinValue;
 
         internal WebRequestCoordinatorWorkerItem(ref SourceManager sourceManager, double interval, string currentUser, ref IServiceSettings settings)
             : base(interval, currentUser, ref settings)
@@ -31,19 +35,15 @@ namespace CYNOVIK.MonitorAgent.WebServices.WorkerItems
         {
             lock (_lock)
             {
-                if (_workers.Count == 0)
-                    StartWorkers();
-            }
-        }
+                DateTime settingsFileTime = File.GetLastWriteTimeUtc(((ExtendedServiceSettings)_settings).GetFilePath());
+                if (_workers.Count > 0 && settingsFileTime == _settingsFileTime)
+                    return;
 
-        public void RunNow()
-        {
-            lock (_lock)
-            {
                 _workers.ForEach(w => w.Stop());
                 _workers.Clear();
 
                 _sourceManager.Init();
+                _settingsFileTime = settingsFileTime;
                 StartWorkers();
             }
         }

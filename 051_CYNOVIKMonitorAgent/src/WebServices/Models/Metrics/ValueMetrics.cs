@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using CYNOVIK.MonitorAgent.WebServices.Models.Data;
 using CYNOVIK.MonitorAgent.WebServices.Models.Data.Interfaces;
+using ResponseTimeStatistic = CYNOVIK.MonitorAgent.WebServices.Models.Data.ResponseTimeStatistic;
 using VALRITO.Models.Generic.Queues;
 
 namespace CYNOVIK.MonitorAgent.WebServices.Models.Metrics
