@@ -1,6 +1,6 @@
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.MonitorAgent.RabbitMQ.Models;

@@ -360,19 +360,19 @@ namespace CYNOVIK.MonitorAgent.RabbitMQ.Helpers
                                                        "(key*1) as value for (key,value) in $AutoField.values.EvaluationType"));
 
             limitSettingContainer.Add(new SchemaInputAttrMsgs(String.Format("{0}WarningLimit", name), FieldType.Int,"Warning Count", "The number of messages to go above on the queue to trigger Warning alert",
-                                                              new AttributeShowOnSelect(String.Format("{0}EvaluationType", name), ((int)EvaluationType.Fixed).ToString(),((int)EvaluationType.Both).ToString()),
+                                                              new AttributeShowOnSelect(String.Format("{0}EvaluationType", name), ((int)EvaluationType.Fixed).ToString(),((int)EvaluationType.ComesFirst).ToString()),
                                                               new MessageRequierd { required = "Warning Limit is required" }));
 
             limitSettingContainer.Add(new SchemaInputAttrMsgs(String.Format("{0}ErrorLimit", name), FieldType.Int,"Error Count", "The number of messages to go above on the queue to trigger Error alert",
-                                                              new AttributeShowOnSelect(String.Format("{0}EvaluationType", name), ((int)EvaluationType.Fixed).ToString(),((int)EvaluationType.Both).ToString()),
+                                                              new AttributeShowOnSelect(String.Format("{0}EvaluationType", name), ((int)EvaluationType.Fixed).ToString(),((int)EvaluationType.ComesFirst).ToString()),
                                                               new MessageRequierd { required = "Error Limit is required" }));
 
             limitSettingContainer.Add(new SchemaInputAttrMsgs(String.Format("{0}WarningQuota", name), FieldType.Int, "Warning Count Limit %", "The percentage of messages to go above on the queue to trigger Warning alert",
-                                                              new AttributeShowOnSelect(String.Format("{0}EvaluationType", name), ((int)EvaluationType.Percent).ToString(),((int)EvaluationType.Both).ToString()),
+                                                              new AttributeShowOnSelect(String.Format("{0}EvaluationType", name), ((int)EvaluationType.Percent).ToString(),((int)EvaluationType.ComesFirst).ToString()),
                                                               new MessageRequierd { required = "Warning Quota is required" }));
 
             limitSettingContainer.Add(new SchemaInputAttrMsgs(String.Format("{0}ErrorQuota", name), FieldType.Int,"Error Count Limit %", "The percentage of messages to go above on the queue to trigger Error alert",
-                                                              new AttributeShowOnSelect(String.Format("{0}EvaluationType", name), ((int)EvaluationType.Percent).ToString(),((int)EvaluationType.Both).ToString()),
+                                                              new AttributeShowOnSelect(String.Format("{0}EvaluationType", name), ((int)EvaluationType.Percent).ToString(),((int)EvaluationType.ComesFirst).ToString()),
                                                               new MessageRequierd { required = "Error Quota is required" }));
 
             limitSettingContainer.Add(new SchemaInputAttrMsgs(String.Format("{0}WarningTimeSpan", name), FieldType.String, "Warning Time Span",
