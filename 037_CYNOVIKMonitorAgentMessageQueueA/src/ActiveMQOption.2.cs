@@ -5,7 +5,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ActiveMq.Models.Settings
     /// <summary>
     /// Broker settings type; inherits all time-limit settings from TimeLimit unchanged.
     /// </summary>
-    public class ActiveMQOption : TimeLimit
+    public partial class ActiveMQOption : TimeLimit
     {
         public ActiveMQOption()
         {

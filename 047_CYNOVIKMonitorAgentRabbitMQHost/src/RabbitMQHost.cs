@@ -8,6 +8,7 @@ using CYNOVIK.MonitorAgent.RabbitMQ.Models.Settings;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.Libraries.MonitorAgents.Core;
 using System.Configuration;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 
 namespace CYNOVIK.MonitorAgent.RabbitMQHost
 {
@@ -73,6 +74,16 @@ namespace CYNOVIK.MonitorAgent.RabbitMQHost
                 LogError("Failed to start the service due to a error", err);
                 throw err;
             }
+        }
+
+        /// <summary>
+        /// Set the environment for the settings file
+        /// </summary>
+        public static void SetEnvironment(string environment)
+        {
+            var settings = ServiceApiBase.ReadFromSettingsFileJson<SettingsModel>();
+            settings.Environment = environment;
+            ServiceApiBase.WriteToSettingsFileJson<SettingsModel>(settings);
         }
 
         protected override void Dispose(bool disposing)

@@ -4,14 +4,8 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
-using CYNOVIK.Libraries.Service.ResourceType;
-using CYNOVIK.MonitorAgent.MessageQueue.Base;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
-using CYNOVIK.MonitorAgent.MessageQueue.Models.Cache;
-using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Messages.Responses;
-using CYNOVIK.MonitorAgent.MessageQueue.Models.RequestResponse;
-using VALRITO.Models.Generic.Api.Collection_Json;
-using VALRITO.Models.Generic.AutoFields.Resources;
+using CYNOVIK.Libraries.Model.Api.v2;
 
 #endregion
 

@@ -4,7 +4,7 @@ using System.Web;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using System;
 using CYNOVIK.MonitorAgent.MessageQueue.Models.Data;
-using CYNOVIK.MonitorAgent.MessageQueue.Models.Settings;
+using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
 using CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels;
 using CYNOVIK.MonitorAgent.MessageQueue.Models;
 using System.Globalization;

@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using VALRITO.Models.Generic.AutoFields.Schemas;
 using VALRITO.Models.Generic.AutoFields.Schemas.Interfaces;
-using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Alert;
 using Newtonsoft.Json;
 
 #endregion

@@ -15,6 +15,10 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Models
         public static int ServiceBus => 10;
         public static int ServiceBusQueue => 11;
         public static int ServiceBusTopic => 12;
+        public static int MSMQ => 20;
+        public static int MSMQPrivateQueue => 21;
+        public static int MSMQPublicQueue => 22;
+        public static int MSMQSystemQueue => 23;
     }
 
     /// <summary>

@@ -1,11 +1,12 @@
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Common.Mustache;
 using VALRITO.Models.Generic;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.File;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Helper;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models;
+using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Data;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.ViewModels;
 using CYNOVIK.MonitorAgent.MessageQueue.Helpers;
@@ -133,9 +134,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
             return defaultValue;
         }
 
-        public static List<Collection_Json.Item> Details(MsmqOption msmqOption, string applicationName, string resourceName, string categoryName, string cultureInfo)
+        public static List<Item> Details(MsmqOption msmqOption, string applicationName, string resourceName, string categoryName, string cultureInfo)
         {
-            var details = new List<Collection_Json.Item>();
+            var details = new List<Item>();
             if (Strings.Compare(categoryName, "MSMQ", true))
             {
                 var msmqQueue = GetMsmqProperties(msmqOption);
@@ -193,15 +194,15 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     Label = $"Message Queuing Properties for {applicationName}",
                     Value = data
                 };
-                details.Add(new Collection_Json.Item { Data = details1 });
+                details.Add(new Item { Data = details1 });
                 return details;
             }else
                 throw new System.Exception($"Policy '{applicationName}' could not be found for name space");
         }
 
-        public static List<Collection_Json.Item> ActionQueueDetails(MsmqOption msmqOption, string applicationName, string queueName, string categoryName, string cultureInfo)
+        public static List<Item> ActionQueueDetails(MsmqOption msmqOption, string applicationName, string queueName, string categoryName, string cultureInfo)
         {
-            var details = new List<Collection_Json.Item>();
+            var details = new List<Item>();
 
             // Only private and public queue categories produce details. Any other category yields
             // an empty list.
@@ -312,7 +313,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     msmqAuthentication = authentication
                 };
 
-                details.Add(new Collection_Json.Item { Data = details1 });
+                details.Add(new Item { Data = details1 });
             }
             return details;
         }

@@ -8,7 +8,7 @@ using System.ServiceModel;
 
 using Newtonsoft.Json;
 
-namespace CYNOVIK.MonitorAgent.MessageQueue.Models.Settings
+namespace CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings
 {
     /// <summary>
     /// Count thresholds for raising a warning or an error.
@@ -33,18 +33,29 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Models.Settings
     /// <summary>
     /// Per-queue threshold entry, matched by Name.
     /// </summary>
-    public class SpecificQueue : TimeLimit
+    public class SpecificQueue : QuotaTimeLimit
     {
         public string Name { get; set; }
 
         public string Description { get; set; }
     }
 
+    public class ExcludeName
+    {
+        public string Name { get; set; }
+    }
+}
+
+namespace CYNOVIK.MonitorAgent.MessageQueue.ActiveMq.Models.Settings
+{
+    using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
+
+
     /// <summary>
     /// One broker's connection settings with default thresholds. Queues in ExcludedQueues are left
     /// out, and SpecificQueues carry their own thresholds.
     /// </summary>
-    public class ActiveMQOption : TimeLimit
+    public partial class ActiveMQOption : TimeLimit
     {
         public string Name { get; set; }
 
@@ -61,10 +72,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Models.Settings
         public List<ExcludeName> ExcludedQueues { get; set; }
 
         public List<SpecificQueue> SpecificQueues { get; set; }
-    }
 
-    public class ExcludeName
-    {
-        public string Name { get; set; }
+        public List<ExcludeFilter> ExcludeFilters { get; set; }
+
+        public bool Enabled { get; set; }
     }
 }

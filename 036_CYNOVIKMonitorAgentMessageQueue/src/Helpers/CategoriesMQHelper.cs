@@ -4,7 +4,7 @@ using CYNOVIK.MonitorAgent.MessageQueue.Models;
 
 namespace CYNOVIK.MonitorAgent.MessageQueue.Helpers
 {
-    public static class CategoriesHelper
+    public static class CategoriesMQHelper
     {
         /// <summary>
         /// Returns an empty list as it stands; the settings argument is not read, and the two
