@@ -715,7 +715,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
             return fileTranser;
         }
 
-        private static Stream MessagePackageStream(Dictionary<string, byte[]> fileList)
+        internal static Stream MessagePackageStream(Dictionary<string, byte[]> fileList)
         {
             MemoryStream outputMemoryStream = new MemoryStream();
             ZipLibrary.Zip.ZipOutputStream zipStream = new ZipLibrary.Zip.ZipOutputStream(outputMemoryStream);
@@ -837,7 +837,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
             }
         }
 
-        private static void CopyTo(Stream src, Stream dest)
+        internal static void CopyTo(Stream src, Stream dest)
         {
             byte[] bytes = new byte[4096];
 

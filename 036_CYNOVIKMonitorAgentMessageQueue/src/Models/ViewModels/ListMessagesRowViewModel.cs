@@ -13,6 +13,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels
     {
         public string MessageId;
 
+        public string Label;
+
         public ResourceStatusCode StatusCode;
 
         public string Time;

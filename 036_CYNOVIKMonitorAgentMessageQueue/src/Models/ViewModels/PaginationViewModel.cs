@@ -31,5 +31,16 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels
         public List<Page> Pages { get; set; }
 
         #endregion
+
+        /// <summary>
+        /// Fills the page count, the number of items shown and the page links from Page,
+        /// NumberOfItems and TotalNumberOfItemsAvailable.
+        /// </summary>
+        public void GeneratePages()
+        {
+            NumberOfPages = NumberOfItems > 0 ? (TotalNumberOfItemsAvailable + NumberOfItems - 1) / NumberOfItems : 1;
+            ShowingNumberOfItems = System.Math.Max(0, System.Math.Min(NumberOfItems, TotalNumberOfItemsAvailable - NumberOfItems * (Page - 1)));
+            Pages = SourceHelper.PageGeneration(Page, NumberOfPages);
+        }
     }
 }
