@@ -13,6 +13,7 @@ using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.Libraries.ServiceApi;
 using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 using CYNOVIK.Libraries.ServiceApi.Models;
 using CYNOVIK.MonitorAgent.MessageQueue.ActiveMq.Models.Settings;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models;
@@ -828,7 +829,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
                 }
             }
 
-            var queueDesc = settings.ServiceBuses.FirstOrDefault().GetQueueDescription(applicationName, resourceName, settings.CultureInfo);
+            var queueDesc = ServiceBusHelper.GetQueueDescription(settings.ServiceBuses.FirstOrDefault(), applicationName, resourceName, settings.CultureInfo);
 
             QuotaTimeLimit timeLimit = serviceBusOption;
             var useDefault = true;
@@ -1344,7 +1345,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
                         }
                         catch (Exception ex)
                         {
-                            LogError(message: "Could not connect to the Active MQ server", ex: ex);
+                            LogError(message: "Could not connect to the Active MQ server", exception: ex);
                             amqResource.StatusCode = ResourceStatusCode.Warning;
                             amqResource.LogText =
                                 $"Could not connect to the Active MQ server, see Monitor Agent diagnostic log for more information : '{ex.Message}'";
@@ -1380,8 +1381,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
 
                         try
                         {
-                            var msmqOptions = msmq.EnumerateQueues();
-                            source.Resources.AddRange(msmq.ConvertQueuesToResources(msmqOptions, applicationId));
+                            var msmqOptions = MSMQHelper.EnumerateQueues(msmq);
+                            source.Resources.AddRange(MSMQHelper.ConvertQueuesToResources(msmq, msmqOptions, applicationId));
                             msmqResource.StatusCode = ResourceStatusCode.Ok;
                             msmqResource.LogText = string.Empty;
                         }
@@ -1476,7 +1477,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
                                                 var serviceBusKey = serviceBusManager.GetServiceBusPolicyKeyList(sbName.name, f);
 
                                                 source.Resources.AddRange(
-                                                    sbOption.GetResources(applicationId, serviceBusManager, sbName.name, serviceBusKey, settings.CultureInfo)
+                                                    ServiceBusHelper.GetResources(sbOption, applicationId, serviceBusManager, sbName.name, serviceBusKey, settings.CultureInfo)
                                                      .Where(x => !sbOption.ExcludeFilters.Any(e => Regex.IsMatch(x.Name, e.Filter))).ToList());
 
                                                 isConnected = false;
@@ -1578,7 +1579,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
             }
             catch
             {
-                return Response_InternalServerError("500", "");
+                return Response_InternalServerError("500", "", "");
             }
 
         }

@@ -20,6 +20,7 @@ using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 
 namespace CYNOVIK.MonitorAgent.RabbitMQ

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.MessageQueue.Models;
+using CYNOVIK.MonitorAgent.MessageQueue.Base.Models;
 
 namespace CYNOVIK.MonitorAgent.MessageQueue.Helpers
 {

@@ -5,23 +5,6 @@ using System.Collections.Generic;
 namespace CYNOVIK.MonitorAgent.MessageQueue.Models
 {
     /// <summary>
-    /// Category ids; service bus values start at 10, apart from the ActiveMq range.
-    /// </summary>
-    public static class MessageQueueCategories
-    {
-        public static int ActiveMqBroker => 1;
-        public static int ActiveMqQueue => 2;
-        public static int ActiveMqTopic => 3;
-        public static int ServiceBus => 10;
-        public static int ServiceBusQueue => 11;
-        public static int ServiceBusTopic => 12;
-        public static int MSMQ => 20;
-        public static int MSMQPrivateQueue => 21;
-        public static int MSMQPublicQueue => 22;
-        public static int MSMQSystemQueue => 23;
-    }
-
-    /// <summary>
     /// One checked location with its settings and the status found for it.
     /// </summary>
     public class ResourcePath
@@ -78,5 +61,25 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Models
     {
         public const string Warning = "Warning";
         public const string Error = "Error";
+    }
+}
+
+namespace CYNOVIK.MonitorAgent.MessageQueue.Base.Models
+{
+    /// <summary>
+    /// Category ids; service bus values start at 10, apart from the ActiveMq range.
+    /// </summary>
+    public static class MessageQueueCategories
+    {
+        public static int ActiveMqBroker => 1;
+        public static int ActiveMqQueue => 2;
+        public static int ActiveMqTopic => 3;
+        public static int ServiceBus => 10;
+        public static int ServiceBusQueue => 11;
+        public static int ServiceBusTopic => 12;
+        public static int MSMQ => 20;
+        public static int MSMQPrivateQueue => 21;
+        public static int MSMQPublicQueue => 22;
+        public static int MSMQSystemQueue => 23;
     }
 }

@@ -17,6 +17,7 @@ using CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers;
 using Newtonsoft.Json.Linq;
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Models.Generic.File;
+using Order = CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Order;
 using ListMessagesViewModel = CYNOVIK.MonitorAgent.MessageQueue.Base.Models.ViewModels.ListMessagesViewModel;
 
 namespace CYNOVIK.MonitorAgent.MessageQueue.Helpers

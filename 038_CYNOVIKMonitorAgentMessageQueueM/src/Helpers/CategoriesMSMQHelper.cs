@@ -1,5 +1,5 @@
 using CYNOVIK.Libraries.Contracts.DataContracts;
-using CYNOVIK.MonitorAgent.MessageQueue.Models;
+using CYNOVIK.MonitorAgent.MessageQueue.Base.Models;
 
 namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
 {

@@ -1,5 +1,5 @@
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Libraries.Common.Mustache;
+//TMPusing VALRITO.Libraries.Common.Mustache;
 using VALRITO.Models.Generic;
 using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.File;
@@ -28,6 +28,8 @@ using System.Messaging;
 using System.Text;
 using ZipLibrary = ICSharpCode.SharpZipLib;
 
+using SourceHelper = CYNOVIK.MonitorAgent.MessageQueue.Base.Helper.SourceHelper;
+using ListMessagesRowViewModel = CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels.ListMessagesRowViewModel;
 namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
 {
     public class MSMQHelper : QueueEvaluationHelper

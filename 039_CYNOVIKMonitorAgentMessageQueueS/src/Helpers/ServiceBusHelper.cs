@@ -6,7 +6,7 @@ using CYNOVIK.Libraries.Contracts.DataContracts;
 using VALRITO.Libraries.Common.Generic;
 using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.File;
-using VALRITO.Libraries.Common.Mustache;
+//TMPusing VALRITO.Libraries.Common.Mustache;
 using CYNOVIK.MonitorAgent.MessageQueue.Helpers;
 using CYNOVIK.MonitorAgent.MessageQueue.Models.Data;
 using Microsoft.ServiceBus;
@@ -26,6 +26,8 @@ using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
 using CYNOVIK.Libraries.Azure.Utils.Models.Subscriptions;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.ViewModels;
 
+using SourceHelper = CYNOVIK.MonitorAgent.MessageQueue.Base.Helper.SourceHelper;
+using ListMessagesRowViewModel = CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels.ListMessagesRowViewModel;
 namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
 {
     /// <summary>

@@ -15,7 +15,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Base.Helper
         /// error is kept. The timestamp is compared with UTC now, so callers must pass a UTC time.
         /// The deepText and timeText formats take the severity word as {0} and the limit as {1}.
         /// </summary>
-        public static ResourceStatusCode EvaluateMessages(TimeLimit timeLimit, DateTime timestamp, int? deep, out string logText, string timeText, string deepText)
+        public static ResourceStatusCode EvaluateMessages(TimeLimit timeLimit, DateTime? timestamp, int? deep, out string logText, string timeText, string deepText)
         {
             logText = "";
             ResourceStatusCode status = ResourceStatusCode.Ok;

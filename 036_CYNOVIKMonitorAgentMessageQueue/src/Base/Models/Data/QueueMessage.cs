@@ -12,5 +12,6 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Data
         public double Size { get; set; }
         public string Label { get; set; }
         public string Body { get; set; }
+        public bool IsDeadLetterMessage { get; set; }
     }
 }
