@@ -1,4 +1,5 @@
 using CYNOVIK.Libraries.MonitorAgents.Core;
+using VALRITO.Models.Generic.Diagnostics;
 using System;
 using System.Configuration;
 using System.Diagnostics;
@@ -19,7 +20,7 @@ namespace CYNOVIK.MonitorAgent.MSMQHost
             {
                 Log("Init", LogLevel.Debug);
                 VerifyEnvironment();
-                VerifyIfSettingsFileExsists("SettingsFile");
+                VerifyIfSettingsFileExists("SettingsFile");
 
                 // Runs only after both checks pass. The connection and settings are passed by ref,
                 // so the constructor can replace these fields.

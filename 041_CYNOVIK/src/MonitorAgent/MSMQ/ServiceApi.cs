@@ -9,6 +9,7 @@ namespace CYNOVIK.MonitorAgent.MSMQ
     using System.Xml.Linq;
 
     using VALRITO.Libraries.Service.Contracts;
+    using VALRITO.Libraries.Api.Extentions;
 
 	using CYNOVIK.Libraries.Contracts.DataContracts;
 	using CYNOVIK.Libraries.Contracts.Helpers;
@@ -18,7 +19,8 @@ namespace CYNOVIK.MonitorAgent.MSMQ
 
 	using CYNOVIK.Libraries.Service.Contracts;
 
-    using CYNOVIK.Libraries.Utils.Validation;
+    using CYNOVIK.Libraries.MonitorAgents.Validation;
+    using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 
     using CYNOVIK.MonitorAgent.MSMQ.Models;
     using CYNOVIK.MonitorService.MSMQ.Extensions;
@@ -159,7 +161,7 @@ namespace CYNOVIK.MonitorAgent.MSMQ
                         }
                         catch (Exception exp)
                         {
-                            resources.Add(new Resource { Name = $"Private queues@{knownServer.Name}", ApplicationId = knownServer.ApplicationId, CategoryId = knownServer.CategoryId, StatusCode = ResourceStatusCode.Unchecked, LogText = $"{exp.Message}" });
+                            resources.Add(new Resource { Name = $"Private queues@{knownServer.Name}", ApplicationId = knownServer.ApplicationId, CategoryId = knownServer.CategoryId, StatusCode = ResourceStatusCode.Unknown, LogText = $"{exp.Message}" });
                         }
                     }
                     // System queues are read from the settings but never collected in this loop.
@@ -192,7 +194,7 @@ namespace CYNOVIK.MonitorAgent.MSMQ
                         }
                         catch (Exception exp)
                         {
-                            resources.Add(new Resource { Name = $"Public queues@{knownServer.Name}", ApplicationId = knownServer.ApplicationId, CategoryId = knownServer.CategoryId, StatusCode = ResourceStatusCode.Unchecked, LogText = $"{exp.Message}" });
+                            resources.Add(new Resource { Name = $"Public queues@{knownServer.Name}", ApplicationId = knownServer.ApplicationId, CategoryId = knownServer.CategoryId, StatusCode = ResourceStatusCode.Unknown, LogText = $"{exp.Message}" });
                         }
                     }
                 }
@@ -207,7 +209,7 @@ namespace CYNOVIK.MonitorAgent.MSMQ
                             ApplicationId = knownQueue.ApplicationId,
                             Name = knownQueue.DisplayName,
                             Description = knownQueue.Description,
-                            StatusCode = ResourceStatusCode.Unchecked,
+                            StatusCode = ResourceStatusCode.Unknown,
                         };
                     resources.Add(resource);
                     // Resource is already in the list, so every exit by continue or catch still
@@ -254,7 +256,7 @@ namespace CYNOVIK.MonitorAgent.MSMQ
                                     {
                                         if (message == null)
                                         {
-                                            resource.StatusCode = ResourceStatusCode.OK;
+                                            resource.StatusCode = ResourceStatusCode.Ok;
                                             // Continue inside the using still disposes the message
                                             // and skips the count check.
                                             continue;
@@ -269,12 +271,12 @@ namespace CYNOVIK.MonitorAgent.MSMQ
                                     if (exp.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout)
                                     {
                                         // No message on queue during Peek operation. No error.
-                                        resource.StatusCode = ResourceStatusCode.OK;
+                                        resource.StatusCode = ResourceStatusCode.Ok;
                                     }
                                     else if (messageExistsOnQueue)
                                     {
                                         // Irrelevant exception happened after peeking a message on queue. No error.
-                                        resource.StatusCode = ResourceStatusCode.OK;
+                                        resource.StatusCode = ResourceStatusCode.Ok;
                                     }
                                     else
                                     {
@@ -341,10 +343,10 @@ namespace CYNOVIK.MonitorAgent.MSMQ
                         itemsOnQueue = MessageQueueCount(messageQueue);
                         // Only an unset or OK status is replaced by the count text, keeping any
                         // age warning message.
-                        if (resource.StatusCode == ResourceStatusCode.Unchecked || resource.StatusCode == ResourceStatusCode.OK)
+                        if (resource.StatusCode == ResourceStatusCode.Unknown || resource.StatusCode == ResourceStatusCode.Ok)
                         {
                             // Status has not been set as a result of the above check on exceptions timestamp
-                            resource.StatusCode = ResourceStatusCode.OK;
+                            resource.StatusCode = ResourceStatusCode.Ok;
                             resource.LogText = $"Number of messages in queue: '{itemsOnQueue}'";
                         }
 
@@ -381,12 +383,12 @@ namespace CYNOVIK.MonitorAgent.MSMQ
                             case MessageQueueErrorCode.MessageAlreadyReceived:
                                 resource.LogText =
                                     $"At least 1 message existed on Queue '{knownQueue.Name}' on Server '{knownQueue.Server}'. DisplayName='{knownQueue.DisplayName}', Description '{knownQueue.Description}'. MessageQueueException: '{msmqExp.Message}'.";
-                                resource.StatusCode = ResourceStatusCode.OK;
+                                resource.StatusCode = ResourceStatusCode.Ok;
                                 break;
                             // A queue that cannot be read for lack of rights stays unchecked
                             // rather than failing.
                             case MessageQueueErrorCode.AccessDenied:
-                                resource.StatusCode = ResourceStatusCode.Unchecked;
+                                resource.StatusCode = ResourceStatusCode.Unknown;
                                 break;
                             default:
                                 resource.StatusCode = ResourceStatusCode.Error;
@@ -482,7 +484,7 @@ namespace CYNOVIK.MonitorAgent.MSMQ
 
 				// The settings file is written before the environment is saved; a failure in
 				// between leaves the new file with the old environment.
-				this.WriteToSettingsFile(model.Settings);
+				WriteToSettingsFile(model.Settings);
 
 				this.SaveToAppConfig(model);
 
@@ -497,6 +499,41 @@ namespace CYNOVIK.MonitorAgent.MSMQ
 					"500", "Error while saving settings", exception.ToString());
 			}
 		}
+
+        /// <summary>
+        /// The agent offers no actions on its resources.
+        /// </summary>
+        public override ApiCollection Actions(string filter = "")
+        {
+            if (!this.IsAuthenticated())
+            {
+                return this.Response_Unauthorized();
+            }
+
+            return this.Response_Ok_WithEtag(new Collection { Version = _version, Items = new List<Item>() });
+        }
+
+        /// <summary>
+        /// The environment and the settings XML, as Configuration gives them.
+        /// </summary>
+        public ApiCollection ExportConfiguration()
+        {
+            if (!this.IsAuthenticated())
+            {
+                return this.Response_Unauthorized();
+            }
+
+            var model = new SettingsModel { Environment = _settings.Environment, Settings = ReadFromSettingsFile() };
+            return this.Response_Ok_WithEtag(this.CreateCollection_SingleOk(JObject.FromObject(model).ToString(Formatting.Indented)));
+        }
+
+        /// <summary>
+        /// Saves an exported configuration, validated as SaveConfiguration validates it.
+        /// </summary>
+        public ApiCollection ImportConfiguration(string settings)
+        {
+            return this.SaveConfiguration(settings);
+        }
 
         protected string ReadXsdFile()
         {
@@ -558,7 +595,7 @@ namespace CYNOVIK.MonitorAgent.MSMQ
                 config = new RemoteConfiguration();
                 var schema = _schemaJson;
 
-                var model = new SettingsModel { Environment = _settings.Environment, Settings = this.ReadFromSettingsFile() };
+                var model = new SettingsModel { Environment = _settings.Environment, Settings = ReadFromSettingsFile() };
                 var values = JObject.FromObject(model);
 
                 config.Settings = ((JToken)values).ToString(Formatting.None);
