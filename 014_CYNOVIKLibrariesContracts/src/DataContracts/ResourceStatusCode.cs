@@ -21,6 +21,11 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         [EnumMember]
         Unknown = 4,
         [EnumMember]
-        Critical = 5
+        Critical = 5,
+
+        // Other names the queue agents give the same states (not contract members): a queue
+        // monitor that cannot judge its settings, a queue above its warning quota.
+        MonitorError = Unknown,
+        Striking = Warning
     }
 }

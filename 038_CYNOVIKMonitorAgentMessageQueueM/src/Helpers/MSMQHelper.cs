@@ -368,7 +368,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     Time = SourceHelper.GetCultureDateTimeFormat(cultureInfo, m.Timestamp),
                     Overtime = TimeSpans.Floor(now.Subtract(m.Timestamp), 1).ToReadableString(1),
                     DateTime = m.Timestamp,
-                    Size = m.Size.ConvertByteSizeToString(1),
+                    Size = Doubles.ConvertByteSizeToString(m.Size, 1),
                     StatusCode = QueueEvaluationHelper.EvaluateMessages(limit, m.Timestamp, messages.Count, out string logText, "{0} the message arrival on the queue is older than the threshold of {1}", "{0} the queue depth is above the threshold of {1} message(s)"),
                     LogText = logText
                 });

@@ -513,7 +513,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                     listMessagesRowViewModel.MessageId = m.MessageId;
                     listMessagesRowViewModel.Time = SourceHelper.GetCultureDateTimeFormat(culturinfo, m.Timestamp);
                     listMessagesRowViewModel.DateTime = m.Timestamp;
-                    listMessagesRowViewModel.Size = m.Size.ConvertByteSizeToString(1);
+                    listMessagesRowViewModel.Size = Doubles.ConvertByteSizeToString(m.Size, 1);
 
                     string logText;
                     // Each row is rated by its own enqueue time. No depth is passed because depth
