@@ -8,6 +8,7 @@ using CYNOVIK.MonitorAgent.MessageQueue.Models;
 using System.ServiceProcess;
 using System.Net;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 
 namespace CYNOVIK.MonitorAgent.MessageQueueHost
 {

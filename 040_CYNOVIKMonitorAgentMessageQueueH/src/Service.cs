@@ -1,4 +1,3 @@
-using VALRITO.Libraries.Service.Extensions;
 using CYNOVIK.MonitorAgent.MessageQueueHost;
 using System;
 using System.Linq;

@@ -176,7 +176,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Contracts
         /// <param name="data">The data.</param>
         /// <returns>The status.</returns>
         [OperationContract]
-        [WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         ApiCollection DeleteMessages(string resourceName, string categoryName, string applicationName, string data);
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Contracts
         /// <param name="data">The data.</param>
         /// <returns>The status.</returns>
         [OperationContract]
-        [WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         ApiCollection PostMessage(string resourceName, string categoryName, string applicationName, string data);        
     }
 }
