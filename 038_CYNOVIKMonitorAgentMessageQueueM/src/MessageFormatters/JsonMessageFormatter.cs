@@ -9,38 +9,20 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.MessageFormatters
     /// A message body as JSON text in the encoding given: a string body is taken as the JSON
     /// itself, any other object is serialized; reading gives the JSON text.
     /// </summary>
-    public class JsonMessageFormatter : IMessageFormatter
+    public class JsonMessageFormatter : NoneMessageFormatter
     {
-        private readonly Encoding _encoding;
-
-        public JsonMessageFormatter(Encoding encoding)
+        public JsonMessageFormatter(Encoding encoding) : base(encoding)
         {
-            _encoding = encoding ?? Encoding.UTF8;
         }
 
-        public bool CanRead(Message message)
+        public override void Write(Message message, object obj)
         {
-            return message.BodyStream != null;
+            base.Write(message, obj as string ?? JsonConvert.SerializeObject(obj));
         }
 
-        public object Read(Message message)
+        public override object Clone()
         {
-            message.BodyStream.Position = 0;
-            using (var reader = new StreamReader(message.BodyStream, _encoding, false, 4096, true))
-            {
-                return reader.ReadToEnd();
-            }
-        }
-
-        public void Write(Message message, object obj)
-        {
-            var json = obj as string ?? JsonConvert.SerializeObject(obj);
-            message.BodyStream = new MemoryStream(_encoding.GetBytes(json));
-        }
-
-        public object Clone()
-        {
-            return new JsonMessageFormatter(_encoding);
+            return new JsonMessageFormatter(Encoding);
         }
     }
 }

@@ -11,6 +11,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.MessageFormatters
     {
         private readonly Encoding _encoding;
 
+        protected Encoding Encoding => _encoding;
+
         public NoneMessageFormatter(Encoding encoding)
         {
             _encoding = encoding ?? Encoding.UTF8;
@@ -30,12 +32,12 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.MessageFormatters
             }
         }
 
-        public void Write(Message message, object obj)
+        public virtual void Write(Message message, object obj)
         {
             message.BodyStream = new MemoryStream(_encoding.GetBytes(obj?.ToString() ?? string.Empty));
         }
 
-        public object Clone()
+        public virtual object Clone()
         {
             return new NoneMessageFormatter(_encoding);
         }
