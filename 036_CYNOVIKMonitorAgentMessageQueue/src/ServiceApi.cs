@@ -3,7 +3,7 @@ using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common.Assemblies;
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service.Contracts;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.File;
 using VALRITO.Models.Generic.Mustache.Actions;
@@ -12,6 +12,8 @@ using CYNOVIK.Libraries.Azure.Utils.Managers;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 using CYNOVIK.Libraries.ServiceApi.Models;
 using CYNOVIK.MonitorAgent.MessageQueue.ActiveMq.Models.Settings;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models;
@@ -21,6 +23,7 @@ using CYNOVIK.MonitorAgent.MessageQueue.Contracts;
 using CYNOVIK.MonitorAgent.MessageQueue.Helpers;
 using CYNOVIK.MonitorAgent.MessageQueue.Models;
 using CYNOVIK.MonitorAgent.MessageQueue.Models.Data;
+using CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels;
 using CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers;
 using CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Models.Actions;
 using CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Models.Settings;
@@ -28,7 +31,7 @@ using CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers;
 using CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Models.Settings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PCLWebUtility;
+using System.Net;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -826,7 +829,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
                 }
             }
 
-            var queueDesc = settings.ServiceBuses.FirstOrDefault().GetQueueDescription(applicationName, resourceName, settings.CultureInfo);
+            var queueDesc = ServiceBusHelper.GetQueueDescription(settings.ServiceBuses.FirstOrDefault(), applicationName, resourceName, settings.CultureInfo);
 
             QuotaTimeLimit timeLimit = serviceBusOption;
             var useDefault = true;
@@ -1342,7 +1345,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
                         }
                         catch (Exception ex)
                         {
-                            LogError(message: "Could not connect to the Active MQ server", ex: ex);
+                            LogError(message: "Could not connect to the Active MQ server", exception: ex);
                             amqResource.StatusCode = ResourceStatusCode.Warning;
                             amqResource.LogText =
                                 $"Could not connect to the Active MQ server, see Monitor Agent diagnostic log for more information : '{ex.Message}'";
@@ -1378,8 +1381,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
 
                         try
                         {
-                            var msmqOptions = msmq.EnumerateQueues();
-                            source.Resources.AddRange(msmq.ConvertQueuesToResources(msmqOptions, applicationId));
+                            var msmqOptions = MSMQHelper.EnumerateQueues(msmq);
+                            source.Resources.AddRange(MSMQHelper.ConvertQueuesToResources(msmq, msmqOptions, applicationId));
                             msmqResource.StatusCode = ResourceStatusCode.Ok;
                             msmqResource.LogText = string.Empty;
                         }
@@ -1474,7 +1477,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
                                                 var serviceBusKey = serviceBusManager.GetServiceBusPolicyKeyList(sbName.name, f);
 
                                                 source.Resources.AddRange(
-                                                    sbOption.GetResources(applicationId, serviceBusManager, sbName.name, serviceBusKey, settings.CultureInfo)
+                                                    ServiceBusHelper.GetResources(sbOption, applicationId, serviceBusManager, sbName.name, serviceBusKey, settings.CultureInfo)
                                                      .Where(x => !sbOption.ExcludeFilters.Any(e => Regex.IsMatch(x.Name, e.Filter))).ToList());
 
                                                 isConnected = false;
@@ -1576,7 +1579,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
             }
             catch
             {
-                return Response_InternalServerError("500", "");
+                return Response_InternalServerError("500", "", "");
             }
 
         }

@@ -30,5 +30,9 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         Unreachable = Unavailable,
         ConnectionError = Unavailable,
         CheckFailed = Unknown
+        // Other names the queue agents give the same states (not contract members): a queue
+        // monitor that cannot judge its settings, a queue above its warning quota.
+        MonitorError = Unknown,
+        Striking = Warning
     }
 }

@@ -4,14 +4,8 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
-using CYNOVIK.Libraries.Service.ResourceType;
-using CYNOVIK.MonitorAgent.MessageQueue.Base;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
-using CYNOVIK.MonitorAgent.MessageQueue.Models.Cache;
-using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Messages.Responses;
-using CYNOVIK.MonitorAgent.MessageQueue.Models.RequestResponse;
-using VALRITO.Models.Generic.Api.Collection_Json;
-using VALRITO.Models.Generic.AutoFields.Resources;
+using CYNOVIK.Libraries.Model.Api.v2;
 
 #endregion
 
@@ -182,7 +176,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Contracts
         /// <param name="data">The data.</param>
         /// <returns>The status.</returns>
         [OperationContract]
-        [WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         ApiCollection DeleteMessages(string resourceName, string categoryName, string applicationName, string data);
 
         /// <summary>
@@ -194,7 +188,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Contracts
         /// <param name="data">The data.</param>
         /// <returns>The status.</returns>
         [OperationContract]
-        [WebInvoke(Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         ApiCollection PostMessage(string resourceName, string categoryName, string applicationName, string data);        
     }
 }

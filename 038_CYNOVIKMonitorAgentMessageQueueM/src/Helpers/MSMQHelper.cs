@@ -1,11 +1,12 @@
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Libraries.Common.Mustache;
+//TMPusing VALRITO.Libraries.Common.Mustache;
 using VALRITO.Models.Generic;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.File;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Helper;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models;
+using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Data;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.ViewModels;
 using CYNOVIK.MonitorAgent.MessageQueue.Helpers;
@@ -27,6 +28,8 @@ using System.Messaging;
 using System.Text;
 using ZipLibrary = ICSharpCode.SharpZipLib;
 
+using SourceHelper = CYNOVIK.MonitorAgent.MessageQueue.Base.Helper.SourceHelper;
+using ListMessagesRowViewModel = CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels.ListMessagesRowViewModel;
 namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
 {
     public class MSMQHelper : QueueEvaluationHelper
@@ -133,9 +136,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
             return defaultValue;
         }
 
-        public static List<Collection_Json.Item> Details(MsmqOption msmqOption, string applicationName, string resourceName, string categoryName, string cultureInfo)
+        public static List<Item> Details(MsmqOption msmqOption, string applicationName, string resourceName, string categoryName, string cultureInfo)
         {
-            var details = new List<Collection_Json.Item>();
+            var details = new List<Item>();
             if (Strings.Compare(categoryName, "MSMQ", true))
             {
                 var msmqQueue = GetMsmqProperties(msmqOption);
@@ -193,15 +196,15 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     Label = $"Message Queuing Properties for {applicationName}",
                     Value = data
                 };
-                details.Add(new Collection_Json.Item { Data = details1 });
+                details.Add(new Item { Data = details1 });
                 return details;
             }else
                 throw new System.Exception($"Policy '{applicationName}' could not be found for name space");
         }
 
-        public static List<Collection_Json.Item> ActionQueueDetails(MsmqOption msmqOption, string applicationName, string queueName, string categoryName, string cultureInfo)
+        public static List<Item> ActionQueueDetails(MsmqOption msmqOption, string applicationName, string queueName, string categoryName, string cultureInfo)
         {
-            var details = new List<Collection_Json.Item>();
+            var details = new List<Item>();
 
             // Only private and public queue categories produce details. Any other category yields
             // an empty list.
@@ -312,7 +315,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     msmqAuthentication = authentication
                 };
 
-                details.Add(new Collection_Json.Item { Data = details1 });
+                details.Add(new Item { Data = details1 });
             }
             return details;
         }
@@ -365,7 +368,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     Time = SourceHelper.GetCultureDateTimeFormat(cultureInfo, m.Timestamp),
                     Overtime = TimeSpans.Floor(now.Subtract(m.Timestamp), 1).ToReadableString(1),
                     DateTime = m.Timestamp,
-                    Size = m.Size.ConvertByteSizeToString(1),
+                    Size = Doubles.ConvertByteSizeToString(m.Size, 1),
                     StatusCode = QueueEvaluationHelper.EvaluateMessages(limit, m.Timestamp, messages.Count, out string logText, "{0} the message arrival on the queue is older than the threshold of {1}", "{0} the queue depth is above the threshold of {1} message(s)"),
                     LogText = logText
                 });
@@ -714,7 +717,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
             return fileTranser;
         }
 
-        private static Stream MessagePackageStream(Dictionary<string, byte[]> fileList)
+        internal static Stream MessagePackageStream(Dictionary<string, byte[]> fileList)
         {
             MemoryStream outputMemoryStream = new MemoryStream();
             ZipLibrary.Zip.ZipOutputStream zipStream = new ZipLibrary.Zip.ZipOutputStream(outputMemoryStream);
@@ -836,7 +839,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
             }
         }
 
-        private static void CopyTo(Stream src, Stream dest)
+        internal static void CopyTo(Stream src, Stream dest)
         {
             byte[] bytes = new byte[4096];
 

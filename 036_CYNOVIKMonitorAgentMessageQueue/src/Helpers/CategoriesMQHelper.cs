@@ -1,10 +1,11 @@
 using System.Collections.Generic;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.MessageQueue.Models;
+using CYNOVIK.MonitorAgent.MessageQueue.Base.Models;
 
 namespace CYNOVIK.MonitorAgent.MessageQueue.Helpers
 {
-    public static class CategoriesHelper
+    public static class CategoriesMQHelper
     {
         /// <summary>
         /// Returns an empty list as it stands; the settings argument is not read, and the two
