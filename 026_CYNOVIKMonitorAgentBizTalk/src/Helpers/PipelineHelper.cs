@@ -2,7 +2,6 @@ using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.ServiceApi.Generic.Extensions;
 using CYNOVIK.MonitorAgent.BizTalk.Models;
 using Microsoft.BizTalk.ExplorerOM;
-using Microsoft.BizTalk.ExplorerOM.Filters;
 using Microsoft.BizTalk.Operations;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,8 @@
+// Stand-in for Microsoft.BizTalk.ExplorerOM.BtsAssembly (BizTalk Server's catalog object model, not served by any registry).
+namespace Microsoft.BizTalk.ExplorerOM
+{
+    public class BtsAssembly
+    {
+        public string Name { get; set; }
+    }
+}
