@@ -5,7 +5,7 @@ using VALRITO.Libraries.Api;
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service;
 using VALRITO.Libraries.Service.Contracts;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.ServiceApi.Models;
 using CYNOVIK.MonitorAgent.BizTalk.DAL.Metrics;
 using CYNOVIK.MonitorAgent.BizTalk.Helpers;
@@ -154,7 +154,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
 		/// and unrecognised categories or health-check names fall through to the generic "Details"
 		/// template. Any exception becomes a 500 response carrying the exception message.
 		/// </summary>
-		public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection Details(string resourceName, string categoryName, string applicationName)
+		public CYNOVIK.Libraries.Model.Api.v2.ApiCollection Details(string resourceName, string categoryName, string applicationName)
 		{
             IServiceSettings serviceSettings = _settings;
 

@@ -3,7 +3,7 @@ using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.WorkItems.Base;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using Microsoft.BizTalk.ExplorerOM;
 using Microsoft.BizTalk.Operations;
 using Newtonsoft.Json;

@@ -11,7 +11,7 @@ using VALRITO.Libraries.Service;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.WorkItems.Base;
 using VALRITO.Models.Generic.Api;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.Api.Contracts.Collection_Json;
 using VALRITO.Models.Generic.Api.Contracts.Collection_Json.HAL;
 using VALRITO.Models.Generic.Api.Contracts.Mustache;

@@ -2,7 +2,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
 {
     using VALRITO.Libraries.Common;
     using VALRITO.Models.Generic;
-    using VALRITO.Models.Generic.Api.Collection_Json;
+    using CYNOVIK.Libraries.Model.Api.v2;
     using VALRITO.Models.Generic.File;
     using VALRITO.Models.Generic.History;
     using VALRITO.Models.Generic.Mustache;
@@ -30,7 +30,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
     /// </summary>
     public partial class ServiceApi : ServiceApiBase, Contracts.EvsaVelTalkContract
     {
-        public Collection_Json.ApiCollection Download(string resourceName, string categoryName, string applicationName, string identifier)
+        public ApiCollection Download(string resourceName, string categoryName, string applicationName, string identifier)
         {
             // A placeholder application name is treated as no application, and an empty name is
             // passed on to the instance lookup.

@@ -1,4 +1,4 @@
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.DynamicValues.Control;
 using VALRITO.Models.Generic.DynamicValues.Response;
 using VALRITO.Models.Generic.Mustache.Actions;
@@ -28,7 +28,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
         CYNOVIK.Libraries.Contracts.ServiceContracts.MonitorAgent.IMetrics,
         CYNOVIK.Libraries.Contracts.ServiceContracts.MonitorAgent.IDynamicValues
     {
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection BizTalkGroupInformation(string resourceName, string categoryName, string applicationName)
+        public CYNOVIK.Libraries.Model.Api.v2.ApiCollection BizTalkGroupInformation(string resourceName, string categoryName, string applicationName)
         {
             try
             {

@@ -1,7 +1,7 @@
 using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Api.Log;
 using VALRITO.Libraries.Common.Windows.Services;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Contracts.DataContracts.MonitorAgent.BizTalk;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.Mustache;
@@ -38,7 +38,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
         private SourceManager _sourceManager = null;
         ExtendedServiceSettings _settings = null;
 
-        public ServiceApi(ref SourceManager sourceManager, string version, ref VALRITO.Libraries.Api.ApiConnection apiConnection, string currentUser, ref VALRITO.Libraries.Service.Contracts.IServiceSettings settings)
+        public ServiceApi(ref SourceManager sourceManager, string version, ref CYNOVIK.Libraries.Model.Api.v2.ApiConnection apiConnection, string currentUser, ref VALRITO.Libraries.Service.Contracts.IServiceSettings settings)
             : base(version, ref apiConnection, currentUser, ref settings, typeof(Core))
         {
             // The cast throws if the settings passed in are not ExtendedServiceSettings; every

@@ -21,6 +21,13 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         [EnumMember]
         Unknown = 4,
         [EnumMember]
-        Critical = 5
+        Critical = 5,
+
+        // Other names the BizTalk agent gives the same states (not contract members).
+        Normal = Ok,
+        Success = Ok,
+        Failure = Error,
+        SystemFailure = Unavailable,
+        Undetermined = Unknown
     }
 }

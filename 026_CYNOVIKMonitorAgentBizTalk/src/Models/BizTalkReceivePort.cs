@@ -1,0 +1,8 @@
+using System;
+
+namespace CYNOVIK.MonitorAgent.BizTalk.Models
+{
+    public class BizTalkReceivePort : BizTalkArtifact
+    {
+    }
+}
