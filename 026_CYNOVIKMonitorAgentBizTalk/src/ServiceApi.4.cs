@@ -24,11 +24,9 @@ using CYNOVIK.MonitorAgent.BizTalk.Helpers;
 using CYNOVIK.MonitorAgent.BizTalk.Models;
 using CYNOVIK.MonitorAgent.BizTalk.Models.Database;
 using CYNOVIK.MonitorAgent.BizTalk.WorkerItems;
-using CYNOVIK.Libraries.MonitorAgents.Enums;
 using Microsoft.BizTalk.ExplorerOM;
 using Microsoft.BizTalk.Operations;
 using CYNOVIK.Libraries.ServiceApi;
-using CYNOVIK.Libraries.ServiceApi.Enums;
 using CYNOVIK.Libraries.ServiceApi.Models;
 
 namespace CYNOVIK.MonitorAgent.BizTalk

@@ -21,7 +21,7 @@ using Microsoft.BizTalk.ExplorerOM;
 
 namespace CYNOVIK.MonitorAgent.BizTalk
 {
-    public partial class ServiceApi : ServiceApiBase, EvsaVelTalkContract, IMonitorAgentService_Metrics_DynamicValuess, IBaseContract, IMonitorAgentService, IMetrics, IDynamicValues
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase, EvsaVelTalkContract, IMonitorAgentService_Metrics_DynamicValuess, IBaseContract, IMonitorAgentService, IMetrics, IDynamicValues
     {
         public ApiCollection SaveBizTalkTracking(string resourceName, string categoryName, string applicationName, string data)
         {

@@ -7,6 +7,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
     using VALRITO.Models.Generic.History;
     using VALRITO.Models.Generic.Mustache;
     using VALRITO.Models.Generic.Mustache.Actions;
+    using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
     using ICSharpCode.SharpZipLib.Core;
     using ICSharpCode.SharpZipLib.Zip;
     using CYNOVIK.Libraries.Contracts.ServiceContracts;
@@ -28,7 +29,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
     /// <summary>
     /// Defines methods for accessing the service api
     /// </summary>
-    public partial class ServiceApi : ServiceApiBase, Contracts.EvsaVelTalkContract
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase, Contracts.EvsaVelTalkContract
     {
         public ApiCollection Download(string resourceName, string categoryName, string applicationName, string identifier)
         {

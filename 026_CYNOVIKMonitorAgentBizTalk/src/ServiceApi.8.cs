@@ -5,7 +5,7 @@ using CYNOVIK.MonitorAgent.BizTalk.Contracts;
 
 namespace CYNOVIK.MonitorAgent.BizTalk
 {
-    public partial class ServiceApi : ServiceApiBase, EvsaVelTalkContract, IMonitorAgentService_Metrics_DynamicValuess, IBaseContract, IMonitorAgentService, IMetrics, IDynamicValues
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase, EvsaVelTalkContract, IMonitorAgentService_Metrics_DynamicValuess, IBaseContract, IMonitorAgentService, IMetrics, IDynamicValues
     {
     }
 }

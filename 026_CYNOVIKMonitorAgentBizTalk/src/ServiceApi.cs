@@ -2,7 +2,6 @@ using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Api.Log;
 using VALRITO.Libraries.Common.Windows.Services;
 using CYNOVIK.Libraries.Model.Api.v2;
-using CYNOVIK.Libraries.Contracts.DataContracts.MonitorAgent.BizTalk;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.Mustache;
 using VALRITO.Models.Generic.Mustache.Actions;

@@ -1,4 +1,3 @@
-using CYNOVIK.MonitorAgent.BizTalk.Enums;
 using CYNOVIK.MonitorAgent.BizTalk.Models.Actions;
 using VALRITO.Models.Generic.Metrics.Colors;
 using VALRITO.Models.Generic.Metrics.Interfaces;

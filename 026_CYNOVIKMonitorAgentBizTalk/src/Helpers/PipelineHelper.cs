@@ -1,5 +1,4 @@
 using CYNOVIK.Libraries.Contracts.DataContracts;
-using CYNOVIK.Libraries.ServiceApi.Generic.Extensions;
 using CYNOVIK.MonitorAgent.BizTalk.Models;
 using Microsoft.BizTalk.ExplorerOM;
 using Microsoft.BizTalk.Operations;
@@ -7,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
-using Microsoft.BizTalk.ApplicationDeployment.Engine;
 using Newtonsoft.Json;
 using System.Xml.XPath;
 

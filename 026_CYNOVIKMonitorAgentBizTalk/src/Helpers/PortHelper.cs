@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CYNOVIK.MonitorAgent.BizTalk.Models;
 using log4net;
 using Microsoft.BizTalk.ExplorerOM;
+using Pipeline = Microsoft.BizTalk.ExplorerOM.Pipeline;
 
 namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
 {

@@ -1,6 +1,5 @@
 using CYNOVIK.MonitorAgent.BizTalk.Models.Data;
 using CYNOVIK.MonitorAgent.BizTalk.Models.Interfaces;
-using CYNOVIK.MonitorAgent.BizTalk.Models.Utilities;
 using Microsoft.BizTalk.ExplorerOM;
 
 namespace CYNOVIK.MonitorAgent.BizTalk.Models

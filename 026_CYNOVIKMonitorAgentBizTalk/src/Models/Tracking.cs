@@ -1,4 +1,3 @@
-using CYNOVIK.MonitorAgent.BizTalk.Models.Utilities;
 using Microsoft.BizTalk.ExplorerOM;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

@@ -1,5 +1,4 @@
 using CYNOVIK.MonitorAgent.BizTalk.Models.Actions;
-using CYNOVIK.MonitorAgent.BizTalk.Tasks.Orchestrations;
 using Microsoft.BizTalk.Operations;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using System;
 using CYNOVIK.MonitorAgent.BizTalk.Models.Data.Interfaces;
 
-namespace CYNOVIK.MonitorAgent.BizTalk.Models.Data
+namespace CYNOVIK.MonitorAgent.BizTalk.Models
 {
     /// <summary>How many instances of one service of an application are in each state at one time.</summary>
     public class InstancesStatistic : IStatistic

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using CYNOVIK.MonitorAgent.BizTalk.Models.Data.Interfaces;
 
-namespace CYNOVIK.MonitorAgent.BizTalk.Models.Data
+namespace CYNOVIK.MonitorAgent.BizTalk.Models
 {
     /// <summary>
     /// One reading of a host's "BizTalk:Message Agent" throttling counters. A counter that was not

@@ -1,0 +1,1 @@
+SELECT [uidInstanceID] FROM [dbo].[Instances] WITH(NOLOCK)

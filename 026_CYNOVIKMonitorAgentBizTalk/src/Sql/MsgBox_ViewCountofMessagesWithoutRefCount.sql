@@ -1,0 +1,1 @@
+SELECT COUNT(*) FROM [dbo].[Spool] WITH(NOLOCK) WHERE [nRefCount] IS NULL

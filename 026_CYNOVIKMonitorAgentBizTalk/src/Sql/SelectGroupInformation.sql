@@ -1,0 +1,3 @@
+SELECT G.[Name], G.[DateModified], G.[BizTalkAdminGroup], G.[BizTalkOperatorGroup], G.[BizTalkB2BOperatorGroup], G.[TrackingDBServerName], G.[TrackingDBName], G.[SubscriptionDBServerName], G.[SubscriptionDBName], G.[TrackAnalysisServerName], G.[TrackAnalysisDBName], G.[BamDBServerName], G.[BamDBName], G.[RuleEngineDBServerName], G.[RuleEngineDBName], G.[SSOServerName], G.[GlobalTrackingOption], G.[ConfigurationCacheRefreshInterval], G.[LMSFragmentSize], G.[LMSThreshold], H.[Name] AS [DefaultHostName]
+FROM [BizTalkMgmtDb].[dbo].[adm_Group] G WITH(NOLOCK)
+JOIN [BizTalkMgmtDb].[dbo].[adm_Host] H WITH(NOLOCK) ON H.[IsDefault] = 1
