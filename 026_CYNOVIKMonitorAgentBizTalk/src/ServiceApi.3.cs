@@ -22,7 +22,7 @@ using System.Linq;
 
 namespace CYNOVIK.MonitorAgent.BizTalk
 {
-    public partial class ServiceApi : ServiceApiBase, EvsaVelTalkContract
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase, EvsaVelTalkContract
     {
         public ApiCollection Tracking(string resourceName, string categoryName, string applicationName)
         {

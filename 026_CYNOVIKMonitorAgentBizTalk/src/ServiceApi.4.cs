@@ -2,21 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VALRITO.Libraries.Api;
-using VALRITO.Libraries.Common.Extensions.Net;
-using VALRITO.Libraries.Common.ExtensionMethods;
-using VALRITO.Libraries.Common.Models.Generic;
-using VALRITO.Libraries.Common.Mustache;
-using VALRITO.Libraries.Common.Objects;
 using VALRITO.Libraries.Service;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.WorkItems.Base;
-using VALRITO.Models.Generic.Api;
 using CYNOVIK.Libraries.Model.Api.v2;
-using VALRITO.Models.Generic.Api.Contracts.Collection_Json;
-using VALRITO.Models.Generic.Api.Contracts.Collection_Json.HAL;
-using VALRITO.Models.Generic.Api.Contracts.Mustache;
-using VALRITO.Models.Generic.Api.JSON_HAL;
-using VALRITO.Models.Generic.Api.Options;
 using VALRITO.Models.Generic.Mustache.ViewModels;
 using CYNOVIK.MonitorAgent.BizTalk.Contracts;
 using CYNOVIK.MonitorAgent.BizTalk.DAL.Metrics;
@@ -31,7 +20,7 @@ using CYNOVIK.Libraries.ServiceApi.Models;
 
 namespace CYNOVIK.MonitorAgent.BizTalk
 {
-    public partial class ServiceApi : ServiceApiBase, EvsaVelTalkContract
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase, EvsaVelTalkContract
     {
         #region API ACTION FUNCTION : public ApiCollection RepairRefCountsForAllMessages(string resourceName, string categoryName, string applicationName)
 

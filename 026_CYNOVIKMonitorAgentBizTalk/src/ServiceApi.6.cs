@@ -4,9 +4,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
     using VALRITO.Models.Generic;
     using CYNOVIK.Libraries.Model.Api.v2;
     using VALRITO.Models.Generic.File;
-    using VALRITO.Models.Generic.History;
     using VALRITO.Models.Generic.Mustache;
     using VALRITO.Models.Generic.Mustache.Actions;
+    using Mustache = VALRITO.Models.Generic.Mustache;
     using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
     using ICSharpCode.SharpZipLib.Core;
     using ICSharpCode.SharpZipLib.Zip;

@@ -17,10 +17,12 @@ using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service;
 using ServicesModels = VALRITO.Models;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
+using FieldType = VALRITO.Models.Generic.Mustache.Fields.FieldType;
 
 namespace CYNOVIK.MonitorAgent.BizTalk
 {
-    public partial class ServiceApi : ServiceApiBase,
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase,
         CYNOVIK.MonitorAgent.BizTalk.Contracts.EvsaVelTalkContract,
         CYNOVIK.Libraries.Contracts.ServiceContracts.IMonitorAgentService_Metrics_DynamicValuess,
         CYNOVIK.Libraries.Contracts.ServiceContracts.IBaseContract,

@@ -1,5 +1,4 @@
 using VALRITO.Libraries.Api.Extentions;
-using VALRITO.Libraries.Api.Log;
 using VALRITO.Libraries.Common.Windows.Services;
 using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;

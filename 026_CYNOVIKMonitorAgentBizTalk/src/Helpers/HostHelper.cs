@@ -5,6 +5,7 @@ using System.ServiceProcess;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Loggers;
 using CYNOVIK.Libraries.Contracts.DataContracts;
+using Application = CYNOVIK.Libraries.Contracts.DataContracts.Application;
 using CYNOVIK.MonitorAgent.BizTalk.Connectors;
 using CYNOVIK.MonitorAgent.BizTalk.Models;
 using Microsoft.BizTalk.ExplorerOM;

@@ -953,12 +953,12 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
         }
 
         /// <summary>
-        /// Both matches only receive locations and Send matches only send ports. No other
+        /// Receive matches only receive locations and Send matches only send ports. No other
         /// combination matches.
         /// </summary>
         private bool ComparerPortType(SuspendedInstansesPortType portType, int type)
         {
-            if (portType == SuspendedInstansesPortType.Both && type == BizTalkCategories.ReceiveLocation)
+            if (portType == SuspendedInstansesPortType.Receive && type == BizTalkCategories.ReceiveLocation)
             {
                 return true;
             }

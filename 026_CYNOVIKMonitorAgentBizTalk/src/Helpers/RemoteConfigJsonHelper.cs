@@ -1,6 +1,7 @@
 namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
 {
     using System.Collections.Generic;
+    using CYNOVIK.MonitorAgent.BizTalk.Models;
     using CYNOVIK.MonitorAgent.BizTalk.Models.Settings;
 
     using VALRITO.Models.Generic.AutoFields;

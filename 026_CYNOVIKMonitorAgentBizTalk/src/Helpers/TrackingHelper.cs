@@ -17,7 +17,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             Dictionary<int, Application> applications = new Dictionary<int, Application>();
             SQLConnector sqlConn = new SQLConnector(ref settings, ref applications);
             // Only ports that belong to groups are returned.
-            List<BizTalkSendPort> ports = sqlConn.SelectSendPorts(isTwoWay, onlyPortsInGroups: true);
+            List<BizTalkSendPort> ports = sqlConn.SelectSendPorts(isTwoWay, includeGUID: true);
 
             return ports;
         }
@@ -27,7 +27,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             Dictionary<int, Application> applications = new Dictionary<int, Application>();
             SQLConnector sqlConn = new SQLConnector(ref settings, ref applications);
             // As with send ports, only receive ports in groups are read.
-            List<BizTalkReceivePort> ports = sqlConn.SelectReceivePorts(isTwoWay, onlyPortsInGroups: true);
+            List<BizTalkReceivePort> ports = sqlConn.SelectReceivePorts(isTwoWay, includeGUID: true);
 
             return ports;
         }

@@ -12,7 +12,7 @@ namespace VALRITO.Libraries.Common.Generic
         /// True when both strings hold the same text; two nulls are equal, a null and a string are
         /// not. The comparison is case-sensitive unless ignoreCase is set.
         /// </summary>
-        public static bool Compare(string value1, string value2, bool ignoreCase = false)
+        public static bool Compare(this string value1, string value2, bool ignoreCase = false)
         {
             return string.Compare(value1, value2, ignoreCase) == 0;
         }

@@ -18,7 +18,7 @@ namespace VALRITO.Libraries.Service.Core
 
         protected readonly string _version;
 
-        protected readonly WorkItemController workItemController = new WorkItemController();
+        protected WorkItemController workItemController = new WorkItemController();
 
         protected WorkItemControllerServiceCore(Type serviceType, ref IServiceSettings settings)
             : base(ref settings)

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace VALRITO.Models.Generic.DynamicValues.Control
+{
+    /// <summary>Every listed resource of a category asks for the value of one action.</summary>
+    public class ControlCategory
+    {
+        public string Name { get; set; }
+        public string Action { get; set; }
+        public List<ControlResource> Resources { get; set; }
+    }
+}
