@@ -22,6 +22,7 @@ using Newtonsoft.Json.Linq;
 using System.Data.Common;
 using Newtonsoft.Json.Serialization;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 using System.Diagnostics.Eventing.Reader;
 using CYNOVIK.MonitorAgent.BizTalk.Contracts;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;

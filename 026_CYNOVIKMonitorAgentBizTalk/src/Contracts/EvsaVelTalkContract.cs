@@ -6,11 +6,12 @@ using System.ServiceModel.Web;
 namespace CYNOVIK.MonitorAgent.BizTalk.Contracts
 {
 	/// <summary>
-	/// Web endpoint for managing ports and instances; every operation takes resourceName,
+	/// Web endpoint for managing ports and instances, beside the operations every monitor agent
+	/// serves (one endpoint serves both); every operation takes resourceName,
 	/// categoryName and applicationName to pick its target.
 	/// </summary>
 	[ServiceContract]
-	public interface EvsaVelTalkContract : IMetrics, IDynamicValues
+	public interface EvsaVelTalkContract : IMetrics, IDynamicValues, CYNOVIK.Libraries.Contracts.ServiceContracts.IMonitorAgentService_Metrics_DynamicValuess
 	{
 		/// <summary>
 		/// Served as GET, so the arguments travel in the query string; page selects the page of

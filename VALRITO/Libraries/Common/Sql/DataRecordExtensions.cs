@@ -25,5 +25,11 @@ namespace VALRITO.Libraries.Common.Sql
         {
             return record.IsDBNull(ordinal) ? (DateTime?)null : record.GetDateTime(ordinal);
         }
+
+        /// <summary>The string of the column, or null when it is NULL.</summary>
+        public static string GetNullOrString(this IDataRecord record, int ordinal)
+        {
+            return record.IsDBNull(ordinal) ? null : record.GetString(ordinal);
+        }
     }
 }
