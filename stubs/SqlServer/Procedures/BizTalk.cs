@@ -1,0 +1,430 @@
+// Part of the SQL Server stand-in: what the BizTalk agent (026) and its database installer send.
+// - BizTalk's own databases (BizTalkMgmtDb, BizTalkMsgBoxDb, BizTalkDTADb; tables seeded from
+//   Seed/<Database>/BizTalk.json to match the stand-in BizTalk group of
+//   stubs/Microsoft.BizTalk.ExplorerOM): the agent's inline SELECTs and embedded Sql/*.sql, and the
+//   UPDATEs the ExplorerOM stand-in sends when it saves a change (status, enabling, tracking).
+//   StaticTrackingInfo.imgData is kept as the integer of its first byte (the tracking flags).
+// - The agent's own database (IM_MonitorAgent_BizTalk): the SuspendedInstances_* procedures on
+//   table dbo.SuspendedInstances.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SqlServer.Engine;
+
+namespace SqlServer.Procedures
+{
+    public sealed class BizTalk : ProcedureArea
+    {
+        private const string Db = @"\[\w+\]\.\[dbo\]\.";
+        private const string SuspendedInstances = "dbo.SuspendedInstances";
+
+        public override void Register(Registry r)
+        {
+            RegisterManagementDatabase(r);
+            RegisterMessageBoxAndTracking(r);
+            RegisterAgentDatabase(r);
+        }
+
+        private static void RegisterManagementDatabase(Registry r)
+        {
+            r.Statement(@"SELECT \[DatabaseMajor\], \[DatabaseMinor\], \[ProductBuildNumber\], \[ProductRevision\] FROM " + Db + @"\[BizTalkDBVersion\]", call =>
+                call.Result(Select(call, "dbo.BizTalkDBVersion", null,
+                    ("DatabaseMajor", typeof(int), row => row.Get("DatabaseMajor")),
+                    ("DatabaseMinor", typeof(int), row => row.Get("DatabaseMinor")),
+                    ("ProductBuildNumber", typeof(int), row => row.Get("ProductBuildNumber")),
+                    ("ProductRevision", typeof(int), row => row.Get("ProductRevision")))));
+
+            r.Statement(@"SELECT \[nID\], \[nvcName\], \[nvcDescription\], \[isDefault\] FROM " + Db + @"\[bts_application\] WITH\(NOLOCK\)", call =>
+                call.Result(Select(call, "dbo.bts_application", null,
+                    ("nID", typeof(int), row => row.Get("nID")),
+                    ("nvcName", typeof(string), row => row.Get("nvcName")),
+                    ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
+                    ("isDefault", typeof(bool), row => Convert.ToBoolean(row.Get("isDefault"))))));
+
+            // Send ports, all or one direction (with their guid when asked).
+            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nPortStatus\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid>, \[uidGUID\])? FROM " + Db + @"\[bts_sendport\] WITH\(NOLOCK\)(?: WHERE \[bTwoWay\] = (?<twoWay>[01]))?", call =>
+                call.Result(Select(call, "dbo.bts_sendport", TwoWayFilter(call),
+                    Columns(call, ("nvcName", typeof(string), row => row.Get("nvcName")),
+                    ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
+                    ("nPortStatus", typeof(int), row => row.Get("nPortStatus")),
+                    ("nTracking", typeof(int), row => row.Get("nTracking")),
+                    ("nApplicationID", typeof(int), row => row.Get("nApplicationID")),
+                    ("bTwoWay", typeof(bool), row => Convert.ToBoolean(row.Get("bTwoWay")))).ToArray())));
+
+            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid>, \[uidGUID\])? FROM " + Db + @"\[bts_receiveport\] WITH\(NOLOCK\) WHERE \[bTwoWay\] = (?<twoWay>[01])", call =>
+                call.Result(Select(call, "dbo.bts_receiveport", TwoWayFilter(call),
+                    Columns(call, ("nvcName", typeof(string), row => row.Get("nvcName")),
+                    ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
+                    ("nTracking", typeof(int), row => row.Get("nTracking")),
+                    ("nApplicationID", typeof(int), row => row.Get("nApplicationID")),
+                    ("bTwoWay", typeof(bool), row => Convert.ToBoolean(row.Get("bTwoWay")))).ToArray())));
+
+            // Receive locations with the tracking and application of their receive port.
+            r.Statement(@"SELECT RL\.\[Name\], RL\.\[Description\], RL\.\[Disabled\], RP\.\[nTracking\], RP\.\[nApplicationID\](?<twoWayColumn>, RP\.\[bTwoWay\])? FROM " + Db + @"\[adm_ReceiveLocation\] RL WITH\(NOLOCK\) JOIN " + Db + @"\[bts_receiveport\] RP WITH\(NOLOCK\) ON RL\.\[ReceivePortId\] = RP\.\[nID\](?: WHERE \[bTwoWay\] = (?<twoWay>[01]))?", call =>
+            {
+                var ports = call.Table("dbo.bts_receiveport");
+                var filter = TwoWayFilter(call);
+                var rs = new ResultSet();
+                rs.AddColumn("Name", typeof(string));
+                rs.AddColumn("Description", typeof(string));
+                rs.AddColumn("Disabled", typeof(int));
+                rs.AddColumn("nTracking", typeof(int));
+                rs.AddColumn("nApplicationID", typeof(int));
+                bool withTwoWay = call.Match.Groups["twoWayColumn"].Success;
+                if (withTwoWay) rs.AddColumn("bTwoWay", typeof(bool));
+                foreach (var location in call.Table("dbo.adm_ReceiveLocation").Rows)
+                {
+                    var port = ports.Find("nID", location.Get("ReceivePortId"));
+                    if (port == null || (filter != null && !filter(port))) continue;
+                    var values = new List<object> { location.Get("Name"), location.Get("Description"), location.Get("Disabled"), port.Get("nTracking"), port.Get("nApplicationID") };
+                    if (withTwoWay) values.Add(Convert.ToBoolean(port.Get("bTwoWay")));
+                    rs.Add(values.ToArray());
+                }
+                call.Result(rs);
+            });
+
+            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nPortStatus\], \[nApplicationID\] FROM " + Db + @"\[bts_sendportgroup\] WITH\(NOLOCK\)", call =>
+                call.Result(Select(call, "dbo.bts_sendportgroup", null,
+                    ("nvcName", typeof(string), row => row.Get("nvcName")),
+                    ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
+                    ("nPortStatus", typeof(int), row => row.Get("nPortStatus")),
+                    ("nApplicationID", typeof(int), row => row.Get("nApplicationID")))));
+
+            // Orchestrations with the application and version of their assembly (and their tracking).
+            r.Statement(@"SELECT (?<guid>O\.\[uidGUID\], )?O\.\[nvcFullName\], O\.\[nvcDescription\], O\.\[nOrchestrationStatus\], A\.\[nApplicationID\], O\.\[nAdminHostID\] AS \[HostId\], \[A\]\.\[nvcVersion\] AS ?\[Version\](?<tracking>, STI\.\[imgData\] AS \[ImgData\])? FROM ?" + Db + @"\[bts_orchestration\] O WITH\(NOLOCK\) JOIN " + Db + @"\[bts_assembly\] A WITH\(NOLOCK\) ON O\.\[nAssemblyID\] = A\.\[nID\].*", call =>
+            {
+                var assemblies = call.Table("dbo.bts_assembly");
+                var tracking = call.Table("dbo.StaticTrackingInfo");
+                bool withGuid = call.Match.Groups["guid"].Success, withTracking = call.Match.Groups["tracking"].Success;
+                var rs = new ResultSet();
+                if (withGuid) rs.AddColumn("uidGUID", typeof(Guid));
+                rs.AddColumn("nvcFullName", typeof(string));
+                rs.AddColumn("nvcDescription", typeof(string));
+                rs.AddColumn("nOrchestrationStatus", typeof(int));
+                rs.AddColumn("nApplicationID", typeof(int));
+                rs.AddColumn("HostId", typeof(int));
+                rs.AddColumn("Version", typeof(string));
+                if (withTracking) rs.AddColumn("ImgData", typeof(byte[]));
+                foreach (var o in call.Table("dbo.bts_orchestration").Rows)
+                {
+                    var assembly = assemblies.Find("nID", o.Get("nAssemblyID"));
+                    if (assembly == null) continue;
+                    var trackingRow = tracking.Find("uidServiceId", o.Get("uidGUID"));
+                    if (withTracking && trackingRow == null) continue;
+                    var values = new List<object>();
+                    if (withGuid) values.Add(Guid.Parse(o.Get("uidGUID").ToString()));
+                    values.AddRange(new[] { o.Get("nvcFullName"), o.Get("nvcDescription"), o.Get("nOrchestrationStatus"), assembly.Get("nApplicationID"), o.Get("nAdminHostID"), assembly.Get("nvcVersion") });
+                    if (withTracking) values.Add(TrackingImage(trackingRow));
+                    rs.Add(values.ToArray());
+                }
+                call.Result(rs);
+            });
+
+            // The services (orchestrations, receive ports, send ports) with their category number.
+            r.Statement(@"SELECT O\.\[uidGUID\], O\.\[nvcFullName\] , A\.\[nApplicationID\], (?<o>\d+), A\.\[nvcVersion\] FROM .*\[bts_orchestration\].* UNION SELECT uidGUID, nvcName, nApplicationID, (?<rp>\d+), '' FROM .*\[bts_receiveport\].* UNION SELECT uidGUID, nvcName, nApplicationID, (?<sp>\d+), '' FROM .*\[bts_sendport\] WITH \(NOLOCK\)", call =>
+            {
+                var assemblies = call.Table("dbo.bts_assembly");
+                var rs = new ResultSet();
+                rs.AddColumn("uidGUID", typeof(Guid));
+                rs.AddColumn("nvcFullName", typeof(string));
+                rs.AddColumn("nApplicationID", typeof(int));
+                rs.AddColumn("Type", typeof(int));
+                rs.AddColumn("nvcVersion", typeof(string));
+                foreach (var o in call.Table("dbo.bts_orchestration").Rows)
+                {
+                    var assembly = assemblies.Find("nID", o.Get("nAssemblyID"));
+                    if (assembly != null) rs.Add(Guid.Parse(o.Get("uidGUID").ToString()), o.Get("nvcFullName"), assembly.Get("nApplicationID"), int.Parse(call.Match.Groups["o"].Value), assembly.Get("nvcVersion"));
+                }
+                foreach (var p in call.Table("dbo.bts_receiveport").Rows) rs.Add(Guid.Parse(p.Get("uidGUID").ToString()), p.Get("nvcName"), p.Get("nApplicationID"), int.Parse(call.Match.Groups["rp"].Value), "");
+                foreach (var p in call.Table("dbo.bts_sendport").Rows) rs.Add(Guid.Parse(p.Get("uidGUID").ToString()), p.Get("nvcName"), p.Get("nApplicationID"), int.Parse(call.Match.Groups["sp"].Value), "");
+                call.Result(rs);
+            });
+
+            // Pipelines (all, or the default ones) with their tracking, application and version.
+            r.Statement(@"SELECT \[P\]\.\[PipelineID\],\[P\]\.\[Name\],\[P\]\.\[Category\],\[STI\]\.\[imgData\] AS \[Tracking\] ,\[A\]\.\[nApplicationID\] AS \[ApplicationID\], \[A\]\.\[nvcVersion\] AS \[Version\] FROM " + Db + @"\[bts_pipeline\] \[P\] JOIN .*(?<default> WHERE \[P\]\.\[Name\] LIKE 'Microsoft\.BizTalk\.DefaultPipelines\.%')?", call =>
+            {
+                var assemblies = call.Table("dbo.bts_assembly");
+                var tracking = call.Table("dbo.StaticTrackingInfo");
+                bool onlyDefault = call.Text.IndexOf("LIKE 'Microsoft.BizTalk.DefaultPipelines.%'", StringComparison.OrdinalIgnoreCase) >= 0;
+                var rs = new ResultSet();
+                rs.AddColumn("PipelineID", typeof(Guid));
+                rs.AddColumn("Name", typeof(string));
+                rs.AddColumn("Category", typeof(short));
+                rs.AddColumn("Tracking", typeof(byte[]));
+                rs.AddColumn("ApplicationID", typeof(int));
+                rs.AddColumn("Version", typeof(string));
+                foreach (var p in call.Table("dbo.bts_pipeline").Rows)
+                {
+                    var assembly = assemblies.Find("nID", p.Get("nAssemblyID"));
+                    var trackingRow = tracking.Find("uidServiceId", p.Get("PipelineID"));
+                    if (assembly == null || trackingRow == null) continue;
+                    if (onlyDefault && !((string)p.Get("Name")).StartsWith("Microsoft.BizTalk.DefaultPipelines.", StringComparison.OrdinalIgnoreCase)) continue;
+                    rs.Add(Guid.Parse(p.Get("PipelineID").ToString()), p.Get("Name"), Convert.ToInt16(p.Get("Category")), TrackingImage(trackingRow), assembly.Get("nApplicationID"), assembly.Get("nvcVersion"));
+                }
+                call.Result(rs);
+            });
+
+            r.Statement(@"SELECT \[DBServerName\], \[DBName\], \[IsMasterMsgBox\] FROM " + Db + @"\[adm_MessageBox\] WITH\(NOLOCK\)", call =>
+                call.Result(Select(call, "dbo.adm_MessageBox", null,
+                    ("DBServerName", typeof(string), row => row.Get("DBServerName")),
+                    ("DBName", typeof(string), row => row.Get("DBName")),
+                    ("IsMasterMsgBox", typeof(int), row => row.Get("IsMasterMsgBox")))));
+
+            r.Statement(@"SELECT \[TrackingDBServerName\], \[TrackingDBName\] FROM " + Db + @"\[adm_Group\] WITH\(NOLOCK\)", call =>
+                call.Result(Select(call, "dbo.adm_Group", null,
+                    ("TrackingDBServerName", typeof(string), row => row.Get("TrackingDBServerName")),
+                    ("TrackingDBName", typeof(string), row => row.Get("TrackingDBName")))));
+
+            // Sql/SelectGroupInformation.sql
+            r.Statement(@"SELECT G\.\[Name\], G\.\[DateModified\], .* H\.\[Name\] AS \[DefaultHostName\] FROM " + Db + @"\[adm_Group\] G WITH\(NOLOCK\) JOIN " + Db + @"\[adm_Host\] H WITH\(NOLOCK\) ON H\.\[IsDefault\] = 1", call =>
+            {
+                var defaultHost = call.Table("dbo.adm_Host").Rows.FirstOrDefault(h => Convert.ToBoolean(h.Get("IsDefault")));
+                var rs = new ResultSet();
+                var stringColumns = new[] { "Name", "DateModified", "BizTalkAdminGroup", "BizTalkOperatorGroup", "BizTalkB2BOperatorGroup", "TrackingDBServerName", "TrackingDBName", "SubscriptionDBServerName", "SubscriptionDBName", "TrackAnalysisServerName", "TrackAnalysisDBName", "BamDBServerName", "BamDBName", "RuleEngineDBServerName", "RuleEngineDBName", "SSOServerName" };
+                var intColumns = new[] { "GlobalTrackingOption", "ConfigurationCacheRefreshInterval", "LMSFragmentSize", "LMSThreshold" };
+                foreach (var c in stringColumns) rs.AddColumn(c, c == "DateModified" ? typeof(DateTime) : typeof(string));
+                foreach (var c in intColumns) rs.AddColumn(c, typeof(int));
+                rs.AddColumn("DefaultHostName", typeof(string));
+                if (defaultHost != null)
+                {
+                    foreach (var g in call.Table("dbo.adm_Group").Rows)
+                    {
+                        rs.Add(stringColumns.Select(c => c == "DateModified" ? Convert.ToDateTime(g.Get(c)) : g.Get(c))
+                            .Concat(intColumns.Select(g.Get)).Concat(new[] { defaultHost.Get("Name") }).ToArray());
+                    }
+                }
+                call.Result(rs);
+            });
+
+            // Sql/SelectHostAndHostInstancesInformation.sql
+            r.Statement(@"SELECT H\.\[Name\] AS \[Host\], H\.\[Id\] AS \[HostId\], S\.\[Name\] AS \[Server\], .* FROM " + Db + @"\[adm_HostInstance\] HI .*", call =>
+            {
+                var mappings = call.Table("dbo.adm_Server2HostMapping");
+                var servers = call.Table("dbo.adm_Server");
+                var hosts = call.Table("dbo.adm_Host");
+                var rs = new ResultSet();
+                rs.AddColumn("Host", typeof(string));
+                rs.AddColumn("HostId", typeof(int));
+                rs.AddColumn("Server", typeof(string));
+                rs.AddColumn("HostType", typeof(int));
+                rs.AddColumn("Description", typeof(string));
+                rs.AddColumn("HostTracking", typeof(int));
+                rs.AddColumn("DisableHostInstance", typeof(int));
+                rs.AddColumn("NTGroupName", typeof(string));
+                foreach (var instance in call.Table("dbo.adm_HostInstance").Rows)
+                {
+                    var mapping = mappings.Find("Id", instance.Get("Svr2HostMappingId"));
+                    var server = mapping == null ? null : servers.Find("Id", mapping.Get("ServerId"));
+                    var host = mapping == null ? null : hosts.Find("Id", mapping.Get("HostId"));
+                    if (server == null || host == null) continue;
+                    rs.Add(host.Get("Name"), host.Get("Id"), server.Get("Name"), host.Get("HostType"), instance.Get("Name"), host.Get("HostTracking"), instance.Get("DisableHostInstance"), host.Get("NTGroupName"));
+                }
+                call.Result(rs);
+            });
+
+            // What the ExplorerOM stand-in writes when it saves the catalog.
+            r.Statement(@"UPDATE " + Db + @"\[bts_sendport\] SET \[nPortStatus\] = @status, \[nTracking\] = @tracking WHERE \[nvcName\] = @name", call =>
+                Update(call, "dbo.bts_sendport", "nvcName", call["name"], ("nPortStatus", call["status"]), ("nTracking", call["tracking"])));
+            r.Statement(@"UPDATE " + Db + @"\[bts_sendportgroup\] SET \[nPortStatus\] = @status WHERE \[nvcName\] = @name", call =>
+                Update(call, "dbo.bts_sendportgroup", "nvcName", call["name"], ("nPortStatus", call["status"])));
+            r.Statement(@"UPDATE " + Db + @"\[bts_receiveport\] SET \[nTracking\] = @tracking WHERE \[nvcName\] = @name", call =>
+                Update(call, "dbo.bts_receiveport", "nvcName", call["name"], ("nTracking", call["tracking"])));
+            r.Statement(@"UPDATE " + Db + @"\[adm_ReceiveLocation\] SET \[Disabled\] = @disabled WHERE \[Name\] = @name", call =>
+                Update(call, "dbo.adm_ReceiveLocation", "Name", call["name"], ("Disabled", call["disabled"])));
+            r.Statement(@"UPDATE " + Db + @"\[bts_orchestration\] SET \[nOrchestrationStatus\] = @status WHERE \[nvcFullName\] = @name", call =>
+                Update(call, "dbo.bts_orchestration", "nvcFullName", call["name"], ("nOrchestrationStatus", call["status"])));
+            r.Statement(@"UPDATE " + Db + @"\[StaticTrackingInfo\] SET \[imgData\] = @tracking WHERE \[uidServiceId\] = @id", call =>
+            {
+                var image = call["tracking"] as byte[];
+                Update(call, "dbo.StaticTrackingInfo", "uidServiceId", call["id"]?.ToString(), ("imgData", image == null || image.Length == 0 ? 0 : (int)image[0]));
+            });
+        }
+
+        private static void RegisterMessageBoxAndTracking(Registry r)
+        {
+            // Sql/Dta_OrphanedServiceInstances.sql, Sql/MsgBox_OrphanedServiceInstances.sql
+            r.Statement(@"SELECT \[uidServiceInstanceId\] FROM \[dbo\]\.\[dta_ServiceInstances\] WITH\(NOLOCK\) WHERE \[dtEndTime\] IS NULL", call =>
+                call.Result(Select(call, "dbo.dta_ServiceInstances", row => row.Get("dtEndTime") == null,
+                    ("uidServiceInstanceId", typeof(Guid), row => Guid.Parse(row.Get("uidServiceInstanceId").ToString())))));
+            r.Statement(@"SELECT \[uidInstanceID\] FROM \[dbo\]\.\[Instances\] WITH\(NOLOCK\)", call =>
+                call.Result(Select(call, "dbo.Instances", null,
+                    ("uidInstanceID", typeof(Guid), row => Guid.Parse(row.Get("uidInstanceID").ToString())))));
+
+            // Sql/Dta_OrphanedServiceInstancesCleanup.sql: ends the instance, answers the rows it ended.
+            r.Statement(@"UPDATE \[dbo\]\.\[dta_ServiceInstances\] SET \[dtEndTime\] = GETUTCDATE\(\) WHERE \[uidServiceInstanceId\] = @uidServiceInstanceId AND \[dtEndTime\] IS NULL; SELECT @@ROWCOUNT", call =>
+            {
+                var table = call.Table("dbo.dta_ServiceInstances");
+                var id = call["uidServiceInstanceId"]?.ToString();
+                var rows = table.Rows.Where(row => string.Equals(row.Get("uidServiceInstanceId")?.ToString(), id, StringComparison.OrdinalIgnoreCase) && row.Get("dtEndTime") == null).ToList();
+                foreach (var row in rows) table.Set(row, "dtEndTime", DateTime.UtcNow);
+                call.Result(ResultSet.Scalar("", rows.Count));
+            });
+
+            // Sql/MsgBox_ViewCountofMessages*.sql, Sql/MsgBox_RebuildMessagesRefCount.sql
+            r.Statement(@"SELECT COUNT\(\*\) FROM \[dbo\]\.\[Spool\] WITH\(NOLOCK\) WHERE \[nRefCount\] IS NULL", call =>
+                call.Result(ResultSet.Scalar("", call.Table("dbo.Spool").Rows.Count(row => row.Get("nRefCount") == null))));
+            r.Statement(@"SELECT COUNT\(\*\) FROM \[dbo\]\.\[Spool\] WITH\(NOLOCK\) WHERE \[nRefCount\] < 0", call =>
+                call.Result(ResultSet.Scalar("", call.Table("dbo.Spool").Rows.Count(row => row.Get("nRefCount") != null && Convert.ToInt32(row.Get("nRefCount")) < 0))));
+            r.Statement(@"UPDATE \[dbo\]\.\[Spool\] SET \[nRefCount\] = 0 WHERE \[nRefCount\] IS NULL OR \[nRefCount\] < 0", call =>
+            {
+                var table = call.Table("dbo.Spool");
+                var rows = table.Rows.Where(row => row.Get("nRefCount") == null || Convert.ToInt32(row.Get("nRefCount")) < 0).ToList();
+                foreach (var row in rows) table.Set(row, "nRefCount", 0);
+                call.RowsAffected = rows.Count;
+            });
+        }
+
+        private static void RegisterAgentDatabase(Registry r)
+        {
+            r.Procedure("SuspendedInstances_Insert", call =>
+            {
+                var table = call.Table(SuspendedInstances);
+                table.Insert(new Dictionary<string, object>
+                {
+                    ["SuspendedInstanceId"] = call.Get<Guid>("suspendedInstanceId"),
+                    ["SuspendedInstanceType"] = call.Get<int>("suspendedInstanceType"),
+                    ["Class"] = call.Get<int>("class"),
+                    ["CreationTime"] = call.Get<DateTime>("creationTime"),
+                    ["SuspendTime"] = call["suspendTime"],
+                    ["EndTime"] = null,
+                    ["Application"] = call["application"],
+                    ["ServiceType"] = call.Get<int>("serviceType"),
+                    ["ServiceName"] = call["serviceName"],
+                    ["ServiceURI"] = call["serviceURI"],
+                    ["ErrorCode"] = call["errorCode"],
+                    ["ErrorDescription"] = call["errorDescription"]
+                });
+            });
+
+            r.Procedure("SuspendedInstances_End", call =>
+            {
+                var table = call.Table(SuspendedInstances);
+                foreach (var row in Active(call).Where(row => Values.Equal(row.Get("SuspendedInstanceId"), call.Get<Guid>("suspendedInstanceId"))).ToList())
+                {
+                    table.Set(row, "EndTime", call.Get<DateTime>("endTime"));
+                }
+            });
+
+            r.Procedure("SuspendedInstances_CountAllActive", call =>
+                call.Result(ResultSet.Scalar("", Active(call).Count())));
+
+            r.Procedure("SuspendedInstances_SelectAll_SuspendedInstanceId", call =>
+            {
+                var rs = new ResultSet();
+                rs.AddColumn("SuspendedInstanceId", typeof(Guid));
+                foreach (var row in Active(call)) rs.Add(row.Get("SuspendedInstanceId"));
+                call.Result(rs);
+            });
+
+            r.Procedure("SuspendedInstances_SelectAll", call =>
+                call.ResultRows(SuspendedInstances, Active(call).ToList()));
+
+            r.Procedure("SuspendedInstances_GroupCountAllActiveByApplication", call =>
+            {
+                bool byService = call.Get<bool>("byServiceName");
+                var rs = new ResultSet();
+                rs.AddColumn("Application", typeof(string));
+                rs.AddColumn("ServiceName", typeof(string));
+                rs.AddColumn("Count", typeof(int));
+                foreach (var group in Active(call).GroupBy(row => new { Application = row.Get("Application") as string, ServiceName = byService ? row.Get("ServiceName") as string : null }))
+                {
+                    rs.Add(group.Key.Application, group.Key.ServiceName, group.Count());
+                }
+                call.Result(rs);
+            });
+
+            r.Procedure("SuspendedInstances_CountHistory", call =>
+                call.Result(ResultSet.Scalar("", History(call).Count())));
+
+            r.Procedure("SuspendedInstances_SelectHistory", call =>
+            {
+                int size = call.Get("numberOfItems", 25), page = Math.Max(1, call.Get("page", 1));
+                call.ResultRows(SuspendedInstances, History(call).OrderByDescending(row => row.Get("EndTime")).Skip((page - 1) * size).Take(size).ToList());
+            });
+
+            // Instances suspended in the period (of one application when named), ended or not.
+            Action<Call> byPeriod = call =>
+            {
+                var start = call.Get<DateTime>("startDate");
+                var end = call.Get<DateTime>("endDate");
+                var application = call["application"] as string;
+                call.ResultRows(SuspendedInstances, call.Table(SuspendedInstances).Rows
+                    .Where(row => Values.Equal(row.Get("SuspendedInstanceType"), call.Get<int>("suspendedInstanceType")))
+                    .Where(row => application == null || Values.Equal(row.Get("Application"), application))
+                    .Where(row => Values.Compare(row.Get("CreationTime"), start) >= 0 && Values.Compare(row.Get("CreationTime"), end) <= 0)
+                    .ToList());
+            };
+            r.Procedure("SuspendedInstances_SelectByApplicationAndCreationTimeAndEndTime", byPeriod);
+            r.Procedure("SuspendedInstances_SelectByCreationTimeAndEndTime", byPeriod);
+
+            r.Procedure("SuspendedInstances_Cleanup", call =>
+            {
+                var table = call.Table(SuspendedInstances);
+                var before = DateTime.Now.AddDays(-call.Get<int>("daysToKeepSuspendedInstances"));
+                foreach (var row in table.Rows.Where(row => row.Get("EndTime") != null && Values.Compare(row.Get("EndTime"), before) < 0).ToList())
+                {
+                    table.Delete(row);
+                }
+            });
+        }
+
+        /// <summary>The suspended instances not ended yet, of the type asked for when it is given.</summary>
+        private static IEnumerable<Row> Active(Call call)
+        {
+            var type = call["suspendedInstanceType"];
+            return call.Table(SuspendedInstances).Rows
+                .Where(row => row.Get("EndTime") == null)
+                .Where(row => type == null || Values.Equal(row.Get("SuspendedInstanceType"), type));
+        }
+
+        /// <summary>The ended suspended instances of a type and application (and service when named).</summary>
+        private static IEnumerable<Row> History(Call call)
+        {
+            var serviceName = call["serviceName"] as string;
+            return call.Table(SuspendedInstances).Rows
+                .Where(row => row.Get("EndTime") != null)
+                .Where(row => Values.Equal(row.Get("SuspendedInstanceType"), call.Get<int>("suspendedInstanceType")))
+                .Where(row => Values.Equal(row.Get("Application") ?? "", call["application"] as string ?? ""))
+                .Where(row => serviceName == null || Values.Equal(row.Get("ServiceName"), serviceName));
+        }
+
+        private static Func<Row, bool> TwoWayFilter(Call call)
+        {
+            var group = call.Match.Groups["twoWay"];
+            if (!group.Success) return null;
+            bool twoWay = group.Value == "1";
+            return row => Convert.ToBoolean(row.Get("bTwoWay")) == twoWay;
+        }
+
+        /// <summary>The columns, with uidGUID last when the statement asks for it.</summary>
+        private static IEnumerable<(string, Type, Func<Row, object>)> Columns(Call call, params (string, Type, Func<Row, object>)[] columns)
+        {
+            foreach (var c in columns) yield return c;
+            if (call.Match.Groups["guid"].Success) yield return ("uidGUID", typeof(Guid), row => Guid.Parse(row.Get("uidGUID").ToString()));
+        }
+
+        private static ResultSet Select(Call call, string table, Func<Row, bool> filter, params (string Name, Type Type, Func<Row, object> Value)[] columns)
+        {
+            var rs = new ResultSet();
+            foreach (var c in columns) rs.AddColumn(c.Name, c.Type);
+            foreach (var row in call.Table(table).Rows.Where(row => filter == null || filter(row)))
+            {
+                rs.Add(columns.Select(c => c.Value(row)).ToArray());
+            }
+            return rs;
+        }
+
+        private static void Update(Call call, string tableName, string keyColumn, object key, params (string Column, object Value)[] values)
+        {
+            var table = call.Table(tableName);
+            var rows = table.Where(keyColumn, key).ToList();
+            foreach (var row in rows)
+            {
+                foreach (var v in values) table.Set(row, v.Column, v.Value);
+            }
+            call.RowsAffected = rows.Count;
+        }
+
+        private static byte[] TrackingImage(Row trackingRow) => new[] { (byte)Convert.ToInt32(trackingRow.Get("imgData") ?? 0) };
+    }
+}
