@@ -3,15 +3,18 @@ using System.Text.RegularExpressions;
 
 namespace VALRITO.Libraries.Common.RegEx
 {
+    /// <summary>
+    /// Checks the regular expressions users type into settings before they are saved.
+    /// </summary>
     public static class RegExValidator
     {
-        /// <summary>Whether the text is a regular expression .NET can build.</summary>
+        /// <summary>
+        /// True when the pattern is a valid .NET regular expression; null or empty is not.
+        /// </summary>
         public static bool IsRegExValid(string pattern)
         {
-            if (pattern == null)
-            {
+            if (string.IsNullOrEmpty(pattern))
                 return false;
-            }
 
             try
             {
