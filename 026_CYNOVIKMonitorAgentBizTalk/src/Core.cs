@@ -66,27 +66,25 @@ namespace CYNOVIK.MonitorAgent.BizTalk
 
             //Metrics Insert Task
             var baseWorkItem = new BizTalkBaseWorkItem(ref _sourceManager, VALRITO.Libraries.Common.Time.TimeHelper.SecondsToMilliseconds(15), _currentUser, ref _settings);
-            workItemController.AddWorkItem(baseWorkItem, addMetrics: true);
+            workItemController.AddWorkItem(baseWorkItem);
 
             var hostWorkItem = new BizTalkHostWorkItem(ref _sourceManager, VALRITO.Libraries.Common.Time.TimeHelper.SecondsToMilliseconds(15), _currentUser, ref _settings);
-            workItemController.AddWorkItem(hostWorkItem, addMetrics: true);
+            workItemController.AddWorkItem(hostWorkItem);
             
             var healthCheckWorkItem = new BizTalkHealthCheckWorkItem(ref _sourceManager, VALRITO.Libraries.Common.Time.TimeHelper.SecondsToMilliseconds(300), _currentUser, ref _settings);
-            workItemController.AddWorkItem(healthCheckWorkItem, addMetrics: true);
+            workItemController.AddWorkItem(healthCheckWorkItem);
                         
             //Performance Counters Task
             var performanceCountersWorkerItem = new BizTalkPerformanceCountersWorkerItem(ref _sourceManager, VALRITO.Libraries.Common.Time.TimeHelper.SecondsToMilliseconds(10), _currentUser, ref _settings, _sourceManager._performanceCountersMetrics);
             // This item gets the performance counter metrics set that the source manager holds.
-            workItemController.AddWorkItem(performanceCountersWorkerItem, addMetrics: true);
+            workItemController.AddWorkItem(performanceCountersWorkerItem);
 
             //Get Counters Task          
             var metricWorkItem = new MetricsWorkerItem(ref _sourceManager, VALRITO.Libraries.Common.Time.TimeHelper.SecondsToMilliseconds(20), _currentUser, ref _settings);
-            // Unlike the items above, this item and the cleanup item are added with addMetrics set
-            // to false.
-            workItemController.AddWorkItem(metricWorkItem, addMetrics: false);
+            workItemController.AddWorkItem(metricWorkItem);
 
             var databaseCleanupWorkItem = new DatabaseCleanupWorkerItem(VALRITO.Libraries.Common.Time.TimeHelper.SecondsToMilliseconds(20), _currentUser, ref _settings);
-            workItemController.AddWorkItem(databaseCleanupWorkItem, addMetrics: false);
+            workItemController.AddWorkItem(databaseCleanupWorkItem);
 
             // No work item starts until all of them have been added and the web service host is
             // running.

@@ -11,6 +11,8 @@ namespace VALRITO.Libraries.Api.Extentions
     {
         // Indicates that an item can be released when removed from the cache.
         Default,
+        // Kept like NotRemovable.
+        High,
         // Indicates that an item that does not remove from the cache.
         NotRemovable
     }

@@ -85,5 +85,21 @@ namespace VALRITO.Libraries.Common.Generic
                     return TimeSpan.FromSeconds(value);
             }
         }
+
+        /// <summary>The span cut to whole units: 2 hours 5 minutes 30 seconds cut to Minute gives 2 hours 5 minutes.</summary>
+        public static TimeSpan Floor(this TimeSpan span, TimeSpanUnit unit)
+        {
+            switch (unit)
+            {
+                case TimeSpanUnit.Day:
+                    return TimeSpan.FromDays(Math.Truncate(span.TotalDays));
+                case TimeSpanUnit.Hour:
+                    return TimeSpan.FromHours(Math.Truncate(span.TotalHours));
+                case TimeSpanUnit.Minute:
+                    return TimeSpan.FromMinutes(Math.Truncate(span.TotalMinutes));
+                default:
+                    return TimeSpan.FromSeconds(Math.Truncate(span.TotalSeconds));
+            }
+        }
     }
 }
