@@ -70,11 +70,11 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Contracts
 		ApiCollection DisableFull(string resourceName, string categoryName, string applicationName);
 		
 		/// <summary>
-		/// Takes the instance selection as a single data string; without WrappedRequest the request
-		/// body maps to a single parameter, so the other arguments cannot all come from the body.
+		/// Takes the instance selection as a single data string beside the other arguments, all
+		/// members of the wrapped request body.
 		/// </summary>
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection TerminateInstances(string resourceName, string categoryName, string applicationName, string data);
 
 		/// <summary>
@@ -85,7 +85,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Contracts
 		ApiCollection TerminateAllInstances(string resourceName, string categoryName, string applicationName);
 
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection ResumeInstances(string resourceName, string categoryName, string applicationName, string data);
 
 		[OperationContract]
@@ -120,19 +120,19 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Contracts
 		/// implementation.
 		/// </summary>
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection SaveTracking(string resourceName, string categoryName, string applicationName, string data);
 		
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection SaveSuspendedInstances(string resourceName, string categoryName, string applicationName, string data);
 
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection SaveActiveInstances(string resourceName, string categoryName, string applicationName, string data);
 
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection SaveBizTalkTracking(string resourceName, string categoryName, string applicationName, string data);
 
 		[OperationContract]
