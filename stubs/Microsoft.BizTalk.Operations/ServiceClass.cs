@@ -15,6 +15,8 @@ namespace Microsoft.BizTalk.Operations
         IsolatedAdapter = 32,
         RoutingFailure = 64,
         CachingService = 128,
-        Endpoint = 256
+
+        // The messaging engine's end point manager runs the messaging instances.
+        Endpoint = Messaging
     }
 }

@@ -42,7 +42,7 @@ namespace SqlServer.Procedures
                     ("isDefault", typeof(bool), row => Convert.ToBoolean(row.Get("isDefault"))))));
 
             // Send ports, all or one direction (with their guid when asked).
-            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nPortStatus\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid>, \[uidGUID\])? FROM " + Db + @"\[bts_sendport\] WITH\(NOLOCK\)(?: WHERE \[bTwoWay\] = (?<twoWay>[01]))?", call =>
+            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nPortStatus\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid> ?, \[uidGUID\])? FROM " + Db + @"\[bts_sendport\] WITH\(NOLOCK\)(?: WHERE \[bTwoWay\] = (?<twoWay>[01]))?", call =>
                 call.Result(Select(call, "dbo.bts_sendport", TwoWayFilter(call),
                     Columns(call, ("nvcName", typeof(string), row => row.Get("nvcName")),
                     ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
@@ -51,7 +51,7 @@ namespace SqlServer.Procedures
                     ("nApplicationID", typeof(int), row => row.Get("nApplicationID")),
                     ("bTwoWay", typeof(bool), row => Convert.ToBoolean(row.Get("bTwoWay")))).ToArray())));
 
-            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid>, \[uidGUID\])? FROM " + Db + @"\[bts_receiveport\] WITH\(NOLOCK\) WHERE \[bTwoWay\] = (?<twoWay>[01])", call =>
+            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid> ?, \[uidGUID\])? FROM " + Db + @"\[bts_receiveport\] WITH\(NOLOCK\) WHERE \[bTwoWay\] = (?<twoWay>[01])", call =>
                 call.Result(Select(call, "dbo.bts_receiveport", TwoWayFilter(call),
                     Columns(call, ("nvcName", typeof(string), row => row.Get("nvcName")),
                     ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
