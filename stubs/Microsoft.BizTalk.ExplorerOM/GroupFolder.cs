@@ -8,7 +8,7 @@ namespace Microsoft.BizTalk.ExplorerOM
 {
     /// <summary>
     /// The folder that holds the stand-in BizTalk group: the appSetting "BizTalkGroupFolder" of the
-    /// program, else the folder "BizTalkGroup" beside it. catalog.json holds the catalog
+    /// program (relative to the program's folder), else the folder "BizTalkGroup" beside it. catalog.json holds the catalog
     /// (ExplorerOM), instances.json the service instances of the message box (Operations).
     /// </summary>
     public static class GroupFolder
@@ -20,11 +20,7 @@ namespace Microsoft.BizTalk.ExplorerOM
             get
             {
                 var folder = ConfigurationManager.AppSettings["BizTalkGroupFolder"];
-                if (string.IsNullOrEmpty(folder))
-                {
-                    folder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BizTalkGroup");
-                }
-                return folder;
+                return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, string.IsNullOrEmpty(folder) ? "BizTalkGroup" : folder);
             }
         }
 
