@@ -312,12 +312,12 @@ namespace SqlServer.Procedures
             {
                 var rs = new ResultSet();
                 rs.AddColumn("SuspendedInstanceId", typeof(Guid));
-                foreach (var row in Active(call)) rs.Add(row.Get("SuspendedInstanceId"));
+                foreach (var row in Active(call)) rs.Add(Guid.Parse(row.Get("SuspendedInstanceId").ToString()));
                 call.Result(rs);
             });
 
             r.Procedure("SuspendedInstances_SelectAll", call =>
-                call.ResultRows(SuspendedInstances, Active(call).ToList()));
+                call.Result(SuspendedRows(Active(call).ToList())));
 
             r.Procedure("SuspendedInstances_GroupCountAllActiveByApplication", call =>
             {
@@ -339,7 +339,7 @@ namespace SqlServer.Procedures
             r.Procedure("SuspendedInstances_SelectHistory", call =>
             {
                 int size = call.Get("numberOfItems", 25), page = Math.Max(1, call.Get("page", 1));
-                call.ResultRows(SuspendedInstances, History(call).OrderByDescending(row => row.Get("EndTime")).Skip((page - 1) * size).Take(size).ToList());
+                call.Result(SuspendedRows(History(call).OrderByDescending(row => row.Get("EndTime")).Skip((page - 1) * size).Take(size).ToList()));
             });
 
             // Instances suspended in the period (of one application when named), ended or not.
@@ -348,11 +348,11 @@ namespace SqlServer.Procedures
                 var start = call.Get<DateTime>("startDate");
                 var end = call.Get<DateTime>("endDate");
                 var application = call["application"] as string;
-                call.ResultRows(SuspendedInstances, call.Table(SuspendedInstances).Rows
+                call.Result(SuspendedRows(call.Table(SuspendedInstances).Rows
                     .Where(row => Values.Equal(row.Get("SuspendedInstanceType"), call.Get<int>("suspendedInstanceType")))
                     .Where(row => application == null || Values.Equal(row.Get("Application"), application))
                     .Where(row => Values.Compare(row.Get("CreationTime"), start) >= 0 && Values.Compare(row.Get("CreationTime"), end) <= 0)
-                    .ToList());
+                    .ToList()));
             };
             r.Procedure("SuspendedInstances_SelectByApplicationAndCreationTimeAndEndTime", byPeriod);
             r.Procedure("SuspendedInstances_SelectByCreationTimeAndEndTime", byPeriod);
@@ -386,6 +386,29 @@ namespace SqlServer.Procedures
                 .Where(row => Values.Equal(row.Get("SuspendedInstanceType"), call.Get<int>("suspendedInstanceType")))
                 .Where(row => Values.Equal(row.Get("Application") ?? "", call["application"] as string ?? ""))
                 .Where(row => serviceName == null || Values.Equal(row.Get("ServiceName"), serviceName));
+        }
+
+        /// <summary>Rows of dbo.SuspendedInstances with the column types the DAL maps (seeded rows hold text).</summary>
+        private static ResultSet SuspendedRows(IEnumerable<Row> rows)
+        {
+            var columns = new (string Name, Type Type)[]
+            {
+                ("SuspendedInstanceId", typeof(Guid)), ("SuspendedInstanceType", typeof(int)), ("Class", typeof(int)), ("CreationTime", typeof(DateTime)),
+                ("SuspendTime", typeof(DateTime)), ("EndTime", typeof(DateTime)), ("Application", typeof(string)), ("ServiceType", typeof(int)),
+                ("ServiceName", typeof(string)), ("ServiceURI", typeof(string)), ("ErrorCode", typeof(string)), ("ErrorDescription", typeof(string))
+            };
+            var rs = new ResultSet();
+            foreach (var c in columns) rs.AddColumn(c.Name, c.Type);
+            foreach (var row in rows)
+            {
+                rs.Add(columns.Select(c =>
+                {
+                    var value = row.Get(c.Name);
+                    if (value == null || value.GetType() == c.Type) return value;
+                    return c.Type == typeof(Guid) ? Guid.Parse(value.ToString()) : Convert.ChangeType(value, c.Type);
+                }).ToArray());
+            }
+            return rs;
         }
 
         private static Func<Row, bool> TwoWayFilter(Call call)
