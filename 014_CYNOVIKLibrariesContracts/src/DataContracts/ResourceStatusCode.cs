@@ -34,5 +34,11 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         // monitor that cannot judge its settings, a queue above its warning quota.
         MonitorError = Unknown,
         Striking = Warning
+        // Other names the BizTalk agent gives the same states (not contract members).
+        Normal = Ok,
+        Success = Ok,
+        Failure = Error,
+        SystemFailure = Unavailable,
+        Undetermined = Unknown
     }
 }

@@ -1,4 +1,4 @@
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Contracts.ServiceContracts.MonitorAgent;
 using System.ServiceModel;
 using System.ServiceModel.Web;
@@ -6,11 +6,12 @@ using System.ServiceModel.Web;
 namespace CYNOVIK.MonitorAgent.BizTalk.Contracts
 {
 	/// <summary>
-	/// Web endpoint for managing ports and instances; every operation takes resourceName,
+	/// Web endpoint for managing ports and instances, beside the operations every monitor agent
+	/// serves (one endpoint serves both); every operation takes resourceName,
 	/// categoryName and applicationName to pick its target.
 	/// </summary>
 	[ServiceContract]
-	public interface EvsaVelTalkContract : IMetrics, IDynamicValues
+	public interface EvsaVelTalkContract : IMetrics, IDynamicValues, CYNOVIK.Libraries.Contracts.ServiceContracts.IMonitorAgentService_Metrics_DynamicValuess
 	{
 		/// <summary>
 		/// Served as GET, so the arguments travel in the query string; page selects the page of
@@ -69,11 +70,11 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Contracts
 		ApiCollection DisableFull(string resourceName, string categoryName, string applicationName);
 		
 		/// <summary>
-		/// Takes the instance selection as a single data string; without WrappedRequest the request
-		/// body maps to a single parameter, so the other arguments cannot all come from the body.
+		/// Takes the instance selection as a single data string beside the other arguments, all
+		/// members of the wrapped request body.
 		/// </summary>
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection TerminateInstances(string resourceName, string categoryName, string applicationName, string data);
 
 		/// <summary>
@@ -84,7 +85,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Contracts
 		ApiCollection TerminateAllInstances(string resourceName, string categoryName, string applicationName);
 
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection ResumeInstances(string resourceName, string categoryName, string applicationName, string data);
 
 		[OperationContract]
@@ -119,19 +120,19 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Contracts
 		/// implementation.
 		/// </summary>
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection SaveTracking(string resourceName, string categoryName, string applicationName, string data);
 		
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection SaveSuspendedInstances(string resourceName, string categoryName, string applicationName, string data);
 
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection SaveActiveInstances(string resourceName, string categoryName, string applicationName, string data);
 
 		[OperationContract]
-		[WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
+		[WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json, RequestFormat = WebMessageFormat.Json)]
 		ApiCollection SaveBizTalkTracking(string resourceName, string categoryName, string applicationName, string data);
 
 		[OperationContract]
