@@ -30,6 +30,14 @@ namespace CYNOVIK.Libraries.Model.Config
         Static = MermaidDiagram + 1,
         SystemTable = MermaidDiagram + 2,
         DefaultTableValue = MermaidDiagram + 3,
-        DefaultTableMultipleValue = MermaidDiagram + 4
+        DefaultTableMultipleValue = MermaidDiagram + 4,
+
+        /// <summary>
+        /// The names the baseline converter uses: a plain text value, a select whose values carry
+        /// a colour, and a table with a column layout.
+        /// </summary>
+        String = TextField,
+        SelectColor = MermaidDiagram + 5,
+        VALRITOTable = Table
     }
 }

@@ -40,6 +40,20 @@ namespace CYNOVIK.Libraries.Model.Config
 
         TwoWayReceive = 10,
 
-        TwoWaySend = 11
+        TwoWaySend = 11,
+
+        /// <summary>
+        /// A service's message flow between consumer and provider, as the baseline converter
+        /// sets it.
+        /// </summary>
+        Out = 12,
+
+        Bidirectional = 13,
+
+        Both = 14,
+
+        ConsumerToProvider = 15,
+
+        ProviderToConsumer = 16
     }
 }

@@ -41,9 +41,9 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Helpers
                                 parc
                             };
                             // The file name holds type code, type name, a 1-based part number and
-                            // the creation time with colons replaced, since colons are not allowed
+                            // the creation time with colons and date slashes replaced, since neither is allowed
                             // in Windows file names.
-                            WriteToFileJson(splitPallet, string.Format("{0}_{1}_imexport_{2}.json", FileNameSuffix(splitPallet), i + 1, pallet.Created.ToString().Replace(':', '_')));
+                            WriteToFileJson(splitPallet, string.Format("{0}_{1}_imexport_{2}.json", FileNameSuffix(splitPallet), i + 1, pallet.Created.ToString().Replace(':', '_').Replace('/', '-')));
                         }
                     }
                     else if (parcel.ParcelTypeId == CYNOVIK.Libraries.Model.Parcels.Types.ParcelType.Service)
@@ -62,14 +62,14 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Helpers
                             splitPallet.Data = new List<Parcel>() {
                                 parc
                             };
-                            WriteToFileJson(splitPallet, string.Format("{0}_{1}_imexport_{2}.json", FileNameSuffix(splitPallet), i + 1, pallet.Created.ToString().Replace(':', '_')));
+                            WriteToFileJson(splitPallet, string.Format("{0}_{1}_imexport_{2}.json", FileNameSuffix(splitPallet), i + 1, pallet.Created.ToString().Replace(':', '_').Replace('/', '-')));
                         }
                     }
                     else
                     {
                         Pallet splitPallet = CreatePallet(pallet);
                         splitPallet.Data = new List<Parcel>() { parcel };
-                        WriteToFileJson(splitPallet, string.Format("{0}_imexport_{1}.json", FileNameSuffix(splitPallet), pallet.Created.ToString().Replace(':', '_')));
+                        WriteToFileJson(splitPallet, string.Format("{0}_imexport_{1}.json", FileNameSuffix(splitPallet), pallet.Created.ToString().Replace(':', '_').Replace('/', '-')));
                     }                    
                 }
             }

@@ -6,7 +6,7 @@ namespace CYNOVIK.Libraries.Plugins.Core.Alarms.Interfaces
     /// Host-facing contract for alarm plugins. AlarmPluginId is set by the host, while the other
     /// members describe or run the plugin.
     /// </summary>
-    public interface IAlarmPlugin
+    public interface IAlarmPlugin : IAlarmPluginBase
     {
         Guid PluginGUID { get; }
         string Name { get; }
