@@ -3,6 +3,7 @@ using CYNOVIK.Libraries.Contracts.LogApi.Data;
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Core.Exceptions;
 using CYNOVIK.Libraries.Model.Log;
+using Event = CYNOVIK.Libraries.Contracts.LogApi.Data.Event;
 using log4net;
 using Newtonsoft.Json;
 using System;
@@ -16,7 +17,7 @@ namespace Gallerel.LogApi
     /// <summary>
     /// LogApiService takes events from client and logs them to the config database.
     /// </summary>
-    public class LogApiService : ILogApiService
+    public class LogApiService : LogApiServiceBase, ILogApiService
     {
         private static readonly ILog log = LogManager.GetLogger("LogApiService");
         private readonly LogHelper logHelper;

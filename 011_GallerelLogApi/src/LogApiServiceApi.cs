@@ -35,19 +35,19 @@ namespace Gallerel.LogApi
         /// </summary>
         /// <param name="e">The event.</param>
         /// <returns>A generic LogReceipt object, holding the result of the log event execution.</returns>
-        public Libraries.Contracts.LogRestApi.LogReceipt LogEvent(Libraries.Contracts.LogRestApi.LogEvent e)
+        public CYNOVIK.Libraries.Contracts.RestApi.Log.LogReceipt LogEvent(CYNOVIK.Libraries.Contracts.RestApi.Log.LogEvent e)
         {
-            Libraries.Contracts.LogRestApi.LogReceipt receipt = new Libraries.Contracts.LogRestApi.LogReceipt();
+            CYNOVIK.Libraries.Contracts.RestApi.Log.LogReceipt receipt = new CYNOVIK.Libraries.Contracts.RestApi.Log.LogReceipt();
 
             try
             {
                 receipt.EventId = this.logHelper.Log(e).Value;
-                receipt.Status = Libraries.Contracts.LogRestApi.LogReceiptStatus.Success;
+                receipt.Status = CYNOVIK.Libraries.Contracts.RestApi.Log.LogReceiptStatus.Success;
             }
             catch (LogAPIException ex)
             {
                 receipt.ErrorMessage = ex.ToString();
-                receipt.Status = Libraries.Contracts.LogRestApi.LogReceiptStatus.Fail;
+                receipt.Status = CYNOVIK.Libraries.Contracts.RestApi.Log.LogReceiptStatus.Fail;
                 try
                 {
                     log.Error($"Log of Event failed, incoming event:{Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(e)))}", ex);
@@ -58,7 +58,7 @@ namespace Gallerel.LogApi
             catch (Exception ex)
             {
                 receipt.ErrorMessage = ex.ToString();
-                receipt.Status = Libraries.Contracts.LogRestApi.LogReceiptStatus.Fail;
+                receipt.Status = CYNOVIK.Libraries.Contracts.RestApi.Log.LogReceiptStatus.Fail;
                 try
                 {
                     log.Error("Log of Event failed", ex);

@@ -1,6 +1,7 @@
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.Artifacts;
+using Information = VALRITO.Models.Generic.Artifacts.Information;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -26,10 +27,10 @@ namespace Gallerel.LogApi
             infoObj.Properties = new Dictionary<string, string>
             {
                 {"MachineName",Environment.MachineName},
-                {"InstallationPath",Path.GetDirectoryName(System.Web.Hosting.HostingEnvironment.ApplicationHost.GetPhysicalPath()) },
-                {"Site",System.Web.Hosting.HostingEnvironment.ApplicationHost.GetSiteName() },
+                {"InstallationPath",Path.GetDirectoryName(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath) },
+                {"Site",System.Web.Hosting.HostingEnvironment.SiteName },
                 {"ApplicationPool",Environment.GetEnvironmentVariable("APP_POOL_ID",EnvironmentVariableTarget.Process) },
-                {"VirtualPath",System.Web.Hosting.HostingEnvironment.ApplicationHost.GetVirtualPath() },
+                {"VirtualPath",System.Web.Hosting.HostingEnvironment.ApplicationVirtualPath },
                 {"BuildInformation",myFileVersionInfo.ProductVersion }
             };
 

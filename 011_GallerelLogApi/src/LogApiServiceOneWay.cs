@@ -3,6 +3,7 @@ using CYNOVIK.Libraries.Contracts.LogApi.Data;
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Core.Exceptions;
 using CYNOVIK.Libraries.Model.Log;
+using Event = CYNOVIK.Libraries.Contracts.LogApi.Data.Event;
 using log4net;
 using Newtonsoft.Json;
 using System;
@@ -17,7 +18,7 @@ namespace Gallerel.LogApi
     /// LogApiServiceOW takes events from client and logs them to the config database, Does not return anything (void)
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    public class LogApiServiceOneWay : ILogApiServiceOneWay 
+    public class LogApiServiceOneWay : LogApiServiceBase, ILogApiServiceOneWay
     {
         private static readonly ILog log = LogManager.GetLogger("LogApiServiceOneWay");
         private readonly LogHelper logHelper;

@@ -1,10 +1,10 @@
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Core.Exceptions;
 using CYNOVIK.Libraries.Model.Log;
-using Gallerel.Libraries.Contracts.LogRestApi;
+using CYNOVIK.Libraries.Contracts.RestApi.Log;
 using System;
 using System.Collections.Generic;
-using Event = Gallerel.Libraries.Contracts.LogRestApi.LogEvent;
+using Event = CYNOVIK.Libraries.Contracts.RestApi.Log.LogEvent;
 using ContractApi = CYNOVIK.Libraries.Contracts.LogApi.Data;
 
 namespace Gallerel.LogApi

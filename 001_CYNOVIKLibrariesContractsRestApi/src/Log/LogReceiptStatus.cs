@@ -9,6 +9,10 @@ namespace CYNOVIK.Libraries.Contracts.RestApi.Log
         Ok = 0,
 
         //Kvitteringen på at LogEvent er modtaget og det er i fejl.
-        Error = 1
+        Error = 1,
+
+        // The names the Log API uses for the same two receipts.
+        Success = Ok,
+        Fail = Error
     }
 }

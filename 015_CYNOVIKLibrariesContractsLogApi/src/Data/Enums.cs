@@ -175,6 +175,10 @@ namespace CYNOVIK.Libraries.Contracts.LogApi.Data
         [EnumMember]
         Ok = 0,
         [EnumMember]
-        Error = 1
+        Error = 1,
+
+        // The names the Log API services use for the same two statuses; not part of the contract.
+        Success = Ok,
+        Fail = Error
     }
 }

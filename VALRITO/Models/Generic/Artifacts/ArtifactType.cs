@@ -6,6 +6,7 @@ namespace VALRITO.Models.Generic.Artifacts
     public enum ArtifactType
     {
         Solution,
-        Service
+        Service,
+        Controller
     }
 }
