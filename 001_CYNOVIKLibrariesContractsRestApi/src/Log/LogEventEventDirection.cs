@@ -51,6 +51,21 @@ namespace CYNOVIK.Libraries.Contracts.RestApi.Log
         /// <summary>
         /// ProcessOutgoing = 64 | 2 = 66. Json.NET writes flags as that number by default.
         /// </summary>
-        ProcessOutgoing = Process | Outgoing
+        ProcessOutgoing = Process | Outgoing,
+
+        // The directions the Log API offers for events a service logs itself: sent, received,
+        // both, a request/response pair seen from either side, failures, and publish/subscribe.
+        ServiceLog = 1 << 7,
+        Failed = 1 << 8,
+        ServiceLog_Sent = ServiceLog | Outgoing,
+        ServiceLog_Received = ServiceLog | Incoming,
+        ServiceLog_Sent_Received = ServiceLog | Outgoing | Incoming,
+        ServiceLog_Request_Response_Out = ServiceLog | OutgoingRequest | Response,
+        ServiceLog_Request_Response_Out_Failed = ServiceLog_Request_Response_Out | Failed,
+        ServiceLog_Request_Response_In = ServiceLog | IncomingRequest | Response,
+        ServiceLog_Request_Response_In_Failed = ServiceLog_Request_Response_In | Failed,
+        ServiceLog_Failed = ServiceLog | Failed,
+        ServiceLog_Publish = ServiceLog | Process | Outgoing,
+        ServiceLog_Subscribe = ServiceLog | Process | Incoming
     }
 }

@@ -7,7 +7,7 @@ namespace CYNOVIK.Libraries.Contracts.RestApi.Validation
     /// Wraps the ValidationResult list. Errors is never null, so HasError can be read without a
     /// null check.
     /// </summary>
-    internal class EntityValidationResult
+    public class EntityValidationResult
     {
         /// <summary>
         /// Gets the validation errors.

@@ -10,11 +10,10 @@ namespace Gallerel.LogApiHost.ApiControllers
     using System.Net.Http.Headers;
     using System.Web.Http;
     using VALRITO.Models.Generic;
-    using VALRITO.Libraries.Common.Validation;
+    using CYNOVIK.Libraries.Contracts.RestApi.Validation;
     using VALRITO.Libraries.Common.Generic;
+    using VALRITO.Models.Generic.Communication.Http.Errors;
 
-    using VALRITO.Models.Generic.Api.Collection_Json;
-    using VALRITO.Models.Generic.Validation;
     using log4net;
 
     /// <summary>

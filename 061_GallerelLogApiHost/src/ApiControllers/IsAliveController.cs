@@ -4,7 +4,6 @@ namespace Gallerel.LogApiHost.ApiControllers
     using System.Net.Http;
     using System.Web.Http;
     using VALRITO.Libraries.Common.Generic;
-    using VALRITO.Models.Generic.Api.Collection_Json;
     using System.Web.Http.Description;
     using Swagger.Net.Annotations;
     using Swagger.Net.Examples;

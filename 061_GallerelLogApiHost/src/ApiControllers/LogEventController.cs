@@ -9,17 +9,15 @@ namespace Gallerel.LogApiHost.ApiControllers
     using System.Web.Http;
     using Newtonsoft.Json;
     using System.Collections.Generic;
-    using Gallerel.Libraries.Contracts.LogRestApi;
+    using CYNOVIK.Libraries.Contracts.RestApi.Log;
     using Swagger.Net.Annotations;
     using System.Net;
     using VALRITO.Libraries.Common.Generic;
-    using VALRITO.Models.Generic.Api.Collection_Json;
     using VALRITO.Models.Generic.Communication.Http.Errors;
     using VALRITO.Models.Generic;
     using System.IO;
     using System.Text;
     using System.Linq;
-    using VALRITO.Models.Generic.Validation;
     using Gallerel.LogApiHost.Exceptions;
     using Swagger.Net.Examples;
 
@@ -489,7 +487,7 @@ namespace Gallerel.LogApiHost.ApiControllers
                 LocalInterchangeId = null,
                 LogAgentValueId = 42,
                 LogDateTime = DateTime.UtcNow,
-                LogStatus = LogEventStatus.Success,
+                LogStatus = (int)LogEventStatus.Success,
                 LogText = "File OK",
                 OriginalMessageTypeName = "Hello.World.File/1.0",
                 ProcessingModuleName = "INT101-HelloWorld-Application",

@@ -20,7 +20,7 @@ namespace VALRITO.Libraries.Common.Generic
         /// <summary>
         /// A readable stream over the UTF-8 bytes of the text, positioned at its start.
         /// </summary>
-        public static Stream GenerateStreamFromString(this string value)
+        public static MemoryStream GenerateStreamFromString(this string value)
         {
             var stream = new MemoryStream();
             var writer = new StreamWriter(stream);

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="src/Global.asax.cs" Inherits="Gallerel.LogApiHost.WebApiApplication" Language="C#" %>

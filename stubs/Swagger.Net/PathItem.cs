@@ -1,0 +1,11 @@
+// Stands in for the Swagger.Net package (not served): the members the Log API host names. The API
+// documentation itself is not generated; these types carry what the code states about it.
+namespace Swagger.Net
+{
+    /// <summary>
+    /// One documented path.
+    /// </summary>
+    public class PathItem
+    {
+    }
+}
