@@ -49,8 +49,10 @@ namespace CYNOVIK.Test.Plugins.Alarm.UnitTests
             var a = new EmailAlarm();
 
             string s = ((AlarmPluginSpecificOptions)a).SpecificOptionsSchema;
-            // The schema text is expected to be exactly the empty string.
-            Assert.AreEqual("", s);
+            // The schema is the form of the per-view options: the recipient list and the send-on
+            // flags.
+            StringAssert.Contains(s, "\"property\":\"MailTo\"");
+            StringAssert.Contains(s, "\"property\":\"UseDefaultSendOn\"");
         }
     }
 }
