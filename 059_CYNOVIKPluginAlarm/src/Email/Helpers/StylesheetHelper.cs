@@ -639,7 +639,7 @@ namespace CYNOVIK.Plugin.Alarm.Email.Helpers
           <hr style=""margin: 1.8em 0;"" />
         </xsl:for-each>
         <p style=""font-size: 0.8em;"">
-          This alarm was sent at <xsl:value-of select=""cs:datenow(Created)"" /> from IM Monitoring Service on environment '<xsl:value-of select=""Environment"" />' in version <xsl:value-of select=""Version""  />,  customer '<xsl:value-of select=""Customer"" />' using plugin Email-Plugin.
+          This alarm was sent at <xsl:value-of select=""translate(substring(Created,1,19),'T',' ')"" /> from IM Monitoring Service on environment '<xsl:value-of select=""Environment"" />' in version <xsl:value-of select=""Version""  />,  customer '<xsl:value-of select=""Customer"" />' using plugin Email-Plugin.
         </p>
       </body>
     </html>
