@@ -8,7 +8,7 @@ using CYNOVIK.Service.MonitoringService.Helpers;
 using CYNOVIK.Service.MonitoringService.Models;
 using CYNOVIK.Service.MonitoringService.WorkItems;
 using CYNOVIK.Libraries.Model.Config;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.WorkItems.Base;
@@ -35,7 +35,7 @@ namespace CYNOVIK.Service.MonitoringService
         /// </summary>
         Dictionary<int, SourceSynchronizerWorkerItem> _sourceSynchronizerWorkerItems;
 
-        internal ServiceApi(string version, ref VALRITO.Libraries.Api.ApiConnection apiConnection, string currentUser, ref IServiceSettings settings, Core core, ref Dictionary<int, SourceSynchronizerWorkerItem> sourceSynchronizerWorkerItems)
+        internal ServiceApi(string version, ref CYNOVIK.Libraries.Model.Api.v2.ApiConnection apiConnection, string currentUser, ref IServiceSettings settings, Core core, ref Dictionary<int, SourceSynchronizerWorkerItem> sourceSynchronizerWorkerItems)
             : base(version, ref apiConnection, currentUser, ref settings, typeof(Core))
         {
             _sourceSynchronizerWorkerItems = sourceSynchronizerWorkerItems;

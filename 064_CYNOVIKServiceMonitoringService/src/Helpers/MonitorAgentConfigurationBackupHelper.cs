@@ -1,5 +1,5 @@
-using VALRITO.Libraries.Api.Extensions;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using VALRITO.Libraries.Api.Extentions;
+using CYNOVIK.Libraries.Model.Api.v2;
 using IM.AgentMessaging.Models;
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Model.Config;

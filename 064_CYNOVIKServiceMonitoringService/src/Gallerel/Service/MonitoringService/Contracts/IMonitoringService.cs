@@ -1,6 +1,6 @@
 namespace Gallerel.Service.MonitoringService.Contracts
 {
-    using VALRITO.Models.Generic.Api.Collection_Json;
+    using CYNOVIK.Libraries.Model.Api.v2;
     using CYNOVIK.Libraries.Contracts.ServiceContracts;
     using CYNOVIK.Libraries.Model.Config;
 
