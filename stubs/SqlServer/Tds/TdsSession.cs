@@ -46,7 +46,17 @@ namespace SqlServer.Tds
                                 _database = _server.Catalog.Get(_loginDatabase) ?? _database;
                                 reply.EnvChangeBinary(18, new byte[0], new byte[0]);
                             }
-                            Handle(message, reply);
+                            try
+                            {
+                                Handle(message, reply);
+                            }
+                            catch (Exception ex)
+                            {
+                                // A request the stand-in cannot read: answer an error, keep the connection.
+                                var e = AsSqlError(ex);
+                                reply.Message(true, e.Number, 1, e.Severity, e.Message, null);
+                                reply.Done(StatusBits(TokenWriter.DoneError), 0, 0);
+                            }
                         }
                         finally
                         {
@@ -235,18 +245,18 @@ namespace SqlServer.Tds
                 reply.EnvChange(1, call.NewDatabase.Name, _database.Name);
                 _database = call.NewDatabase;
             }
+            if (call.RowsAffected.HasValue)
+            {
+                ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
+                if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
+                else reply.Done(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
+            }
             foreach (var rs in call.Results)
             {
                 reply.ResultSet(rs);
                 ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
                 if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandSelect, rs.Rows.Count);
                 else reply.Done(status, TokenWriter.CommandSelect, rs.Rows.Count);
-            }
-            if (call.Results.Count == 0 && call.RowsAffected.HasValue)
-            {
-                ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
-                if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
-                else reply.Done(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
             }
         }
 
@@ -282,9 +292,15 @@ namespace SqlServer.Tds
         {
             call.Name = Regex.Replace(call.Text ?? "", @"\s+", " ").Trim().TrimEnd(';').Trim();
             var handler = _server.Registry.FindStatement(call.Name, out var match);
-            if (handler == null) throw new SqlErrorException(102, "The SQL Server stand-in does not know this statement: " + call.Name);
-            call.Match = match;
-            handler(call);
+            if (handler != null)
+            {
+                call.Match = match;
+                handler(call);
+            }
+            else if (!StatementRule.Run(call))
+            {
+                throw new SqlErrorException(102, "The SQL Server stand-in does not know this statement: " + call.Name);
+            }
         }
 
         private void TransactionManager(byte[] payload, TokenWriter reply)
