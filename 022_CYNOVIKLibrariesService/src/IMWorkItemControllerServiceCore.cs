@@ -61,6 +61,33 @@ namespace CYNOVIK.Libraries.Service
         /// Builds and opens a fresh web host for the given service type, serving the single
         /// supplied API instance through ServiceApiBehavior.
         /// </summary>
+        /// <summary>
+        /// The address of the endpoint of this name in the program's system.serviceModel services
+        /// configuration: the endpoint's own address when absolute, else joined to its service's
+        /// first base address. Null when no endpoint has the name.
+        /// </summary>
+        protected string GetEndPointAddressByName(string endPointName)
+        {
+            var services = (System.ServiceModel.Configuration.ServicesSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/services");
+            foreach (System.ServiceModel.Configuration.ServiceElement service in services.Services)
+            {
+                foreach (System.ServiceModel.Configuration.ServiceEndpointElement endPoint in service.Endpoints)
+                {
+                    if (endPoint.Name != endPointName)
+                    {
+                        continue;
+                    }
+                    if (endPoint.Address != null && endPoint.Address.IsAbsoluteUri)
+                    {
+                        return endPoint.Address.ToString();
+                    }
+                    var baseAddress = new Uri(service.Host.BaseAddresses[0].BaseAddress);
+                    return endPoint.Address == null || endPoint.Address.OriginalString == "" ? baseAddress.ToString() : new Uri(baseAddress, endPoint.Address).ToString();
+                }
+            }
+            return null;
+        }
+
         protected void StartWebServiceHost(Type serviceType, IBaseContract serviceApi)
         {
             // A host left from an earlier start is closed first so two hosts are never listening

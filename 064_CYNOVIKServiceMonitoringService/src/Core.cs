@@ -13,6 +13,7 @@ using VALRITO.Libraries.Service.WorkItems.Base;
 using VALRITO.Models.Generic.Artifacts.Extentions;
 using VALRITO.Models.Generic.Artifacts;
 using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Libraries.Service.Contracts;
 
 namespace CYNOVIK.Service.MonitoringService

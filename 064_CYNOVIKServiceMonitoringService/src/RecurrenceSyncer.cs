@@ -6,7 +6,6 @@ using System.Reflection;
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Plugins.Core.Alarms;
-using CYNOVIK.Service.MonitoringService.Interfaces;
 using CYNOVIK.Service.MonitoringService.Models;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Models.Generic.ProductSecurity;

@@ -27,7 +27,7 @@ namespace CYNOVIK.Libraries.Model.Config
         /// <summary>
         /// When the alarm was last sent and for which status.
         /// </summary>
-        public DateTime? LastSent { get; set; }
+        public DateTime LastSent { get; set; }
 
         public MonitorStatusCode? LastSentStatusCode { get; set; }
 

@@ -19,7 +19,7 @@ namespace CYNOVIK.Libraries.Model.Config
 
         public MonitorStatusCode StatusCode { get; set; }
 
-        public string Action { get; set; }
+        public Guid Action { get; set; }
 
         public string ActionDisplayName { get; set; }
 
@@ -27,7 +27,7 @@ namespace CYNOVIK.Libraries.Model.Config
 
         public int UsedAttempts { get; set; }
 
-        public int? TimeInterval { get; set; }
+        public int TimeInterval { get; set; }
 
         public string Filter { get; set; }
 

@@ -1,4 +1,5 @@
 using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.Mustache.Actions;
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Model.Config;
@@ -63,7 +64,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers
             // continues with the next resource.
             foreach (Incoming.Resource resource in resources)
             {
-                AutoHealing ah = this.GetMatchedAutoHealing(resource);
+                AutoHealing ah = GetMatchedAutoHealing(resource);
 
                 try
                 {

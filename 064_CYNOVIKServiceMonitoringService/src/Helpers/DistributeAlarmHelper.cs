@@ -126,7 +126,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
                         AlarmId = alarm.AlarmId,
                         LogDateTime = history.LogDateTime,
                         LogText = history.LogText,
-                        StatusCode = history.StatusCode
+                        StatusCode = (NotificationStatusCode)history.StatusCode
                     };
 
                     // Each matching entry is inserted under the same correlation id before it is

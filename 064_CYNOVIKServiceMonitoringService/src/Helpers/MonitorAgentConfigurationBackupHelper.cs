@@ -1,7 +1,7 @@
 using VALRITO.Libraries.Api.Extentions;
 using CYNOVIK.Libraries.Model.Api.v2;
-using IM.AgentMessaging.Models;
 using CYNOVIK.Libraries.Core;
+using CYNOVIK.Libraries.Utils;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Utils.Extensions;
 using CYNOVIK.Libraries.Utils.Helpers;

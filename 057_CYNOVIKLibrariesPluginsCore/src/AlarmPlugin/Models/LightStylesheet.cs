@@ -10,6 +10,7 @@ namespace CYNOVIK.Libraries.Plugins.Core.AlarmPlugin.Models
         public string Name { get; set; }
         public string Description { get; set; }
         public string XSLT { get; set; }
+        public string Liquid { get; set; }
 
         #endregion
     }
