@@ -29,11 +29,11 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         Exception = Warning,
         Unreachable = Unavailable,
         ConnectionError = Unavailable,
-        CheckFailed = Unknown
+        CheckFailed = Unknown,
         // Other names the queue agents give the same states (not contract members): a queue
         // monitor that cannot judge its settings, a queue above its warning quota.
         MonitorError = Unknown,
-        Striking = Warning
+        Striking = Warning,
         // Other names the BizTalk agent gives the same states (not contract members).
         Normal = Ok,
         Success = Ok,

@@ -12,7 +12,8 @@ using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
 namespace VALRITO.Libraries.Api
 {
     /// <summary>
-    /// Calls a monitor agent's web API: its base address and the X-ApiKey it expects.
+    /// Calls a REST API (a monitor agent's, Mule's management API): its base address and the
+    /// X-ApiKey it expects. A failed call is not thrown: the status, body and exception come back.
     /// </summary>
     public class ApiConnectionManager
     {
@@ -62,6 +63,16 @@ namespace VALRITO.Libraries.Api
         public ApiResponse PutAction(string name, object body)
         {
             return Send("PUT", name, JsonConvert.SerializeObject(body));
+        }
+
+        public ApiResponse GetRequest(string path)
+        {
+            return Send("GET", path, null);
+        }
+
+        public ApiResponse PostRequest(string path, string body)
+        {
+            return Send("POST", path, body ?? "");
         }
 
         private static string Query(string queryString)
