@@ -7,7 +7,6 @@ using VALRITO.Libraries.Common.Time;
 using VALRITO.Libraries.Service;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Core;
-using VALRITO.Libraries.Service.Settings;
 using VALRITO.Libraries.Service.WorkItems.Base;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Core;

@@ -7,13 +7,12 @@ namespace Gallerel.Service.LoggingService
     using VALRITO.Libraries.Api;
     using VALRITO.Libraries.Service.Contracts;
     using VALRITO.Libraries.Service.WorkItems;
-    using VALRITO.Models.Generic.Api.Collection_Json;
+    using CYNOVIK.Libraries.Model.Api.v2;
     using VALRITO.Models.Generic.Mustache.Actions;
     using CYNOVIK.Libraries.Contracts;
     using CYNOVIK.Libraries.Contracts.RestApi;
     using CYNOVIK.Libraries.Contracts.ServiceContracts;
     using CYNOVIK.Libraries.Core;
-    using CYNOVIK.Libraries.Core.Models;
     using CYNOVIK.Libraries.DAL.Base;
     using CYNOVIK.Libraries.Model.Api.v1_0;
     using CYNOVIK.Libraries.Model.Api.v4.SearchFieldExpressions;
@@ -21,12 +20,10 @@ namespace Gallerel.Service.LoggingService
     using CYNOVIK.Libraries.Model.Config.Interfaces;
     using CYNOVIK.Libraries.Model.Log.MessageProcessing;
     using CYNOVIK.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces;
-    using CYNOVIK.Libraries.Plugins.Core.SearchFieldExpressionTypes.Models;
     using CYNOVIK.Libraries.Service.Contracts;
     using CYNOVIK.Libraries.Utils.Helpers;
-    using CYNOVIK.Libraries.Utils.Parameters;
     using VALRITO.Libraries.Common.Generic;
-    using Gallerel.Libraries.Contracts.LogRestApi;
+    using CYNOVIK.Libraries.Contracts.RestApi.Log;
     using Gallerel.Service.LoggingService.Contracts;
     using Gallerel.Service.LoggingService.Helpers;
     using Gallerel.Service.LoggingService.Models;

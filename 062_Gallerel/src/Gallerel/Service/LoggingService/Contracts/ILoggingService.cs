@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
-using CYNOVIK.Libraries.DAL.Logging;
 using CYNOVIK.Libraries.Model.Api.v1_0;
-using CYNOVIK.Libraries.Model.Api.v4.Pagination;
 using CYNOVIK.Libraries.Model.Api.v4.SearchFieldExpressions;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Log;

@@ -6,7 +6,7 @@ namespace Gallerel.Service.LoggingService.Helpers
     using VALRITO.Libraries.Service.Contracts;
     using VALRITO.Libraries.Service.WorkItems.Base;
     using Models;
-    using Gallerel.Libraries.Contracts.LogRestApi;
+    using CYNOVIK.Libraries.Contracts.RestApi.Log;
     using CYNOVIK.Libraries.Core;
     using CYNOVIK.Libraries.Core.Helpers;
     using CYNOVIK.Libraries.Model.Config;
@@ -16,8 +16,6 @@ namespace Gallerel.Service.LoggingService.Helpers
     using CYNOVIK.Libraries.Model.Log.MessageProcessing;
     using CYNOVIK.Libraries.Plugins.Core.SearchFieldExpressionTypes;
     using CYNOVIK.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces;
-    using CYNOVIK.Libraries.Plugins.Exceptions;
-    using CYNOVIK.Libraries.Utils.Exceptions;
     using CYNOVIK.Libraries.Utils.Helpers;
     using LazyCache;
     using log4net;

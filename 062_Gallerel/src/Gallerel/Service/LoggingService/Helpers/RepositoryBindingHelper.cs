@@ -16,9 +16,9 @@ using CYNOVIK.Libraries.Utils.Helpers;
 using CYNOVIK.Libraries.Contracts.RestApi.Log.Context.RepositoryBinding;
 using CYNOVIK.Libraries.Contracts.RestApi.Log;
 using VALRITO.Libraries.Common.Data;
-using Gallerel.Libraries.Contracts.LogRestApi;
+using CYNOVIK.Libraries.Contracts.RestApi.Log;
 using RepositoryBinding = CYNOVIK.Libraries.Contracts.RestApi.Log.Context.RepositoryBinding.RepositoryBinding;
-using DefaultContextProperties = Gallerel.Libraries.Contracts.LogRestApi.DefaultContextProperties;
+using DefaultContextProperties = CYNOVIK.Libraries.Contracts.RestApi.Log.DefaultContextProperties;
 
 namespace  Gallerel.Service.LoggingService.Helpers
 {

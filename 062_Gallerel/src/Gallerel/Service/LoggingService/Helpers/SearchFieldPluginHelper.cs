@@ -6,7 +6,6 @@ using System.Net.Mail;
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Plugins.Core.SearchFieldExpressionTypes;
 using CYNOVIK.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces;
-using CYNOVIK.Libraries.Plugins.Core.SearchFieldExpressionTypes.Models;
 using VALRITO.Libraries.Common.Assemblies;
 using VALRITO.Libraries.Common.Generic;
 using Gallerel.Service.LoggingService.Models;

@@ -1,4 +1,3 @@
-using CYNOVIK.Libraries.Model.Archive;
 
 namespace Gallerel.Service.LoggingService.Models
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using log4net;
 using VALRITO.Libraries.Common.Cache;
-using VALRITO.Libraries.Service.Helpers;
 using VALRITO.Libraries.Service.WorkItems.Base;
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Model.BizTalkLogAgent;

@@ -18,7 +18,6 @@ using CYNOVIK.Libraries.Model.Config.SystemParameters;
 using CYNOVIK.Libraries.Model.Log;
 using CYNOVIK.Libraries.Plugins;
 using CYNOVIK.Libraries.Service.Contracts;
-using CYNOVIK.Libraries.Sql.DacPackageDeployer;
 using CYNOVIK.Libraries.Utils;
 using CYNOVIK.Libraries.Utils.Helpers;
 using log4net;

@@ -3,11 +3,9 @@ namespace Gallerel.Service.LoggingService.WorkItems
     using System;
     using System.Linq;
     using VALRITO.Libraries.Common.Sql;
-    using VALRITO.Libraries.Net.Http.Client;
     using VALRITO.Libraries.Service.Contracts;
     using VALRITO.Libraries.Service.WorkItems.Base;
     using VALRITO.Models.Generic.Base.Time;
-    using CYNOVIK.Libraries.Api.Common.Base;
     using CYNOVIK.Libraries.Core;
     using CYNOVIK.Libraries.Model.Api.v4.LogDatabaseReport;
     using CYNOVIK.Libraries.Model.Config;

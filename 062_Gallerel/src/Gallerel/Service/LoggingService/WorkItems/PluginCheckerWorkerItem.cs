@@ -1,6 +1,5 @@
 using CYNOVIK.Libraries.Service;
 using CYNOVIK.Libraries.Service.Contracts;
-using VALRITO.Libraries.Service.Exceptions;
 using CYNOVIK.Libraries.Core;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Log;
