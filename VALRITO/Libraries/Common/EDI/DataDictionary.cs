@@ -29,5 +29,15 @@ namespace VALRITO.Libraries.Common.EDI
             Guid guid;
             return Guid.TryParse(GetStringValueFromDictionary(dictionary, key), out guid) ? guid : Guid.Empty;
         }
+
+        /// <summary>
+        /// The value under the key as a whole number; 0 when the key is missing or its value is
+        /// not one.
+        /// </summary>
+        public static long GetLongValueFromDictionary(IDictionary<string, object> dictionary, string key)
+        {
+            long number;
+            return long.TryParse(GetStringValueFromDictionary(dictionary, key), out number) ? number : 0;
+        }
     }
 }

@@ -5,19 +5,23 @@ using System.Linq;
 namespace VALRITO.Models.Generic.Mustache.ViewModels
 {
     /// <summary>
-    /// The pager of a list view: numberOfItems items a page, page counted from 1, and the links
-    /// GeneratePages builds.
+    /// The pager of a list view: NumberOfItems items a page, Page counted from 1, and the links
+    /// GeneratePages builds from those and TotalNumberOfItemsAvailable.
     /// </summary>
     public class PaginationViewModel
     {
+        public PaginationViewModel()
+        {
+            Pages = new List<Page>();
+        }
+
         public PaginationViewModel(int totalNumberOfItemsAvailable, int page, int numberOfItems)
+            : this()
         {
             TotalNumberOfItemsAvailable = totalNumberOfItemsAvailable;
             Page = page;
             NumberOfItems = numberOfItems;
-            NumberOfPages = (int)Math.Ceiling((double)totalNumberOfItemsAvailable / numberOfItems);
             ShowingNumberOfItems = Math.Max(0, Math.Min(numberOfItems, totalNumberOfItemsAvailable - numberOfItems * (page - 1)));
-            Pages = new List<Page>();
         }
 
         public int NumberOfItems { get; set; }
@@ -33,12 +37,13 @@ namespace VALRITO.Models.Generic.Mustache.ViewModels
         public List<Page> Pages { get; set; }
 
         /// <summary>
-        /// Fills Pages: the previous arrow, page 1, up to five pages on each side of the current
-        /// one, ".." gaps (PageNumber -1), the last page and the next arrow. Page 10 of 30 gives
-        /// «,1,..,5-15,..,30,».
+        /// Sets NumberOfPages and fills Pages: the previous arrow, page 1, up to five pages on each
+        /// side of the current one, ".." gaps (PageNumber -1), the last page and the next arrow.
+        /// Page 10 of 30 gives «,1,..,5-15,..,30,». Returns Pages.
         /// </summary>
-        public void GeneratePages()
+        public List<Page> GeneratePages()
         {
+            NumberOfPages = NumberOfItems > 0 ? (int)Math.Ceiling((double)TotalNumberOfItemsAvailable / NumberOfItems) : 0;
             Pages = new List<Page>();
             Add(Page - 1, "«", Page == 1 ? "disabled" : "");
             AddNumber(1);
@@ -64,6 +69,7 @@ namespace VALRITO.Models.Generic.Mustache.ViewModels
                 AddNumber(NumberOfPages);
 
             Add(Page + 1, "»", NumberOfPages == Page ? "disabled" : "");
+            return Pages;
         }
 
         private void AddNumber(int pageNumber)
