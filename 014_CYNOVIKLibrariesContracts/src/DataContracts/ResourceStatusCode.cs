@@ -39,6 +39,13 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         Success = Ok,
         Failure = Error,
         SystemFailure = Unavailable,
-        Undetermined = Unknown
+        Undetermined = Unknown,
+        // Other names the Dynamics CRM agent gives the same states (not contract members).
+        GOOD = Ok,
+        BAD = Error,
+        SIGX_OK = Ok,
+        SIGX_ATTENTION_REQUIRED = Warning,
+        SIGX_FAILED = Error,
+        SIGX_UNKNOWN = Unknown,
     }
 }

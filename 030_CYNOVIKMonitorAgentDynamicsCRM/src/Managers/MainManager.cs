@@ -118,7 +118,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Managers
 
             while (true)
             {
-                if (workItem != null && workItem.State != WorkItemState.Cancelling && workItem.State != WorkItemState.CloseAndInactive)
+                if (workItem != null && (workItem.State == WorkItemState.Cancelling || workItem.State == WorkItemState.CloseAndInactive))
                 {
                     break;
                 }
@@ -599,7 +599,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Managers
 
             while (true)
             {
-                if (workItem.State != WorkItemState.Cancelling && workItem.State != WorkItemState.CloseAndInactive)
+                if (workItem.State == WorkItemState.Cancelling || workItem.State == WorkItemState.CloseAndInactive)
                 {
                     break;
                 }

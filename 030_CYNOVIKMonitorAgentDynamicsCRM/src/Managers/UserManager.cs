@@ -1,4 +1,5 @@
 using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.DynamicsCRM.Helpers;
 using CYNOVIK.MonitorAgent.DynamicsCRM.Models;

@@ -36,13 +36,13 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.WorkerItems
                     // emptied.
                     if (lastAuditCreatedOn > DateTimeOffset.UtcNow.AddDays(-14))
                     {
-                        systemUserDa.CleanupAudit(dynamicCrm.DynamicsInstance);
+                        systemUserDa.CleanupAudit(dynamicCrm.DynamicsInstance, dynamicCrm.InactiveUserOptions.HistoryTimeSpan);
                     }
 
                     DateTimeOffset lastHistoryModifiedOn = workflowDa.SelectHistoryLastModifiedOn(dynamicCrm.DynamicsInstance);
                     if (lastHistoryModifiedOn > DateTimeOffset.UtcNow.AddDays(-14))
                     {
-                        workflowDa.Cleanup(dynamicCrm.DynamicsInstance);
+                        workflowDa.Cleanup(dynamicCrm.DynamicsInstance, dynamicCrm.WorkflowOptions.HistoryTimeSpan);
                     }
                 }
             }
