@@ -80,6 +80,10 @@ namespace CYNOVIK.Installer.MonitorAgent.DynamicsCRMDatabase
                 server = (string)valueInstance;
                 database = (string)valueDatabase;
             }
+            if (connectionStringBuilder.TryGetValue("user id", out object userId) && connectionStringBuilder.TryGetValue("password", out object password))
+            {
+                DatabaseHelper.Login = string.Format("User Id={0};Password={1};Enlist=false;", userId, password);
+            }
 
             ///
             /// get path to dacpac file

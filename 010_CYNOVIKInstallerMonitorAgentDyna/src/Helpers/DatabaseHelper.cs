@@ -14,9 +14,15 @@ namespace CYNOVIK.Installer.MonitorAgent.DynamicsCRMDatabase.Helpers
 {
     public class DatabaseHelper
     {
+        /// <summary>
+        /// How the master connections log on: Windows authentication, or the SQL login of the
+        /// agent's connection string when it names one (Windows authentication fails under Mono).
+        /// </summary>
+        public static string Login = "Trusted_Connection=True;";
+
         public static void DatabaseTestConnection(string server)
         {
-            string connectionString = string.Format("Server={0};Database=master;Trusted_Connection=True;", server);
+            string connectionString = string.Format("Server={0};Database=master;{1}", server, Login);
             using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 connection.Open();
@@ -124,7 +130,7 @@ namespace CYNOVIK.Installer.MonitorAgent.DynamicsCRMDatabase.Helpers
         public static bool Exists(string server, string database)
         {
             int num = 0;
-            using (SqlConnection sqlConnection = new SqlConnection(string.Format("Server={0};Database=master;Trusted_Connection=True;", server)))
+            using (SqlConnection sqlConnection = new SqlConnection(string.Format("Server={0};Database=master;{1}", server, Login)))
             {
                 sqlConnection.Open();
                 using (SqlCommand sqlCommand = new SqlCommand("SELECT COUNT(1) FROM sys.databases WHERE name = @name", sqlConnection))
@@ -283,7 +289,8 @@ namespace CYNOVIK.Installer.MonitorAgent.DynamicsCRMDatabase.Helpers
                         });
                         if (File.Exists(text2))
                         {
-                            result = text2;
+                            // Off Windows the drive paths are relative to the working folder: the full path lets Process start it.
+                            result = Path.GetFullPath(text2);
                             flag = true;
                             break;
                         }
