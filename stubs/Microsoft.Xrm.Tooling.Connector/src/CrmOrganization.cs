@@ -25,7 +25,7 @@ namespace Microsoft.Xrm.Tooling.Connector
             public string Username { get; set; }
             public string Password { get; set; }
             public string Version { get; set; }
-            public int LicenseType { get; set; }
+            public string LicenseType { get; set; }
             public int AvailableCount { get; set; }
         }
 

@@ -328,7 +328,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Data
                 DynamicParameters p = new DynamicParameters();
                 // Passing a DataTable makes Dapper send a table-valued parameter. Its columns must
                 // match the server table type in order and type.
-                p.Add("@data", data);
+                p.Add("@data", data.AsTableValuedParameter());
 
                 cnn.Execute("SystemUsersAudits_BulkInsert", p, commandType: CommandType.StoredProcedure);
             }

@@ -183,7 +183,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Data
         internal void InsertHistory(DbDynamicsInstance dynamicsInstance, DataTable data)
         {
             var parameters = new DynamicParameters();
-            parameters.Add("@data", data);
+            parameters.Add("@data", data.AsTableValuedParameter());
             // Bulk inserts can be large, so this call runs without a command timeout instead of
             // with the default one.
             ExecuteWithNoTimeout("WorkflowHistory_BulkInsert", parameters);
