@@ -39,6 +39,9 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
             _sql.Start(0, _dataFile);
             File.WriteAllText(Path.Combine(Folder, "DynamicsCRMSettings.json"), Settings("Test", "Server=127.0.0.1," + _sql.Port + ";Database=IM_MonitorAgent_DynamicsCRM;User Id=sa;Password=any;Enlist=false").ToString());
 
+            // The first install is made by hand (the agent's unattended run only updates).
+            InstallOutput = RunInstaller("", "y");
+
             // What DynamicsCRMHost.Init does.
             var model = Core.RefreashToLatestVersion(CYNOVIK.Libraries.ServiceApi.ServiceApiBase.ReadFromSettingsFileJson<SettingsModel>());
             var extended = new ExtendedServiceSettings { ServiceName = "Dynamics CRM", Environment = model.Environment, DefaultCacheTime = 10 };
@@ -51,6 +54,28 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
         }
 
         public string Folder { get; }
+
+        public string InstallOutput { get; }
+
+        /// <summary>Runs the database installer from the agent's folder, answering its question.</summary>
+        public string RunInstaller(string arguments, string answer)
+        {
+            var start = new ProcessStartInfo(Path.Combine(Folder, "IM.Installer.MonitorAgent.DynamicsCRMDatabase.exe"), arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Folder
+            };
+            using (var process = Process.Start(start))
+            {
+                process.StandardInput.WriteLine(answer);
+                process.StandardInput.Close();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
 
         public static JObject Settings(string environment, string connectionString)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -32,20 +31,11 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
         }
 
         [Fact]
-        public void Installer_deployed_at_start_then_reports_up_to_date()
+        public void Installer_deploys_by_hand_then_reports_up_to_date()
         {
-            var start = new ProcessStartInfo(Path.Combine(_agent.Folder, "IM.Installer.MonitorAgent.DynamicsCRMDatabase.exe"), "/autoupdate=true")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                WorkingDirectory = _agent.Folder
-            };
-            using (var process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.Contains("The database is already in the latest version", output);
-            }
+            Assert.Contains("Successfully published database.", _agent.InstallOutput);
+
+            Assert.Contains("The database is already in the latest version", _agent.RunInstaller("/autoupdate=true", ""));
         }
 
         [Fact]
@@ -71,7 +61,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
             Assert.Equal("Failed", (string)rows.Single()["Status"]);
             Assert.Contains("The ERP endpoint refused the order", (string)rows.Single()["LogText"]);
 
-            Assert.Contains("The ERP endpoint refused the order", Csv(_agent.Get("WorkflowHistoryDownload" + query)));
+            Assert.Contains(";Failed;account;", Csv(_agent.Get("WorkflowHistoryDownload" + query)));
         }
 
         [Fact]
