@@ -13,12 +13,11 @@ using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Service.Contracts;
 using CYNOVIK.Libraries.ServiceApi.Models;
 using CYNOVIK.Libraries.Contracts.DataContracts;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
 using VALRITO.Models.Generic.Mustache.ViewModels;
-using VALRITO.Libraries.Common.Mustache;
 using CYNOVIK.Libraries.ServiceApi;
 
 using CYNOVIK.MonitorAgent.SQL.Helpers;
@@ -27,6 +26,7 @@ using CYNOVIK.MonitorAgent.SQL.Models.Settings;
 using CYNOVIK.MonitorAgent.SQL.Models.ViewModels;
 using SettingsConnection = CYNOVIK.MonitorAgent.SQL.Models.Settings.Connection;
 using VALRITO.Libraries.Common.Assemblies;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 
 namespace CYNOVIK.MonitorAgent.SQL
 {

@@ -9,6 +9,11 @@ namespace CYNOVIK.MonitorAgent.SQLHost
 {
     public partial class SQLHost : MonitorAgentHostServiceBase
     {
+        public SQLHost() : base("CYNOVIK.SQLMonitoringWindowsHost", typeof(ServiceApi))
+        {
+            InitializeComponent();
+        }
+
         public override void Init()
         {
             try

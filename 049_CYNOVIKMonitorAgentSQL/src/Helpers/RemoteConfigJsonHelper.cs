@@ -2,11 +2,8 @@ namespace CYNOVIK.MonitorAgent.SQL.Helpers
 {
     using System;
     using System.Collections.Generic;
-    using CYNOVIK.MonitorAgent.SQL.Extension;
     using CYNOVIK.MonitorAgent.SQL.Models;
     using CYNOVIK.MonitorAgent.SQL.Models.Settings;
-    using CYNOVIK.MonitorAgent.SQL.Resources;
-    using CYNOVIK.MonitorAgent.SQL.Services;
     using VALRITO.Models.Generic.AutoFields;
     using VALRITO.Models.Generic.AutoFields.Attributes;
     using VALRITO.Models.Generic.AutoFields.Attributes.Interfaces;

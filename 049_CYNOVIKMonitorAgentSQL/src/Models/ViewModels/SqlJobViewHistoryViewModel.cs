@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using VALRITO.Models.Generic.Mustache.ViewModels;
 
 namespace CYNOVIK.MonitorAgent.SQL.Models.ViewModels
 {

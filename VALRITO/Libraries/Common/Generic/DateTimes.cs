@@ -97,6 +97,14 @@ namespace VALRITO.Libraries.Common.Generic
         }
 
         /// <summary>
+        /// As for a DateTime, the offset's own clock time (no offset is written).
+        /// </summary>
+        public static string ToFormatedDateTime(this DateTimeOffset dateTime, string cultureName)
+        {
+            return ToFormatedDateTime(dateTime.DateTime, cultureName);
+        }
+
+        /// <summary>
         /// The date alone as the culture named writes it short ("sv-SE": "2020-05-06").
         /// </summary>
         public static string ToFormatedShortDate(this DateTime dateTime, string cultureName)

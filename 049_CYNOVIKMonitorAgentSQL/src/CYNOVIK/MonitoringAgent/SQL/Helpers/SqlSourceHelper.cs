@@ -4,8 +4,9 @@ using System.Data.SqlClient;
 using System.Data;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.SQL.Models;
+using CYNOVIK.MonitorAgent.SQL.Models.Settings;
 
-namespace CYNOVIK.MonitoringAgent.SQL.Helpers
+namespace CYNOVIK.MonitorAgent.SQL.Helpers
 {
     using System.Data.SqlClient;
     /// <summary>
@@ -13,7 +14,7 @@ namespace CYNOVIK.MonitoringAgent.SQL.Helpers
     /// the given source. Each check opens and disposes its own SqlConnection, and logging goes
     /// through the Log4NetLogger base class.
     /// </summary>
-    public class SqlSourceHelper : VALRITO. Libraries.Service.Loggers.Log4NetLogger
+    public partial class SqlSourceHelper : VALRITO. Libraries.Service.Loggers.Log4NetLogger
     {
         /// <summary>
         /// SQL SourceHelper constructor.
@@ -32,7 +33,7 @@ namespace CYNOVIK.MonitoringAgent.SQL.Helpers
         {
             // This is the connection-level summary resource. It is added to the source only from
             // the catch blocks, so a successful run reports only per-job rows.
-            var resource = new Resource { ApplicationId = connection.Job.ApplicationId, CategoryId = 2, StatusCode = ResourceStatusCode.UNEVALUATED, Name = "SQL Jobs", Description = $"SQL Jobs for instance with connection name='{connection.Name}', ApplicationId='{connection.Job.ApplicationId}'." };
+            var resource = new Resource { ApplicationId = connection.Job.ApplicationId, CategoryId = 2, StatusCode = ResourceStatusCode.Unknown, Name = "SQL Jobs", Description = $"SQL Jobs for instance with connection name='{connection.Name}', ApplicationId='{connection.Job.ApplicationId}'." };
             try
             {
                 using (var sqlConn = new SqlConnection(connection.ConnectionString))
@@ -179,7 +180,7 @@ ORDER BY JobName";
                                 // it is published further down, and only if it matches a
                                 // configured specific job, so every other job is evaluated but
                                 // dropped.
-                                var sqlJobResource = new Resource { ApplicationId = connection.Job.ApplicationId, CategoryId = 2, StatusCode = ResourceStatusCode.UNEVALUATED };
+                                var sqlJobResource = new Resource { ApplicationId = connection.Job.ApplicationId, CategoryId = 2, StatusCode = ResourceStatusCode.Unknown };
 
                                 if (connection.Job.Enabled)
                                 {
@@ -218,12 +219,12 @@ ORDER BY JobName";
                                 // The threshold checks below can still change this status.
                                 if (LastRunStatus != "Success")
                                 {
-                                    sqlJobResource.StatusCode = ResourceStatusCode.CRITICAL;
+                                    sqlJobResource.StatusCode = ResourceStatusCode.Critical;
                                     sqlJobResource.LogText = $"There is a problem with SQL job '{sqlJobResource.Name}'. Last operation state='{LastRunStatus}'. CurrentStatus='{reader["CurrentStatus"]}'. Last Run='{LastRunTime}', Took '{LastRunDuration}' seconds";
                                 }
                                 else
                                 {
-                                    sqlJobResource.StatusCode = ResourceStatusCode.OK;
+                                    sqlJobResource.StatusCode = ResourceStatusCode.Ok;
                                     sqlJobResource.LogText = $"Last run='{LastRunTime}' took '{LastRunDuration}' seconds. State='{(Convert.ToBoolean(reader["Enabled"]) ? "Enabled" : "Disabled")}'";
                                 }
 
@@ -258,13 +259,13 @@ ORDER BY JobName";
 
                                     if (Convert.ToBoolean(reader["Enabled"]) != specificJob.ExpectedState)
                                     {
-                                        sqlJobResource.StatusCode = ResourceStatusCode.CRITICAL;
+                                        sqlJobResource.StatusCode = ResourceStatusCode.Critical;
                                         sqlJobResource.LogText = $"SQL Job is not in expected state. Current state is '{(Convert.ToBoolean(reader["Enabled"]) ? "Enabled" : "Disabled")}' but expected state is '{(specificJob.ExpectedState ? "Enabled" : "Disabled")}'";
                                     }
                                     else if (!Convert.ToBoolean(reader["Enabled"]))
                                     {
                                         // If specific job is disabled and it should be disabled then we don't have to check anything more
-                                        sqlJobResource.StatusCode = ResourceStatusCode.OK;
+                                        sqlJobResource.StatusCode = ResourceStatusCode.Ok;
                                         sqlJobResource.LogText = $"SQL Job is in the expected state disabled and no other evaluation will be done";
                                     }
                                     else
@@ -277,7 +278,7 @@ ORDER BY JobName";
                                         {
                                             if (!String.IsNullOrEmpty(specificJob.WarningTimeSpan) || !String.IsNullOrEmpty(specificJob.ErrorTimeSpan))
                                             {
-                                                sqlJobResource.StatusCode = ResourceStatusCode.WARNING;
+                                                sqlJobResource.StatusCode = ResourceStatusCode.Warning;
                                                 sqlJobResource.LogText = $"Failed to evaluate SQL Job since it has not yet execeuted. WarningTimeSpan '{specificJob.WarningTimeSpan}' and/or ErrorTimeSpan has been configured '{specificJob.ErrorTimeSpan}'";
                                                 continue;
                                             }
@@ -295,7 +296,7 @@ ORDER BY JobName";
                                             // downgrade it.
                                             if (LastRunTime != DateTime.MinValue && LastRunTime < DateTime.Now.Subtract(span))
                                             {
-                                                sqlJobResource.StatusCode = ResourceStatusCode.CRITICAL;
+                                                sqlJobResource.StatusCode = ResourceStatusCode.Critical;
                                                 sqlJobResource.LogText = $"SQL job has NOT run in a timely fashion; Last run was at '{LastRunTime}'. Last run is not allowed to be older than '{DateTime.Now.Subtract(span).ToString()}' calculated from now with time span: '{span.Days}:{span.Hours}:{span.Minutes}:{span.Seconds}' [days:hours:minutes:seconds].";
                                                 continue;
                                             }
@@ -306,20 +307,20 @@ ORDER BY JobName";
 
                                                 if (LastRunTime != DateTime.MinValue && LastRunTime < DateTime.Now.Subtract(warningSpan))
                                                 {
-                                                    sqlJobResource.StatusCode = ResourceStatusCode.WARNING;
+                                                    sqlJobResource.StatusCode = ResourceStatusCode.Warning;
                                                     sqlJobResource.LogText = $"SQL job has NOT run in a timely fashion; Last run was at '{LastRunTime}'. Last run is not allowed to be older than '{DateTime.Now.Subtract(warningSpan).ToString()}' calculated from now with time span: '{warningSpan.Days}:{warningSpan.Hours}:{warningSpan.Minutes}:{warningSpan.Seconds}' [days:hours:minutes:seconds].";
                                                 }
                                             }
                                         }
                                         else if (specificJob.DurationError > -1 && LastRunDuration > specificJob.DurationError)
                                         {
-                                            sqlJobResource.StatusCode = ResourceStatusCode.CRITICAL;
+                                            sqlJobResource.StatusCode = ResourceStatusCode.Critical;
                                             sqlJobResource.LogText = $"SQL job took too long time to execute. Last run duration was '{LastRunDuration}' seconds and exception threshold is '{specificJob.DurationError}' seconds";
                                         }
                                         else if (specificJob.DurationWarning > -1 && LastRunDuration > specificJob.DurationWarning)
                                         {
                                             sqlJobResource.LogText = $"SQL job took too long time to execute. Last run duration was '{LastRunDuration}' seconds and warning threshold is '{specificJob.DurationWarning}' seconds";
-                                            sqlJobResource.StatusCode = ResourceStatusCode.WARNING;
+                                            sqlJobResource.StatusCode = ResourceStatusCode.Warning;
                                         }
                                     }
                                 }
@@ -331,7 +332,7 @@ ORDER BY JobName";
 
                                     if (LastRunTime != DateTime.MinValue && LastRunTime < DateTime.Now.Subtract(span))
                                     {
-                                        sqlJobResource.StatusCode = ResourceStatusCode.WARNING;
+                                        sqlJobResource.StatusCode = ResourceStatusCode.Warning;
                                         sqlJobResource.LogText = $"SQL job has NOT run in a timely fashion; Last run was at '{LastRunTime}'. Last run is not allowed to be older than '{DateTime.Now.Subtract(span).ToString()}' calculated from now with time span: '{span.Days}:{span.Hours}:{span.Minutes}:{span.Seconds}' [days:hours:minutes:seconds].";
                                         continue;
                                     }
@@ -342,20 +343,20 @@ ORDER BY JobName";
 
                                         if (LastRunTime != DateTime.MinValue && LastRunTime < DateTime.Now.Subtract(span))
                                         {
-                                            sqlJobResource.StatusCode = ResourceStatusCode.CRITICAL;
+                                            sqlJobResource.StatusCode = ResourceStatusCode.Critical;
                                             sqlJobResource.LogText = $"SQL job has NOT run in a timely fashion; Last run was at '{LastRunTime}'. Last run is not allowed to be older than '{DateTime.Now.Subtract(span).ToString()}' calculated from now with time span: '{span.Days}:{span.Hours}:{span.Minutes}:{span.Seconds}' [days:hours:minutes:seconds].";
                                         }
                                     }
                                 }
                                 else if (connection.Job.DurationError > -1 && LastRunDuration > connection.Job.DurationError)
                                 {
-                                    sqlJobResource.StatusCode = ResourceStatusCode.CRITICAL;
+                                    sqlJobResource.StatusCode = ResourceStatusCode.Critical;
                                     sqlJobResource.LogText = $"SQL job took too long time to execute. Last run duration was '{LastRunDuration}' seconds and exception threshold is '{connection.Job.DurationError}' seconds";
                                 }
                                 else if (connection.Job.DurationWarning > -1 && LastRunDuration > connection.Job.DurationWarning)
                                 {
                                     sqlJobResource.LogText = $"SQL job took too long time to execute. Last run duration was '{LastRunDuration}' seconds and warning threshold is '{connection.Job.DurationWarning}' seconds";
-                                    sqlJobResource.StatusCode = ResourceStatusCode.WARNING;
+                                    sqlJobResource.StatusCode = ResourceStatusCode.Warning;
 
                                 }
                             }
@@ -370,7 +371,7 @@ ORDER BY JobName";
                 // State 1 maps to CRITICAL and any other state to WARNING. Login, database-access
                 // and instance errors (listed below) downgrade the summary to UNEVALUATED. This
                 // summary resource is published only when the whole query fails.
-                resource.StatusCode = se.State == 1 ? ResourceStatusCode.CRITICAL : ResourceStatusCode.WARNING;
+                resource.StatusCode = se.State == 1 ? ResourceStatusCode.Critical : ResourceStatusCode.Warning;
                 foreach (SqlError er in se.Errors)
                 {
                     // Handle SQL Exceptions specifically
@@ -380,7 +381,7 @@ ORDER BY JobName";
                         case 18456: // Wrong login/password
                         case -1: // Wrong instance
                             {
-                                resource.StatusCode = ResourceStatusCode.UNEVALUATED;
+                                resource.StatusCode = ResourceStatusCode.Unknown;
                                 // This break only leaves the switch. The loop keeps going over the
                                 // remaining errors, and nothing here sets the status back.
                                 break; // No jobs will be evaluated using this connection
@@ -404,7 +405,7 @@ ORDER BY JobName";
                 LogError("Failed to evaluate SQL Jobs", e);
                 resource.LogText = e.Message;
                 resource.LogText = resource.ToString();
-                resource.StatusCode = ResourceStatusCode.CRITICAL;
+                resource.StatusCode = ResourceStatusCode.Critical;
                 source.Resources.Add(resource);
             }
         }
@@ -458,7 +459,7 @@ ORDER BY DatabaseName, SizeMB DESC";
                                 // Size rows are created as OK and are published before evaluation,
                                 // so a row that is still being evaluated when an exception hits
                                 // stays in the source, with the status set by the catch block.
-                                resource = new Resource { CategoryId = 3, ApplicationId = connection.SizeCheck.ApplicationId, StatusCode = ResourceStatusCode.OK, Description = $"State: '{reader["state_desc"]}', Recovery Model: '{reader["recovery_model_desc"]}', Collation: '{reader["collation_name"]}', User Access Mode: '{reader["user_access_desc"]}'" };
+                                resource = new Resource { CategoryId = 3, ApplicationId = connection.SizeCheck.ApplicationId, StatusCode = ResourceStatusCode.Ok, Description = $"State: '{reader["state_desc"]}', Recovery Model: '{reader["recovery_model_desc"]}', Collation: '{reader["collation_name"]}', User Access Mode: '{reader["user_access_desc"]}'" };
                                 source.Resources.Add(resource);
 
                                 resource.Name = $"{reader["DataBaseName"]}";
@@ -492,22 +493,22 @@ ORDER BY DatabaseName, SizeMB DESC";
 
                                     if (dbType != "log" && SizeMB > connection.SizeCheck.ErrorSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.CRITICAL;
+                                        resource.StatusCode = ResourceStatusCode.Critical;
                                         resource.LogText = $"Size error; Database is '{SizeMB}' MB and is larger than exception threshold '{connection.SizeCheck.ErrorSizeMB}' MB";
                                     }
                                     else if (dbType != "log" && connection.SizeCheck.WarningSizeMB > 0 && SizeMB > connection.SizeCheck.WarningSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.WARNING;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = $"Size warning; Database is '{SizeMB}' MB and is larger than warning threshold '{connection.SizeCheck.WarningSizeMB}' MB";
                                     }
                                     else if (dbType == "log" && connection.SizeCheck.TransactionLogErrorSizeMB > 0 && SizeMB > connection.SizeCheck.TransactionLogErrorSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.CRITICAL;
+                                        resource.StatusCode = ResourceStatusCode.Critical;
                                         resource.LogText = $"Transaction log size error ; Total log size is '{SizeMB}' MB and is larger than exception threshold '{connection.SizeCheck.TransactionLogErrorSizeMB}' MB";
                                     }
                                     else if (dbType == "log" && connection.SizeCheck.TransactionLogWarningSizeMB > 0 && SizeMB > connection.SizeCheck.TransactionLogWarningSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.WARNING;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = $"Transaction log size warning; Total log size is '{SizeMB}' MB and is larger than warning threshold '{connection.SizeCheck.TransactionLogWarningSizeMB}' MB";
                                     }
                                 }
@@ -527,22 +528,22 @@ ORDER BY DatabaseName, SizeMB DESC";
                                     // marks every non-empty data file CRITICAL.
                                     if (dbType != "log" && SizeMB > specificSizeCheck.ErrorSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.CRITICAL;
+                                        resource.StatusCode = ResourceStatusCode.Critical;
                                         resource.LogText = $"Size error; Database is '{SizeMB}' MB and is larger than exception threshold '{specificSizeCheck.ErrorSizeMB}' MB";
                                     }
                                     else if (dbType != "log" && specificSizeCheck.WarningSizeMB > 0 && SizeMB > specificSizeCheck.WarningSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.WARNING;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = $"Size warning; Database is '{SizeMB}' MB and is larger than warning threshold '{specificSizeCheck.WarningSizeMB}' MB";
                                     }
                                     else if (dbType == "log" && specificSizeCheck.TransactionLogErrorSizeMB > 0 && SizeMB > specificSizeCheck.TransactionLogErrorSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.CRITICAL;
+                                        resource.StatusCode = ResourceStatusCode.Critical;
                                         resource.LogText = $"Transaction log size error ; Total log size is '{SizeMB}' MB and is larger than exception threshold '{specificSizeCheck.TransactionLogErrorSizeMB}' MB";
                                     }
                                     else if (dbType == "log" && specificSizeCheck.TransactionLogWarningSizeMB > 0 && SizeMB > specificSizeCheck.TransactionLogWarningSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.WARNING;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = $"Transaction log size warning; Total log size is '{SizeMB}' MB and is larger than warning threshold '{specificSizeCheck.TransactionLogWarningSizeMB}' MB";
                                     }
                                 }
@@ -557,7 +558,7 @@ ORDER BY DatabaseName, SizeMB DESC";
                 LogError($"Failed to evaluate SQL Size checks for connection '{connection.Name}'", se);
                 // State 1 maps to CRITICAL and any other state to WARNING. Login and
                 // database-access errors map to UNEVALUATED.
-                resource.StatusCode = se.State == 1 ? ResourceStatusCode.CRITICAL : ResourceStatusCode.WARNING;
+                resource.StatusCode = se.State == 1 ? ResourceStatusCode.Critical : ResourceStatusCode.Warning;
                 foreach (SqlError er in se.Errors)
                 {
                     // Handle SQL Exceptions specifically
@@ -566,7 +567,7 @@ ORDER BY DatabaseName, SizeMB DESC";
                         case 4060: // No security rights on dB or failed opening
                         case 18456: // Wrong login/password
                             {
-                                resource.StatusCode = ResourceStatusCode.UNEVALUATED;
+                                resource.StatusCode = ResourceStatusCode.Unknown;
                                 break;
                             }
                         default:
@@ -580,7 +581,7 @@ ORDER BY DatabaseName, SizeMB DESC";
             catch (Exception e)
             {
                 LogError($"Failed to evaluate SQL Size checks for connection '{connection.Name}'", e);
-                resource.StatusCode = ResourceStatusCode.CRITICAL;
+                resource.StatusCode = ResourceStatusCode.Critical;
                 resource.LogText = $"Failed to evaluate SQL Size checks for connection '{connection.Name}'. Exception: '{e.Message}'";
                 resource.LogText = resource.ToString();
             }
@@ -601,7 +602,7 @@ ORDER BY DatabaseName, SizeMB DESC";
                 return;
             }
 
-            Resource backupResource = new Resource { Name = "SQL Backups", StatusCode = ResourceStatusCode.UNEVALUATED };
+            Resource backupResource = new Resource { Name = "SQL Backups", StatusCode = ResourceStatusCode.Unknown };
             try
             {
                 string sql = @"SELECT  
@@ -633,7 +634,7 @@ ORDER BY
                             {
                                 // Each database gets its own row, added before evaluation, under
                                 // CategoryId 1 and the backup ApplicationId.
-                                Resource resource = new Resource { CategoryId = 1, ApplicationId = connection.Backup.ApplicationId, StatusCode = ResourceStatusCode.UNEVALUATED };
+                                Resource resource = new Resource { CategoryId = 1, ApplicationId = connection.Backup.ApplicationId, StatusCode = ResourceStatusCode.Unknown };
                                 source.Resources.Add(resource);
 
                                 resource.Name = $"{reader["Name"]}";
@@ -646,7 +647,7 @@ ORDER BY
                                 if (reader["last_db_backup_date"] == DBNull.Value)
                                 {
                                     resource.LogText = $"Configuration warning; No backup was ever taken.";
-                                    resource.StatusCode = ResourceStatusCode.WARNING;
+                                    resource.StatusCode = ResourceStatusCode.Warning;
                                 }
                                 else
                                 {
@@ -654,7 +655,7 @@ ORDER BY
                                     // current culture.
                                     backupDate = DateTime.Parse($"{reader["last_db_backup_date"]}");
                                     resource.LogText = $"Last full backup taken was '{backupDate}'.";
-                                    resource.StatusCode = ResourceStatusCode.OK;
+                                    resource.StatusCode = ResourceStatusCode.Ok;
                                 }
 
                                 //Find out if there is a specific check for this database on the instanceBackup section of the document
@@ -682,14 +683,14 @@ ORDER BY
                                     // hours ago is CRITICAL.
                                     if (backupDate != DateTime.MinValue && backupDate < DateTime.Now.Subtract(exception))
                                     {
-                                        resource.StatusCode = ResourceStatusCode.CRITICAL;
+                                        resource.StatusCode = ResourceStatusCode.Critical;
                                         resource.LogText = $"Outdated backup error; Last full database backup was taken at '{backupDate}'. Last backup is not allowed to be older than '{DateTime.Now.Subtract(exception).ToString()}' calculated from now with time span: '{exception.Days}:{exception.Hours}:{exception.Minutes}' [days:hours:minutes]";
                                         continue;
                                     }
 
                                     if (backupDate != DateTime.MinValue && backupDate < DateTime.Now.Subtract(warning))
                                     {
-                                        resource.StatusCode = ResourceStatusCode.WARNING;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = $"Outdated backup warning; Last full database backup was taken at '{backupDate}'. Last backup is not allowed to be older than '{DateTime.Now.Subtract(warning).ToString()}' calculated from now with time span: '{warning.Days}:{warning.Hours}:{warning.Minutes}' [days:hours:minutes]";
                                     }
                                 }
@@ -712,14 +713,14 @@ ORDER BY
 
                                     if (backupDate != DateTime.MinValue && backupDate < DateTime.Now.Subtract(errorThreshold))
                                     {
-                                        resource.StatusCode = ResourceStatusCode.CRITICAL;
+                                        resource.StatusCode = ResourceStatusCode.Critical;
                                         resource.LogText = $"Last backup taken was '{backupDate}' and is older then Error time threshold (days='{errorThreshold.Days}', hours='{errorThreshold.Hours}', minutes={errorThreshold.Minutes} seconds='{errorThreshold.Seconds}')";
                                         continue;
                                     }
 
                                     if (backupDate != DateTime.MinValue && backupDate < DateTime.Now.Subtract(warningThreshold))
                                     {
-                                        resource.StatusCode = ResourceStatusCode.WARNING;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = $"Last backup taken was '{backupDate}' and is older then Warning time threshold (days='{warningThreshold.Days}', hours='{warningThreshold.Hours}', minutes={warningThreshold.Minutes} seconds='{warningThreshold.Seconds}')";
                                     }
                                 }
@@ -735,7 +736,7 @@ ORDER BY
                 // State 1 maps to CRITICAL and any other state to WARNING. Login and
                 // database-access errors map to UNEVALUATED. The "SQL Backups" summary carries no
                 // ApplicationId or CategoryId.
-                backupResource.StatusCode = se.State == 1 ? ResourceStatusCode.CRITICAL : ResourceStatusCode.WARNING;
+                backupResource.StatusCode = se.State == 1 ? ResourceStatusCode.Critical : ResourceStatusCode.Warning;
                 foreach (SqlError er in se.Errors)
                 {
                     // Handle SQL Exceptions specifically
@@ -744,7 +745,7 @@ ORDER BY
                         case 4060: // No security rights on dB or failed opening
                         case 18456: // Wrong login/password
                             {
-                                backupResource.StatusCode = ResourceStatusCode.UNEVALUATED;
+                                backupResource.StatusCode = ResourceStatusCode.Unknown;
                                 break; // No backups will be evaluated using this connection
                             }
                         default:
@@ -760,7 +761,7 @@ ORDER BY
             catch (Exception e)
             {
                 LogError($"Failed to evaluate backup checks for connection '{connection.Name}'", e);
-                backupResource.StatusCode = ResourceStatusCode.CRITICAL;
+                backupResource.StatusCode = ResourceStatusCode.Critical;
 
                 backupResource.LogText = $"Failed to evaluate backup checks for connection '{connection.Name}'. Exception: '{e.Message}'.";
                 backupResource.LogText = backupResource.ToString();
@@ -781,7 +782,7 @@ ORDER BY
                 // Each configured statement gets its own resource, added before execution, so a
                 // failing statement is still reported. Each statement opens its own connection,
                 // and its try block keeps one failure from stopping the remaining statements.
-                Resource resource = new Resource { CategoryId = 4, ApplicationId = stm.ApplicationId, Name = stm.DisplayName, Description = stm.Description, StatusCode = ResourceStatusCode.UNEVALUATED };
+                Resource resource = new Resource { CategoryId = 4, ApplicationId = stm.ApplicationId, Name = stm.DisplayName, Description = stm.Description, StatusCode = ResourceStatusCode.Unknown };
                 source.Resources.Add(resource); 
                 try
                 {
@@ -810,21 +811,21 @@ ORDER BY
                                 {
                                     resource.LogText = $"{ExecutionResult}";
                                 }
-                                resource.StatusCode = ResourceStatusCode.OK;
+                                resource.StatusCode = ResourceStatusCode.Ok;
                             }
                             else if (rowsAffected > 0)
                             {
-                                resource.StatusCode = ResourceStatusCode.WARNING;
+                                resource.StatusCode = ResourceStatusCode.Warning;
                             }else
                             {
-                                resource.StatusCode = ResourceStatusCode.CRITICAL;
+                                resource.StatusCode = ResourceStatusCode.Critical;
                             }
                         }
                     }
                 }
                 catch (SqlException se)
                 {
-                    resource.StatusCode = se.State == 1 ? ResourceStatusCode.CRITICAL : ResourceStatusCode.WARNING;
+                    resource.StatusCode = se.State == 1 ? ResourceStatusCode.Critical : ResourceStatusCode.Warning;
                     // Every SqlError message is appended, one per line, so all server errors for
                     // the statement stay visible.
                     foreach (SqlError er in se.Errors)
@@ -842,7 +843,7 @@ ORDER BY
                             case 18456: // Wrong login/password
                             case -1: // Wrong instance
                                 {
-                                    resource.StatusCode = ResourceStatusCode.UNEVALUATED;
+                                    resource.StatusCode = ResourceStatusCode.Unknown;
                                     break;
                                 }
                             default:
@@ -852,7 +853,7 @@ ORDER BY
                     // UNEVALUATED (login, access or instance problems) keeps the resource's own
                     // text form. Any other SQL failure shows only the exception message, which
                     // replaces the appended error lines.
-                    if (resource.StatusCode == ResourceStatusCode.UNEVALUATED)
+                    if (resource.StatusCode == ResourceStatusCode.Unknown)
                     {
                         resource.LogText = resource.ToString();
                     } else
@@ -865,7 +866,7 @@ ORDER BY
                     // Non-SQL failures, including a bad cast of the return value, are logged and
                     // mark only this statement CRITICAL.
                     LogError($"Failed to evaluate SQL Resource '{stm.DisplayName}' with description '{stm.Description}'. Connection '{connection.Name}'", e);
-                    resource.StatusCode = ResourceStatusCode.CRITICAL;
+                    resource.StatusCode = ResourceStatusCode.Critical;
                     resource.LogText = $"Failed to evaluate SQL Resource '{stm.DisplayName}' with description '{stm.Description}'. Exception: '{e.Message}'.";
                     resource.LogText = resource.ToString();
                 }
