@@ -9,7 +9,7 @@ namespace CYNOVIK.MonitorAgent.SQLHost
 {
     public partial class SQLHost : MonitorAgentHostServiceBase
     {
-        public SQLHost() : base("CYNOVIK.SQLMonitoringWindowsHost", typeof(ServiceApi))
+        public SQLHost() : base("CYNOVIK.SQLMonitoringWindowsHost", typeof(ServiceApi), new CYNOVIK.MonitorAgent.SQL.Models.ExtendedServiceSettings())
         {
             InitializeComponent();
         }
