@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.Linq;
+using CYNOVIK.MonitorAgent.SQLHost;
+using CYNOVIK.MonitorAgent.Tests;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SqlServer;
+using Xunit;
+
+namespace CYNOVIK.MonitorAgent.SQL.Tests
+{
+    /// <summary>
+    /// The SQL Server stand-in with its seed (the monitored server) and the agent, started once for
+    /// the class as its host starts it, on the settings shipped with it.
+    /// </summary>
+    public class SqlAgentFixture : IDisposable
+    {
+        public const string SettingsFile = "sql.tests.settings.json";
+
+        public static readonly string Settings = File.ReadAllText("SQL.Settings.json").Replace("127.0.0.1,9340", "127.0.0.1,9350");
+
+        private class Host : SQLHost.SQLHost
+        {
+            public string Key => _apiConnection.XApiKey.ToString();
+
+            public void Stop() => OnStop();
+        }
+
+        private readonly string _dataFile = Path.Combine(Path.GetTempPath(), "sqlagent-" + Guid.NewGuid() + ".data");
+        private readonly Host _host;
+
+        public SqlAgentFixture()
+        {
+            File.WriteAllText(SettingsFile, Settings);
+            Server = new SqlServerStandIn();
+            Server.Start(9350, _dataFile);
+            _host = new Host();
+            _host.Init();
+            Client = new AgentClient("http://127.0.0.1:9351/Api/v1", _host.Key);
+        }
+
+        public SqlServerStandIn Server { get; }
+
+        public AgentClient Client { get; }
+
+        public void Dispose()
+        {
+            _host.Stop();
+            Server.Stop();
+            File.Delete(_dataFile);
+        }
+    }
+
+    public class SqlAgentTests : IClassFixture<SqlAgentFixture>, IDisposable
+    {
+        private readonly SqlAgentFixture _fixture;
+        private readonly AgentClient _client;
+
+        public SqlAgentTests(SqlAgentFixture fixture)
+        {
+            _fixture = fixture;
+            _client = fixture.Client;
+        }
+
+        public void Dispose()
+        {
+            File.WriteAllText(SqlAgentFixture.SettingsFile, SqlAgentFixture.Settings);
+        }
+
+        private static string Body(string resource, string category, object more = null)
+        {
+            var body = JObject.FromObject(new { resourceName = resource, categoryName = category, applicationName = "SQL01" });
+            if (more != null)
+                body.Merge(JObject.FromObject(more));
+            return body.ToString();
+        }
+
+        private JToken Data(string path) => _client.Get(path)["Collection"]["Items"][0]["Data"];
+
+        private bool JobEnabled(string name) =>
+            _fixture.Server.Read(c => Convert.ToBoolean(c.Get("msdb").Table("dbo.sysjobs").Rows.Single(j => (string)j.Get("name") == name).Get("enabled")));
+
+        [Fact]
+        public void SourceRatesStatementsJobsBackupsAndSizes()
+        {
+            var status = _client.Get("source")["Resources"].ToDictionary(r => (int)r["CategoryId"] + " " + (string)r["Name"], r => (int)r["StatusCode"]);
+
+            Assert.Equal(0, status["4 Shipped orders"]);
+            Assert.Equal(1, status["4 Waiting orders"]);
+            Assert.Equal(5, status["4 Failed orders"]);
+            Assert.Equal(0, status["2 Nightly ETL"]);
+            Assert.Equal(5, status["2 Index maintenance"]);
+            Assert.Equal(5, status["6 Archive orders"]);
+            Assert.Equal(0, status["1 Sales"]);
+            Assert.Equal(1, status["1 Archive"]);
+            Assert.Equal(5, status["1 master"]);
+            Assert.Equal(0, status["3 Sales"]);
+            Assert.Equal(1, status["3 HR"]);
+            Assert.Equal(5, status["3 Archive"]);
+            Assert.Equal(0, status["8 SQL01"]);
+        }
+
+        [Fact]
+        public void JobHistoryIsPagedNewestFirst()
+        {
+            var history = Data("ViewSqlJobHistory?resourceName=Nightly%20ETL&categoryName=SQL%20Jobs&applicationName=SQL01&page=1");
+
+            Assert.Equal(6, (int)history["PaginationViewModel"]["TotalNumberOfItemsAvailable"]);
+            Assert.Equal("(Job outcome)", (string)history["Items"][0]["StepName"]);
+            Assert.Equal("Succeeded", (string)history["Items"][0]["Status"]);
+        }
+
+        [Fact]
+        public void StartedJobRunsAndWritesItsHistory()
+        {
+            var started = _client.Post("StartSqlJob", Body("Weekly report", "SQL Jobs - Specific"))["Collection"];
+
+            Assert.Equal("SQL Job started", (string)started["Items"][0]["Data"]["Title"]);
+            var history = Data("ViewSqlJobHistory?resourceName=Weekly%20report&categoryName=SQL%20Jobs&applicationName=SQL01&page=1");
+            Assert.Equal(4, (int)history["PaginationViewModel"]["TotalNumberOfItemsAvailable"]);
+            Assert.StartsWith("The job succeeded. The Job was invoked by User", (string)history["Items"][0]["Message"]);
+        }
+
+        [Fact]
+        public void JobIsDisabledAndEnabled()
+        {
+            _client.Post("DisableSqlJob", Body("Nightly ETL", "SQL Jobs"));
+            var disabled = JobEnabled("Nightly ETL");
+            _client.Post("EnableSqlJob", Body("Nightly ETL", "SQL Jobs"));
+
+            Assert.False(disabled);
+            Assert.True(JobEnabled("Nightly ETL"));
+        }
+
+        [Fact]
+        public void ErrorLogIsReadNewestFirst()
+        {
+            var log = Data("ViewSqlServerLog?resourceName=SQL01&categoryName=SQL%20Instance&applicationName=SQL01&page=1");
+
+            Assert.Equal(5, log["responseItems"].Count());
+            Assert.Equal("Login succeeded for user 'monitor'.", (string)log["responseItems"][0]["Text"]);
+        }
+
+        [Fact]
+        public void EditedStatementAndJobThresholdsAreSaved()
+        {
+            var statement = Data("EditStatement?resourceName=Waiting%20orders&categoryName=SQL%20Statements&applicationName=SQL01")["Statement"];
+            _client.Post("SaveStatement", Body("Waiting orders", "SQL Statements", new { newDisplayName = "Orders waiting", newApplicationId = 1, commandType = 4, description = "Waiting to ship", executeCommand = (string)statement["ExecuteCommand"] }));
+            _client.Post("SaveSqlJob", Body("Archive orders", "SQL Jobs - Specific", new { applicationId = 1, description = "Nightly", warningTimeSpan = "4.00:00:00", errorTimeSpan = "5.00:00:00", durationWarning = -1, durationError = -1, expectedState = true }));
+
+            var connection = JObject.Parse(File.ReadAllText(SqlAgentFixture.SettingsFile))["Connections"][0];
+            Assert.Equal("Orders waiting", (string)connection["SqlStatements"][1]["DisplayName"]);
+            Assert.Equal("dbo.usp_OrdersWaiting", (string)connection["SqlStatements"][1]["ExecuteCommand"]);
+            Assert.Equal("4.00:00:00", (string)connection["Job"]["SpecificJobs"][0]["WarningTimeSpan"]);
+        }
+
+        [Fact]
+        public void ConfigurationRefusesABadTimeSpanAndImportsAnExport()
+        {
+            var exported = (string)_client.Get("exportconfiguration")["Collection"]["Items"][0]["Data"];
+            var bad = JObject.Parse(exported);
+            bad["Connections"][0]["Job"]["WarningTimeSpan"] = "one day";
+
+            var refused = _client.Post("SaveConfiguration", JsonConvert.SerializeObject(bad.ToString()))["Collection"]["Error"];
+            _client.Post("ImportConfiguration", JsonConvert.SerializeObject(exported.Replace("Orders, archive and HR databases", "Imported")));
+
+            Assert.Equal("400", (string)refused["Code"]);
+            Assert.Equal("Invalid Warning Time Span in Jobs on server SQL01", (string)refused["Message"]);
+            Assert.Equal("Imported", (string)JObject.Parse(File.ReadAllText(SqlAgentFixture.SettingsFile))["Connections"][0]["Description"]);
+        }
+    }
+}
