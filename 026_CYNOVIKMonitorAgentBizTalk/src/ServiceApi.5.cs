@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Models.Generic.Api.Collection_Json;
-using Error = VALRITO.Models.Generic.Api.Collection_Json.Error;
-using Item = VALRITO.Models.Generic.Api.Collection_Json.Item;
+using CYNOVIK.Libraries.Model.Api.v2;
+using Error = CYNOVIK.Libraries.Model.Api.v2.Error;
+using Item = CYNOVIK.Libraries.Model.Api.v2.Item;
 using CYNOVIK.Libraries.ServiceApi;
 using CYNOVIK.Libraries.ServiceApi.Models;
 using CYNOVIK.MonitorAgent.BizTalk.Models;
@@ -21,7 +21,7 @@ using Microsoft.BizTalk.ExplorerOM;
 
 namespace CYNOVIK.MonitorAgent.BizTalk
 {
-    public partial class ServiceApi : ServiceApiBase, EvsaVelTalkContract, IMonitorAgentService_Metrics_DynamicValuess, IBaseContract, IMonitorAgentService, IMetrics, IDynamicValues
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase, EvsaVelTalkContract, IMonitorAgentService_Metrics_DynamicValuess, IBaseContract, IMonitorAgentService, IMetrics, IDynamicValues
     {
         public ApiCollection SaveBizTalkTracking(string resourceName, string categoryName, string applicationName, string data)
         {

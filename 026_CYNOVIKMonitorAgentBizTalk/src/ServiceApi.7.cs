@@ -1,4 +1,4 @@
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.DynamicValues.Control;
 using VALRITO.Models.Generic.DynamicValues.Response;
 using VALRITO.Models.Generic.Mustache.Actions;
@@ -17,10 +17,12 @@ using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service;
 using ServicesModels = VALRITO.Models;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
+using FieldType = VALRITO.Models.Generic.Mustache.Fields.FieldType;
 
 namespace CYNOVIK.MonitorAgent.BizTalk
 {
-    public partial class ServiceApi : ServiceApiBase,
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase,
         CYNOVIK.MonitorAgent.BizTalk.Contracts.EvsaVelTalkContract,
         CYNOVIK.Libraries.Contracts.ServiceContracts.IMonitorAgentService_Metrics_DynamicValuess,
         CYNOVIK.Libraries.Contracts.ServiceContracts.IBaseContract,
@@ -28,7 +30,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
         CYNOVIK.Libraries.Contracts.ServiceContracts.MonitorAgent.IMetrics,
         CYNOVIK.Libraries.Contracts.ServiceContracts.MonitorAgent.IDynamicValues
     {
-        public VALRITO.Models.Generic.Api.Collection_Json.ApiCollection BizTalkGroupInformation(string resourceName, string categoryName, string applicationName)
+        public CYNOVIK.Libraries.Model.Api.v2.ApiCollection BizTalkGroupInformation(string resourceName, string categoryName, string applicationName)
         {
             try
             {

@@ -3,19 +3,25 @@
 // login; the password is not checked), SQL batches, RPC (procedures by name, sp_executesql,
 // sp_reset_connection), transaction-manager requests (begin/commit/rollback of a local
 // transaction) and attention. Behind it, tables kept per database in memory and saved to a data
-// file, so a restart keeps them.
+// file, so a restart keeps them. The config database is "Gallerel" (Seed/Gallerel); clients use
+// "Server=127.0.0.1,1433;Database=Gallerel;User Id=sa;Password=<any>;Enlist=false": under Mono a
+// connection enlisted in a TransactionScope commits, but the scope's Dispose then throws
+// TransactionAbortedException (Mono's System.Transactions rolls back the SqlClient's clone of the
+// committed transaction), so connections must not enlist.
 //
 // EXTENDING IT (add files, do not edit the existing ones):
 // - Procedures and inline statements: add Procedures/<Area>.cs with a class deriving from
 //   Engine.ProcedureArea; its Register(Registry) is called at start (found by reflection) and may
 //   register procedures by name (registry.Procedure), statements by pattern (registry.Statement),
 //   and tell the general rule about tables: parameter-to-column aliases (registry.Alias), key
-//   columns (registry.Id) and joined reads (registry.Joins).
+//   columns (registry.Id) and joined reads (registry.Joins). A name registered twice stops the
+//   start with an error naming it.
 // - Procedures named <schema>_<Table>_<Verb> with Insert, Update*, Delete, Restore, Select*,
 //   Count* need no code: Engine.NamingRule does them on table "<schema>.<Table>".
 // - Seed rows: add Seed/<Database>/<Area>.json, { "schema.Table": [ { "Column": value } ] }; they
-//   are loaded when that database is created (first start without a data file, or SqlPackage).
-//   A folder under Seed/ also makes that database exist from the first start.
+//   are loaded when that database is created (first start without a data file, CREATE DATABASE or
+//   SqlPackage), and a file added later at the next start. A folder under Seed/ also makes that
+//   database exist from the first start.
 // - Inline statements in their plainest shapes (SELECT/INSERT/UPDATE/DELETE on one existing table
 //   with "col = value" conditions, CREATE/DROP DATABASE) need no code: Engine.StatementRule.
 // - An unknown procedure answers error 2812, an unknown statement error 102, a missing table 208,

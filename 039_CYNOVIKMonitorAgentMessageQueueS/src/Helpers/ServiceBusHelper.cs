@@ -4,9 +4,9 @@ using CYNOVIK.Libraries.Azure.Utils.Models.ServiceBus.Queues;
 using CYNOVIK.Libraries.Azure.Utils.Models.ServiceBus.ServiceBusPolicies;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.File;
-using VALRITO.Libraries.Common.Mustache;
+//TMPusing VALRITO.Libraries.Common.Mustache;
 using CYNOVIK.MonitorAgent.MessageQueue.Helpers;
 using CYNOVIK.MonitorAgent.MessageQueue.Models.Data;
 using Microsoft.ServiceBus;
@@ -21,10 +21,13 @@ using System.Xml;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Helper;
 using CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Models.Settings;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models;
+using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Data;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.Settings;
 using CYNOVIK.Libraries.Azure.Utils.Models.Subscriptions;
 using CYNOVIK.MonitorAgent.MessageQueue.Base.Models.ViewModels;
 
+using SourceHelper = CYNOVIK.MonitorAgent.MessageQueue.Base.Helper.SourceHelper;
+using ListMessagesRowViewModel = CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels.ListMessagesRowViewModel;
 namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
 {
     /// <summary>
@@ -510,7 +513,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                     listMessagesRowViewModel.MessageId = m.MessageId;
                     listMessagesRowViewModel.Time = SourceHelper.GetCultureDateTimeFormat(culturinfo, m.Timestamp);
                     listMessagesRowViewModel.DateTime = m.Timestamp;
-                    listMessagesRowViewModel.Size = m.Size.ConvertByteSizeToString(1);
+                    listMessagesRowViewModel.Size = Doubles.ConvertByteSizeToString(m.Size, 1);
 
                     string logText;
                     // Each row is rated by its own enqueue time. No depth is passed because depth
