@@ -1,14 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.ServiceModel;
-using System.ServiceModel.Web;
-using System.Text;
-using CYNOVIK.Libraries.Contracts.Formatters;
-using CYNOVIK.Libraries.Contracts.Helpers;
 using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.MonitorAgent.RabbitMQ.Contracts;
+using CYNOVIK.MonitorAgent.Tests;
 using Newtonsoft.Json.Linq;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Models;
@@ -22,11 +17,11 @@ namespace CYNOVIK.MonitorAgent.RabbitMQ.Tests
     /// </summary>
     public class RabbitMQAgentTests : IDisposable
     {
-        private const string Key = "Test-Key";
         private const string Management = "http://127.0.0.1:15672/api/";
+        private const string Guest = "guest:guest";
         private readonly string _prefix = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
         private readonly string _url = "http://127.0.0.1:9210/RabbitMQ/";
-        private readonly WebServiceHost _host;
+        private readonly AgentHost _host;
 
         public RabbitMQAgentTests()
         {
@@ -39,31 +34,27 @@ namespace CYNOVIK.MonitorAgent.RabbitMQ.Tests
    { ""Name"": ""Unreachable"", ""APIUri"": ""http://127.0.0.1:9299"", ""Username"": ""guest"", ""Password"": ""guest"" } ]
 }");
             IServiceSettings settings = new ServiceSettings { ServiceName = "RabbitMQ", Environment = "Test", DefaultCacheTime = 0 };
-            var connection = new ApiConnection(_url, Key);
+            var connection = new ApiConnection(_url, AgentHost.Key);
             var api = new ServiceApi("1.0", ref connection, "tester", ref settings);
-            _host = new WebServiceHost(typeof(ServiceApi), new Uri(_url));
-            _host.Description.Behaviors.Add(new ServiceApiBehavior(() => api));
-            _host.AddServiceEndpoint(typeof(IRabbitMQContract), new WebHttpBinding { ContentTypeMapper = new NewtonsoftJsonContentTypeMapper() }, "")
-                .Behaviors.Add(new NewtonsoftJsonBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
-            _host.Open();
+            _host = new AgentHost(typeof(IRabbitMQContract), api, _url);
         }
 
         public void Dispose()
         {
-            _host.Close();
+            _host.Dispose();
             foreach (var queue in new[] { "ok", "warning", "error" })
             {
-                Call("DELETE", Management + "queues/%2F/" + _prefix + "." + queue, null, true);
+                AgentHost.Call("DELETE", Management + "queues/%2F/" + _prefix + "." + queue, null, true, Guest);
             }
         }
 
         private void Publish(string queue, int count, DateTime timestamp)
         {
-            Call("PUT", Management + "queues/%2F/" + _prefix + "." + queue, "{\"durable\":false}", true);
+            AgentHost.Call("PUT", Management + "queues/%2F/" + _prefix + "." + queue, "{\"durable\":false}", true, Guest);
             for (var i = 0; i < count; i++)
             {
-                Call("POST", Management + "exchanges/%2F/amq.default/publish",
-                    "{\"properties\":{\"timestamp\":" + new DateTimeOffset(timestamp).ToUnixTimeSeconds() + "},\"routing_key\":\"" + _prefix + "." + queue + "\",\"payload\":\"m" + i + "\",\"payload_encoding\":\"string\"}", true);
+                AgentHost.Call("POST", Management + "exchanges/%2F/amq.default/publish",
+                    "{\"properties\":{\"timestamp\":" + new DateTimeOffset(timestamp).ToUnixTimeSeconds() + "},\"routing_key\":\"" + _prefix + "." + queue + "\",\"payload\":\"m" + i + "\",\"payload_encoding\":\"string\"}", true, Guest);
             }
         }
 
@@ -75,7 +66,7 @@ namespace CYNOVIK.MonitorAgent.RabbitMQ.Tests
             Publish("error", 1, DateTime.UtcNow.AddDays(-3));
             System.Threading.Thread.Sleep(6000); // the management API refreshes queue statistics every 5 s
 
-            var source = JObject.Parse(Call("GET", _url + "source", null));
+            var source = JObject.Parse(AgentHost.Call("GET", _url + "source", null));
 
             var resources = source["Resources"].ToDictionary(r => (string)r["Name"], r => (int)r["StatusCode"]);
             Assert.Equal(0, resources[_prefix + ".ok"]);
@@ -88,17 +79,17 @@ namespace CYNOVIK.MonitorAgent.RabbitMQ.Tests
         [Fact]
         public void SavedThresholdsAreEditedAndABadTimeSpanIsRefused()
         {
-            var saved = JObject.Parse(Call("POST", _url + "SaveRabbitMQ",
+            var saved = JObject.Parse(AgentHost.Call("POST", _url + "SaveRabbitMQ",
                 "{\"resourceName\":\"orders\",\"categoryName\":\"RabbitMQ Queue\",\"applicationName\":\"Local\",\"description\":\"Orders\",\"evaluationType\":3," +
                 "\"warningTimeSpan\":\"00:10:00\",\"errorTimeSpan\":\"01:00:00\",\"warningQuota\":50,\"errorQuota\":80,\"warningLimit\":10,\"errorLimit\":20}"));
             Assert.True((bool)saved["Collection"]["Items"][0]["Data"]["StatusOk"]);
 
-            var edit = JObject.Parse(Call("GET", _url + "Edit?resourceName=orders&categoryName=RabbitMQ%20Queue&applicationName=Local", null))["Collection"]["Items"][0]["Data"];
+            var edit = JObject.Parse(AgentHost.Call("GET", _url + "Edit?resourceName=orders&categoryName=RabbitMQ%20Queue&applicationName=Local", null))["Collection"]["Items"][0]["Data"];
             Assert.False((bool)edit["useDefault"]);
             Assert.Equal(20, (int)edit["individual"]["errorLimit"]);
             Assert.Equal(3, (int)edit["individual"]["evaluationType"]);
 
-            var refused = JObject.Parse(Call("POST", _url + "SaveRabbitMQ",
+            var refused = JObject.Parse(AgentHost.Call("POST", _url + "SaveRabbitMQ",
                 "{\"resourceName\":\"orders\",\"categoryName\":\"RabbitMQ Queue\",\"applicationName\":\"Local\",\"description\":\"\",\"evaluationType\":1," +
                 "\"warningTimeSpan\":\"ten minutes\",\"errorTimeSpan\":\"01:00:00\",\"warningQuota\":0,\"errorQuota\":0,\"warningLimit\":1,\"errorLimit\":2}", true));
             Assert.StartsWith("Failed to save 'RabbitMQ Queue' configuration 'orders'.", (string)refused["Collection"]["Error"]["Message"]);
@@ -107,53 +98,19 @@ namespace CYNOVIK.MonitorAgent.RabbitMQ.Tests
         [Fact]
         public void ConfigurationIsReadSavedExportedAndImported()
         {
-            var configuration = JObject.Parse(Call("GET", _url + "Configuration", null))["Collection"]["Items"][0]["Data"];
+            var configuration = JObject.Parse(AgentHost.Call("GET", _url + "Configuration", null))["Collection"]["Items"][0]["Data"];
             var settings = JObject.Parse((string)configuration["Settings"]);
             Assert.Contains("Brokers", (string)configuration["Schema"]);
 
             settings["Environment"] = "Prod";
-            Call("POST", _url + "SaveConfiguration", new JValue(settings.ToString()).ToString());
+            AgentHost.Call("POST", _url + "SaveConfiguration", new JValue(settings.ToString()).ToString());
             Assert.Equal("Prod", (string)JObject.Parse(File.ReadAllText("rabbitmq.tests.settings.json"))["Environment"]);
 
-            var exported = (string)JObject.Parse(Call("GET", _url + "exportconfiguration", null))["Collection"]["Items"][0]["Data"];
+            var exported = (string)JObject.Parse(AgentHost.Call("GET", _url + "exportconfiguration", null))["Collection"]["Items"][0]["Data"];
             var imported = JObject.Parse(exported);
             imported["Environment"] = "QA";
-            Call("POST", _url + "ImportConfiguration", new JValue(imported.ToString()).ToString());
+            AgentHost.Call("POST", _url + "ImportConfiguration", new JValue(imported.ToString()).ToString());
             Assert.Equal("QA", (string)JObject.Parse(File.ReadAllText("rabbitmq.tests.settings.json"))["Environment"]);
-        }
-
-        private string Call(string method, string url, string body, bool allowError = false)
-        {
-            var request = (HttpWebRequest)WebRequest.Create(url);
-            request.Method = method;
-            if (url.StartsWith(Management))
-            {
-                request.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("guest:guest"));
-            }
-            else
-            {
-                request.Headers["X-ApiKey"] = Key;
-            }
-
-            if (body != null)
-            {
-                request.ContentType = "application/json";
-                var bytes = Encoding.UTF8.GetBytes(body);
-                using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-            }
-
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null && allowError)
-            {
-                response = (HttpWebResponse)ex.Response;
-            }
-
-            using (var reader = new StreamReader(response.GetResponseStream()))
-                return reader.ReadToEnd();
         }
     }
 }

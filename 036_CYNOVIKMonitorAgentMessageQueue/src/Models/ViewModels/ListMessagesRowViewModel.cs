@@ -31,10 +31,12 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Models.ViewModels
 
         /// <summary>
         /// The id is URL-encoded so that ids with reserved characters survive being put in a link.
+        /// System.Net's encoder: Mono's System.Web one swaps the process's configuration system for
+        /// the web one outside a web host, and the app settings are lost (seen under the test host).
         /// </summary>
         public string MessageIdEncoded
         {
-            get { return HttpUtility.UrlEncode(MessageId); }
+            get { return System.Net.WebUtility.UrlEncode(MessageId); }
         }
 
         /// <summary>

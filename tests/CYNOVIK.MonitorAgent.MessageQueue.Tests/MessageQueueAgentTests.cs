@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Text;
+using CYNOVIK.Libraries.Model.Api.v2;
+using CYNOVIK.MonitorAgent.MessageQueue.ActiveMq.Helpers;
+using CYNOVIK.MonitorAgent.MessageQueue.Contracts;
+using CYNOVIK.MonitorAgent.Tests;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using VALRITO.Libraries.Service.Contracts;
+using VALRITO.Libraries.Service.Models;
+using Xunit;
+
+namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
+{
+    /// <summary>
+    /// The Message Queue agent's API served as its host serves it, against the ActiveMQ broker on
+    /// 127.0.0.1 (STOMP on :61613 with the statistics plug-in); each test fills its own queues.
+    /// </summary>
+    public class MessageQueueAgentTests : IDisposable
+    {
+        private const string Broker = "Local%20ActiveMQ";
+        private readonly string _prefix = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        private readonly string _url = "http://127.0.0.1:9211/MessageQueue/";
+        private readonly AgentHost _host;
+
+        public MessageQueueAgentTests()
+        {
+            File.WriteAllText("messagequeue.tests.settings.json", @"{
+  ""Environment"": ""Test"", ""Debug"": false, ""Version"": ""1.5"", ""CultureInfo"": ""en-US"",
+  ""ActiveMQs"": [ { ""Name"": ""Local ActiveMQ"", ""ConnectionString"": ""tcp://127.0.0.1:61616"", ""Enabled"": true,
+    ""WarningLimit"": 2, ""ErrorLimit"": 4, ""WarningTimeSpan"": ""01:00:00"", ""ErrorTimeSpan"": ""1.00:00:00"",
+    ""SpecificQueues"": [ { ""Name"": """ + _prefix + @".old"", ""WarningLimit"": 2, ""ErrorLimit"": 4, ""WarningTimeSpan"": ""00:00:01"", ""ErrorTimeSpan"": ""00:00:02"" } ],
+    ""ExcludeFilters"": [ { ""Filter"": ""^(?!" + _prefix + @")"" } ] } ],
+  ""MSMQs"": [], ""ServiceBuses"": []
+}");
+            IServiceSettings settings = new ServiceSettings { ServiceName = "Message Queue", Environment = "Test", DefaultCacheTime = 0 };
+            var connection = new ApiConnection(_url, AgentHost.Key);
+            _host = new AgentHost(typeof(IMessageQueueContract), new ServiceApi("1.0", ref connection, "tester", ref settings), _url);
+        }
+
+        public void Dispose()
+        {
+            _host.Dispose();
+        }
+
+        private void Fill(string queue, int count)
+        {
+            using (var stomp = new StompConnection("127.0.0.1", 61613, null, null))
+            {
+                for (var i = 0; i < count; i++)
+                {
+                    stomp.Send("SEND", new Dictionary<string, string> { { "destination", "/queue/" + _prefix + "." + queue }, { "receipt", "r" + i } }, "message " + i);
+                    stomp.ReadFrame();
+                }
+            }
+        }
+
+        private string Query(string operation, string queue, string more = "")
+        {
+            return AgentHost.Call("GET", _url + operation + "?resourceName=" + _prefix + "." + queue + "&categoryName=ActiveMQ%20Queue&applicationName=" + Broker + more, null);
+        }
+
+        [Fact]
+        public void SourceGivesEachQueueAStatusFromDepthAndAge()
+        {
+            Fill("ok", 1);
+            Fill("warning", 3);
+            Fill("error", 5);
+            Fill("old", 1);
+            System.Threading.Thread.Sleep(2500);
+
+            var resources = JObject.Parse(AgentHost.Call("GET", _url + "source", null))["Resources"]
+                .ToDictionary(r => (string)r["Name"], r => (int)r["StatusCode"]);
+
+            Assert.Equal(0, resources[_prefix + ".ok"]);
+            Assert.Equal(1, resources[_prefix + ".warning"]);
+            Assert.Equal(2, resources[_prefix + ".error"]);
+            Assert.Equal(2, resources[_prefix + ".old"]);
+        }
+
+        [Fact]
+        public void MessagesAreListedAndDownloaded()
+        {
+            Fill("list", 3);
+
+            var list = JObject.Parse(Query("ListMessages", "list", "&page=1"))["Collection"]["Items"][0]["Data"];
+            Assert.Equal(3, (int)list["Pagination"]["TotalNumberOfItemsAvailable"]);
+            var id = (string)list["Messages"][0]["MessageId"];
+
+            var one = Download(id);
+            Assert.Equal("message 0", Encoding.UTF8.GetString(Gunzip(one)));
+
+            using (var zip = new ZipArchive(new MemoryStream(Gunzip(Download("")))))
+                Assert.Equal(3, zip.Entries.Count);
+        }
+
+        private byte[] Download(string identifier)
+        {
+            var properties = WebUtility.UrlEncode(JsonConvert.SerializeObject(new { identifier, encoding = "UTF-8", formatterName = "" }));
+            var file = JObject.Parse(Query("DownloadMessage", "list", "&identifier=" + properties))["Collection"]["Items"][0]["Data"];
+            return Convert.FromBase64String((string)file["Content"]);
+        }
+
+        private static byte[] Gunzip(byte[] content)
+        {
+            using (var output = new MemoryStream())
+            {
+                using (var gzip = new GZipStream(new MemoryStream(content), CompressionMode.Decompress))
+                    gzip.CopyTo(output);
+                return output.ToArray();
+            }
+        }
+
+        [Fact]
+        public void SavedThresholdsAreEditedAndABadTimeSpanIsRefused()
+        {
+            var body = "{\"resourceName\":\"" + _prefix + ".orders\",\"categoryName\":\"ActiveMQ Queue\",\"applicationName\":\"Local ActiveMQ\",\"description\":\"Orders\",\"evaluationType\":0," +
+                       "\"warningTimeSpan\":\"{0}\",\"errorTimeSpan\":\"01:00:00\",\"warningLimit\":10,\"errorLimit\":20,\"warningQuota\":0,\"errorQuota\":0}";
+            var saved = JObject.Parse(AgentHost.Call("POST", _url + "SaveSpecificQueue", body.Replace("{0}", "00:10:00")));
+            Assert.True((bool)saved["Collection"]["Items"][0]["Data"]["StatusOk"]);
+
+            var edit = JObject.Parse(Query("Edit", "orders"))["Collection"]["Items"][0]["Data"];
+            Assert.False((bool)edit["useDefault"]);
+            Assert.Equal(20, (int)edit["individual"]["errorLimit"]);
+            Assert.Equal("00:10:00", (string)edit["individual"]["warningTimeSpan"]);
+
+            var refused = JObject.Parse(AgentHost.Call("POST", _url + "SaveSpecificQueue", body.Replace("{0}", "ten minutes"), true));
+            Assert.StartsWith("Failed to save 'ActiveMQ Queue' configuration '" + _prefix + ".orders'.", (string)refused["Collection"]["Error"]["Message"]);
+        }
+
+        [Fact]
+        public void ConfigurationIsReadSavedExportedAndImported()
+        {
+            var configuration = JObject.Parse(AgentHost.Call("GET", _url + "Configuration", null))["Collection"]["Items"][0]["Data"];
+            var settings = JObject.Parse((string)configuration["Settings"]);
+            Assert.Contains("ActiveMQs", (string)configuration["Schema"]);
+
+            settings["Environment"] = "Prod";
+            AgentHost.Call("POST", _url + "SaveConfiguration", new JValue(settings.ToString()).ToString());
+            Assert.Equal("Prod", (string)JObject.Parse(File.ReadAllText("messagequeue.tests.settings.json"))["Environment"]);
+
+            var imported = JObject.Parse((string)JObject.Parse(AgentHost.Call("GET", _url + "exportconfiguration", null))["Collection"]["Items"][0]["Data"]);
+            imported["Environment"] = "QA";
+            AgentHost.Call("POST", _url + "ImportConfiguration", new JValue(imported.ToString()).ToString());
+            Assert.Equal("QA", (string)JObject.Parse(File.ReadAllText("messagequeue.tests.settings.json"))["Environment"]);
+        }
+    }
+}
