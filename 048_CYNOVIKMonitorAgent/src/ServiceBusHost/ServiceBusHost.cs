@@ -4,8 +4,9 @@ namespace CYNOVIK.MonitorAgent.ServiceBusHost
     using System.ComponentModel;
     using CYNOVIK.Libraries.ServiceApi;
     using CYNOVIK.Libraries.MonitorAgents.Core;
-    using CYNOVIK.MonitorAgent.ServiceBus.Models;
-    using CYNOVIK.MonitorAgent.ServiceBus;
+    using CYNOVIK.MonitorAgent.MessageQueue.Models;
+    using CYNOVIK.MonitorAgent.MessageQueue;
+    using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
     using System.Configuration;
     using System.ServiceProcess;
     using VALRITO.Libraries.Service.Models;
