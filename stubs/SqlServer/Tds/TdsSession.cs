@@ -46,7 +46,17 @@ namespace SqlServer.Tds
                                 _database = _server.Catalog.Get(_loginDatabase) ?? _database;
                                 reply.EnvChangeBinary(18, new byte[0], new byte[0]);
                             }
-                            Handle(message, reply);
+                            try
+                            {
+                                Handle(message, reply);
+                            }
+                            catch (Exception ex)
+                            {
+                                // A request the stand-in cannot read: answer an error, keep the connection.
+                                var e = AsSqlError(ex);
+                                reply.Message(true, e.Number, 1, e.Severity, e.Message, null);
+                                reply.Done(StatusBits(TokenWriter.DoneError), 0, 0);
+                            }
                         }
                         finally
                         {
@@ -235,18 +245,18 @@ namespace SqlServer.Tds
                 reply.EnvChange(1, call.NewDatabase.Name, _database.Name);
                 _database = call.NewDatabase;
             }
+            if (call.RowsAffected.HasValue)
+            {
+                ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
+                if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
+                else reply.Done(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
+            }
             foreach (var rs in call.Results)
             {
                 reply.ResultSet(rs);
                 ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
                 if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandSelect, rs.Rows.Count);
                 else reply.Done(status, TokenWriter.CommandSelect, rs.Rows.Count);
-            }
-            if (call.Results.Count == 0 && call.RowsAffected.HasValue)
-            {
-                ushort status = StatusBits((ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount));
-                if (inProcedure) reply.DoneInProc(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
-                else reply.Done(status, TokenWriter.CommandInsert, call.RowsAffected.Value);
             }
         }
 
@@ -278,13 +288,57 @@ namespace SqlServer.Tds
             else if (!NamingRule.Run(call)) throw SqlErrorException.UnknownProcedure(name);
         }
 
+        /// <summary>Runs each statement of the text (split at ';' outside quotes and brackets) in turn.</summary>
         private void RunStatement(Call call)
         {
-            call.Name = Regex.Replace(call.Text ?? "", @"\s+", " ").Trim().TrimEnd(';').Trim();
-            var handler = _server.Registry.FindStatement(call.Name, out var match);
-            if (handler == null) throw new SqlErrorException(102, "The SQL Server stand-in does not know this statement: " + call.Name);
-            call.Match = match;
-            handler(call);
+            var statements = SplitStatements(call.Text ?? "");
+            if (statements.Count == 0) statements.Add("");
+            foreach (var text in statements)
+            {
+                var one = NewCall();
+                one.Parameters = call.Parameters;
+                one.Text = text;
+                one.Name = Regex.Replace(text, @"\s+", " ").Trim();
+                if (call.NewDatabase != null) one.Database = call.NewDatabase;
+                var handler = _server.Registry.FindStatement(one.Name, out var match);
+                if (handler != null)
+                {
+                    one.Match = match;
+                    handler(one);
+                }
+                else if (!StatementRule.Run(one))
+                {
+                    throw new SqlErrorException(102, "The SQL Server stand-in does not know this statement: " + one.Name);
+                }
+                call.Results.AddRange(one.Results);
+                if (one.RowsAffected.HasValue) call.RowsAffected = (call.RowsAffected ?? 0) + one.RowsAffected;
+                call.NewDatabase = one.NewDatabase ?? call.NewDatabase;
+            }
+        }
+
+        private static List<string> SplitStatements(string text)
+        {
+            var parts = new List<string>();
+            var current = new StringBuilder();
+            char quote = '\0';
+            foreach (var ch in text)
+            {
+                if (quote != '\0')
+                {
+                    if (ch == quote) quote = '\0';
+                }
+                else if (ch == '\'') quote = '\'';
+                else if (ch == '[') quote = ']';
+                else if (ch == ';')
+                {
+                    if (current.ToString().Trim().Length > 0) parts.Add(current.ToString().Trim());
+                    current.Clear();
+                    continue;
+                }
+                current.Append(ch);
+            }
+            if (current.ToString().Trim().Length > 0) parts.Add(current.ToString().Trim());
+            return parts;
         }
 
         private void TransactionManager(byte[] payload, TokenWriter reply)

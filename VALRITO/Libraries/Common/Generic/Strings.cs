@@ -9,6 +9,14 @@ namespace VALRITO.Libraries.Common.Generic
     public static class Strings
     {
         /// <summary>
+        /// string.Format under the name the agents call.
+        /// </summary>
+        public static string Format(string format, params object[] args)
+        {
+            return string.Format(format, args);
+        }
+
+        /// <summary>
         /// True when both strings hold the same text; two nulls are equal, a null and a string are
         /// not. The comparison is case-sensitive unless ignoreCase is set.
         /// </summary>
@@ -20,7 +28,7 @@ namespace VALRITO.Libraries.Common.Generic
         /// <summary>
         /// A readable stream over the UTF-8 bytes of the text, positioned at its start.
         /// </summary>
-        public static Stream GenerateStreamFromString(this string value)
+        public static MemoryStream GenerateStreamFromString(this string value)
         {
             var stream = new MemoryStream();
             var writer = new StreamWriter(stream);
