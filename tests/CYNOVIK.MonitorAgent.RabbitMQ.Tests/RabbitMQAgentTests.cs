@@ -72,7 +72,7 @@ namespace CYNOVIK.MonitorAgent.RabbitMQ.Tests
             Assert.Equal(0, resources[_prefix + ".ok"]);
             Assert.Equal(1, resources[_prefix + ".warning"]);
             Assert.Equal(2, resources[_prefix + ".error"]);
-            Assert.Equal(0, resources["rabbit@localhost"]);
+            Assert.Equal(0, (int)source["Resources"].Single(r => (int)r["CategoryId"] == 2)["StatusCode"]); // the node
             Assert.Equal(2, resources["Unreachable"]);
         }
 
