@@ -172,6 +172,41 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
         }
 
         [Fact]
+        public void HistoryListsTheEndedSuspendedInstancesOfTheAgentDatabase()
+        {
+            const string category = "Suspended instance(s) (resumable)";
+            var history = FirstItem(_agent.Get("SuspendedInstancesHistory" + Query(category, category, "Orders") + "&page=1"));
+
+            var instances = (JArray)history["SuspendedInstances"];
+            Assert.Equal(2, instances.Count);
+            Assert.Equal("45 minutes", (string)instances[0]["TotalSuspendedTime"]["Value"]);
+        }
+
+        [Fact]
+        public void TrackingListSavesChangedOrchestrationTracking()
+        {
+            var list = FirstItem(_agent.Get("List" + Query("Orchestrations", "Tracking", "")));
+            var approve = ((JArray)list["Applications"]).SelectMany(a => (JArray)a["Ports"]).First(p => (string)p["Name"] == "Invoices.Approve");
+
+            var saved = FirstItem(_agent.Post("SaveBizTalkTracking", Target("Orchestrations", "Tracking", "", new JArray(new JObject { ["Id"] = approve["Id"], ["CurrentTracking"] = approve["Tracking"], ["NewTracking"] = 3 }).ToString())));
+
+            Assert.Equal("Successfully changed tracking for 1 Orchestrations", (string)saved["Message"]);
+            var after = FirstItem(_agent.Get("List" + Query("Orchestrations", "Tracking", "")));
+            Assert.Equal(3, (int)((JArray)after["Applications"]).SelectMany(a => (JArray)a["Ports"]).First(p => (string)p["Name"] == "Invoices.Approve")["Tracking"]);
+        }
+
+        [Fact]
+        public void ImportedConfigurationIsExportedNext()
+        {
+            var settings = JObject.Parse((string)FirstItem(_agent.Get("exportconfiguration")));
+            settings["HostLookupIPv4"] = true;
+
+            _agent.Post("ImportConfiguration", new JValue(settings.ToString()));
+
+            Assert.True((bool)JObject.Parse((string)FirstItem(_agent.Get("exportconfiguration")))["HostLookupIPv4"]);
+        }
+
+        [Fact]
         public void ThrottlingGraphIsDescribed()
         {
             var graph = FirstItem(_agent.Get("Metrics_Graph" + Query("Throttling", "Health Check", "")));
