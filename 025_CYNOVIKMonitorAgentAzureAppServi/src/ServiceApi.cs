@@ -2,7 +2,7 @@ using VALRITO.Libraries.Api;
 using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common.Assemblies;
 using VALRITO.Libraries.Service.Contracts;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.File;
 using VALRITO.Models.Generic.Mustache.Actions;
@@ -11,6 +11,7 @@ using CYNOVIK.Libraries.Azure.Utils.Managers;
 using CYNOVIK.Libraries.Azure.Utils.Models.WebSites.WebJobs;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 using CYNOVIK.MonitorAgent.AzureAppServices.Contracts;
 using CYNOVIK.MonitorAgent.AzureAppServices.Helpers;
 using CYNOVIK.MonitorAgent.AzureAppServices.Models;
@@ -23,6 +24,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 
 namespace CYNOVIK.MonitorAgent.AzureAppServices
 {

@@ -1,7 +1,6 @@
 using CYNOVIK.Libraries.ServiceApi;
 using CYNOVIK.MonitorAgent.LogicApps.Models.Settings;
 using CYNOVIK.MonitorAgent.LogicApps.WorkerItems;
-using VALRITO.Libraries.Common.String;
 using VALRITO.Libraries.Service.Core;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Common.Time;
@@ -12,7 +11,6 @@ using System.Configuration;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using VALRITO.Libraries.Common.IO;
 using CYNOVIK.MonitorAgent.LogicApps.Models;
 using CYNOVIK.Libraries.MonitorAgents;
 
@@ -39,7 +37,7 @@ namespace CYNOVIK.MonitorAgent.LogicApps
             // Runs after the SourceManager is built but before the API and work items get the
             // settings, so they see the upgraded model. The upgrade happens only in memory and
             // nothing is written back to the file.
-            RefreashToLatestVersion((SettingsModel)_settings);
+            RefreashToLatestVersion(ServiceApiBase.ReadFromSettingsFileJson<SettingsModel>());
 
 			// Register Service Api
 			ServiceApi webServiceimplementation = new ServiceApi(ref _sourceManager, _version, ref _apiConnection, _currentUser, ref _settings);

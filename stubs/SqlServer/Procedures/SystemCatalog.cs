@@ -14,22 +14,31 @@ namespace SqlServer.Procedures
         public override void Register(Registry r)
         {
             // SELECT COUNT(1) FROM sys.databases WHERE name = @name
-            r.Statement(@"SELECT COUNT\((?:1|\*)\) FROM (?:\[?master\]?\.)?\[?sys\]?\.\[?databases\]? WHERE \[?name\]? ?= ?@(?<p>\w+)", call =>
+            r.Statement(@"SELECT COUNT\((?:1|\*)\) FROM (?:\[?master\]?\.)?\[?sys\]?\.\[?databases\]? WHERE \[?name\]? ?= ?(?<v>@\w+|N?'[^']*')", call =>
             {
-                var name = call[call.Match.Groups["p"].Value] as string;
+                var name = StatementRule.Value(call, call.Match.Groups["v"].Value) as string;
                 call.Result(ResultSet.Scalar("", call.Catalog.Databases.Keys.Count(d => string.Equals(d, name, StringComparison.OrdinalIgnoreCase))));
             });
 
             // SELECT [type_version] FROM [msdb].[dbo].[sysdac_instances] WHERE [database_name]=@name
-            r.Statement(@"SELECT \[?type_version\]? FROM (?:\[[^\]]+\]\.)?\[?msdb\]?\.\[?dbo\]?\.\[?sysdac_instances\]? WHERE \[?database_name\]? ?= ?@(?<p>\w+)", call =>
+            r.Statement(@"SELECT \[?type_version\]? FROM (?:\[[^\]]+\]\.)?\[?msdb\]?\.\[?dbo\]?\.\[?sysdac_instances\]? WHERE \[?database_name\]? ?= ?(?<v>@\w+|N?'[^']*')", call =>
             {
-                var name = call[call.Match.Groups["p"].Value];
+                var name = StatementRule.Value(call, call.Match.Groups["v"].Value);
                 var table = call.Catalog.Get("msdb").Table(DacInstances);
                 var rs = new ResultSet();
                 rs.AddColumn("type_version", typeof(string));
                 foreach (var row in table.Where("database_name", name)) rs.Add(row.Get("type_version"));
                 call.Result(rs);
             });
+
+            // SET NOCOUNT / ANSI_* / TRANSACTION ISOLATION LEVEL ...: session options the stand-in has no use for.
+            r.Statement(@"SET (?:NOCOUNT|ANSI_\w+|ARITHABORT|QUOTED_IDENTIFIER|CONCAT_NULL_YIELDS_NULL|XACT_ABORT|DEADLOCK_PRIORITY|LOCK_TIMEOUT|TEXTSIZE|DATEFORMAT|LANGUAGE|TRANSACTION ISOLATION LEVEL)\b.*", call => { });
+
+            // Connection checks: SELECT 1, @@VERSION, @@SERVERNAME, DB_NAME() (the version LOGINACK announces).
+            r.Statement(@"SELECT 1", call => call.Result(ResultSet.Scalar("", 1)));
+            r.Statement(@"SELECT @@VERSION", call => call.Result(ResultSet.Scalar("", "Microsoft SQL Server 2014 - 12.0.2000.8 (SQL Server stand-in, TDS 7.4)")));
+            r.Statement(@"SELECT @@SERVERNAME", call => call.Result(ResultSet.Scalar("", Environment.MachineName)));
+            r.Statement(@"SELECT DB_NAME\(\)", call => call.Result(ResultSet.Scalar("", call.Database.Name)));
 
             // USE [database]
             r.Statement(@"USE \[?(?<db>[^\]]+)\]?", call =>
