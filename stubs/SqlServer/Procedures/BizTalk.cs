@@ -18,6 +18,9 @@ namespace SqlServer.Procedures
         private const string Db = @"\[\w+\]\.\[dbo\]\.";
         private const string SuspendedInstances = "dbo.SuspendedInstances";
 
+        /// <summary>The rows the last UPDATE of this connection's thread changed (@@ROWCOUNT after it).</summary>
+        [ThreadStatic] private static int _rowCount;
+
         public override void Register(Registry r)
         {
             RegisterManagementDatabase(r);
@@ -250,15 +253,17 @@ namespace SqlServer.Procedures
                 call.Result(Select(call, "dbo.Instances", null,
                     ("uidInstanceID", typeof(Guid), row => Guid.Parse(row.Get("uidInstanceID").ToString())))));
 
-            // Sql/Dta_OrphanedServiceInstancesCleanup.sql: ends the instance, answers the rows it ended.
-            r.Statement(@"UPDATE \[dbo\]\.\[dta_ServiceInstances\] SET \[dtEndTime\] = GETUTCDATE\(\) WHERE \[uidServiceInstanceId\] = @uidServiceInstanceId AND \[dtEndTime\] IS NULL; SELECT @@ROWCOUNT", call =>
+            // Sql/Dta_OrphanedServiceInstancesCleanup.sql: ends the instance, then answers the rows it ended.
+            r.Statement(@"UPDATE \[dbo\]\.\[dta_ServiceInstances\] SET \[dtEndTime\] = GETUTCDATE\(\) WHERE \[uidServiceInstanceId\] = @uidServiceInstanceId AND \[dtEndTime\] IS NULL", call =>
             {
                 var table = call.Table("dbo.dta_ServiceInstances");
                 var id = call["uidServiceInstanceId"]?.ToString();
                 var rows = table.Rows.Where(row => string.Equals(row.Get("uidServiceInstanceId")?.ToString(), id, StringComparison.OrdinalIgnoreCase) && row.Get("dtEndTime") == null).ToList();
                 foreach (var row in rows) table.Set(row, "dtEndTime", DateTime.UtcNow);
-                call.Result(ResultSet.Scalar("", rows.Count));
+                call.RowsAffected = rows.Count;
+                _rowCount = rows.Count;
             });
+            r.Statement(@"SELECT @@ROWCOUNT", call => call.Result(ResultSet.Scalar("", _rowCount)));
 
             // Sql/MsgBox_ViewCountofMessages*.sql, Sql/MsgBox_RebuildMessagesRefCount.sql
             r.Statement(@"SELECT COUNT\(\*\) FROM \[dbo\]\.\[Spool\] WITH\(NOLOCK\) WHERE \[nRefCount\] IS NULL", call =>
