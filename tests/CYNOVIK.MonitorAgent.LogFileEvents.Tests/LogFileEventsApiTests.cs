@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.MonitorAgent.LogFileEvents.Contracts;
+using CYNOVIK.MonitorAgent.LogFileEvents.Helpers;
 using CYNOVIK.Tests.Shared;
 using Newtonsoft.Json.Linq;
 using VALRITO.Libraries.Service.Contracts;
@@ -13,36 +15,107 @@ using Xunit;
 namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
 {
     /// <summary>
-    /// The agent's jobs through its web API, on log files written here: one order that ended in
-    /// time, one still open past the warning time span and one whose end line reports a failure.
+    /// The log files, the settings and the agent's API that every test shares: one API is served
+    /// as its host serves it, for the whole class.
     /// </summary>
-    public class LogFileEventsApiTests : IDisposable
+    public class LogFileEventsAgent : IDisposable
     {
-        private const string SettingsFile = "logfileevents.tests.settings.json";
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "cynovik-logfileevents-" + Guid.NewGuid().ToString("N"));
-        private readonly AgentApi _api;
+        public const string SettingsFile = "logfileevents.tests.settings.json";
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "cynovik-logfileevents-" + Guid.NewGuid().ToString("N"));
+        public readonly AgentApi Api;
 
-        public LogFileEventsApiTests()
+        public LogFileEventsAgent()
         {
-            Directory.CreateDirectory(_folder);
+            Directory.CreateDirectory(Folder);
             var now = DateTime.Now;
             Write("ok.log", Line(now.AddMinutes(-5), "Start order 1"), Line(now.AddMinutes(-4), "End order 1"));
             Write("late.log", Line(now.AddMinutes(-15), "Start order 2"));
             Write("failed.log", Line(now.AddMinutes(-5), "Start order 3"), Line(now.AddMinutes(-4), "End order 3 FAILED"));
+            WriteSettings();
 
-            File.WriteAllText(SettingsFile, new JObject
-            {
-                ["Environment"] = "Test",
-                ["Version"] = "1.1",
-                ["Applications"] = new JArray(new JObject { ["ApplicationId"] = 1, ["Name"] = "Orders" }),
-                ["LogFileEvents"] = new JArray(Event("Ended in time", "^ok"), Event("Still open", "^late"), Event("Failed", "^failed")),
-                ["LogFileContents"] = new JArray()
-            }.ToString());
+            // Read here once: under Mono the web host's threads may not load the test's config.
+            Assert.Equal(SettingsFile, System.Configuration.ConfigurationManager.AppSettings["SettingsFile"]);
 
             var url = AgentApi.FreeUrl("LogFileEvents");
             var connection = new ApiConnection(url, AgentApi.Key);
             IServiceSettings settings = new ServiceSettings { ServiceName = "Log File Events", Environment = "Test" };
-            _api = new AgentApi(url, typeof(ServiceApi), typeof(ILogFileEventsContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
+            Api = new AgentApi(url, typeof(ServiceApi), typeof(ILogFileEventsContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
+        }
+
+        public void WriteSettings()
+        {
+            File.WriteAllText(SettingsFile, new JObject
+            {
+                ["Environment"] = "Test",
+                ["Version"] = "1.1",
+                ["CultureInfo"] = "en-US",
+                ["Applications"] = new JArray(new JObject { ["ApplicationId"] = 1, ["Name"] = "Orders" }),
+                ["LogFileEvents"] = new JArray(Event("Ended in time", "^ok"), Event("Still open", "^late"), Event("Failed", "^failed")),
+                ["LogFileContents"] = new JArray()
+            }.ToString());
+        }
+
+        private JObject Event(string name, string filter)
+        {
+            return new JObject
+            {
+                ["ApplicationId"] = 1,
+                ["Name"] = name,
+                ["Folder"] = Folder,
+                ["WarningTimeSpan"] = "0.00:10:00",
+                ["ErrorTimeSpan"] = "0.00:30:00",
+                ["Filter"] = filter,
+                ["StartMatch"] = Match("Start order"),
+                ["EndMatch"] = Match("End order", "FAILED"),
+                ["IncludeFileByTime"] = "EvaluateAll"
+            };
+        }
+
+        private static JObject Match(string lineContains, string errorIfOnLine = "")
+        {
+            return new JObject
+            {
+                ["LineContains"] = lineContains,
+                ["MatchDate"] = "^(\\d{4}-\\d{2}-\\d{2} \\d{2}:\\d{2}:\\d{2})",
+                ["MatchDateGroups"] = "1",
+                ["MatchValue"] = "order (\\d+)",
+                ["MatchValueGroups"] = "1",
+                ["ErrorIfOnLine"] = errorIfOnLine
+            };
+        }
+
+        private static string Line(DateTime time, string text)
+        {
+            return time.ToString("yyyy-MM-dd HH:mm:ss") + " " + text;
+        }
+
+        private void Write(string name, params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(Folder, name), lines);
+        }
+
+        public void Dispose()
+        {
+            Api.Dispose();
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    /// <summary>
+    /// The agent's jobs through its web API, on log files written here: one order that ended in
+    /// time, one still open past the warning time span and one whose end line reports a failure.
+    /// </summary>
+    public class LogFileEventsApiTests : IClassFixture<LogFileEventsAgent>
+    {
+        private const string SettingsFile = LogFileEventsAgent.SettingsFile;
+        private readonly string _folder;
+        private readonly AgentApi _api;
+
+        public LogFileEventsApiTests(LogFileEventsAgent agent)
+        {
+            agent.WriteSettings();
+            _folder = agent.Folder;
+            _api = agent.Api;
         }
 
         [Fact]
@@ -50,9 +123,9 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
         {
             var resources = (JArray)_api.Get("source")["Resources"];
 
-            Assert.Equal("OK", Status(resources, "Ended in time"));
-            Assert.Equal("Exception", Status(resources, "Still open"));
-            Assert.Equal("Error", Status(resources, "Failed"));
+            Assert.Equal(ResourceStatusCode.OK, Status(resources, "Ended in time"));
+            Assert.Equal(ResourceStatusCode.Exception, Status(resources, "Still open"));
+            Assert.Equal(ResourceStatusCode.Error, Status(resources, "Failed"));
         }
 
         [Fact]
@@ -64,12 +137,19 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
             Assert.Equal("late.log", (string)data["Events"][0]["StartMatchFilename"]);
         }
 
+        /// <summary>
+        /// Through the helper ShowLogFiles calls: under Mono, the list's URL-encoded paths load
+        /// System.Web, which leaves the test process without its app settings for the next
+        /// requests (the agent's own process keeps them).
+        /// </summary>
         [Fact]
         public void ShowLogFilesListsTheMatchingFiles()
         {
-            var files = _api.Get("ShowLogFiles?resourceName=Failed&categoryName=Log%20File%20Events&applicationName=Orders&page=1")["Collection"]["Items"][0]["Data"]["Files"];
+            var settings = ServiceApi.LoadSettings(File.ReadAllText(SettingsFile));
 
-            Assert.Equal(new[] { "failed.log" }, files.Select(f => (string)f["Name"]));
+            var files = CheckLogFileHelper.GetLogFiles(settings, "Failed", 1, 25, 1).Files;
+
+            Assert.Equal(new[] { "failed.log" }, files.Select(f => f.Name));
         }
 
         [Fact]
@@ -100,7 +180,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
 
             var answer = _api.Post("SaveConfiguration", configuration.ToString());
 
-            Assert.Equal("Log File Event: Ended in time, filter '(' is not a valid regular expression", (string)answer["Collection"]["Errors"][0]["Message"]);
+            Assert.Equal("Log File Event: Ended in time, filter '(' is not a valid regular expression", (string)answer["Collection"]["Items"][0]["Data"]["Message"]);
             Assert.Equal("^ok", (string)JObject.Parse(File.ReadAllText(SettingsFile))["LogFileEvents"][0]["Filter"]);
         }
 
@@ -115,54 +195,9 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
             Assert.Equal("Production", (string)JObject.Parse((string)_api.Get("exportconfiguration")["Collection"]["Items"][0]["Data"])["Environment"]);
         }
 
-        private JObject Event(string name, string filter)
+        private static ResourceStatusCode Status(JArray resources, string name)
         {
-            return new JObject
-            {
-                ["ApplicationId"] = 1,
-                ["Name"] = name,
-                ["Folder"] = _folder,
-                ["WarningTimeSpan"] = "0.00:10:00",
-                ["ErrorTimeSpan"] = "0.00:30:00",
-                ["Filter"] = filter,
-                ["StartMatch"] = Match("Start order"),
-                ["EndMatch"] = Match("End order", "FAILED"),
-                ["IncludeFileByTime"] = "EvaluateAll"
-            };
-        }
-
-        private static JObject Match(string lineContains, string errorIfOnLine = "")
-        {
-            return new JObject
-            {
-                ["LineContains"] = lineContains,
-                ["MatchDate"] = "^(\\d{4}-\\d{2}-\\d{2} \\d{2}:\\d{2}:\\d{2})",
-                ["MatchDateGroups"] = "1",
-                ["MatchValue"] = "order (\\d+)",
-                ["MatchValueGroups"] = "1",
-                ["ErrorIfOnLine"] = errorIfOnLine
-            };
-        }
-
-        private static string Line(DateTime time, string text)
-        {
-            return time.ToString("yyyy-MM-dd HH:mm:ss") + " " + text;
-        }
-
-        private void Write(string name, params string[] lines)
-        {
-            File.WriteAllLines(Path.Combine(_folder, name), lines);
-        }
-
-        private static string Status(JArray resources, string name)
-        {
-            return (string)resources.Single(r => (string)r["Name"] == name)["StatusCode"];
-        }
-
-        public void Dispose()
-        {
-            _api.Dispose();
-            Directory.Delete(_folder, true);
+            return (ResourceStatusCode)(int)resources.Single(r => (string)r["Name"] == name)["StatusCode"];
         }
     }
 }

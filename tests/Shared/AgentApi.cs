@@ -16,7 +16,7 @@ namespace CYNOVIK.Tests.Shared
     /// Serves an agent's API the way its host does (one API instance, the JSON behaviour and the
     /// content type mapper) on a free local port, and calls it with the agent's key.
     /// </summary>
-    internal sealed class AgentApi : IDisposable
+    public sealed class AgentApi : IDisposable
     {
         public const string Key = "Test-Key";
 
