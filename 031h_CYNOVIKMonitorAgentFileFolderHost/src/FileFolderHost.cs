@@ -1,7 +1,7 @@
 using System;
 using CYNOVIK.Libraries.MonitorAgents.Core;
 using CYNOVIK.Libraries.ServiceApi;
-using CYNOVIK.Libraries.Contracts.ServiceContracts;
+using IBaseContract = CYNOVIK.Libraries.Contracts.ServiceContracts.IBaseContract;
 using CYNOVIK.MonitorAgent.FileFolder.Models;
 using SettingsModel = CYNOVIK.MonitorAgent.FileFolder.Models.Settings.SettingsModel;
 

@@ -5,7 +5,9 @@ using System.Linq;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.MonitorAgent.FileFolder.Contracts;
+using CYNOVIK.MonitorAgent.FileFolder.Helpers;
 using CYNOVIK.MonitorAgent.FileFolder.Models;
+using CYNOVIK.MonitorAgent.FileFolder.Models.Settings;
 using CYNOVIK.Tests.Shared;
 using Newtonsoft.Json.Linq;
 using VALRITO.Libraries.Service.Contracts;
@@ -14,19 +16,19 @@ using Xunit;
 namespace CYNOVIK.MonitorAgent.FileFolder.Tests
 {
     /// <summary>
-    /// The agent's jobs through its web API on folders filled here: local ones, the same kind of
-    /// folders read over SFTP (openssh-server on 127.0.0.1:9122) and FTP (vsftpd on
-    /// 127.0.0.1:9121) as the user cynovikfiles, and an NFS export read through its mount folder.
-    /// In each, "new.txt" is a minute old, "old.txt" 15 minutes (warning after 10) and "stale.txt"
-    /// 25 minutes (error after 20).
+    /// The folders, the settings and the agent's API every test shares: in each folder "new.txt"
+    /// is a minute old, "old.txt" 15 minutes (warning after 10) and "stale.txt" 25 minutes (error
+    /// after 20). Local folders, the same kind of folders read over SFTP (openssh-server on
+    /// 127.0.0.1:9122) and FTP (vsftpd on 127.0.0.1:9121) as the user cynovikfiles, and an NFS
+    /// export read through its mount folder.
     /// </summary>
-    public class FileFolderApiTests : IDisposable
+    public class FileFolderAgent : IDisposable
     {
-        private const string SettingsFile = "filefolder.tests.settings.json";
-        private const string Root = "/tmp/cynovik-filefolder-tests";
-        private readonly AgentApi _api;
+        public const string SettingsFile = "filefolder.tests.settings.json";
+        public const string Root = "/tmp/cynovik-filefolder-tests";
+        public readonly AgentApi Api;
 
-        public FileFolderApiTests()
+        public FileFolderAgent()
         {
             foreach (var folder in new[] { "fresh", "warning", "error", "sftp", "ftp", "nfs/inbox" })
                 Directory.CreateDirectory(Path.Combine(Root, folder));
@@ -39,11 +41,21 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
             Write("ftp/new.txt", 1);
             Write("ftp/old.txt", 15);
             Write("nfs/inbox/new.txt", 1);
+            WriteSettings();
 
+            var url = AgentApi.FreeUrl("FileFolder");
+            var connection = new ApiConnection(url, AgentApi.Key);
+            IServiceSettings settings = new ExtendedServiceSettings { ServiceName = "File Folder", Environment = "Test" };
+            Api = new AgentApi(url, typeof(ServiceApi), typeof(IFileFolderContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
+        }
+
+        public void WriteSettings()
+        {
             File.WriteAllText(SettingsFile, new JObject
             {
                 ["Environment"] = "Test",
                 ["Version"] = "1.6",
+                ["CultureInfo"] = "en-US",
                 ["Applications"] = new JArray(new JObject { ["ApplicationId"] = 1, ["Name"] = "Files" }),
                 ["Categories"] = new JArray(new JObject { ["CategoryId"] = 1, ["Name"] = "Inbound" }),
                 ["Folders"] = new JArray(Location("Fresh", Root + "/fresh", "CategoryId", 1), Location("Warning", Root + "/warning", "CategoryId", 1), Location("Error", Root + "/error", "CategoryId", 1)),
@@ -51,11 +63,60 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
                 ["FTPLocations"] = new JArray(Server(Location("Ftp", Root + "/ftp"), 9121)),
                 ["NFSLocations"] = new JArray(Location("Nfs", "/srv/nfs/cynovik/inbox", "Host", "127.0.0.1", "Version", 3, "UseIdEnabled", false))
             }.ToString());
+        }
 
-            var url = AgentApi.FreeUrl("FileFolder");
-            var connection = new ApiConnection(url, AgentApi.Key);
-            IServiceSettings settings = new ExtendedServiceSettings { ServiceName = "File Folder", Environment = "Test" };
-            _api = new AgentApi(url, typeof(ServiceApi), typeof(IFileFolderContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
+        private static JObject Location(string name, string folder, params object[] more)
+        {
+            var location = new JObject
+            {
+                ["ApplicationId"] = 1, ["Name"] = name, ["Folder"] = folder, ["Enabled"] = true,
+                ["WarningTimeSpan"] = "0.00:10:00", ["ErrorTimeSpan"] = "0.00:20:00", ["ExcludeChildFolders"] = new JArray(),
+                ["TimeEvaluationType"] = 2
+            };
+            for (var i = 0; i < more.Length; i += 2)
+                location[(string)more[i]] = JToken.FromObject(more[i + 1]);
+            return location;
+        }
+
+        private static JObject Server(JObject location, int port)
+        {
+            location["Host"] = "127.0.0.1";
+            location["Port"] = port;
+            location["Username"] = "cynovikfiles";
+            location["Password"] = "cynovikfiles";
+            return location;
+        }
+
+        private static void Write(string name, int minutesOld)
+        {
+            var path = Path.Combine(Root, name);
+            File.WriteAllText(path, "content of " + Path.GetFileName(path));
+            File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-minutesOld));
+        }
+
+        public void Dispose()
+        {
+            Api.Dispose();
+            Directory.Delete(Root, true);
+        }
+    }
+
+    /// <summary>
+    /// The agent's jobs through its web API, and the file lists through the helpers the list
+    /// actions call: under Mono, a list's URL-encoded paths load System.Web, which leaves the test
+    /// process without its app settings for the next requests (the agent's own process keeps
+    /// them).
+    /// </summary>
+    public class FileFolderApiTests : IClassFixture<FileFolderAgent>
+    {
+        private const string SettingsFile = FileFolderAgent.SettingsFile;
+        private const string Root = FileFolderAgent.Root;
+        private readonly AgentApi _api;
+
+        public FileFolderApiTests(FileFolderAgent agent)
+        {
+            agent.WriteSettings();
+            _api = agent.Api;
         }
 
         [Fact]
@@ -82,26 +143,26 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
         [Fact]
         public void LocalFileDetailsListsTheFilesWithTheirStatus()
         {
-            var files = Data("LocalFileDetails?resourceName=Warning&categoryName=Inbound&applicationName=Files&page=1")["Files"];
+            var files = LocalLocationsHelper.GetFilesDetails(Settings(), "Warning", 1, 1, 25, 1, FileOrder.DESC).Files;
 
-            Assert.Equal(new[] { "old.txt", "new.txt" }, files.Select(f => (string)f["Name"]));
-            Assert.Equal(ResourceStatusCode.Warning, (ResourceStatusCode)(int)files[0]["StatusCode"]);
+            Assert.Equal(new[] { "old.txt", "new.txt" }, files.Select(f => f.Name));
+            Assert.Equal(ResourceStatusCode.Warning, files[0].StatusCode);
         }
 
         [Fact]
         public void SftpFileDetailsListsTheRemoteFiles()
         {
-            var files = Data("SSHFileDetails?resourceName=Sftp&categoryName=SFTP%20(SSH)&applicationName=Files&page=1")["Files"];
+            var files = SshLocationsHelper.GetFilesDetails(Settings(), "Sftp", 1, 25, 1, FileOrder.DESC).Files;
 
-            Assert.Equal(new[] { "stale.txt", "new.txt" }, files.Select(f => (string)f["Name"]));
+            Assert.Equal(new[] { "stale.txt", "new.txt" }, files.Select(f => f.Name));
         }
 
         [Fact]
         public void FtpFileDetailsListsTheRemoteFiles()
         {
-            var files = Data("FTPFileDetails?resourceName=Ftp&categoryName=FTP%2FFTPS&applicationName=Files&page=1")["Files"];
+            var files = FtpLocationsHelper.GetFilesDetails(Settings(), "Ftp", 1, 25, 1, FileOrder.DESC).Files;
 
-            Assert.Equal(new[] { "old.txt", "new.txt" }, files.Select(f => (string)f["Name"]));
+            Assert.Equal(new[] { "old.txt", "new.txt" }, files.Select(f => f.Name));
         }
 
         [Fact]
@@ -136,7 +197,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
 
             var answer = _api.Post("SaveConfiguration", configuration.ToString());
 
-            Assert.Equal("The Path 'Fresh', timespan ten minutes is not a valid timespan", (string)answer["Collection"]["Errors"][0]["Message"]);
+            Assert.Equal("The Path 'Fresh', timespan ten minutes is not a valid timespan", (string)answer["Collection"]["Items"][0]["Data"]["Message"]);
         }
 
         [Fact]
@@ -166,44 +227,14 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
             return (string)transfer["Name"];
         }
 
-        private static JObject Location(string name, string folder, params object[] more)
+        private static SettingsModel Settings()
         {
-            var location = new JObject
-            {
-                ["ApplicationId"] = 1, ["Name"] = name, ["Folder"] = folder, ["Enabled"] = true,
-                ["WarningTimeSpan"] = "0.00:10:00", ["ErrorTimeSpan"] = "0.00:20:00", ["ExcludeChildFolders"] = new JArray(),
-                ["TimeEvaluationType"] = 2
-            };
-            for (var i = 0; i < more.Length; i += 2)
-                location[(string)more[i]] = JToken.FromObject(more[i + 1]);
-            return location;
-        }
-
-        private static JObject Server(JObject location, int port)
-        {
-            location["Host"] = "127.0.0.1";
-            location["Port"] = port;
-            location["Username"] = "cynovikfiles";
-            location["Password"] = "cynovikfiles";
-            return location;
-        }
-
-        private static void Write(string name, int minutesOld)
-        {
-            var path = Path.Combine(Root, name);
-            File.WriteAllText(path, "content of " + Path.GetFileName(path));
-            File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-minutesOld));
+            return ServiceApi.LoadSettings(File.ReadAllText(SettingsFile));
         }
 
         private static ResourceStatusCode Status(JArray resources, string name)
         {
             return (ResourceStatusCode)(int)resources.Single(r => (string)r["Name"] == name)["StatusCode"];
-        }
-
-        public void Dispose()
-        {
-            _api.Dispose();
-            Directory.Delete(Root, true);
         }
     }
 }

@@ -455,7 +455,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
 
                     // Exclusions are matched against the configured folder string concatenated
                     // with the relative child path, with no separator added between the two.
-                    if (!resourcePath.ExcludeChildFolder.Any(exc => Strings.Compare(exc.Name, resourcePath.Folder + fullname)))
+                    if (!resourcePath.ExcludeChildFolder.Any(exc => exc.Name.Compare(resourcePath.Folder + fullname)))
                     {
                         list.AddRange(GetFilesRecursive(nfsClient, fullname, resourcePath, ref debug));
                     }
