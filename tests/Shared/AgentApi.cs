@@ -1,13 +1,11 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
-using System.ServiceModel.Description;
 using System.ServiceModel.Web;
-using System.Text;
 using CYNOVIK.Libraries.Contracts.Formatters;
 using CYNOVIK.Libraries.Contracts.Helpers;
+using CYNOVIK.MonitorAgent.Tests;
 using Newtonsoft.Json.Linq;
 
 namespace CYNOVIK.Tests.Shared
@@ -21,18 +19,17 @@ namespace CYNOVIK.Tests.Shared
         public const string Key = "Test-Key";
 
         private readonly WebServiceHost _host;
+        private readonly AgentClient _client;
 
         public AgentApi(string url, Type serviceType, Type contract, object api)
         {
-            Url = url;
             _host = new WebServiceHost(serviceType, new Uri(url));
             _host.Description.Behaviors.Add(new ServiceApiBehavior(() => api));
             _host.AddServiceEndpoint(contract, new WebHttpBinding { ContentTypeMapper = new NewtonsoftJsonContentTypeMapper() }, "")
                 .Behaviors.Add(new NewtonsoftJsonBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
             _host.Open();
+            _client = new AgentClient(url, Key);
         }
-
-        public string Url { get; }
 
         public static string FreeUrl(string path)
         {
@@ -43,48 +40,17 @@ namespace CYNOVIK.Tests.Shared
             return "http://127.0.0.1:" + port + "/" + path + "/";
         }
 
-        public JObject Get(string operation)
+        public JToken Get(string operation)
         {
-            return Send("GET", operation, null);
+            return _client.Get(operation);
         }
 
         /// <summary>
         /// A POST whose body is the given JSON.
         /// </summary>
-        public JObject Post(string operation, JToken body)
+        public JToken Post(string operation, JToken body)
         {
-            return Send("POST", operation, body.ToString());
-        }
-
-        private JObject Send(string method, string operation, string body)
-        {
-            var request = (HttpWebRequest)WebRequest.Create(Url + operation);
-            request.Method = method;
-            request.Headers["X-ApiKey"] = Key;
-            if (body != null)
-            {
-                request.ContentType = "application/json";
-                var bytes = Encoding.UTF8.GetBytes(body);
-                using (var stream = request.GetRequestStream())
-                    stream.Write(bytes, 0, bytes.Length);
-            }
-
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                response = (HttpWebResponse)ex.Response;
-            }
-
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream()))
-            {
-                var text = reader.ReadToEnd();
-                return text.StartsWith("{") ? JObject.Parse(text) : new JObject { ["Value"] = text };
-            }
+            return _client.Post(operation, body.ToString());
         }
 
         public void Dispose()

@@ -1,7 +1,7 @@
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.FileFolder.Models;
 using CYNOVIK.MonitorAgent.FileFolder.Models.Settings;
-using System;
+using VALRITO.Libraries.Common.Generic;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -47,18 +47,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
         /// </summary>
         internal static string ConvertBytesToHigher(double bytes)
         {
-            if (bytes < 1024d) return bytes + " bytes";
-
-            if (bytes < 1048576d)
-                return Math.Round(bytes / 1024d, 1) + " KB";
-
-            if (bytes < 1073741824d)
-                return Math.Round(bytes / 1048576d, 1) + " MB";
-
-            if (bytes < 1099511627776d)
-                return Math.Round(bytes / 1073741824d, 1) + " GB";
-
-            return Math.Round(bytes / 1099511627776d, 1) + " TB";
+            return Doubles.ConvertByteSizeToString(bytes);
         }
     }
 }
