@@ -9,12 +9,11 @@ using CYNOVIK.Service.MonitoringService.Models;
 using CYNOVIK.Service.MonitoringService.WorkItems;
 using VALRITO.Libraries.Service;
 using VALRITO.Libraries.Service.Core;
-using VALRITO.Libraries.Service.Extentions;
 using VALRITO.Libraries.Service.WorkItems.Base;
 using VALRITO.Models.Generic.Artifacts.Extentions;
-using VALRITO.Libraries.Common.Logging;
 using VALRITO.Models.Generic.Artifacts;
 using VALRITO.Libraries.Api;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Libraries.Service.Contracts;
 
 namespace CYNOVIK.Service.MonitoringService
