@@ -46,7 +46,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
             var url = AgentApi.FreeUrl("FileFolder");
             var connection = new ApiConnection(url, AgentApi.Key);
             IServiceSettings settings = new ExtendedServiceSettings { ServiceName = "File Folder", Environment = "Test" };
-            Api = new AgentApi(url, typeof(ServiceApi), typeof(IFileFolderContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
+            Api = new AgentApi(url, typeof(IFileFolderContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
         }
 
         public void WriteSettings()

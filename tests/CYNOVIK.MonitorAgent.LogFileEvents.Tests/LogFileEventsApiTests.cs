@@ -39,7 +39,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
             var url = AgentApi.FreeUrl("LogFileEvents");
             var connection = new ApiConnection(url, AgentApi.Key);
             IServiceSettings settings = new ServiceSettings { ServiceName = "Log File Events", Environment = "Test" };
-            Api = new AgentApi(url, typeof(ServiceApi), typeof(ILogFileEventsContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
+            Api = new AgentApi(url, typeof(ILogFileEventsContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
         }
 
         public void WriteSettings()

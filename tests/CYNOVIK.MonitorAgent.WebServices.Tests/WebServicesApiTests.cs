@@ -50,7 +50,7 @@ namespace CYNOVIK.MonitorAgent.WebServices.Tests
 
             var url = AgentApi.FreeUrl("WebServices");
             var connection = new ApiConnection(url, AgentApi.Key);
-            Api = new AgentApi(url, typeof(ServiceApi), typeof(IMonitorAgentService), new ServiceApi(ref sourceManager, "1.0", ref connection, "tester", ref settings, ref _coordinator));
+            Api = new AgentApi(url, typeof(IMonitorAgentService), new ServiceApi(ref sourceManager, "1.0", ref connection, "tester", ref settings, ref _coordinator));
         }
 
         /// <summary>

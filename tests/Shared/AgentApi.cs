@@ -1,33 +1,26 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.ServiceModel;
-using System.ServiceModel.Web;
-using CYNOVIK.Libraries.Contracts.Formatters;
-using CYNOVIK.Libraries.Contracts.Helpers;
+using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.MonitorAgent.Tests;
 using Newtonsoft.Json.Linq;
 
 namespace CYNOVIK.Tests.Shared
 {
     /// <summary>
-    /// Serves an agent's API the way its host does (one API instance, the JSON behaviour and the
-    /// content type mapper) on a free local port, and calls it with the agent's key.
+    /// An agent's API served as its host serves it (AgentHost) on a free local port, called with
+    /// the agent's key (AgentClient).
     /// </summary>
     public sealed class AgentApi : IDisposable
     {
-        public const string Key = "Test-Key";
+        public const string Key = AgentHost.Key;
 
-        private readonly WebServiceHost _host;
+        private readonly AgentHost _host;
         private readonly AgentClient _client;
 
-        public AgentApi(string url, Type serviceType, Type contract, object api)
+        public AgentApi(string url, Type contract, IBaseContract api)
         {
-            _host = new WebServiceHost(serviceType, new Uri(url));
-            _host.Description.Behaviors.Add(new ServiceApiBehavior(() => api));
-            _host.AddServiceEndpoint(contract, new WebHttpBinding { ContentTypeMapper = new NewtonsoftJsonContentTypeMapper() }, "")
-                .Behaviors.Add(new NewtonsoftJsonBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
-            _host.Open();
+            _host = new AgentHost(contract, api, url);
             _client = new AgentClient(url, Key);
         }
 
@@ -55,7 +48,7 @@ namespace CYNOVIK.Tests.Shared
 
         public void Dispose()
         {
-            _host.Close();
+            _host.Dispose();
         }
     }
 }
