@@ -1,38 +1,28 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.ServiceModel;
-using System.ServiceModel.Description;
-using System.ServiceModel.Web;
-using System.Text;
-using CYNOVIK.Libraries.Contracts.Formatters;
-using CYNOVIK.Libraries.Contracts.Helpers;
+using CYNOVIK.Libraries.Contracts.ServiceContracts;
+using CYNOVIK.MonitorAgent.Tests;
 using Newtonsoft.Json.Linq;
 
 namespace CYNOVIK.Tests.Shared
 {
     /// <summary>
-    /// Serves an agent's API the way its host does (one API instance, the JSON behaviour and the
-    /// content type mapper) on a free local port, and calls it with the agent's key.
+    /// An agent's API served as its host serves it (AgentHost) on a free local port, called with
+    /// the agent's key (AgentClient).
     /// </summary>
-    internal sealed class AgentApi : IDisposable
+    public sealed class AgentApi : IDisposable
     {
-        public const string Key = "Test-Key";
+        public const string Key = AgentHost.Key;
 
-        private readonly WebServiceHost _host;
+        private readonly AgentHost _host;
+        private readonly AgentClient _client;
 
-        public AgentApi(string url, Type serviceType, Type contract, object api)
+        public AgentApi(string url, Type contract, IBaseContract api)
         {
-            Url = url;
-            _host = new WebServiceHost(serviceType, new Uri(url));
-            _host.Description.Behaviors.Add(new ServiceApiBehavior(() => api));
-            _host.AddServiceEndpoint(contract, new WebHttpBinding { ContentTypeMapper = new NewtonsoftJsonContentTypeMapper() }, "")
-                .Behaviors.Add(new NewtonsoftJsonBehavior { DefaultOutgoingResponseFormat = WebMessageFormat.Json });
-            _host.Open();
+            _host = new AgentHost(contract, api, url);
+            _client = new AgentClient(url, Key);
         }
-
-        public string Url { get; }
 
         public static string FreeUrl(string path)
         {
@@ -43,53 +33,22 @@ namespace CYNOVIK.Tests.Shared
             return "http://127.0.0.1:" + port + "/" + path + "/";
         }
 
-        public JObject Get(string operation)
+        public JToken Get(string operation)
         {
-            return Send("GET", operation, null);
+            return _client.Get(operation);
         }
 
         /// <summary>
         /// A POST whose body is the given JSON.
         /// </summary>
-        public JObject Post(string operation, JToken body)
+        public JToken Post(string operation, JToken body)
         {
-            return Send("POST", operation, body.ToString());
-        }
-
-        private JObject Send(string method, string operation, string body)
-        {
-            var request = (HttpWebRequest)WebRequest.Create(Url + operation);
-            request.Method = method;
-            request.Headers["X-ApiKey"] = Key;
-            if (body != null)
-            {
-                request.ContentType = "application/json";
-                var bytes = Encoding.UTF8.GetBytes(body);
-                using (var stream = request.GetRequestStream())
-                    stream.Write(bytes, 0, bytes.Length);
-            }
-
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                response = (HttpWebResponse)ex.Response;
-            }
-
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream()))
-            {
-                var text = reader.ReadToEnd();
-                return text.StartsWith("{") ? JObject.Parse(text) : new JObject { ["Value"] = text };
-            }
+            return _client.Post(operation, body.ToString());
         }
 
         public void Dispose()
         {
-            _host.Close();
+            _host.Dispose();
         }
     }
 }
