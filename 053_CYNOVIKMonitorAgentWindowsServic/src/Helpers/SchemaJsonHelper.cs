@@ -35,7 +35,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServices.Helpers
 
             // Tabbed container: the Servers list and the general settings appear on separate tabs,
             // in the order they are added.
-            var containers = new SchemaContainers(ContainerType.Tabbed);
+            var containers = new SchemaContainers(ContainerType.tab);
 
             containers.AddSchemaInContainer("tabServers", "Servers", SRServers);
             containers.AddSchemaInContainer("tabSettings", "Settings", GetSettings());
@@ -56,7 +56,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServices.Helpers
             //Schema for the Settings are created here
             var settingsTab = new List<ISchema>();
             // Environment is required, so the form cannot be saved while it is empty.
-            settingsTab.Add(new SchemaInputAttrMsgs("Environment", FieldType.Text, "Environment", "The Environment (Test/Prod/QA)"
+            settingsTab.Add(new SchemaInputAttrMsgs("Environment", FieldType.text, "Environment", "The Environment (Test/Prod/QA)"
                     ,
                     new AttrRequierd { required = true },
                     new MsgsRequierd
@@ -75,18 +75,18 @@ namespace CYNOVIK.MonitorAgent.WindowsServices.Helpers
         private static List<ISchema> RepeatServersSchema()
         {
             // The repeated container holds the fields shown once for every server row.
-            var repeat = new SchemaContainers(ContainerType.RepeatedDisplayContainer);
+            var repeat = new SchemaContainers(ContainerType.accordion);
             //Here we create the schema that is repeated for a server.
             var servers = new List<ISchema>();
             // The "Name", "Address" and checkbox keys must match the Server property names, since
             // the default row and the saved values are bound by these names.
-            servers.Add(new SchemaInputAttrMsgs("Name", FieldType.Text, "Display name", "Display name is used to create the Application within the Monitor Views. A change of this property requires an update of Monitor Views for this server."
+            servers.Add(new SchemaInputAttrMsgs("Name", FieldType.text, "Display name", "Display name is used to create the Application within the Monitor Views. A change of this property requires an update of Monitor Views for this server."
                 , new AttrRequierd { required = true },
                     new MsgsRequierd
                     {
                         required = "Display name is required"
                     }));
-            servers.Add(new SchemaInputAttrMsgs("Address", FieldType.Text, "Host name or IP-address", "The host name or IP-address of the Windows Server on which to monitor the available Windows services."
+            servers.Add(new SchemaInputAttrMsgs("Address", FieldType.text, "Host name or IP-address", "The host name or IP-address of the Windows Server on which to monitor the available Windows services."
                 , new AttrRequierd { required = true },
                     new MsgsRequierd
                     {
