@@ -70,12 +70,12 @@ namespace CYNOVIK.MonitorAgent.WindowsServer
 
                 applications.Add(windowsServer.Application);
 
-                if (windowsServer.DisksUsage != null && windowsServer.FreeDisk.EvaluationType != Libraries.Contracts.DataContracts.EvaluationType.AllOff)
+                if (windowsServer.DisksUsage != null && windowsServer.FreeDisk.EvaluationType != Models.Settings.FreeEvaluationType.None)
                 {
                     resources.AddRange(DiskHelper.ConvertToResources(windowsServer));
                 }
 
-                if (windowsServer.MemoryUsage != null && windowsServer.FreeMemory.EvaluationType != Libraries.Contracts.DataContracts.EvaluationType.AllOff)
+                if (windowsServer.MemoryUsage != null && windowsServer.FreeMemory.EvaluationType != Models.Settings.FreeEvaluationType.None)
                 {
                     resources.AddRange(MemoryHelper.ConvertToResources(windowsServer));
                 }

@@ -34,6 +34,10 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         // monitor that cannot judge its settings, a queue above its warning quota.
         MonitorError = Unknown,
         Striking = Warning,
+        // Other names the Windows Server agent gives the same states (not contract members).
+        Good = Ok,
+        Informal = Ok,
+        Serious = Error,
         // Other names the BizTalk agent gives the same states (not contract members).
         Normal = Ok,
         Success = Ok,

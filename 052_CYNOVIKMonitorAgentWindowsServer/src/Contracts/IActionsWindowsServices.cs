@@ -1,4 +1,4 @@
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 

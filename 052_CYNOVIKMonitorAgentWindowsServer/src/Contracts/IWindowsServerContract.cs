@@ -1,4 +1,4 @@
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.Libraries.Contracts.ServiceContracts.MonitorAgent;
 using CYNOVIK.MonitorAgent.WindowsServer.Contracts;

@@ -1,4 +1,3 @@
-using VALRITO.Libraries.Service.Command;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.WindowsServer.Models;
 using CYNOVIK.MonitorAgent.WindowsServer.Models.Data;

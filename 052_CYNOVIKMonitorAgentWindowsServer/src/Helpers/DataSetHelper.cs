@@ -1,4 +1,3 @@
-using VALRITO.Models.Generic.Metrics.ChartJs.DataSets;
 using VALRITO.Models.Generic.Metrics.Colors;
 using VALRITO.Models.Generic.Metrics.DataSet;
 using System.Collections.Generic;

@@ -1,8 +1,7 @@
-using VALRITO.Libraries.Service.Command;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
-using VALRITO.Models.Generic.Mustache.Pages;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.WindowsServer.Models;
 using CYNOVIK.MonitorAgent.WindowsServer.Models.Data;

@@ -87,7 +87,8 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
 
 			// Releases the COM collection as soon as the folder is read instead of waiting for
 			// finalization; the folder objects themselves are not released here.
-			Marshal.ReleaseComObject(tasks);
+			// Only a COM collection has a reference to release (the stand-in service object is managed).
+			if (Marshal.IsComObject(tasks)) Marshal.ReleaseComObject(tasks);
 			return windowsScheduledTasks;
 		}
 

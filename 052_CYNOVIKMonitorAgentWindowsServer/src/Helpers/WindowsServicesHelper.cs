@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
 using VALRITO.Models.Generic.Windows.Services;

@@ -1,3 +1,4 @@
+using VALRITO.Models.Generic.Metrics.DataSet;
 using System.Collections.Generic;
 
 namespace CYNOVIK.MonitorAgent.WindowsServer.Models

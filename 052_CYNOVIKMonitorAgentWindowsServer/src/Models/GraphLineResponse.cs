@@ -1,3 +1,4 @@
+using VALRITO.Models.Generic.Metrics.Interfaces;
 using System;
 using System.Collections.Generic;
 

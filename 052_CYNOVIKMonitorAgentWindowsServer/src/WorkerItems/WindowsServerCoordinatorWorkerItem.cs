@@ -9,17 +9,6 @@ using CYNOVIK.MonitorAgent.WindowsServer.Models;
 using VALRITO.Libraries.Common.Time;
 using VALRITO.Libraries.Service;
 using System.Xml.Serialization;
-using VALRITO.Libraries.Common.Xml;
-using VALRITO.Libraries.Common.IO;
-using VALRITO.Libraries.Api.Rest;
-using VALRITO.Libraries.Api.Rest.Request.Authorization;
-using VALRITO.Libraries.DataAccess;
-using CYNOVIK.Libraries.Enumerations;
-using VALRITO.Models.Users;
-using CYNOVIK.Libraries.Service.Api;
-using CYNOVIK.Libraries.Service.Api.Request;
-using CYNOVIK.Libraries.Service.Api.Request.Models;
-using CYNOVIK.Libraries.Service.Api.Request.Models.v2;
 
 namespace CYNOVIK.MonitorAgent.WindowsServer.WorkerItems
 {

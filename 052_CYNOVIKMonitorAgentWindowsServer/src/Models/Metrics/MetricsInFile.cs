@@ -1,4 +1,3 @@
-using VALRITO.Libraries.DataProcessing;
 using CYNOVIK.MonitorAgent.WindowsServer.Models.Data;
 using CYNOVIK.MonitorAgent.WindowsServer.Models.Interfaces;
 using System;

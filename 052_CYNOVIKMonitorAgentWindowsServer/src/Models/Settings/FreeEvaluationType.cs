@@ -7,6 +7,8 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Models.Settings
     {
         None = 0,
         Fixed = 1,
-        Percent = 2
+        Percent = 2,
+        // The name the settings schema gives Fixed: limits in megabytes.
+        Megabyte = Fixed
     }
 }

@@ -1,4 +1,3 @@
-using CYNOVIK.Libraries.MA.Contracts.ModelStorage;
 using System;
 
 namespace CYNOVIK.MonitorAgent.WindowsServer.Models.Data.Interfaces

@@ -75,7 +75,7 @@ namespace VALRITO.Libraries.Service.WorkItems.Base
         /// Starts the runs: the first at once when runNow is set, else after Interval. Starting a
         /// work item that is already started changes nothing.
         /// </summary>
-        public void Start(bool runNow)
+        public void Start(bool runNow = false)
         {
             lock (stateLock)
             {

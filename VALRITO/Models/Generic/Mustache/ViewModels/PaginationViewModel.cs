@@ -10,6 +10,12 @@ namespace VALRITO.Models.Generic.Mustache.ViewModels
     /// </summary>
     public class PaginationViewModel
     {
+        /// <summary>For object initializers; GeneratePages works the page count out.</summary>
+        public PaginationViewModel()
+        {
+            Pages = new List<Page>();
+        }
+
         public PaginationViewModel(int totalNumberOfItemsAvailable, int page, int numberOfItems)
         {
             TotalNumberOfItemsAvailable = totalNumberOfItemsAvailable;
@@ -37,8 +43,9 @@ namespace VALRITO.Models.Generic.Mustache.ViewModels
         /// one, ".." gaps (PageNumber -1), the last page and the next arrow. Page 10 of 30 gives
         /// «,1,..,5-15,..,30,».
         /// </summary>
-        public void GeneratePages()
+        public List<Page> GeneratePages()
         {
+            NumberOfPages = (int)Math.Ceiling((double)TotalNumberOfItemsAvailable / NumberOfItems);
             Pages = new List<Page>();
             Add(Page - 1, "«", Page == 1 ? "disabled" : "");
             AddNumber(1);
@@ -64,6 +71,7 @@ namespace VALRITO.Models.Generic.Mustache.ViewModels
                 AddNumber(NumberOfPages);
 
             Add(Page + 1, "»", NumberOfPages == Page ? "disabled" : "");
+            return Pages;
         }
 
         private void AddNumber(int pageNumber)
