@@ -184,9 +184,10 @@ namespace WindowsHost
                         instance["ResponseTime"] = (uint)reply.RoundtripTime;
                     }
                 }
-                catch (PingException)
+                catch (Exception)
                 {
-                    instance["StatusCode"] = 11003u;
+                    // A host that does not resolve: WMI gives no status code.
+                    instance["StatusCode"] = null;
                     instance["ResponseTime"] = null;
                 }
                 result.Add(instance);
