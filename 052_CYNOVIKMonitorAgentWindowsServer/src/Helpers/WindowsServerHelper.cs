@@ -1,6 +1,6 @@
 using System;
 using System.Management;
-using Microsoft.Win32;
+using WindowsHost.Win32;
 
 namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
 {
