@@ -3,6 +3,7 @@ using CYNOVIK.Libraries.Model.Api.v2;
 using CYNOVIK.MonitorAgent.WindowsServer.Contracts;
 using CYNOVIK.MonitorAgent.WindowsServer.Helpers;
 using CYNOVIK.MonitorAgent.WindowsServer.Models;
+using CYNOVIK.MonitorAgent.WindowsServer.Models.Metrics;
 using CYNOVIK.MonitorAgent.WindowsServer.WorkerItems;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -15,6 +16,7 @@ using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Models.Generic.AutoFields;
 using VALRITO.Models.Generic.Mustache.Fields;
+using VALRITO.Models.Generic.Metrics.Interfaces;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
 using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 
@@ -274,22 +276,80 @@ namespace CYNOVIK.MonitorAgent.WindowsServer
 
         #region Metrics, dynamic values
 
-        public ApiCollection Metrics(string filter)
+        /// <summary>The past hour, day and week of a metric as lists of samples.</summary>
+        private static object MetricsData(string name, string categoryName, ValueMetrics metrics)
         {
-            return Run(() => _settings.WindowsServers.Select(s => new Item
-            {
-                Data = new { Application = s.Name, Memory = s.MemoryMetrics, Cpu = s.CpuOverallMetrics, Disks = s.DisksMetrics, Networks = s.NetworksMetrics, Pings = s.PingResponseTimesMetrics }
-            }));
+            return new { Name = name, Category = categoryName, metrics.LastUpdated, PastHour = metrics.PastHour.GetData(), PastDay = metrics.PastDay.GetData(), PastWeek = metrics.PastWeek.GetData() };
         }
 
+        /// <summary>Every metric of every server; the filter, when given, names one category.</summary>
+        public ApiCollection Metrics(string filter)
+        {
+            return Run(() =>
+            {
+                var items = new List<Item>();
+                foreach (var s in _settings.WindowsServers)
+                {
+                    var metrics = new List<object> { MetricsData("Memory", WindowsServerCategoryName.Memory, s.MemoryMetrics), MetricsData("CPU Overall", WindowsServerCategoryName.Cpu, s.CpuOverallMetrics) };
+                    metrics.AddRange(s.CpuCoresMetrics.Select(m => MetricsData(m.Key, WindowsServerCategoryName.CpuCore, m.Value)));
+                    metrics.AddRange(s.DisksMetrics.Select(m => MetricsData(m.Key, WindowsServerCategoryName.Disk, m.Value)));
+                    metrics.AddRange(s.NetworksMetrics.Select(m => MetricsData(m.Key, WindowsServerCategoryName.Network, m.Value)));
+                    metrics.AddRange(s.PingResponseTimesMetrics.Select(m => MetricsData(m.Key, WindowsServerCategoryName.Ping, m.Value)));
+                    items.AddRange(metrics.Where(m => string.IsNullOrEmpty(filter) || Strings.Compare((string)m.GetType().GetProperty("Category").GetValue(m), filter)).Select(m => new Item { Data = new { Application = s.Name, Metric = m } }));
+                }
+                return items;
+            });
+        }
+
+        /// <summary>
+        /// The past hour of a CPU, network or ping resource as a line graph; labels are the
+        /// samples' minutes before now.
+        /// </summary>
         public ApiCollection Metrics_Graph(string resourceName, string categoryName, string applicationName)
         {
             return Run(() =>
             {
                 var server = Server(applicationName);
-                var history = categoryName == WindowsServerCategoryName.Cpu ? server.CpuUsageOverallLastHistory.GetData() : server.MemoryUsageLastHistory.GetData();
-                return new List<Item> { new Item { Data = history } };
+                var settings = _settings;
+                var datasets = new List<ILineDataSet>();
+                List<Models.Data.Interfaces.IStatistic> history;
+                switch (categoryName)
+                {
+                    case WindowsServerCategoryName.Cpu:
+                        history = server.CpuOverallMetrics.PastHour.GetData();
+                        datasets.Add(CpuHelper.ConvertToLineIntDataSet(ref settings, history, resourceName));
+                        break;
+                    case WindowsServerCategoryName.CpuCore:
+                        history = Metric(server.CpuCoresMetrics, resourceName).PastHour.GetData();
+                        datasets.Add(CpuHelper.ConvertToLineIntDataSet(ref settings, history, resourceName));
+                        break;
+                    case WindowsServerCategoryName.Network:
+                        history = Metric(server.NetworksMetrics, resourceName).PastHour.GetData();
+                        datasets.Add(NetworkHelper.ConvertDownloadToLineDoubleDataSet(ref settings, history, "Download"));
+                        datasets.Add(NetworkHelper.ConvertUploadToLineDoubleDataSet(ref settings, history, "Upload"));
+                        break;
+                    case WindowsServerCategoryName.Ping:
+                        var address = server.PingOptions.Where(p => Strings.Compare(p.Name, resourceName)).Select(p => p.Address).FirstOrDefault() ?? resourceName;
+                        history = Metric(server.PingResponseTimesMetrics, address).PastHour.GetData();
+                        datasets.Add(PingHelper.ConvertToLineDoubleDataSet(ref settings, history, resourceName));
+                        break;
+                    default:
+                        throw new ArgumentException(string.Format("No graph for category '{0}'", categoryName));
+                }
+                var now = DateTime.UtcNow;
+                var graph = new GraphLineResponse { Name = resourceName, Labels = history.Select(h => Math.Round((now - h.LogDateTime).TotalMinutes, 1)).ToList(), Datasets = datasets };
+                return new List<Item> { new Item { Data = graph } };
             });
+        }
+
+        private static ValueMetrics Metric(Dictionary<string, ValueMetrics> metrics, string name)
+        {
+            var metric = metrics.Where(m => Strings.Compare(m.Key, name)).Select(m => m.Value).FirstOrDefault();
+            if (metric == null)
+            {
+                throw new ArgumentException(string.Format("No metrics for '{0}'", name));
+            }
+            return metric;
         }
 
         public ApiCollection DynamicValues(string resourceName, string categoryName, string applicationName)
