@@ -10,6 +10,7 @@ namespace VALRITO.Models.Generic.Mustache.ViewModels
     /// </summary>
     public class PaginationViewModel
     {
+        /// <summary>For object initializers; GeneratePages works the page count out.</summary>
         public PaginationViewModel()
         {
             Pages = new List<Page>();
