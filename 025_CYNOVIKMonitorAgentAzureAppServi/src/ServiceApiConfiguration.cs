@@ -198,7 +198,7 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
             {
                 errors = null;
             }
-            return true;
+            return errors == null;
         }
 
         /// <summary>

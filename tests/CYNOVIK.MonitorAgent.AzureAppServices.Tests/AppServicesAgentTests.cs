@@ -26,6 +26,9 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
         }
 
         public const string Api = "http://127.0.0.1:9651/AzureAppServices/";
+
+        /// <summary>Nothing to do: the fixture runs this assembly only to make it the entry assembly.</summary>
+        public static void Main() { }
         public const string Site = "subscriptions/11111111-1111-1111-1111-111111111111/resourceGroups/rg-integration/providers/Microsoft.Web/sites/shop-site/";
         public const string Application = "Integration (local)/rg-integration/shop-site";
         public readonly string Data = Path.Combine(Path.GetTempPath(), "appservices-tests-" + Guid.NewGuid().ToString("N"));
@@ -35,6 +38,9 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
 
         public AppServicesAgent()
         {
+            // The program's folder and configuration come from the entry assembly, which a test's AppDomain lacks until it runs one.
+            if (System.Reflection.Assembly.GetEntryAssembly() == null)
+                AppDomain.CurrentDomain.ExecuteAssembly(typeof(AppServicesAgent).Assembly.Location);
             var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
@@ -73,7 +79,7 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
                 Uri.EscapeDataString(resource), Uri.EscapeDataString(category), Uri.EscapeDataString(Application), extra)).Result;
         }
 
-        public JObject File(string path)
+        public JObject Json(string path)
         {
             return JObject.Parse(System.IO.File.ReadAllText(Path.Combine(Data, Site + path + ".json")));
         }
@@ -131,16 +137,26 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
         public void StartAndStopWebJobChangeTheContinuousJob()
         {
             _agent.Post("StartWebJob", "mailer", Continuous);
-            Assert.Equal("Running", (string)_agent.File("continuouswebjobs/mailer")["properties"]["status"]);
+            Assert.Equal("Running", (string)_agent.Json("continuouswebjobs/mailer")["properties"]["status"]);
 
             _agent.Post("StopWebJob", "mailer", Continuous);
-            Assert.Equal("Stopped", (string)_agent.File("continuouswebjobs/mailer")["properties"]["status"]);
+            Assert.Equal("Stopped", (string)_agent.Json("continuouswebjobs/mailer")["properties"]["status"]);
         }
 
         [Fact]
         public void DetailsShowTheContinuousJob()
         {
             Assert.Contains("queue-listener.exe", _agent.Get("WebJobDetails", "queue-listener", Continuous));
+        }
+
+        [Fact]
+        public void SaveConfigurationRefusesASubscriptionWithoutClientSecret()
+        {
+            var settings = "{\"Environment\":\"Test\",\"Version\":\"1.1\",\"CultureInfo\":\"en-US\",\"Subscriptions\":[{\"SubscriptionId\":\"22222222-2222-2222-2222-222222222222\",\"ResourceGroup\":\"rg-x\",\"TenantId\":\"t\",\"ClientId\":\"c\",\"ClientSecret\":\"\"}]}";
+            var reply = _agent.Client.PostAsync(AppServicesAgent.Api + "SaveConfiguration", new StringContent(new JValue(settings).ToString(Newtonsoft.Json.Formatting.None), Encoding.UTF8, "application/json")).Result;
+
+            Assert.Equal(400, (int)reply.StatusCode);
+            Assert.Contains("Client Secret must be set for SubscriptionId: 22222222-2222-2222-2222-222222222222", reply.Content.ReadAsStringAsync().Result);
         }
     }
 }

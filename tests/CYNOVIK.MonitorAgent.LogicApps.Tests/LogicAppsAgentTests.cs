@@ -26,6 +26,9 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Tests
         }
 
         public const string Api = "http://127.0.0.1:9641/LogicApps/";
+
+        /// <summary>Nothing to do: the fixture runs this assembly only to make it the entry assembly.</summary>
+        public static void Main() { }
         public const string Workflows = "subscriptions/11111111-1111-1111-1111-111111111111/resourceGroups/rg-integration/providers/Microsoft.Logic/workflows/";
         public readonly string Data = Path.Combine(Path.GetTempPath(), "logicapps-tests-" + Guid.NewGuid().ToString("N"));
         private readonly AzureManagementServer _azure;
@@ -34,6 +37,9 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Tests
 
         public LogicAppsAgent()
         {
+            // The program's folder and configuration come from the entry assembly, which a test's AppDomain lacks until it runs one.
+            if (System.Reflection.Assembly.GetEntryAssembly() == null)
+                AppDomain.CurrentDomain.ExecuteAssembly(typeof(LogicAppsAgent).Assembly.Location);
             var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
