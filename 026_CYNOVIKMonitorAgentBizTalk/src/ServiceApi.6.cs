@@ -2,11 +2,12 @@ namespace CYNOVIK.MonitorAgent.BizTalk
 {
     using VALRITO.Libraries.Common;
     using VALRITO.Models.Generic;
-    using VALRITO.Models.Generic.Api.Collection_Json;
+    using CYNOVIK.Libraries.Model.Api.v2;
     using VALRITO.Models.Generic.File;
-    using VALRITO.Models.Generic.History;
     using VALRITO.Models.Generic.Mustache;
     using VALRITO.Models.Generic.Mustache.Actions;
+    using Mustache = VALRITO.Models.Generic.Mustache;
+    using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
     using ICSharpCode.SharpZipLib.Core;
     using ICSharpCode.SharpZipLib.Zip;
     using CYNOVIK.Libraries.Contracts.ServiceContracts;
@@ -28,9 +29,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
     /// <summary>
     /// Defines methods for accessing the service api
     /// </summary>
-    public partial class ServiceApi : ServiceApiBase, Contracts.EvsaVelTalkContract
+    public partial class ServiceApi : CYNOVIK.Libraries.ServiceApi.ServiceApiBase, Contracts.EvsaVelTalkContract
     {
-        public Collection_Json.ApiCollection Download(string resourceName, string categoryName, string applicationName, string identifier)
+        public ApiCollection Download(string resourceName, string categoryName, string applicationName, string identifier)
         {
             // A placeholder application name is treated as no application, and an empty name is
             // passed on to the instance lookup.
