@@ -20,6 +20,7 @@ using CYNOVIK.MonitorAgent.DataPower.Models.Settings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 using Cache = VALRITO.Libraries.Api.Extentions.Cache;
 using Error = CYNOVIK.Libraries.Model.Api.v2.Error;
 using Template = CYNOVIK.Libraries.Model.Api.v2.Template;
@@ -200,7 +201,7 @@ namespace CYNOVIK.MonitorAgent.DataPower
         #endregion Static
 
 
-        public ServiceApi(string version, ref VALRITO.Libraries.Api.ApiConnection apiConnection, string currentUser,
+        public ServiceApi(string version, ref ApiConnection apiConnection, string currentUser,
             ref VALRITO.Libraries.Service.Contracts.IServiceSettings settings)
             : base(version, ref apiConnection, currentUser, ref settings, typeof(Core))
         {

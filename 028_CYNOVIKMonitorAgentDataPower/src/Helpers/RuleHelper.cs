@@ -8,7 +8,6 @@ using CYNOVIK.MonitorAgent.DataPower.Models.Data;
 using CYNOVIK.MonitorAgent.DataPower.Models.Settings;
 using CYNOVIK.MonitorAgent.DataPower.Models.ViewModels;
 using VALRITO.Libraries.Common.Generic;
-using VALRITO.Libraries.Common.Mustache;
 using VALRITO.Models.Generic.Mustache.ViewModels;
 using log4net;
 
