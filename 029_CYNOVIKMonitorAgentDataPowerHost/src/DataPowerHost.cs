@@ -6,6 +6,7 @@ using VALRITO.Libraries.Common.Generic;
 using VALRITO.Libraries.Service.Contracts;
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.Libraries.ServiceApi;
+using ServiceApiBase = CYNOVIK.Libraries.ServiceApi.ServiceApiBase;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;
@@ -68,6 +69,16 @@ namespace CYNOVIK.MonitorAgent.DataPowerHost
                 LogError("Failed to start the service due to a error", err);
                 throw err;
             }
+        }
+
+        /// <summary>
+        /// Set the environment for the settings file
+        /// </summary>
+        public static void SetEnvironment(string environment)
+        {
+            var settings = ServiceApiBase.ReadFromSettingsFileJson<SettingsModel>();
+            settings.Environment = environment;
+            ServiceApiBase.WriteToSettingsFileJson(settings);
         }
 
         protected override void OnStart(string[] args)
