@@ -25,7 +25,7 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
             public string Key => _apiConnection.XApiKey;
         }
 
-        public const string Api = "http://127.0.0.1:9651/AzureAppServices/";
+        public const string Api = "http://127.0.0.1:9657/AzureAppServices/";
 
         /// <summary>Nothing to do: the fixture runs this assembly only to make it the entry assembly.</summary>
         public static void Main() { }
@@ -48,7 +48,7 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
-            _azure = new AzureManagementServer("http://127.0.0.1:9650/", Data);
+            _azure = new AzureManagementServer("http://127.0.0.1:9656/", Data);
             _azure.Start();
 
             File.WriteAllText("appservices.tests.settings.json", "{\"Environment\":\"Test\",\"Version\":\"1.1\",\"CultureInfo\":\"en-US\",\"Subscriptions\":[{\"SubscriptionId\":\"11111111-1111-1111-1111-111111111111\",\"ResourceGroup\":\"rg-integration\",\"TenantId\":\"tenant-1\",\"ClientId\":\"client-1\",\"ClientSecret\":\"secret-1\",\"WebJobsTriggered\":{\"Enabled\":true,\"WarningTimeSpan\":\"\",\"ErrorTimeSpan\":\"\",\"DurationWarning\":600,\"DurationError\":3600,\"SpecificWebJobs\":[]},\"WebJobsContinuous\":{\"Enabled\":true}}]}");
