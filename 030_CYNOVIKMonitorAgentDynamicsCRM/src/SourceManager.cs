@@ -164,7 +164,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM
 
             //get the resource status
 
-            ResourceStatusCode statusCode = ResourceStatusCode.GOOD;
+            ResourceStatusCode statusCode = ResourceStatusCode.Ok;
             string statusMessage = "";
             try
             {
@@ -174,18 +174,18 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM
 
                 if (crm.Error != null)
                 {
-                    statusCode = ResourceStatusCode.BAD;
+                    statusCode = ResourceStatusCode.Error;
                     statusMessage = $"Could not get information for the Dynamics CRM instance, Error: {crm.Error}";
                 }
                 else if (string.IsNullOrWhiteSpace(crm.Version))
                 {
-                    statusCode = ResourceStatusCode.BAD;
+                    statusCode = ResourceStatusCode.Error;
                     statusMessage = "Could not get information for the Dynamics CRM instance";
                 }
             }
             catch
             {
-                statusCode = ResourceStatusCode.BAD;
+                statusCode = ResourceStatusCode.Error;
                 statusMessage = "Could not get information for the Dynamics CRM instance";
             }
 
@@ -201,7 +201,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM
 
             // Licence, audit and workflow resources are added only when the instance itself is
             // GOOD. Both a refresh error and a missing version suppress them.
-            if (statusCode == ResourceStatusCode.GOOD)
+            if (statusCode == ResourceStatusCode.Ok)
             {
 
                 resources.Add(LicenseInformationHelper.ConvertToResource(ref _settings, crm));

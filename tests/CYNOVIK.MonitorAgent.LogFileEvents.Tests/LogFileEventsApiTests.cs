@@ -123,8 +123,8 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
         {
             var resources = (JArray)_api.Get("source")["Resources"];
 
-            Assert.Equal(ResourceStatusCode.OK, Status(resources, "Ended in time"));
-            Assert.Equal(ResourceStatusCode.Exception, Status(resources, "Still open"));
+            Assert.Equal(ResourceStatusCode.Ok, Status(resources, "Ended in time"));
+            Assert.Equal(ResourceStatusCode.Warning, Status(resources, "Still open"));
             Assert.Equal(ResourceStatusCode.Error, Status(resources, "Failed"));
         }
 

@@ -122,7 +122,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                                     // The text "Started" is also reported for any status that
                                     // falls through to this default.
                                     sendPort.LogText = "Started";
-                                    sendPort.StatusCode = Libraries.Contracts.DataContracts.ResourceStatusCode.OK;
+                                    sendPort.StatusCode = Libraries.Contracts.DataContracts.ResourceStatusCode.Ok;
                                     break;
                                 }
 
@@ -178,7 +178,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                             else
                             {
                                 resource.LogText = "Enabled";
-                                resource.StatusCode = Libraries.Contracts.DataContracts.ResourceStatusCode.OK;
+                                resource.StatusCode = Libraries.Contracts.DataContracts.ResourceStatusCode.Ok;
                             }
                             receiveLocations.Add(resource);
                         }
@@ -233,7 +233,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                             default:
                                 {
                                     sendPortGroup.LogText = "Started";
-                                    sendPortGroup.StatusCode = Libraries.Contracts.DataContracts.ResourceStatusCode.OK;
+                                    sendPortGroup.StatusCode = Libraries.Contracts.DataContracts.ResourceStatusCode.Ok;
                                     break;
                                 }
 
@@ -299,7 +299,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                                 default:
                                     {
                                         orchestration.LogText = "Started";
-                                        orchestration.StatusCode = Libraries.Contracts.DataContracts.ResourceStatusCode.OK;
+                                        orchestration.StatusCode = Libraries.Contracts.DataContracts.ResourceStatusCode.Ok;
                                         break;
                                     }
 

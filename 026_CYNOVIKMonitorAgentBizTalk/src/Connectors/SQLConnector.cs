@@ -437,19 +437,19 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                 {
                     case 3: //Started
                         resource.LogText = "Started";
-                        resource.StatusCode = ResourceStatusCode.Normal;
+                        resource.StatusCode = ResourceStatusCode.Ok;
                         break;
                     case 2: //Stopped
                         resource.StatusCode = ResourceStatusCode.Warning;
                         resource.LogText = "Send Port is in stopped state, stockpiling new messages and is currently not transmitting any messages in queue";
                         break;
                     case 1: //Unenlisted
-                        resource.StatusCode = ResourceStatusCode.Failure;
+                        resource.StatusCode = ResourceStatusCode.Error;
                         resource.LogText = "Send Port is unenlisted and no more messages will be queued for transmission (potentially missing work to be done)";
                         break;
                     default:
                         resource.LogText = "Port state is unknown";
-                        resource.StatusCode = ResourceStatusCode.Undetermined;
+                        resource.StatusCode = ResourceStatusCode.Unknown;
                         break;
                 }
                 result.Add(resource);
@@ -659,9 +659,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                 // state for it.
                 if(receiveLocation.Enabled){
                     resource.LogText = "Enabled";
-                    resource.StatusCode = ResourceStatusCode.Normal;
+                    resource.StatusCode = ResourceStatusCode.Ok;
                 }else{
-                    resource.StatusCode = ResourceStatusCode.Failure;
+                    resource.StatusCode = ResourceStatusCode.Error;
                     resource.LogText = "Disabled";
                 }
                 result.Add(resource);
@@ -714,10 +714,10 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                         {
                             case 3: //Started
                                 resource.LogText = "Started";
-                                resource.StatusCode = ResourceStatusCode.Normal;
+                                resource.StatusCode = ResourceStatusCode.Ok;
                                 break;
                             case 2: //Stopped
-                                resource.StatusCode = ResourceStatusCode.Failure;
+                                resource.StatusCode = ResourceStatusCode.Error;
                                 resource.LogText = "Send Port Group is in stopped state";
                                 break;
                             case 1: //Bound
@@ -726,7 +726,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                                 break;
                             default:
                                 resource.LogText = "Send Port Group state is unknown";
-                                resource.StatusCode = ResourceStatusCode.Undetermined;
+                                resource.StatusCode = ResourceStatusCode.Unknown;
                                 break;
                         }
 
@@ -967,10 +967,10 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                 {
                     case 3: //Started
                         resource.LogText = "Started";
-                        resource.StatusCode = ResourceStatusCode.Normal;
+                        resource.StatusCode = ResourceStatusCode.Ok;
                         break;
                     case 1: //Unenlisted
-                        resource.StatusCode = ResourceStatusCode.Failure;
+                        resource.StatusCode = ResourceStatusCode.Error;
                         resource.LogText = "Orchestration is unenlisted";
                         break;
                     case 2: //Stopped
@@ -979,7 +979,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Connectors
                         break;
                     default:
                         resource.LogText = "Orchestration state is unknown";
-                        resource.StatusCode = ResourceStatusCode.Undetermined;
+                        resource.StatusCode = ResourceStatusCode.Unknown;
                         break;
                 }
 

@@ -79,7 +79,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             return new Resource()
             {
                 Name = "Suspended Instances",
-                StatusCode = ResourceStatusCode.Normal,
+                StatusCode = ResourceStatusCode.Ok,
                 CategoryId = BizTalkCategories.HealthCheck
             };
         }
@@ -251,7 +251,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
         {
             String logText = string.Empty;
             Int32 result = 0;
-            ResourceStatusCode status = ResourceStatusCode.Normal;
+            ResourceStatusCode status = ResourceStatusCode.Ok;
             // Unlike the count queries, this lookup is outside the try, so a management database
             // failure escapes the health check instead of giving SystemFailure.
             List<SqlConnectionStringBuilder> listOfMsgBoxConnectionStrings = GetMsgBoxDbConnectionStrings();
@@ -271,7 +271,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             {
                 this.LogError("HealthCheck (Messages without ref count) Exception: ", ex);
                 logText = string.Format("Failed to get {0} Error: {1}", "Messages without ref count", ex.Message);
-                status = ResourceStatusCode.SystemFailure;
+                status = ResourceStatusCode.Unavailable;
             }
             // The thresholds apply even after an exception. A partial sum above a threshold
             // replaces SystemFailure with Error or Warning, and it also replaces the failure text.
@@ -301,7 +301,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
         {
             String logText = string.Empty;
             Int32 result = 0;
-            ResourceStatusCode status = ResourceStatusCode.Normal;
+            ResourceStatusCode status = ResourceStatusCode.Ok;
             List<SqlConnectionStringBuilder> listOfMsgBoxConnectionStrings = GetMsgBoxDbConnectionStrings();
             Resource resource;
 
@@ -316,7 +316,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             {
                 this.LogError("HealthCheck (Messages with negative ref count) Exception: ", ex);
                 logText = string.Format("Failed to get {0} Error: {1}", "Messages with negative ref count", ex.Message);
-                status = ResourceStatusCode.SystemFailure;
+                status = ResourceStatusCode.Unavailable;
             }
             if (result > _messagesWithNegativeRefCountErrorThreshold)
             {
@@ -343,7 +343,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
         {
             String logText = string.Empty;
             Int32 result = 0;
-            ResourceStatusCode status = ResourceStatusCode.Normal;
+            ResourceStatusCode status = ResourceStatusCode.Ok;
             Resource resource;
             try
             {
@@ -354,7 +354,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             {
                 this.LogError("HealthCheck (Orphaned Instances) Exception: ", ex);
                 logText = string.Format("Failed to get Orphaned Instances Error: {0}", ex.Message);
-                status = ResourceStatusCode.SystemFailure;
+                status = ResourceStatusCode.Unavailable;
             }
             // A count of 0 after an exception keeps SystemFailure, because 0 never exceeds the
             // thresholds when they are zero or above.
@@ -383,7 +383,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
         {
             String logText = string.Empty;
             var pipelineTracking = new List<BizTalkPipelineTracking>();
-            ResourceStatusCode status = ResourceStatusCode.Normal;
+            ResourceStatusCode status = ResourceStatusCode.Ok;
             Resource resource;
             try
             {
@@ -394,7 +394,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             {
                 this.LogError("HealthCheck (Tracking For Default Pipelines) Exception: ", ex);
                 logText = string.Format("Failed to get Tracking For Default Pipelines Error: {0}", ex.Message);
-                status = ResourceStatusCode.SystemFailure;
+                status = ResourceStatusCode.Unavailable;
             }
             // After a query failure the list is empty, so the SystemFailure status is kept. With
             // no matching rows the result is Normal.

@@ -52,7 +52,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                 }
                 else if (host.IsRunning == true)
                 {
-                    resource.StatusCode = ResourceStatusCode.Normal;
+                    resource.StatusCode = ResourceStatusCode.Ok;
                     resource.LogText = "Started";
                 }
                 else if (host.IsRunning == false)
@@ -62,7 +62,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                 }
                 else
                 {
-                    resource.StatusCode = ResourceStatusCode.Undetermined;
+                    resource.StatusCode = ResourceStatusCode.Unknown;
                     resource.LogText = "Host instance state is unknown";
                 }
 
@@ -74,7 +74,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
         /// <summary>The host instances that run now.</summary>
         public Dictionary<string, Resource> GetRunningHosts()
         {
-            return GetHosts().Where(h => h.Value.StatusCode == ResourceStatusCode.Normal).ToDictionary(h => h.Key, h => h.Value);
+            return GetHosts().Where(h => h.Value.StatusCode == ResourceStatusCode.Ok).ToDictionary(h => h.Key, h => h.Value);
         }
 
         /// <summary>Sets IsRunning from the host instance's Windows service; null when it cannot be read.</summary>

@@ -1151,7 +1151,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (resumable)"),
                                     CategoryId = BizTalkCategories.Orchestration_SuspendedInstanceResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of Suspended resumable instances grouped by BizTalk Application name. A large number of suspended instances may bloat your messagebox and decrease performance.",
                                     LogText = ""
                                 });
@@ -1160,7 +1160,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (not resumable)"),
                                     CategoryId = BizTalkCategories.Orchestration_SuspendedInstanceNotResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of Suspended not resumable instances grouped by BizTalk Application name. A large number of suspended not resumable instances may bloat your messagebox and decrease performance.",
                                     LogText = ""
                                 });
@@ -1169,7 +1169,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Dehydrated orchestration instance(s)"),
                                     CategoryId = BizTalkCategories.Dehydrated,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of Suspended resumable instances grouped by BizTalk Application name. A large number of suspended instances may bloat your messagebox and decrease performance.",
                                     LogText = ""
                                 });
@@ -1178,7 +1178,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Active instance(s)"),
                                     CategoryId = BizTalkCategories.Orchestration_Active,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of active instances grouped by BizTalk Application name. The service instance is currently in memory.",
                                     LogText = ""
                                 });
@@ -1187,7 +1187,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Scheduled instance(s)"),
                                     CategoryId = BizTalkCategories.Orchestration_Scheduled,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of scheduled instances grouped by BizTalk Application name. Scheduled is a ready-to-run sub-state in which a service is ready to process but will commence processing only within a specified window of time (service window). The service window can be specified by the user in the properties dialog box for the port. Outside of that service window, the service is shown as 'scheduled.' Note that when you suspend a scheduled instance and then resume it, the instance goes into a dehydrated state.",
                                     LogText = ""
                                 });
@@ -1196,7 +1196,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Ready to run instance(s)"),
                                     CategoryId = BizTalkCategories.Orchestration_ReadyToRun,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of ready to run instances grouped by BizTalk Application name. A service instance has received an activation message, but hasn't started yet. When the number of ready-to-run instances continually increases, the resources to process the workload may be insufficient or unavailable.",
                                     LogText = ""
                                 });
@@ -1209,7 +1209,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (resumable)"),
                                     CategoryId = BizTalkCategories.ReceivePort_SuspendedInstanceResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of Suspended resumable instances grouped by BizTalk Application name. A large number of suspended instances may bloat your messagebox and decrease performance.",
                                     LogText = ""
                                 });
@@ -1218,7 +1218,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (not resumable)"),
                                     CategoryId = BizTalkCategories.ReceivePort_SuspendedInstanceNotResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of Suspended not resumable instances grouped by BizTalk Application name. A large number of suspended not resumable instances may bloat your messagebox and decrease performance.",
                                     LogText = ""
                                 });
@@ -1227,7 +1227,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Active instance(s)"),
                                     CategoryId = BizTalkCategories.ReceivePort_Active,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of active instances grouped by BizTalk Application name. The service instance is currently in memory.",
                                     LogText = ""
                                 });
@@ -1236,7 +1236,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Scheduled instance(s)"),
                                     CategoryId = BizTalkCategories.ReceivePort_Scheduled,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of scheduled instances grouped by BizTalk Application name. Scheduled is a ready-to-run sub-state in which a service is ready to process but will commence processing only within a specified window of time (service window). The service window can be specified by the user in the properties dialog box for the port. Outside of that service window, the service is shown as 'scheduled.' Note that when you suspend a scheduled instance and then resume it, the instance goes into a dehydrated state.",
                                     LogText = ""
                                 });
@@ -1245,7 +1245,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Ready to run instance(s)"),
                                     CategoryId = BizTalkCategories.ReceivePort_ReadyToRun,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of ready to run instances grouped by BizTalk Application name. A service instance has received an activation message, but hasn't started yet. When the number of ready-to-run instances continually increases, the resources to process the workload may be insufficient or unavailable.",
                                     LogText = ""
                                 });
@@ -1257,7 +1257,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (resumable)"),
                                     CategoryId = BizTalkCategories.SendPort_SuspendedInstanceResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of Suspended resumable instances grouped by BizTalk Application name. A large number of suspended instances may bloat your messagebox and decrease performance.",
                                     LogText = ""
                                 });
@@ -1266,7 +1266,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (not resumable)"),
                                     CategoryId = BizTalkCategories.SendPort_SuspendedInstanceNotResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of Suspended not resumable instances grouped by BizTalk Application name. A large number of suspended not resumable instances may bloat your messagebox and decrease performance.",
                                     LogText = ""
                                 });
@@ -1275,7 +1275,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Active instance(s)"),
                                     CategoryId = BizTalkCategories.SendPort_Active,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of active instances grouped by BizTalk Application name. The service instance is currently in memory.",
                                     LogText = ""
                                 });
@@ -1284,7 +1284,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Scheduled instance(s)"),
                                     CategoryId = BizTalkCategories.SendPort_Scheduled,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of scheduled instances grouped by BizTalk Application name. Scheduled is a ready-to-run sub-state in which a service is ready to process but will commence processing only within a specified window of time (service window). The service window can be specified by the user in the properties dialog box for the port. Outside of that service window, the service is shown as 'scheduled.' Note that when you suspend a scheduled instance and then resume it, the instance goes into a dehydrated state.",
                                     LogText = ""
                                 });
@@ -1293,7 +1293,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Ready to run instance(s)"),
                                     CategoryId = BizTalkCategories.SendPort_ReadyToRun,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     Description = "Monitor the count of ready to run instances grouped by BizTalk Application name. A service instance has received an activation message, but hasn't started yet. When the number of ready-to-run instances continually increases, the resources to process the workload may be insufficient or unavailable.",
                                     LogText = ""
                                 });
@@ -1309,7 +1309,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Suspended instance(s) (resumable)",
                                 CategoryId = BizTalkCategories.SuspendedInstanceResumable,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 Description =
                                     "Monitor the count of Suspended resumable instances grouped by BizTalk Application name. A large number of suspended instances may bloat your messagebox and decrease performance.",
                                 LogText = ""
@@ -1320,7 +1320,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Suspended instance(s) (not resumable)",
                                 CategoryId = BizTalkCategories.SuspendedInstanceNotResumable,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 Description =
                                     "Monitor the count of Suspended not resumable instances grouped by BizTalk Application name. A large number of suspended not resumable instances may bloat your messagebox and decrease performance.",
                                 LogText = ""
@@ -1331,7 +1331,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Dehydrated orchestration instance(s)",
                                 CategoryId = BizTalkCategories.Dehydrated,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 Description =
                                     "Monitor the count of Suspended resumable instances grouped by BizTalk Application name. A large number of suspended instances may bloat your messagebox and decrease performance.",
                                 LogText = ""
@@ -1342,7 +1342,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Active instance(s)",
                                 CategoryId = BizTalkCategories.Active,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 Description =
                                     "Monitor the count of active instances grouped by BizTalk Application name. The service instance is currently in memory.",
                                 LogText = ""
@@ -1353,7 +1353,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Scheduled instance(s)",
                                 CategoryId = BizTalkCategories.Scheduled,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 Description =
                                     "Monitor the count of scheduled instances grouped by BizTalk Application name. Scheduled is a ready-to-run sub-state in which a service is ready to process but will commence processing only within a specified window of time (service window). The service window can be specified by the user in the properties dialog box for the port. Outside of that service window, the service is shown as 'scheduled.' Note that when you suspend a scheduled instance and then resume it, the instance goes into a dehydrated state.",
                                 LogText = ""
@@ -1364,7 +1364,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Ready to run instance(s)",
                                 CategoryId = BizTalkCategories.ReadyToRun,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 Description =
                                     "Monitor the count of ready to run instances grouped by BizTalk Application name. A service instance has received an activation message, but hasn't started yet. When the number of ready-to-run instances continually increases, the resources to process the workload may be insufficient or unavailable.",
                                 LogText = ""
@@ -1398,7 +1398,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (resumable)"),
                                     CategoryId = BizTalkCategories.Orchestration_SuspendedInstanceResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1406,7 +1406,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (not resumable)"),
                                     CategoryId = BizTalkCategories.Orchestration_SuspendedInstanceNotResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1414,7 +1414,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Dehydrated orchestration instance(s)"),
                                     CategoryId = BizTalkCategories.Dehydrated,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1422,7 +1422,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Active instance(s)"),
                                     CategoryId = BizTalkCategories.Orchestration_Active,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1430,7 +1430,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Scheduled instance(s)"),
                                     CategoryId = BizTalkCategories.Orchestration_Scheduled,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1438,7 +1438,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Ready to run instance(s)"),
                                     CategoryId = BizTalkCategories.Orchestration_ReadyToRun,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
 
@@ -1450,7 +1450,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (resumable)"),
                                     CategoryId = BizTalkCategories.ReceivePort_SuspendedInstanceResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1458,7 +1458,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (not resumable)"),
                                     CategoryId = BizTalkCategories.ReceivePort_SuspendedInstanceNotResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1466,7 +1466,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Active instance(s)"),
                                     CategoryId = BizTalkCategories.ReceivePort_Active,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1474,7 +1474,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Scheduled instance(s)"),
                                     CategoryId = BizTalkCategories.ReceivePort_Scheduled,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1482,7 +1482,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Ready to run instance(s)"),
                                     CategoryId = BizTalkCategories.ReceivePort_ReadyToRun,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                             }
@@ -1493,7 +1493,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (resumable)"),
                                     CategoryId = BizTalkCategories.SendPort_SuspendedInstanceResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1501,7 +1501,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Suspended instance(s) (not resumable)"),
                                     CategoryId = BizTalkCategories.SendPort_SuspendedInstanceNotResumable,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1509,7 +1509,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Active instance(s)"),
                                     CategoryId = BizTalkCategories.SendPort_Active,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1517,7 +1517,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Scheduled instance(s)"),
                                     CategoryId = BizTalkCategories.SendPort_Scheduled,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                                 result.Add(new Resource()
@@ -1525,7 +1525,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                     Name = service.GetName("Ready to run instance(s)"),
                                     CategoryId = BizTalkCategories.SendPort_ReadyToRun,
                                     ApplicationId = applicationId,
-                                    StatusCode = ResourceStatusCode.Normal,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     LogText = ""
                                 });
                             }
@@ -1540,7 +1540,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Suspended instance(s) (resumable)",
                                 CategoryId = BizTalkCategories.SuspendedInstanceResumable,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 LogText = ""
                             });
                         result.Add(
@@ -1549,7 +1549,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Suspended instance(s) (not resumable)",
                                 CategoryId = BizTalkCategories.SuspendedInstanceNotResumable,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 LogText = ""
                             });
                         result.Add(
@@ -1558,7 +1558,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Dehydrated orchestration instance(s)",
                                 CategoryId = BizTalkCategories.Dehydrated,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 LogText = ""
                             });
                         result.Add(
@@ -1567,7 +1567,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Active instance(s)",
                                 CategoryId = BizTalkCategories.Active,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 LogText = ""
                             });
                         result.Add(
@@ -1576,7 +1576,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Scheduled instance(s)",
                                 CategoryId = BizTalkCategories.Scheduled,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 LogText = ""
                             });
                         result.Add(
@@ -1585,7 +1585,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                                 Name = "Ready to run instance(s)",
                                 CategoryId = BizTalkCategories.ReadyToRun,
                                 ApplicationId = applicationId,
-                                StatusCode = ResourceStatusCode.Normal,
+                                StatusCode = ResourceStatusCode.Ok,
                                 LogText = ""
                             });
                     }

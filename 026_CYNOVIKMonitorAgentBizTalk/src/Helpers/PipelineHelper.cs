@@ -27,7 +27,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             foreach (var p in pipelines.OrderBy(p => p.Name).ThenByDescending(p => p.Version))
             {
                 string description = string.Empty;
-                var status = ResourceStatusCode.Success;
+                var status = ResourceStatusCode.Ok;
 
                 //Stage 1 if tracking should be enabled
                 if (_settings.PipelineWarnForMissingTracking)

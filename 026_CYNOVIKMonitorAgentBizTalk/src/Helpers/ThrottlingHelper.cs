@@ -178,7 +178,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
         /// </summary>
         private Resource GetThrottlingResource(Dictionary<string, FixedSizedQueue<IStatistic>> throttlingLastHistory)
         {
-            var statusCode = ResourceStatusCode.Success;
+            var statusCode = ResourceStatusCode.Ok;
             string logText = string.Empty;
 
             if (throttlingLastHistory != null)

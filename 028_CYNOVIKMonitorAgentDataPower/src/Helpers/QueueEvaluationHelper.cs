@@ -52,7 +52,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             else
             {
                 logText = string.Format("Invalid queue monitor configuration");
-                status = ResourceStatusCode.MonitorError;
+                status = ResourceStatusCode.Unknown;
             }
 
             return status;

@@ -63,7 +63,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             //Status
             if (connectionError)
             {
-                resource.StatusCode = ResourceStatusCode.MonitorError;
+                resource.StatusCode = ResourceStatusCode.Unknown;
                 resource.LogText = "No connection to DataPower";
             }
             else
@@ -124,7 +124,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
 
                 if (connectionError)
                 {
-                    resource.StatusCode = ResourceStatusCode.MonitorError;
+                    resource.StatusCode = ResourceStatusCode.Unknown;
                     resource.LogText = "No connection to DataPower";
                 }
                 else
@@ -178,12 +178,12 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             //Status
             if (connectionError)
             {
-                resource.StatusCode = ResourceStatusCode.MonitorError;
+                resource.StatusCode = ResourceStatusCode.Unknown;
                 resource.LogText = "No connection to DataPower";
             }
             else if (memory == null)
             {
-                resource.StatusCode = ResourceStatusCode.MonitorError;
+                resource.StatusCode = ResourceStatusCode.Unknown;
                 resource.LogText = "No information could be fetched";
             }
             else
@@ -242,7 +242,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
                 // A null limit object is a configuration problem, not an appliance problem, so it
                 // reports MonitorError.
                 logText = "The settings for the Agent is not correct verify that the FreeDisk is set";
-                status = ResourceStatusCode.MonitorError;
+                status = ResourceStatusCode.Unknown;
             }
             return status;
         }
@@ -282,12 +282,12 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             //Status
             if (connectionError)
             {
-                resource1.StatusCode = ResourceStatusCode.MonitorError;
+                resource1.StatusCode = ResourceStatusCode.Unknown;
                 resource1.LogText = "No connection to DataPower";
             }
             else if (disk == null)
             {
-                resource1.StatusCode = ResourceStatusCode.MonitorError;
+                resource1.StatusCode = ResourceStatusCode.Unknown;
                 resource1.LogText = "No information could be fetched";
             }
             else
@@ -310,12 +310,12 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             //Status
             if (connectionError)
             {
-                resource2.StatusCode = ResourceStatusCode.MonitorError;
+                resource2.StatusCode = ResourceStatusCode.Unknown;
                 resource2.LogText = "No connection to DataPower";
             }
             else if (disk == null)
             {
-                resource2.StatusCode = ResourceStatusCode.MonitorError;
+                resource2.StatusCode = ResourceStatusCode.Unknown;
                 resource2.LogText = "No information could be fetched";
             }
             else
@@ -338,12 +338,12 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             //Status
             if (connectionError)
             {
-                resource3.StatusCode = ResourceStatusCode.MonitorError;
+                resource3.StatusCode = ResourceStatusCode.Unknown;
                 resource3.LogText = "No connection to DataPower";
             }
             else if (disk == null)
             {
-                resource3.StatusCode = ResourceStatusCode.MonitorError;
+                resource3.StatusCode = ResourceStatusCode.Unknown;
                 resource3.LogText = "No information could be fetched";
             }
             else
@@ -399,7 +399,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             else
             {
                 logText = "The settings for the Agent is not correct verify that the FreeDisk is set";
-                status = ResourceStatusCode.MonitorError;
+                status = ResourceStatusCode.Unknown;
             }
             return status;
         }
@@ -429,12 +429,12 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             //Status
             if (connectionError)
             {
-                resource.StatusCode = ResourceStatusCode.MonitorError;
+                resource.StatusCode = ResourceStatusCode.Unknown;
                 resource.LogText = "No connection to DataPower";
             }
             else if (systemUsage == null)
             {
-                resource.StatusCode = ResourceStatusCode.MonitorError;
+                resource.StatusCode = ResourceStatusCode.Unknown;
                 resource.LogText = "No information could be fetched";
             }
             else

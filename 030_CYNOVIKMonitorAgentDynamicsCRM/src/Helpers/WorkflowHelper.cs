@@ -115,7 +115,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                         var code = GetStatusCodeFromState(wf.State, out string logText);
 
                         //Only evaluate if we have not yet determined it is in draft
-                        if (code != ResourceStatusCode.SIGX_FAILED)
+                        if (code != ResourceStatusCode.Error)
                         {
                             string logTextSecond = null;
                             foreach (var h in wf.History)
@@ -128,12 +128,12 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
 
                                 // FAILED is final and stops the scan. A warning only raises the
                                 // code, so a later failure can still override it.
-                                if (tmpCode == ResourceStatusCode.SIGX_FAILED)
+                                if (tmpCode == ResourceStatusCode.Error)
                                 {
                                     code = tmpCode;
                                     break;
                                 }
-                                else if (tmpCode == ResourceStatusCode.SIGX_ATTENTION_REQUIRED)
+                                else if (tmpCode == ResourceStatusCode.Warning)
                                 {
                                     code = tmpCode;
                                 }
@@ -143,7 +143,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                             // Only the last evaluated entry's text is kept. For the single virtual
                             // step that is its own text. It is joined to the state text with a
                             // comma, for example "Could not get status, Workflow failed".
-                            if (code != ResourceStatusCode.SIGX_OK && logTextSecond != null)
+                            if (code != ResourceStatusCode.Ok && logTextSecond != null)
                             {
                                 if (string.IsNullOrWhiteSpace(logText))
                                 {
@@ -163,7 +163,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                     }
                     else
                     {
-                        res.StatusCode = ResourceStatusCode.SIGX_UNKNOWN;
+                        res.StatusCode = ResourceStatusCode.Unknown;
 
                         if (crm.WorkflowsError != null && crm.WorkflowsError.Exception.GetType() == typeof(System.ServiceModel.Security.MessageSecurityException) && crm.WorkflowsError.Exception.InnerException != null)
                         {
@@ -261,10 +261,10 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                         // Processing steps have no draft state, so evaluation always starts from
                         // OK with empty text.
                         string logText = string.Empty;
-                        var code = ResourceStatusCode.SIGX_OK;
+                        var code = ResourceStatusCode.Ok;
 
                         //Only evaluate if we have not yet determined it is in draft
-                        if (code != ResourceStatusCode.SIGX_FAILED)
+                        if (code != ResourceStatusCode.Error)
                         {
                             string logTextSecond = null;
 
@@ -273,19 +273,19 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                             {
                                 var tmpCode = Evaluate(warningTime, errorTime, evaluateTime, h, "Processing step", out logTextSecond);
 
-                                if (tmpCode == ResourceStatusCode.SIGX_FAILED)
+                                if (tmpCode == ResourceStatusCode.Error)
                                 {
                                     code = tmpCode;
                                     break;
                                 }
-                                else if (tmpCode == ResourceStatusCode.SIGX_ATTENTION_REQUIRED)
+                                else if (tmpCode == ResourceStatusCode.Warning)
                                 {
                                     code = tmpCode;
                                     // A warning does not stop the scan. A later failed entry can
                                     // still raise the code to FAILED.
                                     continue;
                                 }
-                                else if (tmpCode == ResourceStatusCode.SIGX_OK)
+                                else if (tmpCode == ResourceStatusCode.Ok)
                                 {
                                     //If we find a sucessful without an issue then break out
                                     if (h.CompletedOn != null)
@@ -298,7 +298,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
 
                             // Replaces the text outright rather than appending, unlike the
                             // workflow branch.
-                            if (code != ResourceStatusCode.SIGX_OK && logTextSecond != null)
+                            if (code != ResourceStatusCode.Ok && logTextSecond != null)
                             {
                                 logText = logTextSecond;
                             }
@@ -311,7 +311,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                     }
                     else
                     {
-                        res.StatusCode = ResourceStatusCode.SIGX_UNKNOWN;
+                        res.StatusCode = ResourceStatusCode.Unknown;
 
                         if (crm.ProcessingStepsError != null && crm.ProcessingStepsError.Exception.GetType() == typeof(System.ServiceModel.Security.MessageSecurityException) && crm.ProcessingStepsError.Exception.InnerException != null)
                         {
@@ -385,14 +385,14 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
             {
                 case 1:
                     logText = "";
-                    return ResourceStatusCode.SIGX_OK;
+                    return ResourceStatusCode.Ok;
                 case 0:
                     logText = "Draft";
-                    return ResourceStatusCode.SIGX_FAILED;
+                    return ResourceStatusCode.Error;
             }
 
             logText = "Could not get status";
-            return ResourceStatusCode.SIGX_UNKNOWN;
+            return ResourceStatusCode.Unknown;
         }
 
         #endregion
@@ -549,7 +549,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
         /// </summary>
         internal static ResourceStatusCode Evaluate(DateTimeOffset allowedWarningDate, DateTimeOffset allowedErrorDate, IWorkflowTime validate, DbWorkflowHistory history, string entityType, out string logText)
         {
-            var code = ResourceStatusCode.SIGX_OK;
+            var code = ResourceStatusCode.Ok;
 
             logText = "";
 
@@ -557,7 +557,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
             {
                 if (history.Status == Models.Data.WorkflowStatus.Failed)
                 {
-                    code = ResourceStatusCode.SIGX_FAILED;
+                    code = ResourceStatusCode.Error;
                     logText += string.Format("{0} failed", entityType);
                 }
             }
@@ -572,12 +572,12 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                 }
                 else if (IsRunOld(history.CreatedOn, allowedErrorDate))
                 {
-                    code = ResourceStatusCode.SIGX_FAILED;
+                    code = ResourceStatusCode.Error;
                     logText += string.Format("{0} has not completed run within defined time of {1}", entityType, validate.ErrorTimeSpan.ToReadableString());
                 }
                 else if (IsRunOld(history.CreatedOn, allowedWarningDate))
                 {
-                    code = ResourceStatusCode.SIGX_ATTENTION_REQUIRED;
+                    code = ResourceStatusCode.Warning;
                     logText += string.Format("{0} has not completed run within defined time of {1}", entityType, validate.WarningTimeSpan.ToReadableString());
                 }
             }
@@ -716,7 +716,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                             logText = "";
                             // Unlike the grid, the CSV also resets the code to OK for cleared
                             // rows.
-                            code = ResourceStatusCode.SIGX_OK;
+                            code = ResourceStatusCode.Ok;
                         }
 
                         string timeUsed = string.Empty;
@@ -806,7 +806,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                         {
                             //Reset view because if a Error record this will display read as the code is overriden above
                             logText = "";
-                            code = ResourceStatusCode.SIGX_OK;
+                            code = ResourceStatusCode.Ok;
                         }
 
                         string timeUsed = string.Empty;

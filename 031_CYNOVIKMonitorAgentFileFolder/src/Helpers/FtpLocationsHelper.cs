@@ -49,7 +49,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
 
                     if (ftpClient == null)
                     {
-                        resource.StatusCode = ResourceStatusCode.Unreachable;
+                        resource.StatusCode = ResourceStatusCode.Unavailable;
                         resource.LogText = connectionError;
                         continue;
                     }
@@ -62,7 +62,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
                     {
                         log.Error("Problem to list files", e);
 
-                        resource.StatusCode = ResourceStatusCode.Unreachable;
+                        resource.StatusCode = ResourceStatusCode.Unavailable;
                         resource.LogText = string.Format("Problem to list files: {0}", e.Message);
                     }
                 }

@@ -144,7 +144,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
             }
             else
             {
-                resource.StatusCode = ResourceStatusCode.OK;
+                resource.StatusCode = ResourceStatusCode.Ok;
                 resource.LogText = string.Empty;
             }
         }
@@ -165,7 +165,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
 
             foreach (FoundFile file in files.Where(f => !FilterHelper.IgnoreFile(location, f.Name, (long)f.Length)))
             {
-                ResourceStatusCode resourceStatusCode = ResourceStatusCode.OK;
+                ResourceStatusCode resourceStatusCode = ResourceStatusCode.Ok;
                 string overtime = string.Empty;
                 if (IsFileOld(file.DateTime, errorTimeSpan))
                 {

@@ -173,7 +173,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
                             catch (Exception ex)
                             {
                                 log.Debug("Could not process NFS", ex);
-                                rp.StatusCode = ResourceStatusCode.Exception;
+                                rp.StatusCode = ResourceStatusCode.Warning;
                                 tooltip.Add(ex.Message);
                                 rp.ExceptionMessage = ex.Message;
 
@@ -186,7 +186,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
                         }
                         else
                         {
-                            rp.StatusCode = ResourceStatusCode.Exception;
+                            rp.StatusCode = ResourceStatusCode.Warning;
                             rp.ExceptionMessage = connectionError;
 
                             LogFullDebug(debug, ipAdress, encoding, folder);

@@ -74,7 +74,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
 
                     if (sftpClient == null)
                     {
-                        resource.StatusCode = ResourceStatusCode.Unreachable;
+                        resource.StatusCode = ResourceStatusCode.Unavailable;
                         resource.LogText = connectionError;
                     }
                     else
@@ -130,7 +130,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
                             }
                             else
                             {
-                                resourceStatusCode = ResourceStatusCode.OK;
+                                resourceStatusCode = ResourceStatusCode.Ok;
                                 resource.LogText = string.Empty;
                             }
                         }
@@ -138,7 +138,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
                         {
                             log.Error("Problem to list files", e);
 
-                            resourceStatusCode = ResourceStatusCode.Unreachable;
+                            resourceStatusCode = ResourceStatusCode.Unavailable;
                             resource.LogText = string.Format("Problem to list files: {0}", e.Message);
                         }
 
@@ -252,7 +252,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
                     continue;
                 }
 
-                ResourceStatusCode resourceStatusCode = ResourceStatusCode.OK;
+                ResourceStatusCode resourceStatusCode = ResourceStatusCode.Ok;
                 string overtime = string.Empty;
                 if (LocalLocationsHelper.IsFileOld(file.LastWriteTime, errorTimeSpan))
                 {

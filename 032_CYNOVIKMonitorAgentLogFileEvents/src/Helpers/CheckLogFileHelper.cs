@@ -69,7 +69,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                     var failedExpressions = MatchRows(rows, lfc.RegularExpressions);
                     if (failedExpressions == null)
                     {
-                        serviceLogResource.StatusCode = ResourceStatusCode.OK;
+                        serviceLogResource.StatusCode = ResourceStatusCode.Ok;
                     }
                     else
                     {
@@ -89,7 +89,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
             }
             catch (Exception ex)
             {
-                serviceLogResource.StatusCode = ResourceStatusCode.CheckFailed;
+                serviceLogResource.StatusCode = ResourceStatusCode.Unknown;
                 serviceLogResource.LogText = ex.ToString();
                 return serviceLogResource;
             }
@@ -97,7 +97,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
             // a failed check rather than as OK.
             if(!matchingfiles)
             {
-                serviceLogResource.StatusCode = ResourceStatusCode.CheckFailed;
+                serviceLogResource.StatusCode = ResourceStatusCode.Unknown;
                 serviceLogResource.LogText = String.Format("No log files found matching Regular Expression  '{0}'.", lfc.File);
             }
             return serviceLogResource;
@@ -169,7 +169,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                                 {
                                     Name = lfe.Name,
                                     Description = lfe.Folder,
-                                    StatusCode = ResourceStatusCode.OK,
+                                    StatusCode = ResourceStatusCode.Ok,
                                     CategoryId = LogFileEventsCategories.LogFileEvents,
                                     ApplicationId = lfe.ApplicationId
                                 };
@@ -394,7 +394,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                                     // goes on.
                                     if (valueDateLocationList[matchValue].DateTime.Add(TimeSpan.Parse(lfe.WarningTimeSpan)) < endMatchDate)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.Exception;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText =
                                             String.Format(
                                                           "The operation with value '{0}' took longer than the allowed threshold, start on line: {1} in file: '{2}', end on line: {3} in file: '{4}'",
@@ -440,11 +440,11 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                         }
                         // Once a warning has been set, only the error threshold is still looked
                         // for in the remaining entries.
-                        if (resource.StatusCode != ResourceStatusCode.Exception)
+                        if (resource.StatusCode != ResourceStatusCode.Warning)
                         { 
                             if (valueDatePair.Value.DateTime.Add(TimeSpan.Parse(lfe.WarningTimeSpan)) < now)
                             {
-                                resource.StatusCode = ResourceStatusCode.Exception;
+                                resource.StatusCode = ResourceStatusCode.Warning;
                                 resource.LogText =
                                     (String.Format(
                                                    "The operation with value '{0}' took longer than the allowed threshold, and was not found in any of the searched file(s), start on line: {1} in file: '{2}'",
@@ -461,7 +461,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                 log.Error(
                           String.Format("Failed to check log files for {0}", lfe.Name),
                           ex);
-                resource.StatusCode = ResourceStatusCode.CheckFailed;
+                resource.StatusCode = ResourceStatusCode.Unknown;
                 resource.LogText =
                     String.Format(
                                   "Failed to check log files, error: {0}, see more in the diagnostics log file",
@@ -953,7 +953,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                                 else if (valueDateLocationList[matchValue].DateTime.Add(TimeSpan.Parse(lfe.WarningTimeSpan)) <
                                     endMatchDate)
                                 {
-                                    eventDetailsRow.StatusCode = ResourceStatusCode.Exception;
+                                    eventDetailsRow.StatusCode = ResourceStatusCode.Warning;
                                     eventDetailsRow.LogText =
                                         String.Format(
                                                       "The operation with value '{0}' took longer than the allowed threshold, start on line: {1} in file: '{2}', end on line: {3} in file: '{4}'",
@@ -1008,7 +1008,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                     else if (valueDatePair.Value.DateTime.Add(TimeSpan.Parse(lfe.WarningTimeSpan)) < now)
                     {
                         eventDetailsRow = new LogFileEventsDetailsRowViewModel();
-                        eventDetailsRow.StatusCode = ResourceStatusCode.Exception;
+                        eventDetailsRow.StatusCode = ResourceStatusCode.Warning;
                         eventDetailsRow.LogText =
                             (String.Format(
                                            "The operation with value '{0}' took longer than the allowed threshold, and was not found in any of the searched file(s), start on line: {1} in file: '{2}'",

@@ -1251,7 +1251,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                             }
                             else if (((pd.BytesinQueue / 1024F) / 1024F) > ((limit.WarningQuota / 100F) * queue.MaxSizeInBytes))
                             {
-                                resource.StatusCode = ResourceStatusCode.Striking;
+                                resource.StatusCode = ResourceStatusCode.Warning;
                                 resource.LogText = "Quota exceeded, the allocated size is above the configured warning threshold";
                             }
                         }

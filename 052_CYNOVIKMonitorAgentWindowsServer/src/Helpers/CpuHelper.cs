@@ -81,7 +81,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
             // Deferred query; it is enumerated again by Count and Min.
             var cpuUsageCheckList = cpuHistory.Where(h => h.LogDateTime > date);
             logText = "";
-            var statusCode = ResourceStatusCode.Good;
+            var statusCode = ResourceStatusCode.Ok;
 
             if (settings != null)
             {
@@ -93,7 +93,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
                         if (usage > settings.ErrorLimit)
                         {
                             logText = $"Error the cpu usage has been above the threshold of {settings.ErrorLimit} % for more than {settings.Duration} seconds";
-                            statusCode = ResourceStatusCode.Serious;
+                            statusCode = ResourceStatusCode.Error;
                         }
                         else if (usage > settings.WarningLimit)
                         {

@@ -99,7 +99,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
                 // of usage.
                 if(networkUsage.OperationalStatus != 2)
                 {
-                    resource.StatusCode = ResourceStatusCode.Serious;
+                    resource.StatusCode = ResourceStatusCode.Error;
                     resource.LogText = string.Format($"Network interface is {OperationalStatusNames[networkUsage.OperationalStatus]}");
                 }
 
@@ -116,7 +116,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
 
                     // A Serious status from the connection state is kept so usage evaluation
                     // cannot downgrade it.
-                    if(resource.StatusCode != ResourceStatusCode.Serious)
+                    if(resource.StatusCode != ResourceStatusCode.Error)
                     {
                         string logText;
                         resource.StatusCode = EvaluateNetworkUsage(networkUsageHistory, windowsServer.NetworkUsageLimit, out logText);
@@ -144,7 +144,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
             var networkUsageCheckList = networkHistory.Where(h => h.LogDateTime > date).ToList();
 
             logText = "";
-            var statusCode = ResourceStatusCode.Good;
+            var statusCode = ResourceStatusCode.Ok;
 
             if (settings != null)
             {                               
@@ -177,7 +177,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
                             // The limit is passed unconverted to the bits formatter, so the text's
                             // unit may not match the Mbit/s comparison.
                             logText = $"Error the network usage has been above the threshold of {VALRITO.Libraries.Common.Generic.Doubles.ConvertBitsToString(settings.ErrorLimit, 1)} for more than {settings.Duration} seconds";
-                            statusCode = ResourceStatusCode.Serious;
+                            statusCode = ResourceStatusCode.Error;
                         }
                         else if ((downloadSpeed / Megabit > settings.WarningLimit || uploadSpeed / Megabit > settings.WarningLimit))
                         {
@@ -193,7 +193,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers
                         if ( downloadSpeedProcent > settings.ErrorLimit || uploadSpeedProcent > settings.ErrorLimit)
                         {
                             logText = $"Error the network usage has been above the threshold of {settings.ErrorLimit} % for more than {settings.Duration} seconds";
-                            statusCode = ResourceStatusCode.Serious;
+                            statusCode = ResourceStatusCode.Error;
                         }
                         else if (downloadSpeedProcent > settings.WarningLimit || uploadSpeedProcent > settings.WarningLimit)
                         {

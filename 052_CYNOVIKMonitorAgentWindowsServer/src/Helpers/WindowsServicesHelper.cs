@@ -93,7 +93,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers {
                 resource.ApplicationId = windowsServer.ApplicationId;
                 // Informal is always replaced by the switch below; it only serves as a starting
                 // value.
-                resource.StatusCode = ResourceStatusCode.Informal;
+                resource.StatusCode = ResourceStatusCode.Ok;
                 resource.Description = string.Format("Startup type: {0}\r\nDescription: {1}", service.StartupType, service.Description);
 
                 // Only Running and Stopped map to Success and Error; pending and paused states all
@@ -101,7 +101,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers {
                 switch (service.Status)
                 {
                     case WindowsServiceStatus.Running:
-                        resource.StatusCode = ResourceStatusCode.Success;
+                        resource.StatusCode = ResourceStatusCode.Ok;
                         resource.LogText = "";
                         break;
 

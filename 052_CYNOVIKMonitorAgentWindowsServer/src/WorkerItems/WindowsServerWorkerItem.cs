@@ -57,7 +57,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.WorkerItems
                 _stopwatch.Start();
                 // Status is reset to OK at the start of each run; only the catch block below sets
                 // it back to Critical.
-                _windowsServer.Resource.StatusCode = ResourceStatusCode.OK;
+                _windowsServer.Resource.StatusCode = ResourceStatusCode.Ok;
                 _windowsServer.Resource.LogText = null;
 
                 var path = new ManagementPath(string.Format("\\\\{0}\\root\\cimv2", _windowsServer.Address));

@@ -40,7 +40,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Models.ViewModels
                 {
                     return "Error"; 
                 }
-                else if (StatusCode == Libraries.Contracts.DataContracts.ResourceStatusCode.ConnectionError)
+                else if (StatusCode == Libraries.Contracts.DataContracts.ResourceStatusCode.Unavailable)
                 {
                     return "Unavailable"; 
                 }
@@ -67,7 +67,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Models.ViewModels
                 {
                     return "fa-times-circle ico-danger";
                 }
-                else if (StatusCode == Libraries.Contracts.DataContracts.ResourceStatusCode.ConnectionError)
+                else if (StatusCode == Libraries.Contracts.DataContracts.ResourceStatusCode.Unavailable)
                 {
                     return "fa-times-circle";
                 }

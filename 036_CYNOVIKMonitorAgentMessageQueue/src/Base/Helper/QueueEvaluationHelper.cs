@@ -52,7 +52,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Base.Helper
             else
             {
                 logText = string.Format("Invalid queue monitor configuration");
-                status = ResourceStatusCode.MonitorError;
+                status = ResourceStatusCode.Unknown;
             }
 
             return status;

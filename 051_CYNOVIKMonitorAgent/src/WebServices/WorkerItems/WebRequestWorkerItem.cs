@@ -103,14 +103,14 @@ namespace CYNOVIK.MonitorAgent.WebServices.WorkerItems
                 }
                 else
                 {
-                    resource.StatusCode = ResourceStatusCode.OK;
+                    resource.StatusCode = ResourceStatusCode.Ok;
                     resource.LogText = string.Empty;
                 }
             }
             else
             {
                 _exceededExpectedResponseTimes = 0;
-                resource.StatusCode = ResourceStatusCode.OK;
+                resource.StatusCode = ResourceStatusCode.Ok;
                 resource.LogText = string.Empty;
             }
         }

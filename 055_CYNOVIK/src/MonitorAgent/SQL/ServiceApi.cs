@@ -224,14 +224,14 @@ namespace CYNOVIK.MonitorAgent.SQL
                             }
                             else
                             {
-                                resource.StatusCode = ResourceStatusCode.Exception;
+                                resource.StatusCode = ResourceStatusCode.Warning;
                             }
                         }
                     }
                 }
                 catch (SqlException sqlex)
                 {
-                    resource.StatusCode = (sqlex.State == 1 ? ResourceStatusCode.Exception : ResourceStatusCode.Warning);
+                    resource.StatusCode = (sqlex.State == 1 ? ResourceStatusCode.Warning : ResourceStatusCode.Warning);
 
                     foreach (SqlError error in sqlex.Errors)
                     {
@@ -256,7 +256,7 @@ namespace CYNOVIK.MonitorAgent.SQL
                 }
                 catch (System.Exception ex)
                 {
-                    resource.StatusCode = ResourceStatusCode.Exception;
+                    resource.StatusCode = ResourceStatusCode.Warning;
                     resource.LogText = string.Format("Failed to evaluate SQL Resource '{0}' with description '{1}'. Exception: '{2}'.",
                                     sqlStatementCheck.DisplayName,
                                     sqlStatementCheck.Description,
@@ -476,7 +476,7 @@ ORDER BY JobName";
 
                                     if (LastRunStatus != "Success")
                                     {
-                                        newResource.StatusCode = ResourceStatusCode.Exception;
+                                        newResource.StatusCode = ResourceStatusCode.Warning;
                                         newResource.LogText = string.Format("There is a problem with SQL job '{0}'. Last operation state='{1}'. CurrentStatus='{2}'. Last Run='{3}', Took '{4}' seconds", newResource.Name, LastRunStatus, sqlDataReader["CurrentStatus"], lastRunTime, lastRunDuration);
                                     }
                                     else
@@ -504,7 +504,7 @@ ORDER BY JobName";
 
                                         if (Convert.ToBoolean(sqlDataReader["Enabled"]) != specificJobTimeSpanSettings.ExpectedState)
                                         {
-                                            newResource.StatusCode = ResourceStatusCode.Exception;
+                                            newResource.StatusCode = ResourceStatusCode.Warning;
                                             newResource.LogText = string.Format("SQL job is not in expected state. Current state is '{0}'", specificJobTimeSpanSettings.ExpectedState ? "Enabled" : "Disabled");
                                         }
                                         else
@@ -525,7 +525,7 @@ ORDER BY JobName";
                                                 
                                                 if (lastRunTime != DateTime.MinValue && lastRunTime < DateTime.Now.Subtract(timeSpanSetting))
                                                 {
-                                                    newResource.StatusCode = ResourceStatusCode.Exception;
+                                                    newResource.StatusCode = ResourceStatusCode.Warning;
                                                     newResource.LogText = string.Format("SQL job has NOT run in a timely fashion; Last run was at '{0}'. Last run is not allowed to be older than '{5}' calculated from now with time span: '{1}:{2}:{3}:{4}' [days:hours:minutes:seconds].", lastRunTime, timeSpanSetting.Days, timeSpanSetting.Hours, timeSpanSetting.Minutes, timeSpanSetting.Seconds, DateTime.Now.Subtract(timeSpanSetting).ToString());
                                                 }
                                             }
@@ -541,7 +541,7 @@ ORDER BY JobName";
                                             }
                                             else if(specificJobTimeSpanSettings.DurationException > -1 && lastRunDuration > specificJobTimeSpanSettings.DurationException)
                                             {
-                                                newResource.StatusCode = ResourceStatusCode.Exception;
+                                                newResource.StatusCode = ResourceStatusCode.Warning;
                                                 newResource.LogText = string.Format("SQL job took too long time to execute. Last run duration was '{0}' seconds and exception threshold is '{1}' seconds", lastRunDuration, specificJobTimeSpanSettings.DurationException);
                                             }
                                             else if (specificJobTimeSpanSettings.DurationWarning > -1 && lastRunDuration > specificJobTimeSpanSettings.DurationWarning)
@@ -557,7 +557,7 @@ ORDER BY JobName";
 
                                         if (lastRunTime != DateTime.MinValue && lastRunTime < DateTime.Now.Subtract(timeSpanSetting))
                                         {
-                                            newResource.StatusCode = ResourceStatusCode.Exception;
+                                            newResource.StatusCode = ResourceStatusCode.Warning;
                                             newResource.LogText = string.Format("SQL job has NOT run in a timely fashion; Last run was at '{0}'. Last run is not allowed to be older than '{5}' calculated from now with time span: '{1}:{2}:{3}:{4}' [days:hours:minutes:seconds].", lastRunTime, timeSpanSetting.Days, timeSpanSetting.Hours, timeSpanSetting.Minutes, timeSpanSetting.Seconds, DateTime.Now.Subtract(timeSpanSetting).ToString());
                                         }
                                     }
@@ -573,7 +573,7 @@ ORDER BY JobName";
                                     }
                                     else if (jobsConfiguration.DurationException > -1 && lastRunDuration > jobsConfiguration.DurationException)
                                     {
-                                        newResource.StatusCode = ResourceStatusCode.Exception;
+                                        newResource.StatusCode = ResourceStatusCode.Warning;
                                         newResource.LogText = string.Format("SQL job took too long time to execute. Last run duration was '{0}' seconds and exception threshold is '{1}' seconds", lastRunDuration, jobsConfiguration.DurationException);
                                     }
                                     else if (jobsConfiguration.DurationWarning > -1 && lastRunDuration > jobsConfiguration.DurationWarning)
@@ -590,7 +590,7 @@ ORDER BY JobName";
                 }
                 catch (SqlException sqlex)
                 {
-                    resource.StatusCode = (sqlex.State == 1 ? ResourceStatusCode.Exception : ResourceStatusCode.Warning);
+                    resource.StatusCode = (sqlex.State == 1 ? ResourceStatusCode.Warning : ResourceStatusCode.Warning);
 
                     foreach (SqlError error in sqlex.Errors)
                     {
@@ -613,7 +613,7 @@ ORDER BY JobName";
                     Trace.WriteLine(ex.Message);
                     resource.LogText = ex.Message;
                     resource.LogText = resource.ToString();
-                    resource.StatusCode = ResourceStatusCode.Exception;
+                    resource.StatusCode = ResourceStatusCode.Warning;
                     source.Resources.Add(resource);
                 }
             }
@@ -716,7 +716,7 @@ ORDER BY DatabaseName, SizeMB DESC";
 
                                     if (typeDesc != "log" && sizeMB > sizeChecksInitialConfigListResult.ExceptionSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.Exception;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = string.Format("Size error; Database is '{0}' MB and is larger than exception threshold '{1}' MB", sizeMB, sizeChecksInitialConfigListResult.ExceptionSizeMB);
                                     } 
                                     else if (typeDesc != "log" && sizeChecksInitialConfigListResult.WarningSizeMB > 0 && sizeMB > sizeChecksInitialConfigListResult.WarningSizeMB)
@@ -726,7 +726,7 @@ ORDER BY DatabaseName, SizeMB DESC";
                                     }
                                     else if (typeDesc == "log" && sizeChecksInitialConfigListResult.TransactionLogExceptionSizeMB > 0 && sizeMB > sizeChecksInitialConfigListResult.TransactionLogExceptionSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.Exception;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = string.Format("Transaction log size error ; Total log size is '{0}' MB and is larger than exception threshold '{1}' MB", sizeMB, sizeChecksInitialConfigListResult.TransactionLogExceptionSizeMB);
                                     } 
                                     else if (typeDesc == "log" && sizeChecksInitialConfigListResult.TransactionLogWarningSizeMB > 0 && sizeMB > sizeChecksInitialConfigListResult.TransactionLogWarningSizeMB)
@@ -752,7 +752,7 @@ ORDER BY DatabaseName, SizeMB DESC";
 
                                     if (typeDesc != "log" && sizeMB > sizeOverrideConfig.ExceptionSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.Exception;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = string.Format("Size error; Database is '{0}' MB and is larger than exception threshold '{1}' MB", sizeMB, sizeOverrideConfig.ExceptionSizeMB);
                                     }
                                     else if (typeDesc != "log"  && sizeOverrideConfig.WarningSizeMB > 0 && sizeMB > sizeOverrideConfig.WarningSizeMB)
@@ -762,7 +762,7 @@ ORDER BY DatabaseName, SizeMB DESC";
                                     }
                                     else if (typeDesc == "log" && sizeOverrideConfig.TransactionLogExceptionSizeMB > 0 && sizeMB > sizeOverrideConfig.TransactionLogExceptionSizeMB)
                                     {
-                                        resource.StatusCode = ResourceStatusCode.Exception;
+                                        resource.StatusCode = ResourceStatusCode.Warning;
                                         resource.LogText = string.Format("Transaction log size error ; Total log size is '{0}' MB and is larger than exception threshold '{1}' MB", sizeMB, sizeOverrideConfig.TransactionLogExceptionSizeMB);
                                     }
                                     else if (typeDesc == "log" && sizeOverrideConfig.TransactionLogWarningSizeMB > 0 && sizeMB > sizeOverrideConfig.TransactionLogWarningSizeMB)
@@ -781,7 +781,7 @@ ORDER BY DatabaseName, SizeMB DESC";
             catch(SqlException sqlex)
             {
 
-                resource.StatusCode = (sqlex.State == 1 ? ResourceStatusCode.Exception : ResourceStatusCode.Warning);
+                resource.StatusCode = (sqlex.State == 1 ? ResourceStatusCode.Warning : ResourceStatusCode.Warning);
 
                 foreach (SqlError error in sqlex.Errors)
                 {
@@ -801,7 +801,7 @@ ORDER BY DatabaseName, SizeMB DESC";
             }
             catch (System.Exception ex)
             {
-                resource.StatusCode = ResourceStatusCode.Exception;
+                resource.StatusCode = ResourceStatusCode.Warning;
                 resource.LogText = string.Format("Failed to evaluate SQL Size checks for connection '{0}'. Exception: '{1}'",
                                                 sizeChecksInitialConfigListResult == null ? "No named connection string identified" : sizeChecksInitialConfigListResult.ConnectionStringName,
                                                 ex.Message);
@@ -914,7 +914,7 @@ ORDER BY
 
                                     if (lastDatabaseBackUpDate != DateTime.MinValue && lastDatabaseBackUpDate < DateTime.Now.Subtract(timeSpanSetting))
                                     {
-                                        newResource.StatusCode = ResourceStatusCode.Exception;
+                                        newResource.StatusCode = ResourceStatusCode.Warning;
                                         newResource.LogText = string.Format("Outdated backup error; Last full database backup was taken at '{0}'. Last backup is not allowed to be older than '{4}' calculated from now with time span: '{1}:{2}:{3}' [days:hours:minutes].", lastDatabaseBackUpDate, timeSpanSetting.Days, timeSpanSetting.Hours, timeSpanSetting.Minutes, DateTime.Now.Subtract(timeSpanSetting).ToString());
                                     }
                                 }
@@ -935,7 +935,7 @@ ORDER BY
                                     var timeSpanSetting = TimeSpan.Parse(databaseBackUpOverrideConfig.ExceptionTimeSpan);
                                     if (lastDatabaseBackUpDate != DateTime.MinValue && lastDatabaseBackUpDate < DateTime.Now.Subtract(timeSpanSetting))
                                     {
-                                        newResource.StatusCode = ResourceStatusCode.Exception;
+                                        newResource.StatusCode = ResourceStatusCode.Warning;
                                         newResource.LogText = string.Format("Last backup taken was '{0}' and is older then Exception time threshold (days='{1}', hours='{2}', minutes={3} seconds='{4}').", lastDatabaseBackUpDate, timeSpanSetting.Days, timeSpanSetting.Hours, timeSpanSetting.Minutes, timeSpanSetting.Seconds);
                                     }
                                 }
@@ -949,7 +949,7 @@ ORDER BY
             catch (SqlException sqlex)
             {
 
-                resource.StatusCode = (sqlex.State == 1 ? ResourceStatusCode.Exception : ResourceStatusCode.Warning);
+                resource.StatusCode = (sqlex.State == 1 ? ResourceStatusCode.Warning : ResourceStatusCode.Warning);
 
                 foreach (SqlError error in sqlex.Errors)
                 {
@@ -970,7 +970,7 @@ ORDER BY
             }
             catch (System.Exception ex)
             {
-                resource.StatusCode = ResourceStatusCode.Exception;
+                resource.StatusCode = ResourceStatusCode.Warning;
                 resource.LogText = string.Format("Failed to evaluate backup checks for connection '{0}'. Exception: '{1}'.",
                                 connection.ElementValue("ConnectionStringName", string.Empty, true),
                                 ex.Message);
