@@ -13,7 +13,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Web;
 using Newtonsoft.Json.Linq;
 
 namespace AzureManagementApi
@@ -72,12 +71,12 @@ namespace AzureManagementApi
                 {
                     Method = context.Request.HttpMethod,
                     Segments = context.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray(),
-                    Query = HttpUtility.ParseQueryString(context.Request.Url.Query),
+                    Query = ParseQuery(context.Request.Url.Query),
                     Body = body
                 };
 
                 if (request.Segments.Length == 4 && request.Segments[0] == "login" && request.Segments[2] == "oauth2" && request.Segments[3] == "token")
-                    response = Token(request.Segments[1], HttpUtility.ParseQueryString(body));
+                    response = Token(request.Segments[1], ParseQuery(body));
                 else if (!IsSignedIn(context.Request.Headers["Authorization"]))
                     response = AzureResponse.Error(401, "AuthenticationFailed", "Missing or expired bearer token.");
                 else
@@ -95,6 +94,21 @@ namespace AzureManagementApi
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
+        }
+
+        /// <summary>
+        /// "a=1&amp;b=x%20y" as a collection. Not System.Web's HttpUtility: under Mono it starts System.Web's
+        /// configuration, after which the appSettings of a test domain hosting this stand-in read empty.
+        /// </summary>
+        private static System.Collections.Specialized.NameValueCollection ParseQuery(string query)
+        {
+            var values = new System.Collections.Specialized.NameValueCollection();
+            foreach (var pair in query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = pair.Split(new[] { '=' }, 2);
+                values.Add(Uri.UnescapeDataString(parts[0].Replace('+', ' ')), parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace('+', ' ')) : "");
+            }
+            return values;
         }
 
         private AzureResponse Token(string tenant, System.Collections.Specialized.NameValueCollection form)

@@ -1,31 +1,36 @@
 // Stands in for the Azure Service Bus client (Microsoft.ServiceBus), which no registry serves.
-// The Service Bus relay and messaging service cannot be reached from this machine: this plain
-// stand-in lets the callers run and reports that the service is out of reach.
-using System;
+// The namespace is a folder on this machine (see ServiceBusStore.cs).
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.ServiceBus.Messaging;
 
 namespace Microsoft.ServiceBus
 {
     public class NamespaceManager
     {
-        private readonly Uri _endpoint;
+        private readonly ServiceBusStore _store;
 
-        private NamespaceManager(Uri endpoint)
+        private NamespaceManager(ServiceBusStore store)
         {
-            _endpoint = endpoint;
+            _store = store;
         }
 
         public static NamespaceManager CreateFromConnectionString(string connectionString)
         {
-            return new NamespaceManager(ServiceBusConnectionString.GetEndpoint(connectionString));
+            return new NamespaceManager(new ServiceBusStore(connectionString));
         }
 
         /// <summary>
-        /// Always fails: the namespace that holds the queue cannot be reached.
+        /// The queue's settings with its counters; throws MessagingException when there is no such queue.
         /// </summary>
         public QueueDescription GetQueue(string path)
         {
-            throw ServiceBusConnectionString.Unreachable(_endpoint);
+            return _store.ReadQueue(path);
+        }
+
+        public IEnumerable<QueueDescription> GetQueues()
+        {
+            return _store.QueuePaths().Select(_store.ReadQueue).ToList();
         }
     }
 }

@@ -1,6 +1,4 @@
 // Stands in for the Azure Service Bus client (Microsoft.ServiceBus), which no registry serves.
-// The Service Bus relay and messaging service cannot be reached from this machine: this plain
-// stand-in lets the callers run and reports that the service is out of reach.
 using System;
 
 namespace Microsoft.ServiceBus
@@ -25,11 +23,6 @@ namespace Microsoft.ServiceBus
             }
 
             throw new ArgumentException("The connection string has no valid Endpoint.", "connectionString");
-        }
-
-        internal static Messaging.MessagingException Unreachable(Uri endpoint)
-        {
-            return new Messaging.MessagingException(string.Format("The Service Bus namespace '{0}' cannot be reached from this machine.", endpoint), false);
         }
     }
 }

@@ -383,13 +383,13 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                         // a percentage of MaxSizeInMegaBytes. For example, 5,242,880 bytes / 1024
                         // / 1024 = 5 MB.
                         if ((queue.sizeInBytes / 1024f / 1024f) >
-                            sbOptions.ErrorQuota / 100 * queue.MaxSizeInMegaBytes)
+                            sbOptions.ErrorQuota / 100f * queue.MaxSizeInMegaBytes)
                         {
                             item.StatusCode = ResourceStatusCode.Error;
                             item.LogText = "Quota exceeded, the allocated size is above the configured error threshold";
                         }
                         else if ((queue.sizeInBytes / 1024f / 1024f) >
-                                 sbOptions.WarningQuota / 100 * queue.MaxSizeInMegaBytes)
+                                 sbOptions.WarningQuota / 100f * queue.MaxSizeInMegaBytes)
                         {
                             item.StatusCode = ResourceStatusCode.Warning;
                             item.LogText =

@@ -1,31 +1,30 @@
 // Stands in for the Azure Service Bus client (Microsoft.ServiceBus), which no registry serves.
-// The Service Bus relay and messaging service cannot be reached from this machine: this plain
-// stand-in lets the callers run and reports that the service is out of reach.
-using System;
+// The Service Bus messaging service cannot be reached from this machine: this plain
+// stand-in keeps the namespaces in a folder on this machine (see ../ServiceBusStore.cs).
 using System.Collections.Generic;
 
 namespace Microsoft.ServiceBus.Messaging
 {
     public class MessageReceiver
     {
-        private readonly Uri _endpoint;
+        private readonly EntityReader _reader;
 
-        internal MessageReceiver(Uri endpoint, string path)
+        internal MessageReceiver(ServiceBusStore store, string path, ReceiveMode mode)
         {
-            _endpoint = endpoint;
             Path = path;
+            _reader = new EntityReader(store, path, mode);
         }
 
         public string Path { get; private set; }
 
         public IEnumerable<BrokeredMessage> PeekBatch(int messageCount)
         {
-            throw ServiceBusConnectionString.Unreachable(_endpoint);
+            return _reader.PeekBatch(messageCount);
         }
 
         public IEnumerable<BrokeredMessage> ReceiveBatch(int messageCount)
         {
-            throw ServiceBusConnectionString.Unreachable(_endpoint);
+            return _reader.ReceiveBatch(messageCount);
         }
     }
 }

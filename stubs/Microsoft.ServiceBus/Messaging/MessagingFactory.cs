@@ -1,27 +1,28 @@
 // Stands in for the Azure Service Bus client (Microsoft.ServiceBus), which no registry serves.
-// The Service Bus relay and messaging service cannot be reached from this machine: this plain
-// stand-in lets the callers run and reports that the service is out of reach.
-using System;
-
+// The Service Bus messaging service cannot be reached from this machine: this plain
+// stand-in keeps the namespaces in a folder on this machine (see ../ServiceBusStore.cs).
 namespace Microsoft.ServiceBus.Messaging
 {
     public class MessagingFactory
     {
-        private readonly Uri _endpoint;
+        private readonly ServiceBusStore _store;
 
-        private MessagingFactory(Uri endpoint)
+        private MessagingFactory(ServiceBusStore store)
         {
-            _endpoint = endpoint;
+            _store = store;
         }
 
         public static MessagingFactory CreateFromConnectionString(string connectionString)
         {
-            return new MessagingFactory(ServiceBusConnectionString.GetEndpoint(connectionString));
+            return new MessagingFactory(new ServiceBusStore(connectionString));
         }
 
+        /// <summary>
+        /// A receiver in PeekLock mode, the default.
+        /// </summary>
         public MessageReceiver CreateMessageReceiver(string entityPath)
         {
-            return new MessageReceiver(_endpoint, entityPath);
+            return new MessageReceiver(_store, entityPath, ReceiveMode.PeekLock);
         }
     }
 }

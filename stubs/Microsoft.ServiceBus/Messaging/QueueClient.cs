@@ -1,20 +1,20 @@
 // Stands in for the Azure Service Bus client (Microsoft.ServiceBus), which no registry serves.
-// The Service Bus relay and messaging service cannot be reached from this machine: this plain
-// stand-in lets the callers run and reports that the service is out of reach.
-using System;
+// The Service Bus messaging service cannot be reached from this machine: this plain
+// stand-in keeps the namespaces in a folder on this machine (see ../ServiceBusStore.cs).
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.ServiceBus.Messaging
 {
     public class QueueClient
     {
-        private readonly Uri _endpoint;
+        private readonly EntityReader _reader;
 
-        private QueueClient(Uri endpoint, string path, ReceiveMode mode)
+        private QueueClient(ServiceBusStore store, string path, ReceiveMode mode)
         {
-            _endpoint = endpoint;
             Path = path;
             Mode = mode;
+            _reader = new EntityReader(store, path, mode);
         }
 
         public string Path { get; private set; }
@@ -28,7 +28,7 @@ namespace Microsoft.ServiceBus.Messaging
 
         public static QueueClient CreateFromConnectionString(string connectionString, string path, ReceiveMode mode)
         {
-            return new QueueClient(ServiceBusConnectionString.GetEndpoint(connectionString), path, mode);
+            return new QueueClient(new ServiceBusStore(connectionString), path, mode);
         }
 
         /// <summary>
@@ -36,17 +36,25 @@ namespace Microsoft.ServiceBus.Messaging
         /// </summary>
         public static string FormatDeadLetterPath(string queuePath)
         {
-            return queuePath + "/$DeadLetterQueue";
+            return queuePath + "/" + ServiceBusStore.DeadLetterQueueName;
         }
 
+        /// <summary>
+        /// The next message from the peek cursor, or null when none is left.
+        /// </summary>
         public BrokeredMessage Peek()
         {
-            throw ServiceBusConnectionString.Unreachable(_endpoint);
+            return _reader.PeekBatch(1).FirstOrDefault();
         }
 
         public IEnumerable<BrokeredMessage> PeekBatch(int messageCount)
         {
-            throw ServiceBusConnectionString.Unreachable(_endpoint);
+            return _reader.PeekBatch(messageCount);
+        }
+
+        public IEnumerable<BrokeredMessage> ReceiveBatch(int messageCount)
+        {
+            return _reader.ReceiveBatch(messageCount);
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stands in for the Azure Service Bus client (Microsoft.ServiceBus), which no registry serves.
-// The Service Bus relay and messaging service cannot be reached from this machine: this plain
-// stand-in lets the callers run and reports that the service is out of reach.
+// The Service Bus messaging service cannot be reached from this machine: this plain
+// stand-in keeps the namespaces in a folder on this machine (see ../ServiceBusStore.cs).
 namespace Microsoft.ServiceBus.Messaging
 {
     public enum ReceiveMode
