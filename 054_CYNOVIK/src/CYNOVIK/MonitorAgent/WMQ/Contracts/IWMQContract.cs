@@ -1,7 +1,7 @@
 using System.ServiceModel;
 using System.ServiceModel.Web;
 
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
 
 using CYNOVIK.Libraries.Contracts.ServiceContracts;
 
