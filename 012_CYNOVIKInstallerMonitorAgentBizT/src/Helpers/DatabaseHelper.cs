@@ -212,10 +212,13 @@ namespace CYNOVIK.Installer.MonitorAgent.BizTalkDatabase.Helpers
             int startVersion = version;
             bool found = false;
             string sqlPackagePath = String.Empty;
+            bool isLocal = string.Compare(machine, ".", true) == 0 || string.Compare(machine, "localhost", true) == 0 || string.Compare(machine, "127.0.0.1", true) == 0;
             try
             {
                 //64 bit
-                RegistryKey hklm = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machine).OpenSubKey(@"Software\Wow6432Node\Microsoft\Microsoft SQL Server");
+                // This machine's registry is opened directly: Mono has no OpenRemoteBaseKey (it throws
+                // NotImplementedException for every machine name) and keeps HKLM in its own file store.
+                RegistryKey hklm = (isLocal ? Registry.LocalMachine : RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machine)).OpenSubKey(@"Software\Wow6432Node\Microsoft\Microsoft SQL Server");
                 // Registry probe: e.g. starting at 200 tries keys 200, 190, ... 10 under the
                 // 32-bit SQL Server key until one has SqlPackage under VerSpecificRootDir.
                 while (!found && startVersion > 0)
@@ -246,7 +249,7 @@ namespace CYNOVIK.Installer.MonitorAgent.BizTalkDatabase.Helpers
                 string[] commonPaths;
                 // Local aliases search local drives; other machine names are searched through
                 // their C$ and D$ administrative shares.
-                if (string.Compare(machine, ".", true) == 0 || string.Compare(machine, "localhost", true) == 0 || string.Compare(machine, "127.0.0.1", true) == 0)
+                if (isLocal)
                 {
                     commonPaths = new[]
                     {
