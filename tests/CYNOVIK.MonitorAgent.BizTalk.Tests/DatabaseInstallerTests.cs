@@ -2,38 +2,54 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using CYNOVIK.Installer.MonitorAgent.BizTalkDatabase.Helpers;
+using Microsoft.Win32;
 using SqlServer;
 using Xunit;
 
 namespace CYNOVIK.MonitorAgent.BizTalk.Tests
 {
     /// <summary>
-    /// The database installer's (012) steps through its DatabaseHelper: publishing the agent's
-    /// dacpac with SqlPackage (the stand-in, on the SQL Server stand-in) and reading the deployed
-    /// version back, and its connection check when no server answers.
+    /// The database installer's (012) job through its DatabaseHelper: finding SqlPackage (the
+    /// stand-in) through this machine's registry (Mono's, kept in a folder of the test's own),
+    /// publishing the agent's dacpac with it on the SQL Server stand-in, finding the database with
+    /// Windows authentication (NTLM through gss-ntlmssp, credentials in NTLM_USER_FILE) and reading
+    /// the deployed version back; and its connection check when no server answers.
     /// </summary>
     public class DatabaseInstallerTests : IDisposable
     {
         private readonly SqlServerStandIn _sql = new SqlServerStandIn();
-        private readonly string _dataFile = Path.Combine(Path.GetTempPath(), "biztalk-installer-tests-" + Guid.NewGuid() + ".data");
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "biztalk-installer-tests-" + Guid.NewGuid());
 
         public DatabaseInstallerTests()
         {
-            _sql.Start(0, _dataFile);
+            Directory.CreateDirectory(_folder);
+            _sql.Start(0, Path.Combine(_folder, "SqlServer.data"));
+            // Mono reads both when first asked: the machine registry's folder and the Windows user's credentials.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(_folder, "registry"));
+            File.WriteAllText(Path.Combine(_folder, "ntlm-user"), "WORKGROUP:biztalk:biztalk\n");
+            Environment.SetEnvironmentVariable("NTLM_USER_FILE", Path.Combine(_folder, "ntlm-user"));
         }
 
         [Fact]
-        public void PublishedDacpacVersionIsReadBackFromTheServer()
+        public void DacpacPublishedWithTheRegisteredSqlPackageIsFoundAtItsVersion()
         {
-            var folder = AppDomain.CurrentDomain.BaseDirectory;
-            var dacpac = Path.Combine(folder, "IM_MonitorAgent_BizTalk.dacpac");
+            var dacpac = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IM_MonitorAgent_BizTalk.dacpac");
+            var sqlPackage = Path.Combine(_folder, "150", "DAC", "bin", "SqlPackage.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(sqlPackage));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlPackage.exe"), sqlPackage);
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Wow6432Node\Microsoft\Microsoft SQL Server\150"))
+            {
+                key.SetValue("VerSpecificRootDir", Path.Combine(_folder, "150"));
+            }
             var server = "127.0.0.1," + _sql.Port;
 
-            var output = DatabaseHelper.DeployWithSqlPackage(Path.Combine(folder, "SqlPackage.exe"), "IM_MonitorAgent_BizTalk", server, dacpac);
+            Assert.Equal(sqlPackage, DatabaseHelper.FindSqlPackage("localhost", 200));
+            var output = DatabaseHelper.DeployWithSqlPackage(sqlPackage, "IM_MonitorAgent_BizTalk_New", server, dacpac);
 
             Assert.EndsWith("Exit code: 0", output);
-            var connectionString = "Data Source=" + server + ";Initial Catalog=IM_MonitorAgent_BizTalk;User ID=biztalk;Password=biztalk";
-            Assert.Equal(DatabaseHelper.GetVersionOfDacPac(dacpac), DatabaseHelper.GetVersionOfDeployedDacPac(connectionString, server, "IM_MonitorAgent_BizTalk"));
+            Assert.True(DatabaseHelper.Exists(server, "IM_MonitorAgent_BizTalk_New"));
+            var connectionString = DatabaseHelper.CreateConnectionString("IM_MonitorAgent_BizTalk_New", server);
+            Assert.Equal(DatabaseHelper.GetVersionOfDacPac(dacpac), DatabaseHelper.GetVersionOfDeployedDacPac(connectionString, server, "IM_MonitorAgent_BizTalk_New"));
         }
 
         [Fact]
@@ -45,7 +61,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
         public void Dispose()
         {
             _sql.Stop();
-            File.Delete(_dataFile);
+            Directory.Delete(_folder, true);
         }
     }
 }
