@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VALRITO.Models.Generic.Api.Collection_Json;
+using CYNOVIK.Libraries.Model.Api.v2;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
 using VALRITO.Models.Generic.Mustache.Actions;
 using VALRITO.Models.Generic.Mustache.Fields;
 using VALRITO.Models.Generic.Windows.Services;
@@ -92,7 +93,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers {
                 resource.ApplicationId = windowsServer.ApplicationId;
                 // Informal is always replaced by the switch below; it only serves as a starting
                 // value.
-                resource.StatusCode = ResourceStatusCode.Informal;
+                resource.StatusCode = ResourceStatusCode.Ok;
                 resource.Description = string.Format("Startup type: {0}\r\nDescription: {1}", service.StartupType, service.Description);
 
                 // Only Running and Stopped map to Success and Error; pending and paused states all
@@ -100,7 +101,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.Helpers {
                 switch (service.Status)
                 {
                     case WindowsServiceStatus.Running:
-                        resource.StatusCode = ResourceStatusCode.Success;
+                        resource.StatusCode = ResourceStatusCode.Ok;
                         resource.LogText = "";
                         break;
 
