@@ -27,6 +27,14 @@ namespace IBM.WMQ
             Text += text;
         }
 
+        /// <summary>
+        /// Moves the read position to the given byte offset.
+        /// </summary>
+        public void Seek(int position)
+        {
+            _position = position;
+        }
+
         public string ReadString(int length)
         {
             var bytes = Encoding.UTF8.GetBytes(Text);
