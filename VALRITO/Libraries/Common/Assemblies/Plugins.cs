@@ -16,7 +16,7 @@ namespace VALRITO.Libraries.Common.Assemblies
         /// files matching the pattern. A file or type that fails to load or construct is skipped
         /// and reported in notLoaded, so one bad plugin does not stop the others.
         /// </summary>
-        public static List<T> GetPluginsSafe<T>(string folder, out List<PluginLoadingError> notLoaded, string searchPattern)
+        public static List<T> GetPluginsSafe<T>(string folder, out List<PluginLoadingError> notLoaded, string searchPattern = "*.dll")
         {
             var plugins = new List<T>();
             notLoaded = new List<PluginLoadingError>();

@@ -17,6 +17,8 @@ using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using System.Collections.Generic;
 using Gallerel.Service.LoggingService.WorkItems;
 using Gallerel.Service.LoggingService.Models;
+using CYNOVIK.Libraries.Model.Core;
+using CYNOVIK.Libraries.Model.Api.v2;
 using VALRITO.Libraries.Common.Generic;
 using VALRITO.Models.Generic.Artifacts;
 using VALRITO.Models.Generic.Artifacts.Extentions;

@@ -27,6 +27,7 @@ namespace Gallerel.Service.LoggingService
     using Gallerel.Service.LoggingService.Contracts;
     using Gallerel.Service.LoggingService.Helpers;
     using Gallerel.Service.LoggingService.Models;
+    using ServiceApiBase = CYNOVIK.Libraries.Service.Contracts.ServiceApiBase;
 
     public class ServiceApi : ServiceApiBase, ILoggingService
     {
@@ -63,6 +64,16 @@ namespace Gallerel.Service.LoggingService
                 list.Items.Add(new Item {Data = action});
 
             return Response_Ok_WithEtag(list);
+        }
+
+        public override ApiCollection Configuration()
+        {
+            return this.Response_NotImplemented();
+        }
+
+        public override ApiCollection SaveConfiguration(string configuration)
+        {
+            return this.Response_NotImplemented();
         }
 
         public ApiCollection SearchFieldExpressionTest(ExpressionTest expressionTest)
@@ -182,7 +193,7 @@ namespace Gallerel.Service.LoggingService
                 }
                 catch (PluginExtractException pluginExtractException)
                 {
-                    collection.Error = new VALRITO.Models.Generic.Api.Collection_Json.Error {Message = pluginExtractException.InnerException.Message};
+                    collection.Error = new CYNOVIK.Libraries.Model.Api.v2.Error {Message = pluginExtractException.InnerException.Message};
                 }
 
                 #endregion
@@ -443,7 +454,7 @@ namespace Gallerel.Service.LoggingService
 
                 #region Run in Async mode
 
-                var stopwatch = new System.Diagnostics.Stopwatch();
+                var stopwatch = new global::System.Diagnostics.Stopwatch();
                 stopwatch.Start();
 
                 // One sequential id ties together all reindex calls started by this request.
@@ -453,19 +464,19 @@ namespace Gallerel.Service.LoggingService
                 var logDatabasesManager = new LogDatabasesManager(_settings.ConnectionString, _currentUser);
 
                 // Clear cache
-                var cache = new VALRITO.Libraries.Api.Extensions.Cache();
+                var cache = new VALRITO.Libraries.Api.Extentions.Cache();
                 // Both cached search field lists are dropped before reindexing so later reads
                 // rebuild them; the cast assumes the settings object is an ExtendedServiceSettings
                 // and throws otherwise.
                 cache.Remove(((ExtendedServiceSettings) _settings).CacheKey_SearchFieldsInMessageTypes_ActiveDatabase);
                 cache.Remove(((ExtendedServiceSettings) _settings).CacheKey_SearchFieldsInMessageTypes_ArchiveDatabase);
 
-                var tasks = new List<System.Threading.Tasks.Task<KeyValuePair<int, int>>>();
+                var tasks = new List<global::System.Threading.Tasks.Task<KeyValuePair<int, int>>>();
 
                 var indexes = new List<int>();
 
                 // Sends a signal every time the task calculation ends
-                var ewh = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
+                var ewh = new global::System.Threading.EventWaitHandle(false, global::System.Threading.EventResetMode.AutoReset);
 
                 // Group by LogDatabaseId
                 foreach (var group in eventsToReindex.GroupBy(e => e.LogDatabaseId))
@@ -483,7 +494,7 @@ namespace Gallerel.Service.LoggingService
                     // Waits for a while before the next check
                     ewh.WaitOne(new TimeSpan(0, 0, 5));
 
-                    System.Threading.Thread.Sleep(100);
+                    global::System.Threading.Thread.Sleep(100);
 
                     // Check if any pending tasks has been calculated
                     foreach (var task in tasks)
@@ -535,7 +546,7 @@ namespace Gallerel.Service.LoggingService
 
                 #region Run in Async mode
 
-                var stopwatch = new System.Diagnostics.Stopwatch();
+                var stopwatch = new global::System.Diagnostics.Stopwatch();
                 stopwatch.Start();
 
                 var correlationId = (Guid) VALRITO.Libraries.Common.Generic.SequentialGuid.NewSequentialGuid();
@@ -544,11 +555,11 @@ namespace Gallerel.Service.LoggingService
                 var logDatabasesManager = new LogDatabasesManager(_settings.ConnectionString, _currentUser);
 
                 // Clear cache
-                var cache = new VALRITO.Libraries.Api.Extensions.Cache();
+                var cache = new VALRITO.Libraries.Api.Extentions.Cache();
                 cache.Remove(((ExtendedServiceSettings) _settings).CacheKey_SearchFieldsInMessageTypes_ActiveDatabase);
                 cache.Remove(((ExtendedServiceSettings) _settings).CacheKey_SearchFieldsInMessageTypes_ArchiveDatabase);
 
-                var tasks = new List<System.Threading.Tasks.Task<KeyValuePair<int, int>>>();
+                var tasks = new List<global::System.Threading.Tasks.Task<KeyValuePair<int, int>>>();
 
                 // Keys are MessageTypeId values, so each message type must have an id or Value
                 // throws here. Two entries with the same id start two tasks but only the first to
@@ -556,7 +567,7 @@ namespace Gallerel.Service.LoggingService
                 var indexes = messageTypes.Select(mt => mt.MessageTypeId.Value).ToList();
 
                 // Sends a signal every time the task calculation ends
-                var ewh = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
+                var ewh = new global::System.Threading.EventWaitHandle(false, global::System.Threading.EventResetMode.AutoReset);
 
                 foreach (var messageType in messageTypes)
                     tasks.Add(ReindexMessageType(logDatabasesManager, eventManager, messageType, ewh, correlationId));
@@ -568,7 +579,7 @@ namespace Gallerel.Service.LoggingService
                     // Waits for a while before the next check
                     ewh.WaitOne(new TimeSpan(0, 0, 5));
 
-                    System.Threading.Thread.Sleep(100);
+                    global::System.Threading.Thread.Sleep(100);
 
                     // Check if any pending tasks has been calculated
                     foreach (var task in tasks)
@@ -610,11 +621,11 @@ namespace Gallerel.Service.LoggingService
         /// Runs on the thread pool and returns the message type id with the number reindexed, which
         /// the caller uses to match and sum results.
         /// </summary>
-        private System.Threading.Tasks.Task<KeyValuePair<int, int>> ReindexMessageType(
+        private global::System.Threading.Tasks.Task<KeyValuePair<int, int>> ReindexMessageType(
             LogDatabasesManager logDatabasesContext, EventManager eventManager, MessageType messageType,
-            System.Threading.EventWaitHandle ewh, Guid correlationId)
+            global::System.Threading.EventWaitHandle ewh, Guid correlationId)
         {
-            var task = System.Threading.Tasks.Task.Factory.StartNew(() =>
+            var task = global::System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 // MinValue to MaxValue selects every log database, so a message type is reindexed
                 // across all of them and the total is summed over databases.
@@ -641,11 +652,11 @@ namespace Gallerel.Service.LoggingService
         /// Reindexes one log database's events on the thread pool and returns the database id with
         /// the count reindexed.
         /// </summary>
-        private System.Threading.Tasks.Task<KeyValuePair<int, int>> ReindexEvent(
+        private global::System.Threading.Tasks.Task<KeyValuePair<int, int>> ReindexEvent(
             LogDatabasesManager logDatabasesContext, EventManager eventManager, int logDatabaseId,
-            List<EventItem> eventItems, System.Threading.EventWaitHandle ewh, Guid correlationId)
+            List<EventItem> eventItems, global::System.Threading.EventWaitHandle ewh, Guid correlationId)
         {
-            var task = System.Threading.Tasks.Task.Factory.StartNew(() =>
+            var task = global::System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 // The id comes from grouping the incoming events, so each task works on exactly
                 // one log database and reports under that id.

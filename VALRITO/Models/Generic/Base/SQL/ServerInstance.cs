@@ -14,7 +14,7 @@ namespace VALRITO.Models.Generic.Base.SQL
             this.dataSource = (dataSource ?? string.Empty).Trim();
         }
 
-        public static explicit operator ServerInstance(string dataSource)
+        public static implicit operator ServerInstance(string dataSource)
         {
             return dataSource == null ? null : new ServerInstance(dataSource);
         }

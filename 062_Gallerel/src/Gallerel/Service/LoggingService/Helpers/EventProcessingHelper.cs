@@ -76,6 +76,14 @@ namespace Gallerel.Service.LoggingService.Helpers
         private readonly IAppCache _cache;
 
         /// <summary>
+        /// Helper for expression tests (ServiceApi): no repository binding, batches or retention.
+        /// </summary>
+        public EventProcessingHelper(ref IServiceSettings settings, string domainUser, bool isTest)
+            : this(ref settings, domainUser, isTest, null, 0, 0, 0, 0)
+        {
+        }
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="EventProcessingHelper" /> class.
         /// </summary>
         /// <param name="settings">Service settings</param>
@@ -398,7 +406,7 @@ namespace Gallerel.Service.LoggingService.Helpers
 
             try
             {
-                System.Collections.Generic.IList<SearchField> searchFieldsForMessageType = new List<SearchField>();
+                global::System.Collections.Generic.IList<SearchField> searchFieldsForMessageType = new List<SearchField>();
 
                 IDictionary<string, object> contextProperties = null;
 
@@ -864,7 +872,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                                 // the database. Fragmented bodies are never corrected here.
                                 if (bodyToProcess.Size != length)
                                 {
-                                    _ = this._messageDataManager.Update(messageToProcess.LogDatabase, messageToProcess.MessageGUID.Value, bodyToProcess.BodyId, length);
+                                    this._messageDataManager.Update(messageToProcess.LogDatabase, messageToProcess.MessageGUID.Value, bodyToProcess.BodyId, length);
                                 }
                             }
 
@@ -1394,7 +1402,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                             // derived one level further from these bases matches none of the first
                             // two branches and falls into the context branch. There it runs only
                             // if its direct base is one of the context types.
-                            if(pluginBaseType.BaseType == typeof(SearchFieldExpressionType))
+                            if(pluginBaseType.BaseType == typeof(CYNOVIK.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldExpressionType))
                             {
                                 if (streamReader != null)
                                 {
@@ -1717,7 +1725,7 @@ namespace Gallerel.Service.LoggingService.Helpers
         {
             var perhapsValue = default(T);
 
-            var thread = new System.Threading.Thread(() =>
+            var thread = new global::System.Threading.Thread(() =>
             {
                 perhapsValue = func();
             });

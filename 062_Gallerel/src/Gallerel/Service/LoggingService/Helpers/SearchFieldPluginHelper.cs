@@ -11,6 +11,7 @@ using VALRITO.Libraries.Common.Generic;
 using Gallerel.Service.LoggingService.Models;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.DAL.Config;
+using SearchFieldExpressionType = CYNOVIK.Libraries.Model.Config.SearchFieldExpressionType;
 
 namespace Gallerel.Service.LoggingService.Helpers
 {
@@ -98,7 +99,7 @@ namespace Gallerel.Service.LoggingService.Helpers
         public void RegisterPlugins(ref List<ProcessingPlugin> processingPlugins, bool isTest)
         {
             // Get all registrered plugins
-            var registeredPlugins = _searchFieldManager.GetAllSearchFieldExpressionTypes();
+            var registeredPlugins = _searchFieldManager.GetAllSearchFieldExpressionTypes(includeDeleted: true);
             // One batch id is shared by every insert and update of this run.
             Guid registerBatchId = SequentialGuid.NewSequentialGuid();
 
@@ -186,7 +187,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                 if (updatedPlugins.Count() > 0 || newPlugins.Count() > 0)
                 {
                     // get updated DB records
-                    registeredPlugins = _searchFieldManager.GetAllSearchFieldExpressionTypes();
+                    registeredPlugins = _searchFieldManager.GetAllSearchFieldExpressionTypes(includeDeleted: true);
                 }
 
 

@@ -11,7 +11,7 @@ using CYNOVIK.Libraries.Model.Log;
 using CYNOVIK.Libraries.Service.Contracts;
 using CYNOVIK.Libraries.Utils.Helpers;
 using Gallerel.Service.LoggingService.Helpers;
-using DateTimeHelper = VALRITO.Libraries.Service.Helpers.DateTimeHelper;
+using DateTimeHelper = VALRITO.Libraries.Common.Time.DateTimeHelper;
 using LazyCache;
 
 namespace Gallerel.Service.LoggingService.WorkItems

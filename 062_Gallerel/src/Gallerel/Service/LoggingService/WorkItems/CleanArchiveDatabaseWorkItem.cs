@@ -12,7 +12,7 @@ using CYNOVIK.Libraries.Service.Contracts;
 using CYNOVIK.Libraries.Utils.Helpers;
 using Gallerel.Service.LoggingService.Helpers;
 using LazyCache;
-using DateTimeHelper = VALRITO.Libraries.Service.Helpers.DateTimeHelper;
+using DateTimeHelper = VALRITO.Libraries.Common.Time.DateTimeHelper;
 
 namespace Gallerel.Service.LoggingService.WorkItems
 {

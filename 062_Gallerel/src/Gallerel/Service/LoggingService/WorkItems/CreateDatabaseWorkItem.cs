@@ -155,7 +155,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
                         // The error is kept as critical only when the configuration holds no log
                         // database at all, meaning the service has nowhere to write logs. It is
                         // rethrown in both cases.
-                        if (this.logDatabasesManager.CountAll() == 0)
+                        if (this.logDatabasesManager.CountAll(string.Empty) == 0)
                             this.CriticalErrorExeption = criticalErrorException;
 
                         throw;

@@ -75,7 +75,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
             EventProcessingHelper eventProcessingHelper = new EventProcessingHelper(
                 ref this._settings,
                 this.CurrentUser,
-                isArchiveProcessing: false,
+                isTest: false,
                 repositoryBindingHelper: repositoryBindingHelper,
                 batchSize: this.batchSize,
                 daysToKeepMessageEventsDefault: this.daysToKeepMessageEventsDefault,
@@ -84,7 +84,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
 
             _log.Info("Run processing of events in active database");
 
-            eventProcessingHelper.ProcessEventsInDatabase(logDatabase: logDatabase, workItem: this, _log: _log, processingPlugins: this._processingPlugins, cacheKey: cacheKey);
+            eventProcessingHelper.ProcessEventsInDatabase(logDatabase: logDatabase, workItem: this, log: _log, processingPlugins: this._processingPlugins, cacheKey: cacheKey);
             
             // Counting happens at most once every five minutes, measured from when the previous
             // count started.
@@ -92,7 +92,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
             {
                 this.lastCountEventCheck = DateTime.Now;
 
-                eventProcessingHelper.CountEventsInDatabase(logDatabase: logDatabase, workItem: this, _log: _log);
+                eventProcessingHelper.CountEventsInDatabase(logDatabase: logDatabase, workItem: this, log: _log);
             } 
         }
     }

@@ -72,7 +72,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
             _log.Info("Run processing of events in archive database");
 
             // Newest databases by StartDate are processed first.
-            var logDatabases = logDatabasesRepository.SelectAllNoneActive(skipCheckArchive: false).OrderByDescending(lt => lt.StartDate).ToList();
+            var logDatabases = logDatabasesRepository.SelectAllNoneActive(includeReadOnly: false).OrderByDescending(lt => lt.StartDate).ToList();
 
             // Make sure our repository is up to date with Interfaces and Endpoints
             RepositoryBindingHelper repositoryBindingHelper = new RepositoryBindingHelper(ref this._settings, this.CurrentUser);
@@ -80,7 +80,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
             EventProcessingHelper eventProcessingHelper = new EventProcessingHelper(
                 ref this._settings,
                 this.CurrentUser,
-                isArchiveProcessing: false,
+                isTest: false,
                 repositoryBindingHelper: repositoryBindingHelper,
                 batchSize: this.batchSize,
                 daysToKeepMessageEventsDefault: this.daysToKeepMessageEventsDefault,
@@ -90,14 +90,14 @@ namespace Gallerel.Service.LoggingService.WorkItems
             bool countedEvents = false;
             foreach (var logDatabase in logDatabases)
             {
-                eventProcessingHelper.ProcessEventsInDatabase(logDatabase: logDatabase, workItem: this, _log: _log, processingPlugins: this._processingPlugins, cacheKey: cacheKey);
+                eventProcessingHelper.ProcessEventsInDatabase(logDatabase: logDatabase, workItem: this, log: _log, processingPlugins: this._processingPlugins, cacheKey: cacheKey);
               
                 // lastCountEventCheck is updated only after the loop, so once six hours have
                 // passed, every archive database in this run is counted, not just the first.
                 if (this.lastCountEventCheck < DateTime.Now.AddHours(-6))
                 {
                     countedEvents = true;
-                    eventProcessingHelper.CountEventsInDatabase(logDatabase: logDatabase, workItem: this, _log: _log);
+                    eventProcessingHelper.CountEventsInDatabase(logDatabase: logDatabase, workItem: this, log: _log);
                 }
             }
 

@@ -98,7 +98,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
         {
             string message = string.Empty;
             // With no non-active databases, nothing is paused and nothing is audited.
-            List<LogDatabase> logDatabases = this._logDatabasesManager.SelectAllNoneActive(skipCheckArchive: true);
+            List<LogDatabase> logDatabases = this._logDatabasesManager.SelectAllNoneActive(includeReadOnly: true);
             if (logDatabases.Count <= 0)
             {
                 return;

@@ -1,7 +1,6 @@
 using CYNOVIK.Libraries.Service;
 using CYNOVIK.Libraries.Service.Contracts;
 using CYNOVIK.Libraries.Core;
-using CYNOVIK.Libraries.Model.Audit.Report;
 using CYNOVIK.Libraries.Model.Config;
 using CYNOVIK.Libraries.Model.Config.Interfaces;
 using CYNOVIK.Libraries.Model.Log;
