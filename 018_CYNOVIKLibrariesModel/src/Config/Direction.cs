@@ -54,6 +54,14 @@ namespace CYNOVIK.Libraries.Model.Config
 
         ConsumerToProvider = 15,
 
-        ProviderToConsumer = 16
+        ProviderToConsumer = 16,
+
+        /// <summary>
+        /// Endpoint kinds the Logging Service's exchange-pattern rules treat with Send and Receive:
+        /// a send whose address is derived at run time, and an HTTP/SOAP receive.
+        /// </summary>
+        AddressDerivation = 17,
+
+        HttpSoap = 18
     }
 }

@@ -11,7 +11,7 @@ namespace VALRITO.Libraries.Common.EDI
         /// <summary>
         /// The value under the key as text; null when the key is missing or holds null.
         /// </summary>
-        public static string GetStringValueFromDictionary(IDictionary<string, object> dictionary, string key)
+        public static string GetStringValueFromDictionary(this IDictionary<string, object> dictionary, string key)
         {
             object value;
             if (dictionary == null || key == null || !dictionary.TryGetValue(key, out value) || value == null)

@@ -11,7 +11,7 @@ namespace VALRITO.Libraries.Common.Generic
         /// <summary>
         /// The parts of a DateTime, smallest first. StartOf reads the first four one way (the
         /// unit is cleared with every smaller one) and the others another (the start of the
-        /// current second, day or month): the callers of each form expect it so (016's metric
+        /// current second, day, Monday-started week or month): the callers of each form expect it so (016's metric
         /// buckets pass Millisecond for whole seconds; the agents and 062 pass Seconds, Day and
         /// Month for the start of those). Unknown leaves the time as it is.
         /// </summary>
@@ -24,7 +24,8 @@ namespace VALRITO.Libraries.Common.Generic
             Seconds,
             Day,
             Month,
-            Unknown
+            Unknown,
+            Week
         }
 
         /// <summary>
@@ -42,6 +43,8 @@ namespace VALRITO.Libraries.Common.Generic
                     return dateTime;
                 case Unit.Month:
                     return new DateTime(dateTime.Year, dateTime.Month, 1, 0, 0, 0, dateTime.Kind);
+                case Unit.Week:
+                    return dateTime.Date.AddDays(-(((int)dateTime.DayOfWeek + 6) % 7));
                 case Unit.Seconds:
                     ticks = TimeSpan.TicksPerSecond;
                     break;
@@ -73,6 +76,8 @@ namespace VALRITO.Libraries.Common.Generic
             {
                 case Unit.Month:
                     return start.AddMonths(1).AddTicks(-1);
+                case Unit.Week:
+                    return start.AddDays(7).AddTicks(-1);
                 case Unit.Seconds:
                 case Unit.Millisecond:
                     return start.AddSeconds(1).AddTicks(-1);

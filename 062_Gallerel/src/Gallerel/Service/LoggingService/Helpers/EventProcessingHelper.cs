@@ -469,7 +469,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                     }
 
                     // LogStatus
-                    defaultContextPropertyValues.LogStatus = DataDictionary.GetLongValueFromDictionary(contextProperties, DefaultContextProperties.LogStatus);
+                    defaultContextPropertyValues.LogStatus = DataDictionary.GetLongValueFromDictionary(contextProperties, DefaultContextProperties.LogStatusId);
 
                     // Processing instance
                     defaultContextPropertyValues.ProcessingServerName = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContextProperties.ProcessingServerName);
@@ -1508,6 +1508,22 @@ namespace Gallerel.Service.LoggingService.Helpers
             MemoryStream messageStreamToPlugin)
         {
             return (plugin as ISearchFieldContextBodyExpressionType).ExtractValuesFromEvent(expression, contextPropertiesToPlugin, messageStreamToPlugin);
+        }
+
+        /// <summary>
+        /// Context body plugins with several values per expression are called like the plain
+        /// context body ones.
+        /// </summary>
+        private Dictionary<int, HashSet<string>> GetValueFromContextBodyMultiplePlugin(
+            ref LogAuditHelper logAuditHelper,
+            Dictionary<int, HashSet<string>> valuesList,
+            SearchFieldExpression searchFieldExpression,
+            ISearchFieldExpressionTypeBase plugin,
+            MemoryStream messageStreamToPlugin,
+            ref DAL.Base.DefaultContextPropertyValues defaultContextPropertyValues,
+            IDictionary<string, object> contextPropertiesToPlugin)
+        {
+            return this.GetValueFromContextBodyPlugin(ref logAuditHelper, valuesList, plugin, searchFieldExpression, messageStreamToPlugin, contextPropertiesToPlugin, ref defaultContextPropertyValues);
         }
 
         private Dictionary<int, HashSet<string>> GetValueFromContextBodyPlugin(

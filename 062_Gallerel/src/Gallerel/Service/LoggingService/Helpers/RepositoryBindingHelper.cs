@@ -16,6 +16,7 @@ using CYNOVIK.Libraries.Utils.Helpers;
 using CYNOVIK.Libraries.Contracts.RestApi.Log.Context.RepositoryBinding;
 using CYNOVIK.Libraries.Contracts.RestApi.Log;
 using VALRITO.Libraries.Common.Data;
+using VALRITO.Libraries.Common.EDI;
 using CYNOVIK.Libraries.Contracts.RestApi.Log;
 using RepositoryBinding = CYNOVIK.Libraries.Contracts.RestApi.Log.Context.RepositoryBinding.RepositoryBinding;
 using DefaultContextProperties = CYNOVIK.Libraries.Contracts.RestApi.Log.DefaultContextProperties;
@@ -262,7 +263,7 @@ namespace  Gallerel.Service.LoggingService.Helpers
                                 Name = repositoryBinding.Service.Name,
                                 Description = "Auto created from event logging, change the name may result in a new Service",
                                 WebSite = "",
-                                Direction = repositoryBinding.Service.Direction.Value,
+                                Direction = (Direction)repositoryBinding.Service.Direction.Value,
                                 System = system,
                                 TransportContracts = CreateOrUpdateTransportContract(messageToProcess, messageTypeId, repositoryBinding, null, ref updated),
                                 Integrations = integrations
@@ -373,7 +374,7 @@ namespace  Gallerel.Service.LoggingService.Helpers
                     Service relatedService = ServiceManager.GetByName(internalServiceRelation.Name);
                     if (relatedService == null)
                     {
-                        Direction direction = internalServiceRelation.Direction.Value;
+                        Direction direction = (Direction)internalServiceRelation.Direction.Value;
                         CYNOVIK.Libraries.Model.Config.System system = CreateSystemIfNotExists(internalServiceRelation.System, logAuditHelper.CorrelationId);
 
                         relatedService = ServiceManager.Save(new Service
@@ -605,19 +606,19 @@ namespace  Gallerel.Service.LoggingService.Helpers
         private static Direction OppositDirection(RepositoryBinding repositoryBinding)
         {
             Direction direction;
-            if (repositoryBinding.Service.Direction == LogEventEndPointDirection.SEND)
+            if (repositoryBinding.Service.Direction == LogEventEndPointDirection.Send)
             {
                 direction = Direction.Receive;
             }
-            else if (repositoryBinding.Service.Direction == LogEventEndPointDirection.RECEIVE)
+            else if (repositoryBinding.Service.Direction == LogEventEndPointDirection.Receive)
             {
                 direction = Direction.Send;
             }
-            else if (repositoryBinding.Service.Direction == LogEventEndPointDirection.TWOWAY_SEND)
+            else if (repositoryBinding.Service.Direction == LogEventEndPointDirection.TwoWaySend)
             {
                 direction = Direction.TwoWayReceive;
             }
-            else if (repositoryBinding.Service.Direction == LogEventEndPointDirection.TWOWAY_RECEIVE)
+            else if (repositoryBinding.Service.Direction == LogEventEndPointDirection.TwoWayReceive)
             {
                 direction = Direction.TwoWaySend;
             }
@@ -704,7 +705,7 @@ namespace  Gallerel.Service.LoggingService.Helpers
                                 new BindService_InternalRelation
                                     {
                                         Name = internalServiceName, 
-                                        Direction = GetServiceDirection(contextProperties, messageToProcess, DefaultContextProperties.InternalServiceRelationDirection, CYNOVIK.Libraries.Contracts.RestApi.Log.DefaultContextProperties.InternalServiceRelationDirection)
+                                        Direction = (LogEventEndPointDirection)GetServiceDirection(contextProperties, messageToProcess, DefaultContextProperties.InternalServiceRelationDirection, CYNOVIK.Libraries.Contracts.RestApi.Log.DefaultContextProperties.InternalServiceRelationDirection)
                                     }
                             };
                     }
@@ -712,7 +713,7 @@ namespace  Gallerel.Service.LoggingService.Helpers
                     bindService = new BindService
                         {
                             Name = serviceName,
-                            Direction = GetServiceDirection(contextProperties, messageToProcess, DefaultContextProperties.ServiceDirection, CYNOVIK.Libraries.Contracts.RestApi.Log.DefaultContextProperties.ServiceDirection),
+                            Direction = (LogEventEndPointDirection)GetServiceDirection(contextProperties, messageToProcess, DefaultContextProperties.ServiceDirection, CYNOVIK.Libraries.Contracts.RestApi.Log.DefaultContextProperties.ServiceDirection),
                             Integration = bindIntegration,
                             System = GetBindSystem(contextProperties, DefaultContextProperties.ServiceSystemName, CYNOVIK.Libraries.Contracts.RestApi.Log.DefaultContextProperties.ServiceSystemName),
                             ExternalServiceRelations = externalServices,
@@ -889,7 +890,7 @@ namespace  Gallerel.Service.LoggingService.Helpers
                     Direction direction = Direction.Unknown;
                     if (bindService.Direction.HasValue)
                     {
-                        direction = bindService.Direction.Value;
+                        direction = (Direction)bindService.Direction.Value;
                     }
 
                     service = ServiceManager.Save(new Service

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace VALRITO.Models.Generic.Base.SQL.AvailabilityGroups
 {
@@ -10,5 +11,15 @@ namespace VALRITO.Models.Generic.Base.SQL.AvailabilityGroups
         public string Name { get; set; }
 
         public List<AvailabilityReplica> Replicas { get; set; } = new List<AvailabilityReplica>();
+
+        public AvailabilityReplica GetPrimaryReplica()
+        {
+            return Replicas.FirstOrDefault(r => r.Role == "PRIMARY");
+        }
+
+        public List<AvailabilityReplica> GetSecondaryReplicas()
+        {
+            return Replicas.Where(r => r.Role == "SECONDARY").ToList();
+        }
     }
 }

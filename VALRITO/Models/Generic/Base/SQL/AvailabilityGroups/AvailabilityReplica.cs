@@ -9,5 +9,7 @@ namespace VALRITO.Models.Generic.Base.SQL.AvailabilityGroups
         public string ServerName { get; set; }
 
         public string Role { get; set; }
+
+        public SeedingMode SeedingMode { get; set; }
     }
 }

@@ -36,7 +36,7 @@ namespace Gallerel.Service.LoggingService.BizTalk.Helpers
 
             // Every helper instance gets its own MemoryCache named after the connection string, so
             // cached lookups are not shared between instances.
-            _cache = new CachingService(new MemoryCache(connectionString));
+            _cache = new CachingService(new VALRITO.Libraries.Common.Cache.CacheProvider());
         }
 
         /// <summary>
