@@ -799,13 +799,13 @@ namespace Gallerel.Service.LoggingService.WorkItems
         /// <param name="server">The server.</param>
         /// <param name="databaseName">Name of the database.</param>
         /// <returns><c>true</c> if the database exists, <c>false</c> otherwise.</returns>
-        private static bool DatabaseExists(string server, string databaseName)
+        private bool DatabaseExists(string server, string databaseName)
         {
             int count = 0;
 
-            // The existence check connects with Windows authentication as the account the service
-            // runs under, not with the configured connection string.
-            using (var conn = new SqlConnection("Server=" + server + ";Database=master;Trusted_Connection=True;"))
+            // The existence check connects to the server's master database with the login of the
+            // configured connection string (Windows authentication is not available under Mono).
+            using (var conn = new SqlConnection(new SqlConnectionStringBuilder(_settings.ConnectionString) { DataSource = server, InitialCatalog = "master" }.ConnectionString))
             {
                 conn.Open();
                 using (var cmd = new SqlCommand("SELECT COUNT(1) FROM sys.databases WHERE name = @name", conn))
