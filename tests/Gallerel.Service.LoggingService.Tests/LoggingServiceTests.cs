@@ -1,0 +1,138 @@
+using System;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using SqlServer;
+using Xunit;
+
+namespace Gallerel.Service.LoggingService.Tests
+{
+    /// <summary>
+    /// Starts the SQL Server stand-in on the port of the host's App.config (9701) and the Logging
+    /// Service host with mono-service, once for the class.
+    /// </summary>
+    public sealed class LoggingServiceHostFixture : IDisposable
+    {
+        public const string ConnectionString = "Server=127.0.0.1,9701;Database=Gallerel;User Id=sa;Password=stand-in;Enlist=false";
+        public const string Uri = "http://127.0.0.1:9702/LoggingService/";
+
+        private readonly SqlServerStandIn _sql = new SqlServerStandIn();
+        private readonly string _dataFile = Path.Combine(Path.GetTempPath(), "logging-" + Guid.NewGuid() + ".data");
+        private readonly string _lockFile = Path.Combine(Path.GetTempPath(), "logging-" + Guid.NewGuid() + ".lock");
+        private readonly Process _host;
+
+        public LoggingServiceHostFixture()
+        {
+            _sql.Start(9701, _dataFile);
+            var hostFolder = Path.GetFullPath(Path.Combine(SqlServerStandIn.Folder, "..", "..", "..", "..", "003_CYNOVIK", "bin", "Debug"));
+            var start = new ProcessStartInfo("mono-service", "--debug -l:" + _lockFile + " Gallerel.Service.LoggingServiceHost.exe") { WorkingDirectory = hostFolder, UseShellExecute = false };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // mono-service keeps running in the foreground as the service's process.
+            _host = Process.Start(start);
+
+            for (int i = 0; i < 120 && ApiKey == null; i++) Thread.Sleep(500);
+            for (int i = 0; i < 60; i++)
+            {
+                try { if (Get("IsAlive") == "true") break; } catch (WebException) { }
+                Thread.Sleep(500);
+            }
+        }
+
+        /// <summary>The X-ApiKey the service saved in the ProductArtifactsPath parameter at its start.</summary>
+        public string ApiKey
+        {
+            get
+            {
+                var artifacts = Scalar("SELECT Value FROM cnfg.SystemParameters WHERE [Key] = 'ProductArtifactsPath'") as string;
+                var logging = Newtonsoft.Json.Linq.JArray.Parse(artifacts).FirstOrDefault(a => (string)a["Name"] == "LoggingService");
+                var key = (string)logging?["XApiKey"];
+                return string.IsNullOrEmpty(key) ? null : key;
+            }
+        }
+
+        public object Scalar(string sql)
+        {
+            using (var connection = new SqlConnection(ConnectionString))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                connection.Open();
+                return command.ExecuteScalar();
+            }
+        }
+
+        public string Get(string action)
+        {
+            using (var client = new WebClient())
+            {
+                client.Headers["X-ApiKey"] = ApiKey;
+                return client.DownloadString(Uri + action);
+            }
+        }
+
+        public string Post(string action, string json)
+        {
+            using (var client = new WebClient())
+            {
+                client.Headers["X-ApiKey"] = ApiKey;
+                client.Headers["Content-Type"] = "application/json";
+                return client.UploadString(Uri + action, json);
+            }
+        }
+
+        public void Dispose()
+        {
+            _host.Kill();
+            _host.WaitForExit();
+            File.Delete(_lockFile);
+
+            _sql.Stop();
+            File.Delete(_dataFile);
+        }
+    }
+
+    public class LoggingServiceTests : IClassFixture<LoggingServiceHostFixture>
+    {
+        private readonly LoggingServiceHostFixture _service;
+
+        public LoggingServiceTests(LoggingServiceHostFixture service)
+        {
+            _service = service;
+        }
+
+        [Fact]
+        public void TheFirstStartDeploysTheLogDatabaseAndRegistersIt()
+        {
+            Assert.Equal("GallerelLog", _service.Scalar("SELECT [Database] FROM cnfg.LogDatabases WHERE IsDeleted = 0"));
+            Assert.Equal(1, Convert.ToInt32(_service.Scalar("SELECT COUNT(1) FROM sys.databases WHERE name = 'GallerelLog'")));
+        }
+
+        [Fact]
+        public void TheExpressionTestReadsTheValueOfAContextKey()
+        {
+            var answer = _service.Post("SearchFieldExpressionTest", "{\"SearchFieldExpressionTypeId\":1,\"Expression\":\"OrderId\",\"Context\":{\"OrderId\":\"4711\"}}");
+            Assert.Contains("\"Values\":[\"4711\"],\"NumberOfValues\":1", answer);
+        }
+
+        [Fact]
+        public void MaintenanceModeIsSetAndShownInTheInformation()
+        {
+            _service.Post("MaintenanceMode", "true");
+            Assert.Contains("\"InMaintenanceMode\":\"true\"", _service.Get("Information"));
+            Assert.Contains("\"Data\":true", _service.Post("MaintenanceMode", "false"));
+        }
+
+        [Fact]
+        public void AnUnknownApiKeyIsRefused()
+        {
+            using (var client = new WebClient())
+            {
+                client.Headers["X-ApiKey"] = Guid.NewGuid().ToString();
+                var refused = Assert.Throws<WebException>(() => client.DownloadString(LoggingServiceHostFixture.Uri + "Actions"));
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
+            }
+        }
+    }
+}
