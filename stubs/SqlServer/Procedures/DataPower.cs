@@ -1,7 +1,8 @@
 // Part of the SQL Server stand-in: what the DataPower agent (028) sends to its own database
-// (IM_MonitorAgent_DataPower). The general rule does DataPowers_Insert/_Update/_SelectById/
-// _SelectByName and the SystemUsage/MemoryStatus/FilesystemStatus _Insert/_SelectAll (keys named
-// here); the procedures below are the ones whose meaning the rule does not give:
+// (IM_MonitorAgent_DataPower, tables dbo.<Table>). Its procedures are named <Table>_<Verb>, without
+// the schema the general rule needs, so each is registered here: the inserts, DataPowers_Update and
+// the selects by column (DataPowers_SelectById/_SelectByName, <Status>_SelectAll) do what the general
+// rule does on dbo.<Table>; the others:
 // - <Status>_Delete and ObjectStatus_Delete remove the appliance's rows (the status tables hold the
 //   last poll only), ObjectStatus_BulkInsert adds the rows of its table-valued @data,
 //   ObjectStatus_SelectAll returns the appliance's rows (@wherePart "" adds no condition);
@@ -30,10 +31,19 @@ namespace SqlServer.Procedures
             r.Id(LogNotifications, "LogNotificationId");
             r.Id(LogInternalNotifications, "LogInternalNotificationId");
 
+            r.Procedure("DataPowers_Insert", call => NamingRule.Insert(call, DataPowers));
+            r.Procedure("DataPowers_Update", call => NamingRule.Update(call, DataPowers));
+            r.Procedure("DataPowers_SelectById", call => call.ResultRows(DataPowers, NamingRule.Select(call, DataPowers)));
+            r.Procedure("DataPowers_SelectByName", call => call.ResultRows(DataPowers, NamingRule.Select(call, DataPowers)));
+            r.Procedure("LogNotifications_Insert", call => NamingRule.Insert(call, LogNotifications));
+            r.Procedure("LogInternalNotifications_Insert", call => NamingRule.Insert(call, LogInternalNotifications));
+
             foreach (var status in new[] { "SystemUsage", "MemoryStatus", "FilesystemStatus" })
             {
                 var table = "dbo." + status;
                 r.Id(table, status + "Id");
+                r.Procedure(status + "_Insert", call => NamingRule.Insert(call, table));
+                r.Procedure(status + "_SelectAll", call => call.ResultRows(table, NamingRule.Select(call, table)));
                 r.Procedure(status + "_Delete", call => Remove(call, table, row => Values.Equal(row.Get("DataPowerId"), call["dataPowerId"])));
             }
 
