@@ -66,6 +66,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.DAL.Data
         internal static DataTable CreateObjectStatusTableType()
         {
             var result = new DataTable();
+            result.SetTypeName("ObjectStatusTableType");
             result.Columns.Add(new DataColumn("DataPowerId", typeof(Guid)));
             result.Columns.Add(new DataColumn("Instance", typeof(string)));
             // Enum fields are stored as their int values. CreateDataRowFromObjectStatus casts them

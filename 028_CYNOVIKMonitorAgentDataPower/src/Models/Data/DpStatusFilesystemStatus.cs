@@ -9,12 +9,12 @@ namespace CYNOVIK.MonitorAgent.DataPower.Models.Data
     public class DpStatusFilesystemStatus
     {
         public Guid DataPowerId { get; set; }
-        public uint FreeEncrypted { get; set; }
-        public uint TotalEncrypted { get; set; }
-        public uint FreeTemporary { get; set; }
-        public uint TotalTemporary { get; set; }
-        public uint FreeInternal { get; set; }
-        public uint TotalInternal { get; set; }
+        public long FreeEncrypted { get; set; }
+        public long TotalEncrypted { get; set; }
+        public long FreeTemporary { get; set; }
+        public long TotalTemporary { get; set; }
+        public long FreeInternal { get; set; }
+        public long TotalInternal { get; set; }
 
         public static readonly ObjectIdentifier OID = new ObjectIdentifier(DpStatus.Root + ".6");
         public static readonly ObjectIdentifier OID_FreeEncrypted = new ObjectIdentifier(OID + ".1");

@@ -9,14 +9,14 @@ namespace CYNOVIK.MonitorAgent.DataPower.Models.Data
     public class DpStatusMemoryStatus
     {
         public Guid DataPowerId { get; set; }
-        public uint Usage { get; set; }
-        public uint TotalMemory { get; set; }
-        public uint UsedMemory { get; set; }
-        public uint FreeMemory { get; set; }
-        public uint ReqMemory { get; set; }
-        public uint StatusHoldMemory { get; set; }
-        public uint ReservedMemory { get; set; }
-        public uint InstalledMemory { get; set; }
+        public long Usage { get; set; }
+        public long TotalMemory { get; set; }
+        public long UsedMemory { get; set; }
+        public long FreeMemory { get; set; }
+        public long ReqMemory { get; set; }
+        public long StatusHoldMemory { get; set; }
+        public long ReservedMemory { get; set; }
+        public long InstalledMemory { get; set; }
 
         public static readonly ObjectIdentifier OID = new ObjectIdentifier(DpStatus.Root + ".5");
         public static readonly ObjectIdentifier OID_Usage = new ObjectIdentifier(OID + ".1");
