@@ -191,7 +191,7 @@ namespace CYNOVIK.MonitorAgent.DataPower
 
         private static Template GetTemplate(string name)
         {
-            string template = File.ReadAllText(@"C:\Projects\IS\Products\IM\MonitorAgent\DataPower\IM.MonitorAgent.DataPower\Templates\" + name + ".html");
+            string template = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", name + ".html"));
             List<object> data = new List<object>();
             data.Add(template);
 
