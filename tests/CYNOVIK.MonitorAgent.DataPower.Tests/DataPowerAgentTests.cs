@@ -47,6 +47,13 @@ namespace CYNOVIK.MonitorAgent.DataPower.Tests
 
         public AgentClient Client { get; }
 
+        /// <summary>Waits until the first poll has written the memory status (the last value the source rates); the source is cached once asked.</summary>
+        public void WaitForFirstPoll()
+        {
+            for (int i = 0; i < 60 && !Server.Read(c => c.Get("IM_MonitorAgent_DataPower").Table("dbo.MemoryStatus").Rows.Any()); i++)
+                Thread.Sleep(500);
+        }
+
         public void Dispose()
         {
             _host.Stop();
@@ -58,29 +65,18 @@ namespace CYNOVIK.MonitorAgent.DataPower.Tests
     public class DataPowerAgentTests : IClassFixture<DataPowerAgentFixture>, IDisposable
     {
         private const string Notification = "1.3.6.1.4.1.14685.3.1.10";
+        private readonly DataPowerAgentFixture _fixture;
         private readonly AgentClient _client;
 
         public DataPowerAgentTests(DataPowerAgentFixture fixture)
         {
+            _fixture = fixture;
             _client = fixture.Client;
         }
 
         public void Dispose()
         {
             File.WriteAllText(DataPowerAgentFixture.SettingsFile, DataPowerAgentFixture.Settings);
-        }
-
-        /// <summary>The source's status codes by "category name", once the first poll is in the database.</summary>
-        private System.Collections.Generic.Dictionary<string, int> Source(Func<System.Collections.Generic.Dictionary<string, int>, bool> ready)
-        {
-            System.Collections.Generic.Dictionary<string, int> status = null;
-            for (int i = 0; i < 60; i++)
-            {
-                status = _client.Get("source")["Resources"].ToDictionary(r => (int)r["CategoryId"] + " " + (string)r["Name"], r => (int)r["StatusCode"]);
-                if (ready(status)) break;
-                Thread.Sleep(500);
-            }
-            return status;
         }
 
         private static void SendTrap(string text)
@@ -95,7 +91,8 @@ namespace CYNOVIK.MonitorAgent.DataPower.Tests
         [Fact]
         public void SourceRatesTheLoadMemoryAndFileSystemsThePollRead()
         {
-            var status = Source(s => s.ContainsKey("2 CPU") && s["2 CPU"] != 0);
+            _fixture.WaitForFirstPoll();
+            var status = _client.Get("source")["Resources"].ToDictionary(r => (int)r["CategoryId"] + " " + (string)r["Name"], r => (int)r["StatusCode"]);
 
             Assert.Equal(0, status["1 datapower1"]);
             Assert.Equal(1, status["2 CPU"]);
@@ -107,7 +104,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Tests
         [Fact]
         public void TrapIsListedUnderItsNotificationRule()
         {
-            Source(s => s.ContainsKey("1 datapower1"));
+            _fixture.WaitForFirstPoll();
             SendTrap("Backend connection refused");
 
             JToken list = null;
