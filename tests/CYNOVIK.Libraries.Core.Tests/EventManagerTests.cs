@@ -19,11 +19,11 @@ namespace CYNOVIK.Libraries.Core.Tests
         {
             var logDatabase = new LogDatabase { Server = "127.0.0.1", Database = "Gallerel" };
 
-            var ex = Assert.ThrowsAny<Exception>(() => new EventManager(_sql.ConnectionString(), "tester").ReindexEvent(Guid.NewGuid(), logDatabase, Guid.NewGuid()));
+            var ex = Assert.ThrowsAny<Exception>(() => new LogDatabasesManager(_sql.ConnectionString(), "tester").GetArchiveTime(logDatabase));
 
-            var sqlException = Assert.IsType<SqlException>(ex.InnerException);
+            var sqlException = Assert.IsType<SqlException>(ex as SqlException ?? ex.InnerException);
             Assert.Equal(2812, sqlException.Number);
-            Assert.Contains("Log_Events_ReindexEvent", sqlException.Message);
+            Assert.Contains("cnfg_LogDatabases_ArchiveTime", sqlException.Message);
         }
     }
 }
