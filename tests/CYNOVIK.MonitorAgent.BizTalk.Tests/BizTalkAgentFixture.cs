@@ -32,6 +32,10 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
             Directory.CreateDirectory(group);
             foreach (var file in Directory.GetFiles(Path.Combine(folder, "BizTalkGroup.seed")))
                 File.Copy(file, Path.Combine(group, Path.GetFileName(file)), true);
+            var windowsHost = Path.Combine(folder, "WindowsHost");
+            Directory.CreateDirectory(windowsHost);
+            foreach (var file in Directory.GetFiles(Path.Combine(folder, "WindowsHost.seed")))
+                File.Copy(file, Path.Combine(windowsHost, Path.GetFileName(file)), true);
 
             _sql.Start(0, _dataFile);
             var server = "127.0.0.1," + _sql.Port;

@@ -81,6 +81,22 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
         }
 
         [Fact]
+        public void StoppedHostInstanceIsRatedStoppedUntilStarted()
+        {
+            IServiceSettings settings = _agent.Settings;
+            var hosts = new HostHelper(ref settings);
+
+            var stopped = FirstItem(_agent.Post("Stop", Target("BizTalkServerApplication@127.0.0.1", "Host Instance", "")));
+            var afterStop = hosts.GetHosts()["BizTalkServerApplication@127.0.0.1"].StatusCode;
+            var started = FirstItem(_agent.Post("Start", Target("BizTalkServerApplication@127.0.0.1", "Host Instance", "")));
+
+            Assert.Equal("BizTalk Host Instance 'BizTalkServerApplication@127.0.0.1' is now is now Stopped.", (string)stopped["Message"]);
+            Assert.Equal(ResourceStatusCode.Error, afterStop);
+            Assert.True((bool)started["StatusOk"], (string)started["Message"]);
+            Assert.Equal(ResourceStatusCode.Ok, hosts.GetHosts()["BizTalkServerApplication@127.0.0.1"].StatusCode);
+        }
+
+        [Fact]
         public void DetailsListTheOrchestrationsPortsAndHost()
         {
             var details = FirstItem(_agent.Get("Details" + Query("Orders.Process", "Orchestration", "Orders")));

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceProcess;
+using VALRITO.Libraries.Common.Windows.Services;
+using VALRITO.Models.Generic.Windows.Services;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Loggers;
 using CYNOVIK.Libraries.Contracts.DataContracts;
@@ -77,15 +78,13 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             return GetHosts().Where(h => h.Value.StatusCode == ResourceStatusCode.Ok).ToDictionary(h => h.Key, h => h.Value);
         }
 
-        /// <summary>Sets IsRunning from the host instance's Windows service; null when it cannot be read.</summary>
+        /// <summary>Sets IsRunning from the host instance's Windows service (the one the "Host Instance" start and stop act on); null when it cannot be read.</summary>
         public void GetHostRunningState(BizTalkServiceHost host)
         {
             try
             {
-                using (var service = new ServiceController(string.Format("BTSSvc${0}", host.Host), host.Server))
-                {
-                    host.IsRunning = service.Status == ServiceControllerStatus.Running;
-                }
+                var service = WindowsServices.GetAll(host.Server).First(s => string.Equals(s.ServiceName, string.Format("BTSSvc${0}", host.Host), StringComparison.OrdinalIgnoreCase));
+                host.IsRunning = service.Status == WindowsServiceStatus.Running;
             }
             catch (Exception ex)
             {
