@@ -453,7 +453,7 @@ namespace CYNOVIK.Libraries.DAL.Log
                 DynamicParameters p = new DynamicParameters();
                 // The whole DataTable is passed as one table-valued parameter, so the batch is
                 // inserted in a single procedure call.
-                p.Add("@data", bodyTrackingTableResult, null, null, null);
+                p.Add("@data", bodyTrackingTableResult.AsTableValuedParameter(), null, null, null);
                 p.Add("@logAgentValueId", logAgentValueId);
                 p.Add("@correlationId", correlationId);
 
