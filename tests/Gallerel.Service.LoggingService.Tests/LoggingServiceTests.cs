@@ -53,9 +53,9 @@ namespace Gallerel.Service.LoggingService.Tests
             }
         }
 
-        public object Scalar(string sql)
+        public object Scalar(string sql, string database = "Gallerel")
         {
-            using (var connection = new SqlConnection(ConnectionString))
+            using (var connection = new SqlConnection(ConnectionString.Replace("Database=Gallerel;", "Database=" + database + ";")))
             using (var command = new SqlCommand(sql, connection))
             {
                 connection.Open();
@@ -107,6 +107,21 @@ namespace Gallerel.Service.LoggingService.Tests
         {
             Assert.Equal("GallerelLog", _service.Scalar("SELECT [Database] FROM cnfg.LogDatabases WHERE IsDeleted = 0"));
             Assert.Equal(1, Convert.ToInt32(_service.Scalar("SELECT COUNT(1) FROM sys.databases WHERE name = 'GallerelLog'")));
+        }
+
+        [Fact]
+        public void TheActiveBizTalkLogAgentsTrackedEventsAndDataAreCopiedIntoTheLogDatabase()
+        {
+            // Seed/BizTalkDTADb/LoggingService.json: one message, received and sent (two events), with one part.
+            // The log tables exist once the copy has written its first row.
+            int Count(string table)
+            {
+                try { return Convert.ToInt32(_service.Scalar("SELECT COUNT(1) FROM " + table + " WHERE MessageGuid = '8f2b6c1e-0000-4000-8000-000000000001'", "GallerelLog")); }
+                catch (SqlException) { return 0; }
+            }
+            for (int i = 0; i < 60 && (Count("Log.MessageData") < 1 || Count("Log.Events") < 2); i++) Thread.Sleep(1000);
+            Assert.Equal(1, Count("Log.MessageData"));
+            Assert.Equal(2, Count("Log.Events"));
         }
 
         [Fact]
