@@ -125,6 +125,20 @@ namespace Gallerel.Service.LoggingService.Tests
         }
 
         [Fact]
+        public void ReindexEventsSetsTheChosenEventToBeProcessedAgain()
+        {
+            object eventId = null;
+            for (int i = 0; i < 60 && eventId == null; i++)
+            {
+                try { eventId = _service.Scalar("SELECT EventId FROM Log.Events WHERE EndPointName = 'ReceiveOrders'", "GallerelLog"); }
+                catch (SqlException) { }
+                if (eventId == null) Thread.Sleep(1000);
+            }
+            var answer = _service.Post("ReindexEvents", "[{\"EventId\":\"" + eventId + "\",\"LogDatabaseId\":1}]");
+            Assert.Contains("\"TotalNumberOfItemsAvailable\":1", answer);
+        }
+
+        [Fact]
         public void TheExpressionTestReadsTheValueOfAContextKey()
         {
             var answer = _service.Post("SearchFieldExpressionTest", "{\"SearchFieldExpressionTypeId\":1,\"Expression\":\"OrderId\",\"Context\":{\"OrderId\":\"4711\"}}");
