@@ -65,7 +65,7 @@ namespace CYNOVIK.Libraries.DAL.Log
             var data = SearchFieldValuesTableType.Create(eventToProcess.EventId, searchFieldValuesToInsert);
 
             var parameters = new DynamicParameters();
-            parameters.Add("@data", data);
+            parameters.Add("@data", data.AsTableValuedParameter());
             parameters.Add("@logServerName", eventToProcess.LogDatabase.Server);
             parameters.Add("@logDatabaseName", eventToProcess.LogDatabase.Database);
             parameters.Add("@domainUser", this.currentUser);
