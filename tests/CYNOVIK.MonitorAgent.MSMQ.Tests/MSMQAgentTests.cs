@@ -16,14 +16,21 @@ namespace CYNOVIK.MonitorAgent.MSMQ.Tests
     /// </summary>
     public class MSMQAgentTests : IDisposable
     {
+        private const string Machine = "msmq-agent-tests";
+
         private const string Settings = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <Settings>
   <Categories><Category><CategoryId>1</CategoryId><Name>MSMQ Queue</Name><Description>Queues</Description></Category></Categories>
   <Applications><Application><ApplicationId>1</ApplicationId><Name>Orders</Name><Description>Orders</Description></Application></Applications>
   <Queues>
-    <Queue><ApplicationId>1</ApplicationId><CategoryId>1</CategoryId><Name>private$\orders</Name><Server>127.0.0.1</Server><Description>Orders</Description></Queue>
-    <Queue><ApplicationId>1</ApplicationId><CategoryId>1</CategoryId><Name>private$\old</Name><Server>127.0.0.1</Server><IsExcluded>true</IsExcluded></Queue>
+    <Queue><ApplicationId>1</ApplicationId><CategoryId>1</CategoryId><Name>ok</Name><Server>msmq-agent-tests</Server><Description>Orders</Description><WarningsCount>2</WarningsCount><ExceptionsCount>3</ExceptionsCount><WarningsTimeSpan>01:00:00</WarningsTimeSpan><ExceptionsTimeSpan>1.00:00:00</ExceptionsTimeSpan></Queue>
+    <Queue><ApplicationId>1</ApplicationId><CategoryId>1</CategoryId><Name>warning</Name><Server>msmq-agent-tests</Server><WarningsCount>2</WarningsCount><ExceptionsCount>3</ExceptionsCount></Queue>
+    <Queue><ApplicationId>1</ApplicationId><CategoryId>1</CategoryId><Name>late</Name><Server>msmq-agent-tests</Server><WarningsTimeSpan>01:00:00</WarningsTimeSpan><ExceptionsTimeSpan>1.00:00:00</ExceptionsTimeSpan></Queue>
+    <Queue><ApplicationId>1</ApplicationId><CategoryId>1</CategoryId><Name>old</Name><Server>msmq-agent-tests</Server><IsExcluded>true</IsExcluded></Queue>
   </Queues>
+  <Servers>
+    <Server><ApplicationId>1</ApplicationId><CategoryId>1</CategoryId><Name>msmq-agent-tests-2</Name><GetPrivateQueues>true</GetPrivateQueues></Server>
+  </Servers>
 </Settings>";
 
         private readonly string _url = "http://127.0.0.1:9212/MSMQ/";
@@ -42,15 +49,40 @@ namespace CYNOVIK.MonitorAgent.MSMQ.Tests
             _host.Dispose();
         }
 
-        [Fact]
-        public void SourceListsTheConfiguredQueuesButTheExcluded()
+        /// <summary>
+        /// A queue of the MSMQ stand-in with messages that arrived the given time ago.
+        /// </summary>
+        private static void Fill(string machine, string queue, TimeSpan age, int count)
         {
+            var folder = Path.Combine(Path.GetTempPath(), "MSMQ", machine, "private$", queue);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory(folder);
+            for (var i = 1; i <= count; i++)
+            {
+                var message = new JObject { ["Id"] = queue + "\\" + i, ["Label"] = "order", ["SentTime"] = DateTime.Now - age, ["ArrivedTime"] = DateTime.Now - age, ["Body"] = "" };
+                File.WriteAllText(Path.Combine(folder, i + ".message"), message.ToString());
+            }
+        }
+
+        [Fact]
+        public void SourceGivesTheConfiguredAndFoundQueuesAStatusButNotTheExcluded()
+        {
+            Fill(Machine, "ok", TimeSpan.Zero, 1);
+            Fill(Machine, "warning", TimeSpan.Zero, 2);
+            Fill(Machine, "late", TimeSpan.FromDays(2), 1);
+            Fill(Machine, "old", TimeSpan.Zero, 1);
+            Fill(Machine + "-2", "found", TimeSpan.Zero, 0);
+
             var source = JObject.Parse(AgentHost.Call("GET", _url + "source", null));
 
             Assert.Equal("Orders", (string)source["Applications"][0]["Name"]);
-            var names = source["Resources"].Select(r => (string)r["Name"]).ToList();
-            Assert.Contains(@"private$\orders@127.0.0.1", names);
-            Assert.DoesNotContain(names, n => n.Contains("old"));
+            var resources = source["Resources"].ToDictionary(r => (string)r["Name"], r => (int)r["StatusCode"]);
+            Assert.Equal(0, resources["ok@" + Machine]);
+            Assert.Equal(1, resources["warning@" + Machine]);
+            Assert.Equal(2, resources["late@" + Machine]);
+            Assert.Equal(0, resources["private$\\found@" + Machine + "-2"]);
+            Assert.DoesNotContain(resources.Keys, n => n.StartsWith("old"));
         }
 
         [Fact]

@@ -19,7 +19,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
 {
     /// <summary>
     /// The Message Queue agent's API served as its host serves it, against the ActiveMQ broker on
-    /// 127.0.0.1 (STOMP on :61613 with the statistics plug-in); each test fills its own queues.
+    /// 127.0.0.1 (STOMP on :61613 with the statistics plug-in) and the MSMQ stand-in, where each
+    /// test's MSMQ server is a machine of its own name; each test fills its own queues.
     /// </summary>
     public class MessageQueueAgentTests : IDisposable
     {
@@ -36,7 +37,10 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
     ""WarningLimit"": 2, ""ErrorLimit"": 4, ""WarningTimeSpan"": ""01:00:00"", ""ErrorTimeSpan"": ""1.00:00:00"",
     ""SpecificQueues"": [ { ""Name"": """ + _prefix + @".old"", ""WarningLimit"": 2, ""ErrorLimit"": 4, ""WarningTimeSpan"": ""00:00:01"", ""ErrorTimeSpan"": ""00:00:02"" } ],
     ""ExcludeFilters"": [ { ""Filter"": ""^(?!" + _prefix + @")"" } ] } ],
-  ""MSMQs"": [], ""ServiceBuses"": []
+  ""MSMQs"": [ { ""Name"": """ + _prefix + @""", ""ConnectionString"": """ + _prefix + @""", ""ListPrivateQueues"": true, ""ListSystemQueues"": true, ""Enabled"": true,
+    ""WarningLimit"": 2, ""ErrorLimit"": 4, ""WarningTimeSpan"": ""01:00:00"", ""ErrorTimeSpan"": ""1.00:00:00"", ""WarningQuota"": 60, ""ErrorQuota"": 80,
+    ""SpecificQueues"": [ { ""Name"": ""private$\\big"", ""EvaluationType"": 1 } ], ""ExcludeFilters"": [] } ],
+  ""ServiceBuses"": []
 }");
             IServiceSettings settings = new ServiceSettings { ServiceName = "Message Queue", Environment = "Test", DefaultCacheTime = 0 };
             var connection = new ApiConnection(_url, AgentHost.Key);
@@ -46,6 +50,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
         public void Dispose()
         {
             _host.Dispose();
+            if (Directory.Exists(MsmqMachine))
+                Directory.Delete(MsmqMachine, true);
         }
 
         private void Fill(string queue, int count)
@@ -148,6 +154,107 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
             imported["Environment"] = "QA";
             AgentHost.Call("POST", _url + "ImportConfiguration", new JValue(imported.ToString()).ToString());
             Assert.Equal("QA", (string)JObject.Parse(File.ReadAllText("messagequeue.tests.settings.json"))["Environment"]);
+        }
+    
+        private string MsmqMachine => Path.Combine(Path.GetTempPath(), "MSMQ", _prefix);
+
+        /// <summary>
+        /// Makes the private queue in the MSMQ stand-in and posts the bodies to it through the agent.
+        /// </summary>
+        private void Post(string queue, bool transactional, params string[] bodies)
+        {
+            var folder = Path.Combine(MsmqMachine, "private$", queue);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "queue.json"), JsonConvert.SerializeObject(new { Transactional = transactional, MaximumQueueSize = 1 }));
+            foreach (var body in bodies)
+            {
+                var message = new { server = _prefix, queueName = "private$\\" + queue, label = "order", message = Encoding.UTF8.GetBytes(body), isTransactional = transactional, formatterName = "NoneMessageFormatter", encoding = "UTF-8" };
+                var posted = JObject.Parse(AgentHost.Call("POST", _url + "PostMessage", JsonConvert.SerializeObject(new { resourceName = queue, categoryName = "MSMQ Private Queue", applicationName = _prefix, data = JsonConvert.SerializeObject(message) })));
+                Assert.True((bool)posted["Collection"]["Items"][0]["Data"]["StatusOk"]);
+            }
+        }
+
+        private JToken Msmq(string operation, string queue, string more = "")
+        {
+            var answer = AgentHost.Call("GET", _url + operation + "?resourceName=" + WebUtility.UrlEncode("private$\\" + queue) + "&categoryName=MSMQ%20Private%20Queue&applicationName=" + _prefix + more, null);
+            return JObject.Parse(answer)["Collection"]["Items"][0]["Data"];
+        }
+
+        [Fact]
+        public void MsmqSourceGivesEachQueueAStatusFromDepthAgeAndQuota()
+        {
+            Post("ok", false, "1");
+            Post("warning", false, "1", "2", "3");
+            Post("error", false, "1", "2", "3", "4", "5");
+            Post("old", false, "1");
+            var old = Directory.GetFiles(Path.Combine(MsmqMachine, "private$", "old"), "*.message").Single();
+            File.WriteAllText(old, File.ReadAllText(old).Replace(DateTime.Now.Year + "-", DateTime.Now.Year - 1 + "-"));
+            Post("big", false, new string('x', 900 * 1024));
+
+            var resources = JObject.Parse(AgentHost.Call("GET", _url + "source", null))["Resources"]
+                .Where(r => (int)r["ApplicationId"] == 2).ToDictionary(r => (string)r["Name"], r => r);
+
+            Assert.Equal(0, (int)resources[_prefix]["StatusCode"]);
+            Assert.Equal(0, (int)resources["Dead-letter"]["StatusCode"]);
+            Assert.Equal(0, (int)resources["private$\\ok"]["StatusCode"]);
+            Assert.Equal(1, (int)resources["private$\\warning"]["StatusCode"]);
+            Assert.Equal(2, (int)resources["private$\\error"]["StatusCode"]);
+            Assert.Equal(2, (int)resources["private$\\old"]["StatusCode"]);
+            Assert.Equal("Quota exceeded, the allocated size is above the configured error threshold", (string)resources["private$\\big"]["LogText"]);
+        }
+
+        [Fact]
+        public void MsmqMessagesAreListedDownloadedDeletedAndPurged()
+        {
+            Post("orders", true, "first", "second", "third");
+
+            var list = Msmq("ListMessages", "orders", "&page=1");
+            Assert.True((bool)list["IsTransactional"]);
+            Assert.Equal(3, (int)list["Pagination"]["TotalNumberOfItemsAvailable"]);
+            var id = (string)list["Messages"][0]["MessageId"];
+
+            var properties = WebUtility.UrlEncode("{\"identifier\":\"" + id + "\",\"encoding\":\"UTF-8\",\"formatterName\":\"NoneMessageFormatter\"}");
+            var file = Msmq("DownloadMessage", "orders", "&identifier=" + properties);
+            Assert.Equal("first", Encoding.UTF8.GetString(Gunzip(Convert.FromBase64String((string)file["Content"]))));
+
+            var body = new { resourceName = "private$\\orders", categoryName = "MSMQ Private Queue", applicationName = _prefix, data = JsonConvert.SerializeObject(new[] { id }) };
+            AgentHost.Call("POST", _url + "DeleteMessages", JsonConvert.SerializeObject(body));
+            Assert.Equal(2, (int)Msmq("ListMessages", "orders", "&page=1")["Pagination"]["TotalNumberOfItemsAvailable"]);
+
+            AgentHost.Call("POST", _url + "Purge", JsonConvert.SerializeObject(new { body.resourceName, body.categoryName, body.applicationName }));
+            Assert.Equal(0, (int)Msmq("ListMessages", "orders", "&page=1")["Pagination"]["TotalNumberOfItemsAvailable"]);
+        }
+
+        [Fact]
+        public void MsmqQueueAndServerDetailsAreRead()
+        {
+            Post("details", false, "one", "two");
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\MSMQ\Parameters\MachineCache"))
+                key.SetValue("MachineQuota", 2048);
+
+            var details = Msmq("ActionQueueDetails", "details");
+            Assert.Equal(2, (int)details["MsmqDepth"]);
+            Assert.Equal("DIRECT=OS:" + _prefix + "\\private$\\details", (string)details["MsmqFormatName"]);
+            Assert.Equal("1", (string)details["MaximumQueueSize"]);
+
+            var server = JObject.Parse(AgentHost.Call("GET", _url + "Details?resourceName=" + _prefix + "&categoryName=MSMQ&applicationName=" + _prefix, null));
+            var quota = server["Collection"]["Items"][0]["Data"]["Value"].First(v => (string)v["Label"] == "Limit message storage to (KB)");
+            Assert.Equal(2048, (int)quota["Value"]);
+        }
+    
+        [Fact]
+        public void MsmqThresholdsAreSavedAndEditedAndABadTimeSpanIsRefused()
+        {
+            var body = "{\"resourceName\":\"private$\\\\orders\",\"categoryName\":\"MSMQ Private Queue\",\"applicationName\":\"" + _prefix + "\",\"description\":\"Orders\",\"evaluationType\":1," +
+                       "\"warningTimeSpan\":\"{0}\",\"errorTimeSpan\":\"01:00:00\",\"warningLimit\":10,\"errorLimit\":20,\"warningQuota\":50,\"errorQuota\":70}";
+            var refused = JObject.Parse(AgentHost.Call("POST", _url + "SaveSpecificQueue", body.Replace("{0}", "ten minutes"), true));
+            Assert.StartsWith("Failed to save 'MSMQ Private Queue' configuration 'private$\\orders'.", (string)refused["Collection"]["Error"]["Message"]);
+
+            AgentHost.Call("POST", _url + "SaveSpecificQueue", body.Replace("{0}", "00:10:00"));
+            var edit = Msmq("Edit", "orders");
+            Assert.False((bool)edit["useDefault"]);
+            Assert.Equal(70, (int)edit["individual"]["errorQuota"]);
+            Assert.Equal("00:10:00", (string)edit["individual"]["warningTimeSpan"]);
         }
     }
 }
