@@ -151,7 +151,7 @@ namespace System.Messaging
         {
             var message = obj as Message ?? new Message { Body = obj };
             var store = Store;
-            store.ReadProperties();
+            store.EnsureExists();
             var body = message.WriteBody(Formatter);
             var sentTime = DateTime.Now;
             if (transactionType == MessageQueueTransactionType.Automatic && Transaction.Current != null)

@@ -78,13 +78,17 @@ namespace System.Messaging
             return folder;
         }
 
-        internal QueueProperties ReadProperties()
+        internal void EnsureExists()
         {
             if (!Exists)
             {
                 throw new MessageQueueException(MessageQueueErrorCode.QueueNotFound, "The queue does not exist or you do not have sufficient permissions to perform the operation.");
             }
+        }
 
+        internal QueueProperties ReadProperties()
+        {
+            EnsureExists();
             var properties = File.Exists(PropertiesFile)
                 ? JsonConvert.DeserializeObject<QueueProperties>(File.ReadAllText(PropertiesFile))
                 : new QueueProperties();
@@ -106,7 +110,7 @@ namespace System.Messaging
         /// </summary>
         internal string[] MessageFiles()
         {
-            ReadProperties();
+            EnsureExists();
             return Directory.GetFiles(Folder, "*.message").OrderBy(f => f, StringComparer.Ordinal).ToArray();
         }
 
