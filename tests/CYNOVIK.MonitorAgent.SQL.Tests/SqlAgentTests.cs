@@ -99,6 +99,9 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
             Assert.Equal(1, status["3 HR"]);
             Assert.Equal(5, status["3 Archive"]);
             Assert.Equal(0, status["8 SQL01"]);
+            Assert.Equal(0, status["11 Finance/Warehouse/LoadSales.dtsx"]);
+            Assert.Equal(2, status["11 Finance/Warehouse/LoadStock.dtsx"]);
+            Assert.Equal(1, status["9 Invoices"]);
         }
 
         [Fact]
