@@ -976,6 +976,8 @@ namespace CYNOVIK.MonitorAgent.SQL
                 var settingsModel = ReadFromSettingsFileJson<SettingsModel>();
                 var sourceHelper = new SqlSourceHelper(ref _settings);
                 SpecificSizeCheck specificSizeCheck = null;
+                // The source names a database's log row "<database> - log": its check is the database's.
+                resourceName = resourceName.EndsWith(" - log") ? resourceName.Substring(0, resourceName.Length - " - log".Length) : resourceName;
 
                 //Find the size check.
                 int applicationId = GetApplicationIdFromName(applicationName, settingsModel);
@@ -1928,6 +1930,7 @@ namespace CYNOVIK.MonitorAgent.SQL
             {
                 var settingsModel = ReadFromSettingsFileJson<SettingsModel>();
                 SpecificJob specificJob = null;
+                SettingsConnection connection = null;
 
                 int applicationId = GetApplicationIdFromName(applicationName, settingsModel);
 
@@ -1950,6 +1953,7 @@ namespace CYNOVIK.MonitorAgent.SQL
                         specificJob = con.Job.SpecificJobs.FirstOrDefault(sj => sj.JobName == resourceName && sj.ApplicationId == applicationId);
                         if (specificJob != null)
                         {
+                            connection = con;
                             var sqlServer = new System.Data.SqlClient.SqlConnectionStringBuilder(con.ConnectionString);
                             sqlJobEditViewModel.DatabaseConnection = new DatabaseConnection() { Server = sqlServer.DataSource, Database = sqlServer.InitialCatalog };
                             break;
@@ -1962,11 +1966,6 @@ namespace CYNOVIK.MonitorAgent.SQL
                 if (specificJob != null)
                 {
                     var sourceHelper = new SqlSourceHelper(ref _settings);
-                    // The job description is read from the connection that owns the application's
-                    // general job settings, which may differ from the connection holding the
-                    // specific job.
-                    var connection = settingsModel.Connections.FirstOrDefault(c => c.Job.ApplicationId == applicationId);
-
                     specificJob.SQLDescription = sourceHelper.JobDescription(connection, specificJob.JobName);
                     sqlJobEditViewModel.Job = specificJob;
                 }

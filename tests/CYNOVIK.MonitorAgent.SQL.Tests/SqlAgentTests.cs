@@ -137,6 +137,27 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
         }
 
         [Fact]
+        public void SpecificJobOfAnotherApplicationIsEdited()
+        {
+            var settings = JObject.Parse(SqlAgentFixture.Settings);
+            ((JArray)settings["Applications"]).Add(JObject.FromObject(new { ApplicationId = 2, Name = "Reports" }));
+            settings["Connections"][0]["Job"]["SpecificJobs"][1]["ApplicationId"] = 2;
+            File.WriteAllText(SqlAgentFixture.SettingsFile, settings.ToString());
+
+            var job = Data("EditSqlJob?resourceName=Weekly%20report&categoryName=SQL%20Jobs%20-%20Specific&applicationName=Reports")["Job"];
+
+            Assert.Equal("Mails the weekly report", (string)job["SQLDescription"]);
+        }
+
+        [Fact]
+        public void LogRowSizeCheckIsEdited()
+        {
+            var form = Data("EditSizeCheck?resourceName=HR%20-%20log&categoryName=SQL%20Size%20Checks&applicationName=SQL01");
+
+            Assert.Equal(600, (int)form["LogSize"]["Size"]);
+        }
+
+        [Fact]
         public void ErrorLogIsReadNewestFirst()
         {
             var log = Data("ViewSqlServerLog?resourceName=SQL01&categoryName=SQL%20Instance&applicationName=SQL01&page=1");
