@@ -204,7 +204,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
         }
 
         [Fact]
-        public void MsmqMessagesAreListedDownloadedDeletedAndPurged()
+        public void MsmqMessagesAreListedDownloadedDeletedAndPurgedAndTheDeadLetterQueuePurges()
         {
             Post("orders", true, "first", "second", "third");
 
@@ -221,8 +221,13 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
             AgentHost.Call("POST", _url + "DeleteMessages", JsonConvert.SerializeObject(body));
             Assert.Equal(2, (int)Msmq("ListMessages", "orders", "&page=1")["Pagination"]["TotalNumberOfItemsAvailable"]);
 
+            var dead = Directory.CreateDirectory(Path.Combine(MsmqMachine, "SYSTEM$;DEADLETTER")).FullName;
+            File.Copy(Directory.GetFiles(Path.Combine(MsmqMachine, "private$", "orders"), "*.message")[0], Path.Combine(dead, "1.message"));
             AgentHost.Call("POST", _url + "Purge", JsonConvert.SerializeObject(new { body.resourceName, body.categoryName, body.applicationName }));
             Assert.Equal(0, (int)Msmq("ListMessages", "orders", "&page=1")["Pagination"]["TotalNumberOfItemsAvailable"]);
+
+            AgentHost.Call("POST", _url + "Purge", JsonConvert.SerializeObject(new { resourceName = "Dead-letter", categoryName = "MSMQ System Queue", body.applicationName }));
+            Assert.Empty(Directory.GetFiles(dead, "*.message"));
         }
 
         [Fact]
@@ -243,8 +248,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
         }
     
         [Fact]
-        public void MsmqThresholdsAreSavedAndEditedAndABadTimeSpanIsRefused()
+        public void MsmqThresholdsAreSavedAndEditedAndUsedAndABadTimeSpanIsRefused()
         {
+            Post("orders", false, "1", "2", "3");
             var body = "{\"resourceName\":\"private$\\\\orders\",\"categoryName\":\"MSMQ Private Queue\",\"applicationName\":\"" + _prefix + "\",\"description\":\"Orders\",\"evaluationType\":1," +
                        "\"warningTimeSpan\":\"{0}\",\"errorTimeSpan\":\"01:00:00\",\"warningLimit\":10,\"errorLimit\":20,\"warningQuota\":50,\"errorQuota\":70}";
             var refused = JObject.Parse(AgentHost.Call("POST", _url + "SaveSpecificQueue", body.Replace("{0}", "ten minutes"), true));
@@ -255,6 +261,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
             Assert.False((bool)edit["useDefault"]);
             Assert.Equal(70, (int)edit["individual"]["errorQuota"]);
             Assert.Equal("00:10:00", (string)edit["individual"]["warningTimeSpan"]);
+            var resources = JObject.Parse(AgentHost.Call("GET", _url + "source", null))["Resources"];
+            Assert.Equal(0, (int)resources.Single(r => (string)r["Name"] == "private$\\orders")["StatusCode"]);
         }
     }
 }

@@ -69,9 +69,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
 
         public static void Purge(string hostName, string queueName)
         {
-            // Unlike ReplaceLocalhost, this lowercases the host and replaces "localhost" anywhere
-            // in it, so "mylocalhost" becomes "my.".
-            var msmqQueue = new System.Messaging.MessageQueue($"{hostName.ToLower().Replace("localhost", ".")}\\{queueName}");
+            // The path is built as ListMessages builds it, so the system queues' display names
+            // ("Dead-letter", ...) address those queues by direct format name.
+            var msmqQueue = new System.Messaging.MessageQueue(GetQueuePath(hostName, queueName).QueuePath);
             msmqQueue.Purge();
         }
 
@@ -1178,10 +1178,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     // use the display names.
                     var limit = GetLimitForQueue(msmqOption, resourceName);
 
-                    // The whole MsmqOption is passed as the limit here, so per-queue
-                    // SpecificQueues overrides affect only the quota test below, not the time and
-                    // depth evaluation.
-                    resource.StatusCode = EvaluateQueue(q, msmqOption, out string logText);
+                    // The queue's own limit (its SpecificQueues entry, else the server's) is used for
+                    // the time and depth evaluation as well as for the quota test below.
+                    resource.StatusCode = EvaluateQueue(q, limit, out string logText);
                     resource.LogText = logText;
 
                     // System queues are created with MaxSizeInBytes of long.MaxValue and have no
