@@ -347,7 +347,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
                 }
                 else if (Strings.Compare(categoryName, "Service Bus Queue", true))
                 {
-                    collection.Items.AddRange(ServiceBusHelper.ActionQueueDetails(settingsModel.ServiceBuses.Where(x => x.Name == applicationName).FirstOrDefault(), applicationName,
+                    collection.Items.AddRange(ServiceBusHelper.ActionQueueDetails(ServiceBusHelper.GetServiceBusQueueOption(settingsModel.ServiceBuses, applicationName), applicationName,
                         resourceName, categoryName, settingsModel.CultureInfo));
                 }
 
@@ -635,7 +635,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
                         {
                             if (Strings.Compare(so.SubscriptionId, subscriptionId, true) && so.ResourceGroups.Any(rg => rg.Name == parts[1]))
                             {
-                                foreach (var specificQueue in so.SpecificQueues)
+                                foreach (var specificQueue in so.SpecificQueues.Where(q => q == specificServiceBusQueue))
                                 {
                                     specificQueue.Description = description;
                                     specificQueue.WarningTimeSpan = TimeSpan.Parse(warningTimeSpan);

@@ -124,14 +124,17 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
             Fill("details", 2, TimeSpan.Zero);
             Fill("details/$DeadLetterQueue", 1, TimeSpan.Zero);
 
-            var counters = JObject.Parse(Query("ActionQueueDetails", "details"))["Collection"]["Items"][1]["Data"]["Properties"];
+            foreach (var operation in new[] { "ActionQueueDetails", "Details" })
+            {
+                var counters = JObject.Parse(Query(operation, "details"))["Collection"]["Items"][1]["Data"]["Properties"];
 
-            Assert.Equal(2, (int)counters.Single(p => (string)p["key"] == "ActiveMessageCount")["value"]);
-            Assert.Equal(1, (int)counters.Single(p => (string)p["key"] == "DeadLetterMessageCount")["value"]);
+                Assert.Equal(2, (int)counters.Single(p => (string)p["key"] == "ActiveMessageCount")["value"]);
+                Assert.Equal(1, (int)counters.Single(p => (string)p["key"] == "DeadLetterMessageCount")["value"]);
+            }
         }
 
         [Fact]
-        public void SavedThresholdsAreUsedAndABadTimeSpanIsRefused()
+        public void SavedThresholdsAreUsedForTheirQueueOnlyAndABadTimeSpanIsRefused()
         {
             Fill("orders", 2, TimeSpan.Zero);
             var body = "{\"resourceName\":\"orders\",\"categoryName\":\"Service Bus Queue\",\"applicationName\":\"" + Application + "\",\"description\":\"Orders\",\"evaluationType\":3," +
@@ -141,6 +144,11 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
             Assert.True((bool)saved["Collection"]["Items"][0]["Data"]["StatusOk"]);
             var resources = JObject.Parse(AgentHost.Call("GET", Url + "source", null))["Resources"];
             Assert.Equal(0, (int)resources.Single(r => (string)r["Name"] == "orders")["StatusCode"]);
+
+            AgentHost.Call("POST", Url + "SaveServiceBusQueue", body.Replace("{0}", "00:20:00").Replace("\"orders\"", "\"other\""));
+            AgentHost.Call("POST", Url + "SaveServiceBusQueue", body.Replace("{0}", "00:30:00"));
+            var queues = JObject.Parse(File.ReadAllText("servicebus.tests.settings.json"))["ServiceBuses"][0]["SpecificQueues"];
+            Assert.Equal("00:20:00", (string)queues.Single(q => (string)q["QueueName"] == "other")["WarningTimeSpan"]);
 
             var refused = JObject.Parse(AgentHost.Call("POST", Url + "SaveServiceBusQueue", body.Replace("{0}", "ten minutes"), true));
             Assert.StartsWith("Failed to Save Service Bus Configuration 'orders'.", (string)refused["Collection"]["Error"]["Message"]);
