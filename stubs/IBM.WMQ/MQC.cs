@@ -29,6 +29,7 @@ namespace IBM.WMQ
         public const int MQPMO_FAIL_IF_QUIESCING = 0x00002000;
 
         public const int MQGMO_BROWSE_FIRST = 0x00000010;
+        public const int MQGMO_BROWSE_NEXT = 0x00000020;
 
         public const int MQSP_AVAILABLE = 1;
 

@@ -1,5 +1,6 @@
 // Stands in for the IBM MQ classes for .NET (IBM.WMQ), which neither Debian nor the package registry serves.
 // Queue managers and their queues are kept in a folder on this machine (see MQQueueManager.cs).
+using System;
 using System.Text;
 
 namespace IBM.WMQ
@@ -15,6 +16,11 @@ namespace IBM.WMQ
 
         public int Persistence { get; set; }
 
+        /// <summary>
+        /// When the message was put (UTC).
+        /// </summary>
+        public DateTime PutDateTime { get; set; }
+
         internal string Text { get; set; } = string.Empty;
 
         public int MessageLength
@@ -25,14 +31,6 @@ namespace IBM.WMQ
         public void WriteString(string text)
         {
             Text += text;
-        }
-
-        /// <summary>
-        /// Moves the read position to the given byte offset.
-        /// </summary>
-        public void Seek(int position)
-        {
-            _position = position;
         }
 
         public string ReadString(int length)

@@ -9,6 +9,7 @@ namespace IBM.WMQ
     public class MQQueue
     {
         private readonly string _folder;
+        private string _browsed;
 
         internal MQQueue(string folder)
         {
@@ -20,18 +21,32 @@ namespace IBM.WMQ
             get { return Messages().Length; }
         }
 
+        /// <summary>
+        /// The number in the queue folder's MAXDEPTH file, else IBM MQ's default of 5000.
+        /// </summary>
+        public int MaximumDepth
+        {
+            get
+            {
+                var file = Path.Combine(_folder, "MAXDEPTH");
+                return File.Exists(file) ? int.Parse(File.ReadAllText(file).Trim()) : 5000;
+            }
+        }
+
         public void Put(MQMessage message, MQPutMessageOptions putMessageOptions)
         {
             File.WriteAllText(Path.Combine(_folder, DateTime.UtcNow.ToString("yyyyMMddHHmmssfffffff") + "-" + Guid.NewGuid().ToString("N") + ".msg"), message.Text);
         }
 
         /// <summary>
-        /// Browse-first copies the first message and leaves it; any other get takes it off the queue.
-        /// An empty queue fails with MQRC_NO_MSG_AVAILABLE.
+        /// Browse-first copies the first message and leaves it, browse-next the one after the last
+        /// browsed; any other get takes the first message off the queue. The put time is the file's
+        /// last write time. No message left fails with MQRC_NO_MSG_AVAILABLE.
         /// </summary>
         public void Get(MQMessage message, MQGetMessageOptions getMessageOptions)
         {
-            var first = Messages().FirstOrDefault();
+            var after = (getMessageOptions.Options & MQC.MQGMO_BROWSE_NEXT) != 0 ? _browsed : null;
+            var first = Messages().FirstOrDefault(f => after == null || string.CompareOrdinal(f, after) > 0);
             if (first == null)
             {
                 throw new MQException(MQC.MQCC_FAILED, MQC.MQRC_NO_MSG_AVAILABLE);
@@ -39,7 +54,12 @@ namespace IBM.WMQ
 
             message.Text = File.ReadAllText(first);
             message.Format = MQC.MQFMT_STRING;
-            if ((getMessageOptions.Options & MQC.MQGMO_BROWSE_FIRST) == 0)
+            message.PutDateTime = File.GetLastWriteTimeUtc(first);
+            if ((getMessageOptions.Options & (MQC.MQGMO_BROWSE_FIRST | MQC.MQGMO_BROWSE_NEXT)) != 0)
+            {
+                _browsed = first;
+            }
+            else
             {
                 File.Delete(first);
             }

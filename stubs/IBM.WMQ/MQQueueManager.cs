@@ -2,7 +2,8 @@
 // Queue managers and their queues are kept in a folder on this machine (see MQQueueManager.cs).
 // A queue manager is the folder {temp}/WMQ/{name}; a queue is a folder in it; a message is a text
 // file in its queue's folder (UTF-8, the message body), taken in name order, so a queue can be filled
-// by writing files such as 0001.msg. A queue manager that has no folder cannot be connected to.
+// by writing files such as 0001.msg; its put time is the file's last write time. A queue's optional
+// MAXDEPTH file holds its maximum depth. A queue manager that has no folder cannot be connected to.
 using System.Collections;
 using System.IO;
 

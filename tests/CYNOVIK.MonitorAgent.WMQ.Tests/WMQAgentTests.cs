@@ -24,15 +24,16 @@ namespace CYNOVIK.MonitorAgent.WMQ.Tests
 
         public WMQAgentTests()
         {
-            foreach (var queue in new[] { "OK", "WARNING", "ERROR" })
+            foreach (var queue in new[] { "OK", "WARNING", "ERROR", "AGED" })
             {
                 Directory.CreateDirectory(Path.Combine(Folder, queue));
             }
             File.WriteAllText("wmq.tests.settings.json", @"{
   ""Environment"": ""Test"", ""Debug"": false,
   ""QueueManagers"": [ { ""Name"": ""Local"", ""Server"": ""127.0.0.1"", ""Manager"": """ + _manager + @""", ""Port"": 1414, ""Channel"": ""SVRCONN"", ""FilterSystemEnabled"": true,
+    ""WarningTimeSpan"": ""01:00:00"", ""ErrorTimeSpan"": ""1.00:00:00"",
     ""SpecificQueues"": [ { ""Name"": ""OK"", ""EvaluationType"": 1, ""WarningLimit"": 1, ""ErrorLimit"": 2 }, { ""Name"": ""WARNING"", ""EvaluationType"": 1, ""WarningLimit"": 1, ""ErrorLimit"": 2 },
-      { ""Name"": ""ERROR"", ""EvaluationType"": 1, ""WarningLimit"": 1, ""ErrorLimit"": 2 }, { ""Name"": ""SYSTEM.DEAD"", ""EvaluationType"": 1 } ],
+      { ""Name"": ""ERROR"", ""EvaluationType"": 1, ""WarningLimit"": 1, ""ErrorLimit"": 2 }, { ""Name"": ""SYSTEM.DEAD"", ""EvaluationType"": 1 }, { ""Name"": ""AGED"" } ],
     ""ExcludeFilters"": [] },
    { ""Name"": ""Missing"", ""Server"": ""127.0.0.1"", ""Manager"": ""NOSUCHQM"", ""Port"": 1414, ""Channel"": ""SVRCONN"", ""SpecificQueues"": [] } ]
 }");
@@ -79,15 +80,28 @@ namespace CYNOVIK.MonitorAgent.WMQ.Tests
         }
 
         [Fact]
-        public void ListMessagesShowsTheFirstMessageAndLeavesIt()
+        public void SourceGivesWarningAndErrorByTheOldestMessagesAgeAgainstTheQueueManagersTimeSpans()
+        {
+            Fill("AGED", "a");
+            var statuses = new[] { -2, -30 }.Select(hours =>
+            {
+                File.SetLastWriteTimeUtc(Path.Combine(Folder, "AGED", "0000.msg"), DateTime.UtcNow.AddHours(hours));
+                return (int)JObject.Parse(AgentHost.Call("GET", _url + "source", null))["Resources"].Single(r => (string)r["Name"] == "AGED")["StatusCode"];
+            });
+
+            Assert.Equal(new[] { 1, 2 }, statuses);
+        }
+
+        [Fact]
+        public void ListMessagesShowsEveryMessageAndLeavesThem()
         {
             Fill("WARNING", "first order", "second order");
 
             var list = JObject.Parse(AgentHost.Call("GET", _url + "ListMessages?resourceName=WARNING&categoryName=WMQ%20Queue&applicationName=Local&page=1", null));
 
-            var data = list["Collection"]["Items"].Single()["Data"];
-            Assert.Equal("first order", (string)data["Body"]);
-            Assert.Equal(2, (int)data["Depth"]);
+            var items = list["Collection"]["Items"].Select(i => i["Data"]);
+            Assert.Equal(new[] { "first order", "second order" }, items.Select(d => (string)d["Body"]));
+            Assert.Equal(2, (int)items.First()["Depth"]);
             Assert.Equal(2, Directory.GetFiles(Path.Combine(Folder, "WARNING")).Length);
         }
 

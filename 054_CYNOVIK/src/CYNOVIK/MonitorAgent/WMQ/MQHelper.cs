@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using IBM.WMQ;
 using System.Diagnostics;
 using System.Transactions;
@@ -184,6 +185,49 @@ namespace CYNOVIK.MonitorAgent.WMQ
                 queue.Close();
             }
             return queueMessage;
+        }
+
+        /// <summary>
+        /// Every message of the queue in order, browsed (browse first, then browse next until none
+        /// is left) and left on the queue.
+        /// </summary>
+        public List<MQMessage> BrowseMessages(string queueName)
+        {
+            CheckValidConnection();
+            var messages = new List<MQMessage>();
+            var getMessageOptions = new MQGetMessageOptions { Options = MQC.MQGMO_BROWSE_FIRST };
+            var queue = queueManager.AccessQueue(queueName,
+                MQC.MQOO_BROWSE |
+                MQC.MQOO_FAIL_IF_QUIESCING
+            );
+            try
+            {
+                while (true)
+                {
+                    var queueMessage = new MQMessage();
+                    queue.Get(queueMessage, getMessageOptions);
+                    messages.Add(queueMessage);
+                    getMessageOptions.Options = MQC.MQGMO_BROWSE_NEXT;
+                }
+            }
+            catch (MQException ex) when (ex.ReasonCode == MQC.MQRC_NO_MSG_AVAILABLE)
+            {
+            }
+            finally
+            {
+                queue.Close();
+            }
+            return messages;
+        }
+
+        /// <summary>
+        /// The queue's maximum depth (its MAXDEPTH attribute).
+        /// </summary>
+        public int QueueMaximumDepth(string queueName)
+        {
+            CheckValidConnection();
+            var queue = queueManager.AccessQueue(queueName, MQC.MQOO_INQUIRE | MQC.MQOO_FAIL_IF_QUIESCING);
+            return queue.MaximumDepth;
         }
 
         /// <summary>

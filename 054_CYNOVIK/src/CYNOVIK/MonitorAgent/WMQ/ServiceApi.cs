@@ -26,7 +26,7 @@ namespace CYNOVIK.MonitorAgent.WMQ
 {
     /// <summary>
     /// The IBM MQ agent's web API: the queue managers and the queues their settings name (the agent
-    /// opens queues by name and lists none), the first message of a queue, and the configuration,
+    /// opens queues by name and lists none), the messages of a queue, and the configuration,
     /// which holds each queue's limits.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
@@ -127,7 +127,7 @@ namespace CYNOVIK.MonitorAgent.WMQ
 
                         foreach (var queue in queueManager.SpecificQueues.Where(q => !IsExcluded(queueManager, q.Name)))
                         {
-                            source.Resources.Add(QueueResource(helper, queue, applicationId));
+                            source.Resources.Add(QueueResource(helper, queueManager, queue, applicationId));
                         }
                     }
                 }
@@ -151,29 +151,32 @@ namespace CYNOVIK.MonitorAgent.WMQ
         }
 
         /// <summary>
-        /// The depth against the queue's count limits. The helpers read neither a queue's maximum
-        /// depth nor a message's put time, so percentages and time spans are not evaluated.
+        /// The queue's limits, or its queue manager's where the queue's EvaluationType is None, as
+        /// 036's queue evaluation judges: the depth as a count (Fixed), as a percentage of the queue's
+        /// maximum depth (Percent) or both (ComesFirst), then the age of the oldest message against the
+        /// time spans (a zero time span is not checked). The worst result stands.
         /// </summary>
-        private Resource QueueResource(MQHelper helper, SpecificQueue queue, int applicationId)
+        private Resource QueueResource(MQHelper helper, QueueManager queueManager, SpecificQueue queue, int applicationId)
         {
-            var resource = new Resource { ApplicationId = applicationId, CategoryId = CategoriesHelper.Queue, Name = queue.Name, Description = queue.Description };
+            var resource = new Resource { ApplicationId = applicationId, CategoryId = CategoriesHelper.Queue, Name = queue.Name, Description = queue.Description, StatusCode = ResourceStatusCode.Ok };
+            QuotaTimeLimit limit = queue.EvaluationType == EvaluationType.None ? (QuotaTimeLimit)queueManager : queue;
             try
             {
                 var depth = helper.QueueDepth(queue.Name);
-                var counted = queue.EvaluationType == EvaluationType.Fixed || queue.EvaluationType == EvaluationType.ComesFirst;
-                if (counted && depth > queue.ErrorLimit)
+                resource.LogText = $"Depth {depth}";
+                if (limit.EvaluationType == EvaluationType.Fixed || limit.EvaluationType == EvaluationType.ComesFirst)
                 {
-                    resource.StatusCode = ResourceStatusCode.Error;
+                    Judge(resource, depth > limit.ErrorLimit, depth > limit.WarningLimit, "{0} the queue depth is above the threshold of {1} message(s)", limit.ErrorLimit, limit.WarningLimit);
                 }
-                else if (counted && depth > queue.WarningLimit)
+                if (limit.EvaluationType == EvaluationType.Percent || limit.EvaluationType == EvaluationType.ComesFirst)
                 {
-                    resource.StatusCode = ResourceStatusCode.Warning;
+                    var percent = depth * 100 / helper.QueueMaximumDepth(queue.Name);
+                    Judge(resource, percent > limit.ErrorQuota, percent > limit.WarningQuota, "{0} the queue depth is above the threshold of {1}% of its maximum depth", limit.ErrorQuota, limit.WarningQuota);
                 }
-                else
-                {
-                    resource.StatusCode = ResourceStatusCode.Ok;
-                }
-                resource.LogText = $"Depth {depth} (warning above {queue.WarningLimit}, error above {queue.ErrorLimit})";
+                var oldest = helper.PeekMessage(queue.Name)?.PutDateTime;
+                var age = DateTime.UtcNow - (oldest ?? DateTime.UtcNow);
+                Judge(resource, limit.ErrorTimeSpan > TimeSpan.Zero && age > limit.ErrorTimeSpan, limit.WarningTimeSpan > TimeSpan.Zero && age > limit.WarningTimeSpan,
+                    "{0} the 1st message arrival on the queue is older than the threshold of {1}", limit.ErrorTimeSpan, limit.WarningTimeSpan);
             }
             catch (Exception ex)
             {
@@ -185,8 +188,20 @@ namespace CYNOVIK.MonitorAgent.WMQ
         }
 
         /// <summary>
-        /// The helpers browse the first message only, so page 1 holds it and the queue's depth;
-        /// later pages are empty.
+        /// Raises the resource to Error or Warning (the format takes the word and the threshold), never lowers it.
+        /// </summary>
+        private static void Judge(Resource resource, bool error, bool warning, string format, object errorThreshold, object warningThreshold)
+        {
+            var status = error ? ResourceStatusCode.Error : warning ? ResourceStatusCode.Warning : ResourceStatusCode.Ok;
+            if (status > resource.StatusCode)
+            {
+                resource.StatusCode = status;
+                resource.LogText = string.Format(format, status, error ? errorThreshold : warningThreshold);
+            }
+        }
+
+        /// <summary>
+        /// Every message of the queue, browsed in order and left on it, 25 a page from page 1.
         /// </summary>
         public ApiCollection ListMessages(string resourceName, string categoryName, string applicationName, int page)
         {
@@ -206,13 +221,12 @@ namespace CYNOVIK.MonitorAgent.WMQ
                 using (var helper = new MQHelper())
                 {
                     Connect(helper, queueManager);
-                    var depth = helper.QueueDepth(resourceName);
-                    var message = page <= 1 ? helper.PeekMessage(resourceName) : null;
-                    if (message != null)
+                    var messages = helper.BrowseMessages(resourceName);
+                    page = Math.Max(page, 1);
+                    collection.Pagination = new Pagination(messages.Count, page, 25);
+                    foreach (var message in messages.Skip(25 * (page - 1)).Take(25))
                     {
-                        // PeekMessage has read the body; it is read again from the start.
-                        message.Seek(0);
-                        collection.Items.Add(new Item { Data = new { Queue = resourceName, Depth = depth, message.Format, Body = message.ReadString(message.MessageLength) } });
+                        collection.Items.Add(new Item { Data = new { Queue = resourceName, Depth = messages.Count, message.Format, message.PutDateTime, Body = message.ReadString(message.MessageLength) } });
                     }
                 }
 
