@@ -176,7 +176,7 @@ namespace CYNOVIK.MonitorAgent.WMQ
                 var oldest = helper.PeekMessage(queue.Name)?.PutDateTime;
                 var age = DateTime.UtcNow - (oldest ?? DateTime.UtcNow);
                 Judge(resource, limit.ErrorTimeSpan > TimeSpan.Zero && age > limit.ErrorTimeSpan, limit.WarningTimeSpan > TimeSpan.Zero && age > limit.WarningTimeSpan,
-                    "{0} the 1st message arrival on the queue is older than the threshold of {1}", limit.ErrorTimeSpan, limit.WarningTimeSpan);
+                    "{0} the 1st message arrival on the queue is older than the threshold of {1}", limit.ErrorTimeSpan.ToReadableString(), limit.WarningTimeSpan.ToReadableString());
             }
             catch (Exception ex)
             {
