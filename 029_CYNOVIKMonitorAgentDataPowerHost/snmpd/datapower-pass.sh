@@ -14,7 +14,7 @@ function cmp(a, b,   x, y, n, m, i) {
 }
 /^[ \t]*(#|$)/ { next }
 {
-    oid = $1; type = $2; value = $0; sub(/^[^ \t]+[ \t]+[^ \t]+[ \t]+/, "", value)
+    oid = $1; type = $2; value = $0; sub(/^[^ \t]+[ \t]+[^ \t]+[ \t]*/, "", value)
     if (mode == "-g" && cmp(oid, want) == 0) { found = 1; o = oid; t = type; v = value; exit }
     if (mode == "-n" && cmp(oid, want) > 0 && (!found || cmp(oid, o) < 0)) { found = 1; o = oid; t = type; v = value }
 }
