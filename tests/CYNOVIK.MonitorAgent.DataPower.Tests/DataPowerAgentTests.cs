@@ -40,17 +40,21 @@ namespace CYNOVIK.MonitorAgent.DataPower.Tests
             Server.Start(9606, _dataFile);
             _host = new Host();
             _host.Init();
+            StartSettings = File.ReadAllText(SettingsFile);
             Client = new AgentClient("http://127.0.0.1:9607/DataPower", _host.Key);
         }
 
         public SqlServerStandIn Server { get; }
 
+        /// <summary>The settings file as the host wrote it at its start (with the defaults it adds).</summary>
+        public string StartSettings { get; }
+
         public AgentClient Client { get; }
 
-        /// <summary>Waits until the first poll has written the memory status (the last value the source rates); the source is cached once asked.</summary>
+        /// <summary>Waits until the first poll has written the object status (the last it writes); the source is cached once asked.</summary>
         public void WaitForFirstPoll()
         {
-            for (int i = 0; i < 60 && !Server.Read(c => c.Get("IM_MonitorAgent_DataPower").Table("dbo.MemoryStatus").Rows.Any()); i++)
+            for (int i = 0; i < 60 && !Server.Read(c => c.Get("IM_MonitorAgent_DataPower").Table("dbo.ObjectStatus").Rows.Any()); i++)
                 Thread.Sleep(500);
         }
 
@@ -76,7 +80,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Tests
 
         public void Dispose()
         {
-            File.WriteAllText(DataPowerAgentFixture.SettingsFile, DataPowerAgentFixture.Settings);
+            File.WriteAllText(DataPowerAgentFixture.SettingsFile, _fixture.StartSettings);
         }
 
         private static void SendTrap(string text)
@@ -99,6 +103,17 @@ namespace CYNOVIK.MonitorAgent.DataPower.Tests
             Assert.Equal(0, status["3 Available memory"]);
             Assert.Equal(0, status["4 Internal space"]);
             Assert.Equal(2, status["4 Temporary space"]);
+        }
+
+        [Fact]
+        public void SourceRatesTheServicesByTheirStates()
+        {
+            _fixture.WaitForFirstPoll();
+            var services = _client.Get("source")["Resources"].Where(r => (int)r["CategoryId"] == 5).ToDictionary(r => (string)r["Name"], r => (int)r["StatusCode"]);
+
+            Assert.Equal(2, services.Count);
+            Assert.Equal(0, services["[DNSNameService] OrdersGateway"]);
+            Assert.Equal(2, services["[DNSNameService] InvoicesProxy"]);
         }
 
         [Fact]

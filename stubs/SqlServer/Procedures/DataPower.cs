@@ -3,9 +3,11 @@
 // the schema the general rule needs, so each is registered here: the inserts, DataPowers_Update and
 // the selects by column (DataPowers_SelectById/_SelectByName, <Status>_SelectAll) do what the general
 // rule does on dbo.<Table>; the others:
-// - <Status>_Delete and ObjectStatus_Delete remove the appliance's rows (the status tables hold the
-//   last poll only), ObjectStatus_BulkInsert adds the rows of its table-valued @data,
-//   ObjectStatus_SelectAll returns the appliance's rows (@wherePart "" adds no condition);
+// - the status tables hold the last poll only: <Status>_Insert replaces the appliance's row,
+//   <Status>_Delete and ObjectStatus_Delete remove the appliance's rows, ObjectStatus_BulkInsert adds
+//   the rows of its table-valued @data (columns by position, as ObjectStatusTableType orders them),
+//   each replacing the appliance's row of its instance; ObjectStatus_SelectAll returns the
+//   appliance's rows (@wherePart "" adds no condition);
 // - LogNotifications_CountAll/_SelectAll: the appliance's notifications from @logDateTime on, with
 //   @type, @eventCode and @domain equal and @text contained when given, newest first, paged;
 // - LogNotifications_Cleanup and LogInternalNotifications_Cleanup: remove the rows older than
@@ -23,6 +25,9 @@ namespace SqlServer.Procedures
         private const string ObjectStatus = "dbo.ObjectStatus";
         private const string LogNotifications = "dbo.LogNotifications";
         private const string LogInternalNotifications = "dbo.LogInternalNotifications";
+
+        // The columns of ObjectStatusTableType, in order (SqlClient sends a table-valued parameter's rows without column names).
+        private static readonly string[] ObjectStatusTableType = { "DataPowerId", "Instance", "Class", "OpState", "AdminState", "Name", "EventCode", "ErrorCode", "ConfigState", "Domain", "Node" };
 
         public override void Register(Registry r)
         {
@@ -42,7 +47,11 @@ namespace SqlServer.Procedures
             {
                 var table = "dbo." + status;
                 r.Id(table, status + "Id");
-                r.Procedure(status + "_Insert", call => NamingRule.Insert(call, table));
+                r.Procedure(status + "_Insert", call =>
+                {
+                    Remove(call, table, row => Values.Equal(row.Get("DataPowerId"), call["dataPowerId"]));
+                    NamingRule.Insert(call, table);
+                });
                 r.Procedure(status + "_SelectAll", call => call.ResultRows(table, NamingRule.Select(call, table)));
                 r.Procedure(status + "_Delete", call => Remove(call, table, row => Values.Equal(row.Get("DataPowerId"), call["dataPowerId"])));
             }
@@ -56,8 +65,9 @@ namespace SqlServer.Procedures
                 var data = (TableValue)call["data"];
                 foreach (var values in data.Rows)
                 {
+                    Remove(call, ObjectStatus, row => Values.Equal(row.Get("DataPowerId"), values[0]) && Values.Equal(row.Get("Instance"), values[1]));
                     var row = new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("ObjectStatusId", Guid.NewGuid()) };
-                    row.AddRange(data.Columns.Select((column, i) => new KeyValuePair<string, object>(column, values[i])));
+                    row.AddRange(ObjectStatusTableType.Select((column, i) => new KeyValuePair<string, object>(column, values[i])));
                     table.Insert(row);
                 }
                 call.RowsAffected = data.Rows.Count;
