@@ -110,7 +110,7 @@ namespace Gallerel.Service.LoggingService.Tests
         }
 
         [Fact]
-        public void TheActiveBizTalkLogAgentsTrackedEventsAndDataAreCopiedIntoTheLogDatabase()
+        public void TheActiveBizTalkLogAgentsTrackedEventsAndDataAreCopiedOnceIntoTheLogDatabase()
         {
             // Seed/BizTalkDTADb/LoggingService.json: one message, received and sent (two events), with one part.
             // The log tables exist once the copy has written its first row.
@@ -120,6 +120,8 @@ namespace Gallerel.Service.LoggingService.Tests
                 catch (SqlException) { return 0; }
             }
             for (int i = 0; i < 60 && (Count("Log.MessageData") < 1 || Count("Log.Events") < 2); i++) Thread.Sleep(1000);
+            // The copy runs every 10 seconds (Seed/Gallerel/BizTalkLogAgent.json): the next run finds nothing new, nor does the one after it.
+            Thread.Sleep(25000);
             Assert.Equal(1, Count("Log.MessageData"));
             Assert.Equal(2, Count("Log.Events"));
         }

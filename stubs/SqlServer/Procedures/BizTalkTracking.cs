@@ -2,7 +2,8 @@
 // CopyTrackedEventsAndDataWorkItem through 017 Events/MessageData). The tracked events
 // (dbo.dta_MessageInOutEvents) and message parts (dbo.Tracking_Parts1) are read from the
 // BizTalkDTADb database of this stand-in (Seed/BizTalkDTADb) and copied into the log database's
-// Log.Events and Log.MessageData, for the log agent value given, after the position the caller sends.
+// Log.Events and Log.MessageData, for the log agent value given, after the position the caller sends
+// (else after what was copied for it).
 // Before the copy starts, the service makes its two default message types
 // (cnfg_MessageTypes_CreateIfNotExists) and syncs the log agent's end points with the BizTalk
 // group's receive locations and send ports (cnfg_EndPoints_SyncWithBizTalk, from BizTalkMgmtDb).
@@ -63,18 +64,22 @@ namespace SqlServer.Procedures
                 call.RowsAffected = added;
             });
 
-            // Answers one row: events inserted, last sequence number, last created time.
+            // Answers one row: events inserted, last sequence number, last created time (of the batch,
+            // else the position it continued from). Without a position (a first run, a restart, a run
+            // after one that found nothing new) it continues after the newest event copied for the
+            // log agent value.
             r.Procedure("Log_DTACopyTrackedEvents", call =>
             {
-                var lastSeqNo = call.Has("lastSeqNoForTrackedEvents") ? Convert.ToInt64(call["lastSeqNoForTrackedEvents"]) : (long?)null;
-                var lastCreated = call.Has("lastDateTimeForTrackedEvents") ? Convert.ToDateTime(call["lastDateTimeForTrackedEvents"]) : (DateTime?)null;
-                var batch = Tracking(call, "dbo.dta_MessageInOutEvents").Rows
-                    .Select(e => new { Row = e, Created = Convert.ToDateTime(e.Get("dtTimestamp")), SeqNo = Convert.ToInt64(e.Get("nServiceInstanceSequenceNo")) })
-                    .Where(e => lastSeqNo == null || e.Created > lastCreated || (e.Created == lastCreated && e.SeqNo > lastSeqNo))
-                    .OrderBy(e => e.Created).ThenBy(e => e.SeqNo)
-                    .Take(call.Get("batchSize", int.MaxValue)).ToList();
                 var events = call.Table("Log.Events");
                 var logAgentValueId = call["logAgentValueId"];
+                var position = call.Has("lastSeqNoForTrackedEvents")
+                    ? (Created: Convert.ToDateTime(call["lastDateTimeForTrackedEvents"]), SeqNo: Convert.ToInt64(call["lastSeqNoForTrackedEvents"]))
+                    : events.Where("LogAgentValueId", logAgentValueId).Select(e => (Created: Date(e.Get("LogDateTime")), SeqNo: Convert.ToInt64(e.Get("SequenceNo")))).DefaultIfEmpty().Max();
+                var batch = Tracking(call, "dbo.dta_MessageInOutEvents").Rows
+                    .Select(e => new { Row = e, Created = Convert.ToDateTime(e.Get("dtTimestamp")), SeqNo = Convert.ToInt64(e.Get("nServiceInstanceSequenceNo")) })
+                    .Where(e => (e.Created, e.SeqNo).CompareTo(position) > 0)
+                    .OrderBy(e => e.Created).ThenBy(e => e.SeqNo)
+                    .Take(call.Get("batchSize", int.MaxValue)).ToList();
                 foreach (var e in batch)
                 {
                     events.Insert(new[]
@@ -92,17 +97,18 @@ namespace SqlServer.Procedures
                         Pair("ProcessingState", (object)0),
                     });
                 }
-                var last = batch.LastOrDefault();
+                var last = batch.Count > 0 ? (batch.Last().Created, batch.Last().SeqNo) : position;
                 var rs = new ResultSet();
                 rs.AddColumn("InsertedEvents", typeof(int));
                 rs.AddColumn("LastServiceInstanceSequenceNo", typeof(long));
                 rs.AddColumn("LastCreated", typeof(DateTime));
-                rs.Add(batch.Count, last?.SeqNo, last?.Created);
+                rs.Add(batch.Count, last.Created == default ? null : (object)last.SeqNo, last.Created == default ? null : (object)last.Created);
                 call.Result(rs);
             });
 
-            // The message parts inserted into the tracking database after @lastDateTimeForTrackedData,
-            // up to @maxRows; Log_DTAInsertTrackedData gets them back as its @data table.
+            // The message parts inserted into the tracking database after @lastDateTimeForTrackedData
+            // (without it, after the newest part copied for the log agent value), up to @maxRows;
+            // Log_DTAInsertTrackedData gets them back as its @data table.
             r.Procedure("Log_DTAGetTrackedData", call => call.Result(TrackedData(call)));
             r.Procedure("Log_DTARetryGetTrackedData", call => call.Result(TrackedData(call)));
 
@@ -129,7 +135,8 @@ namespace SqlServer.Procedures
 
         private static ResultSet TrackedData(Call call)
         {
-            var after = call.Has("lastDateTimeForTrackedData") ? Convert.ToDateTime(call["lastDateTimeForTrackedData"]) : (DateTime?)null;
+            var after = call["lastDateTimeForTrackedData"] != null ? Convert.ToDateTime(call["lastDateTimeForTrackedData"])
+                : call.Table("Log.MessageData").Where("LogAgentValueId", call["logAgentValueId"]).Select(p => Date(p.Get("LogDateTime"))).DefaultIfEmpty().Max();
             var rs = new ResultSet();
             rs.AddColumn("MessageGuid", typeof(Guid));
             rs.AddColumn("BodyId", typeof(int));
@@ -137,7 +144,7 @@ namespace SqlServer.Procedures
             rs.AddColumn("MessageBody", typeof(byte[]));
             rs.AddColumn("Size", typeof(long));
             var parts = Tracking(call, "dbo.Tracking_Parts1").Rows
-                .Where(p => after == null || Convert.ToDateTime(p.Get("dtInsertionDateTime")) > after)
+                .Where(p => Convert.ToDateTime(p.Get("dtInsertionDateTime")) > after)
                 .OrderBy(p => Convert.ToDateTime(p.Get("dtInsertionDateTime")))
                 .Take(call.Get("maxRows", int.MaxValue));
             foreach (var p in parts)
@@ -147,6 +154,8 @@ namespace SqlServer.Procedures
             }
             return rs;
         }
+
+        private static DateTime Date(object value) => value is DateTimeOffset o ? o.UtcDateTime : Convert.ToDateTime(value);
 
         private static Table Tracking(Call call, string table) =>
             (call.Catalog.Get(TrackingDatabase) ?? throw new SqlErrorException(911, "Database '" + TrackingDatabase + "' does not exist. Make sure that the name is entered correctly.")).Table(table);
