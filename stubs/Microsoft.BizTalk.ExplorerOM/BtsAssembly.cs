@@ -4,5 +4,9 @@ namespace Microsoft.BizTalk.ExplorerOM
     public class BtsAssembly
     {
         public string Name { get; set; }
+        public string Version { get; set; }
+
+        /// <summary>The application the assembly is deployed in, by name.</summary>
+        public string ApplicationName { get; set; }
     }
 }

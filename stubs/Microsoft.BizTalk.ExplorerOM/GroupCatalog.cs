@@ -9,6 +9,8 @@ namespace Microsoft.BizTalk.ExplorerOM
     /// </summary>
     public class GroupCatalog
     {
+        public const string File = "catalog.json";
+
         public List<Application> Applications { get; set; } = new List<Application>();
         public List<SendPort> SendPorts { get; set; } = new List<SendPort>();
         public List<SendPortGroup> SendPortGroups { get; set; } = new List<SendPortGroup>();

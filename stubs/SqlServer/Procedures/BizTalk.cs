@@ -1,15 +1,20 @@
 // Part of the SQL Server stand-in: what the BizTalk agent (026) and its database installer send.
 // - BizTalk's own databases (BizTalkMgmtDb, BizTalkMsgBoxDb, BizTalkDTADb; tables seeded from
 //   Seed/<Database>/BizTalk.json to match the stand-in BizTalk group of
-//   stubs/Microsoft.BizTalk.ExplorerOM): the agent's inline SELECTs and embedded Sql/*.sql, and the
-//   UPDATEs the ExplorerOM stand-in sends when it saves a change (status, enabling, tracking).
+//   stubs/Microsoft.BizTalk.ExplorerOM): the agent's inline SELECTs and embedded Sql/*.sql.
+//   BizTalkMgmtDb's catalog tables are filled from the group folder's catalog.json before each
+//   statement that reads them (ReadGroupCatalog): the folder, which the ExplorerOM stand-in reads
+//   and saves, is the group's one store. The folder is the appSetting BizTalkGroupFolder of the
+//   program (App.config: the BizTalk host's), as the ExplorerOM stand-in finds it.
 //   StaticTrackingInfo.imgData is kept as the integer of its first byte (the tracking flags).
 // - The agent's own database (IM_MonitorAgent_BizTalk): the SuspendedInstances_* procedures on
 //   table dbo.SuspendedInstances.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using SqlServer.Engine;
+using ExplorerOM = Microsoft.BizTalk.ExplorerOM;
 
 namespace SqlServer.Procedures
 {
@@ -30,6 +35,13 @@ namespace SqlServer.Procedures
 
         private static void RegisterManagementDatabase(Registry r)
         {
+            // A statement that reads the catalog tables reads them as the group folder holds them.
+            void CatalogStatement(string pattern, Action<Call> handler) => r.Statement(pattern, call =>
+            {
+                ReadGroupCatalog(call.Database);
+                handler(call);
+            });
+
             r.Statement(@"SELECT \[DatabaseMajor\], \[DatabaseMinor\], \[ProductBuildNumber\], \[ProductRevision\] FROM " + Db + @"\[BizTalkDBVersion\]", call =>
                 call.Result(Select(call, "dbo.BizTalkDBVersion", null,
                     ("DatabaseMajor", typeof(int), row => row.Get("DatabaseMajor")),
@@ -37,7 +49,7 @@ namespace SqlServer.Procedures
                     ("ProductBuildNumber", typeof(int), row => row.Get("ProductBuildNumber")),
                     ("ProductRevision", typeof(int), row => row.Get("ProductRevision")))));
 
-            r.Statement(@"SELECT \[nID\], \[nvcName\], \[nvcDescription\], \[isDefault\] FROM " + Db + @"\[bts_application\] WITH\(NOLOCK\)", call =>
+            CatalogStatement(@"SELECT \[nID\], \[nvcName\], \[nvcDescription\], \[isDefault\] FROM " + Db + @"\[bts_application\] WITH\(NOLOCK\)", call =>
                 call.Result(Select(call, "dbo.bts_application", null,
                     ("nID", typeof(int), row => row.Get("nID")),
                     ("nvcName", typeof(string), row => row.Get("nvcName")),
@@ -45,7 +57,7 @@ namespace SqlServer.Procedures
                     ("isDefault", typeof(bool), row => Convert.ToBoolean(row.Get("isDefault"))))));
 
             // Send ports, all or one direction (with their guid when asked).
-            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nPortStatus\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid> ?, \[uidGUID\])? FROM " + Db + @"\[bts_sendport\] WITH\(NOLOCK\)(?: WHERE \[bTwoWay\] = (?<twoWay>[01]))?", call =>
+            CatalogStatement(@"SELECT \[nvcName\], \[nvcDescription\], \[nPortStatus\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid> ?, \[uidGUID\])? FROM " + Db + @"\[bts_sendport\] WITH\(NOLOCK\)(?: WHERE \[bTwoWay\] = (?<twoWay>[01]))?", call =>
                 call.Result(Select(call, "dbo.bts_sendport", TwoWayFilter(call),
                     Columns(call, ("nvcName", typeof(string), row => row.Get("nvcName")),
                     ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
@@ -54,7 +66,7 @@ namespace SqlServer.Procedures
                     ("nApplicationID", typeof(int), row => row.Get("nApplicationID")),
                     ("bTwoWay", typeof(bool), row => Convert.ToBoolean(row.Get("bTwoWay")))).ToArray())));
 
-            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid> ?, \[uidGUID\])? FROM " + Db + @"\[bts_receiveport\] WITH\(NOLOCK\) WHERE \[bTwoWay\] = (?<twoWay>[01])", call =>
+            CatalogStatement(@"SELECT \[nvcName\], \[nvcDescription\], \[nTracking\], \[nApplicationID\], \[bTwoWay\](?<guid> ?, \[uidGUID\])? FROM " + Db + @"\[bts_receiveport\] WITH\(NOLOCK\) WHERE \[bTwoWay\] = (?<twoWay>[01])", call =>
                 call.Result(Select(call, "dbo.bts_receiveport", TwoWayFilter(call),
                     Columns(call, ("nvcName", typeof(string), row => row.Get("nvcName")),
                     ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
@@ -63,7 +75,7 @@ namespace SqlServer.Procedures
                     ("bTwoWay", typeof(bool), row => Convert.ToBoolean(row.Get("bTwoWay")))).ToArray())));
 
             // Receive locations with the tracking and application of their receive port.
-            r.Statement(@"SELECT RL\.\[Name\], RL\.\[Description\], RL\.\[Disabled\], RP\.\[nTracking\], RP\.\[nApplicationID\](?<twoWayColumn>, RP\.\[bTwoWay\])? FROM " + Db + @"\[adm_ReceiveLocation\] RL WITH\(NOLOCK\) JOIN " + Db + @"\[bts_receiveport\] RP WITH\(NOLOCK\) ON RL\.\[ReceivePortId\] = RP\.\[nID\](?: WHERE \[bTwoWay\] = (?<twoWay>[01]))?", call =>
+            CatalogStatement(@"SELECT RL\.\[Name\], RL\.\[Description\], RL\.\[Disabled\], RP\.\[nTracking\], RP\.\[nApplicationID\](?<twoWayColumn>, RP\.\[bTwoWay\])? FROM " + Db + @"\[adm_ReceiveLocation\] RL WITH\(NOLOCK\) JOIN " + Db + @"\[bts_receiveport\] RP WITH\(NOLOCK\) ON RL\.\[ReceivePortId\] = RP\.\[nID\](?: WHERE \[bTwoWay\] = (?<twoWay>[01]))?", call =>
             {
                 var ports = call.Table("dbo.bts_receiveport");
                 var filter = TwoWayFilter(call);
@@ -86,7 +98,7 @@ namespace SqlServer.Procedures
                 call.Result(rs);
             });
 
-            r.Statement(@"SELECT \[nvcName\], \[nvcDescription\], \[nPortStatus\], \[nApplicationID\] FROM " + Db + @"\[bts_sendportgroup\] WITH\(NOLOCK\)", call =>
+            CatalogStatement(@"SELECT \[nvcName\], \[nvcDescription\], \[nPortStatus\], \[nApplicationID\] FROM " + Db + @"\[bts_sendportgroup\] WITH\(NOLOCK\)", call =>
                 call.Result(Select(call, "dbo.bts_sendportgroup", null,
                     ("nvcName", typeof(string), row => row.Get("nvcName")),
                     ("nvcDescription", typeof(string), row => row.Get("nvcDescription")),
@@ -94,7 +106,7 @@ namespace SqlServer.Procedures
                     ("nApplicationID", typeof(int), row => row.Get("nApplicationID")))));
 
             // Orchestrations with the application and version of their assembly (and their tracking).
-            r.Statement(@"SELECT (?<guid>O\.\[uidGUID\], )?O\.\[nvcFullName\], O\.\[nvcDescription\], O\.\[nOrchestrationStatus\], A\.\[nApplicationID\], O\.\[nAdminHostID\] AS \[HostId\], \[A\]\.\[nvcVersion\] AS ?\[Version\](?<tracking>, STI\.\[imgData\] AS \[ImgData\])? FROM ?" + Db + @"\[bts_orchestration\] O WITH\(NOLOCK\) JOIN " + Db + @"\[bts_assembly\] A WITH\(NOLOCK\) ON O\.\[nAssemblyID\] = A\.\[nID\].*", call =>
+            CatalogStatement(@"SELECT (?<guid>O\.\[uidGUID\], )?O\.\[nvcFullName\], O\.\[nvcDescription\], O\.\[nOrchestrationStatus\], A\.\[nApplicationID\], O\.\[nAdminHostID\] AS \[HostId\], \[A\]\.\[nvcVersion\] AS ?\[Version\](?<tracking>, STI\.\[imgData\] AS \[ImgData\])? FROM ?" + Db + @"\[bts_orchestration\] O WITH\(NOLOCK\) JOIN " + Db + @"\[bts_assembly\] A WITH\(NOLOCK\) ON O\.\[nAssemblyID\] = A\.\[nID\].*", call =>
             {
                 var assemblies = call.Table("dbo.bts_assembly");
                 var tracking = call.Table("dbo.StaticTrackingInfo");
@@ -124,7 +136,7 @@ namespace SqlServer.Procedures
             });
 
             // The services (orchestrations, receive ports, send ports) with their category number.
-            r.Statement(@"SELECT O\.\[uidGUID\], O\.\[nvcFullName\] , A\.\[nApplicationID\], (?<o>\d+), A\.\[nvcVersion\] FROM .*\[bts_orchestration\].* UNION SELECT uidGUID, nvcName, nApplicationID, (?<rp>\d+), '' FROM .*\[bts_receiveport\].* UNION SELECT uidGUID, nvcName, nApplicationID, (?<sp>\d+), '' FROM .*\[bts_sendport\] WITH \(NOLOCK\)", call =>
+            CatalogStatement(@"SELECT O\.\[uidGUID\], O\.\[nvcFullName\] , A\.\[nApplicationID\], (?<o>\d+), A\.\[nvcVersion\] FROM .*\[bts_orchestration\].* UNION SELECT uidGUID, nvcName, nApplicationID, (?<rp>\d+), '' FROM .*\[bts_receiveport\].* UNION SELECT uidGUID, nvcName, nApplicationID, (?<sp>\d+), '' FROM .*\[bts_sendport\] WITH \(NOLOCK\)", call =>
             {
                 var assemblies = call.Table("dbo.bts_assembly");
                 var rs = new ResultSet();
@@ -144,7 +156,7 @@ namespace SqlServer.Procedures
             });
 
             // Pipelines (all, or the default ones) with their tracking, application and version.
-            r.Statement(@"SELECT \[P\]\.\[PipelineID\],\[P\]\.\[Name\],\[P\]\.\[Category\],\[STI\]\.\[imgData\] AS \[Tracking\] ,\[A\]\.\[nApplicationID\] AS \[ApplicationID\], \[A\]\.\[nvcVersion\] AS \[Version\] FROM " + Db + @"\[bts_pipeline\] \[P\] JOIN .*(?<default> WHERE \[P\]\.\[Name\] LIKE 'Microsoft\.BizTalk\.DefaultPipelines\.%')?", call =>
+            CatalogStatement(@"SELECT \[P\]\.\[PipelineID\],\[P\]\.\[Name\],\[P\]\.\[Category\],\[STI\]\.\[imgData\] AS \[Tracking\] ,\[A\]\.\[nApplicationID\] AS \[ApplicationID\], \[A\]\.\[nvcVersion\] AS \[Version\] FROM " + Db + @"\[bts_pipeline\] \[P\] JOIN .*(?<default> WHERE \[P\]\.\[Name\] LIKE 'Microsoft\.BizTalk\.DefaultPipelines\.%')?", call =>
             {
                 var assemblies = call.Table("dbo.bts_assembly");
                 var tracking = call.Table("dbo.StaticTrackingInfo");
@@ -223,23 +235,6 @@ namespace SqlServer.Procedures
                     rs.Add(host.Get("Name"), host.Get("Id"), server.Get("Name"), host.Get("HostType"), instance.Get("Name"), host.Get("HostTracking"), instance.Get("DisableHostInstance"), host.Get("NTGroupName"));
                 }
                 call.Result(rs);
-            });
-
-            // What the ExplorerOM stand-in writes when it saves the catalog.
-            r.Statement(@"UPDATE " + Db + @"\[bts_sendport\] SET \[nPortStatus\] = @status, \[nTracking\] = @tracking WHERE \[nvcName\] = @name", call =>
-                Update(call, "dbo.bts_sendport", "nvcName", call["name"], ("nPortStatus", call["status"]), ("nTracking", call["tracking"])));
-            r.Statement(@"UPDATE " + Db + @"\[bts_sendportgroup\] SET \[nPortStatus\] = @status WHERE \[nvcName\] = @name", call =>
-                Update(call, "dbo.bts_sendportgroup", "nvcName", call["name"], ("nPortStatus", call["status"])));
-            r.Statement(@"UPDATE " + Db + @"\[bts_receiveport\] SET \[nTracking\] = @tracking WHERE \[nvcName\] = @name", call =>
-                Update(call, "dbo.bts_receiveport", "nvcName", call["name"], ("nTracking", call["tracking"])));
-            r.Statement(@"UPDATE " + Db + @"\[adm_ReceiveLocation\] SET \[Disabled\] = @disabled WHERE \[Name\] = @name", call =>
-                Update(call, "dbo.adm_ReceiveLocation", "Name", call["name"], ("Disabled", call["disabled"])));
-            r.Statement(@"UPDATE " + Db + @"\[bts_orchestration\] SET \[nOrchestrationStatus\] = @status WHERE \[nvcFullName\] = @name", call =>
-                Update(call, "dbo.bts_orchestration", "nvcFullName", call["name"], ("nOrchestrationStatus", call["status"])));
-            r.Statement(@"UPDATE " + Db + @"\[StaticTrackingInfo\] SET \[imgData\] = @tracking WHERE \[uidServiceId\] = @id", call =>
-            {
-                var image = call["tracking"] as byte[];
-                Update(call, "dbo.StaticTrackingInfo", "uidServiceId", call["id"]?.ToString(), ("imgData", image == null || image.Length == 0 ? 0 : (int)image[0]));
             });
         }
 
@@ -442,15 +437,52 @@ namespace SqlServer.Procedures
             return rs;
         }
 
-        private static void Update(Call call, string tableName, string keyColumn, object key, params (string Column, object Value)[] values)
+        /// <summary>
+        /// Fills the management database's catalog tables (applications, ports, receive locations,
+        /// assemblies, orchestrations, pipelines and their tracking) from catalog.json of the BizTalk
+        /// group folder (stubs/Microsoft.BizTalk.ExplorerOM), the group's one store, which the
+        /// ExplorerOM stand-in reads and saves. Ids are positions in the catalog; an orchestration's
+        /// host is found by name in dbo.adm_Host; assemblies are named by the orchestrations'
+        /// AssemblyQualifiedName and the pipelines' BtsAssembly.
+        /// </summary>
+        internal static void ReadGroupCatalog(Database management)
         {
-            var table = call.Table(tableName);
-            var rows = table.Where(keyColumn, key).ToList();
-            foreach (var row in rows)
-            {
-                foreach (var v in values) table.Set(row, v.Column, v.Value);
-            }
-            call.RowsAffected = rows.Count;
+            var catalog = ExplorerOM.GroupFolder.Read<ExplorerOM.GroupCatalog>(ExplorerOM.GroupCatalog.File);
+            int Application(string name) => catalog.Applications.FindIndex(a => a.Name == name) + 1;
+            AssemblyName AssemblyOf(ExplorerOM.BtsOrchestration o) => new AssemblyName(o.AssemblyQualifiedName.Substring(o.AssemblyQualifiedName.IndexOf(',') + 1).Trim());
+            var assemblies = catalog.Orchestrations.Select(o => new ExplorerOM.BtsAssembly { Name = AssemblyOf(o).Name, Version = AssemblyOf(o).Version?.ToString(), ApplicationName = o.ApplicationName })
+                .Concat(catalog.Pipelines.Select(p => p.BtsAssembly))
+                .GroupBy(a => a.Name).Select(g => g.First()).ToList();
+            int Assembly(string name) => assemblies.FindIndex(a => a.Name == name) + 1;
+            var hosts = management.Table("dbo.adm_Host");
+
+            Fill(management, "dbo.bts_application", catalog.Applications.Select((a, i) => Cells(("nID", i + 1), ("nvcName", a.Name), ("nvcDescription", a.Description), ("isDefault", a.IsDefault))));
+            Fill(management, "dbo.bts_sendport", catalog.SendPorts.Select((p, i) => Cells(("nID", i + 1), ("uidGUID", p.Id), ("nvcName", p.Name), ("nvcDescription", p.Description),
+                ("nPortStatus", (int)p.Status), ("nTracking", (int)p.Tracking), ("nApplicationID", Application(p.ApplicationName)), ("bTwoWay", p.IsTwoWay))));
+            Fill(management, "dbo.bts_sendportgroup", catalog.SendPortGroups.Select((g, i) => Cells(("nID", i + 1), ("nvcName", g.Name), ("nvcDescription", g.Description),
+                ("nPortStatus", (int)g.Status), ("nApplicationID", Application(g.ApplicationName)))));
+            Fill(management, "dbo.bts_receiveport", catalog.ReceivePorts.Select((p, i) => Cells(("nID", i + 1), ("uidGUID", p.Id), ("nvcName", p.Name), ("nvcDescription", p.Description),
+                ("nTracking", (int)p.Tracking), ("nApplicationID", Application(p.ApplicationName)), ("bTwoWay", p.IsTwoWay))));
+            Fill(management, "dbo.adm_ReceiveLocation", catalog.ReceivePorts.SelectMany((p, i) => p.Locations.Select(l => new { Port = i + 1, Location = l }))
+                .Select((l, i) => Cells(("Id", i + 1), ("Name", l.Location.Name), ("Description", l.Location.Description), ("Disabled", l.Location.Enable ? 0 : -1), ("ReceivePortId", l.Port))));
+            Fill(management, "dbo.bts_assembly", assemblies.Select((a, i) => Cells(("nID", i + 1), ("nvcName", a.Name), ("nvcVersion", a.Version), ("nApplicationID", Application(a.ApplicationName)))));
+            Fill(management, "dbo.bts_orchestration", catalog.Orchestrations.Select((o, i) => Cells(("nID", i + 1), ("uidGUID", o.Id), ("nvcFullName", o.FullName), ("nvcDescription", o.Description),
+                ("nOrchestrationStatus", (int)o.Status), ("nAssemblyID", Assembly(AssemblyOf(o).Name)),
+                ("nAdminHostID", hosts.Find("Name", o.HostName)?.Get("Id")))));
+            Fill(management, "dbo.bts_pipeline", catalog.Pipelines.Select(p => Cells(("PipelineID", p.Id), ("Name", p.FullName), ("Category", (int)p.Type), ("nAssemblyID", Assembly(p.BtsAssembly.Name)))));
+            Fill(management, "dbo.StaticTrackingInfo", catalog.Orchestrations.Select(o => Cells(("uidServiceId", o.Id), ("imgData", (int)o.Tracking)))
+                .Concat(catalog.Pipelines.Select(p => Cells(("uidServiceId", p.Id), ("imgData", (int)p.Tracking)))));
+        }
+
+        private static IEnumerable<KeyValuePair<string, object>> Cells(params (string Column, object Value)[] cells) =>
+            cells.Select(c => new KeyValuePair<string, object>(c.Column, c.Value));
+
+        /// <summary>Replaces the table's rows.</summary>
+        private static void Fill(Database database, string tableName, IEnumerable<IEnumerable<KeyValuePair<string, object>>> rows)
+        {
+            var table = database.Table(tableName);
+            foreach (var row in table.Rows.ToList()) table.Delete(row);
+            foreach (var row in rows) table.Insert(row);
         }
 
         private static byte[] TrackingImage(Row trackingRow) => new[] { (byte)Convert.ToInt32(trackingRow.Get("imgData") ?? 0) };

@@ -6,7 +6,8 @@
 // (else after what was copied for it).
 // Before the copy starts, the service makes its two default message types
 // (cnfg_MessageTypes_CreateIfNotExists) and syncs the log agent's end points with the BizTalk
-// group's receive locations and send ports (cnfg_EndPoints_SyncWithBizTalk, from BizTalkMgmtDb).
+// group's receive locations and send ports (cnfg_EndPoints_SyncWithBizTalk, from BizTalkMgmtDb as
+// the BizTalk group folder fills it).
 using System;
 using System.Linq;
 using System.Text;
@@ -42,6 +43,7 @@ namespace SqlServer.Procedures
             r.Procedure("cnfg_EndPoints_SyncWithBizTalk", call =>
             {
                 var management = call.Catalog.Get(ManagementDatabase) ?? throw new SqlErrorException(911, "Database '" + ManagementDatabase + "' does not exist. Make sure that the name is entered correctly.");
+                BizTalk.ReadGroupCatalog(management);
                 var endPoints = call.Table("cnfg.EndPoints");
                 var logAgentId = call["logAgentId"];
                 var found = management.Table("dbo.adm_ReceiveLocation").Rows.Select(l => (Name: l.Get("Name"), Direction: 0, Type: 1))
