@@ -271,6 +271,8 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM
                         webServiceA.WorkflowOptions = webService.WorkflowOptions;
                         webServiceA.WorkflowSpecifics = webService.WorkflowSpecifics;
                         webServiceA.ProcessingStepSpecifics = webService.ProcessingStepSpecifics;
+                        webServiceA.InactiveUserOptions = webService.InactiveUserOptions;
+                        webServiceA.InactiveUserSpecifics = webService.InactiveUserSpecifics;
                         webServiceA.OrganizationUri = webService.OrganizationUri;
                         webServiceA.Username = webService.Username;
                         webServiceA.Password = webService.Password;

@@ -15,7 +15,10 @@ using CYNOVIK.MonitorAgent.DynamicsCRM.WorkerItems;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VALRITO.Libraries.Service.Contracts;
+using Field = VALRITO.Models.Generic.Mustache.Fields.Field;
+using FieldType = VALRITO.Models.Generic.Mustache.Fields.FieldType;
 using VALRITO.Models.Generic.Mustache.ViewModels;
+using Action = VALRITO.Models.Generic.Mustache.Actions.Action;
 using Collection_Json = CYNOVIK.Libraries.Model.Api.v2;
 
 namespace CYNOVIK.MonitorAgent.DynamicsCRM
@@ -68,7 +71,48 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM
                 return Response_Unauthorized();
             }
             Collection collection = new Collection { Version = _version, Items = new List<Item>() };
+            foreach (Action action in GetActions(filter))
+            {
+                collection.Items.Add(new Item { Data = action });
+            }
             return Response_Ok_WithEtag(collection);
+        }
+
+        /// <summary>
+        /// The actions of a category's resources, as the contract serves them: the history of a
+        /// workflow (of each workflow category) or processing step and its CSV download, and the
+        /// inactive users, their CSV download and the logins of the instance's user access resource.
+        /// </summary>
+        public static List<Action> GetActions(string filter)
+        {
+            Field resourceNameField = new Field { Name = "resourceName", FieldType = FieldType.Hidden, Description = "Name of the resource" };
+            Field categoryNameField = new Field { Name = "categoryName", FieldType = FieldType.Hidden, Description = "Name of the category" };
+            Field applicationNameField = new Field { Name = "applicationName", FieldType = FieldType.Hidden, Description = "Name of the application" };
+            Field delimiterField = new Field { Name = "delimiter", FieldType = FieldType.String, Description = "Delimiter of the CSV file" };
+            Field pageField = new Field { Name = "page", FieldType = FieldType.Integer, Description = "Page to show" };
+
+            List<Action> actions = new List<Action>();
+            switch (filter)
+            {
+                case "Workflow":
+                case "Dialog":
+                case "Business Rule":
+                case "Action":
+                case "Business Process Flow":
+                    actions.Add(new Action { ActionId = new Guid("5E0C1B7A-3F52-4C8E-9A4D-2B6F8E1D7C30"), DisplayName = "History", Name = "WorkflowHistory", Description = "View the workflow's history", Method = "GET", Fields = new List<Field> { resourceNameField, categoryNameField, applicationNameField } });
+                    actions.Add(new Action { ActionId = new Guid("A47D2E91-6C03-4B5F-8E7A-91D3C5B2F604"), DisplayName = "Download History", Name = "WorkflowHistoryDownload", Description = "Download the workflow's history as CSV", Method = "GET", Fields = new List<Field> { resourceNameField, categoryNameField, applicationNameField, delimiterField } });
+                    break;
+                case "Processing step":
+                    actions.Add(new Action { ActionId = new Guid("3B9F6A24-D18E-4C71-B5E2-7F04A9C6D815"), DisplayName = "History", Name = "ProcessingStepHistory", Description = "View the processing step's history", Method = "GET", Fields = new List<Field> { resourceNameField, categoryNameField, applicationNameField } });
+                    actions.Add(new Action { ActionId = new Guid("C62E8D15-0A7B-4F39-9D4C-5E1B3A8F2D76"), DisplayName = "Download History", Name = "ProcessingStepHistoryDownload", Description = "Download the processing step's history as CSV", Method = "GET", Fields = new List<Field> { resourceNameField, categoryNameField, applicationNameField, delimiterField } });
+                    break;
+                case "Audit":
+                    actions.Add(new Action { ActionId = new Guid("7D41C3E8-B925-4A6F-8C0D-E3F72B5A9146"), DisplayName = "Inactive Users", Name = "InactiveUsers", Description = "View the users and their last logon", Method = "GET", Fields = new List<Field> { applicationNameField, pageField } });
+                    actions.Add(new Action { ActionId = new Guid("E8B5A072-4D1C-4E93-A6F8-2C9D0B7E3A51"), DisplayName = "Download Inactive Users", Name = "InactiveUsersDownload", Description = "Download the users and their last logon as CSV", Method = "GET", Fields = new List<Field> { applicationNameField, delimiterField } });
+                    actions.Add(new Action { ActionId = new Guid("19F3D6B4-8E2A-4C05-B7D1-6A4E9C2F8B37"), DisplayName = "User Logins", Name = "UserLogins", Description = "View the last seven days' logins", Method = "GET", Fields = new List<Field> { applicationNameField } });
+                    break;
+            }
+            return actions;
         }
 
         public override ApiCollection Configuration()

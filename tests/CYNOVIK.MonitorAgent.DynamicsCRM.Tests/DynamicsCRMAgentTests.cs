@@ -118,6 +118,33 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
         }
 
         [Fact]
+        public void Actions_list_the_views_and_downloads_of_each_category()
+        {
+            string[] names(string category) => DynamicsCRMAgentFixture.Items(_agent.Get("Actions?filter=" + Uri.EscapeDataString(category))).Select(a => (string)a["Name"]).ToArray();
+
+            Assert.Equal(new[] { "WorkflowHistory", "WorkflowHistoryDownload" }, names("Business Rule"));
+            Assert.Equal(new[] { "ProcessingStepHistory", "ProcessingStepHistoryDownload" }, names("Processing step"));
+            Assert.Equal(new[] { "InactiveUsers", "InactiveUsersDownload", "UserLogins" }, names("Audit"));
+        }
+
+        [Fact]
+        public void Saved_inactive_user_limits_grade_the_next_source()
+        {
+            var current = JObject.Parse((string)DynamicsCRMAgentFixture.Items(_agent.Get("exportconfiguration")).Single());
+            var crm = current["DynamicCRMOnlines"][0];
+
+            crm["InactiveUserOptions"]["WarningTimeSpan"] = "14.00:00:00";
+            crm["InactiveUserSpecifics"] = new JArray(new JObject { ["Username"] = "olof@contoso.test", ["Evaluate"] = false });
+            _agent.Post("SaveConfiguration", current.ToString());
+            Assert.Equal(0, Status(_agent.Get("source"), "User access"));
+
+            crm["InactiveUserOptions"]["WarningTimeSpan"] = "7.00:00:00";
+            crm["InactiveUserSpecifics"] = new JArray();
+            _agent.Post("SaveConfiguration", current.ToString());
+            Assert.Equal(2, Status(_agent.Get("source"), "User access"));
+        }
+
+        [Fact]
         public void Is_alive_and_informs()
         {
             Assert.Equal("true", (string)_agent.Get("IsAlive")["Value"]);
