@@ -149,7 +149,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
             write("sdkmessageprocessingstep", new JArray(new JObject
             {
                 ["sdkmessageprocessingstepid"] = "00000000-0000-0000-0005-000000000001", ["name"] = "AccountPlugin: Create of account", ["statecode"] = 0, ["mode"] = 1,
-                ["introducedversion"] = "1.0", ["createdon"] = Ago(80), ["solutionid"] = "00000000-0000-0000-0004-000000000001"
+                ["introducedversion"] = "2.1", ["createdon"] = Ago(80), ["solutionid"] = "00000000-0000-0000-0004-000000000001"
             }));
 
             Func<int, string, string, int, double, string, JObject> run = (i, activation, step, status, days, message) =>

@@ -4,13 +4,14 @@
 // organization.json {Username, Password, Version, LicenseType, AvailableCount} and one JSON array
 // per entity, named after its logical name (systemuser.json, audit.json, workflow.json,
 // solution.json, sdkmessageprocessingstep.json, asyncoperation.json). In a record, a value named
-// *id that reads as a Guid is a Guid, one named *on is a date, an integer is an option value, an
-// object {"LogicalName","Id","Name"} is an entity reference.
+// *id that reads as a Guid is a Guid, one the entity's early-bound class reads as a date is a date,
+// an integer is an option value, an object {"LogicalName","Id","Name"} is an entity reference.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
 using Newtonsoft.Json;
@@ -86,7 +87,7 @@ namespace Microsoft.Xrm.Tooling.Connector
                 Entity entity = earlyBound != null ? (Entity)Activator.CreateInstance(earlyBound) : new Entity(logicalName);
                 foreach (var property in record.Properties())
                 {
-                    entity[property.Name] = ToAttributeValue(property.Name, property.Value);
+                    entity[property.Name] = ToAttributeValue(property.Name, property.Value, earlyBound);
                 }
                 if (entity.Attributes.TryGetValue(logicalName + "id", out object id) && id is Guid)
                 {
@@ -97,7 +98,7 @@ namespace Microsoft.Xrm.Tooling.Connector
             return result;
         }
 
-        private static object ToAttributeValue(string name, JToken value)
+        private static object ToAttributeValue(string name, JToken value, Type earlyBound)
         {
             switch (value.Type)
             {
@@ -117,7 +118,7 @@ namespace Microsoft.Xrm.Tooling.Connector
                     {
                         return guid;
                     }
-                    if (name.EndsWith("on") && DateTime.TryParse(text, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime date))
+                    if (earlyBound?.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.PropertyType == typeof(DateTime?) && DateTime.TryParse(text, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime date))
                     {
                         return DateTime.SpecifyKind(date, DateTimeKind.Utc);
                     }
