@@ -1,6 +1,6 @@
 // Stands in for the Azure Service Bus client (Microsoft.ServiceBus), which no registry serves.
-// The Service Bus relay and messaging service cannot be reached from this machine: this plain
-// stand-in lets the callers run and reports that the service is out of reach.
+// There is no relay here: the relay binding is a plain WebHttpBinding, so a relay endpoint listens
+// on the local address it is configured with.
 using System.ServiceModel;
 
 namespace Microsoft.ServiceBus
