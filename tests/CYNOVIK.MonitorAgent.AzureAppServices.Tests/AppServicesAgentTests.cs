@@ -134,6 +134,19 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
         }
 
         [Fact]
+        public void ARunAzureRefusesAnswersTheError()
+        {
+            var job = Path.Combine(_agent.Data, AppServicesAgent.Site + "triggeredwebjobs/cleanup.json");
+            File.Move(job, job + ".away");
+            HttpResponseMessage reply;
+            try { reply = _agent.Post("RunWebJob", "cleanup", Triggered); }
+            finally { File.Move(job + ".away", job); }
+
+            Assert.Equal(200, (int)reply.StatusCode);
+            Assert.Contains("Web Job 'cleanup' could not be started", reply.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
         public void StartAndStopWebJobChangeTheContinuousJob()
         {
             _agent.Post("StartWebJob", "mailer", Continuous);
