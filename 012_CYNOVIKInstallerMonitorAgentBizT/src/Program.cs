@@ -236,6 +236,7 @@ namespace CYNOVIK.Installer.MonitorAgent.BizTalkDatabase
                     if (input.ToLower() == "y")
                     {
                         InstallDatabase(dbServer, dbName, dacPacLocation);
+                        settingsModel.MonitorAgentConnectionString = DatabaseHelper.CreateConnectionString(dbName, dbServer);
                         ActivateUseOfDatabase(settingsModel);
                     }
                     else

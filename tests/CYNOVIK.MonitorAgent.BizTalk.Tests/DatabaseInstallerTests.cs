@@ -1,8 +1,10 @@
 using System;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
 using CYNOVIK.Installer.MonitorAgent.BizTalkDatabase.Helpers;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using SqlServer;
 using Xunit;
 
@@ -56,6 +58,42 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
         public void ConnectionCheckFailsWhenNoServerAnswers()
         {
             Assert.Throws<SqlException>(() => DatabaseHelper.DatabaseTestConnection("127.0.0.1,9598"));
+        }
+
+        /// <summary>
+        /// The installer as a user runs it from the BizTalk host's folder, its settings in the working
+        /// folder, asked for a new database and to activate it. This process's registry stays in the
+        /// folder it first read, so the installer's own (Mono keeps a key as a folder with values.xml)
+        /// is written as a file.
+        /// </summary>
+        [Fact]
+        public void InstallingANewDatabaseAndActivatingItPointsTheSettingsAtIt()
+        {
+            var server = "127.0.0.1," + _sql.Port;
+            var key = Path.Combine(_folder, "registry", "LocalMachine", "software", "wow6432node", "microsoft", "microsoft sql server", "150");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"VerSpecificRootDir\" type=\"string\">" + Path.Combine(_folder, "150") + "</value></values>");
+            Directory.CreateDirectory(Path.Combine(_folder, "150", "DAC", "bin"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlPackage.exe"), Path.Combine(_folder, "150", "DAC", "bin", "SqlPackage.exe"));
+            var settings = Path.Combine(_folder, "BizTalkSettings.json");
+            File.WriteAllText(settings, "{\"UseMonitorAgentDatabase\":false,\"MonitorAgentConnectionString\":\"Data Source=127.0.0.1,9598;Initial Catalog=IM_MonitorAgent_BizTalk;Integrated Security=SSPI;\"}");
+            var host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "027_CYNOVIKMonitorAgentBizTalkHost", "bin", "Debug");
+            var start = new ProcessStartInfo(Path.GetFullPath(Path.Combine(host, "IM.Installer.MonitorAgent.BizTalkDatabase.exe")), "/server=" + server + " /database=IM_MonitorAgent_BizTalk_New")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = _folder
+            };
+            using (var installer = Process.Start(start))
+            {
+                installer.StandardInput.Write("y\ny\n\n");
+                installer.StandardInput.Close();
+                installer.StandardOutput.ReadToEnd();
+                installer.WaitForExit();
+            }
+
+            Assert.True(DatabaseHelper.Exists(server, "IM_MonitorAgent_BizTalk_New"));
+            var activated = JObject.Parse(File.ReadAllText(settings));
+            Assert.True((bool)activated["UseMonitorAgentDatabase"]);
+            Assert.Equal(DatabaseHelper.CreateConnectionString("IM_MonitorAgent_BizTalk_New", server), (string)activated["MonitorAgentConnectionString"]);
         }
 
         public void Dispose()
