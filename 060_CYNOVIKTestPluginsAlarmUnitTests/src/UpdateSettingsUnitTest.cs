@@ -15,10 +15,10 @@ namespace CYNOVIK.Test.Plugins.Alarm.UnitTests
 
             string s = ((AlarmPluginSpecificOptions)a).UpdateSettings("{\"MailTo\":[{\"Address\":\"A@T.COM\"}],\"WebClientURL\":\"http://localhost/IM/WebClient\",\"Subject\":\"Status Report from Integration Manager - [{Customer} | {Environment}]\",\"From\":\"info@alertvendor.example\",\"Server\":\"localhost\",\"Port\":25}");
             // The comparison is an exact string match, so key order matters: WebClientURL now
-            // comes first and MailTo follows From. The support address is put ahead of the saved
-            // one (the plug-in's default recipient, support@mailhost.example), and the flags
+            // comes first and MailTo follows From. The saved recipients replace the plug-in's
+            // default one (support@mailhost.example), and the flags
             // missing from the input are filled with false, empty strings or true.
-            Assert.AreEqual("{\"WebClientURL\":\"http://localhost/IM/WebClient\",\"Subject\":\"Status Report from Integration Manager - [{Customer} | {Environment}]\",\"From\":\"info@alertvendor.example\",\"MailTo\":[{\"Address\":\"support@mailhost.example\"},{\"Address\":\"A@T.COM\"}],\"Server\":\"localhost\",\"Port\":25,\"EnableSSL\":false,\"UseAuthentication\":false,\"UserName\":\"\",\"Password\":\"\",\"SendOnOK\":true,\"SendOnWarning\":true,\"SendOnError\":true,\"SendOnUnavailable\":true,\"SendOnSourceError\":true}", s);
+            Assert.AreEqual("{\"WebClientURL\":\"http://localhost/IM/WebClient\",\"Subject\":\"Status Report from Integration Manager - [{Customer} | {Environment}]\",\"From\":\"info@alertvendor.example\",\"MailTo\":[{\"Address\":\"A@T.COM\"}],\"Server\":\"localhost\",\"Port\":25,\"EnableSSL\":false,\"UseAuthentication\":false,\"UserName\":\"\",\"Password\":\"\",\"SendOnOK\":true,\"SendOnWarning\":true,\"SendOnError\":true,\"SendOnUnavailable\":true,\"SendOnSourceError\":true}", s);
 
         }
     }

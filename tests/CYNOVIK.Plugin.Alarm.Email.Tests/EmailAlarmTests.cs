@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using CYNOVIK.Libraries.Plugins.Core.Alarms;
 using CYNOVIK.Plugin.Alarm.Email;
@@ -51,6 +52,31 @@ namespace CYNOVIK.Plugin.Alarm.Email.Tests
             string html = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(message.Substring(bodyStart, (bodyEnd < 0 ? message.Length : bodyEnd) - bodyStart)));
             Assert.Contains("Orders", html);
             Assert.DoesNotContain("Invoices", html);
+        }
+
+        [Fact]
+        public void TestAlarmIsMailedOnlyToTheConfiguredRecipients()
+        {
+            string customer = "Acme-" + Guid.NewGuid().ToString("N");
+            var alarm = new AlarmObject
+            {
+                Customer = customer,
+                ProductStatus = new ProductStatus(),
+                MonitorViews = new List<LightMonitorView> { new LightMonitorView { MonitorViewId = 1, Name = "Orders", StatusCode = new LightMonitorStatusCode { StatusCode = 2, Name = "Error" } } }
+            };
+            string settings = "{\"Server\":\"127.0.0.1\",\"Port\":9725,\"From\":\"im@example.org\",\"MailTo\":[{\"Address\":\"ops@example.org\"}]}";
+
+            new EmailAlarm().ExecuteTestAlarm(alarm, null, settings, "{}");
+
+            string[] recipients = new string[0];
+            for (int i = 0; i < 50 && !recipients.Contains("ops@example.org"); i++)
+            {
+                Thread.Sleep(200);
+                if (File.Exists(Inbox))
+                    recipients = File.ReadAllText(Inbox).Split(new[] { "Return-Path:" }, StringSplitOptions.None)
+                        .Where(m => m.Contains(customer)).Select(m => m.Substring(m.IndexOf("Delivered-To: ", StringComparison.Ordinal) + 14).Split('\n')[0]).ToArray();
+            }
+            Assert.Equal(new[] { "ops@example.org" }, recipients);
         }
     }
 }

@@ -126,7 +126,7 @@ namespace CYNOVIK.Plugin.Alarm.Email
 
         public SettingsModel LoadEmailSettings(String jsonSettings)
         {
-            return JsonConvert.DeserializeObject<SettingsModel>(jsonSettings);
+            return JsonConvert.DeserializeObject<SettingsModel>(jsonSettings, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
         }
         private OptionsModel LoadEmailOptions(String specificOptions)
         {
