@@ -315,6 +315,11 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
                     source.Resources.Add(CheckLogFileHelper.CheckLogFileEvent(logFileEvent, settingsModel));
                 }
 
+                foreach (var logFileContent in settingsModel.LogFileContents)
+                {
+                    source.Resources.Add(CheckLogFileHelper.CheckLogFileContent(logFileContent));
+                }
+
                 cache.Add(_sourceCacheKey, source, CachePriority.Default, _settings.DefaultCacheTime);
             }
 

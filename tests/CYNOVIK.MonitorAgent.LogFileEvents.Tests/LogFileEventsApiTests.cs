@@ -51,8 +51,20 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
                 ["CultureInfo"] = "en-US",
                 ["Applications"] = new JArray(new JObject { ["ApplicationId"] = 1, ["Name"] = "Orders" }),
                 ["LogFileEvents"] = new JArray(Event("Ended in time", "^ok"), Event("Still open", "^late"), Event("Failed", "^failed")),
-                ["LogFileContents"] = new JArray()
+                ["LogFileContents"] = new JArray(Content("Orders started", "^ok", "Start order", true), Content("No failures", "\\.log$", "FAILED", false))
             }.ToString());
+        }
+
+        private JObject Content(string name, string file, string expression, bool shouldMatch)
+        {
+            return new JObject
+            {
+                ["ApplicationId"] = 1,
+                ["Name"] = name,
+                ["Folder"] = Folder,
+                ["File"] = file,
+                ["RegularExpressions"] = new JArray(new JObject { ["RegularExpressionMatch"] = expression, ["ShouldMatch"] = shouldMatch })
+            };
         }
 
         private JObject Event(string name, string filter)
@@ -103,7 +115,8 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
 
     /// <summary>
     /// The agent's jobs through its web API, on log files written here: one order that ended in
-    /// time, one still open past the warning time span and one whose end line reports a failure.
+    /// time, one still open past the warning time span and one whose end line reports a failure;
+    /// two content rules, one a required line, one a forbidden word.
     /// </summary>
     public class LogFileEventsApiTests : IClassFixture<LogFileEventsAgent>
     {
@@ -126,6 +139,15 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
             Assert.Equal(ResourceStatusCode.Ok, Status(resources, "Ended in time"));
             Assert.Equal(ResourceStatusCode.Warning, Status(resources, "Still open"));
             Assert.Equal(ResourceStatusCode.Error, Status(resources, "Failed"));
+        }
+
+        [Fact]
+        public void SourceRatesEachContentRuleFromTheFiles()
+        {
+            var resources = (JArray)_api.Get("source")["Resources"];
+
+            Assert.Equal(ResourceStatusCode.Ok, Status(resources, "Orders started"));
+            Assert.Equal(ResourceStatusCode.Error, Status(resources, "No failures"));
         }
 
         [Fact]
