@@ -428,11 +428,25 @@ namespace CYNOVIK.MonitorAgent.FileFolder
         }
 
         /// <summary>
-        /// Showing a file's content is in the contract only; the agent offers the download.
+        /// The text of a file of the location, found as FileDownload finds it.
         /// </summary>
         public ApiCollection FileContent(string resourceName, string categoryName, string applicationName, string file)
         {
-            return Response_NotImplemented();
+            try
+            {
+                SettingsModel settingsModel = LoadSettings(ReadFromSettingsFile());
+
+                Transfer transfer = GetFile(settingsModel, resourceName, categoryName, GetApplicationIdFromName(settingsModel, applicationName), file);
+
+                using (var reader = new System.IO.StreamReader(new System.IO.Compression.GZipStream(new System.IO.MemoryStream(transfer.Content), System.IO.Compression.CompressionMode.Decompress)))
+                {
+                    return Response_Ok(CreateCollection_SingleOk(new { transfer.Name, Content = reader.ReadToEnd() }));
+                }
+            }
+            catch (Exception ex)
+            {
+                return Response_Exception(ex, "Failed to show the file", "500");
+            }
         }
 
         public ApiCollection FTPFileDetails(string resourceName, string categoryName, string applicationName, int page)
@@ -523,36 +537,44 @@ namespace CYNOVIK.MonitorAgent.FileFolder
                 // Get the application id
                 int applicationId = GetApplicationIdFromName(settingsModel, applicationName);
 
-                Transfer transfer = null;
-
-                // Category::SSH
-                if (Strings.Compare(categoryName, "SFTP (SSH)", true))
-                {
-                    transfer = SshLocationsHelper.GetFile(settingsModel, resourceName, applicationId, identifier);
-                }
-                // Category::FTP
-                else if (Strings.Compare(categoryName, "FTP/FTPS", true))
-                {
-                    transfer = FtpLocationsHelper.GetFile(settingsModel, resourceName, applicationId, identifier);
-                }
-                // Category::NFS
-                else if (Strings.Compare(categoryName, "NFS", true))
-                {
-                    transfer = _settings.nfsLocationsHelper.GetFile(settingsModel, resourceName, applicationId, identifier);
-                }
-                // Category::Local
-                else
-                {
-                    int categoryId = GetCategoryIdFromName(settingsModel, categoryName);
-                    transfer = LocalLocationsHelper.GetFile(settingsModel, resourceName, categoryId, applicationId, identifier);
-                }
-
-                return Response_Ok(CreateCollection_SingleOk(transfer));
+                return Response_Ok(CreateCollection_SingleOk(GetFile(settingsModel, resourceName, categoryName, applicationId, identifier)));
             }
             catch (Exception ex)
             {
                 return Response_Exception(ex, "Failed to download the file", "500");
             }
+        }
+
+        /// <summary>
+        /// A file of the location, gzipped; only a file the location's listing reaches.
+        /// </summary>
+        private Transfer GetFile(SettingsModel settingsModel, string resourceName, string categoryName, int applicationId, string identifier)
+        {
+            Transfer transfer = null;
+
+            // Category::SSH
+            if (Strings.Compare(categoryName, "SFTP (SSH)", true))
+            {
+                transfer = SshLocationsHelper.GetFile(settingsModel, resourceName, applicationId, identifier);
+            }
+            // Category::FTP
+            else if (Strings.Compare(categoryName, "FTP/FTPS", true))
+            {
+                transfer = FtpLocationsHelper.GetFile(settingsModel, resourceName, applicationId, identifier);
+            }
+            // Category::NFS
+            else if (Strings.Compare(categoryName, "NFS", true))
+            {
+                transfer = _settings.nfsLocationsHelper.GetFile(settingsModel, resourceName, applicationId, identifier);
+            }
+            // Category::Local
+            else
+            {
+                int categoryId = GetCategoryIdFromName(settingsModel, categoryName);
+                transfer = LocalLocationsHelper.GetFile(settingsModel, resourceName, categoryId, applicationId, identifier);
+            }
+
+            return transfer;
         }
 
         private static int GetCategoryIdFromName(SettingsModel settingsModel, string categoryName)

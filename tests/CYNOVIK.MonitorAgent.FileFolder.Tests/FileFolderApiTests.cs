@@ -175,6 +175,15 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
         }
 
         [Fact]
+        public void FileContentGivesTheTextOfALocationsFileOnly()
+        {
+            Assert.Equal("content of new.txt", (string)Data(FileContent(Root + "/fresh/new.txt"))["Content"]);
+
+            var refused = _api.Get(FileContent(Root + "/fresh/../warning/old.txt"))["Collection"]["Error"];
+            Assert.StartsWith("Exception: 'File not found in location 'Fresh'", (string)refused["Message"]);
+        }
+
+        [Fact]
         public void LocalLocationSaveChangesTheFolder()
         {
             _api.Post("LocalLocationSave", new JObject
@@ -225,6 +234,11 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
                 Assert.Equal("content of " + transfer["Name"], reader.ReadToEnd());
 
             return (string)transfer["Name"];
+        }
+
+        private static string FileContent(string file)
+        {
+            return "FileContent?resourceName=Fresh&categoryName=Inbound&applicationName=Files&file=" + Uri.EscapeDataString(file);
         }
 
         private static SettingsModel Settings()
