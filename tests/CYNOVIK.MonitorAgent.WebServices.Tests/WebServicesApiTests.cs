@@ -19,7 +19,7 @@ namespace CYNOVIK.MonitorAgent.WebServices.Tests
     /// <summary>
     /// The agent as its Core starts it (source manager, web request coordinator, API) watching a
     /// local HTTP listener: /status.json answers {"status":"up"}, /down.json {"status":"down"},
-    /// /slow answers after 300 ms and anything else is 404.
+    /// /slow answers after 300 ms, /hang never answers and anything else is 404.
     /// </summary>
     public class WebServicesAgent : IDisposable
     {
@@ -28,6 +28,8 @@ namespace CYNOVIK.MonitorAgent.WebServices.Tests
         public readonly string Target;
         private readonly HttpListener _listener = new HttpListener();
         private readonly WebRequestCoordinatorWorkerItem _coordinator;
+        private SourceManager _sourceManager;
+        private IServiceSettings _settings = new ExtendedServiceSettings { ServiceName = "Web Services", Environment = "Test" };
 
         public WebServicesAgent()
         {
@@ -42,15 +44,25 @@ namespace CYNOVIK.MonitorAgent.WebServices.Tests
                 Service("Orders", "orders", 10000, ""),
                 Service("Down", "down.json", 10000, "<ResponseTest><ExpressionType>JsonPath</ExpressionType><Expression>$.status</Expression><ExpectedResult>up</ExpectedResult></ResponseTest>")));
 
-            IServiceSettings settings = new ExtendedServiceSettings { ServiceName = "Web Services", Environment = "Test" };
-            var sourceManager = new SourceManager(ref settings);
-            sourceManager.Init();
-            _coordinator = new WebRequestCoordinatorWorkerItem(ref sourceManager, 60000, "tester", ref settings);
+            _sourceManager = new SourceManager(ref _settings);
+            _sourceManager.Init();
+            _coordinator = new WebRequestCoordinatorWorkerItem(ref _sourceManager, 60000, "tester", ref _settings);
             _coordinator.Start(true);
 
             var url = AgentApi.FreeUrl("WebServices");
             var connection = new ApiConnection(url, AgentApi.Key);
-            Api = new AgentApi(url, typeof(IMonitorAgentService), new ServiceApi(ref sourceManager, "1.0", ref connection, "tester", ref settings, ref _coordinator));
+            Api = new AgentApi(url, typeof(IMonitorAgentService), new ServiceApi(ref _sourceManager, "1.0", ref connection, "tester", ref _settings, ref _coordinator));
+        }
+
+        /// <summary>
+        /// A web request work item of its own for a service of the listener, timing out after two
+        /// seconds.
+        /// </summary>
+        public WebRequestWorkerItem Worker(string name, string path, out Resource resource)
+        {
+            resource = new Resource { Name = name };
+            var service = new MonitoredService { Name = name, Address = Target + path, PollingInterval = 60, Timeout = 2, Resource = resource };
+            return new WebRequestWorkerItem(service, ref _sourceManager, "tester", ref _settings);
         }
 
         /// <summary>
@@ -102,6 +114,7 @@ namespace CYNOVIK.MonitorAgent.WebServices.Tests
             if (path.EndsWith("/status.json")) body = "{\"status\":\"up\"}";
             else if (path.EndsWith("/down.json")) body = "{\"status\":\"down\"}";
             else if (path.EndsWith("/slow")) { Thread.Sleep(300); body = "{}"; }
+            else if (path.EndsWith("/hang")) return;
 
             context.Response.StatusCode = body == null ? 404 : 200;
             var bytes = Encoding.UTF8.GetBytes(body ?? "not found");
@@ -158,6 +171,23 @@ namespace CYNOVIK.MonitorAgent.WebServices.Tests
             }
 
             Assert.Equal(4, _agent.Resources(4).Count);
+        }
+
+        [Fact]
+        public void AHangingServiceLeavesTheOthersOnItsHostOk()
+        {
+            _agent.Resources(4);
+            var hanging = _agent.Worker("Hanging", "hang", out var hangingResource);
+            var beside = _agent.Worker("Beside the hanging one", "status.json", out var besideResource);
+
+            for (var poll = 0; poll < 3; poll++)
+            {
+                hanging.Check();
+                beside.Check();
+
+                Assert.Equal(ResourceStatusCode.Error, hangingResource.StatusCode);
+                Assert.Equal(ResourceStatusCode.Ok, besideResource.StatusCode);
+            }
         }
 
         private static ResourceStatusCode Status(JArray resources, string name)

@@ -118,6 +118,11 @@ namespace CYNOVIK.MonitorAgent.WebServices.WorkerItems
         private HttpWebRequest CreateRequest()
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_monitoredService.Address);
+            // Under Mono a timed-out request keeps its connection (the socket stays open, the read
+            // waits on), and the host's connection limit is shared: each service has a connection
+            // group of its own, and what its last request left there is closed first.
+            request.ConnectionGroupName = _monitoredService.Name;
+            request.ServicePoint.CloseConnectionGroup(request.ConnectionGroupName);
             request.Method = _monitoredService.RequestMethod ?? "GET";
             request.Timeout = _monitoredService.Timeout * 1000;
 
