@@ -5,8 +5,8 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using CYNOVIK.Libraries.Contracts.DataContracts;
-using CYNOVIK.Libraries.Contracts.ServiceContracts;
 using CYNOVIK.Libraries.Model.Api.v2;
+using CYNOVIK.MonitorAgent.WebServices.Contracts;
 using CYNOVIK.MonitorAgent.WebServices.Models;
 using CYNOVIK.MonitorAgent.WebServices.WorkerItems;
 using CYNOVIK.Tests.Shared;
@@ -51,7 +51,7 @@ namespace CYNOVIK.MonitorAgent.WebServices.Tests
 
             var url = AgentApi.FreeUrl("WebServices");
             var connection = new ApiConnection(url, AgentApi.Key);
-            Api = new AgentApi(url, typeof(IMonitorAgentService), new ServiceApi(ref _sourceManager, "1.0", ref connection, "tester", ref _settings, ref _coordinator));
+            Api = new AgentApi(url, typeof(IWebServicesContract), new ServiceApi(ref _sourceManager, "1.0", ref connection, "tester", ref _settings, ref _coordinator));
         }
 
         /// <summary>
@@ -188,6 +188,17 @@ namespace CYNOVIK.MonitorAgent.WebServices.Tests
                 Assert.Equal(ResourceStatusCode.Error, hangingResource.StatusCode);
                 Assert.Equal(ResourceStatusCode.Ok, besideResource.StatusCode);
             }
+        }
+
+        [Fact]
+        public void MetricsGiveTheResponseTimes()
+        {
+            _agent.Resources(4);
+
+            Assert.Contains("Status", _agent.Api.Get("Metrics")["Collection"]["Items"].Select(i => (string)i["Data"]["Name"]));
+            var graph = _agent.Api.Get("Metrics_Graph?resourceName=Status&categoryName=Web%20Service&applicationName=Shop")["Collection"]["Items"][0]["Data"];
+            Assert.True((double)graph["Datasets"][0]["data"][0] > 0);
+            Assert.Equal(graph["Labels"].Count(), graph["Datasets"][0]["data"].Count());
         }
 
         private static ResourceStatusCode Status(JArray resources, string name)
