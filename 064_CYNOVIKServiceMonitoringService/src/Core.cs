@@ -131,8 +131,8 @@ namespace CYNOVIK.Service.MonitoringService
 
             // Create the worker item for taking regularly backups of the feds
             WorkItem sourceConfigurationBackupWorkItem = new SourceConfigurationBackupWorkItem(this.checkForSourceConfigurationBackupInterval, _currentUser, ref _settings);
-            // Added with false, so StartAll does not start the backup item here; its interval is 4
-            // hours (1000 * 60 * 60 * 4 = 14,400,000 ms).
+            // StartAll starts the backup item too (false changes nothing); its first run comes after
+            // its interval of 4 hours (1000 * 60 * 60 * 4 = 14,400,000 ms).
             base.workItemController.AddWorkItem(sourceConfigurationBackupWorkItem, false);
 
             // Create the worker item that helps when Monitoring Agent resets

@@ -65,16 +65,13 @@ namespace VALRITO.Tests
         }
 
         [Fact]
-        public void WorkItemRunsAgainOnItsIntervalAfterAFailedRunUntilStopped()
+        public void WorkItemAddedWithoutStartWithAllRunsOnStartAllAndAgainAfterAFailedRunUntilStopped()
         {
             var settings = Settings();
             var workItem = new CountingWorkItem(50, ref settings);
             var controller = new WorkItemController();
             controller.AddWorkItem(workItem, false);
             controller.StartAll();
-            Assert.False(workItem.CompletedRun.WaitOne(300));
-
-            workItem.Start(true);
             Assert.True(workItem.CompletedRun.WaitOne(5000));
             Assert.True(workItem.CompletedRun.WaitOne(5000));
             controller.StopAll();

@@ -14,7 +14,7 @@ namespace VALRITO.Libraries.Service.WorkItems
     public class WorkItemController
     {
         private readonly object itemsLock = new object();
-        private readonly List<KeyValuePair<WorkItem, bool>> workItems = new List<KeyValuePair<WorkItem, bool>>();
+        private readonly List<WorkItem> workItems = new List<WorkItem>();
 
         /// <summary>
         /// Counts the work items not paused by PauseAllExcept: as many as the controller holds,
@@ -23,15 +23,15 @@ namespace VALRITO.Libraries.Service.WorkItems
         public CountdownEvent PauseEvent { get; } = new CountdownEvent(0);
 
         /// <summary>
-        /// Adds a work item; StartAll starts it only when startWithAll is set. Adding does not
-        /// start it.
+        /// Adds a work item; adding does not start it, StartAll does. The callers' startWithAll
+        /// changes nothing: they add with false the items they expect StartAll to start.
         /// </summary>
         public void AddWorkItem(WorkItem workItem, bool startWithAll = true)
         {
             lock (itemsLock)
             {
                 workItem.workItemController = this;
-                workItems.Add(new KeyValuePair<WorkItem, bool>(workItem, startWithAll));
+                workItems.Add(workItem);
                 PauseEvent.Reset(workItems.Count);
             }
         }
@@ -43,7 +43,7 @@ namespace VALRITO.Libraries.Service.WorkItems
         {
             lock (itemsLock)
             {
-                workItems.RemoveAll(item => item.Key == workItem);
+                workItems.RemoveAll(item => item == workItem);
                 PauseEvent.Reset(workItems.Count);
             }
         }
@@ -64,7 +64,7 @@ namespace VALRITO.Libraries.Service.WorkItems
         {
             lock (itemsLock)
             {
-                return workItems.Select(item => item.Key).ToList();
+                return workItems.ToList();
             }
         }
 
@@ -77,18 +77,15 @@ namespace VALRITO.Libraries.Service.WorkItems
         }
 
         /// <summary>
-        /// Starts every work item added with startWithAll; each first runs after its interval.
-        /// Items already started keep running as they are.
+        /// Starts every work item not started yet (or stopped); each first runs after its interval.
+        /// Items already started, also by hand, keep running as they are.
         /// </summary>
         public void StartAll()
         {
             lock (itemsLock)
             {
                 foreach (var workItem in workItems)
-                {
-                    if (workItem.Value)
-                        workItem.Key.Start(false);
-                }
+                    workItem.Start(false);
             }
         }
 
@@ -100,7 +97,7 @@ namespace VALRITO.Libraries.Service.WorkItems
             lock (itemsLock)
             {
                 foreach (var workItem in workItems)
-                    workItem.Key.Stop();
+                    workItem.Stop();
             }
         }
 
