@@ -31,5 +31,13 @@ namespace CYNOVIK.Libraries.Contracts.DataContracts
         /// </summary>
         [DataMember]
         public int? ErrorCode { get; set; }
+
+        /// <summary>
+        /// Its name, status and log text; the SQL agent puts this into LogText after a failure.
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Format("{0} ({1}): {2}", Name, StatusCode, LogText);
+        }
     }
 }
