@@ -82,7 +82,7 @@ namespace CYNOVIK.Libraries.Contracts.Tests
         }
 
         [Fact]
-        public void The_base_api_answers_alive_information_and_saves_behind_its_api_key()
+        public void The_base_api_answers_alive_information_and_saves_behind_its_api_key_and_refuses_an_unreadable_body()
         {
             const string address = "http://127.0.0.1:18731/Api/";
             var api = new Api(new ApiConnection(address, "secret-key"));
@@ -120,6 +120,12 @@ namespace CYNOVIK.Libraries.Contracts.Tests
                 {
                     Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                     Assert.Equal("{\"Environment\":\"Test\",\"Settings\":\"<a/>\"}", (string)JObject.Parse(Read(response))["Collection"]["Items"][0]["Data"]);
+                }
+
+                using (var response = Send(address + "SaveConfiguration", "POST", "{\"settings\": \"abc", "X-ApiKey", "secret-key"))
+                {
+                    Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+                    Assert.Equal(JTokenType.String, JToken.Parse(Read(response)).Type);
                 }
             }
             finally

@@ -15,7 +15,8 @@ namespace CYNOVIK.Libraries.Contracts.Formatters
     /// Request bodies of POST operations are read by NewtonsoftJsonDispatchFormatter too, wrapped
     /// ones in any format, because Mono's own formatter never runs a wrapped POST with two or more
     /// parameters (it answers 200 with an empty body). A failure outside the operation's own
-    /// handling is answered as 500 with its message, since Mono's host stops on writing a fault.
+    /// handling is answered as 500 with its message, since Mono's host stops on writing a fault;
+    /// a request body that cannot be read (see NewtonsoftJsonDispatchFormatter) as 400.
     /// </summary>
     public class NewtonsoftJsonBehavior : WebHttpBehavior, IErrorHandler
     {
@@ -68,7 +69,8 @@ namespace CYNOVIK.Libraries.Contracts.Formatters
             var body = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(error.Message));
             fault = Message.CreateMessage(version, null, JsonReaderWriterFactory.CreateJsonReader(body, System.Xml.XmlDictionaryReaderQuotas.Max));
             fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
-            var response = new HttpResponseMessageProperty { StatusCode = HttpStatusCode.InternalServerError };
+            bool unreadable = error is System.Xml.XmlException || error is Newtonsoft.Json.JsonException;
+            var response = new HttpResponseMessageProperty { StatusCode = unreadable ? HttpStatusCode.BadRequest : HttpStatusCode.InternalServerError };
             response.Headers[HttpResponseHeader.ContentType] = "application/json; charset=utf-8";
             fault.Properties.Add(HttpResponseMessageProperty.Name, response);
         }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel.Channels;
@@ -41,10 +42,27 @@ namespace CYNOVIK.Libraries.Contracts.Formatters
         }
 
         /// <summary>
+        /// A body that cannot be read (Mono's JSON reader raises an XmlException) is thrown as from
+        /// the operation, since Mono hands only those failures to the error handlers and answers
+        /// others with 200 and an empty body; NewtonsoftJsonBehavior answers it as a bad request.
+        /// </summary>
+        public void DeserializeRequest(Message message, object[] parameters)
+        {
+            try
+            {
+                ReadRequest(message, parameters);
+            }
+            catch (Exception ex) when (ex is XmlException || ex is JsonException)
+            {
+                throw new TargetInvocationException(ex);
+            }
+        }
+
+        /// <summary>
         /// Mono sets the request's UriTemplateMatch in its own formatter only, so a body read here
         /// sets it, as the operations read the request URI from it.
         /// </summary>
-        public void DeserializeRequest(Message message, object[] parameters)
+        private void ReadRequest(Message message, object[] parameters)
         {
             var request = WebOperationContext.Current.IncomingRequest;
             if (request.UriTemplateMatch == null && _template != null)
