@@ -121,8 +121,7 @@ namespace CYNOVIK.Service.MonitoringService
 
             // Create the worker item that checks for changes in Monitor View recurrences
             WorkItem alarmRecurrenceWorkItem = new AlarmRecurrenceWorkItem(5000, _currentUser, ref _settings);
-            // Added with true, unlike the plugin checker and backup items, so it is started by
-            // StartAll; runs every 5000 ms.
+            // Started by StartAll, as every item added here; runs every 5000 ms.
             base.workItemController.AddWorkItem(alarmRecurrenceWorkItem, true);
 
             // Create the worker item that checks for a timed history clean up

@@ -40,6 +40,25 @@ namespace SqlServer.Procedures
             r.Statement(@"SELECT @@SERVERNAME", call => call.Result(ResultSet.Scalar("", Environment.MachineName)));
             r.Statement(@"SELECT DB_NAME\(\)", call => call.Result(ResultSet.Scalar("", call.Database.Name)));
 
+            // The Logging Service's create-database item: a database's file sizes in MB by type,
+            // from master's sys.databases and sys.master_files (sizes in 8 KB pages); a database
+            // with no files there has no row.
+            r.Statement(@"SELECT database_name = DB_NAME\(database_id\) , log_size_mb = .* FROM \[[^\]]*\]\.\[master\]\.\[sys\]\.\[master_files\] .* GROUP BY database_id", call =>
+            {
+                var master = call.Catalog.Get("master");
+                var name = call["@databaseName"] as string;
+                var rs = new ResultSet();
+                rs.AddColumn("database_name", typeof(string));
+                foreach (var c in new[] { "log_size_mb", "row_size_mb", "total_size_mb" }) rs.AddColumn(c, typeof(int));
+                foreach (var db in master.Table("sys.databases").Rows.Where(d => name == null || name.Equals((string)d.Get("name"), StringComparison.OrdinalIgnoreCase)))
+                {
+                    var files = master.Table("sys.master_files").Where("database_id", db.Get("database_id")).ToList();
+                    Func<string, int> mb = type => (int)(files.Where(f => type == null || type == (string)f.Get("type_desc")).Sum(f => Convert.ToInt64(f.Get("size"))) / 128);
+                    if (files.Count > 0) rs.Add(db.Get("name"), mb("LOG"), mb("ROWS"), mb(null));
+                }
+                call.Result(rs);
+            });
+
             // USE [database]
             r.Statement(@"USE \[?(?<db>[^\]]+)\]?", call =>
             {
