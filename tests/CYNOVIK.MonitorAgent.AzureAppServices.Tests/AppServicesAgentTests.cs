@@ -137,6 +137,7 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
         public void ARunAzureRefusesAnswersTheError()
         {
             var job = Path.Combine(_agent.Data, AppServicesAgent.Site + "triggeredwebjobs/cleanup.json");
+            _agent.Resources(); // waits for a job list refresh an earlier run started, which would drop the job
             File.Move(job, job + ".away");
             HttpResponseMessage reply;
             try { reply = _agent.Post("RunWebJob", "cleanup", Triggered); }
