@@ -512,6 +512,9 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
             if (settingsModel.Applications == null)
                 settingsModel.Applications = new List<Application>();
 
+            if (settingsModel.LogFileContents == null)
+                settingsModel.LogFileContents = new List<LogFileContent>();
+
             return settingsModel;
         }
 

@@ -35,8 +35,8 @@ namespace IBM.WMQ
 
         public MQQueue AccessQueue(string queueName, int openOptions)
         {
-            var folder = Path.Combine(_folder, queueName);
-            if (!Directory.Exists(folder))
+            var folder = Path.Combine(_folder, queueName ?? string.Empty);
+            if (string.IsNullOrEmpty(queueName) || !Directory.Exists(folder))
             {
                 throw new MQException(MQC.MQCC_FAILED, MQC.MQRC_UNKNOWN_OBJECT_NAME);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -131,6 +132,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Tests
 
             Assert.Equal("Backend connection refused", (string)list["Messages"][0]["LogText"]);
             Assert.Equal("0x00330034", (string)list["Messages"][0]["EventCode"]);
+            Assert.InRange(DateTime.Parse((string)list["Messages"][0]["DateTime"], CultureInfo.GetCultureInfo("en-US")), DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]

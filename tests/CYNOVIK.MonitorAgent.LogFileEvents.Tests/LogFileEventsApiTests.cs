@@ -38,7 +38,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
 
             var url = AgentApi.FreeUrl("LogFileEvents");
             var connection = new ApiConnection(url, AgentApi.Key);
-            IServiceSettings settings = new ServiceSettings { ServiceName = "Log File Events", Environment = "Test" };
+            IServiceSettings settings = new ServiceSettings { ServiceName = "Log File Events", Environment = "Test", DefaultCacheTime = 0 };
             Api = new AgentApi(url, typeof(ILogFileEventsContract), new ServiceApi("1.0", ref connection, "tester", ref settings));
         }
 
@@ -204,6 +204,17 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
 
             Assert.Equal("Log File Event: Ended in time, filter '(' is not a valid regular expression", (string)answer["Collection"]["Items"][0]["Data"]["Message"]);
             Assert.Equal("^ok", (string)JObject.Parse(File.ReadAllText(SettingsFile))["LogFileEvents"][0]["Filter"]);
+        }
+
+        [Fact]
+        public void SourceAnswersAfterASaveWithoutContentRules()
+        {
+            var configuration = JObject.Parse(File.ReadAllText(SettingsFile));
+            configuration.Remove("LogFileContents");
+
+            _api.Post("SaveConfiguration", configuration.ToString());
+
+            Assert.Equal(ResourceStatusCode.Error, Status((JArray)_api.Get("source")["Resources"], "Failed"));
         }
 
         [Fact]

@@ -106,6 +106,14 @@ namespace CYNOVIK.MonitorAgent.WMQ.Tests
         }
 
         [Fact]
+        public void ListMessagesAnswersAnEmptyQueueNameAsAnUnknownObject()
+        {
+            var answer = JObject.Parse(AgentHost.Call("GET", _url + "ListMessages?resourceName=&categoryName=WMQ%20Queue&applicationName=Local&page=1", null, true));
+
+            Assert.Contains("MQRC 2085", (string)answer["Collection"]["Error"]["Message"]);
+        }
+
+        [Fact]
         public void SavedThresholdsAreUsedAndABadTimeSpanIsRefused()
         {
             Fill("WARNING", "a", "b");

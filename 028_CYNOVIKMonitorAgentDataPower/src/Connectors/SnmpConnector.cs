@@ -98,7 +98,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Connectors
             {
                 logNotificationsDataAccess.Insert(new DpLogNotification
                 {
-                    DataPowerId = _dataPower.DataPowerId.Value, Type = type, Severity = severity, LogDateTime = DateTime.UtcNow,
+                    DataPowerId = _dataPower.DataPowerId.Value, Type = type, Severity = severity, LogDateTime = DateTime.Now,
                     Object = value(3), ObjectName = value(4), TransId = value(5), Text = value(6), Domain = value(7), EventCode = value(8)
                 });
             }
@@ -106,7 +106,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Connectors
             {
                 logNotificationsDataAccess.Insert(new DpLogInternalNotification
                 {
-                    DataPowerId = _dataPower.DataPowerId.Value, Type = type, Severity = severity, LogDateTime = DateTime.UtcNow,
+                    DataPowerId = _dataPower.DataPowerId.Value, Type = type, Severity = severity, LogDateTime = DateTime.Now,
                     TransId = value(5), Text = value(6), Domain = value(7), EventCode = value(8)
                 });
             }

@@ -587,7 +587,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
                 Severity = GetSeverityName(dpLogNotification),
                 Type = GetTypeName(dpLogNotification),
                 LogNotificationId = dpLogNotification.LogNotificationId.Value,
-                DateTime = SourceHelper.GetCultureDateTimeFormat(settingsModel.CultureInfo, dpLogNotification.LogDateTime.ToLocalTime()),
+                DateTime = SourceHelper.GetCultureDateTimeFormat(settingsModel.CultureInfo, dpLogNotification.LogDateTime),
                 StatusCode = status,
                 LogText = dpLogNotification.Text
             };
