@@ -866,6 +866,8 @@ namespace CYNOVIK.MonitorAgent.SQL
                 var settingsModel = ReadFromSettingsFileJson<SettingsModel>();
 
                 SpecificSizeCheck specificSizeCheck = null;
+                // The source names a database's log row "<database> - log": its check is the database's.
+                resourceName = resourceName.EndsWith(" - log") ? resourceName.Substring(0, resourceName.Length - " - log".Length) : resourceName;
                 // Matches the application name the console sent. The applicationId parameter is
                 // the new application to assign.
                 int tempApplicationId = GetApplicationIdFromName(applicationName, settingsModel);

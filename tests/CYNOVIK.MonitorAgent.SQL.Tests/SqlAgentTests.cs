@@ -78,6 +78,29 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
 
         private JToken Data(string path) => _client.Get(path)["Collection"]["Items"][0]["Data"];
 
+        /// <summary>
+        /// The names the console calls each source row of the category with: the row's, its category's and its application's.
+        /// </summary>
+        private JObject[] Rows(int categoryId)
+        {
+            var source = _client.Get("source");
+            return source["Resources"].Where(r => (int)r["CategoryId"] == categoryId).Select(r => new JObject
+            {
+                ["resourceName"] = r["Name"],
+                ["categoryName"] = source["Categories"].Single(c => (int)c["CategoryId"] == categoryId)["Name"],
+                ["applicationName"] = source["Applications"].Single(a => (int)a["ApplicationId"] == (int)r["ApplicationId"])["Name"]
+            }).ToArray();
+        }
+
+        private static string Query(JObject row) => string.Join("&", row.Properties().Select(p => p.Name + "=" + Uri.EscapeDataString((string)p.Value)));
+
+        private static string Body(JObject row, object more)
+        {
+            var body = (JObject)row.DeepClone();
+            body.Merge(JObject.FromObject(more));
+            return body.ToString();
+        }
+
         private bool JobEnabled(string name) =>
             _fixture.Server.Read(c => Convert.ToBoolean(c.Get("msdb").Table("dbo.sysjobs").Rows.Single(j => (string)j.Get("name") == name).Get("enabled")));
 
@@ -99,8 +122,8 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
             Assert.Equal(1, status["3 HR"]);
             Assert.Equal(5, status["3 Archive"]);
             Assert.Equal(0, status["8 SQL01"]);
-            Assert.Equal(0, status["11 Finance/Warehouse/LoadSales.dtsx"]);
-            Assert.Equal(2, status["11 Finance/Warehouse/LoadStock.dtsx"]);
+            Assert.Equal(0, status["11 LoadSales.dtsx"]);
+            Assert.Equal(2, status["11 LoadStock.dtsx"]);
             Assert.Equal(1, status["9 Invoices"]);
         }
 
@@ -155,6 +178,41 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
             var form = Data("EditSizeCheck?resourceName=HR%20-%20log&categoryName=SQL%20Size%20Checks&applicationName=SQL01");
 
             Assert.Equal(600, (int)form["LogSize"]["Size"]);
+        }
+
+        [Fact]
+        public void LogRowSizeCheckIsSavedIntoTheDatabasesCheck()
+        {
+            _client.Post("SaveSizeCheck", Body(Rows(3).Single(r => (string)r["resourceName"] == "HR - log"), new { errorSizeMB = 9000, warningSizeMB = 8000, transactionLogWarningSizeMB = 300, transactionLogErrorSizeMB = 400, description = "HR", applicationId = 1 }));
+            _client.Post("SaveSizeCheck", Body(Rows(7).Single(r => (string)r["resourceName"] == "HR - log"), new { errorSizeMB = 9000, warningSizeMB = 8000, transactionLogWarningSizeMB = 300, transactionLogErrorSizeMB = 500, description = "HR", applicationId = 1 }));
+
+            var check = JObject.Parse(File.ReadAllText(SqlAgentFixture.SettingsFile))["Connections"][0]["SizeCheck"]["SpecificSizeChecks"].Single();
+            Assert.Equal("HR", (string)check["DatabaseName"]);
+            Assert.Equal(500, (int)check["TransactionLogErrorSizeMB"]);
+        }
+
+        [Fact]
+        public void AzureSizeCheckNamedApartFromItsDatabaseIsEditedAndSaved()
+        {
+            var settings = JObject.Parse(SqlAgentFixture.Settings);
+            settings["AzureSqlDatabases"][0]["Name"] = "Invoices MB";
+            File.WriteAllText(SqlAgentFixture.SettingsFile, settings.ToString());
+            var row = Rows(9).Single();
+
+            var form = Data("EditSizeCheckAzure?" + Query(row));
+            _client.Post("SaveSizeCheckAzure", Body(row, new { errorSize = 95, warningSize = 80, sizeEvaluationType = 0, description = "Used", applicationId = 1 }));
+
+            Assert.Equal("Invoices", (string)form["DatabaseConnection"]["Database"]);
+            Assert.Equal(80, (int)JObject.Parse(File.ReadAllText(SqlAgentFixture.SettingsFile))["AzureSqlDatabases"][0]["SizeCheck"]["WarningSize"]);
+        }
+
+        [Fact]
+        public void EachSsisRowListsItsExecutions()
+        {
+            var executions = Rows(11).Select(r => Data("ViewSSISExecutions?page=1&" + Query(r))["SSISExecutions"]).ToArray();
+
+            Assert.Equal(new[] { "LoadSales.dtsx", "LoadSales.dtsx" }, executions[0].Select(e => (string)e["PackageName"]));
+            Assert.Equal(new[] { "LoadStock.dtsx", "LoadStock.dtsx" }, executions[1].Select(e => (string)e["PackageName"]));
         }
 
         [Fact]

@@ -58,6 +58,8 @@ FROM sys.database_files WHERE type_desc = @typeDesc";
             };
             try
             {
+                // The size check actions find the database by its catalog: the row is named after it.
+                resource.Name = new SqlConnectionStringBuilder(database.ConnectionString).InitialCatalog;
                 long used, max;
                 ReadSize(database, out used, out max);
                 var value = database.SizeCheck.SizeEvaluationType == SizeEvaluationType.Percent ? (max == 0 ? 0 : used * 100 / max) : used;

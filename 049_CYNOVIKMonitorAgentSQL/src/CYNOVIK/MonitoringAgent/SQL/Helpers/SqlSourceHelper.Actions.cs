@@ -55,10 +55,16 @@ namespace CYNOVIK.MonitorAgent.SQL.Helpers
         {
             foreach (var package in connection.SSIS.SpecificSSIS ?? new List<SpecificSSIS>())
             {
+                // ViewSSISExecutions reads the package as the row's name and "<server>/<folder>/<project>"
+                // as its application: each project is an application of the source.
+                var applicationName = $"{connection.Name}/{package.FolderName}/{package.ProjectName}";
+                var application = source.Applications.FirstOrDefault(a => a.Name == applicationName);
+                if (application == null)
+                    source.Applications.Add(application = new Application { ApplicationId = source.Applications.Select(a => a.ApplicationId).DefaultIfEmpty(0).Max() + 1, Name = applicationName });
                 var resource = new Resource
                 {
-                    Name = $"{package.FolderName}/{package.ProjectName}/{package.PackageName}",
-                    ApplicationId = connection.ApplicationId,
+                    Name = package.PackageName,
+                    ApplicationId = application.ApplicationId,
                     CategoryId = (int)SqlCategoryId.SSIS,
                     Description = package.Description,
                     StatusCode = ResourceStatusCode.Unknown
