@@ -110,20 +110,24 @@ namespace Gallerel.Service.LoggingService.Tests
         }
 
         [Fact]
-        public void TheActiveBizTalkLogAgentsTrackedEventsAndDataAreCopiedOnceIntoTheLogDatabase()
+        public void TheActiveBizTalkLogAgentsTrackedEventsAndDataAreCopiedOnceIntoTheLogDatabases()
         {
             // Seed/BizTalkDTADb/LoggingService.json: one message, received and sent (two events), with one part.
             // The log tables exist once the copy has written its first row.
-            int Count(string table)
+            int Count(string table, string database = "GallerelLog")
             {
-                try { return Convert.ToInt32(_service.Scalar("SELECT COUNT(1) FROM " + table + " WHERE MessageGuid = '8f2b6c1e-0000-4000-8000-000000000001'", "GallerelLog")); }
+                try { return Convert.ToInt32(_service.Scalar("SELECT COUNT(1) FROM " + table + " WHERE MessageGuid = '8f2b6c1e-0000-4000-8000-000000000001'", database)); }
                 catch (SqlException) { return 0; }
             }
             for (int i = 0; i < 60 && (Count("Log.MessageData") < 1 || Count("Log.Events") < 2); i++) Thread.Sleep(1000);
+            // A split, as the create-database item makes it: a new log database, registered as the active one.
+            _service.Scalar("CREATE DATABASE [GallerelLog_1]");
+            _service.Scalar("INSERT INTO cnfg.LogDatabases (Server, IsRemoteServer, IsReadOnly, [Database], Description, StartDate, IsDeleted) VALUES ('localhost', 0, 0, 'GallerelLog_1', '', GETDATE(), 0)");
             // The copy runs every 10 seconds (Seed/Gallerel/BizTalkLogAgent.json): the next run finds nothing new, nor does the one after it.
             Thread.Sleep(25000);
             Assert.Equal(1, Count("Log.MessageData"));
             Assert.Equal(2, Count("Log.Events"));
+            Assert.Equal(0, Count("Log.MessageData", "GallerelLog_1") + Count("Log.Events", "GallerelLog_1"));
         }
 
         [Fact]

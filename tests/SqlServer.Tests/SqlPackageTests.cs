@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -74,6 +75,55 @@ namespace SqlServer.Tests
                 }
             }
             return version;
+        }
+
+        private SqlConnection Open(string database)
+        {
+            var connection = new SqlConnection("Server=127.0.0.1," + _server.Port + ";Database=" + database + ";User Id=sa;Password=stand-in;Enlist=false");
+            connection.Open();
+            return connection;
+        }
+
+        // As the Logging Service's create-database item reads the active log database's size (062 CreateDatabaseWorkItem).
+        private string TotalSizeMb(string database)
+        {
+            var size = "";
+            using (var connection = Open("Gallerel"))
+            using (var command = new SqlCommand(string.Format(@"SELECT 
+          database_name = DB_NAME(database_id)
+        , log_size_mb = CAST(SUM(CASE WHEN type_desc = 'LOG' THEN size END) / 128 AS INT)
+        , row_size_mb = CAST(SUM(CASE WHEN type_desc = 'ROWS' THEN size END) / 128 AS INT)
+        , total_size_mb = CAST(SUM(size) / 128 AS INT)
+    FROM [{0}].[master].[sys].[master_files] WITH(NOWAIT)
+    WHERE DB_NAME(database_id) = @databaseName
+        OR @databaseName IS NULL
+    GROUP BY database_id", "localhost"), connection))
+            {
+                command.Parameters.AddWithValue("@databaseName", database);
+                using (var reader = command.ExecuteReader())
+                {
+                    while (reader.Read()) size = reader[3].ToString();
+                }
+            }
+            return size;
+        }
+
+        [Fact]
+        public void A_published_log_database_has_its_files_in_master_sized_by_what_it_holds()
+        {
+            Publish(Dacpac("1.0.0.0"), "GallerelLog");
+            Assert.Equal("0", TotalSizeMb("GallerelLog"));
+
+            // A body of 2 MB, as 017 MessageData.Insert writes it.
+            using (var connection = Open("GallerelLog"))
+            using (var command = new SqlCommand("Log_MessageData_Insert", connection) { CommandType = CommandType.StoredProcedure })
+            {
+                command.Parameters.AddWithValue("@messageBody", new byte[2 * 1024 * 1024]);
+                command.Parameters.AddWithValue("@logAgentValueId", 1);
+                command.ExecuteNonQuery();
+            }
+
+            Assert.Equal("2", TotalSizeMb("GallerelLog"));
         }
 
         [Fact]

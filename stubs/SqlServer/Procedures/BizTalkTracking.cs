@@ -3,7 +3,7 @@
 // (dbo.dta_MessageInOutEvents) and message parts (dbo.Tracking_Parts1) are read from the
 // BizTalkDTADb database of this stand-in (Seed/BizTalkDTADb) and copied into the log database's
 // Log.Events and Log.MessageData, for the log agent value given, after the position the caller sends
-// (else after what was copied for it).
+// (else after what was copied for it into any registered log database).
 // Before the copy starts, the service makes its two default message types
 // (cnfg_MessageTypes_CreateIfNotExists) and syncs the log agent's end points with the BizTalk
 // group's receive locations and send ports (cnfg_EndPoints_SyncWithBizTalk, from BizTalkMgmtDb as
@@ -69,14 +69,14 @@ namespace SqlServer.Procedures
             // Answers one row: events inserted, last sequence number, last created time (of the batch,
             // else the position it continued from). Without a position (a first run, a restart, a run
             // after one that found nothing new) it continues after the newest event copied for the
-            // log agent value.
+            // log agent value in any registered log database.
             r.Procedure("Log_DTACopyTrackedEvents", call =>
             {
                 var events = call.Table("Log.Events");
                 var logAgentValueId = call["logAgentValueId"];
                 var position = call.Has("lastSeqNoForTrackedEvents")
                     ? (Created: Convert.ToDateTime(call["lastDateTimeForTrackedEvents"]), SeqNo: Convert.ToInt64(call["lastSeqNoForTrackedEvents"]))
-                    : events.Where("LogAgentValueId", logAgentValueId).Select(e => (Created: Date(e.Get("LogDateTime")), SeqNo: Convert.ToInt64(e.Get("SequenceNo")))).DefaultIfEmpty().Max();
+                    : Copied(call, "Log.Events").Select(e => (Created: Date(e.Get("LogDateTime")), SeqNo: Convert.ToInt64(e.Get("SequenceNo")))).DefaultIfEmpty().Max();
                 var batch = Tracking(call, "dbo.dta_MessageInOutEvents").Rows
                     .Select(e => new { Row = e, Created = Convert.ToDateTime(e.Get("dtTimestamp")), SeqNo = Convert.ToInt64(e.Get("nServiceInstanceSequenceNo")) })
                     .Where(e => (e.Created, e.SeqNo).CompareTo(position) > 0)
@@ -109,8 +109,8 @@ namespace SqlServer.Procedures
             });
 
             // The message parts inserted into the tracking database after @lastDateTimeForTrackedData
-            // (without it, after the newest part copied for the log agent value), up to @maxRows;
-            // Log_DTAInsertTrackedData gets them back as its @data table.
+            // (without it, after the newest part copied for the log agent value in any registered log
+            // database), up to @maxRows; Log_DTAInsertTrackedData gets them back as its @data table.
             r.Procedure("Log_DTAGetTrackedData", call => call.Result(TrackedData(call)));
             r.Procedure("Log_DTARetryGetTrackedData", call => call.Result(TrackedData(call)));
 
@@ -138,7 +138,7 @@ namespace SqlServer.Procedures
         private static ResultSet TrackedData(Call call)
         {
             var after = call["lastDateTimeForTrackedData"] != null ? Convert.ToDateTime(call["lastDateTimeForTrackedData"])
-                : call.Table("Log.MessageData").Where("LogAgentValueId", call["logAgentValueId"]).Select(p => Date(p.Get("LogDateTime"))).DefaultIfEmpty().Max();
+                : Copied(call, "Log.MessageData").Select(p => Date(p.Get("LogDateTime"))).DefaultIfEmpty().Max();
             var rs = new ResultSet();
             rs.AddColumn("MessageGuid", typeof(Guid));
             rs.AddColumn("BodyId", typeof(int));
@@ -156,6 +156,12 @@ namespace SqlServer.Procedures
             }
             return rs;
         }
+
+        /// <summary>The rows copied for the log agent value into any log database registered in the config
+        /// database, or the one the call works on (so nothing is copied twice after a split).</summary>
+        private static System.Collections.Generic.IEnumerable<Row> Copied(Call call, string table) =>
+            call.Table("cnfg.LogDatabases").Rows.Select(d => call.Catalog.Get(d.Get("Database") as string)).Concat(new[] { call.LogDatabase }).Where(db => db != null).Distinct()
+                .SelectMany(db => db.Table(table).Where("LogAgentValueId", call["logAgentValueId"]));
 
         private static DateTime Date(object value) => value is DateTimeOffset o ? o.UtcDateTime : Convert.ToDateTime(value);
 

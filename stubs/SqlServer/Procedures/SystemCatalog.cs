@@ -1,7 +1,10 @@
 // Part of the SQL Server stand-in: inline statements on the server's own catalog (sys.databases,
 // msdb.dbo.sysdac_instances, USE) as the installers and the Logging Service send them.
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using SqlServer.Engine;
 
 namespace SqlServer.Procedures
@@ -45,6 +48,7 @@ namespace SqlServer.Procedures
             // with no files there has no row.
             r.Statement(@"SELECT database_name = DB_NAME\(database_id\) , log_size_mb = .* FROM \[[^\]]*\]\.\[master\]\.\[sys\]\.\[master_files\] .* GROUP BY database_id", call =>
             {
+                DatabaseFiles(call.Catalog);
                 var master = call.Catalog.Get("master");
                 var name = call["@databaseName"] as string;
                 var rs = new ResultSet();
@@ -65,6 +69,30 @@ namespace SqlServer.Procedures
                 var name = call.Match.Groups["db"].Value;
                 call.NewDatabase = call.Catalog.Get(name) ?? throw new SqlErrorException(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
             });
+        }
+
+        /// <summary>Gives each database the stand-in holds that master's seed does not describe its row in
+        /// sys.databases (with its create_date) and its data and log files in sys.master_files, in 8 KB
+        /// pages: the data file the pages the database takes in the stand-in's data file, the log file
+        /// none (each change is saved to the data file at once).</summary>
+        private static void DatabaseFiles(Catalog catalog)
+        {
+            var master = catalog.Get("master");
+            var databases = master.Table("sys.databases");
+            var files = master.Table("sys.master_files");
+            foreach (var db in catalog.Databases.Values.ToList())
+            {
+                var row = databases.Rows.FirstOrDefault(d => db.Name.Equals((string)d.Get("name"), StringComparison.OrdinalIgnoreCase))
+                    ?? databases.Insert(new Dictionary<string, object> { ["database_id"] = databases.Rows.Select(d => Convert.ToInt32(d.Get("database_id"))).DefaultIfEmpty().Max() + 1, ["name"] = db.Name, ["create_date"] = db.CreateDate });
+                if (row.Get("create_date") == null) continue;
+                foreach (var file in files.Where("database_id", row.Get("database_id")).ToList()) files.Delete(file);
+                using (var data = new MemoryStream())
+                {
+                    new BinaryFormatter().Serialize(data, db);
+                    files.Insert(new Dictionary<string, object> { ["database_id"] = row.Get("database_id"), ["name"] = db.Name, ["type_desc"] = "ROWS", ["size"] = (int)((data.Length + 8191) / 8192) });
+                }
+                files.Insert(new Dictionary<string, object> { ["database_id"] = row.Get("database_id"), ["name"] = db.Name + "_log", ["type_desc"] = "LOG", ["size"] = 0 });
+            }
         }
     }
 }
