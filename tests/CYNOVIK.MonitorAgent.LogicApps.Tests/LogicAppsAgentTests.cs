@@ -1,11 +1,15 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using AzureManagementApi;
+using CYNOVIK.Libraries.Contracts.LogApi.Data;
 using CYNOVIK.MonitorAgent.LogicApps.Models;
+using CYNOVIK.MonitorAgent.LogicApps.WorkerItems;
 using Newtonsoft.Json.Linq;
 using VALRITO.Libraries.Service.Contracts;
 using Xunit;
@@ -83,6 +87,24 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Tests
         }
     }
 
+    /// <summary>
+    /// The Log API as the agent's log item reaches it (SOAP, basicHttpBinding): notes the run of each event.
+    /// </summary>
+    [ServiceContract(Namespace = "http://schemas.logproduct.example/LogApi/2012/1", Name = "ILogApiService")]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class LogApiRecorder
+    {
+        public const string Address = "http://127.0.0.1:9642/LogApiService.svc/soap";
+        public readonly ConcurrentQueue<string> Runs = new ConcurrentQueue<string>();
+
+        [OperationContract(Action = "http://schemas.logproduct.example/LogApi/2012/1/ILogApiService/LogEvent", ReplyAction = "http://schemas.logproduct.example/LogApi/2012/1/ILogApiService/LogEventResponse")]
+        public LogReceipt LogEvent(Event e, int logAgentId)
+        {
+            Runs.Enqueue(e.EndPointName + "/" + e.ProcessingModuleName);
+            return new LogReceipt { LogStatus = LogStatus.Success };
+        }
+    }
+
     public class LogicAppsAgentTests : IClassFixture<LogicAppsAgent>
     {
         private const string Application = "Integration (local)/rg-integration/";
@@ -126,6 +148,64 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Tests
             var reply = _agent.Client.GetAsync(LogicAppsAgent.Api + "Details?resourceName=nope&categoryName=Logic%20App&applicationName=" + Uri.EscapeDataString(Application + "nope")).Result;
 
             Assert.Equal(400, (int)reply.StatusCode);
+        }
+
+        /// <summary>
+        /// One run of the log item as the agent's Core adds it, for a subscription logging the resource group
+        /// rg-logs to the recorder; its sent runs are kept beside the agent's settings file.
+        /// </summary>
+        private static void RunLogItem()
+        {
+            var settings = new ExtendedServiceSettings { ServiceName = "Logic Apps" };
+            ServiceApi.UpdateServiceSettingsFromModel(ref settings, ServiceApi.LoadSettings("{\"Version\":\"1.3\",\"Subscriptions\":[{\"Name\":\"Integration\",\"SubscriptionId\":\"11111111-1111-1111-1111-111111111111\",\"ResourceGroups\":[{\"Name\":\"rg-logs\"}],\"TenantId\":\"tenant-1\",\"ClientId\":\"client-1\",\"ClientSecret\":\"secret-1\",\"Log\":{\"Enabled\":true,\"LogAPI\":\"" + LogApiRecorder.Address + "\",\"LogAgentId\":1},\"Monitor\":{\"Enabled\":false}}]}"));
+            IServiceSettings serviceSettings = settings;
+            var logItem = new LogicAppsLogWorkItem(60000, "test", ref serviceSettings);
+            logItem.Start(true);
+            logItem.CompletedRun.WaitOne();
+            logItem.Stop();
+        }
+
+        private const string SyncLogicApp = "subscriptions/11111111-1111-1111-1111-111111111111/resourceGroups/rg-logs/providers/Microsoft.Logic/workflows/sync-la";
+
+        private void WriteRun(string name, string startTime, string status)
+        {
+            var run = SyncLogicApp + "/runs/" + name;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_agent.Data, run)));
+            File.WriteAllText(Path.Combine(_agent.Data, run + ".json"), "{\"id\":\"/" + run + "\",\"name\":\"" + name + "\",\"properties\":{\"startTime\":\"" + startTime + "\"," + (status == "Running" ? "" : "\"endTime\":\"2026-12-12T23:30:00Z\",") + "\"status\":\"" + status + "\"}}");
+        }
+
+        [Fact]
+        public void LogItemSendsEachRunOnceWhenItHasFinishedAlsoAfterARestart()
+        {
+            WriteRun("run-1", "2026-12-12T21:00:00Z", "Succeeded");
+            WriteRun("run-2", "2026-12-12T22:00:00Z", "Running");
+            File.WriteAllText(Path.Combine(_agent.Data, SyncLogicApp + ".json"), "{\"id\":\"/" + SyncLogicApp + "\",\"name\":\"sync-la\",\"properties\":{}}");
+            // The sent runs beside the settings file (logicapps.tests.settings.json), left by an earlier test run.
+            File.Delete("logicapps.tests.settings.sent.txt");
+            var logApi = new LogApiRecorder();
+            var host = new ServiceHost(logApi);
+            host.AddServiceEndpoint(typeof(LogApiRecorder), new BasicHttpBinding(), LogApiRecorder.Address);
+            host.Open();
+            try
+            {
+                RunLogItem();
+                WriteRun("run-3", "2026-12-12T23:00:00Z", "Succeeded");
+                RunLogItem();
+                // run-2 finishes after the later run-3 was sent.
+                WriteRun("run-2", "2026-12-12T22:00:00Z", "Failed");
+                RunLogItem();
+                Assert.Equal(new[] { "sync-la/run-1", "sync-la/run-3", "sync-la/run-2" }, logApi.Runs.ToArray());
+
+                // The agent restarts (a new AppDomain, as a new process starts): nothing is sent again.
+                var restarted = AppDomain.CreateDomain("restarted", null, AppDomain.CurrentDomain.SetupInformation);
+                restarted.DoCallBack(RunLogItem);
+                AppDomain.Unload(restarted);
+                Assert.Equal(3, logApi.Runs.Count);
+            }
+            finally
+            {
+                host.Close();
+            }
         }
     }
 }

@@ -6,8 +6,8 @@ using CYNOVIK.MonitorAgent.LogicApps.LogApi;
 using CYNOVIK.MonitorAgent.LogicApps.Models;
 using CYNOVIK.MonitorAgent.LogicApps.Models.Settings;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Globalization;
 using System.ServiceModel;
 using VALRITO.Libraries.Service.Contracts;
@@ -22,10 +22,10 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Helpers
     public class LogHelper : Log4NetLogger
     {
         /// <summary>
-        /// The start time of the newest finished run already sent, per Logic App id; kept for as
-        /// long as the agent runs, so each run is sent once.
+        /// The ids of the runs already sent, one a line, in a file beside the settings file, so
+        /// each finished run is sent once, also after a restart.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, DateTime> _lastSent = new ConcurrentDictionary<string, DateTime>();
+        private static readonly string _sentFile = System.IO.Path.ChangeExtension(ConfigurationManager.AppSettings["SettingsFile"], "sent.txt");
 
         private readonly ExtendedServiceSettings _settings;
 
@@ -40,6 +40,7 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Helpers
         /// </summary>
         public void SyncEvents(SubscriptionSettings subscription)
         {
+            var sent = new HashSet<string>(System.IO.File.Exists(_sentFile) ? System.IO.File.ReadAllLines(_sentFile) : new string[0]);
             var client = new LogApiServiceClient(new BasicHttpBinding(), new EndpointAddress(subscription.Log.LogAPI));
             try
             {
@@ -48,17 +49,15 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Helpers
                     var manager = new LogicAppsManager(ref subscription.AzureConnectionManager, subscription.SubscriptionId, resourceGroup.Name, subscription.SubscriptionName);
                     foreach (var logicApp in manager.GetLogicApps())
                     {
-                        DateTime lastSent;
-                        var since = _lastSent.TryGetValue(logicApp.id, out lastSent) ? lastSent : (DateTime?)null;
-                        var runs = manager.GetLogicAppRunsByName(logicApp.name, since, null, OrderByEnum.DESC);
+                        var runs = manager.GetLogicAppRunsByName(logicApp.name, null, null, OrderByEnum.DESC);
 
                         foreach (var run in runs)
                         {
-                            if (run.endTime == null || (since.HasValue && run.startTime <= since.Value))
+                            if (run.endTime == null || sent.Contains(run.id))
                                 continue;
 
                             client.LogEvent(CreateEvent(logicApp, run, subscription.Log.LogAgentId), subscription.Log.LogAgentId);
-                            _lastSent[logicApp.id] = run.startTime;
+                            System.IO.File.AppendAllLines(_sentFile, new[] { run.id });
                         }
                     }
                 }
