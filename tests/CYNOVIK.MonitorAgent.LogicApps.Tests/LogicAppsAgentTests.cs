@@ -7,6 +7,7 @@ using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using AzureManagementApi;
+using CYNOVIK.Libraries.Contracts.LogApi;
 using CYNOVIK.Libraries.Contracts.LogApi.Data;
 using CYNOVIK.MonitorAgent.LogicApps.Models;
 using CYNOVIK.MonitorAgent.LogicApps.WorkerItems;
@@ -90,14 +91,12 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Tests
     /// <summary>
     /// The Log API as the agent's log item reaches it (SOAP, basicHttpBinding): notes the run of each event.
     /// </summary>
-    [ServiceContract(Namespace = "http://schemas.logproduct.example/LogApi/2012/1", Name = "ILogApiService")]
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class LogApiRecorder
+    public class LogApiRecorder : ILogApiService
     {
         public const string Address = "http://127.0.0.1:9642/LogApiService.svc/soap";
         public readonly ConcurrentQueue<string> Runs = new ConcurrentQueue<string>();
 
-        [OperationContract(Action = "http://schemas.logproduct.example/LogApi/2012/1/ILogApiService/LogEvent", ReplyAction = "http://schemas.logproduct.example/LogApi/2012/1/ILogApiService/LogEventResponse")]
         public LogReceipt LogEvent(Event e, int logAgentId)
         {
             Runs.Enqueue(e.EndPointName + "/" + e.ProcessingModuleName);
@@ -184,7 +183,7 @@ namespace CYNOVIK.MonitorAgent.LogicApps.Tests
             File.Delete("logicapps.tests.settings.sent.txt");
             var logApi = new LogApiRecorder();
             var host = new ServiceHost(logApi);
-            host.AddServiceEndpoint(typeof(LogApiRecorder), new BasicHttpBinding(), LogApiRecorder.Address);
+            host.AddServiceEndpoint(typeof(ILogApiService), new BasicHttpBinding(), LogApiRecorder.Address);
             host.Open();
             try
             {
