@@ -127,6 +127,32 @@ namespace SqlServer.Tests
         }
 
         [Fact]
+        public void Of_two_splits_on_one_day_the_one_registered_last_is_the_active_log_database()
+        {
+            // The create-database item registers each size split with the start of today (062 CreateDatabaseWorkItem).
+            using (var connection = Open("Gallerel"))
+            {
+                foreach (var database in new[] { "GallerelLog_1", "GallerelLog_2" })
+                {
+                    // As 017 LogDatabases.Insert calls it.
+                    using (var command = new SqlCommand("cnfg_LogDatabases_Insert", connection) { CommandType = CommandType.StoredProcedure })
+                    {
+                        command.Parameters.AddWithValue("@serverName", "localhost");
+                        command.Parameters.AddWithValue("@databaseName", database);
+                        command.Parameters.AddWithValue("@startDate", DateTime.Today);
+                        command.ExecuteNonQuery();
+                    }
+                }
+                using (var command = new SqlCommand("cnfg_LogDatabases_SelectActive", connection) { CommandType = CommandType.StoredProcedure })
+                using (var reader = command.ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal("GallerelLog_2", reader["Database"]);
+                }
+            }
+        }
+
+        [Fact]
         public void Publish_creates_the_database_and_an_upgrade_replaces_its_registered_version()
         {
             var first = Publish(Dacpac("1.0.0.0"), "IM_MonitorAgent_BizTalk");

@@ -82,11 +82,11 @@ namespace SqlServer.Engine
         }
 
         /// <summary>The row of cnfg.LogDatabases in use: not deleted, not read-only, the newest start
-        /// date that has begun (else the newest).</summary>
+        /// date that has begun (else the newest); of one start date, the one registered last.</summary>
         public Row ActiveLogDatabase()
         {
             if (!Database.Tables.TryGetValue("cnfg.LogDatabases", out var logDatabases)) return null;
-            var open = logDatabases.Rows.Where(r => !Equals(r.Get("IsDeleted"), true) && !Equals(r.Get("IsReadOnly"), true))
+            var open = Enumerable.Reverse(logDatabases.Rows).Where(r => !Equals(r.Get("IsDeleted"), true) && !Equals(r.Get("IsReadOnly"), true))
                 .OrderByDescending(r => r.Get("StartDate") as DateTime? ?? DateTime.MinValue).ToList();
             return open.FirstOrDefault(r => (r.Get("StartDate") as DateTime? ?? DateTime.MinValue) <= DateTime.Now) ?? open.FirstOrDefault();
         }
