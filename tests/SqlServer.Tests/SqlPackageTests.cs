@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Text;
 using SqlServer;
 using Xunit;
@@ -84,20 +85,15 @@ namespace SqlServer.Tests
             return connection;
         }
 
-        // As the Logging Service's create-database item reads the active log database's size (062 CreateDatabaseWorkItem).
+        // The Logging Service's create-database item's own query for the active log database's size (062 CreateDatabaseWorkItem).
+        private static readonly string SizeSql = (string)Type.GetType("Gallerel.Service.LoggingService.WorkItems.CreateDatabaseWorkItem, Gallerel.Service.LoggingService", true)
+            .GetField("SQLPROCGETDATABASESIZE", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
         private string TotalSizeMb(string database)
         {
             var size = "";
             using (var connection = Open("Gallerel"))
-            using (var command = new SqlCommand(string.Format(@"SELECT 
-          database_name = DB_NAME(database_id)
-        , log_size_mb = CAST(SUM(CASE WHEN type_desc = 'LOG' THEN size END) / 128 AS INT)
-        , row_size_mb = CAST(SUM(CASE WHEN type_desc = 'ROWS' THEN size END) / 128 AS INT)
-        , total_size_mb = CAST(SUM(size) / 128 AS INT)
-    FROM [{0}].[master].[sys].[master_files] WITH(NOWAIT)
-    WHERE DB_NAME(database_id) = @databaseName
-        OR @databaseName IS NULL
-    GROUP BY database_id", "localhost"), connection))
+            using (var command = new SqlCommand(string.Format(SizeSql, "localhost"), connection))
             {
                 command.Parameters.AddWithValue("@databaseName", database);
                 using (var reader = command.ExecuteReader())
