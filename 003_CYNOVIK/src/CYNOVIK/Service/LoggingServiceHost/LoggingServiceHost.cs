@@ -36,7 +36,7 @@ namespace CYNOVIK.Service.LoggingServiceHost
 
         public override void Init()
         {
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             string executionPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string pathToDacFile = Path.Combine(executionPath, GallerelLogDatabaseDacPacFileName);
 
