@@ -25,7 +25,6 @@ namespace Gallerel.Service.LoggingServiceHost
         public override void Init()
         {
             System.Net.ServicePointManager.SecurityProtocol =
-              System.Net.SecurityProtocolType.Ssl3 |
 	      System.Net.SecurityProtocolType.Tls |
 	      System.Net.SecurityProtocolType.Tls11 |
 	      System.Net.SecurityProtocolType.Tls12;
