@@ -18,6 +18,7 @@ namespace Gallerel.Service.LoggingServiceHost
 
         private static readonly ManualResetEvent TerminationRequestedEvent = new ManualResetEvent(false);
         private static readonly ManualResetEvent TerminationCompletedEvent = new ManualResetEvent(false);
+        private static readonly HandlerRoutine ConsoleCtrlHandler = ConsoleCtrlCheck;
 
         public delegate bool HandlerRoutine(CtrlTypes CtrlType);
         [System.Runtime.InteropServices.DllImport("Kernel32", EntryPoint = "SetConsoleCtrlHandler")]
@@ -32,7 +33,7 @@ namespace Gallerel.Service.LoggingServiceHost
 	    }
 	    else
 	    {
-		SetConsoleCtrlHandler(ConsoleCtrlCheck, true);
+		SetConsoleCtrlHandler(ConsoleCtrlHandler, true);
 
 		try
 		{
