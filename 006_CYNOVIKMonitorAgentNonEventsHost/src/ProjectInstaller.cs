@@ -51,6 +51,7 @@ namespace CYNOVIK.MonitorAgent.NonEventsHost
 			serviceProcessInstaller1.Password = null;
 			serviceProcessInstaller1.Username = null;
 			IMMonitorAgentNonEvents.DelayedAutoStart = true;
+			IMMonitorAgentNonEvents.StartType = ServiceStartMode.Automatic;
 			IMMonitorAgentNonEvents.ServiceName = "CYNOVIK Monitor Agent - Non Events";
 			Installers.AddRange(new Installer[2] { serviceProcessInstaller1, IMMonitorAgentNonEvents });
 		}
