@@ -177,20 +177,28 @@ namespace CYNOVIK.Installer.MonitorAgent.DynamicsCRMDatabase.Helpers
                 process.EnableRaisingEvents = true;
                 process.Start();
 
+                StringBuilder errorReceived = new StringBuilder();
+                Thread errorReader = new Thread(() =>
+                {
+                    while (!process.StandardError.EndOfStream)
+                    {
+                        string text = process.StandardError.ReadLine();
+                        errorReceived.Append(text + Environment.NewLine);
+                    }
+                });
+                errorReader.Start();
+
                 Thread.Sleep(500);
 
-                // Standard output is drained fully before standard error. If the tool fills the
-                // error pipe while output is still open, both processes can stall.
+                // Standard error is drained on a separate thread while standard output is read
+                // here; the error text is appended after the output text.
                 while (!process.StandardOutput.EndOfStream)
                 {
                     string text = process.StandardOutput.ReadLine();
                     dataReceived += text + Environment.NewLine;
                 }
-                while (!process.StandardError.EndOfStream)
-                {
-                    string text = process.StandardError.ReadLine();
-                    dataReceived += text + Environment.NewLine;
-                }
+                errorReader.Join();
+                dataReceived += errorReceived.ToString();
 
                 process.WaitForExit();
 
