@@ -71,11 +71,12 @@ namespace CYNOVIK.Installer.MonitorAgent.DynamicsCRMDatabase
 
             object valueInstance;
             object valueDatabase;
-            // Only the keys "server" and "database" are read; a connection string using "Data
-            // Source" or "Initial Catalog" leaves both null, and the checks below then run against
-            // a null server.
-            if (connectionStringBuilder.TryGetValue("server", out valueInstance) &&
-                connectionStringBuilder.TryGetValue("database", out valueDatabase))
+            // The keys "server" or "Data Source" and "database" or "Initial Catalog" are read; if
+            // either is missing both stay null, and the checks below then run against a null server.
+            if ((connectionStringBuilder.TryGetValue("server", out valueInstance) ||
+                 connectionStringBuilder.TryGetValue("data source", out valueInstance)) &&
+                (connectionStringBuilder.TryGetValue("database", out valueDatabase) ||
+                 connectionStringBuilder.TryGetValue("initial catalog", out valueDatabase)))
             {
                 server = (string)valueInstance;
                 database = (string)valueDatabase;
