@@ -32,19 +32,10 @@ namespace CYNOVIK.Installer.MonitorAgent.BizTalkDatabase.Helpers
 
         public static Version GetVersionOfDeployedDacPac(string connectionString, string server, string database)
         {
-            string versionQuery;
-            // Only a name starting with "localhost" queries the local msdb; any other name,
-            // including "." or a machine name, goes through a four-part name, which needs the
-            // server to be reachable that way from the connection.
-            if (server.ToLower().StartsWith("localhost"))
-            {
-                versionQuery = "SELECT [type_version] FROM [msdb].[dbo].[sysdac_instances] WHERE [database_name]=@database";
-            }
-            else
-            {
-                // Doubling ']' keeps the server name inside the bracketed identifier.
-                versionQuery = String.Format("SELECT [type_version] FROM [{0}].[msdb].[dbo].[sysdac_instances] WHERE [database_name]=@database", server.Replace("]", "]]"));
-            }
+            // The connection string names the server itself (the caller builds it from the server,
+            // or takes the server from it), so its own msdb is read; a four-part name would need a
+            // linked server to itself.
+            string versionQuery = "SELECT [type_version] FROM [msdb].[dbo].[sysdac_instances] WHERE [database_name]=@database";
 
             Version version = null;
             try
@@ -171,22 +162,22 @@ namespace CYNOVIK.Installer.MonitorAgent.BizTalkDatabase.Helpers
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.RedirectStandardError = true;
                 proc.EnableRaisingEvents = true;
+                StringBuilder errors = new StringBuilder();
+                proc.ErrorDataReceived += (s, e) => { if (e.Data != null) errors.AppendLine(e.Data); };
                 proc.Start();
+                proc.BeginErrorReadLine();
 
                 //sqlpackage does a bad job at starting in async mode
                 Thread.Sleep(500);
 
-                // Stdout is drained fully before stderr; a process that fills the stderr pipe
-                // first can stall both sides.
+                // Stderr is collected asynchronously while stdout is drained, so neither pipe can
+                // fill and stall the process; stderr text is appended after stdout.
                 while (!proc.StandardOutput.EndOfStream)
                 {
                     output += proc.StandardOutput.ReadLine() + Environment.NewLine;
                 }
-                while (!proc.StandardError.EndOfStream)
-                {
-                    output += proc.StandardError.ReadLine() + Environment.NewLine;
-                }
                 proc.WaitForExit();
+                output += errors.ToString();
                 if (proc.HasExited)
                 {
                     output += string.Format("Exit code: {0}", proc.ExitCode);
