@@ -41,7 +41,7 @@ namespace CYNOVIK.Libraries.Azure.Utils.Managers
 				path = path.Trim(new char[] { '/' });
 
 				// The trimmed path becomes the prefix of each file's FullPath in the recursion, so
-				// files in the root directory get an empty FullPath.
+				// files in the root directory get "/" followed by the file name.
 				files = GetDirectoryFiles(
 					rootDirectory.GetDirectoryReference(path),
 					filter, excludeChildFolders,
@@ -334,8 +334,8 @@ namespace CYNOVIK.Libraries.Azure.Utils.Managers
 						{
 							CloudQueueMessage message = cloudQueue.PeekMessage();
 
-							queue.FirstMessageInsertionTime = message.InsertionTime;
-							queue.FirstMessageExpirationTime = message.ExpirationTime;
+							queue.FirstMessageInsertionTime = message != null ? message.InsertionTime : null;
+							queue.FirstMessageExpirationTime = message != null ? message.ExpirationTime : null;
 						}
 
 						queues.Add(queue);
@@ -468,7 +468,7 @@ namespace CYNOVIK.Libraries.Azure.Utils.Managers
 						continue;
 					}
 				}
-				else if (blobSize < minSize || (maxSize > 0 && blobSize > maxSize))
+				if (blobSize < minSize || (maxSize > 0 && blobSize > maxSize))
 				{
 					continue;
 				}
@@ -522,8 +522,9 @@ namespace CYNOVIK.Libraries.Azure.Utils.Managers
 								Models.File file = new Models.File()
 								{
 									Name = currentFile.Name,
-									FullPath = currentDirectory,
-									LastModifiedDate = currentFile.Properties.LastModified
+									FullPath = currentDirectory + "/" + currentFile.Name,
+									LastModifiedDate = currentFile.Properties.LastModified,
+									Length = currentFile.Properties.Length
 								};
 
 								files.Add(file);
