@@ -111,7 +111,7 @@ namespace CYNOVIK.Libraries.Contracts.Tests
                     Assert.Equal(Environment.MachineName, (string)collection["Items"][0]["Data"]["Properties"]["MachineName"]);
                 }
 
-                using (var response = Send(address + "Information", "GET", null, "X-ApiKey", "secret-key", "IfNoneMatch", etag))
+                using (var response = Send(address + "Information", "GET", null, "X-ApiKey", "secret-key", "If-None-Match", etag))
                 {
                     Assert.Equal(HttpStatusCode.NotModified, response.StatusCode);
                 }

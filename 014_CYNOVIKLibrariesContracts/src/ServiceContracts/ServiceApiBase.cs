@@ -98,7 +98,8 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
                             {
                                 // PathName is the WMI executable path, and only its directory is
                                 // exposed, e.g. C:\Svc\app.exe gives C:\Svc.
-                                info.Properties.Add("InstallationPath", Path.GetDirectoryName(prop.Value));
+                                string exePath = prop.Value.StartsWith("\"") ? prop.Value.Split('"')[1] : prop.Value;
+                                info.Properties.Add("InstallationPath", Path.GetDirectoryName(exePath));
                             }
                             else
                             {
@@ -223,7 +224,7 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
 
             // Only a non-empty header whose value equals the computed tag exactly yields 304, so a
             // missing header always gets the full body.
-            string incomingEtag = WebOperationContext.Current.IncomingRequest.Headers.Get("IfNoneMatch");
+            string incomingEtag = WebOperationContext.Current.IncomingRequest.Headers.Get("If-None-Match");
 
             // The tag is computed after Version is set, so the version is part of what the tag
             // covers.
@@ -368,7 +369,7 @@ namespace CYNOVIK.Libraries.Contracts.ServiceContracts
             source.Version = _version;
             source.Server = Environment.MachineName;
 
-            string incomingEtag = WebOperationContext.Current.IncomingRequest.Headers.Get("IfNoneMatch");
+            string incomingEtag = WebOperationContext.Current.IncomingRequest.Headers.Get("If-None-Match");
 
             var etag = ETagCreator.CreateETag(source);
 
