@@ -90,9 +90,10 @@ namespace CYNOVIK.Libraries.Contracts.LogApi.Data
         [EnumMember]
         IBMWatsonIoTPlatform = 46,
         /// <summary>
-        /// No EnumMember attribute, so with a DataContract enum this member cannot be serialized;
-        /// sending it fails.
+        /// Carries the EnumMember attribute, so with a DataContract enum this member can be serialized
+        /// and sent.
         /// </summary>
+        [EnumMember]
         IBMCloudFunctions = 47,
 
         [EnumMember]
