@@ -212,6 +212,8 @@ namespace CYNOVIK.Libraries.Core
                         if (searchedAudits != null)
                         {
                             results.AddRange(searchedAudits);
+                            oldResultSize = resultSize;
+                            resultSize = results.Count;
                         }
                     }
                 }
