@@ -13,8 +13,8 @@ namespace CYNOVIK.Libraries.Core
     {
         #region Contexts
         /// <summary>
-        /// Custom values files are stored compressed. Every list read on this manager decompresses
-        /// them, but the single-item reads by id and by name do not.
+        /// Custom values files are stored compressed. Every list read and the read by id on this
+        /// manager decompress them, but the single-item read by name does not.
         /// </summary>
         private readonly CustomMetaDatas customMetaDataContext;
         #endregion
@@ -104,9 +104,9 @@ namespace CYNOVIK.Libraries.Core
         /// <returns>A customMetaData</returns>
         public CustomMetaData GetById(int customMetaDataId)
         {
-            // The custom values file is not decompressed on this path; callers needing the file
-            // must decompress it themselves.
-            return this.customMetaDataContext.SelectById(customMetaDataId);
+            // The custom values file is decompressed before it is returned, as on the list reads.
+            var customMetaData = this.customMetaDataContext.SelectById(customMetaDataId);
+            return customMetaData != null ? customMetaData.DecompressCustomValuesFile() : null;
         }
 
         /// <summary>
