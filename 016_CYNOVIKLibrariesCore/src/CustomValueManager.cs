@@ -97,8 +97,8 @@ namespace CYNOVIK.Libraries.Core
         /// <returns>The list of custom values found</returns>
         public List<CustomValue> GetByCustomFieldId(int customFieldId)
         {
-            // The by-field reads decompress their files; the by-meta-data reads below return what
-            // the database stored.
+            // The by-field reads decompress their files; the paginated by-meta-data read below
+            // returns what the database stored.
             return this.DecompressCustomValues(this.customValueContext.SelectByCustomFieldId(customFieldId));
         }
 
@@ -146,9 +146,8 @@ namespace CYNOVIK.Libraries.Core
         /// <returns>The list of custom values found</returns>
         public List<CustomValue> GetByCustomMetaDataId(int customMetaDataId)
         {
-            // Unlike GetByCustomFieldId, files here are not decompressed and reach the caller in
-            // stored form.
-            return this.customValueContext.SelectByCustomMetaDataId(customMetaDataId);
+            // Like GetByCustomFieldId, files here are decompressed before reaching the caller.
+            return this.DecompressCustomValues(this.customValueContext.SelectByCustomMetaDataId(customMetaDataId));
         }
 
         /// <summary>
