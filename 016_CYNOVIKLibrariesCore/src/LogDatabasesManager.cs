@@ -163,11 +163,10 @@ namespace CYNOVIK.Libraries.Core
             foreach (var logDb in GetAll().OrderByDescending(t => t.StartDate))
             {
                 // A DateTime.MinValue EndDate marks an open-ended database. It matches when its
-                // range overlaps the interval, when it started before fromDate, or when it started
-                // strictly inside the interval. Boundaries are exclusive, so an open database
-                // starting exactly at fromDate matches none of the three tests.
+                // range overlaps the interval, when it started on or before fromDate, or when it
+                // started strictly inside the interval. The other boundaries are exclusive.
                 if ((logDb.EndDate > fromDate && logDb.StartDate < toDate) ||
-                    (logDb.EndDate == DateTime.MinValue && logDb.StartDate < fromDate) ||
+                    (logDb.EndDate == DateTime.MinValue && logDb.StartDate <= fromDate) ||
                     (logDb.EndDate == DateTime.MinValue && fromDate < logDb.StartDate && logDb.StartDate < toDate))
                 {
                     // The availability check runs only when onlyAvailable is set, because each
