@@ -289,7 +289,7 @@ namespace CYNOVIK.Libraries.Core
 
                             IEnumerable<SearchResult> results;
 
-                            results = this.logSearch.GetAllTrackedMessageView(searchData, logDatabase, correlationId);
+                            results = this.logSearch.GetAllTrackedMessageView(searchData, logDatabase, correlationId) ?? Enumerable.Empty<SearchResult>();
                             if (results != null)
                             {
                                 // Each result is tagged with the database it came from, since
@@ -299,7 +299,7 @@ namespace CYNOVIK.Libraries.Core
                                 resultList.AddRange(results);
                             }
 
-                            // If results is null, this line throws NullReferenceException. A
+                            // A null results is treated as an empty list above. A
                             // mismatch is only logged as a warning and does not fail the search.
                             if (((numberOfTrackedEvents - searchData.NumberOfItemsStart) != results.Count()) && resultList.Count != searchData.NumberOfItemsTotalToCollect)
                             {
