@@ -202,13 +202,9 @@ namespace CYNOVIK.Libraries.Core
             IList<MessageView> messageViews = new List<MessageView>();
             if (roles.Count > 0)
             {
-                // Paging is applied per role before merging, so with 10 items per page and two
-                // roles the result can hold up to 20 views, and the total is not a page of the
-                // union.
-                messageViews = roles.Select(role => 
-                        messageViewsContext.SelectByRole(role, numberOfItems, page))
-                        .Aggregate(messageViews, (current, mv) =>
-                        current.Union(mv, new MessageViewComparer()).ToList());
+                // All roles are queried together so that paging applies to the combined result.
+                messageViews =
+                    messageViewsContext.SelectByRoles(String.Join(",", roles.Select(x => x.RoleId.Value.ToString())), numberOfItems, page, "").ToList();
             }
             return messageViews.ToList();
         }
