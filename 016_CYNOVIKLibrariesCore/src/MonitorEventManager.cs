@@ -44,6 +44,8 @@ namespace CYNOVIK.Libraries.Core
             // gives 20.
             int limitLow = (numberOfItems * (page - 1));
             int monitorViewItemsToSkip = 0;
+            int requestedPage = page;
+            int requestedNumberOfItems = numberOfItems;
 
             foreach (LogDatabase logDatabase in logDatabases)
             {
@@ -72,9 +74,9 @@ namespace CYNOVIK.Libraries.Core
                     // page give 3 pages, so page 5 becomes page 2. A result of zero or less clamps
                     // to 1.
                     int counting = (int)Math.Ceiling((float)totalNumberOfMonitorEvents / (float)numberOfItems);
-                    if (page - counting > 0)
+                    if (requestedPage - counting > 0)
                     {
-                        page = page - counting;
+                        page = requestedPage - counting;
                     }
                     else
                     {
@@ -89,14 +91,14 @@ namespace CYNOVIK.Libraries.Core
 
                 // Fetches from this database only while the page is not yet full and the running
                 // total has passed the start index.
-                if (monitorEvents.Count < numberOfItems && itemCount > 0 && totalNumberOfMonitorEvents > limitLow)
+                if (monitorEvents.Count < requestedNumberOfItems && itemCount > 0 && totalNumberOfMonitorEvents > limitLow)
                 {
                     if (numberOfItems > 0)
                     {
                         // Shrinks the request to the slots still free, so a page that spans two
                         // databases does not exceed the original size. Because numberOfItems is
                         // reassigned here, later modulo and page maths use the reduced value.
-                        numberOfItems = numberOfItems - monitorEvents.Count;
+                        numberOfItems = requestedNumberOfItems - monitorEvents.Count;
                     }
 
                     List<MonitorEvent> monitorEventsPart = monitorEventsContext.SelectByMonitorViewId(monitorViewId, fromDate, toDate, logDatabase.Server, logDatabase.Database, numberOfItems, page, monitorViewItemsToSkip);
@@ -198,6 +200,8 @@ namespace CYNOVIK.Libraries.Core
 
             int limitLow = (numberOfItems * (page - 1));
             int monitorViewItemsToSkip = 0;
+            int requestedPage = page;
+            int requestedNumberOfItems = numberOfItems;
 
             foreach (LogDatabase logDatabase in logDatabases)
             {
@@ -216,9 +220,9 @@ namespace CYNOVIK.Libraries.Core
                     }
 
                     int counting = (int)Math.Ceiling((float)totalNumberOfMonitorEvents / (float)numberOfItems);
-                    if (page - counting > 0)
+                    if (requestedPage - counting > 0)
                     {
-                        page = page - counting;
+                        page = requestedPage - counting;
                     }
                     else
                     {
@@ -229,11 +233,11 @@ namespace CYNOVIK.Libraries.Core
 
                 totalNumberOfMonitorEvents += itemCount;
 
-                if (monitorEvents.Count < numberOfItems && itemCount > 0 && totalNumberOfMonitorEvents > limitLow)
+                if (monitorEvents.Count < requestedNumberOfItems && itemCount > 0 && totalNumberOfMonitorEvents > limitLow)
                 {
                     if (numberOfItems > 0)
                     {
-                        numberOfItems = numberOfItems - monitorEvents.Count;
+                        numberOfItems = requestedNumberOfItems - monitorEvents.Count;
                     }
 
                     List<MonitorEvent> monitorEventsPart = monitorEventsContext.SelectByResourceId(resourceId, fromDate, toDate, logDatabase.Server, logDatabase.Database, numberOfItems, page, monitorViewItemsToSkip);
