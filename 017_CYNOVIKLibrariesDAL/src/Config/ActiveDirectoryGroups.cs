@@ -213,9 +213,12 @@ namespace CYNOVIK.Libraries.DAL.Config
 
             activeDirectoryGroup = Query("cnfg_ActiveDirectoryGroups_SelectByKey", p).FirstOrDefault();
             // Builds the display name as domain backslash name, for example "CORP" and "Admins"
-            // give "CORP\Admins". FirstOrDefault returns null for an unknown id, so this line
-            // throws in that case.
-            activeDirectoryGroup.DomainGroupName = activeDirectoryGroup.Domain + @"\" + activeDirectoryGroup.Name;
+            // give "CORP\Admins". FirstOrDefault returns null for an unknown id, and null is
+            // returned in that case.
+            if (activeDirectoryGroup != null)
+            {
+                activeDirectoryGroup.DomainGroupName = activeDirectoryGroup.Domain + @"\" + activeDirectoryGroup.Name;
+            }
             return activeDirectoryGroup;
         }
 
