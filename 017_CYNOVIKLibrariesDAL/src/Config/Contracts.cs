@@ -34,7 +34,7 @@ namespace CYNOVIK.Libraries.DAL.Config
                 if (select.Included != null)
                 {
                     // query contracts included with services
-                    if (select.Included.All(i => i.Type == ConfigItemTypes.WcfTransportContract))
+                    if (select.Included.Any() && select.Included.All(i => i.Type == ConfigItemTypes.WcfTransportContract))
                     {
                         var wcfTransportContractIncludedSelect = select.Included.First();
                         if (wcfTransportContractIncludedSelect.Included != null)
