@@ -452,10 +452,10 @@ namespace CYNOVIK.Libraries.DAL.Config
                             throw new NotImplementedException($"Could not find any implementation for repository type ({repositoryItem.GetType()})!!");
                     }
 
-                    // Only for types other than the three table-backed kinds is the CustomValue
-                    // record itself removed after unlinking. For those three types the value rows
+                    // Only for types other than the four table-backed kinds is the CustomValue
+                    // record itself removed after unlinking. For those four types the value rows
                     // belong to the field definition and are shared, so only the link is dropped.
-                    if (!(customMetaData.DataType == CustomMetaDataType.StaticTableValue || customMetaData.DataType == CustomMetaDataType.DefaultTableValue || customMetaData.DataType == CustomMetaDataType.StaticTableMultipleValue))
+                    if (!(customMetaData.DataType == CustomMetaDataType.StaticTableValue || customMetaData.DataType == CustomMetaDataType.DefaultTableValue || customMetaData.DataType == CustomMetaDataType.StaticTableMultipleValue || customMetaData.DataType == CustomMetaDataType.DefaultTableMultipleValue))
                     {
                         // Delete and free CustomValue record
                         var p = new DynamicParameters();
