@@ -274,7 +274,7 @@ namespace CYNOVIK.Libraries.DAL.Config
 
             // Single throws unless the procedure returns exactly one row. The returned row is
             // discarded, and the in-memory group is returned as it is.
-            Query(p, "cnfg_FilterGroups_Update").Single();
+            QueryWithoutTree(p, "cnfg_FilterGroups_Update").Single();
 
             return filterGroup;
         }
@@ -282,7 +282,7 @@ namespace CYNOVIK.Libraries.DAL.Config
         private FilterGroup Insert(FilterGroup filterGroup, Guid correlationId)
         {
             DynamicParameters p = CreateDefaultParameters(filterGroup, correlationId);
-            var returned = Query(p, "cnfg_FilterGroups_Insert").Single();
+            var returned = QueryWithoutTree(p, "cnfg_FilterGroups_Insert").Single();
             filterGroup.FilterGroupId = returned.FilterGroupId;
 
             return filterGroup;
@@ -423,6 +423,16 @@ namespace CYNOVIK.Libraries.DAL.Config
             // null. A group whose parent id points at a group not in the result is never reached
             // and is dropped.
             return SetRecursiveChildrenFilterGroups(filterGroups, null);
+        }
+
+        private List<FilterGroup> QueryWithoutTree(DynamicParameters p, String procedureName)
+        {
+            // Returns one entry per group id, at any depth, without rebuilding the tree.
+            using (SqlConnection cn = GetSqlConnection())
+                return cn.Query<FilterGroup, Filter, FilterGroup>(procedureName, (fg, f) => fg, p, splitOn: "FilterId", commandType: CommandType.StoredProcedure)
+                         .GroupBy(fg => fg.FilterGroupId)
+                         .Select(g => g.First())
+                         .ToList();
         }
 
         private List<FilterGroup> SetRecursiveChildrenFilterGroups(List<FilterGroup> filterGroups, Int32? parentFilterGroupId)
