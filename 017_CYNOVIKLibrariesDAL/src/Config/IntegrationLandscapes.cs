@@ -35,7 +35,7 @@ namespace CYNOVIK.Libraries.DAL.Config
             p.Add("@displayMode", (int)displayMode);
             // SingleOrDefault throws if more than one landscape matches the integration and
             // display mode.
-            return Query(p, "cnfg_IntegrationLandscapes_SelectByIntegrationId").SingleOrDefault();
+            return Query(p, "cnfg_IntegrationLandscapes_SelectByIntegrationIdAndDisplayMode").SingleOrDefault();
         }
 
         public IntegrationLandscape Insert(IntegrationLandscape integrationLandscape, Guid correlationId)
