@@ -40,14 +40,14 @@ namespace CYNOVIK.Libraries.DAL.Config
             StringBuilder sql = new StringBuilder();
             // The ORDER BY text goes into the SQL directly, so every term is checked against a
             // whitelist in BuildOrderByTerm first.
-            sql.AppendLine(@";WITH [PagedResult] AS (SELECT S.*, ROW_NUMBER() OVER (ORDER BY " + GetOrderByClause(limitResult.OrderBy) + @") AS [RowNumber]
-FROM [Integrations] S");
+            sql.AppendLine(@";WITH [PagedResult] AS (SELECT I.*, ROW_NUMBER() OVER (ORDER BY " + GetOrderByClause(limitResult.OrderBy) + @") AS [RowNumber]
+FROM [Integrations] I");
             // Filters go inside the CTE so that row numbers are counted after filtering and pages
             // have no gaps.
             CreateWhere(sql, p, queryWhere);
             sql.AppendLine(") SELECT");
             sql.AppendLine(selectClause);
-            sql.AppendLine("FROM [PagedResult] S WHERE [RowNumber] BETWEEN @start AND @end");
+            sql.AppendLine("FROM [PagedResult] I WHERE [RowNumber] BETWEEN @start AND @end");
             sql.AppendLine("ORDER BY [RowNumber]");
             p.Add("@start", fromNumber);
             p.Add("@end", toNumber);
@@ -249,7 +249,7 @@ FROM [Integrations] S");
         {
             DynamicParameters p = new DynamicParameters();
             StringBuilder sql = new StringBuilder();
-            sql.AppendLine("SELECT COUNT(1) FROM [Integrations] S");
+            sql.AppendLine("SELECT COUNT(1) FROM [Integrations] I");
             CreateWhere(sql, p, queryWhere);
 
             try
