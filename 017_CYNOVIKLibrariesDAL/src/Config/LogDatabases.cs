@@ -491,6 +491,10 @@ namespace CYNOVIK.Libraries.DAL.Config
 
 			// FirstOrDefault yields null when the procedure returns no row.
 			LogDatabase dbArchiveTime = Query(dynamicParameters, "cnfg_LogDatabases_ArchiveTime").FirstOrDefault();
+			if (dbArchiveTime == null)
+			{
+				return null;
+			}
 
 			// DateTime.MinValue is treated as "no value" and left alone. SpecifyKind only relabels
 			// the time as UTC and does not shift it.
