@@ -433,11 +433,14 @@ namespace CYNOVIK.Libraries.DAL.Config
 
                         if (r != null && current.Roles.Any(c => c.RoleId == r.RoleId) == false)
                         {
-                            // Users are attached to the role most recently added to the view, so
-                            // each user row must follow the row that brought in its role.
+                            // Users are attached to the role that came on the same row.
                             currentRole = r;
                             currentRole.Users = new global::System.Collections.ObjectModel.Collection<User>();
                             current.Roles.Add(r);
+                        }
+                        else if (r != null)
+                        {
+                            currentRole = current.Roles.First(c => c.RoleId == r.RoleId);
                         }
 
                         if (s != null && current.Services.Any(c => c.ServiceId == s.ServiceId) == false)
