@@ -587,14 +587,17 @@ namespace CYNOVIK.Libraries.DAL.Config
                                 current.MessageTypes.Add(mt);
                             }
 
-                            // Users are attached to the role most recently added. A user row that
-                            // arrives after a different role has been added goes to that later
-                            // role, so the join has to order users directly after their role.
-                            if (r != null && !current.Roles.Any(c => c.RoleId == r.RoleId))
+                            // Users are attached to the role on the same row. A role already held
+                            // by this view is reused, so repeated role rows keep their users.
+                            if (r != null)
                             {
-                                currentRole = r;
-                                currentRole.Users = new global::System.Collections.ObjectModel.Collection<User>();
-                                current.Roles.Add(r);
+                                currentRole = current.Roles.FirstOrDefault(c => c.RoleId == r.RoleId);
+                                if (currentRole == null)
+                                {
+                                    currentRole = r;
+                                    currentRole.Users = new global::System.Collections.ObjectModel.Collection<User>();
+                                    current.Roles.Add(r);
+                                }
                             }
 
                             if (s != null && !current.Services.Any(c => c.ServiceId == s.ServiceId))
