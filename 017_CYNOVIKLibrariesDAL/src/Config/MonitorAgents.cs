@@ -358,7 +358,7 @@ namespace CYNOVIK.Libraries.DAL.Config
                                 currentResource.Category = currentCategory;
                             current.Categories.Add(currentCategory);
                         }
-                        else if (c != null && currentResource.Category == null)
+                        else if (c != null && currentResource != null && currentResource.Category == null)
                             currentResource.Category = c;
 
                         // Applications follow the same rule as categories: first sighting adds to
@@ -371,7 +371,7 @@ namespace CYNOVIK.Libraries.DAL.Config
                                 currentResource.Application = currentApplication;
                             current.Applications.Add(currentApplication);
                         } 
-                        else if (a != null && currentResource.Application == null)
+                        else if (a != null && currentResource != null && currentResource.Application == null)
                             currentResource.Application = a;
 
                         // Dapper's own returned sequence is discarded; only monitorAgents, built
