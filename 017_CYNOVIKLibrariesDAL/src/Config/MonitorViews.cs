@@ -471,7 +471,7 @@ namespace CYNOVIK.Libraries.DAL.Config
         {
             // Old alarms are matched to the new ones by id. Only alarms no longer in the view are
             // unlinked; ToList takes the set before the loop runs.
-            foreach (Alarm oldAlarm in oldAlarms.Except(monitorView.Alarms, new Alarm_Id_Comparer()).ToList())
+            foreach (Alarm oldAlarm in oldAlarms.Except(monitorView.Alarms ?? Enumerable.Empty<Alarm>(), new Alarm_Id_Comparer()).ToList())
             {
 
                 DynamicParameters parameters = new DynamicParameters();
