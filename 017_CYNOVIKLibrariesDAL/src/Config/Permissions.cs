@@ -34,9 +34,19 @@ namespace CYNOVIK.Libraries.DAL.Config
             var p = new DynamicParameters();
             p.Add("@permissionId", permissionId);
 
-            // The procedure's rows are rebuilt from the root level. SingleOrDefault throws if more
-            // than one root row comes back, and returns null if there is none.
-            return Query(p, "cnfg_Permissions_SelectById").SingleOrDefault();
+            // The procedure's rows are rebuilt from the requested row. SingleOrDefault throws if
+            // more than one row has the requested id, and returns null if there is none.
+            List<Model.Config.Permission> rows;
+            using (var conn = GetSqlConnection())
+            {
+                rows = conn.Query<Model.Config.Permission>("cnfg_Permissions_SelectById", p, commandType: CommandType.StoredProcedure, buffered: true).ToList();
+            }
+            var permission = rows.SingleOrDefault(r => r.PermissionId == permissionId);
+            if (permission != null)
+            {
+                permission.Permissions = SetRecursiveChildrenPermissions(rows, permission.PermissionId);
+            }
+            return permission;
         }
 
         /// <summary>
