@@ -54,21 +54,21 @@ namespace CYNOVIK.Libraries.DAL.Config
                             currentApplication = null;
                         }
 
-                        // Only consecutive duplicates are skipped; a resource that reappears after
-                        // a different one in between is added twice.
-                        if (r != null && (currentResource == null || currentResource.ResourceId != r.ResourceId))
+                        // A child already in the parent's list is skipped, wherever it reappears
+                        // among the flattened rows.
+                        if (r != null && !current.Resources.Any(x => x.ResourceId == r.ResourceId))
                         {
                             currentResource = r;
                             current.Resources.Add(currentResource);
                         }
 
-                        if (c != null && (currentCategory == null || currentCategory.CategoryId != c.CategoryId))
+                        if (c != null && !current.Categories.Any(x => x.CategoryId == c.CategoryId))
                         {
                             currentCategory = c;
                             current.Categories.Add(currentCategory);
                         }
 
-                        if (a != null && (currentApplication == null || currentApplication.ApplicationId != a.ApplicationId))
+                        if (a != null && !current.Applications.Any(x => x.ApplicationId == a.ApplicationId))
                         {
                             currentApplication = a;
                             current.Applications.Add(currentApplication);
