@@ -348,9 +348,9 @@ namespace CYNOVIK.Libraries.DAL.Config
 
         private void DeleteUsersInRole(Role role, List<User> oldUsers, Guid correlationId)
         {
-            // Except gives the old users missing from the new list, matched by UserId. role.Users
-            // must not be null here, because a null list would make Except throw.
-            foreach (User user in oldUsers.Except(role.Users, new User_Id_Comparer()).ToList())
+            // Except gives the old users missing from the new list, matched by UserId. A null
+            // role.Users counts as empty.
+            foreach (User user in oldUsers.Except(role.Users ?? Enumerable.Empty<User>(), new User_Id_Comparer()).ToList())
             {
                 DynamicParameters dynamicParameters = new DynamicParameters();
                 dynamicParameters.Add("@userId", user.UserId.Value);
