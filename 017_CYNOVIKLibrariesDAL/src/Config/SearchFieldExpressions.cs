@@ -68,9 +68,9 @@ namespace CYNOVIK.Libraries.DAL.Config
             }
             // Set the search field expression id
             searchFieldExpression.SearchFieldExpressionId = returnery.SearchFieldExpressionId;
-            // The merge runs on the caller's object, not on returnery, so it writes the caller's
-            // message types even for a global expression; it needs the new id copied back first.
-            InsertOrDeleteMessageTypesInSearchFieldExpression(searchFieldExpression, correlationId);
+            // The merge runs on returnery, so a global expression has its message type links
+            // merged to none.
+            InsertOrDeleteMessageTypesInSearchFieldExpression(returnery, correlationId);
 
             // Return the newly inserted search field expression
             return SelectById((int)returnery.SearchFieldExpressionId);
@@ -142,8 +142,8 @@ namespace CYNOVIK.Libraries.DAL.Config
                 returnery.MessageTypes = new List<MessageType>();
             }
 
-            // Unlike Insert, the merge here uses returnery, so a global expression has all its
-            // message type links merged to none.
+            // As in Insert, the merge uses returnery, so a global expression has all its message
+            // type links merged to none.
             InsertOrDeleteMessageTypesInSearchFieldExpression(returnery, correlationId);
             // Reads back by the caller's id; FirstOrDefault in SelectById returns null if the row
             // is gone.
