@@ -285,7 +285,7 @@ namespace CYNOVIK.Libraries.DAL.Config
 			Guid correlationId
 		)
 		{
-			var SearchFieldExpressionsToDelete = oldSearchFieldExpressions.Except(searchField.SearchFieldExpressions, new SearchFieldExpressionComparer()).ToList();
+			var SearchFieldExpressionsToDelete = oldSearchFieldExpressions.Except(searchField.SearchFieldExpressions ?? Enumerable.Empty<SearchFieldExpression>(), new SearchFieldExpressionComparer()).ToList();
 
 			var searchFieldExpressionAccess = new SearchFieldExpressions(connectionString, currentUser);
 			foreach (SearchFieldExpression searchFieldExpression in SearchFieldExpressionsToDelete)
