@@ -403,10 +403,13 @@ namespace CYNOVIK.Libraries.DAL.Config
                         // resource per source.
                         if (r != null && !current.Resources.Any(resource => resource.ResourceId == r.ResourceId))
                         {
-                            // currentResource changes only when a resource is first seen, so on
-                            // later rows it still points to the last new resource.
+                            // currentResource always points to the resource of the current row.
                             currentResource = r;
                             current.Resources.Add(currentResource);
+                        }
+                        else
+                        {
+                            currentResource = r == null ? null : current.Resources.First(resource => resource.ResourceId == r.ResourceId);
                         }
 
                         if (c != null && !current.Categories.Any(category => category.CategoryId == c.CategoryId))
@@ -418,8 +421,8 @@ namespace CYNOVIK.Libraries.DAL.Config
                             currentCategory.Source.SourceId = current.SourceId;
                             currentCategory.Source.Name = current.Name;
                             currentCategory.Source.Description = current.Description;
-                            // The first time a category appears, it is linked to the most recently
-                            // added resource of this source.
+                            // The first time a category appears, it is linked to the resource of
+                            // this row.
                             if (currentResource != null)
                             {
                                 currentResource.Category = currentCategory;
@@ -441,8 +444,8 @@ namespace CYNOVIK.Libraries.DAL.Config
                             currentApplication.Source.SourceId = current.SourceId;
                             currentApplication.Source.Name = current.Name;
                             currentApplication.Source.Description = current.Description;
-                            // The first time an application appears, it is linked to the most
-                            // recently added resource of this source.
+                            // The first time an application appears, it is linked to the resource
+                            // of this row.
                             if (currentResource != null)
                             {
                                 currentResource.Application = currentApplication;
