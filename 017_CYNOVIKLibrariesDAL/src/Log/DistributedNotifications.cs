@@ -117,6 +117,11 @@ namespace CYNOVIK.Libraries.DAL.Log
 
         public List<NotificationSearchResultDistributedNotification> NotificationSearch(SearchParameters searchParameters)
         {
+            if (searchParameters.LogDatabases == null || searchParameters.LogDatabases.Count == 0)
+            {
+                return new List<NotificationSearchResultDistributedNotification>();
+            }
+
             var helper = new NotificationSearchHelper(connectionString, currentUser);
 
             Dapper.DynamicParameters p = DefaultLogDateTimeParameters(searchParameters);
@@ -129,8 +134,8 @@ namespace CYNOVIK.Libraries.DAL.Log
             int logDatabaseCounter = 0;
             string sql = "";
 
-            // Unlike the count, an empty LogDatabases list here leaves sql empty, producing an
-            // invalid FROM () clause.
+            // As in the count, a null or empty LogDatabases list has already returned an empty
+            // result above, so sql is never left empty here.
             foreach (var db in searchParameters.LogDatabases)
             {
                 var whereFilter = GetNotificationSearchWhereFilter(searchParameters, helper, db, CountType.None);
