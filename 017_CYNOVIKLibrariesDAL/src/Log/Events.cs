@@ -474,7 +474,7 @@ namespace CYNOVIK.Libraries.DAL.Log
                         if (specifiedBizTalkClauses.Length > 0)
                             specifiedBizTalkClauses.Append(" OR ");
 
-                        specifiedBizTalkClauses.Append(string.Format("(E.[AgentSourceId] = {0} AND E.[LogDateTime] < '{1:G}')"
+                        specifiedBizTalkClauses.Append(string.Format("(E.[AgentSourceId] = {0} AND E.[LogDateTime] < '{1:s}')"
                             , lastDateTimeForBiz.LogAgentValueId
                             , minDateTime.Value));
 
