@@ -472,7 +472,18 @@ namespace CYNOVIK.Libraries.DAL.Log.Helpers
                 return string.Format(" AND [SFV{0}].[Value] IS NOT NULL", groupBy.Id);
             }
 
-            // Any type other than SearchField is looked up as an event detail id.
+            if (groupBy.Type == FilterType.EventComment)
+            {
+                string eventCommentName = this._eventCommentsContext.SelectById(groupBy.Id).Name;
+                if (eventCommentName == "TextLatest")
+                {
+                    eventCommentName = "Text";
+                }
+
+                return string.Format(" AND {0} IS NOT NULL", FormatEventCommentField(eventCommentName));
+            }
+
+            // Any other type is looked up as an event detail id.
             EventDetail eventDetail = this._eventDetailsContext.SelectById(groupBy.Id);
             return string.Format(" AND {0} IS NOT NULL", FormatEventField(eventDetail.Name));
         }
@@ -581,7 +592,8 @@ namespace CYNOVIK.Libraries.DAL.Log.Helpers
             }
             else if (@operator.IndexOf(" IN (") > -1)
             {
-                value = JsonConvert.DeserializeObject<List<string>>(value).FirstOrDefault() ?? string.Empty;
+                // The largest numeric listed value feeds the substitute, so adding one leaves the list.
+                value = JsonConvert.DeserializeObject<List<string>>(value).OrderByDescending(v => { double d; return double.TryParse(v, out d) ? d : double.MinValue; }).FirstOrDefault() ?? string.Empty;
                 operatorValue = 1;
             }
 
