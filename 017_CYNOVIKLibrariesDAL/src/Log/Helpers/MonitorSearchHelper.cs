@@ -86,7 +86,7 @@ namespace CYNOVIK.Libraries.DAL.Log.Helpers
                     else
                     {
                         value = FormatInValues(mathematicalOperator.Operator, filter.Value, true);
-                        if (value.Contains("%") || value.Contains("_"))
+                        if (value.Contains("%") || value.Contains("_") || value.Contains("["))
                         {
                             operator2 = " ESCAPE '\\'";
                             value = value.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("[", "\\[");
