@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
@@ -867,22 +868,22 @@ ORDER BY [SR2].[RowNumber], SR.[LogDateTime], [SR].[SequenceNo], [SFVC].[SearchF
                 if (searchData.Directions.First() == Direction.Request)
                 {
                     joinPart = string.Format(" JOIN(SELECT [EventId],ROW_NUMBER()OVER(PARTITION BY [L],[EndPointId] ORDER BY [LogDateTime] ASC,[SequenceNo] ASC)RN FROM(SELECT [EventId],[EndPointId],[LogDateTime],[LocalInterchangeId]AS[L],[SequenceNo]FROM @optimizedServerDatabaseName.[dbo].[Events]WITH(NOLOCK) WHERE[EndPointDirection]={0} AND [LogDateTime] BETWEEN '{1}' AND '{2}')AS E2)AS E3 ON E3.RN=1 AND E3.EventId=E.EventId ",
-                                            0, searchData.FromDate, searchData.ToDate);
+                                            0, searchData.FromDate.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture), searchData.ToDate.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture));
                 }
                 else if (searchData.Directions.First() == Direction.InternalRequest)
                 {
                     joinPart = string.Format(" JOIN(SELECT [EventId],ROW_NUMBER()OVER(PARTITION BY [L],[EndPointId] ORDER BY [LogDateTime] DESC,[SequenceNo] DESC)RN FROM(SELECT [EventId],[EndPointId],[LogDateTime],[LocalInterchangeId]AS[L],[SequenceNo]FROM @optimizedServerDatabaseName.[dbo].[Events]WITH(NOLOCK) WHERE[EndPointDirection]={0} AND [LogDateTime] BETWEEN '{1}' AND '{2}')AS E2)AS E3 ON E3.RN=1 AND E3.EventId=E.EventId ",
-                                            0, searchData.FromDate, searchData.ToDate);
+                                            0, searchData.FromDate.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture), searchData.ToDate.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture));
                 }
                 else if (searchData.Directions.First() == Direction.Reply)
                 {
                     joinPart = string.Format(" JOIN(SELECT [EventId],ROW_NUMBER()OVER(PARTITION BY [L],[EndPointId] ORDER BY [LogDateTime] ASC,[SequenceNo] ASC)RN FROM(SELECT [EventId],[EndPointId],[LogDateTime],[LocalInterchangeId]AS[L],[SequenceNo]FROM @optimizedServerDatabaseName.[dbo].[Events]WITH(NOLOCK) WHERE[EndPointDirection]={0} AND [LogDateTime] BETWEEN '{1}' AND '{2}')AS E2)AS E3 ON E3.RN=1 AND E3.EventId=E.EventId ",
-                                            1, searchData.FromDate, searchData.ToDate);
+                                            1, searchData.FromDate.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture), searchData.ToDate.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture));
                 }
                 else if (searchData.Directions.First() == Direction.InternalReply)
                 {
                     joinPart = string.Format(" JOIN(SELECT [EventId],ROW_NUMBER()OVER(PARTITION BY [L],[EndPointId] ORDER BY [LogDateTime] DESC,[SequenceNo] DESC)RN FROM(SELECT [EventId],[EndPointId],[LogDateTime],[LocalInterchangeId]AS[L],[SequenceNo]FROM @optimizedServerDatabaseName.[dbo].[Events]WITH(NOLOCK) WHERE[EndPointDirection]={0} AND [LogDateTime] BETWEEN '{1}' AND '{2}')AS E2)AS E3 ON E3.RN=1 AND E3.EventId=E.EventId ",
-                                            1, searchData.FromDate, searchData.ToDate);
+                                            1, searchData.FromDate.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture), searchData.ToDate.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture));
                 }
             }
 
