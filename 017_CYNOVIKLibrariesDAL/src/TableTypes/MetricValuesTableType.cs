@@ -50,6 +50,7 @@ namespace CYNOVIK.Libraries.DAL.TableTypes
           {
             // Reversed here and again in ReadValue, so a value read back has its original order:
             // 01 02 03 04 is stored as 04 03 02 01. Both reversals have to change together.
+            encoding = (byte[])encoding.Clone();
             Array.Reverse(encoding);  
           }
 
