@@ -10,10 +10,10 @@ namespace CYNOVIK.Libraries.Model.Api.v4.Branding
         public string Name { get; set; }
 
         /// <summary>
-        /// Getter-only auto-property: it can only be assigned inside a constructor of this class.
-        /// Setter-based deserialization and object initializers cannot set it.
+        /// Auto-property with a public setter, assignable by setter-based deserialization
+        /// and object initializers.
         /// </summary>
-        public string Version { get; }
+        public string Version { get; set; }
 
         public string DisplayName { get; set; }
 
