@@ -62,11 +62,13 @@ namespace CYNOVIK.Libraries.Model.Config.Comparers {
                 // 16777619 is the FNV prime, used to mix each part into the hash.
                 hash = (hash * 16777619) ^ obj.LogAgentValueId.GetHashCode();
                 LogStatusCode_Data_Comparer codesComparer = new LogStatusCode_Data_Comparer();
-                // Codes are mixed in list order, so equal sets in a different order can hash
-                // differently.
-                foreach (var code in obj.LogStatusCodes) {
-                    hash = (hash * 16777619) ^ codesComparer.GetHashCode(code);
+                // Distinct codes are combined with XOR, so order and duplicates do not change
+                // the hash.
+                int codesHash = 0;
+                foreach (var code in obj.LogStatusCodes.Distinct(codesComparer)) {
+                    codesHash ^= codesComparer.GetHashCode(code);
                 }
+                hash = (hash * 16777619) ^ codesHash;
                 return hash;
             }
             return 0;
