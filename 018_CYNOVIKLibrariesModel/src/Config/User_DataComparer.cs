@@ -73,18 +73,20 @@ namespace CYNOVIK.Libraries.Model.Config
         {
             // Null description or mail address is folded to an empty string so the format call
             // does not emit a placeholder.
-            string hashcode = string.Format("{0}{1}{2}", obj.DomainUserName, obj.Description ?? "", obj.MailAddress ?? "");
+            string hashcode = string.Format("{0}{1}{2}", obj.Name, obj.Description ?? "", obj.MailAddress ?? "");
+            int rolesHash = 0;
             if (obj.Roles != null)
             {
-                // Role names are appended in list order, so two users with the same roles in a
-                // different order can hash differently.
-                foreach (var role in obj.Roles)
+                // Distinct role names are combined by XOR, so neither the order nor repeats
+                // change the hash.
+                var role_NameComparer = new Role_NameComparer();
+                foreach (var role in obj.Roles.Distinct(role_NameComparer))
                 {
-                    hashcode += role.Name;
+                    rolesHash ^= role_NameComparer.GetHashCode(role);
                 }
             }
 
-            return hashcode.GetHashCode();
+            return hashcode.GetHashCode() ^ rolesHash;
         }
     }
 }
