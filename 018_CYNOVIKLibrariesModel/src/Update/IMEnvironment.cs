@@ -51,7 +51,7 @@ namespace CYNOVIK.Libraries.Model.Update
             ws.MachineName = obj.machineName;
             ws.ServiceName = obj.serviceName;
             ws.Server = obj.server;
-            ws.InstallationPath = obj.insallationPath;
+            ws.InstallationPath = obj.installationPath;
             // The service account fields are optional; any failure reading them leaves them unset
             // and parsing goes on.
             try
