@@ -7,6 +7,7 @@ using System.Web;
 using Ionic.Zip;
 using System.ServiceModel.Web;
 using System.Net;
+using System.Linq;
 namespace CYNOVIK.Libraries.Utils
 {
     public static class ConditionalRetrieveChecker
@@ -18,8 +19,7 @@ namespace CYNOVIK.Libraries.Utils
 
             var etag = ETagCreator.CreateETag<T>(artefacts);
 
-            // Only the header's presence matters; the match is against the tag stored for this
-            // url, not the client's value.
+            // The client's tags are matched against the current tag for this url.
             if (WebOperationContext.Current.IncomingRequest.IfNoneMatch != null)
             {
                 var oldETag = ETagStore.GetValue(url);
@@ -27,7 +27,8 @@ namespace CYNOVIK.Libraries.Utils
                 if (oldETag != null && !string.IsNullOrEmpty(oldETag))
                 {
 
-                    if (oldETag == etag)
+                    if (oldETag == etag && WebOperationContext.Current.IncomingRequest.IfNoneMatch
+                            .Any(t => t != null && (t.Trim() == "*" || t.Trim().Trim('"') == etag.Trim('"'))))
                     {
                         outGoingResponse.StatusDescription = null;
                         outGoingResponse.StatusCode = HttpStatusCode.NotModified;
