@@ -111,8 +111,8 @@ namespace CYNOVIK.Libraries.Utils
             {
                 throw new InvalidOperationException("Cannot update a service that does not exist. Name: " + serviceName + " on Server: " + serverName);
             }
-            // With an empty serverName the argument starts with a bare "\\" followed by a space.
-            var argument = "\\\\" + serverName + " description \"" + serviceName + "\" \"" + description + "\"";
+            // With an empty serverName the server prefix is left out, so sc targets the local machine.
+            var argument = (string.IsNullOrEmpty(serverName) ? "" : "\\\\" + serverName + " ") + "description \"" + serviceName + "\" \"" + description + "\"";
 
             var info = new System.Diagnostics.ProcessStartInfo
             {
@@ -135,7 +135,7 @@ namespace CYNOVIK.Libraries.Utils
             {
                 throw new InvalidOperationException("Cannot uninstall a service that does not exist. Name: " + serviceName + " on Server: " + serverName);
             }
-            var argument = "\\\\" + serverName + " delete \"" + serviceName + "\"";
+            var argument = (string.IsNullOrEmpty(serverName) ? "" : "\\\\" + serverName + " ") + "delete \"" + serviceName + "\"";
             var info = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "sc",
