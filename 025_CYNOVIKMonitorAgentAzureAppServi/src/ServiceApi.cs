@@ -570,6 +570,10 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
                 return errorResponse;
             }
 
+            applicationName = PCLWebUtility.WebUtility.UrlDecode(applicationName ?? "");
+            categoryName = PCLWebUtility.WebUtility.UrlDecode(categoryName ?? "");
+            resourceName = PCLWebUtility.WebUtility.UrlDecode(resourceName ?? "");
+
             var collection = new Collection();
             collection.Items = new List<Item>();
 
@@ -617,6 +621,10 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
             {
                 return errorResponse;
             }
+
+            applicationName = PCLWebUtility.WebUtility.UrlDecode(applicationName ?? "");
+            categoryName = PCLWebUtility.WebUtility.UrlDecode(categoryName ?? "");
+            resourceName = PCLWebUtility.WebUtility.UrlDecode(resourceName ?? "");
             
             var collection = new Collection();
             collection.Items = new List<Item>();
