@@ -112,22 +112,30 @@ namespace CYNOVIK.MonitorAgent.BizTalk
                 process.EnableRaisingEvents = true;
                 process.Start();
 
+                var error = string.Empty;
+                var errorThread = new Thread(() =>
+                {
+                    while (!process.StandardError.EndOfStream)
+                    {
+                        error = error + process.StandardError.ReadLine() + Environment.NewLine;
+                    }
+                });
+                errorThread.Start();
+
                 // Waits half a second before reading so the child process has time to write.
                 // Reading is driven by EndOfStream, so the loop does not depend on this delay to
                 // finish.
                 Thread.Sleep(500);
 
-                // Standard output is read to its end before standard error is read. Both streams
-                // are redirected, so the call blocks until the child closes its output.
+                // Standard error is read on its own thread while standard output is read here. Both
+                // streams are redirected, so the call blocks until the child closes its output.
                 while (!process.StandardOutput.EndOfStream)
                 {
                     output = output + process.StandardOutput.ReadLine() + Environment.NewLine;
                 }
 
-                while (!process.StandardError.EndOfStream)
-                {
-                    output = output + process.StandardError.ReadLine() + Environment.NewLine;
-                }
+                errorThread.Join();
+                output = output + error;
 
                 // Both streams have been read to their end by this point. This call only collects
                 // the exit code; it does not wait on unread output.
