@@ -647,6 +647,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             }
 
             Dictionary<int, List<Resource>> result = new Dictionary<int, List<Resource>>();
+            bool allInstancesProcessed = false;
             Stopwatch wtc = new Stopwatch();
             wtc.Start();
             var sqlBuilder = new SqlConnectionStringBuilder();
@@ -876,6 +877,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                             }
 
                         }
+                        allInstancesProcessed = true;
 
 
                     }
@@ -888,8 +890,11 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             }
 
             // Set end date for resolved suspended instances in database
-            ClearSuspendedInstancesInDatabase((int)InstanceStatus.SuspendedResumable, foundSuspendedResumableInstances, savedSuspendedResumableInstanceIds);
-            ClearSuspendedInstancesInDatabase((int)InstanceStatus.Suspended, foundSuspendedNotResumableInstances, savedSuspendedNotResumableInstanceIds);
+            if (allInstancesProcessed)
+            {
+                ClearSuspendedInstancesInDatabase((int)InstanceStatus.SuspendedResumable, foundSuspendedResumableInstances, savedSuspendedResumableInstanceIds);
+                ClearSuspendedInstancesInDatabase((int)InstanceStatus.Suspended, foundSuspendedNotResumableInstances, savedSuspendedNotResumableInstanceIds);
+            }
 
 
             LogDebug(string.Format("Fetching instances ended {0} ms", wtc.Elapsed.TotalMilliseconds));
@@ -1027,7 +1032,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
                     else
                         suspendedTime = DateTime.Now - dateTimeMinus;
 
-                    if (suspendedTime > suspendedInstancesThreshold.ErrorTimeSpan)
+                    if (suspendedInstancesThreshold.ErrorTimeSpan.TotalMilliseconds > 0 && suspendedTime > suspendedInstancesThreshold.ErrorTimeSpan)
                     {
                         resource.LogText = string.Format("Suspended instances{0}", DETECTED);
                         resource.StatusCode = ResourceStatusCode.Error;
