@@ -184,17 +184,16 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             if (throttlingLastHistory != null)
             {
                 // The window is counted in minutes from the same threshold that later counts
-                // samples, so a threshold of 15 means entries logged more than 15 minutes before
-                // now.
+                // samples, so a threshold of 15 means entries logged within the last 15 minutes.
                 DateTime limit = DateTime.UtcNow.AddMinutes(-_throttlingLimitWarningThreshold);
                 // Histories from all keys are merged into one list, so counts add up across keys;
                 // every entry is cast to ThrottlingStatistic and any other type throws.
                 var hist = throttlingLastHistory.SelectMany((h) => h.Value.GetData()).Select(h => (ThrottlingStatistic)h).ToList();
-                var h2 = hist.Where(ts => ts.LogDateTime < limit).ToList();
+                var h2 = hist.Where(ts => ts.LogDateTime >= limit).ToList();
                 if (h2.Count > 0)
                 {
-                    // Only entries older than the window are kept when any exist; if none are that
-                    // old, the whole history is used instead of an empty list.
+                    // Only entries inside the window are kept when any exist; if none are that
+                    // recent, the whole history is used instead of an empty list.
                     hist = h2;
                 }
                 
