@@ -293,10 +293,16 @@ namespace CYNOVIK.MonitorAgent.BizTalk
                 if (!IsAuthenticated())
                     return Response_Unauthorized();
 
-                // SaveConfiguration reports rejection through its returned response rather than by
-                // throwing. Whatever it returns, the file is reread afterwards. A rejected import
-                // therefore leaves the file unchanged and returns the previous settings.
-                SaveConfiguration(settings);
+                // A configuration that fails validation is returned as a bad request and is not
+                // saved. A failed save throws and is reported through the catch below.
+                SettingsModel importedModel = LoadSettings(settings);
+
+                List<Error> errors = null;
+
+                if (!IsValideConfiguration(importedModel, out errors))
+                    return Response_BadRequest("", "Configuration error", "The configuration contains errors and was not saved update configuration and save again", errors);
+
+                SaveSettingsAndClearCache(importedModel);
 
                 SettingsModel settingsModel = ServiceApiBase.ReadFromSettingsFileJson<SettingsModel>();
 
@@ -435,9 +441,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
 
             this.LogInformation($@"CorrelationId: {correlationId}, Enable {resourceName} {categoryName} in Application {(applicationName ?? "")}");
 
-            // Enable binds ports but does not start them, enlists orchestrations, and enables
+            // Enable starts ports, enlists orchestrations, and enables
             // receive locations and host instances.
-            return Execute(resourceName, categoryName, applicationName, PortStatus.Bound, OrchestrationStatus.Enlisted, true, correlationId);
+            return Execute(resourceName, categoryName, applicationName, PortStatus.Started, OrchestrationStatus.Enlisted, true, correlationId);
         }
 
         public ApiCollection EnableFull(string resourceName, string categoryName, string applicationName)
