@@ -33,7 +33,7 @@ namespace CYNOVIK.MonitorAgent.DataPower.DAL.Data
             // An exception here is logged and swallowed so a bad database does not stop the agent
             // from starting.
             try {
-                GetSqlConnection(); // warming up
+                using (GetSqlConnection()) { } // warming up
                 canConnect = true;
             } catch (Exception ex) {
                 canConnect = false;
