@@ -23,6 +23,7 @@ namespace CYNOVIK.MonitorAgent.DataPower
     public class Core: MonitorAgentWorkItemControllerServiceCore
     {
         private SnmpConnector snmpConnector;
+        private readonly List<SnmpConnector> earlierSnmpConnectors = new List<SnmpConnector>();
         /// <summary>Initializes a new instance of the <see cref="Core"/> class.</summary>
         /// <param name="settings">Settings to use when creating service.</param>
         /// <exception cref="System.Exception">Thrown when two DataPowers share the same SNMP trap port.</exception>
@@ -74,8 +75,12 @@ namespace CYNOVIK.MonitorAgent.DataPower
                 this.workItemController.AddWorkItem(requestWorkerItem, true);
                 requestWorkerItem.Start(true);
 
-                // The field keeps only the connector of the last DataPower, so Stop() reaches only
-                // that one listener.
+                // The field keeps the connector of the last DataPower; earlier connectors are kept
+                // in a list so Stop() reaches every listener.
+                if (this.snmpConnector != null)
+                {
+                    this.earlierSnmpConnectors.Add(this.snmpConnector);
+                }
                 this.snmpConnector = new SnmpConnector(dataPowerSnmp, ref serviceSettings);
             }
 
@@ -240,6 +245,11 @@ namespace CYNOVIK.MonitorAgent.DataPower
         /// </summary>
         public void Stop()
         {
+            foreach (SnmpConnector earlierSnmpConnector in this.earlierSnmpConnectors)
+            {
+                earlierSnmpConnector.Stop();
+            }
+
             if (this.snmpConnector != null)
             {
                 this.snmpConnector.Stop();
