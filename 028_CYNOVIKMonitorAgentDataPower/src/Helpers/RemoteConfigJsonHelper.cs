@@ -922,20 +922,19 @@ namespace CYNOVIK.MonitorAgent.DataPower.Helpers
             public AttributeShowOnSelectBoth(string select, string selectValue, string select2, string selectValue2)
             {
                 ngShow = $"$data.{select} == {selectValue} && $data.{select2} == {selectValue2}";
-                // ngRequired is constant true here, unlike the other attribute classes, whose
-                // required condition follows their show condition.
-                ngRequired = true;
+                // Required only while visible, as in the other attribute classes.
+                ngRequired = ngShow;
             }
             public AttributeShowOnSelectBoth(string select, string selectValue, string select2, string selectValue2, string selectValue3)
             {
                 // The parentheses keep the "or" on the second select from escaping the "and" on
                 // the first. Without them, level 2 alone would show the field under any version.
                 ngShow = $"$data.{select} == {selectValue} && ($data.{select2} == {selectValue2} || $data.{select2} == {selectValue3})";
-                ngRequired = true;
+                ngRequired = ngShow;
             }
 
             public string ngShow { get; set; }
-            public bool ngRequired { get; set; }
+            public string ngRequired { get; set; }
         }
 
         /// <summary>
