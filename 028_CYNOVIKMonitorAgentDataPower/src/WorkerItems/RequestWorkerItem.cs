@@ -688,8 +688,8 @@ namespace CYNOVIK.MonitorAgent.DataPower.WorkerItems
                 bool breakMode = false;
                 foreach (Variable v in reply.Pdu().Variables)
                 {
-                    //is outside subtree
-                    if (!v.Id.ToString().StartsWith(subTreeMask, StringComparison.Ordinal))
+                    //is outside subtree, or past the agent's last variable
+                    if (!v.Id.ToString().StartsWith(subTreeMask, StringComparison.Ordinal) || v.Data.TypeCode == SnmpType.EndOfMibView)
                     {
                         breakMode = true;
                         break;
@@ -710,10 +710,10 @@ namespace CYNOVIK.MonitorAgent.DataPower.WorkerItems
 
                 if (breakMode)
                 {
-                    break;
+                    return result;
                 }
             } while (sw.Elapsed < new TimeSpan(0, 1, 30));
-            return result;
+            throw new TimeoutException("The table walk did not complete within the allowed time.");
         }
 
         /// <summary>
