@@ -318,15 +318,22 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM
                 process.Start();
                 System.Threading.Thread.Sleep(500);
 
+                System.Threading.Tasks.Task<String> errorTask = System.Threading.Tasks.Task.Factory.StartNew<String>(() =>
+                {
+                    String error = String.Empty;
+                    while (!process.StandardError.EndOfStream)
+                    {
+                        error += process.StandardError.ReadLine() + Environment.NewLine;
+                    }
+                    return error;
+                });
+
                 while (!process.StandardOutput.EndOfStream)
                 {
                     output += process.StandardOutput.ReadLine() + Environment.NewLine;
                 }
 
-                while (!process.StandardError.EndOfStream)
-                {
-                    output += process.StandardError.ReadLine() + Environment.NewLine;
-                }
+                output += errorTask.Result;
 
                 process.WaitForExit();
 
