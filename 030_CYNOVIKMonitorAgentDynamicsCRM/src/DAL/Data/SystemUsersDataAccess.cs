@@ -34,7 +34,9 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Data
         {
             try
             {
-                GetSqlConnection();
+                using (SqlConnection cnn = GetSqlConnection())
+                {
+                }
                 canConnect = true;
             }
             catch (Exception ex)
