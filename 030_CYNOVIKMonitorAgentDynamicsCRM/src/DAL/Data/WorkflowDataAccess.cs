@@ -26,7 +26,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Data
             {
                 // Probes the connection once so callers can test CanConnect rather than catch an
                 // exception on every call.
-                GetSqlConnection();
+                using (GetSqlConnection()) { }
                 canConnect = true;
             }
             catch
