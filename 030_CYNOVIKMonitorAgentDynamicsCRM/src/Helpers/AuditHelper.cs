@@ -206,7 +206,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
         {
             List<UserInactiveRowViewModel> _list = new List<UserInactiveRowViewModel>();
 
-            DateTimeOffset _now = (DateTimeOffset)DateTime.Now;
+            DateTimeOffset _now = DateTimeOffset.UtcNow;
             // strip of seconds and milliseconds
             _now = new DateTimeOffset(_now.Year, _now.Month, _now.Day, _now.Hour, _now.Minute, 0, new TimeSpan(0, 0, 0));
 
@@ -296,7 +296,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
 
         internal static VALRITO.Models.Generic.File.Transfer ConvertInactiveToCSV(ref CYNOVIK.MonitorAgent.DynamicsCRM.Models.ExtendedServiceSettings _settings, DynamicsCRMObject crm, string delimiter)
         {
-            DateTimeOffset _now = DateTimeOffset.Now;
+            DateTimeOffset _now = DateTimeOffset.UtcNow;
             // strip of seconds and milliseconds
             _now = new DateTimeOffset(_now.Year, _now.Month, _now.Day, _now.Hour, _now.Minute, 0, new TimeSpan(0, 0, 0));
 
