@@ -36,7 +36,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
 
 
             // Request URI API version is mandatory. Azure AD Graph API version supported is 1.6
-            string getUserUri = "https://graph.windows.net/me?api-version=1.6";
+            string getUserUri = string.Format(CultureInfo.InvariantCulture, "https://graph.windows.net/{0}/users/{1}?api-version=1.6", tenantId, Uri.EscapeDataString(username));
 
             // Make Request
             HttpResponseMessage response = httpClient.GetAsync(new Uri(getUserUri)).Result;
