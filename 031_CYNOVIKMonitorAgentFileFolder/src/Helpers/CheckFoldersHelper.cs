@@ -171,7 +171,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
 
                 // This runs after both the success and the failure path, so an Unavailable folder
                 // also gets its exception message.
-                SetErrorFilenamesElement( item.Folder, errorList, errorFilenamesList );
+                SetErrorFilenamesElement( item.Folder, new List<ResourcePath> { item }, errorFilenamesList );
             }
 
             LogToTrace("Process() finished...");
