@@ -149,7 +149,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
                                             errors++;
                                             if (rp.ReturnAllFileNames)
                                             {
-                                                tooltip.Add($"{file} | {DateTimes.ToFormatedDateTime(fileDate, settingsModel.CultureInfo)}");
+                                                tooltip.Add($"{file.Filename} | {DateTimes.ToFormatedDateTime(fileDate, settingsModel.CultureInfo)}");
                                             }
                                         }
                                         else if (rp.StatusCode != ResourceStatusCode.Error && LocalLocationsHelper.IsFileOld(fileDate, warningDate))
@@ -478,9 +478,9 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Helpers
             rp.ExcludeChildFolder = folder.ExcludeChildFolders;
             rp.Filter = folder.Filter;
             rp.Description = folder.Description;
+            rp.TimeEvaluationType = folder.TimeEvaluationType;
+            rp.ReturnAllFileNames = folder.ReturnAllFileNames;
             // Every folder starts as Ok and is only raised by old files or exceptions.
-            // TimeEvaluationType and ReturnAllFileNames are not copied from the configuration
-            // here.
             rp.StatusCode = ResourceStatusCode.Ok;
             rp.FilterSizeEnabled = folder.FilterSizeEnabled;
             rp.FilterSizeMax = folder.FilterSizeMax;

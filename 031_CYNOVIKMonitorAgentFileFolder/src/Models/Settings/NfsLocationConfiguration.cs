@@ -12,6 +12,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Models.Settings
         public int GroupId { get; set; }
         public NFSClient.NFSVersion Version { get; set; }
         public NfsEncoding Encoding { get; set; }
+        public bool ReturnAllFileNames { get; set; }
         public TimeEvaluationType TimeEvaluationType { get; set; }
         public Impersonation Impersonation { get; set; }
     }
