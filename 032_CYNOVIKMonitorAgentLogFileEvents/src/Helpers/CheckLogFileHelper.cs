@@ -450,7 +450,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                                                    "The operation with value '{0}' took longer than the allowed threshold, and was not found in any of the searched file(s), start on line: {1} in file: '{2}'",
                                                    valueDatePair.Key, valueDatePair.Value.Line,
                                                    valueDatePair.Value.Filename));
-                                break;
+                                continue;
                             }
                         }
                     }
@@ -817,6 +817,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                                         eventDetailsRow.Time = SourceHelper.GetFormattedFileTime(settingsModel, valueDateLocationList[matchValue].DateTime, true);
                                         events.Add(eventDetailsRow);
                                         valueDateLocationList.Remove(matchValue);
+                                        eventDetailsRow = null;
                                     }
                                 }
                             }
