@@ -568,7 +568,21 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
                     return Response_Unauthorized();
                 }
 
-                SaveConfiguration(settings);
+                var settingsModel = LoadSettings(settings);
+                List<Error> errors;
+
+                if (!IsValidConfiguration(settingsModel, out errors))
+                {
+                    return Response_BadRequest("", "Configuration error", "The configuration contains errors and was not saved update configuration and save again", errors);
+                }
+
+                _settings.EnableDebugOutput = settingsModel.Debug;
+                _settings.Environment = settingsModel.Environment;
+
+                WriteToSettingsFileJson<SettingsModel>(settingsModel);
+
+                var cache = new Cache();
+                cache.Remove(_configurationCacheKey);
 
                 var settingsFile = ReadFromSettingsFileJson<SettingsModel>();
                 var settingsObject = JObject.FromObject(settingsFile);
