@@ -429,7 +429,10 @@ namespace CYNOVIK.MonitorAgent.LogicApps
             collection.Items = new List<Item>();
 
             // Get Logic App
+            applicationName = WebUtility.UrlDecode(applicationName);
             string[] applicationNameParams = applicationName.Split('/');
+            if (applicationNameParams.Length < 3)
+                return Response_BadRequest("-1", "Argument for 'applicationName' is invalid.", "The name of the application must contain at least three '/'-separated parts.", null);
             var logicApp = _sourceManager.GetLogicApp(applicationNameParams[0], applicationNameParams[1], applicationNameParams[2]);
             if (logicApp == null)
                 return Response_BadRequest("1", "Input data incorrent", "The provided information does not match any of the Logic Apps for the Azure subscription specified", null);
@@ -476,7 +479,11 @@ namespace CYNOVIK.MonitorAgent.LogicApps
             collection.Items = new List<Collection_Json.Item>();
 
             // Get Logic App
+            resourceName = WebUtility.UrlDecode(resourceName);
+            applicationName = WebUtility.UrlDecode(applicationName);
             string[] applicationNameParams = applicationName.Split('/');
+            if (applicationNameParams.Length < 3)
+                return Response_BadRequest("-1", "Argument for 'applicationName' is invalid.", "The name of the application must contain at least three '/'-separated parts.", null);
             var logicApp = _sourceManager.GetLogicApp(applicationNameParams[0], applicationNameParams[1], applicationNameParams[2]);
             if (logicApp == null)
                 return Response_BadRequest("1", "Input data incorrent", "The provided information does not match any of the Logic Apps for the Azure subscription specified", null);
@@ -533,7 +540,11 @@ namespace CYNOVIK.MonitorAgent.LogicApps
             collection.Items = new List<Collection_Json.Item>();
 
             // Get Logic App
+            resourceName = WebUtility.UrlDecode(resourceName);
+            applicationName = WebUtility.UrlDecode(applicationName);
             string[] applicationNameParams = applicationName.Split('/');
+            if (applicationNameParams.Length < 3)
+                return Response_BadRequest("-1", "Argument for 'applicationName' is invalid.", "The name of the application must contain at least three '/'-separated parts.", null);
             var logicApp = _sourceManager.GetLogicApp(applicationNameParams[0], applicationNameParams[1], applicationNameParams[2]);
             if (logicApp == null)
                 return Response_BadRequest("1", "Input data incorrent", "The provided information does not match any of the Logic Apps for the Azure subscription specified", null);
