@@ -372,7 +372,15 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                                 // returns the first available message, which is treated here as
                                 // the oldest one.
                                 var queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queue.name);
-                                var oldestMessage = queueClient.Peek();
+                                BrokeredMessage oldestMessage;
+                                try
+                                {
+                                    oldestMessage = queueClient.Peek();
+                                }
+                                finally
+                                {
+                                    queueClient.Close();
+                                }
                                 if (oldestMessage != null) {
                                     // EnqueuedTimeUtc is converted to local time only for display.
                                     // The comparisons below stay in UTC.
@@ -497,6 +505,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                     queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
                 else
                     queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.ReceiveAndDelete);
+                try
+                {
 
                 // Dead letters live on a separate sub-queue path, so they need their own receiver
                 // built from a messaging factory.
@@ -504,6 +514,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                 {
                     var factory = MessagingFactory.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey);
                     var deadLetterClient = factory.CreateMessageReceiver(QueueClient.FormatDeadLetterPath(queueName));
+                    try
+                    {
 
                     // Each PeekBatch continues after the last peeked message, so repeated calls
                     // walk the whole sub-queue. The loop ends when a batch adds no messages.
@@ -523,6 +535,12 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                                 throw;
                             }
                         }
+                    }
+                    }
+                    finally
+                    {
+                        deadLetterClient.Close();
+                        factory.Close();
                     }
                 }
 
@@ -553,6 +571,11 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                     }
                 }
 
+                }
+                finally
+                {
+                    queueClient.Close();
+                }
             }
             return result;
         }
