@@ -52,7 +52,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueueHost
                     ServiceApiBase.WriteToSettingsFileJson<SettingsModel>(settingsFile);
                 }
                 // Set to support TLS 1.2
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServiceApi serviceApi = new ServiceApi(_version, ref _apiConnection, _currentUser, ref _settings);
                 StartWebServiceHost(typeof(ServiceApi), (IBaseContract)serviceApi);
             }
