@@ -29,12 +29,12 @@ namespace CYNOVIK.MonitorAgent.Mule.Models
         }
 
         /// <summary>
-        /// This hash is case-sensitive while Equals is not. Names that differ only in case are
-        /// equal but may land in different hash buckets.
+        /// This hash ignores case, as Equals does. Names that differ only in case are
+        /// equal and land in the same hash bucket.
         /// </summary>
         public int GetHashCode(MuleObject obj)
         {
-            return string.Format("{0}{1}", obj.Name, obj.Address).GetHashCode();
+            return System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(string.Format("{0}{1}", obj.Name, obj.Address));
         }
 
         #endregion Methods
