@@ -36,7 +36,7 @@ namespace CYNOVIK.MonitorAgent.Mule.Models.Settings
         /// </summary>
         public int GetHashCode(MuleConfig obj)
         {
-            return string.Format("{0}{1}", obj.Name, obj.Address).GetHashCode();
+            return System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(string.Format("{0}{1}", obj.Name, obj.Address));
         }
 
         #endregion Methods
