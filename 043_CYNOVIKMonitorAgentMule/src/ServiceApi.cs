@@ -216,6 +216,8 @@ namespace CYNOVIK.MonitorAgent.Mule
         /// <returns></returns>
         public ApiCollection StartMuleApplication(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
 
             var collection = new Collection
@@ -252,6 +254,8 @@ namespace CYNOVIK.MonitorAgent.Mule
         /// <returns></returns>
         public ApiCollection StopMuleApplication(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
 
             var collection = new Collection
@@ -294,6 +298,8 @@ namespace CYNOVIK.MonitorAgent.Mule
         /// <returns></returns>
         public ApiCollection ConnectMuleEndPoint(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
 
             var collection = new Collection
@@ -330,6 +336,8 @@ namespace CYNOVIK.MonitorAgent.Mule
         /// <returns></returns>
         public ApiCollection DisconnectMuleEndPoint(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
 
             var collection = new Collection
@@ -367,6 +375,8 @@ namespace CYNOVIK.MonitorAgent.Mule
         /// <returns></returns>
         public ApiCollection StartMuleConnector(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
 
             var collection = new Collection
@@ -403,6 +413,8 @@ namespace CYNOVIK.MonitorAgent.Mule
         /// <returns></returns>
         public ApiCollection StopMuleConnector(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
 
             var collection = new Collection
@@ -439,6 +451,8 @@ namespace CYNOVIK.MonitorAgent.Mule
         /// <returns></returns>
         public ApiCollection RestartMuleServer(string resourceName, string categoryName, string application)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
             var collection = new Collection
             {
                 Items = new List<Item>()
