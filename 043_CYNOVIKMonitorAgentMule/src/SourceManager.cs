@@ -60,9 +60,6 @@ namespace CYNOVIK.MonitorAgent.Mule
             var elapsedTime = new Stopwatch();
             elapsedTime.Start();
 
-            _source.Applications.Clear();
-            _source.Resources.Clear();
-
             var applications = new List<Application>();
             var resources = new List<Resource>();
 
@@ -167,7 +164,7 @@ namespace CYNOVIK.MonitorAgent.Mule
             // initialization of new mules list
             if (_newMules == null) _newMules = new List<MuleObject>();
 
-            return _newMules;
+            return _newMules.ToList();
         }
 
         /// <summary>
@@ -190,26 +187,26 @@ namespace CYNOVIK.MonitorAgent.Mule
         }
 
         /// <summary>
-        /// The argument is the same list GetNewmules returned, so each Remove shrinks it and the
-        /// loop ends once it is empty.
+        /// Removes each server in the argument from the pending new list; servers queued since
+        /// GetNewmules was called stay pending.
         /// </summary>
         public void RemoveFromNewmules(List<MuleObject> newServices)
         {
-            while (newServices.Count > 0)
+            foreach (var mule in newServices.ToList())
             {
-                _newMules.Remove(newServices[0]);
+                _newMules.Remove(mule);
             }
         }
 
         /// <summary>
-        /// As with RemoveFromNewmules, this relies on the argument being the list GetDeletedmules
-        /// returned.
+        /// As with RemoveFromNewmules, each server in the argument is removed from the pending
+        /// deleted list.
         /// </summary>
         public void RemoveFromDeletedmules(List<MuleObject> deletedServices)
         {
-            while (deletedServices.Count > 0)
+            foreach (var mule in deletedServices.ToList())
             {
-                _deletedMules.Remove(deletedServices[0]);
+                _deletedMules.Remove(mule);
             }
         }
 
