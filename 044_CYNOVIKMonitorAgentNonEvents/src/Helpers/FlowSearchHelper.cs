@@ -142,6 +142,10 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
 				// Every parameter after the first is prefixed with "&".
 				if (sb.Length != 1)
 					sb.Append("&");
+				if (key == null) {
+					sb.Append(string.Join("&", parsedQueryString.GetValues(key)));
+					continue;
+				}
 				switch (key.ToLower()) {
 					case "searchjson":
 						// This typed copy is changed but never used in the output; the URI is
