@@ -39,8 +39,8 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
 				CredentialCache credentCache = null;
 				credentCache = new CredentialCache();
 				string host = view.URI.Split(new[] { "/api/" }, StringSplitOptions.RemoveEmptyEntries)[0];
-				// The credentials are registered only for the prefix of the full view URI.
-				credentCache.Add(new Uri(view.URI), "NTLM", nc);
+				// The credentials are registered for the part of the view URI before "/api/".
+				credentCache.Add(new Uri(host), "NTLM", nc);
 
 				client.Credentials = credentCache;
 			} else {
