@@ -130,7 +130,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
       foreach (var key in queryColl.AllKeys)
       {
         // Key matching ignores case, but the key is written back with its original casing.
-        switch (key.ToLower())
+        switch ((key ?? String.Empty).ToLower())
         {
           case "page":
             // A length of 1 means only the leading "?" has been written, so no separator is needed
@@ -150,7 +150,8 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Helpers
             if (sb.Length != 1) sb.Append("&");
             // Untouched parameters are written back as ParseQueryString decoded them, without
             // re-encoding, and a repeated key comes back as one comma-joined value.
-            sb.Append(key).Append("=").Append(queryColl[key]); continue;
+            if (key != null) sb.Append(key).Append("=");
+            sb.Append(queryColl[key]); continue;
         }
       }
 
