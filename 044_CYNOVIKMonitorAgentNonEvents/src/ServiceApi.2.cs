@@ -134,9 +134,18 @@ namespace CYNOVIK.MonitorAgent.NonEvents
         {
             try
             {
+                if (!IsAuthenticated())
+                {
+                    return Response_Unauthorized();
+                }
+
                 var settingsFromFile = ReadFromSettingsFileJson<SettingsModel>();
                 var nonEventView =
                     settingsFromFile.NonEventViews.Where(nev => nev.Name == resourceName).FirstOrDefault();
+                if (nonEventView == null)
+                {
+                    return Response_InternalServerError("500", "Error", string.Format("Non Event view '{0}' was not found", resourceName));
+                }
 
                 long count = -1;
                 try
@@ -560,11 +569,11 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                 sDay = int.Parse(monthlyIntervalResourceSplit[0].Split(':')[0]);
             }
 
-            if (monthlyIntervalResourceSplit[1].Contains("day of month"))
+            if (monthlyIntervalResourceSplit[monthlyIntervalResourceSplit.Length - 1].Contains("day of month"))
             {
                 for (int i = -1; i >= -31; i--)
                 {
-                    if (AddNegativDaySuffix(i) == monthlyIntervalResourceSplit[1])
+                    if (AddNegativDaySuffix(i) == monthlyIntervalResourceSplit[monthlyIntervalResourceSplit.Length - 1])
                     {
                         eDay = i;
                         break;
@@ -573,7 +582,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
             }
             else
             {
-                eDay = int.Parse(monthlyIntervalResourceSplit[1].Split(':')[0]);
+                eDay = int.Parse(monthlyIntervalResourceSplit[monthlyIntervalResourceSplit.Length - 1].Split(':')[0]);
             }
 
             var monthlyInterval = nonEventView.MonthlyIntervals.Where(mi => mi.StartDay == sDay && mi.EndDay == eDay).FirstOrDefault();
@@ -1090,7 +1099,9 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                     return Response_Unauthorized();
                 }
 
-                SaveConfiguration(settings);
+                var importedModel = UpdateServiceSettingsFromModel(ref _settings, LoadSettings(settings));
+                WriteToSettingsFileJson(importedModel);
+                new VALRITO.Libraries.Api.Extentions.Cache().Remove(_configurationCacheKey);
 
                 var settingsModel = ReadFromSettingsFileJson<SettingsModel>();
 
@@ -1385,7 +1396,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
             int endYear = utcTimeNow.Year;
             int endMonth = utcTimeNow.Month;
             if (month != utcTimeNow.Month && (monthlyInterval.EndDay < 0 || //Take the last day of last month
-                      (monthlyInterval.EndDay > utcTimeNow.Day && monthlyInterval.StartDay > utcTimeNow.Day)) //Take last month's monthly interval
+                      (monthlyInterval.StartDay <= monthlyInterval.EndDay && monthlyInterval.EndDay > utcTimeNow.Day && monthlyInterval.StartDay > utcTimeNow.Day)) //Take last month's monthly interval
                 )
             {
                 endMonth = endMonth - 1;
