@@ -147,11 +147,12 @@ namespace CYNOVIK.MonitorAgent.NonEvents
 
                         var count = FlowSearchHelper.DoFlowSearchCount(nonEventView, uri);
 
-                        // This call dereferences both Warning and Error. A null one throws, and
-                        // the outer catch silently leaves the resource Ok.
-                        resource = SetResourceStatus(resource, count, nonEventView.TimeConfiguration.Warning.Min,
-                            nonEventView.TimeConfiguration.Warning.Max, nonEventView.TimeConfiguration.Error.Min,
-                            nonEventView.TimeConfiguration.Error.Max, nonEventView.TimeConfiguration.Warning.LogText, nonEventView.TimeConfiguration.Error.LogText, fromDate, toDate, utcTimeNow);
+                        // A missing Warning or Error threshold is passed as no limit.
+                        var warning = nonEventView.TimeConfiguration.Warning;
+                        var error = nonEventView.TimeConfiguration.Error;
+                        resource = SetResourceStatus(resource, count, warning != null ? warning.Min : -1,
+                            warning != null ? warning.Max : -1, error != null ? error.Min : -1,
+                            error != null ? error.Max : -1, warning != null ? warning.LogText : null, error != null ? error.LogText : null, fromDate, toDate, utcTimeNow);
                     }
                     catch (Exception ex)
                     {
