@@ -108,7 +108,7 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter
                         {
                             ApplicationId = applicationId,
                             Name = machineNode.Attributes["Name"].Value,
-                            Description = string.IsNullOrEmpty(machineNode.Attributes["Description"].Value) ? "" : machineNode.Attributes["Description"].Value
+                            Description = machineNode.Attributes["Description"] == null || string.IsNullOrEmpty(machineNode.Attributes["Description"].Value) ? "" : machineNode.Attributes["Description"].Value
                         };
                         applications.Add(application);
 
@@ -156,7 +156,7 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter
                                 }
                                 resource.ApplicationId = applicationId;
                                 resource.CategoryId = categoryId;
-                                resource.Description = string.IsNullOrEmpty(counterNode.Attributes["Description"].Value) ? "" : counterNode.Attributes["Description"].Value;
+                                resource.Description = counterNode.Attributes["Description"] == null || string.IsNullOrEmpty(counterNode.Attributes["Description"].Value) ? "" : counterNode.Attributes["Description"].Value;
                                 try
                                 {
                                     // A failure to read the counter or its thresholds lands in the
