@@ -393,10 +393,15 @@ namespace CYNOVIK.MonitorAgent.SQL
                     return Response_Unauthorized();
                 }
 
-                // The response from SaveConfiguration is not inspected. The file is read back
-                // afterwards, so if validation failed the reply shows the settings that were
-                // already on disk.
-                this.SaveConfiguration(settings);
+                // The settings are validated before they are saved. The file is read back
+                // afterwards, so the reply shows the settings that were stored.
+                var importedModel = LoadSettings(settings);
+                var validation = importedModel.IsValid();
+                if (!validation.Successful)
+                {
+                    return this.Response_BadRequest("400", "Error in configuration", validation.Information);
+                }
+                SaveSettingsAndClearCache(importedModel);
 
                 SettingsModel settingsModel = ReadFromSettingsFileJson<SettingsModel>();
                 JObject jsonSettings = JObject.FromObject(settingsModel);
@@ -2172,11 +2177,7 @@ namespace CYNOVIK.MonitorAgent.SQL
                         var connection = settingsModel.Connections.Where(c => c.Backup.ApplicationId == tempApplicationId).FirstOrDefault();
                         if (connection != null)
                         {
-                            // A newly added specific backup takes the connection's general time
-                            // spans. Only its description and application come from the posted
-                            // values.
-                            tempBackup.ErrorTimeSpan = connection.Backup.ErrorTimeSpan;
-                            tempBackup.WarningTimeSpan = connection.Backup.WarningTimeSpan;
+                            // A newly added specific backup takes the posted values.
                             connection.Backup.SpecificBackups.Add(tempBackup);
                             this.SaveSettingsAndClearCache(settingsModel);
                         }
