@@ -35,7 +35,9 @@ namespace CYNOVIK.MonitorAgent.WebServices.Models.Interfaces
         /// <returns>The hash code</returns>
         public int GetHashCode(INameUri obj)
         {
-            return string.Format("{0}{1}", obj.Name, obj.Uri).GetHashCode();
+            System.StringComparer comparer = System.StringComparer.CurrentCultureIgnoreCase;
+            return unchecked(comparer.GetHashCode(obj.Name ?? string.Empty) * 31 +
+                comparer.GetHashCode(obj.Uri ?? string.Empty));
         }
     }
 }
