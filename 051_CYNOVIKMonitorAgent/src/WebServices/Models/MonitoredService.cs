@@ -87,10 +87,10 @@ namespace CYNOVIK.MonitorAgent.WebServices.Models
 
         public int GetHashCode(MonitoredService obj)
         {
-            // The hash uses the original case while Equals ignores it, so services that differ
-            // only in case can compare equal but hash differently. Concatenation also lets
-            // "ab"+"c" and "a"+"bc" collide, which is harmless for hashing.
-            return string.Format("{0}{1}", obj.Name, obj.Address).GetHashCode();
+            // The hash ignores case in the same way as Equals, so services that compare equal
+            // also hash equally.
+            return unchecked(StringComparer.CurrentCultureIgnoreCase.GetHashCode(obj.Name ?? string.Empty) * 31
+                + StringComparer.CurrentCultureIgnoreCase.GetHashCode(obj.Address ?? string.Empty));
         }
     }
 
