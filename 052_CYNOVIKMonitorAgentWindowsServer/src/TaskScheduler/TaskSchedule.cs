@@ -16,6 +16,7 @@ namespace TaskScheduler
     {
         [DispId(1610743808)]
         int Count { [return: MarshalAs(UnmanagedType.U4)] [DispId(1610743808), MethodImpl(MethodImplOptions.InternalCall)] get; }
+        void _VtblGap1_1();
 
         /// <summary>
         /// Turns the COM enumerator into a .NET IEnumerator so the collection works with foreach.
@@ -37,11 +38,15 @@ namespace TaskScheduler
         [DispId(0)]
         string Path { [return: MarshalAs(UnmanagedType.BStr)] [DispId(0), MethodImpl(MethodImplOptions.InternalCall)] get; }
 
+        void _VtblGap1_1();
+
         /// <summary>
         /// The flags value is passed straight through to the scheduler.
         /// </summary>
         [return: MarshalAs(UnmanagedType.Interface)] [DispId(4), MethodImpl(MethodImplOptions.InternalCall)]
         ITaskFolderCollection GetFolders([In] int flags);
+
+        void _VtblGap2_3();
 
         [return: MarshalAs(UnmanagedType.Interface)] [DispId(8), MethodImpl(MethodImplOptions.InternalCall)]
         IRegisteredTaskCollection GetTasks([In] int flags);
@@ -53,6 +58,7 @@ namespace TaskScheduler
     [ComImport, DefaultMember("Item"), Guid("79184A66-8664-423F-97F1-637356A5D812"), TypeIdentifier]
     public interface ITaskFolderCollection : IEnumerable
     {
+        void _VtblGap1_2();
         [return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "System.Runtime.InteropServices.CustomMarshalers.EnumeratorToEnumVariantMarshaler, CustomMarshalers, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")] [DispId(-4), MethodImpl(MethodImplOptions.InternalCall)]
         new IEnumerator GetEnumerator();
     }
@@ -79,6 +85,8 @@ namespace TaskScheduler
         [DispId(3)]
         bool Enabled { [DispId(3), MethodImpl(MethodImplOptions.InternalCall)] get; [DispId(3), MethodImpl(MethodImplOptions.InternalCall)] set; }
 
+        void _VtblGap1_3();
+
         [DispId(8)]
         DateTime LastRunTime { [DispId(8), MethodImpl(MethodImplOptions.InternalCall)] get; }
         /// <summary>
@@ -86,6 +94,8 @@ namespace TaskScheduler
         /// </summary>
         [DispId(9)]
         int LastTaskResult { [DispId(9), MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+        void _VtblGap2_1();
 
         [DispId(12)]
         DateTime NextRunTime { [DispId(12), MethodImpl(MethodImplOptions.InternalCall)] get; }
@@ -101,11 +111,15 @@ namespace TaskScheduler
         [return: MarshalAs(UnmanagedType.Interface)] [DispId(1), MethodImpl(MethodImplOptions.InternalCall)]
         ITaskFolder GetFolder([In, MarshalAs(UnmanagedType.BStr)] string Path);
 
+        void _VtblGap1_2();
+
         /// <summary>
         /// Optional arguments left out connect as the current user to the local machine.
         /// </summary>
         [DispId(4), MethodImpl(MethodImplOptions.InternalCall)]
         void Connect([In,Optional,MarshalAs(UnmanagedType.Struct)] object serverName, [In,Optional,MarshalAs(UnmanagedType.Struct)] object user, [In,Optional,MarshalAs(UnmanagedType.Struct)] object domain, [In,Optional,MarshalAs(UnmanagedType.Struct)] object password);
+
+        void _VtblGap2_1();
 
         [DispId(0)]
         string TargetServer { [return: MarshalAs(UnmanagedType.BStr)] [DispId(0), MethodImpl(MethodImplOptions.InternalCall)] get; }

@@ -19,6 +19,10 @@ namespace TaskScheduler
             TargetServer = serverName as string;
         }
 
+        void ITaskService._VtblGap1_2() { }
+
+        void ITaskService._VtblGap2_1() { }
+
         public ITaskFolder GetFolder(string Path)
         {
             return new Folder(Path.TrimEnd('\\') + "\\");
@@ -34,6 +38,10 @@ namespace TaskScheduler
             public string Path { get; private set; }
 
             public string Name { get { return Path.TrimEnd('\\').Split('\\').Last(); } }
+
+            void ITaskFolder._VtblGap1_1() { }
+
+            void ITaskFolder._VtblGap2_3() { }
 
             public ITaskFolderCollection GetFolders(int flags)
             {
@@ -65,6 +73,10 @@ namespace TaskScheduler
 
             public int Count { get { return _items.Count; } }
 
+            void ITaskFolderCollection._VtblGap1_2() { }
+
+            void IRegisteredTaskCollection._VtblGap1_1() { }
+
             public IEnumerator GetEnumerator()
             {
                 return _items.GetEnumerator();
@@ -92,9 +104,13 @@ namespace TaskScheduler
                 set { WindowsHost.ScheduledTaskData.Update(_task.Path, t => t.Enabled = value); }
             }
 
+            void IRegisteredTask._VtblGap1_3() { }
+
             public DateTime LastRunTime { get { return _task.LastRunTime; } }
 
             public int LastTaskResult { get { return _task.LastTaskResult; } }
+
+            void IRegisteredTask._VtblGap2_1() { }
 
             public DateTime NextRunTime { get { return _task.NextRunTime; } }
         }
