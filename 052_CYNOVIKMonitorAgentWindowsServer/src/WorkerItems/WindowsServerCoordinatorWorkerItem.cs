@@ -82,7 +82,7 @@ namespace CYNOVIK.MonitorAgent.WindowsServer.WorkerItems
 
                     workItemController.RemoveWorkItem(wrw.Value);
 
-                    _sourceManager._activeWindowsServers.Remove(windowsServer);
+                    _sourceManager._activeWindowsServers.Remove(wrw.Key);
                 }
             }
 
