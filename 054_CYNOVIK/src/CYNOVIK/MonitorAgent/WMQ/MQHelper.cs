@@ -106,9 +106,10 @@ namespace CYNOVIK.MonitorAgent.WMQ
         public void PutMessage(string queueName, string messageString, bool persistent)
         {
             CheckValidConnection();
+            MQQueue queue = null;
             try
             {
-                var queue = queueManager.AccessQueue(queueName,
+                queue = queueManager.AccessQueue(queueName,
                     MQC.MQOO_OUTPUT |
                     MQC.MQOO_FAIL_IF_QUIESCING
                 );
@@ -148,6 +149,13 @@ namespace CYNOVIK.MonitorAgent.WMQ
                 // ToString keeps the MQ reason code and stack in the text, because the wrapping
                 // Exception drops the original type.
                 throw new Exception("PutMessage failed, Exception: " + ex.ToString());
+            }
+            finally
+            {
+                if (queue != null)
+                {
+                    queue.Close();
+                }
             }
         }
 
@@ -250,7 +258,14 @@ namespace CYNOVIK.MonitorAgent.WMQ
             // The queue is opened with the queue's default input mode, and MQException propagates
             // unwrapped, including no-message-available on an empty queue.
             var queue = queueManager.AccessQueue(queueName, MQC.MQOO_INPUT_AS_Q_DEF | MQC.MQOO_FAIL_IF_QUIESCING);
-            queue.Get(mqmessage, queueGetMessageOptions);
+            try
+            {
+                queue.Get(mqmessage, queueGetMessageOptions);
+            }
+            finally
+            {
+                queue.Close();
+            }
             return mqmessage;
         }
 
@@ -267,7 +282,14 @@ namespace CYNOVIK.MonitorAgent.WMQ
                         MQC.MQOO_INQUIRE |
                         MQC.MQOO_FAIL_IF_QUIESCING
                     );
-                queueDepth = queue.CurrentDepth;
+                try
+                {
+                    queueDepth = queue.CurrentDepth;
+                }
+                finally
+                {
+                    queue.Close();
+                }
             }
             catch (MQException exception)
             {
