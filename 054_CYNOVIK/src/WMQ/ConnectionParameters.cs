@@ -141,7 +141,8 @@ namespace WMQ
 				}
 
 				prop.Add(IBM.WMQ.MQC.TRANSPORT_PROPERTY, "MQSeries Client");
-				prop.Add(IBM.WMQ.MQC.HOST_NAME_PROPERTY, IBM.WMQ.MQEnvironment.Hostname);
+				prop.Add(IBM.WMQ.MQC.CHANNEL_PROPERTY, ChannelName);
+				prop.Add(IBM.WMQ.MQC.HOST_NAME_PROPERTY, ConnectionName);
 				qMgr = new IBM.WMQ.MQQueueManager(QueueManager, prop);
 			}
 			else if (this.ConnectionType == ConnectionType.ManagedClient)

@@ -53,8 +53,8 @@ namespace CYNOVIK.MonitorAgent.WMQ
 
             connectionProperties = new Hashtable();
             // These properties and the MQEnvironment values are filled in, but the connection
-            // itself is opened through ConnectionParameters with user name, password, channel and
-            // queue manager only.
+            // itself is opened through ConnectionParameters with user name, password, channel, host
+            // name and queue manager only.
             connectionProperties.Add(MQC.PORT_PROPERTY, port);
             if (!string.IsNullOrEmpty(channelName))
             {
@@ -82,6 +82,7 @@ namespace CYNOVIK.MonitorAgent.WMQ
                 parameters.Username = userName;
                 parameters.Password = password;
                 parameters.ChannelName = channelName;
+                parameters.ConnectionName = hostName;
                 parameters.ConnectionType = global::WMQ.ConnectionType.Client;
                 parameters.QueueManager = queueManagerName;
 
