@@ -396,10 +396,8 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Helpers
                     };
                     if (cmdInputItem.selectValues != null)
                     {
-                        // Split with an empty separator array splits on whitespace, so "a b\tc"
-                        // becomes the values a, b and c. The guard checks selectValues, but the
-                        // values are read from data.
-                        foreach (string opt in cmdInputItem.data.ToString().Split(new char[0]))
+                        // Every non-blank option from selectValues becomes a value, trimmed.
+                        foreach (string opt in cmdInputItem.selectValues)
                         {
                             if (!string.IsNullOrWhiteSpace(opt))
                             {
