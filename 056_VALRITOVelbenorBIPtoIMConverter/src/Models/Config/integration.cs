@@ -15,7 +15,7 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Models.Config
 
         /// <summary>
         /// Contracts are resolved by baselineId from the exported contract list. An unknown id
-        /// gives null, and reading its fields then throws.
+        /// gives null, and that contract is skipped.
         /// </summary>
         internal Integration ConvertToIntegration(List<contract> contractsList, out List<CustomMetaData> commonCustomMetaDatas, Importer importer)
         {
@@ -30,6 +30,7 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Models.Config
                 foreach (contractIdObject contract in contracts)
                 {
                     var temp = contractsList.FirstOrDefault(c => c.baselineId == contract.contractId);
+                    if (temp == null) continue;
                     string serviceName = $"{temp.providerBaselineId} - {temp.provider}";
 
                     // The provider service is added once per integration, compared without case.
