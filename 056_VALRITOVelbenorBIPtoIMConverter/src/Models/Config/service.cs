@@ -48,7 +48,7 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Models.Config
             {
                 service.Direction = Direction.Both;
             }
-            else if(string.Compare(messageFlowDirection, "", true) == 0 || string.Compare(messageFlowDirection, "null", true) == 0){
+            else if(string.IsNullOrEmpty(messageFlowDirection) || string.Compare(messageFlowDirection, "null", true) == 0){
                 service.Direction = Direction.ConsumerToProvider;
             }
             else
