@@ -101,7 +101,14 @@ namespace CYNOVIK.Libraries.Plugins.Core.AlarmPlugin
                     // Any other failure is wrapped in the base TransformMessageException.
                     try
                     {
-                        xslt.Transform(documentReader, xmlWriter);
+                        // The stylesheet's output settings apply, but the XML declaration
+                        // stays omitted.
+                        var outputSettings = xslt.OutputSettings.Clone();
+                        outputSettings.OmitXmlDeclaration = true;
+                        using (var outputWriter = XmlWriter.Create(writer, outputSettings))
+                        {
+                            xslt.Transform(documentReader, outputWriter);
+                        }
                     }
                     catch (Exception ex)
                     {
