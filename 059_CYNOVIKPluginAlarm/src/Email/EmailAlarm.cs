@@ -371,7 +371,19 @@ namespace CYNOVIK.Plugin.Alarm.Email
             try
             {
                 bool alarmUpdatedSettings = false;
-                SettingsModel alarmSettings = this.LoadEmailSettings(settings);
+                SettingsModel alarmSettings;
+
+                try
+                {
+                    alarmSettings = this.LoadEmailSettings(settings);
+                }
+                catch {
+                    // Older settings with MailTo as a single string are read without it; it is
+                    // migrated below.
+                    JObject legacySettings = JObject.Parse(settings);
+                    legacySettings.Remove("MailTo");
+                    alarmSettings = legacySettings.ToObject<SettingsModel>();
+                }
 
                 JToken token = JToken.Parse(settings);
 
