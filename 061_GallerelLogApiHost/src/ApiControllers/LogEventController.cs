@@ -295,8 +295,9 @@ namespace Gallerel.LogApiHost.ApiControllers
             }
             catch (Exception ex)
             {
-                // The full exception text, including the stack trace, goes back to the caller.
-                resultObject = new LogReceipt { Status = LogReceiptStatus.Error, ErrorMessage = ex.ToString() };
+                // The exception details are written to the log; the caller gets a generic message.
+                log.Warn("Log of Event failed due to an unexpected error", ex);
+                resultObject = new LogReceipt { Status = LogReceiptStatus.Error, ErrorMessage = "Log of Event failed due to an internal error." };
 
 
                 return Response_Json_FromObject(HttpStatusCode.InternalServerError, Request, resultObject);
