@@ -309,8 +309,14 @@ namespace CYNOVIK.Service.LoggingService.Helpers
 					scope.Complete();
 				}
 			}
-			catch
+			catch (Exception exception)
 			{
+				LogError($"Failed to count event in Log database [{eventToProcess.LogDatabase.Server}].[{eventToProcess.LogDatabase.Database}], EventId='{eventToProcess.EventId}', MessageGUID='{eventToProcess.MessageGUID}', Error: {exception.Message}", exception);
+
+				defaultContextPropertyValues.ProcessingState = ProcessingState.Failed;
+
+				_eventManager.UpdateProcessedEvent(eventToProcess, defaultContextPropertyValues);
+				result.NumberOfItemsFailed++;
 			}
 
 			return result;
@@ -1097,18 +1103,17 @@ namespace CYNOVIK.Service.LoggingService.Helpers
 							// The parse string uses field names as placeholders, which are turned
 							// into format indexes 0 to 7 in the argument order below, so
 							// "{MessageType}_{MessageVersionNumber}" becomes "{1}_{2}". The
-							// sub-function name is replaced last; an earlier "MessageType"
-							// replacement would already have turned it into
-							// "1SubFunctionIdentification" before this step is reached.
+							// sub-function name is replaced before "MessageType", so that
+							// shorter replacement cannot change it.
 							ediMessageTypeParseString = ediMessageTypeParseString
+								.Replace("MessageTypeSubFunctionIdentification", "7")
 								.Replace("MessageReferenceNumber", "0")
 								.Replace("MessageType", "1")
 								.Replace("MessageVersionNumber", "2")
 								.Replace("MessageReleaseNumber", "3")
 								.Replace("ControllingAgencyCoded", "4")
 								.Replace("AssociationAssignedCode", "5")
-								.Replace("CodeListDirectoryVersionNumber", "6")
-								.Replace("MessageTypeSubFunctionIdentification", "7");
+								.Replace("CodeListDirectoryVersionNumber", "6");
 
 							// The result must contain all eight keys, or the indexer throws and
 							// the EDIFACT attempt is skipped.
@@ -1384,11 +1389,11 @@ namespace CYNOVIK.Service.LoggingService.Helpers
 						{
 							// Any exception from a plugin downgrades the event to
 							// CompleteWithWarnings, unless the expression is global or suppresses
-							// warnings. This assignment can overwrite an earlier Failed state,
-							// unlike SetCompletedWithWarnings.
+							// warnings. An earlier Failed state is kept by
+							// SetCompletedWithWarnings.
 							if (!searchFieldExpression.IsGlobal && !searchFieldExpression.SuppressWarnings)
 							{
-								defaultContextPropertyValues.ProcessingState = ProcessingState.CompleteWithWarnings;
+								defaultContextPropertyValues.ProcessingState = SetCompletedWithWarnings(defaultContextPropertyValues);
 
 								if (!this._isTest)
 								{
@@ -2017,6 +2022,7 @@ namespace CYNOVIK.Service.LoggingService.Helpers
 			if (_cachedMessageBody != null && string.Compare(_cachedMessageBodyId, bodyCacheId) == 0 && _cachedMessageBody.BaseStream.CanRead && _cachedMessageBody.BaseStream.CanSeek)
 			{
 				_cachedMessageBody.BaseStream.Position = 0;
+				_cachedMessageBody.DiscardBufferedData();
 				return _cachedMessageBody;
 			}
 
