@@ -374,8 +374,18 @@ namespace Gallerel.Service.LoggingService.Helpers
                     scope.Complete();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                _log.Error($"Failed to count event in Log database [{eventToProcess.LogDatabase.Server}].[{eventToProcess.LogDatabase.Database}], EventId='{eventToProcess.EventId}', MessageGUID='{eventToProcess.MessageGUID}'", ex);
+                try
+                {
+                    defaultContextPropertyValues.ProcessingState = ProcessingState.CompletedWithFailure;
+                    this._eventManager.UpdateProcessedEvent(eventToProcess, defaultContextPropertyValues);
+                }
+                catch (Exception updateException)
+                {
+                    _log.Error($"Failed to set processing state for EventId='{eventToProcess.EventId}'", updateException);
+                }
             }
 
             return result;
@@ -2066,6 +2076,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             if (this._cachedMessageBody != null && string.Compare(this._cachedMessageBodyId, cachedMessageBodyId) == 0 && this._cachedMessageBody.BaseStream.CanRead && this._cachedMessageBody.BaseStream.CanSeek)
             {
                 this._cachedMessageBody.BaseStream.Position = 0;
+                this._cachedMessageBody.DiscardBufferedData();
                 return this._cachedMessageBody;
             }
 
