@@ -331,9 +331,9 @@ namespace  Gallerel.Service.LoggingService.Helpers
                         bool updated = false;
                         contract.Integrations = AddIntegrationIfNotFound(contract.Integrations, integration, ref updated);
                         // The single transport contract is wrapped in a list to reuse the shared
-                        // logic; Single() holds because either the existing entry matched or
-                        // exactly one new entry was added to a list of one.
-                        contract.TransportContract = CreateOrUpdateTransportContract(messageToProcess, messageTypeId, repositoryBinding, new List<TransportContract>{contract.TransportContract}, ref updated).Single();
+                        // logic; Last() is either the matched existing entry or the entry newly
+                        // added for a binding with a different name.
+                        contract.TransportContract = CreateOrUpdateTransportContract(messageToProcess, messageTypeId, repositoryBinding, new List<TransportContract>{contract.TransportContract}, ref updated).Last();
                         // The contract's service is looked up or created on every update, but it
                         // alone does not set the updated flag, so a changed service is saved only
                         // when something else changed too.
