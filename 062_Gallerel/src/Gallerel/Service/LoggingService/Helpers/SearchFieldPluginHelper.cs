@@ -194,7 +194,8 @@ namespace Gallerel.Service.LoggingService.Helpers
                 foreach (ProcessingPlugin processingPlugin in processingPlugins.Where(pp => pp.Loaded))
                 {
                     // Link loaded plugins to the db representation
-                    SearchFieldExpressionType dbSfe = registeredPlugins.First(d => d.Assembly.PluginGUID == processingPlugin.Plugin.PluginGUID);
+                    SearchFieldExpressionType dbSfe = registeredPlugins.FirstOrDefault(d => d.Assembly.PluginGUID == processingPlugin.Plugin.PluginGUID);
+                    if (dbSfe == null) continue;
                     processingPlugin.SearchFieldExpressionType = dbSfe;
                     processingPlugin.Plugin.SearchFieldExpressionTypeId = dbSfe.SearchFieldExpressionTypeId.Value;
                 }
