@@ -29,7 +29,9 @@ namespace CYNOVIK.Service.LoggingService.BizTalk
 
             // Setup runs on a separate task so the constructor returns without waiting for every
             // agent's first endpoint sync to finish.
-            Task.Factory.StartNew(StartBizTalkLogging);
+            Task.Factory.StartNew(StartBizTalkLogging).ContinueWith(
+                t => LogError("Gallerel Logging Service: BizTalk logging setup failed", t.Exception),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         #endregion Constructor
