@@ -28,7 +28,9 @@ namespace Gallerel.Service.LoggingService.BizTalk
             _settings = settings;
             // Startup runs on a separate task so the constructor returns without waiting for the
             // endpoint syncs, which block per log agent.
-            Task.Factory.StartNew(StartBizTalkLogging);
+            Task.Factory.StartNew(StartBizTalkLogging).ContinueWith(
+                t => LogError("Gallerel Logging Service: startup failed", t.Exception),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
