@@ -233,13 +233,13 @@ namespace Gallerel.Service.LoggingService.BizTalk.Helpers
 
                                 //Replace keys in string
                                 parseString = parseString.Replace("MessageReferenceNumber", "0")
+                                    .Replace("MessageTypeSubFunctionIdentification", "7")
                                     .Replace("MessageType", "1")
                                     .Replace("MessageVersionNumber", "2")
                                     .Replace("MessageReleaseNumber", "3")
                                     .Replace("ControllingAgencyCoded", "4")
                                     .Replace("AssociationAssignedCode", "5")
-                                    .Replace("CodeListDirectoryVersionNumber", "6")
-                                    .Replace("MessageTypeSubFunctionIdentification", "7");
+                                    .Replace("CodeListDirectoryVersionNumber", "6");
 
                                 messageTypeName = string.Format(parseString, ediMessages["MessageReferenceNumber"],
                                                                     ediMessages["MessageType"],
