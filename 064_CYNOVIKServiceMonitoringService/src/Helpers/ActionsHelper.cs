@@ -49,7 +49,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers
 
             Field field4 = new Field()
             {
-                Name = "sourceId",                
+                Name = "monitorAgentId",
                 FieldType = FieldType.Integer,
                 Description = "The id of the Monitoring Agent in this action"
             };
@@ -67,7 +67,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers
                 Name = "SyncMonitorAgent",
                 DisplayName = "Sync Monitoring Agent",
                 Description = "Synchronize the monitoring state with the Monitoring Agent and reset the interval timer.",
-                Method = "GET",
+                Method = "POST",
                 Fields = new List<Field>()
                 {
                     field4,
