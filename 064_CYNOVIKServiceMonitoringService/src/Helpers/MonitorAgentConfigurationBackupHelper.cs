@@ -70,7 +70,8 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
    
                     try
                     {
-                        WebResponse response = request.GetResponse();
+                        using (WebResponse response = request.GetResponse())
+                        {
                         string output = new StreamReader(response.GetResponseStream()).ReadToEnd();
                         ApiCollection requestContent = JsonConvert.DeserializeObject<ApiCollection>(output);
                         // The body is a collection JSON envelope, and the configuration string is
@@ -94,6 +95,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
 
                         result.HttpStatusCode = HttpStatusCode.OK;
                         result.Result = data;
+                        }
                     }
                     catch (WebException e)
                     {
@@ -187,7 +189,8 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
          }
                     try
                     {
-                        WebResponse response = request.GetResponse();
+                        using (WebResponse response = request.GetResponse())
+                        {
 
                         string output = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
@@ -207,6 +210,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
                         // The raw body is returned without unwrapping, and HttpStatusCode is left
                         // unset on success, unlike RequestMethodDefault.
                         result.Result = output;
+                        }
                     }
                     catch (WebException e)
                     {
