@@ -61,8 +61,9 @@ namespace CYNOVIK.Service.MonitoringService
         /// <returns></returns>
         public bool Sync()
         {
-            // Every exception is only traced and true is always returned, so a failure in one view
-            // stops the rest of this pass without telling the caller.
+            // Every exception is traced and false is returned; a failure in one view does not
+            // stop the rest of this pass.
+            bool synced = true;
             try
             {
                 // Get all Monitor Views which have recurrences
@@ -73,96 +74,105 @@ namespace CYNOVIK.Service.MonitoringService
                 {
                     foreach (var monitorView in monitorViews)
                     {
-                        MonitorStatusCode latestMonitorViewStatusCode = MonitorStatusCode.NotSet;
-
-                        // The worst expected status among the resources is used, because the
-                        // view's own status code is not set yet when this runs.
-                        var resources = resourceManager.GetAllByMessageViewId(monitorView.MonitorViewId.Value).ToList();
-                        //Logic to find out the worst monitor view status code
-                        //Problem here is that the Monitor View's status code is not set yet when the recurrence procesor runs
-                        foreach (var r in resources) {
-                            // Depends on the enum order: a higher MonitorStatusCode value counts
-                            // as worse.
-                            if (r.ExpectedStatusCode > latestMonitorViewStatusCode) {
-                                latestMonitorViewStatusCode = r.ExpectedStatusCode;
-                            }
-                        }
-                        monitorView.StatusCode = latestMonitorViewStatusCode;
-                        // Only resources with a status are kept, and these are the ones reported
-                        // in the alarm.
-                        monitorView.Resources = resources.Where(r => r.ExpectedStatusCode > MonitorStatusCode.NotSet).ToList();
-
-                        //This ensures no alarm will be sent for this Monitor View.
-                        if (MonitorStatusCode.NotSet == monitorView.StatusCode) {
-                            continue;
-                        }
-
-                        foreach (var alarm in monitorView.Alarms)
+                        try
                         {
-                            if (alarm.AllowRecurrence)
-                            {
-                                var currentAlarm = this.alarmManager.GetById(alarm.AlarmId.Value);
-                                // The view-specific options and stylesheet override the stored
-                                // alarm's values, because the alarm conversion needs the
-                                // throttling value from them.
-                                currentAlarm.SpecificOptions = alarm.SpecificOptions; // set the thorttling value to the alarm so AlarmConvertModelContract works :P
-                                currentAlarm.SpecificStylesheetId = alarm.SpecificStylesheetId;
+                            MonitorStatusCode latestMonitorViewStatusCode = MonitorStatusCode.NotSet;
 
-                                currentAlarm.Recurrence = this.alarmManager.GetRecurrenceForAlarmInMonitorView(currentAlarm.AlarmId.Value, monitorView.MonitorViewId.Value);
-                                // With no recurrence, or a temporarily disabled one, no alarm is
-                                // resent.
-                                if (currentAlarm.Recurrence != null && !currentAlarm.Recurrence.TemporarilyDisableRecurrence)
+                            // The worst expected status among the resources is used, because the
+                            // view's own status code is not set yet when this runs.
+                            var resources = resourceManager.GetAllByMessageViewId(monitorView.MonitorViewId.Value).ToList();
+                            //Logic to find out the worst monitor view status code
+                            //Problem here is that the Monitor View's status code is not set yet when the recurrence procesor runs
+                            foreach (var r in resources) {
+                                // Depends on the enum order: a higher MonitorStatusCode value counts
+                                // as worse.
+                                if (r.ExpectedStatusCode > latestMonitorViewStatusCode) {
+                                    latestMonitorViewStatusCode = r.ExpectedStatusCode;
+                                }
+                            }
+                            monitorView.StatusCode = latestMonitorViewStatusCode;
+                            // Only resources with a status are kept, and these are the ones reported
+                            // in the alarm.
+                            monitorView.Resources = resources.Where(r => r.ExpectedStatusCode > MonitorStatusCode.NotSet).ToList();
+
+                            //This ensures no alarm will be sent for this Monitor View.
+                            if (MonitorStatusCode.NotSet == monitorView.StatusCode) {
+                                continue;
+                            }
+
+                            foreach (var alarm in monitorView.Alarms)
+                            {
+                                if (alarm.AllowRecurrence)
                                 {
-                                    // The interval used depends on the status last sent, not on
-                                    // the current status; any other last status, for example OK,
-                                    // never causes a resend.
-                                    if (currentAlarm.Recurrence.LastSentStatusCode == MonitorStatusCode.Warning) // Warning
-                                    { // Check if recurrence warning interval has past since last sent date
-                                        if (currentAlarm.Recurrence.WarningTimeInterval != null)
-                                        {
-                                            if (ResendIntervalDateCheck(currentAlarm.Recurrence.WarningTimeInterval, currentAlarm.Recurrence.LastSent))
-                                            {
-                                                this.ExecuteAlarm(monitorView, currentAlarm);
-                                            }
-                                        }
-                                    }
-                                    else if (currentAlarm.Recurrence.LastSentStatusCode == MonitorStatusCode.Error) // Error
-                                    { // Check if recurrence error interval has past since last sent date
-                                        if (currentAlarm.Recurrence.ErrorTimeInterval != null)
-                                        {
-                                            if (ResendIntervalDateCheck(currentAlarm.Recurrence.ErrorTimeInterval, currentAlarm.Recurrence.LastSent))
-                                            {
-                                                this.ExecuteAlarm(monitorView, currentAlarm);
-                                            }
-                                        }
-                                    }
-                                    else if (currentAlarm.Recurrence.LastSentStatusCode == MonitorStatusCode.NotAvailable) // Not available
+                                    var currentAlarm = this.alarmManager.GetById(alarm.AlarmId.Value);
+                                    // The view-specific options and stylesheet override the stored
+                                    // alarm's values, because the alarm conversion needs the
+                                    // throttling value from them.
+                                    currentAlarm.SpecificOptions = alarm.SpecificOptions; // set the thorttling value to the alarm so AlarmConvertModelContract works :P
+                                    currentAlarm.SpecificStylesheetId = alarm.SpecificStylesheetId;
+
+                                    currentAlarm.Recurrence = this.alarmManager.GetRecurrenceForAlarmInMonitorView(currentAlarm.AlarmId.Value, monitorView.MonitorViewId.Value);
+                                    // With no recurrence, or a temporarily disabled one, no alarm is
+                                    // resent.
+                                    if (currentAlarm.Recurrence != null && !currentAlarm.Recurrence.TemporarilyDisableRecurrence)
                                     {
-                                        if (currentAlarm.Recurrence.UnavailableTimeInterval != null)
-                                        {
-                                            if (ResendIntervalDateCheck(currentAlarm.Recurrence.UnavailableTimeInterval, currentAlarm.Recurrence.LastSent))
+                                        // The interval used depends on the status last sent, not on
+                                        // the current status; any other last status, for example OK,
+                                        // never causes a resend.
+                                        if (currentAlarm.Recurrence.LastSentStatusCode == MonitorStatusCode.Warning) // Warning
+                                        { // Check if recurrence warning interval has past since last sent date
+                                            if (currentAlarm.Recurrence.WarningTimeInterval != null)
                                             {
-                                                this.ExecuteAlarm(monitorView, currentAlarm);
-                                            }
-                                        }
-                                    }
-                                    else if (currentAlarm.Recurrence.LastSentStatusCode == MonitorStatusCode.NoConnectionMonitorAgent) // No connection to Monitor Agent
-                                    {
-                                        {
-                                            // A null interval for that status means no recurrence
-                                            // for it.
-                                            if (currentAlarm.Recurrence.ConnectionErrorTimeInterval != null)
-                                            {
-                                                if (ResendIntervalDateCheck(currentAlarm.Recurrence.ConnectionErrorTimeInterval, currentAlarm.Recurrence.LastSent))
+                                                if (ResendIntervalDateCheck(currentAlarm.Recurrence.WarningTimeInterval, currentAlarm.Recurrence.LastSent))
                                                 {
                                                     this.ExecuteAlarm(monitorView, currentAlarm);
                                                 }
                                             }
                                         }
-                                    }
+                                        else if (currentAlarm.Recurrence.LastSentStatusCode == MonitorStatusCode.Error) // Error
+                                        { // Check if recurrence error interval has past since last sent date
+                                            if (currentAlarm.Recurrence.ErrorTimeInterval != null)
+                                            {
+                                                if (ResendIntervalDateCheck(currentAlarm.Recurrence.ErrorTimeInterval, currentAlarm.Recurrence.LastSent))
+                                                {
+                                                    this.ExecuteAlarm(monitorView, currentAlarm);
+                                                }
+                                            }
+                                        }
+                                        else if (currentAlarm.Recurrence.LastSentStatusCode == MonitorStatusCode.NotAvailable) // Not available
+                                        {
+                                            if (currentAlarm.Recurrence.UnavailableTimeInterval != null)
+                                            {
+                                                if (ResendIntervalDateCheck(currentAlarm.Recurrence.UnavailableTimeInterval, currentAlarm.Recurrence.LastSent))
+                                                {
+                                                    this.ExecuteAlarm(monitorView, currentAlarm);
+                                                }
+                                            }
+                                        }
+                                        else if (currentAlarm.Recurrence.LastSentStatusCode == MonitorStatusCode.NoConnectionMonitorAgent) // No connection to Monitor Agent
+                                        {
+                                            {
+                                                // A null interval for that status means no recurrence
+                                                // for it.
+                                                if (currentAlarm.Recurrence.ConnectionErrorTimeInterval != null)
+                                                {
+                                                    if (ResendIntervalDateCheck(currentAlarm.Recurrence.ConnectionErrorTimeInterval, currentAlarm.Recurrence.LastSent))
+                                                    {
+                                                        this.ExecuteAlarm(monitorView, currentAlarm);
+                                                    }
+                                                }
+                                            }
+                                        }
 
+                                    }
                                 }
                             }
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failing view is traced and the pass goes on with the next one.
+                            this.Log(ex.ToString());
+                            synced = false;
                         }
                     }
                 }
@@ -172,9 +182,10 @@ namespace CYNOVIK.Service.MonitoringService
                 // Goes to Trace only; nothing is audited here, unlike failures inside
                 // ExecuteAlarm.
                 this.Log(ex.ToString());
+                return false;
             }
 
-            return true;
+            return synced;
         }
 
         /// <summary>
@@ -190,7 +201,7 @@ namespace CYNOVIK.Service.MonitoringService
             string environment = this.systemParameterManager.GetByKey(SystemParameterKeys.EnvironmentName).Value;
             var customer = this.systemParameterManager.GetByKey(SystemParameterKeys.CustomerName).Value;
             // Throws when the product key is invalid; this happens before the try, so the
-            // exception goes up to Sync and ends the whole pass.
+            // exception goes up to Sync and ends this view's part of the pass.
             var productStatus = this.GetProductStatus();
             // First() throws when no loaded plugin matches the alarm id, also outside the try.
             var alarmPlugin = _settings.AlarmPlugins.Where(ap => ap.AlarmPluginId == alarm.AlarmId).First();
