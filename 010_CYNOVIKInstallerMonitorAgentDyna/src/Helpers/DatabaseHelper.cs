@@ -38,14 +38,9 @@ namespace CYNOVIK.Installer.MonitorAgent.DynamicsCRMDatabase.Helpers
         {
             Version ret = null;
 
-            string sqlCommand;
-            // Any server name that does not start with "localhost" is queried as a linked server,
-            // e.g. [SQL01].[msdb]; closing brackets are doubled to keep the name inside its
-            // brackets.
-            if (server.ToLower().StartsWith("localhost"))
-                sqlCommand = "SELECT [type_version] FROM [msdb].[dbo].[sysdac_instances] WHERE [database_name]=@name";
-            else
-                sqlCommand = string.Format("SELECT [type_version] FROM [{0}].[msdb].[dbo].[sysdac_instances] WHERE [database_name]=@name", server.Replace("]", "]]"));
+            // The connection string names the server itself (the server is read from it), so its
+            // own msdb is read; a four-part name would need a linked server to itself.
+            string sqlCommand = "SELECT [type_version] FROM [msdb].[dbo].[sysdac_instances] WHERE [database_name]=@name";
 
             try
             {
