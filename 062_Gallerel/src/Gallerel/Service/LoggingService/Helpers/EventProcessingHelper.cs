@@ -1140,14 +1140,14 @@ namespace Gallerel.Service.LoggingService.Helpers
                             // "{MessageType}_{MessageVersionNumber}" becomes "{1}_{2}", which is
                             // filled from the UNH header.
                             search = search
+                                .Replace("MessageTypeSubFunctionIdentification", "7")
                                 .Replace("MessageReferenceNumber", "0")
                                 .Replace("MessageType", "1")
                                 .Replace("MessageVersionNumber", "2")
                                 .Replace("MessageReleaseNumber", "3")
                                 .Replace("ControllingAgencyCoded", "4")
                                 .Replace("AssociationAssignedCode", "5")
-                                .Replace("CodeListDirectoryVersionNumber", "6")
-                                .Replace("MessageTypeSubFunctionIdentification", "7");
+                                .Replace("CodeListDirectoryVersionNumber", "6");
 
                             messageTypeName = string.Format(
                                 search,
@@ -1467,9 +1467,7 @@ namespace Gallerel.Service.LoggingService.Helpers
 
                         if (!searchFieldExpression.IsGlobal && !searchFieldExpression.SuppressWarnings)
                         {
-                            // This assignment sets CompletedWithWarnings directly, without going
-                            // through SetCompletedWithWarnings.
-                            defaultContextPropertyValues.ProcessingState = ProcessingState.CompletedWithWarnings;
+                            defaultContextPropertyValues.ProcessingState = this.SetCompletedWithWarnings(defaultContextPropertyValues);
                             if (!this._isTest)
                             {
                                 string exceptionTest = $"Gallerel Logging Service: Failed to extract value during the processing of message from log server='{messageToProcess.LogDatabase.Server}'. Log database='{messageToProcess.LogDatabase.Database}'. MessageTypeId='{defaultContextPropertyValues.MessageTypeId}'. OriginalMessageTypeName='{messageToProcess.OriginalMessageTypeName}'. EventId='{messageToProcess.EventId}', MessageGUID='{messageToProcess.MessageGUID}'. SearchFieldExpressionId='{searchFieldExpression.SearchFieldId}', Plugin Name='{pluginType.Plugin.Name}', Plugin Guid={pluginType.Plugin.PluginGUID}' Exception details: {ex.ToString()}";
