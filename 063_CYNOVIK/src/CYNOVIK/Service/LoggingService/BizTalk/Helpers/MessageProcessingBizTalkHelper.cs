@@ -251,13 +251,13 @@ namespace CYNOVIK.Service.LoggingService.BizTalk.Helpers
 
                                 // Convert to 0,1,2,3,4,5,6,7
                                 parseString = parseString.Replace("MessageReferenceNumber", "0")
+                                    .Replace("MessageTypeSubFunctionIdentification", "7")
                                     .Replace("MessageType", "1")
                                     .Replace("MessageVersionNumber", "2")
                                     .Replace("MessageReleaseNumber", "3")
                                     .Replace("ControllingAgencyCoded", "4")
                                     .Replace("AssociationAssignedCode", "5")
-                                    .Replace("CodeListDirectoryVersionNumber", "6")
-                                    .Replace("MessageTypeSubFunctionIdentification", "7");
+                                    .Replace("CodeListDirectoryVersionNumber", "6");
 
                                 messageTypeName = Format(parseString,
                                     elements["MessageReferenceNumber"],
