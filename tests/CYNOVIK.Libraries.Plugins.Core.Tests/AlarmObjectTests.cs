@@ -49,6 +49,16 @@ namespace CYNOVIK.Libraries.Plugins.Core.Tests
         }
 
         [Fact]
+        public void APlainTextStylesheetGivesItsTextUnescaped()
+        {
+            const string text = @"<xsl:stylesheet version=""1.0"" xmlns:xsl=""http://www.w3.org/1999/XSL/Transform""><xsl:output method=""text""/>
+  <xsl:template match=""/"">Alarm <xsl:value-of select=""count(//MonitorView)""/> &lt;ok&gt; &amp; done</xsl:template></xsl:stylesheet>";
+            var alarm = new AlarmObject();
+
+            Assert.Equal("Alarm 0 <ok> & done", alarm.TransformMessage(text, alarm.ToXml()));
+        }
+
+        [Fact]
         public void UsersRepeatedAcrossViewsAreMailedOnce()
         {
             var users = new[] { new LightUser { UserId = 1 }, new LightUser { UserId = 2 }, new LightUser { UserId = 1 }, null, null };
