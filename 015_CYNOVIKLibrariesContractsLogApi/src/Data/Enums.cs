@@ -118,9 +118,7 @@ namespace CYNOVIK.Libraries.Contracts.LogApi.Data
         MicrosoftAzureLogicApps = 73,
         [EnumMember]
         MicrosoftAzureLogAudits = 74,
-        /// <summary>
-        /// Also lacks EnumMember, so it cannot be serialized.
-        /// </summary>
+        [EnumMember]
         MicrosoftAzureFunctions = 75,
  
         [EnumMember]
