@@ -13,8 +13,8 @@ namespace CYNOVIK.Libraries.Core
     {
         #region Contexts
         /// <summary>
-        /// Custom values files are stored compressed. Every list read and the read by id on this
-        /// manager decompress them, but the single-item read by name does not.
+        /// Custom values files are stored compressed. Every read on this manager decompresses
+        /// them.
         /// </summary>
         private readonly CustomMetaDatas customMetaDataContext;
         #endregion
@@ -116,7 +116,7 @@ namespace CYNOVIK.Libraries.Core
         /// <returns>The customMetaData</returns>
         public CustomMetaData GetByName(string name)
         {
-            return this.customMetaDataContext.SelectByName(name);
+            return this.customMetaDataContext.SelectByName(name).DecompressCustomValuesFile();
         }
         #endregion
 
