@@ -97,8 +97,6 @@ namespace CYNOVIK.Libraries.Core
         /// <returns>The list of custom values found</returns>
         public List<CustomValue> GetByCustomFieldId(int customFieldId)
         {
-            // The by-field reads decompress their files; the paginated by-meta-data read below
-            // returns what the database stored.
             return this.DecompressCustomValues(this.customValueContext.SelectByCustomFieldId(customFieldId));
         }
 
@@ -162,7 +160,7 @@ namespace CYNOVIK.Libraries.Core
         /// <returns>The list of custom values found</returns>
         public List<CustomValue> GetByCustomMetaDataId(int customMetaDataId, int numberOfItems, int page, bool includeDeleted = false, string filter = "", bool basicModel = false)
         {
-            return this.customValueContext.SelectByCustomMetaDataId(customMetaDataId, numberOfItems, page, includeDeleted, filter, basicModel);
+            return this.DecompressCustomValues(this.customValueContext.SelectByCustomMetaDataId(customMetaDataId, numberOfItems, page, includeDeleted, filter, basicModel));
         }
 
         /// <summary>
