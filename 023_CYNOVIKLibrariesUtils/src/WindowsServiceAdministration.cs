@@ -64,10 +64,10 @@ namespace CYNOVIK.Libraries.Utils
             // so the space after "displayname=", "binpath=", "start=", "obj=" and "password=" must
             // stay. Each value is wrapped in double quotes so paths and names containing spaces
             // are passed as one token.
-            var argument = "\\\\" + serverName + " create \"" + serviceName + "\" displayname= \"" + serviceName + "\" binpath= \"" + binPath + "\" start= \"" + start + "\" obj= \"" + username + "\" password= \"" + password + "\"";
+            var argument = (string.IsNullOrEmpty(serverName) ? "" : "\\\\" + serverName + " ") + "create \"" + serviceName + "\" displayname= \"" + serviceName + "\" binpath= \"" + binPath + "\" start= \"" + start + "\" obj= \"" + username + "\" password= \"" + password + "\"";
             // Same command as the one executed, but with the password masked, so that the text
             // returned in output can be logged or shown without exposing the credential.
-            var argumentSafe = "\\\\" + serverName + " create \"" + serviceName + "\" displayname= \"" + serviceName + "\" binpath= \"" + binPath + "\" start= \"" + start + "\" obj= \"" + username + "\" password= \"*****\"";
+            var argumentSafe = (string.IsNullOrEmpty(serverName) ? "" : "\\\\" + serverName + " ") + "create \"" + serviceName + "\" displayname= \"" + serviceName + "\" binpath= \"" + binPath + "\" start= \"" + start + "\" obj= \"" + username + "\" password= \"*****\"";
 
             return ExecuteServiceControlCommand(out output, argument, argumentSafe);
         }
@@ -163,7 +163,7 @@ namespace CYNOVIK.Libraries.Utils
             }
             // The display name is reset to the service name on every path change, so any custom
             // display name is overwritten.
-            var argument = "\\\\" + serverName + " config \"" + serviceName + "\" displayname= \"" + serviceName + "\" binpath= \"" + binPath + "\"";
+            var argument = (string.IsNullOrEmpty(serverName) ? "" : "\\\\" + serverName + " ") + "config \"" + serviceName + "\" displayname= \"" + serviceName + "\" binpath= \"" + binPath + "\"";
 
             // The same string is passed as the safe argument because this command carries no
             // password.
@@ -187,7 +187,7 @@ namespace CYNOVIK.Libraries.Utils
             var start = GetStartTypeString(startType);
             // As with ChangePathForService, the display name is rewritten to equal the service
             // name.
-            var argument = "\\\\" + serverName + " config \"" + serviceName + "\" displayname= \"" + serviceName + "\" start= \"" + start + "\"";
+            var argument = (string.IsNullOrEmpty(serverName) ? "" : "\\\\" + serverName + " ") + "config \"" + serviceName + "\" displayname= \"" + serviceName + "\" start= \"" + start + "\"";
 
             return ExecuteServiceControlCommand(out output, argument, argument);
         }
