@@ -54,6 +54,16 @@ namespace CYNOVIK.Libraries.Core.Tests
         }
 
         [Fact]
+        public void An_open_log_database_starting_at_the_interval_start_is_in_the_interval()
+        {
+            var start = new DateTime(2001, 1, 1);
+            var manager = new LogDatabasesManager(_sql.ConnectionString(), "tester");
+            manager.Save(new LogDatabase { Server = "127.0.0.1", Database = "GallerelLog_2001", Description = "open", StartDate = start }, Guid.NewGuid());
+
+            Assert.Contains(manager.SelectLogDatabasesInInterval(start, start.AddDays(1)), d => d.Database == "GallerelLog_2001");
+        }
+
+        [Fact]
         public void A_log_database_the_server_does_not_hold_is_not_available()
         {
             var manager = new LogDatabasesManager(_sql.ConnectionString(), "tester");
