@@ -42,6 +42,19 @@ namespace CYNOVIK.Libraries.Model.Tests
         }
 
         [Fact]
+        public void DataComparers_GiveEqualItemsOneHash()
+        {
+            var a = new User { Name = "n", DomainUserName = @"D\n", Roles = new List<Role> { new Role { Name = "x" }, new Role { Name = "y" } } };
+            var b = new User { Name = "n", Roles = new List<Role> { new Role { Name = "y" }, new Role { Name = "x" }, new Role { Name = "x" } } };
+            Assert.Single(new[] { a, b }.Distinct(new User_DataComparer()));
+
+            var codes = new[] { new LogStatusCode { Name = "c", LogStatus = 1 }, new LogStatusCode { Name = "d", LogStatus = 2 } };
+            var x = new LogAgentSource { Name = "s", LogStatusCodes = codes.ToList() };
+            var y = new LogAgentSource { Name = "s", LogStatusCodes = codes.Reverse().ToList() };
+            Assert.Single(new[] { x, y }.Distinct(new LogAgentSource_Data_Comparer()));
+        }
+
+        [Fact]
         public void Permissions_AnyPermittedMatchInTheTreeGivesAccess()
         {
             var permissions = new List<Permission>
