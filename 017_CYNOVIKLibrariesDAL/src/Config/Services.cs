@@ -332,8 +332,8 @@ namespace CYNOVIK.Libraries.DAL.Config
 
             using (SqlConnection conn = GetSqlConnection())
             {
-                // All is true on an empty Included list, so an empty list takes the System branch.
-                if (select.Included != null && select.Included.All(i => i.Type == ConfigItemTypes.System))
+                // An empty Included list reads flat services, like a null one.
+                if (select.Included != null && select.Included.Any() && select.Included.All(i => i.Type == ConfigItemTypes.System))
                 {
                     conn.Query<Service, Model.Config.System, Service>(
                         sql,
@@ -354,7 +354,7 @@ namespace CYNOVIK.Libraries.DAL.Config
                         p,
                         splitOn: "SystemId");
                 }
-                else if (select.Included != null && select.Included.All(i => i.Type == ConfigItemTypes.Contract))
+                else if (select.Included != null && select.Included.Any() && select.Included.All(i => i.Type == ConfigItemTypes.Contract))
                 {
                     conn.Query<Service, Contract, Service>(
                         sql,

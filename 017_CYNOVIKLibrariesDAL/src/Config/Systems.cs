@@ -36,8 +36,8 @@ namespace CYNOVIK.Libraries.DAL.Config
             using (SqlConnection conn = GetSqlConnection())
             {
                 // With every included item a service, the query joins services; an empty Included
-                // list also satisfies All and takes this branch.
-                if (select.Included != null && select.Included.All(i => i.Type == Model.Config.Types.ConfigItemTypes.Service))
+                // list reads flat systems, like a null one.
+                if (select.Included != null && select.Included.Any() && select.Included.All(i => i.Type == Model.Config.Types.ConfigItemTypes.Service))
                 {
                     // The connection is already in a using block; this inner using disposes it
                     // once more, which is harmless for SqlConnection.
@@ -65,7 +65,7 @@ namespace CYNOVIK.Libraries.DAL.Config
                     }
                     return systems;
                 }
-                if (select.Included != null && select.Included.All(i => i.Type == Model.Config.Types.ConfigItemTypes.Contract))
+                if (select.Included != null && select.Included.Any() && select.Included.All(i => i.Type == Model.Config.Types.ConfigItemTypes.Contract))
                 {
                     using (conn)
                     {
