@@ -348,9 +348,13 @@ namespace CYNOVIK.Libraries.DAL.Config
                             currentResource = r;
                             current.Resources.Add(currentResource);
                         }
+                        else
+                        {
+                            currentResource = r == null ? null : current.Resources.First(resource => resource.ResourceId == r.ResourceId);
+                        }
                         
-                        // A category seen for the first time is attached to the most recent new
-                        // resource of this agent, if any, and added to the agent's list.
+                        // A category seen for the first time is attached to the resource of this
+                        // row, if any, and added to the agent's list.
                         if (c != null && !current.Categories.Any(category => category.CategoryId == c.CategoryId))
                         {
                             currentCategory = c;
