@@ -123,9 +123,9 @@ namespace CYNOVIK.Libraries.DAL.Log.Helpers
                         // ADDING AN ESCAPE SEQUENCE FOR THIS LIKE CLAUSE
                         likeWhereCauseParameters = FormatInValues(mathematicalOperator.Operator, filter.Value, true);
                         // Backslashes are doubled first so the escapes added for %, _ and [ are
-                        // not doubled themselves. ESCAPE '\' is appended only when % or _ is
+                        // not doubled themselves. ESCAPE '\' is appended only when %, _ or [ is
                         // present.
-                        if (likeWhereCauseParameters.Contains("%") || likeWhereCauseParameters.Contains("_"))
+                        if (likeWhereCauseParameters.Contains("%") || likeWhereCauseParameters.Contains("_") || likeWhereCauseParameters.Contains("["))
                         {
                             likeClauseSuffix = " ESCAPE '\\'";
                             likeWhereCauseParameters = likeWhereCauseParameters.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("[", "\\[");
@@ -270,7 +270,7 @@ namespace CYNOVIK.Libraries.DAL.Log.Helpers
                     {
                         // ADDING AN ESCAPE SEQUENCE FOR THIS LIKE CLAUSE
                         likeWhereCauseParameters = FormatInValues(mathematicalOperator.Operator, filter.Value, true);
-                        if (likeWhereCauseParameters.Contains("%") || likeWhereCauseParameters.Contains("_"))
+                        if (likeWhereCauseParameters.Contains("%") || likeWhereCauseParameters.Contains("_") || likeWhereCauseParameters.Contains("["))
                         {
                             likeClauseSuffix = " ESCAPE '\\'";
                             likeWhereCauseParameters = likeWhereCauseParameters.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("[", "\\[");
@@ -365,7 +365,7 @@ namespace CYNOVIK.Libraries.DAL.Log.Helpers
                     {
                         // ADDING AN ESCAPE SEQUENCE FOR THIS LIKE CLAUSE
                         likeWhereCauseParameters = FormatInValues(mathematicalOperator.Operator, filter.Value, true);
-                        if (likeWhereCauseParameters.Contains("%") || likeWhereCauseParameters.Contains("_"))
+                        if (likeWhereCauseParameters.Contains("%") || likeWhereCauseParameters.Contains("_") || likeWhereCauseParameters.Contains("["))
                         {
                             likeClauseSuffix = " ESCAPE '\\'";
                             likeWhereCauseParameters = likeWhereCauseParameters.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("[", "\\[");
