@@ -83,6 +83,11 @@ namespace CYNOVIK.Libraries.DAL.Log
         /// </summary>
         public List<FlowSearchResult.FlowSearchResultEvent> FlowSearch(SearchParameters searchParameters)
         {
+            if (searchParameters.LogDatabases == null || searchParameters.LogDatabases.Count == 0)
+            {
+                return new List<FlowSearchResult.FlowSearchResultEvent>();
+            }
+
             var helper = new FlowSearchHelper(connectionString, currentUser);
             DynamicParameters p = DefaultLogDateTimeParameters(searchParameters);
             int minRow = searchParameters.NumberOfItems * (searchParameters.Page - 1) + 1;
@@ -436,6 +441,11 @@ LEFT JOIN [TransportContracts] AS [TC] WITH (NOLOCK) ON TC.[TransportContractId]
 
         public List<FlowSearchResult.FlowSearchResultLazyGroupBy> FlowSearch_LazyGroupBy(SearchParameters searchParameters)
         {
+            if (searchParameters.LogDatabases == null || searchParameters.LogDatabases.Count == 0)
+            {
+                return new List<FlowSearchResult.FlowSearchResultLazyGroupBy>();
+            }
+
             var helper = new FlowSearchHelper(connectionString, currentUser);
             DynamicParameters p = DefaultLogDateTimeParameters(searchParameters);
             int minRow = searchParameters.NumberOfItems * (searchParameters.Page - 1) + 1;
@@ -500,6 +510,11 @@ ORDER BY [RowNumber]";
 
         public List<FlowSearchResult.FlowSearchResultGroupBy> FlowSearch_GroupBy(SearchParameters searchParameters)
         {
+            if (searchParameters.LogDatabases == null || searchParameters.LogDatabases.Count == 0)
+            {
+                return new List<FlowSearchResult.FlowSearchResultGroupBy>();
+            }
+
             var helper = new FlowSearchHelper(connectionString, currentUser);
             DynamicParameters p = DefaultLogDateTimeParameters(searchParameters);
             int minRow = searchParameters.NumberOfItems * (searchParameters.Page - 1) + 1;
