@@ -51,6 +51,24 @@ namespace CYNOVIK.Libraries.DAL.Tests
         }
 
         [Fact]
+        public void MetricValuesSentTwiceAreSentAlikeAndKeptAsGiven()
+        {
+            var when = new DateTime(2024, 5, 1, 10, 15, 0);
+            var bytes = new byte[] { 1, 2, 3, 4 };
+            var metric = new Metric { MetricId = 7, MetricDataType = MetricDataTypes.Integer };
+            metric.MetricValues = new Dictionary<KeyValuePair<MetricIntervalTypes, DateTime>, MetricValue>
+            {
+                { new KeyValuePair<MetricIntervalTypes, DateTime>(MetricIntervalTypes.Minute, when), new MetricValue { MetricIntervalType = MetricIntervalTypes.Minute, DateTime = when, Value = bytes } }
+            };
+
+            var first = ((byte[])MetricValuesTableType.Create(new List<Metric> { metric }).Rows[0]["Value"]).ToArray();
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, bytes);
+
+            var second = (byte[])MetricValuesTableType.Create(new List<Metric> { metric }).Rows[0]["Value"];
+            Assert.Equal(first, second);
+        }
+
+        [Fact]
         public void ResourcesSentForBulkSyncKeepOnlyDeviatingExpectedStatus()
         {
             var agent = new MonitorAgent { MonitorAgentId = 3 };
