@@ -30,7 +30,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
 
         public FileFolderAgent()
         {
-            foreach (var folder in new[] { "fresh", "warning", "error", "sftp", "ftp", "nfs/inbox" })
+            foreach (var folder in new[] { "fresh", "warning", "error", "sftp", "ftp", "nfs/inbox", "nfs/old" })
                 Directory.CreateDirectory(Path.Combine(Root, folder));
             Write("fresh/new.txt", 1);
             Write("warning/new.txt", 1);
@@ -41,6 +41,7 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
             Write("ftp/new.txt", 1);
             Write("ftp/old.txt", 15);
             Write("nfs/inbox/new.txt", 1);
+            Write("nfs/old/stale.txt", 25);
             WriteSettings();
 
             var url = AgentApi.FreeUrl("FileFolder");
@@ -61,7 +62,8 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
                 ["Folders"] = new JArray(Location("Fresh", Root + "/fresh", "CategoryId", 1), Location("Warning", Root + "/warning", "CategoryId", 1), Location("Error", Root + "/error", "CategoryId", 1)),
                 ["SSHLocations"] = new JArray(Server(Location("Sftp", Root + "/sftp"), 9122), Server(Location("Closed port", Root + "/sftp"), 9139)),
                 ["FTPLocations"] = new JArray(Server(Location("Ftp", Root + "/ftp"), 9121)),
-                ["NFSLocations"] = new JArray(Location("Nfs", "/srv/nfs/cynovik/inbox", "Host", "127.0.0.1", "Version", 3, "UseIdEnabled", false))
+                ["NFSLocations"] = new JArray(Location("Nfs", "/srv/nfs/cynovik/inbox", "Host", "127.0.0.1", "Version", 3, "UseIdEnabled", false),
+                    Location("Nfs names", "/srv/nfs/cynovik/old", "Host", "127.0.0.1", "Version", 3, "UseIdEnabled", false, "ReturnAllFileNames", true))
             }.ToString());
         }
 
@@ -138,6 +140,15 @@ namespace CYNOVIK.MonitorAgent.FileFolder.Tests
             Assert.Equal(ResourceStatusCode.Unavailable, Status(resources, "Closed port"));
             Assert.Equal(ResourceStatusCode.Warning, Status(resources, "Ftp"));
             Assert.Equal(ResourceStatusCode.Ok, Status(resources, "Nfs"));
+        }
+
+        [Fact]
+        public void NfsLocationKeepsItsTimeEvaluationAndListsTheOldFiles()
+        {
+            var resource = ((JArray)_api.Get("source")["Resources"]).Single(r => (string)r["Name"] == "Nfs names");
+
+            Assert.NotEqual(ResourceStatusCode.Ok, (ResourceStatusCode)(int)resource["StatusCode"]);
+            Assert.Contains("stale.txt", (string)resource["LogText"]);
         }
 
         [Fact]
