@@ -127,7 +127,7 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter
                             {
                                 CategoryId = categoryId,
                                 Name = categoryNode.Attributes["Name"].Value,
-                                Description = string.IsNullOrEmpty(categoryNode.Attributes["Description"].Value) ? "" : categoryNode.Attributes["Description"].Value
+                                Description = categoryNode.Attributes["Description"] == null || string.IsNullOrEmpty(categoryNode.Attributes["Description"].Value) ? "" : categoryNode.Attributes["Description"].Value
                             };
                             categories.Add(category);
 
