@@ -62,6 +62,17 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter.Tests
         }
 
         [Fact]
+        public void SourceKeepsCountersWithoutDescriptions()
+        {
+            File.WriteAllText(SettingsFile, "<PerformanceCounters><Source URL=\"Api/v1\"><Machine Name=\".\"><Category Name=\"Mono Memory\">" +
+                "<Counter Name=\"Available Physical Memory\" Stable=\"gt 0\" Error=\"eq 0\" /></Category></Machine></Source></PerformanceCounters>");
+
+            var resources = (JArray)_client.Get("source")["Resources"];
+
+            Assert.Equal(new[] { 0 }, resources.Select(r => (int)r["StatusCode"]).ToArray());
+        }
+
+        [Fact]
         public void SavedConfigurationIsServedAndExported()
         {
             var changed = Settings.Replace("Description=\"here\"", "Description=\"saved\"");
