@@ -969,7 +969,9 @@ namespace CYNOVIK.MonitorAgent.FileFolder
                 {
                     return Response_Unauthorized();
                 }
-                SaveConfiguration(settings);
+                var saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
+                    return saved;
 
                 SettingsModel settingsModel = ReadFromSettingsFileJson<SettingsModel>();
 
