@@ -266,7 +266,9 @@ namespace CYNOVIK.MonitorAgent.LogicApps
                     return Response_Unauthorized();
 
                 // Save settings
-                SaveConfiguration(settings);
+                var saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
+                    return saved;
 
                 // Update service settings from settings-model
                 SettingsModel settingsModel = ReadFromSettingsFileJson<SettingsModel>();
