@@ -714,7 +714,9 @@ namespace CYNOVIK.MonitorAgent.Mule
             {
                 if (!IsAuthenticated())
                     return Response_Unauthorized();
-                SaveConfiguration(settings);
+                var saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
+                    return saved;
                 var localSettings = ReadFromSettingsFileJson<SettingsModel>();
                 var jsonSettings = JObject.FromObject(localSettings);
                 return Response_Ok_WithEtag(CreateCollection_SingleOk(jsonSettings.ToString(Newtonsoft.Json.Formatting.Indented)));
