@@ -1746,7 +1746,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue
             {
                 if (!IsAuthenticated()) return Response_Unauthorized();
 
-                SaveConfiguration(settings);
+                var saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
+                    return saved;
                 var settingsModel = ReadFromSettingsFileJson<SettingsModel>();
                 var json = JObject.FromObject(settingsModel);
                 return Response_Ok_WithEtag(CreateCollection_SingleOk(json.ToString(Formatting.Indented)));
