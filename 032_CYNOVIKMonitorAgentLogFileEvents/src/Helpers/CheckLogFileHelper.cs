@@ -730,6 +730,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                                     eventDetailsRow.StartMatchFilename = logFile.Name;
                                     eventDetailsRow.StartMatchLine = line;
                                     events.Add(eventDetailsRow);
+                                    eventDetailsRow = null;
                                     // Unlike the check, an unreadable start date adds an error row
                                     // and scanning continues with the next line.
                                     continue;
@@ -774,6 +775,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                                 eventDetailsRow.DateTime = valueDateLocationList[matchValue].DateTime;
                                 eventDetailsRow.Time = SourceHelper.GetFormattedFileTime(settingsModel, valueDateLocationList[matchValue].DateTime, true);
                                 events.Add(eventDetailsRow);
+                                eventDetailsRow = null;
                                 
                                 valueDateLocationList.Remove(matchValue);
                             }
@@ -846,9 +848,9 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Helpers
                                     eventDetailsRow.EndMatchLineNumber = lineNumber.ToString();
                                     eventDetailsRow.EndMatchLine = line;
                                     events.Add(eventDetailsRow);
+                                    eventDetailsRow = null;
                                     // When date groups do not match, an error row is added and the
-                                    // line is skipped. The row object stays assigned and may be
-                                    // filled again by a later end line.
+                                    // line is skipped.
                                     continue;
                                 }
                             }
