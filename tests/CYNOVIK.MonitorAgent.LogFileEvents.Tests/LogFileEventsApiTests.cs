@@ -31,6 +31,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
             Write("ok.log", Line(now.AddMinutes(-5), "Start order 1"), Line(now.AddMinutes(-4), "End order 1"));
             Write("late.log", Line(now.AddMinutes(-15), "Start order 2"));
             Write("failed.log", Line(now.AddMinutes(-5), "Start order 3"), Line(now.AddMinutes(-4), "End order 3 FAILED"));
+            Write("stuck.log", Line(now.AddMinutes(-15), "Start order 4"), Line(now.AddMinutes(-45), "Start order 5"));
             WriteSettings();
 
             // Read here once: under Mono the web host's threads may not load the test's config.
@@ -50,7 +51,7 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
                 ["Version"] = "1.1",
                 ["CultureInfo"] = "en-US",
                 ["Applications"] = new JArray(new JObject { ["ApplicationId"] = 1, ["Name"] = "Orders" }),
-                ["LogFileEvents"] = new JArray(Event("Ended in time", "^ok"), Event("Still open", "^late"), Event("Failed", "^failed")),
+                ["LogFileEvents"] = new JArray(Event("Ended in time", "^ok"), Event("Still open", "^late"), Event("Failed", "^failed"), Event("Stuck", "^stuck")),
                 ["LogFileContents"] = new JArray(Content("Orders started", "^ok", "Start order", true), Content("No failures", "\\.log$", "FAILED", false))
             }.ToString());
         }
@@ -139,6 +140,14 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents.Tests
             Assert.Equal(ResourceStatusCode.Ok, Status(resources, "Ended in time"));
             Assert.Equal(ResourceStatusCode.Warning, Status(resources, "Still open"));
             Assert.Equal(ResourceStatusCode.Error, Status(resources, "Failed"));
+        }
+
+        [Fact]
+        public void SourceRatesAnEventPastTheErrorAfterOnePastTheWarning()
+        {
+            var resources = (JArray)_api.Get("source")["Resources"];
+
+            Assert.Equal(ResourceStatusCode.Error, Status(resources, "Stuck"));
         }
 
         [Fact]
