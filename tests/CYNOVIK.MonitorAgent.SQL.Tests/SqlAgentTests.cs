@@ -238,6 +238,16 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
         }
 
         [Fact]
+        public void NewSpecificBackupKeepsThePostedTimeSpans()
+        {
+            _client.Post("SaveSqlBackup", Body("Sales", "SQL Backups", new { applicationId = 1, description = "Sales", warningTimeSpan = "2.00:00:00", errorTimeSpan = "4.00:00:00" }));
+
+            var backup = JObject.Parse(File.ReadAllText(SqlAgentFixture.SettingsFile))["Connections"][0]["Backup"]["SpecificBackups"].Single();
+            Assert.Equal("2.00:00:00", (string)backup["WarningTimeSpan"]);
+            Assert.Equal("4.00:00:00", (string)backup["ErrorTimeSpan"]);
+        }
+
+        [Fact]
         public void ConfigurationRefusesABadTimeSpanAndImportsAnExport()
         {
             var exported = (string)_client.Get("exportconfiguration")["Collection"]["Items"][0]["Data"];
