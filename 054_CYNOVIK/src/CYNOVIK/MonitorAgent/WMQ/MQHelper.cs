@@ -236,7 +236,14 @@ namespace CYNOVIK.MonitorAgent.WMQ
         {
             CheckValidConnection();
             var queue = queueManager.AccessQueue(queueName, MQC.MQOO_INQUIRE | MQC.MQOO_FAIL_IF_QUIESCING);
-            return queue.MaximumDepth;
+            try
+            {
+                return queue.MaximumDepth;
+            }
+            finally
+            {
+                queue.Close();
+            }
         }
 
         /// <summary>
