@@ -701,11 +701,11 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                 sDay = int.Parse(splitted[0].Split(':')[0]);
             }
 
-            if (splitted[1].Contains("day of month"))
+            if (splitted[splitted.Length - 1].Contains("day of month"))
             {
                 for (int i = -1; i >= -31; i--)
                 {
-                    if (SourceManager.AddNegativDaySuffix(i) == splitted[1])
+                    if (SourceManager.AddNegativDaySuffix(i) == splitted[splitted.Length - 1])
                     {
                         eDay = i; break;
                     }
@@ -713,7 +713,7 @@ namespace CYNOVIK.MonitorAgent.NonEvents
             }
             else
             {
-                eDay = int.Parse(splitted[1].Split(':')[0]);
+                eDay = int.Parse(splitted[splitted.Length - 1].Split(':')[0]);
             }
 
             MonthlyInterval monthlyInterval = nonEventView.MonthlyIntervals.Where(mi => mi.StartDay == sDay && mi.EndDay == eDay).FirstOrDefault();
