@@ -189,9 +189,18 @@ namespace CYNOVIK.MonitorAgent.NonEvents
         {
             try
             {
+                if (!IsAuthenticated())
+                {
+                    return Response_Unauthorized();
+                }
+
                 //resourceName should be the Non Event view name
                 SettingsModel settingsModel = ReadFromSettingsFileJson<SettingsModel>();
                 NonEventView nonEventView = settingsModel.NonEventViews.Where(nev => nev.Name == resourceName).FirstOrDefault();
+                if (nonEventView == null)
+                {
+                    return Response_InternalServerError("500", "Error", string.Format("Non Event view '{0}' was not found", resourceName), null);
+                }
 
                 long numberOfLogs = -1;
 
