@@ -471,10 +471,10 @@ namespace CYNOVIK.MonitorAgent.NonEvents
             var month2 = now.Month;
 
             // The end stays in the current month unless the start was moved back a month. In that
-            // case it also moves back when EndDay counts from month end or both days lie after
-            // today.
+            // case it also moves back when EndDay counts from month end or both days of an
+            // interval that does not wrap into the next month lie after today.
             if (month != now.Month 
-                && (monthlyInterval.EndDay < 0 || (monthlyInterval.EndDay > now.Day && monthlyInterval.StartDay > now.Day))
+                && (monthlyInterval.EndDay < 0 || (monthlyInterval.StartDay <= monthlyInterval.EndDay && monthlyInterval.EndDay > now.Day && monthlyInterval.StartDay > now.Day))
                 )
             {
                 month2--;
