@@ -146,5 +146,38 @@ namespace CYNOVIK.MonitorAgent.NonEvents.Tests
             Assert.Null(imported["Error"].Type == JTokenType.Null ? null : imported["Error"]);
             Assert.Contains("Payments imported", File.ReadAllText(SettingsFile));
         }
+
+        [Fact]
+        public void ImportRefusesABadTimeSpan()
+        {
+            var bad = JObject.Parse(NonEventsAgentFixture.Settings);
+            bad["NonEventViews"][0]["TimeConfiguration"]["TimeSpan"] = "ten ages";
+
+            var refused = _client.Post("ImportConfiguration", JsonConvert.SerializeObject(bad.ToString()))["Collection"];
+
+            Assert.Equal("400", (string)refused["Error"]["Code"]);
+            Assert.DoesNotContain("ten ages", File.ReadAllText(SettingsFile));
+        }
+
+        [Fact]
+        public void SingleDayMonthlyIntervalShowsItsDetails()
+        {
+            var settings = JObject.Parse(NonEventsAgentFixture.Settings);
+            settings["NonEventViews"][0]["MonthlyIntervals"][0]["EndDay"] = 1;
+            File.WriteAllText(SettingsFile, settings.ToString());
+
+            var data = _client.Get("ShowMonthlyIntervalStatus" + Query("Invoices, Monthly Interval: '1:st'", "Invoices"))["Collection"]["Items"][0]["Data"];
+
+            Assert.Equal("Non Event: Invoices", (string)data["Name"]);
+        }
+
+        [Fact]
+        public void MonthlyIntervalOverTheMonthEndEndsThisMonth()
+        {
+            var dates = SourceManager.GetDatesForMonthlyInterval(new DateTime(2026, 3, 3, 12, 0, 0), new Models.Settings.MonthlyInterval { StartDay = 25, EndDay = 5 });
+
+            Assert.Equal(new DateTime(2026, 2, 25), dates.Start);
+            Assert.Equal(new DateTime(2026, 3, 5), dates.End.Date);
+        }
     }
 }
