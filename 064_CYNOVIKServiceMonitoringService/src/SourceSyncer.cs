@@ -152,7 +152,8 @@ namespace CYNOVIK.Service.MonitoringService
 
             try
             {
-                WebResponse response = request.GetResponse();
+                using (WebResponse response = request.GetResponse())
+                {
                 string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
                 var eTag = response.Headers.Get("ETag");
@@ -170,6 +171,7 @@ namespace CYNOVIK.Service.MonitoringService
                 }
 
                 serverData.Result = content;
+                }
             }
             catch (WebException ex)
             {
@@ -264,7 +266,8 @@ namespace CYNOVIK.Service.MonitoringService
 
             try
             {
-                WebResponse response = request.GetResponse();
+                using (WebResponse response = request.GetResponse())
+                {
                 string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
                 var eTag = response.Headers.Get("ETag");
@@ -280,6 +283,7 @@ namespace CYNOVIK.Service.MonitoringService
                 }
 
                 serverData.Result = content;
+                }
             }
             catch (WebException ex)
             {
