@@ -1,9 +1,5 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
-using CYNOVIK.Libraries.Model.Config;
-using CYNOVIK.Service.MonitoringService.Helpers;
 using Xunit;
 
 namespace CYNOVIK.Service.MonitoringService.Tests
@@ -13,7 +9,7 @@ namespace CYNOVIK.Service.MonitoringService.Tests
         [Fact]
         public void EveryExportOfOneAgentIsAnsweredNotJustTheFirstTwo()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
@@ -21,7 +17,7 @@ namespace CYNOVIK.Service.MonitoringService.Tests
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/agent/");
             listener.Start();
-            Task.Run(() =>
+            System.Threading.Tasks.Task.Run(() =>
             {
                 while (listener.IsListening)
                 {
@@ -36,10 +32,10 @@ namespace CYNOVIK.Service.MonitoringService.Tests
             });
             try
             {
-                var agent = new MonitorAgent { ServiceURL = "http://127.0.0.1:" + port + "/agent", Timeout = 5 };
+                var agent = new CYNOVIK.Libraries.Model.Config.MonitorAgent { ServiceURL = "http://127.0.0.1:" + port + "/agent", Timeout = 5 };
                 for (int i = 0; i < 4; i++)
                 {
-                    var result = MonitorAgentConfigurationBackupHelper.RequestMethodDefault(agent);
+                    var result = Helpers.MonitorAgentConfigurationBackupHelper.RequestMethodDefault(agent);
                     Assert.Null(result.Exception);
                     Assert.Equal(HttpStatusCode.OK, result.HttpStatusCode);
                     Assert.Equal("configuration", result.Result);
