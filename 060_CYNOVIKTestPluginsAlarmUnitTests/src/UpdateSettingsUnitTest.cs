@@ -21,5 +21,17 @@ namespace CYNOVIK.Test.Plugins.Alarm.UnitTests
             Assert.AreEqual("{\"WebClientURL\":\"http://localhost/IM/WebClient\",\"Subject\":\"Status Report from Integration Manager - [{Customer} | {Environment}]\",\"From\":\"info@alertvendor.example\",\"MailTo\":[{\"Address\":\"A@T.COM\"}],\"Server\":\"localhost\",\"Port\":25,\"EnableSSL\":false,\"UseAuthentication\":false,\"UserName\":\"\",\"Password\":\"\",\"SendOnOK\":true,\"SendOnWarning\":true,\"SendOnError\":true,\"SendOnUnavailable\":true,\"SendOnSourceError\":true}", s);
 
         }
+
+        [TestMethod]
+        public void Update_MailTo_String()
+        {
+            var a = new EmailAlarm();
+
+            // Settings that keep MailTo as one string are migrated to the list form; the other
+            // values are kept.
+            string s = ((AlarmPluginSpecificOptions)a).UpdateSettings("{\"MailTo\":\"A@T.COM;B@C.SE\",\"Server\":\"mail.example\",\"SendOnOK\":false}");
+            StringAssert.Contains(s, "\"MailTo\":[{\"Address\":\"A@T.COM\"},{\"Address\":\"B@C.SE\"}],\"Server\":\"mail.example\"");
+            StringAssert.Contains(s, "\"SendOnOK\":false");
+        }
     }
 }
