@@ -33,7 +33,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Data
         {
             try
             {
-                GetSqlConnection();
+                using (GetSqlConnection()) { }
                 canConnect = true;
             }
             catch (Exception ex)

@@ -27,7 +27,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Data
             {
                 // Probes the database once. A failure is recorded in CanConnect and logged instead
                 // of thrown.
-                GetSqlConnection();
+                using (GetSqlConnection()) { }
                 canConnect = true;
             }
             catch

@@ -24,7 +24,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Data
             {
                 // Opening a connection once is the connectivity probe. Any exception, including a
                 // malformed connection string, leads to canConnect = false.
-                GetSqlConnection();
+                using (GetSqlConnection()) { }
                 this.canConnect = true;
             }
             catch (Exception ex)
