@@ -99,7 +99,8 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Base
         protected virtual SqlDataReader ExecuteReader(string storedProcedureName, List<SqlParameter> sqlParameters)
         {
 
-            using (var sqlConnection = GetSqlConnection())
+            var sqlConnection = GetSqlConnection();
+            try
             {
                 using (var sqlCommand = new SqlCommand())
                 {
@@ -112,8 +113,13 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.DAL.Base
                         sqlCommand.Parameters.Add(sqlParameter);
                     }
                     sqlCommand.Connection = sqlConnection;
-                    return sqlCommand.ExecuteReader();
+                    return sqlCommand.ExecuteReader(CommandBehavior.CloseConnection);
                 }
+            }
+            catch
+            {
+                sqlConnection.Dispose();
+                throw;
             }
         }
 
