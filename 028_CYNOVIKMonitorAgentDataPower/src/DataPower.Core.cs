@@ -216,16 +216,22 @@ namespace CYNOVIK.MonitorAgent.DataPower
 
                 // Allow for 500 milliseconds for the EXE to get ready to send back output
                 System.Threading.Thread.Sleep(500);
-                // Stdout is read to the end before stderr, so a process that fills the stderr pipe
-                // first can block both sides.
+                // Stderr is read on its own task while stdout is read here, so a process that
+                // fills the stderr pipe first does not block; stderr still follows stdout.
+                System.Threading.Tasks.Task<string> errorTask = System.Threading.Tasks.Task.Factory.StartNew(() =>
+                {
+                    string error = string.Empty;
+                    while (!process.StandardError.EndOfStream)
+                    {
+                        error += process.StandardError.ReadLine() + Environment.NewLine;
+                    }
+                    return error;
+                });
                 while (!process.StandardOutput.EndOfStream)
                 {
                     output += process.StandardOutput.ReadLine() + Environment.NewLine;
                 }
-                while (!process.StandardError.EndOfStream)
-                {
-                    output += process.StandardError.ReadLine() + Environment.NewLine;
-                }
+                output += errorTask.Result;
 
                 process.WaitForExit();
 
