@@ -48,7 +48,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
                     _resource.LogText = "";
 
                     // mark: User audit adjust
-                    DateTimeOffset _now = DateTimeOffset.Now;
+                    DateTimeOffset _now = DateTimeOffset.UtcNow;
                     // strip of seconds and milliseconds
                     _now = new DateTimeOffset(_now.Year, _now.Month, _now.Day, _now.Hour, _now.Minute, 0, new TimeSpan(0,0,0));
 
