@@ -278,9 +278,13 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices
                     return base.Response_Unauthorized();
                 }
 
-                // The save result, including validation errors, is discarded. The file is re-read
+                // A rejected or failed save is returned as it is; otherwise the file is re-read
                 // so the caller sees what is actually stored.
-                SaveConfiguration(settings);
+                var saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
+                {
+                    return saved;
+                }
 
                 // Reload to updates
                 var configuration = ReadFromSettingsFileJson<SettingsModel>();
