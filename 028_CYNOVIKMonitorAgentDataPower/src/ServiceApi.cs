@@ -468,7 +468,8 @@ namespace CYNOVIK.MonitorAgent.DataPower
             {
                 if (!IsAuthenticated()) { return Response_Unauthorized(); }
 
-                SaveConfiguration(settings);
+                ApiCollection saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null) { return saved; }
 
                 SettingsModel readSettingsFile = ReadFromSettingsFileJson<SettingsModel>();
                 JObject serializeObjectExport = JObject.FromObject(readSettingsFile);
