@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using CYNOVIK.Libraries.Contracts.DataContracts;
 using CYNOVIK.MonitorAgent.BizTalk.Connectors;
 using CYNOVIK.MonitorAgent.BizTalk.Helpers;
@@ -220,6 +223,40 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
             _agent.Post("ImportConfiguration", new JValue(settings.ToString()));
 
             Assert.True((bool)JObject.Parse((string)FirstItem(_agent.Get("exportconfiguration")))["HostLookupIPv4"]);
+        }
+
+        [Fact]
+        public void ImportingAnInvalidConfigurationAnswersItsErrors()
+        {
+            var settings = JObject.Parse((string)FirstItem(_agent.Get("exportconfiguration")));
+            settings["ApplicationFilters"] = new JArray(new JObject { ["Filter"] = "([" });
+
+            var answer = _agent.Post("ImportConfiguration", new JValue(settings.ToString()));
+
+            Assert.Equal("BizTalk Application(s) filter '([' is not a valid regular expression", (string)FirstItem(answer)["Message"]);
+        }
+
+        [Fact]
+        public void EnableLeavesASendPortStarted()
+        {
+            var enabled = FirstItem(_agent.Post("Enable", Target("Invoices.SendToCustomer", "Send Port", "Invoices")));
+
+            Assert.True((bool)enabled["StatusOk"], (string)enabled["Message"]);
+            Assert.Equal(ResourceStatusCode.Ok, Connector().GetSendPortResources().First(r => r.Name == "Invoices.SendToCustomer").StatusCode);
+        }
+
+        [Fact]
+        public void InstallerOutputIsReadWhenItWritesMuchToStandardError()
+        {
+            var script = Path.Combine(Path.GetTempPath(), "biztalk-installer-" + Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(script, "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\0' e >&2\necho published\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+
+            var run = Task.Run(() => Core.ExecuteExe(script));
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "ExecuteExe did not return");
+            Assert.Contains("published", run.Result);
+            Assert.EndsWith("Exit code: 0", run.Result);
         }
 
         [Fact]
