@@ -145,6 +145,19 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
         }
 
         [Fact]
+        public void Installer_run_returns_when_it_fills_standard_error()
+        {
+            var script = Path.Combine(Path.GetTempPath(), "crm-installer-" + Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(script, "#!/bin/sh\nyes warning | head -c 300000 >&2\necho up to date\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+
+            var run = System.Threading.Tasks.Task.Run(() => Core.ExecuteExe(script));
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "ExecuteExe hangs");
+            Assert.Contains("up to date", run.Result);
+        }
+
+        [Fact]
         public void Is_alive_and_informs()
         {
             Assert.Equal("true", (string)_agent.Get("IsAlive")["Value"]);
