@@ -158,6 +158,16 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
         }
 
         [Fact]
+        public void StopWebJobTakesUrlEncodedNames()
+        {
+            var body = new JObject { ["resourceName"] = "queue-listener", ["categoryName"] = Uri.EscapeDataString(Continuous), ["applicationName"] = Uri.EscapeDataString(AppServicesAgent.Application) };
+            var reply = _agent.Client.PostAsync(AppServicesAgent.Api + "StopWebJob", new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result;
+
+            Assert.Equal(200, (int)reply.StatusCode);
+            Assert.Equal("Stopped", (string)_agent.Json("continuouswebjobs/queue-listener")["properties"]["status"]);
+        }
+
+        [Fact]
         public void DetailsShowTheContinuousJob()
         {
             Assert.Contains("queue-listener.exe", _agent.Get("WebJobDetails", "queue-listener", Continuous));
@@ -171,6 +181,15 @@ namespace CYNOVIK.MonitorAgent.AzureAppServices.Tests
 
             Assert.Equal(400, (int)reply.StatusCode);
             Assert.Contains("Client Secret must be set for SubscriptionId: 22222222-2222-2222-2222-222222222222", reply.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void ImportConfigurationAnswersARefusedSave()
+        {
+            var settings = "{\"Environment\":\"Test\",\"Version\":\"1.1\",\"CultureInfo\":\"en-US\",\"Subscriptions\":[{\"SubscriptionId\":\"33333333-3333-3333-3333-333333333333\",\"ResourceGroup\":\"rg-y\",\"TenantId\":\"t\",\"ClientId\":\"c\",\"ClientSecret\":\"\"}]}";
+            var reply = _agent.Client.PostAsync(AppServicesAgent.Api + "ImportConfiguration", new StringContent(new JValue(settings).ToString(Newtonsoft.Json.Formatting.None), Encoding.UTF8, "application/json")).Result;
+
+            Assert.Equal(400, (int)reply.StatusCode);
         }
     }
 }
