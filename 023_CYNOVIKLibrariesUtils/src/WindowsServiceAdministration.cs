@@ -216,20 +216,17 @@ namespace CYNOVIK.Libraries.Utils
             // The output starts with the masked command line, so callers see which sc invocation
             // produced the text that follows.
             output = "sc " + argumentsSafe + Environment.NewLine;
-            // Standard output is drained fully before standard error is read, and both are read
-            // before WaitForExit, so the child is not left blocked on a full redirected pipe while
-            // this method waits on it.
+            // Standard error is read in the background while standard output is drained, and both
+            // are read before WaitForExit, so the child is not left blocked on a full redirected
+            // pipe while this method waits on it; the error text follows the output text.
+            var errorText = process.StandardError.ReadToEndAsync();
             while (!process.StandardOutput.EndOfStream)
             {
                 output += process.StandardOutput.ReadLine();
                 output += Environment.NewLine;
             }
 
-            while (!process.StandardError.EndOfStream)
-            {
-                output += process.StandardError.ReadLine();
-                output += Environment.NewLine;
-            }
+            output += errorText.Result;
 
             process.WaitForExit();
 
