@@ -324,10 +324,8 @@ namespace CYNOVIK.Libraries.ServiceApi
             var apiCollection = new ApiCollection();
             apiCollection.Collection = collection;
 
-            // Reads a request header literally named "IfNoneMatch", not the standard
-            // "If-None-Match", so a 304 is sent only when the client sends a header under this
-            // exact name with a value equal to the freshly computed tag.
-            var ifNoneMatch = WebOperationContext.Current.IncomingRequest.Headers.Get("IfNoneMatch");
+            // A 304 is sent only when the client's If-None-Match equals the freshly computed tag.
+            var ifNoneMatch = WebOperationContext.Current.IncomingRequest.Headers.Get("If-None-Match");
             var eTag = ETagCreator.CreateETag(apiCollection);
 
             var response = WebOperationContext.Current.OutgoingResponse;
@@ -485,7 +483,7 @@ namespace CYNOVIK.Libraries.ServiceApi
             source.Environment = _settings.Environment;
             source.AgentType = _settings.ServiceName;
 
-            var ifNoneMatch = WebOperationContext.Current.IncomingRequest.Headers.Get("IfNoneMatch");
+            var ifNoneMatch = WebOperationContext.Current.IncomingRequest.Headers.Get("If-None-Match");
             // The tag is computed after Version, Server, Environment and AgentType are set, so
             // those values take part in it.
             var eTag = ETagCreator.CreateETag(source);
