@@ -55,7 +55,7 @@ namespace Gallerel.LogApi
             }
             catch (LogAPIException ex)
             {
-                receipt.ErrorMessage = ex.ToString();
+                receipt.ErrorMessage = ex.Message;
                 receipt.LogStatus = LogStatus.Fail;
                 try
                 {

@@ -46,7 +46,7 @@ namespace Gallerel.LogApi
             }
             catch (LogAPIException ex)
             {
-                receipt.ErrorMessage = ex.ToString();
+                receipt.ErrorMessage = ex.Message;
                 receipt.Status = CYNOVIK.Libraries.Contracts.RestApi.Log.LogReceiptStatus.Fail;
                 try
                 {
@@ -57,7 +57,7 @@ namespace Gallerel.LogApi
             }
             catch (Exception ex)
             {
-                receipt.ErrorMessage = ex.ToString();
+                receipt.ErrorMessage = "Log of Event failed due to an internal error.";
                 receipt.Status = CYNOVIK.Libraries.Contracts.RestApi.Log.LogReceiptStatus.Fail;
                 try
                 {
