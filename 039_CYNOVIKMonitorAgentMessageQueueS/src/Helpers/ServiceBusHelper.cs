@@ -413,7 +413,15 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                                 serviceBusPolicy.ConnectionStringFromPrimaryKey, queue.name);
 
                             // Read message from queue
-                            BrokeredMessage dlMessage = client.Peek();
+                            BrokeredMessage dlMessage;
+                            try
+                            {
+                                dlMessage = client.Peek();
+                            }
+                            finally
+                            {
+                                client.Close();
+                            }
 
                             if (dlMessage != null)
                             {
@@ -584,6 +592,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                     queueClient = QueueClient.CreateFromConnectionString(policy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
                 else
                     queueClient = QueueClient.CreateFromConnectionString(policy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.ReceiveAndDelete);
+                try
+                {
                 #region Deadletter
 
                 if (deadLetterCount > 0)
@@ -594,6 +604,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                     var messageReceiver =
                         messagingFactory.CreateMessageReceiver(
                             QueueClient.FormatDeadLetterPath(queueName));
+                    try
+                    {
 
                     // Batches of 25 are read until a batch yields no messages. A transient
                     // MessagingException retries the batch with no limit, and any other
@@ -619,6 +631,12 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                                 throw;
                             }
                         }
+                    }
+                    }
+                    finally
+                    {
+                        messageReceiver.Close();
+                        messagingFactory.Close();
                     }
                 }
 
@@ -653,6 +671,11 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                 }
 
                 #endregion
+                }
+                finally
+                {
+                    queueClient.Close();
+                }
             }
 
             return messages;

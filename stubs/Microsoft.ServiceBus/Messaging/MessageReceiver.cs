@@ -26,5 +26,12 @@ namespace Microsoft.ServiceBus.Messaging
         {
             return _reader.ReceiveBatch(messageCount);
         }
+
+        /// <summary>
+        /// The store is a folder read per call, so no connection is held: nothing to release.
+        /// </summary>
+        public void Close()
+        {
+        }
     }
 }

@@ -24,5 +24,12 @@ namespace Microsoft.ServiceBus.Messaging
         {
             return new MessageReceiver(_store, entityPath, ReceiveMode.PeekLock);
         }
+
+        /// <summary>
+        /// The store is a folder read per call, so no connection is held: nothing to release.
+        /// </summary>
+        public void Close()
+        {
+        }
     }
 }
