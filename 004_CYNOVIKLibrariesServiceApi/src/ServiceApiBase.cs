@@ -346,7 +346,7 @@ namespace CYNOVIK.Libraries.ServiceApi
                 var headerApiKey = WebOperationContext.Current.IncomingRequest.Headers.Get("X-ApiKey");
                 // Compares with ignoreCase true, so keys that differ only in letter case are
                 // accepted. A missing header, or no current web context, returns false.
-                if (headerApiKey != null && String.Compare((string)this._apiConnection.XApiKey, headerApiKey, true) == 0)
+                if (headerApiKey != null && String.Compare(this._apiConnection.XApiKey, headerApiKey, true) == 0)
                     return true;
                 else
                     return false;
@@ -521,7 +521,7 @@ namespace CYNOVIK.Libraries.ServiceApi
             ApiCollection apiCollection = new ApiCollection();
             apiCollection.Collection = collection;
             OutgoingWebResponseContext outgoingResponse = WebOperationContext.Current.OutgoingResponse;
-            outgoingResponse.StatusDescription = (string)null;
+            outgoingResponse.StatusDescription = null;
             outgoingResponse.ContentType = "application/json";
             outgoingResponse.StatusCode = HttpStatusCode.OK;
             return apiCollection;
@@ -608,7 +608,7 @@ namespace CYNOVIK.Libraries.ServiceApi
             if (errors != null)
             {
                 foreach (Error error in errors)
-                    apiCollection.Collection.Items.Add(new Item() { Data = (object)error });
+                    apiCollection.Collection.Items.Add(new Item() { Data = error });
             }
 
             return this.CollectionResponseError(HttpStatusCode.BadRequest, apiCollection);
@@ -627,7 +627,7 @@ namespace CYNOVIK.Libraries.ServiceApi
             if (errors != null)
             {
                 foreach (Error error in errors)
-                    apiCollection.Collection.Items.Add(new Item() { Data = (object)error });
+                    apiCollection.Collection.Items.Add(new Item() { Data = error });
             }
 
             return CollectionResponseError(HttpStatusCode.NotFound, apiCollection);
@@ -658,7 +658,7 @@ namespace CYNOVIK.Libraries.ServiceApi
             if (errors != null)
             {
                 foreach (Error error in errors)
-                    apiCollection.Collection.Items.Add(new Item() { Data = (object)error });
+                    apiCollection.Collection.Items.Add(new Item() { Data = error });
             }
 
             return CollectionResponseError(HttpStatusCode.InternalServerError, apiCollection);
@@ -681,7 +681,7 @@ namespace CYNOVIK.Libraries.ServiceApi
         {
             // Sends a null body. CollectionResponseError skips Href and Version when the
             // collection is null.
-            return CollectionResponseError(HttpStatusCode.NotImplemented, (ApiCollection)null);
+            return CollectionResponseError(HttpStatusCode.NotImplemented, null);
         }
 
         public Source Source_Ok_WithEtag(Source source)
@@ -693,15 +693,15 @@ namespace CYNOVIK.Libraries.ServiceApi
             // Version, server and agent fields are set before hashing, so they are part of the
             // ETag.
             var getETag = WebOperationContext.Current.IncomingRequest.Headers.Get("If-None-Match");
-            var currentEtag = ETagCreator.CreateETag((object)source);
+            var currentEtag = ETagCreator.CreateETag(source);
             var response = WebOperationContext.Current.OutgoingResponse;
-            response.StatusDescription = (string)null;
+            response.StatusDescription = null;
             if (!string.IsNullOrEmpty(getETag) && currentEtag == getETag)
             {
                 response.Headers.Add("ETag", currentEtag);
                 response.ContentType = "application/json";
                 response.StatusCode = HttpStatusCode.NotModified;
-                return (Source)null;
+                return null;
             }
             response.Headers.Add("ETag", currentEtag);
             response.ContentType = "application/json";
@@ -712,10 +712,10 @@ namespace CYNOVIK.Libraries.ServiceApi
         protected Source Source_Unauthorized()
         {
             var response = WebOperationContext.Current.OutgoingResponse;
-            response.StatusDescription = (string)null;
+            response.StatusDescription = null;
             response.StatusCode = HttpStatusCode.Unauthorized;
             response.ContentType = "application/json";
-            return (Source)null;
+            return null;
         }
 
 		protected static void SetConnectionStrings(List<ConnectionStringSettings> connectionStrings)
@@ -778,7 +778,7 @@ namespace CYNOVIK.Libraries.ServiceApi
 		private ApiCollection CollectionResponseError(HttpStatusCode errorCode, ApiCollection apiCollection)
         {
             OutgoingWebResponseContext outgoingResponse = WebOperationContext.Current.OutgoingResponse;
-            outgoingResponse.StatusDescription = (string)null;
+            outgoingResponse.StatusDescription = null;
             outgoingResponse.StatusCode = errorCode;
             outgoingResponse.ContentType = "application/json";
 

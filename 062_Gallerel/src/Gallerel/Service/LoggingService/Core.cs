@@ -186,7 +186,7 @@ namespace Gallerel.Service.LoggingService
 
             // start work items
             workItemController.StartAll();
-            ((ExtendedServiceSettings)(object)_settings).WorkItemController = this.workItemController;
+            ((ExtendedServiceSettings)_settings).WorkItemController = this.workItemController;
         }
 
         private void InternalStart(ServiceApi serviceApi)
