@@ -166,7 +166,7 @@ namespace Gallerel.LogApi
                 EndpointUri = e.EndPointUri,
                 EndpointName = e.EndPointName,
                 EndpointDirection = (int)e.EndPointDirection,
-                ProcessingStateValue = 0 /* New */,
+                ProcessingStateValue = (int)CYNOVIK.Libraries.Model.Log.ProcessingState.New,
                 ProcessingTime = e.ProcessingTime,
                 OriginalMessageTypeName = e.OriginalMessageTypeName,
                 EndpointTypeId = (int)e.EndPointType
