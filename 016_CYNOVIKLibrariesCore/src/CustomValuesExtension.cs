@@ -51,7 +51,7 @@ namespace CYNOVIK.Libraries.Core
         public static CustomField CompressCustomValuesFile(this CustomField customField)
         {
             // Type id 2 marks a file field; any other field type is returned as is.
-            if (customField != null && customField.ValueType.CustomFieldTypeId == 2/*File*/) customField = customField.Compress();
+            if (customField != null && customField.ValueType.CustomFieldTypeId == (int)CustomValueType.File) customField = customField.Compress();
             return customField;
         }
 
@@ -63,7 +63,7 @@ namespace CYNOVIK.Libraries.Core
 
         public static CustomField DecompressCustomValuesFile(this CustomField customField)
         {
-            if (customField != null && customField.ValueType.CustomFieldTypeId == 2/*File*/) customField = customField.Decompress();
+            if (customField != null && customField.ValueType.CustomFieldTypeId == (int)CustomValueType.File) customField = customField.Decompress();
             return customField;
         }
 
@@ -77,7 +77,7 @@ namespace CYNOVIK.Libraries.Core
         {
             // A non-null File is compressed even when ValueType is absent or not a file. If
             // customValue itself is null, the right-hand test dereferences it.
-            if ((customValue != null && customValue.ValueType != null && customValue.ValueType.CustomFieldTypeId == 2/*File*/) || customValue.File != null) customValue.File = customValue.File.Compress();
+            if ((customValue != null && customValue.ValueType != null && customValue.ValueType.CustomFieldTypeId == (int)CustomValueType.File) || customValue.File != null) customValue.File = customValue.File.Compress();
             return customValue;
         }
 
@@ -85,7 +85,7 @@ namespace CYNOVIK.Libraries.Core
         {
             // This uses the same condition as CompressFile, so the two stay symmetric for any
             // value with a File.
-            if ((customValue != null && customValue.ValueType != null && customValue.ValueType.CustomFieldTypeId == 2/*File*/) || customValue.File != null)
+            if ((customValue != null && customValue.ValueType != null && customValue.ValueType.CustomFieldTypeId == (int)CustomValueType.File) || customValue.File != null)
             {
                 customValue.File = customValue.File.Decompress();
                 // The content type is worked out from the decompressed bytes, so this must run
@@ -102,7 +102,7 @@ namespace CYNOVIK.Libraries.Core
         /// <returns>CustomField with compressed file</returns>
         private static CustomField Compress(this CustomField customField)
         {
-            if (customField.CustomValues != null && customField.ValueType.CustomFieldTypeId == 2/*file*/ && customField.CustomValues.Count > 0)
+            if (customField.CustomValues != null && customField.ValueType.CustomFieldTypeId == (int)CustomValueType.File && customField.CustomValues.Count > 0)
             {
                 // ToList copies only the list, not the values. The CustomValue objects are still
                 // changed in place.
@@ -127,7 +127,7 @@ namespace CYNOVIK.Libraries.Core
         /// <returns>CustomField with decompressed file</returns>
         private static CustomField Decompress(this CustomField customField)
         {
-            if (customField.CustomValues != null && customField.ValueType.CustomFieldTypeId == 2/*file*/ && customField.CustomValues.Count > 0)
+            if (customField.CustomValues != null && customField.ValueType.CustomFieldTypeId == (int)CustomValueType.File && customField.CustomValues.Count > 0)
             {
                 customField.CustomValues.ToList().ForEach(cv =>
                 {
