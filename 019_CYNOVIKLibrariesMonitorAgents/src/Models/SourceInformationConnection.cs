@@ -21,8 +21,7 @@ namespace CYNOVIK.Libraries.MonitorAgents.Models
         /// </summary>
         public string GenerateQuickAdd()
         {
-            var qa = JsonConvert.SerializeObject(this);
-            return qa;
+            return JsonConvert.SerializeObject(this);
         }
 
         public SourceInformationConnection()
