@@ -16,7 +16,7 @@ namespace CYNOVIK.MonitorAgent.Mule.WorkerItems
     {
 
         // The constructor, and the run that keeps one MuleWorkerItem per server, are in
-        // MuleCoordinatorWorkerItem.2.cs.
+        // MuleCoordinatorWorkerItem.MuleWorkerItems.cs.
 
         protected override void runWorkItem(WorkItem item, ref List<WorkItemError> exceptions)
         {
