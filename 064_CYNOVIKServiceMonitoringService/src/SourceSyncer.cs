@@ -659,7 +659,7 @@ namespace CYNOVIK.Service.MonitoringService
 				}
 
 				string statusDescription = string.Empty;
-				if ((HttpWebResponse)serverData.Exception.Response != null)
+				if (serverData.Exception.Response != null)
 					statusDescription = ((HttpWebResponse)serverData.Exception.Response).StatusDescription;
 
 				message = String.Format("Error requesting the Monitoring Agent response HTTP status: {0}, Exception: '{1}'", statusDescription, serverData.Exception.Message);
@@ -686,7 +686,7 @@ namespace CYNOVIK.Service.MonitoringService
 
 			List<Resource> statusChangedResources = new List<Resource>();
 			string statusDescriptionMessage = string.Empty;
-			if ((HttpWebResponse)serverData.Exception.Response != null)
+			if (serverData.Exception.Response != null)
 				statusDescriptionMessage = ((HttpWebResponse)serverData.Exception.Response).StatusDescription;
 
 			var sb = new StringBuilder();

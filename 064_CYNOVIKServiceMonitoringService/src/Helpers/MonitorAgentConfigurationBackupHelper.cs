@@ -101,7 +101,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
                     {
                         // Response is null when no HTTP reply arrived, for example on a timeout,
                         // and then HttpStatusCode stays unset.
-                        if (((HttpWebResponse)e.Response) != null)
+                        if (e.Response != null)
                         {
                             var statusCode = ((HttpWebResponse)e.Response).StatusCode;
                             // 400 is taken to mean the agent does not support the export, so it is
@@ -214,7 +214,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
                     }
                     catch (WebException e)
                     {
-                        if (((HttpWebResponse)e.Response) != null)
+                        if (e.Response != null)
                         {
                             var statusCode = ((HttpWebResponse)e.Response).StatusCode;
                             if (statusCode == HttpStatusCode.BadRequest)
