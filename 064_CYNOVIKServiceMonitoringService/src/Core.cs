@@ -64,7 +64,7 @@ namespace CYNOVIK.Service.MonitoringService
                 // The parameter must be saved after the key is set, otherwise the stored artifact
                 // would still hold the previous key.
                 productArtifactsPathSysParam.Value = productArtifactsPathSysParam.Value.SetArtifactToJsonString(monitoringServiceArtifact);
-                systemParameterManager.Save(productArtifactsPathSysParam, (Guid)VALRITO.Libraries.Common.Generic.SequentialGuid.NewSequentialGuid());
+                systemParameterManager.Save(productArtifactsPathSysParam, VALRITO.Libraries.Common.Generic.SequentialGuid.NewSequentialGuid());
 
                 // The coordinator's synchronizer dictionary is passed by reference to the API, so
                 // manual syncs see the same worker items the coordinator manages.

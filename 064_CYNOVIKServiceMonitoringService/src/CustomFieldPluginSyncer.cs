@@ -132,7 +132,7 @@ namespace CYNOVIK.Service.MonitoringService
                         // ReflectionTypeLoadException get no loader-detail breakdown.
                         if (notLoadedPluginInstance.Exception.GetType() == typeof(ReflectionTypeLoadException))
                         {
-                            foreach (var exception in ((ReflectionTypeLoadException)(Object)notLoadedPluginInstance.Exception).LoaderExceptions)
+                            foreach (var exception in ((ReflectionTypeLoadException)notLoadedPluginInstance.Exception).LoaderExceptions)
                             {
                                 var msg = string.Format("{0}", exception.Message);
                                 // Duplicate loader messages are left out of the audit text, but

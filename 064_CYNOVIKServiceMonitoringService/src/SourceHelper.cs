@@ -66,7 +66,7 @@ namespace CYNOVIK.Service.MonitoringService
             {
                 Name = r.Name,
                 Description = r.Description,
-                StatusCode = (MonitorStatusCode)(int)r.StatusCode,
+                StatusCode = (MonitorStatusCode)r.StatusCode,
                 LogText = r.LogText,
                 ErrorCode = r.ErrorCode ?? 0,
                 MonitorAgent = monitorAgent,

@@ -118,7 +118,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers
                                     ah.State = AutoHealingState.Success;
                                     // The cast throws when CorrelationId is null. That exception
                                     // is caught below for this resource only.
-                                    autoHealingManager.Attempt(ah, (Guid)_logAuditHelper.CorrelationId);
+                                    autoHealingManager.Attempt(ah, _logAuditHelper.CorrelationId);
 
                                     status = $"Executed action '{action.DisplayName}' in an attempt to auto heal the Resource: '{resource.Name}' ResourceId: {resource.ResourceId.Value}, AutoHealingId: {ah.AutoHealingId}, attempt {ah.UsedAttempts} of {ah.Attempts}";
                                     log.Info(status);
@@ -127,7 +127,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers
                                 else
                                 {
                                     ah.State = AutoHealingState.Failed;
-                                    autoHealingManager.Attempt(ah, (Guid)_logAuditHelper.CorrelationId);
+                                    autoHealingManager.Attempt(ah, _logAuditHelper.CorrelationId);
 
                                     status = $"Action '{action.DisplayName}' use a none implemented method '{action.Method}', could not auto heal the Resource: '{resource.Name}' ResourceId: {resource.ResourceId.Value}, AutoHealingId: {ah.AutoHealingId}";
                                     log.Error(status);
@@ -137,7 +137,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers
                             else
                             {
                                 ah.State = AutoHealingState.Failed;
-                                autoHealingManager.Attempt(ah, (Guid)_logAuditHelper.CorrelationId);
+                                autoHealingManager.Attempt(ah, _logAuditHelper.CorrelationId);
 
                                 status = $"Action '{ah.ActionDisplayName}' with action id '{ah.Action}' was not found as a valid action, could not auto heal the Resource: '{resource.Name}' ResourceId: {resource.ResourceId.Value}, AutoHealingId: {ah.AutoHealingId}";
                                 log.Error(status);
@@ -149,7 +149,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers
                     else if (ah.UsedAttempts == ah.Attempts && ah.State != AutoHealingState.Failed)
                     {
                         ah.State = AutoHealingState.Failed;
-                        autoHealingManager.Attempt(ah, (Guid)_logAuditHelper.CorrelationId);
+                        autoHealingManager.Attempt(ah, _logAuditHelper.CorrelationId);
 
                         status = $"No attempts left, already used {ah.UsedAttempts} of {ah.Attempts} in a try to apply auto-healing on the Resource: '{resource.Name}' ResourceId: {resource.ResourceId.Value}, AutoHealingId: {ah.AutoHealingId}";
                         log.Warn(status);
