@@ -143,11 +143,11 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
       /// supplies the SAS key name and key for the Authorization token, plus the agent API key.
       /// </summary>
       public static ServerData RequestMethodServiceBusRelay(MonitorAgent source) {
-         var serviceBusRelayAuthenticationKey = source.AuthenticationKey.GetServiceBusRelayAuthenticationValue("SharedAccessKeyName");
+         var serviceBusRelaySharedAccessKeyName = source.AuthenticationKey.GetServiceBusRelayAuthenticationValue("SharedAccessKeyName");
          var serviceBusRelaySharedAccessKey = source.AuthenticationKey.GetServiceBusRelayAuthenticationValue("SharedAccessKey");
-         var keyXLGWMA = source.AuthenticationKey.GetServiceBusRelayAuthenticationValue("AuthenticationKey");
+         var apiAccessKey = source.AuthenticationKey.GetServiceBusRelayAuthenticationValue("AuthenticationKey");
 
-         var tokenXLGWMA = ServiceBusRelayHelper.CreateToken(source.ServiceURL, serviceBusRelayAuthenticationKey, serviceBusRelaySharedAccessKey);
+         var serviceBusRelayToken = ServiceBusRelayHelper.CreateToken(source.ServiceURL, serviceBusRelaySharedAccessKeyName, serviceBusRelaySharedAccessKey);
 
          var sourceUrl = source.ServiceURL;
          if (sourceUrl.Last() != '/') {
@@ -160,7 +160,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
          ServerData result = new ServerData();
 
          HttpWebRequest request = (HttpWebRequest)WebRequest.Create(sourceUrl);
-         request.Headers.Set("Authorization", tokenXLGWMA);
+         request.Headers.Set("Authorization", serviceBusRelayToken);
 
          var eTagValue = ETagStore.GetValue(sourceUrl);
          // The ETag is sent only while requestTries is 0; otherwise the header is cleared to force
@@ -185,7 +185,7 @@ namespace CYNOVIK.Service.MonitoringService.Helpers {
          }
 
          if (source.AuthenticationEnabled) {
-            request.Headers.Set("X-ApiKey", keyXLGWMA);
+            request.Headers.Set("X-ApiKey", apiAccessKey);
          }
                     try
                     {
