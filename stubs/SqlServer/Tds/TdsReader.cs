@@ -345,8 +345,7 @@ namespace SqlServer.Tds
             var bytes = Bytes(len - 1);
             var full = new byte[16];
             Buffer.BlockCopy(bytes, 0, full, 0, Math.Min(16, bytes.Length));
-            var value = new decimal(BitConverter.ToInt32(full, 0), BitConverter.ToInt32(full, 4), BitConverter.ToInt32(full, 8), !positive, scale);
-            return value;
+            return new decimal(BitConverter.ToInt32(full, 0), BitConverter.ToInt32(full, 4), BitConverter.ToInt32(full, 8), !positive, scale);
         }
 
         private DateTime DateValue()
