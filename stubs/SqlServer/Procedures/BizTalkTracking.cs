@@ -29,12 +29,12 @@ namespace SqlServer.Procedures
                 var type = types.Rows.FirstOrDefault(t => string.Equals(t.Get("Name") as string, call["name"] as string, StringComparison.OrdinalIgnoreCase))
                     ?? types.Insert(new[]
                     {
-                        Pair("MessageTypeId", (object)types.NextId()),
+                        Pair("MessageTypeId", types.NextId()),
                         Pair("Name", call["name"]),
                         Pair("DaysToKeepEvents", call["daysToKeepMessageEventsDefault"]),
                         Pair("DaysToKeepBodies", call["daysToKeepMessageDataDefault"]),
                         Pair("DaysToKeepContext", call["daysToKeepMessageContextDefault"]),
-                        Pair("IsDeleted", (object)false),
+                        Pair("IsDeleted", false),
                     });
                 call.Result(ResultSet.Scalar("", type.Get("MessageTypeId")));
             });
@@ -54,12 +54,12 @@ namespace SqlServer.Procedures
                     if (endPoints.Rows.Any(e => Values.Equal(e.Get("LogAgentId"), logAgentId) && Values.Equal(e.Get("Name"), port.Name))) continue;
                     endPoints.Insert(new[]
                     {
-                        Pair("EndPointId", (object)endPoints.NextId()),
+                        Pair("EndPointId", endPoints.NextId()),
                         Pair("Name", port.Name),
                         Pair("LogAgentId", logAgentId),
-                        Pair("DirectionId", (object)port.Direction),
-                        Pair("EndPointTypeId", (object)port.Type),
-                        Pair("IsDeleted", (object)false),
+                        Pair("DirectionId", port.Direction),
+                        Pair("EndPointTypeId", port.Type),
+                        Pair("IsDeleted", false),
                     });
                     added++;
                 }
@@ -86,17 +86,17 @@ namespace SqlServer.Procedures
                 {
                     events.Insert(new[]
                     {
-                        Pair("EventId", (object)Guid.NewGuid()),
+                        Pair("EventId", Guid.NewGuid()),
                         Pair("LogDateTime", new DateTimeOffset(DateTime.SpecifyKind(e.Created, DateTimeKind.Utc))),
                         Pair("LogAgentValueId", logAgentValueId),
                         Pair("MessageGuid", Guid.Parse(e.Row.Get("uidMessageInstanceId").ToString())),
                         Pair("ServiceInstanceActivityId", e.Row.Get("uidServiceInstanceId")?.ToString()),
-                        Pair("SequenceNo", (object)e.SeqNo),
+                        Pair("SequenceNo", e.SeqNo),
                         Pair("EndPointName", e.Row.Get("nvcPortName")),
                         Pair("EndPointURI", e.Row.Get("nvcURL")),
                         Pair("EndPointDirection", e.Row.Get("nDirection")),
                         Pair("ProcessingMachineName", e.Row.Get("nvcMachineName")),
-                        Pair("ProcessingState", (object)0),
+                        Pair("ProcessingState", 0),
                     });
                 }
                 var last = batch.Count > 0 ? (batch.Last().Created, batch.Last().SeqNo) : position;
