@@ -5,9 +5,8 @@ using System.Linq;
 namespace VALRITO.Models.Generic.Queues
 {
     /// <summary>
-    /// A thread-safe queue that keeps only the newest Limit items. (Moved here from 052's Models,
-    /// where it stood under the agent's namespace; the BizTalk and Windows Server agents import
-    /// it from this namespace.)
+    /// A thread-safe queue that keeps only the newest Limit items; the BizTalk and Windows Server
+    /// agents use it.
     /// </summary>
     public class FixedSizedQueue<T>
     {
