@@ -568,21 +568,9 @@ namespace CYNOVIK.MonitorAgent.LogFileEvents
                     return Response_Unauthorized();
                 }
 
-                var settingsModel = LoadSettings(settings);
-                List<Error> errors;
-
-                if (!IsValidConfiguration(settingsModel, out errors))
-                {
-                    return Response_BadRequest("", "Configuration error", "The configuration contains errors and was not saved update configuration and save again", errors);
-                }
-
-                _settings.EnableDebugOutput = settingsModel.Debug;
-                _settings.Environment = settingsModel.Environment;
-
-                WriteToSettingsFileJson<SettingsModel>(settingsModel);
-
-                var cache = new Cache();
-                cache.Remove(_configurationCacheKey);
+                var saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
+                    return saved;
 
                 var settingsFile = ReadFromSettingsFileJson<SettingsModel>();
                 var settingsObject = JObject.FromObject(settingsFile);

@@ -1685,25 +1685,9 @@ namespace CYNOVIK.MonitorAgent.NonEvents
                     return Response_Unauthorized();
                 }
 
-                SettingsModel importedModel = LoadSettings(settings);
-
-                List<Error> errors;
-                if (!VerifyConfiguration(importedModel, out errors))
-                {
-                    return Response_BadRequest("400", "Error in configuration", "Correct the errors and save again", errors);
-                }
-
-                importedModel = UpdateServiceSettingsFromModel(ref _settings, importedModel);
-
-                foreach (var ackNackView in importedModel.AckNackViews)
-                {
-                    CachingServiceExtension.Invalidate(_cache, string.Format("{0}_", ackNackView.Name));
-                }
-
-                WriteToSettingsFileJson<SettingsModel>(importedModel);
-
-                VALRITO.Libraries.Api.Extentions.Cache configurationCache = new VALRITO.Libraries.Api.Extentions.Cache();
-                configurationCache.Remove(_configurationCacheKey);
+                ApiCollection saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
+                    return saved;
 
                 SettingsModel settingsModel = ReadFromSettingsFileJson<SettingsModel>();
                 JObject settingsObject = JObject.FromObject(settingsModel);
