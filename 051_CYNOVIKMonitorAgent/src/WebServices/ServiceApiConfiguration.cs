@@ -56,7 +56,9 @@ namespace CYNOVIK.MonitorAgent.WebServices
             if (!IsAuthenticated())
                 return Response_Unauthorized();
 
-            SaveConfiguration(settings);
+            var saved = SaveConfiguration(settings);
+            if (saved.Collection.Error != null)
+                return saved;
             return ExportConfiguration();
         }
     }
