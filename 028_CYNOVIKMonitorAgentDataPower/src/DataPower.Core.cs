@@ -22,8 +22,7 @@ namespace CYNOVIK.MonitorAgent.DataPower
     /// </summary>
     public class Core: MonitorAgentWorkItemControllerServiceCore
     {
-        private SnmpConnector snmpConnector;
-        private readonly List<SnmpConnector> earlierSnmpConnectors = new List<SnmpConnector>();
+        private readonly List<SnmpConnector> snmpConnectors = new List<SnmpConnector>();
         /// <summary>Initializes a new instance of the <see cref="Core"/> class.</summary>
         /// <param name="settings">Settings to use when creating service.</param>
         /// <exception cref="System.Exception">Thrown when two DataPowers share the same SNMP trap port.</exception>
@@ -75,13 +74,8 @@ namespace CYNOVIK.MonitorAgent.DataPower
                 this.workItemController.AddWorkItem(requestWorkerItem, true);
                 requestWorkerItem.Start(true);
 
-                // The field keeps the connector of the last DataPower; earlier connectors are kept
-                // in a list so Stop() reaches every listener.
-                if (this.snmpConnector != null)
-                {
-                    this.earlierSnmpConnectors.Add(this.snmpConnector);
-                }
-                this.snmpConnector = new SnmpConnector(dataPowerSnmp, ref serviceSettings);
+                // Every DataPower's connector is kept so Stop() reaches every listener.
+                this.snmpConnectors.Add(new SnmpConnector(dataPowerSnmp, ref serviceSettings));
             }
 
             // Work items start only after all of them have been created, because one may depend on
@@ -251,14 +245,9 @@ namespace CYNOVIK.MonitorAgent.DataPower
         /// </summary>
         public void Stop()
         {
-            foreach (SnmpConnector earlierSnmpConnector in this.earlierSnmpConnectors)
+            foreach (SnmpConnector snmpConnector in this.snmpConnectors)
             {
-                earlierSnmpConnector.Stop();
-            }
-
-            if (this.snmpConnector != null)
-            {
-                this.snmpConnector.Stop();
+                snmpConnector.Stop();
             }
 
             // Clearing the host keeps OnStop() from closing it a second time.
