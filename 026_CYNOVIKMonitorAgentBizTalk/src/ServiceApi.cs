@@ -293,16 +293,11 @@ namespace CYNOVIK.MonitorAgent.BizTalk
                 if (!IsAuthenticated())
                     return Response_Unauthorized();
 
-                // A configuration that fails validation is returned as a bad request and is not
-                // saved. A failed save throws and is reported through the catch below.
-                SettingsModel importedModel = LoadSettings(settings);
-
-                List<Error> errors = null;
-
-                if (!IsValideConfiguration(importedModel, out errors))
-                    return Response_BadRequest("", "Configuration error", "The configuration contains errors and was not saved update configuration and save again", errors);
-
-                SaveSettingsAndClearCache(importedModel);
+                // A configuration that SaveConfiguration refuses or fails to save is answered with
+                // its error.
+                ApiCollection saved = SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
+                    return saved;
 
                 SettingsModel settingsModel = ServiceApiBase.ReadFromSettingsFileJson<SettingsModel>();
 

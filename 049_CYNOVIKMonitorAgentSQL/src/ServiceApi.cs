@@ -393,15 +393,13 @@ namespace CYNOVIK.MonitorAgent.SQL
                     return Response_Unauthorized();
                 }
 
-                // The settings are validated before they are saved. The file is read back
+                // A refused or failed save is answered with its error. The file is read back
                 // afterwards, so the reply shows the settings that were stored.
-                var importedModel = LoadSettings(settings);
-                var validation = importedModel.IsValid();
-                if (!validation.Successful)
+                var saved = this.SaveConfiguration(settings);
+                if (saved.Collection.Error != null)
                 {
-                    return this.Response_BadRequest("400", "Error in configuration", validation.Information);
+                    return saved;
                 }
-                SaveSettingsAndClearCache(importedModel);
 
                 SettingsModel settingsModel = ReadFromSettingsFileJson<SettingsModel>();
                 JObject jsonSettings = JObject.FromObject(settingsModel);
