@@ -64,5 +64,19 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void LeftAndRightMessageFlowsGiveOppositeDirections()
+        {
+            var customMetaDatas = new System.Collections.Generic.List<CYNOVIK.Libraries.Model.Config.CustomMetaData>();
+            var services = new System.Collections.Generic.List<Models.Config.service>
+            {
+                new Models.Config.service { baselineId = "S1", name = "Orders", messageFlowDirection = "MessageFlowRight" },
+                new Models.Config.service { baselineId = "S2", name = "Invoices", messageFlowDirection = "MessageFlowLeft" }
+            }.ConvertToServices(ref customMetaDatas, null);
+
+            Assert.Equal(CYNOVIK.Libraries.Model.Config.Direction.ProviderToConsumer, services[0].Direction);
+            Assert.Equal(CYNOVIK.Libraries.Model.Config.Direction.ConsumerToProvider, services[1].Direction);
+        }
     }
 }

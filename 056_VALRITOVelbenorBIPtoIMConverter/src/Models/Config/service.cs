@@ -30,8 +30,8 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Models.Config
                 service.System = new System { Name = $"{providerBaselineId} - {provider}" };
             }
 
-            // "left" maps to ConsumerToProvider, but "MessageFlowLeft" maps to ProviderToConsumer.
-            // All comparisons ignore case.
+            // "left" and "MessageFlowLeft" map to ConsumerToProvider, "MessageFlowRight" to
+            // ProviderToConsumer. All comparisons ignore case.
             if (string.Compare(messageFlowDirection, "left", true) == 0)
             {
                 service.Direction = Direction.ConsumerToProvider; 
@@ -42,7 +42,7 @@ namespace VALRITO.Velbenor.BIPtoIMConverter.Models.Config
             }
             else if (string.Compare(messageFlowDirection, "MessageFlowLeft", true) == 0)
             {
-                service.Direction = Direction.ProviderToConsumer;
+                service.Direction = Direction.ConsumerToProvider;
             }
             else if (string.Compare(messageFlowDirection, "MessageFlowBoth", true) == 0)
             {
