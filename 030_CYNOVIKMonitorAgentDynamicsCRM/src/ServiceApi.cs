@@ -334,7 +334,9 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM
         private DbProcessingStep FindProcessingStep(DynamicsCRMObject crm, string resourceName)
         {
             var steps = new ProcessingStepDataAccess(_settings.MonitorAgentConnectionString).SelectAllWithHistory(crm.DynamicsInstance, DateTimeOffset.Now.Subtract(crm.WorkflowOptions.HistoryTimeSpan));
-            return WorkflowHelper.GetUniqueStep(resourceName, steps) ?? throw new ArgumentException(string.Format("No processing step named '{0}'", resourceName));
+            // The workflows the resources were built from, whose names a step's suffix counts.
+            var workflows = new WorkflowDataAccess(_settings.MonitorAgentConnectionString).SelectAllWithEvaluatedHistory(crm.DynamicsInstance, DateTimeOffset.Now.Subtract(crm.WorkflowOptions.HistoryTimeSpan), crm.WorkflowOptions.IncludeDraft, crm.WorkflowOptions.TimeEvaluateSuspendedWaiting, crm.WorkflowOptions.TimeEvaluateReadyWaitingForResources);
+            return WorkflowHelper.GetUniqueStep(resourceName, steps, workflows) ?? throw new ArgumentException(string.Format("No processing step named '{0}'", resourceName));
         }
 
         #endregion

@@ -150,6 +150,11 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
             {
                 ["sdkmessageprocessingstepid"] = "00000000-0000-0000-0005-000000000001", ["name"] = "AccountPlugin: Create of account", ["statecode"] = 0, ["mode"] = 1,
                 ["introducedversion"] = "2.1", ["createdon"] = Ago(80), ["solutionid"] = "00000000-0000-0000-0004-000000000001"
+            }, new JObject
+            {
+                // Named like the workflow "Sync orders" (ignoring case): its resource is "sync orders [1]".
+                ["sdkmessageprocessingstepid"] = "00000000-0000-0000-0005-000000000002", ["name"] = "sync orders", ["statecode"] = 0, ["mode"] = 1,
+                ["introducedversion"] = "2.1", ["createdon"] = Ago(70), ["solutionid"] = "00000000-0000-0000-0004-000000000001"
             }));
 
             Func<int, string, string, int, double, string, JObject> run = (i, activation, step, status, days, message) =>
@@ -167,7 +172,8 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
             write("asyncoperation", new JArray(
                 run(1, "00000000-0000-0000-0003-0000000000a1", null, 30, 0.1, null),
                 run(2, "00000000-0000-0000-0003-0000000000a2", null, 31, 0.05, "The ERP endpoint refused the order"),
-                run(3, null, "00000000-0000-0000-0005-000000000001", 30, 0.2, null)));
+                run(3, null, "00000000-0000-0000-0005-000000000001", 30, 0.2, null),
+                run(4, null, "00000000-0000-0000-0005-000000000002", 30, 0.3, null)));
         }
 
         public JObject Get(string operation) => Send("GET", operation, null);

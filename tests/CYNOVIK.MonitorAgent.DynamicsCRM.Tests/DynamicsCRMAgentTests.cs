@@ -77,6 +77,16 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Tests
         }
 
         [Fact]
+        public void Processing_step_named_like_a_workflow_lists_its_runs_under_its_suffixed_name()
+        {
+            Assert.Equal(0, Status(_agent.Get("source"), "sync orders [1]"));
+            var query = "?resourceName=sync%20orders%20%5B1%5D&categoryName=Processing%20step&" + Application;
+
+            var rows = DynamicsCRMAgentFixture.Items(_agent.Get("ProcessingStepHistory" + query));
+            Assert.Equal("Account 4", (string)rows.Single()["RegardingObjectName"]);
+        }
+
+        [Fact]
         public void Inactive_users_are_graded_by_their_last_logon_and_download_as_csv()
         {
             _agent.Get("source");

@@ -628,10 +628,17 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Helpers
             return step;
         }
 
-        internal static DbProcessingStep GetUniqueStep(string resourceName, List<DbProcessingStep> dbProcessingSteps)
+        internal static DbProcessingStep GetUniqueStep(string resourceName, List<DbProcessingStep> dbProcessingSteps, IEnumerable<DbWorkflow> dbWorkflows)
         {
             DbProcessingStep step = null;
             List<string> unames = new List<string>();
+
+            // ConvertToResource names the workflows first and suffixes a step against their names
+            // too, so the workflows' names are handed out first here, in GetUniqueFlow's order.
+            foreach (var flow in dbWorkflows.OrderBy(w => w.Name).ThenBy(w => w.CreatedOn))
+            {
+                unames.Add(GetUniqueNameAndCount(unames, flow.Name, out _) ?? flow.Name);
+            }
 
             // The same ordering rule as GetUniqueFlow: name, then CreatedOn, so the suffixes match
             // the ones given when the resources were built.
