@@ -451,22 +451,29 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Managers
         {
             var history = Task<KeyValuePair<Guid, List<Models.Data.WorkflowHistory>>>.Factory.StartNew(() =>
             {
-                // Within a batch, task i waits i * 500 ms before querying, so ten requests start
-                // at 0, 0.5, … 4.5 s rather than all at once.
-                Thread.Sleep(i * 500);
+                try
+                {
+                    // Within a batch, task i waits i * 500 ms before querying, so ten requests start
+                    // at 0, 0.5, … 4.5 s rather than all at once.
+                    Thread.Sleep(i * 500);
 
-                var stopwatch = new Stopwatch();
-                stopwatch.Start();
-                Console.WriteLine($"{_dynamicsCrmManagerManager.OrganizationUri} MidS : " + solutionName + " {0}", processingStepId);
-                var result = GetWorkFlowHistory(workflowOptions, sdkMessageProcessingStepId: processingStepId);
-                var kvp = new KeyValuePair<Guid, List<Models.Data.WorkflowHistory>>(processingStepId, result);
+                    var stopwatch = new Stopwatch();
+                    stopwatch.Start();
+                    Console.WriteLine($"{_dynamicsCrmManagerManager.OrganizationUri} MidS : " + solutionName + " {0}", processingStepId);
+                    var result = GetWorkFlowHistory(workflowOptions, sdkMessageProcessingStepId: processingStepId);
+                    var kvp = new KeyValuePair<Guid, List<Models.Data.WorkflowHistory>>(processingStepId, result);
 
-                Console.WriteLine($"{_dynamicsCrmManagerManager.OrganizationUri} MidE : " + solutionName + " {0} {1} ms", processingStepId, stopwatch.Elapsed.TotalMilliseconds);
-                Console.ResetColor();
-                // Every task must signal exactly once, or Wait above never returns. The signal
-                // sits after the query, so a task that throws never signals.
-                counterGetHistory.Signal();
-                return kvp;
+                    Console.WriteLine($"{_dynamicsCrmManagerManager.OrganizationUri} MidE : " + solutionName + " {0} {1} ms", processingStepId, stopwatch.Elapsed.TotalMilliseconds);
+                    Console.ResetColor();
+                    return kvp;
+                }
+                finally
+                {
+                    // Every task must signal exactly once, or Wait above never returns. The signal
+                    // sits in finally, so a task whose query throws signals too and its exception
+                    // reaches the caller through Task.WhenAll.
+                    counterGetHistory.Signal();
+                }
             });
             return history;
         }
