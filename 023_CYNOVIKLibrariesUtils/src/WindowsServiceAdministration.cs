@@ -467,9 +467,9 @@ namespace CYNOVIK.Libraries.Utils
                 if (service.Status == ServiceControllerStatus.Stopped)
                 {
                     service.Start();
-                    // WaitForStatus has no timeout here, so this blocks until the service reaches
-                    // Running and never returns if it does not.
-                    service.WaitForStatus(ServiceControllerStatus.Running);
+                    // The wait ends after one minute: a service that does not reach Running, such
+                    // as one that stops again while starting, throws a TimeoutException.
+                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                     return service.Status == ServiceControllerStatus.Running;
                 }
                 return false;
