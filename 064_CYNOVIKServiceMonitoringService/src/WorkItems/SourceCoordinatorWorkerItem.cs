@@ -59,8 +59,9 @@ namespace CYNOVIK.Service.MonitoringService.WorkItems
                     // cleanup old synchronizers that dosent exist in database, should not happen but good to always clean data
                     foreach (int sourceId in _sourceSynchronizerWorkerItems.Where(f => !sources.Any(s => s.MonitorAgentId == f.Key)).Select(f => f.Key).ToList())
                     {
-                        // Only the dictionary entry is removed here; the worker itself is not
-                        // stopped by this call.
+                        // The worker is stopped, as it stops itself for a deleted agent, before
+                        // its dictionary entry is removed.
+                        _sourceSynchronizerWorkerItems[sourceId].Stop();
                         _sourceSynchronizerWorkerItems.Remove(sourceId);
                     }
 
