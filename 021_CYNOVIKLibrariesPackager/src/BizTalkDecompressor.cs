@@ -29,7 +29,7 @@ namespace CYNOVIK.Libraries.Packager
         private Dictionary<string, object> DecompressGzipContext(SqlBinary sqlBinary)
         {
             var dictionary = new Dictionary<string, object>();
-            var formatter = new BinaryFormatter();
+            var formatter = new BinaryFormatter { Binder = new DTASpyDecompressor.ContextTypeBinder() };
             if (sqlBinary == null || sqlBinary.IsNull) return dictionary;
             var source = new GZipStream(new MemoryStream((byte[])sqlBinary), CompressionMode.Decompress);
             using (var destination = new MemoryStream())

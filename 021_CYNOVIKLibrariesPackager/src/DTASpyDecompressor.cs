@@ -1,10 +1,13 @@
 namespace CYNOVIK.Libraries.Packager
 {
     using DtaSpy;
+    using System;
     using System.Collections.Generic;
     using System.Data.SqlTypes;
     using System.IO;
     using System.IO.Compression;
+    using System.Linq;
+    using System.Runtime.Serialization;
     using System.Runtime.Serialization.Formatters.Binary;
 
     class DTASpyDecompressor : IDecompress
@@ -52,7 +55,7 @@ namespace CYNOVIK.Libraries.Packager
         private Dictionary<string, object> DecompressGzipContext(SqlBinary sqlBinary)
         {
             var dictionary = new Dictionary<string, object>();
-            var formatter = new BinaryFormatter();
+            var formatter = new BinaryFormatter { Binder = new ContextTypeBinder() };
             if (sqlBinary == null || sqlBinary.IsNull) return dictionary;
             var source = new GZipStream(new MemoryStream((byte[])sqlBinary), CompressionMode.Decompress);
             using (var destination = new MemoryStream())
@@ -62,6 +65,26 @@ namespace CYNOVIK.Libraries.Packager
                 dictionary = (Dictionary<string, object>)formatter.Deserialize(destination);
             }
             return dictionary;
+        }
+
+        /// <summary>
+        /// Lets only simple value types, and generic collections of them, be read back from a stored context
+        /// </summary>
+        internal sealed class ContextTypeBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                if (type == null || !IsAllowed(type)) throw new SerializationException(string.Format("Type '{0}' is not allowed in a message context.", typeName));
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray) return IsAllowed(type.GetElementType());
+                if (type.IsPrimitive || type.IsEnum || new[] { typeof(object), typeof(string), typeof(decimal), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan), typeof(Guid) }.Contains(type)) return true;
+                return type.IsGenericType && type.Assembly == typeof(object).Assembly && type.Namespace == "System.Collections.Generic" && type.GetGenericArguments().All(IsAllowed);
+            }
         }
     }
 }
