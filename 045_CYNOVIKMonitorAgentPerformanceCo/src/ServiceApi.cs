@@ -390,14 +390,16 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter
         private float GetPerformanceCounter(string machineName, string  category, string counterName, string instanceName)
         {
             float performanceCounterValue = 0;
-            // A new counter is built and disposed for every reading, so each call takes a single
-            // NextValue sample.
+            // A new counter is built and disposed for every reading. A rate or percentage counter's
+            // first NextValue sample is always 0, so the value is the second sample, a second later.
             using (System.Diagnostics.PerformanceCounter performanceCounter = new System.Diagnostics.PerformanceCounter())
             {
                 performanceCounter.MachineName = machineName;
                 performanceCounter.CategoryName = category;
                 performanceCounter.CounterName = counterName;
                 performanceCounter.InstanceName = instanceName;
+                performanceCounter.NextValue();
+                System.Threading.Thread.Sleep(1000);
                 performanceCounterValue = performanceCounter.NextValue();
             }
 

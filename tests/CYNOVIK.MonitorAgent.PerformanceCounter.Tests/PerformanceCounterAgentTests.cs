@@ -73,6 +73,20 @@ namespace CYNOVIK.MonitorAgent.PerformanceCounter.Tests
         }
 
         [Fact]
+        public void RateCounterIsReadFromItsSecondSample()
+        {
+            File.WriteAllText(SettingsFile, "<PerformanceCounters><Source URL=\"Api/v1\"><Machine Name=\".\"><Category Name=\"Processor\">" +
+                "<Counter Name=\"% Processor Time\" Instance=\"_Total\" Stable=\"gt 0\" Error=\"eq 0\" /></Category></Machine></Source></PerformanceCounters>");
+            // Keeps a processor busy while the agent reads the counter.
+            var end = DateTime.Now.AddSeconds(3);
+            System.Threading.Tasks.Task.Run(() => { while (DateTime.Now < end) { } });
+
+            var resources = (JArray)_client.Get("source")["Resources"];
+
+            Assert.Equal(new[] { 0 }, resources.Select(r => (int)r["StatusCode"]).ToArray());
+        }
+
+        [Fact]
         public void SavedConfigurationIsServedAndExported()
         {
             var changed = Settings.Replace("Description=\"here\"", "Description=\"saved\"");
