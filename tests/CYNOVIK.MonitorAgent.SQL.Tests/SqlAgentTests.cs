@@ -128,6 +128,16 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
         }
 
         [Fact]
+        public void LateSpecificJobWithOnlyAWarningSpanIsWarned()
+        {
+            var settings = JObject.Parse(SqlAgentFixture.Settings);
+            settings["Connections"][0]["Job"]["SpecificJobs"][0]["ErrorTimeSpan"] = "";
+            File.WriteAllText(SqlAgentFixture.SettingsFile, settings.ToString());
+
+            Assert.Equal(1, (int)_client.Get("source")["Resources"].Single(r => (string)r["Name"] == "Archive orders")["StatusCode"]);
+        }
+
+        [Fact]
         public void JobHistoryIsPagedNewestFirst()
         {
             var history = Data("ViewSqlJobHistory?resourceName=Nightly%20ETL&categoryName=SQL%20Jobs&applicationName=SQL01&page=1");

@@ -285,20 +285,23 @@ ORDER BY JobName";
                                         }
 
                                         // only if the enabled state is correct it should make further evaluations
-                                        if (!String.IsNullOrEmpty(specificJob.ErrorTimeSpan))
+                                        if (!String.IsNullOrEmpty(specificJob.ErrorTimeSpan) || !String.IsNullOrEmpty(specificJob.WarningTimeSpan))
                                         {
-                                            // If last run was success need to check timestamp either if last job run is allowed to be older or if warning is used
-                                            TimeSpan span = TimeSpan.Parse(specificJob.ErrorTimeSpan);
-
-                                            // The MinValue guard keeps a never-run job from
-                                            // counting as infinitely old. The error match ends the
-                                            // row with continue, so the warning check cannot
-                                            // downgrade it.
-                                            if (LastRunTime != DateTime.MinValue && LastRunTime < DateTime.Now.Subtract(span))
+                                            if (!String.IsNullOrEmpty(specificJob.ErrorTimeSpan))
                                             {
-                                                sqlJobResource.StatusCode = ResourceStatusCode.Critical;
-                                                sqlJobResource.LogText = $"SQL job has NOT run in a timely fashion; Last run was at '{LastRunTime}'. Last run is not allowed to be older than '{DateTime.Now.Subtract(span).ToString()}' calculated from now with time span: '{span.Days}:{span.Hours}:{span.Minutes}:{span.Seconds}' [days:hours:minutes:seconds].";
-                                                continue;
+                                                // If last run was success need to check timestamp either if last job run is allowed to be older or if warning is used
+                                                TimeSpan span = TimeSpan.Parse(specificJob.ErrorTimeSpan);
+
+                                                // The MinValue guard keeps a never-run job from
+                                                // counting as infinitely old. The error match ends the
+                                                // row with continue, so the warning check cannot
+                                                // downgrade it.
+                                                if (LastRunTime != DateTime.MinValue && LastRunTime < DateTime.Now.Subtract(span))
+                                                {
+                                                    sqlJobResource.StatusCode = ResourceStatusCode.Critical;
+                                                    sqlJobResource.LogText = $"SQL job has NOT run in a timely fashion; Last run was at '{LastRunTime}'. Last run is not allowed to be older than '{DateTime.Now.Subtract(span).ToString()}' calculated from now with time span: '{span.Days}:{span.Hours}:{span.Minutes}:{span.Seconds}' [days:hours:minutes:seconds].";
+                                                    continue;
+                                                }
                                             }
 
                                             if (!String.IsNullOrEmpty(specificJob.WarningTimeSpan))
