@@ -128,6 +128,17 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
         }
 
         [Fact]
+        public void JobLaterThanBothGlobalSpansIsCritical()
+        {
+            var settings = JObject.Parse(SqlAgentFixture.Settings);
+            settings["Connections"][0]["Job"]["WarningTimeSpan"] = "0.00:10:00";
+            settings["Connections"][0]["Job"]["ErrorTimeSpan"] = "0.00:20:00";
+            File.WriteAllText(SqlAgentFixture.SettingsFile, settings.ToString());
+
+            Assert.Equal(5, (int)_client.Get("source")["Resources"].Single(r => (string)r["Name"] == "Nightly ETL")["StatusCode"]);
+        }
+
+        [Fact]
         public void LateSpecificJobWithOnlyAWarningSpanIsWarned()
         {
             var settings = JObject.Parse(SqlAgentFixture.Settings);

@@ -337,7 +337,6 @@ ORDER BY JobName";
                                     {
                                         sqlJobResource.StatusCode = ResourceStatusCode.Warning;
                                         sqlJobResource.LogText = $"SQL job has NOT run in a timely fashion; Last run was at '{LastRunTime}'. Last run is not allowed to be older than '{DateTime.Now.Subtract(span).ToString()}' calculated from now with time span: '{span.Days}:{span.Hours}:{span.Minutes}:{span.Seconds}' [days:hours:minutes:seconds].";
-                                        continue;
                                     }
                                     if (!string.IsNullOrEmpty(connection.Job.ErrorTimeSpan))
                                     {
