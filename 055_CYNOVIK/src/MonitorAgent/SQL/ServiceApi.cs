@@ -281,7 +281,7 @@ namespace CYNOVIK.MonitorAgent.SQL
                             ExceptionTimeSpan = item.ElementValue("ExceptionTimeSpan", string.Empty),
                             DurationWarning = Int32.Parse(item.ElementValue("DurationWarning", "-1")),
                             DurationException = Int32.Parse(item.ElementValue("DurationException", "-1")),
-                            UseCustomSQLStatementForConnection = Boolean.Parse(item.ElementValue("a", "false"))
+                            UseCustomSQLStatementForConnection = Boolean.Parse(item.ElementValue("UseCustomSQLStatementForConnection", "false"))
                         });
 
                 var specificJobTimeSpans = connection.Descendants("Jobs").Descendants("Specific").Select(
