@@ -201,7 +201,7 @@ namespace CYNOVIK.Libraries.DAL.Config
 
             // Same procedure as SelectByIdWithAutoHealing, but the loaded auto healings are
             // dropped, so null here means "not loaded" rather than "none". Passing such a resource
-            // to Update deletes every stored auto healing it has.
+            // to Update leaves its stored auto healings as they are.
             if (resource != null)
                 resource.AutoHealings = null;
 
@@ -672,14 +672,12 @@ namespace CYNOVIK.Libraries.DAL.Config
         /// </summary>
         private void DeleteAutoHealingsInResource(Resource resource, List<AutoHealing> oldAutoHealings, Guid correlationId)
         {
-            // Handle null references
+            // Null means the auto healings were not loaded (SelectById), so the stored ones stay.
             if (resource.AutoHealings == null)
-                resource.AutoHealings = new List<AutoHealing>();
+                return;
 
             // Keeps only stored auto healings whose id is absent from the resource, compared by id
             // alone. New entries without an id never match, so they are never deleted here.
-            // Because a null list was replaced by an empty one above, which also changes the
-            // caller's resource, every stored auto healing is deleted in that case.
             var autoHealingsInDatabaseThatShouldBeDeleted = oldAutoHealings.Except(resource.AutoHealings, new AutoHealing_Id_Comparer()).ToList();
 
             var _autoHealings = new AutoHealings(this.connectionString, this.currentUser);
