@@ -205,9 +205,9 @@ namespace CYNOVIK.Libraries.Core
 
                         searchData = SearchCalculatePageAndOffset(searchData, numberOfTrackedEvents, totalNumberOfTrackedEvents, resultSize);
 
-                        // The recalculated searchData is not passed here, so the rows come from
-                        // searchJson alone.
-                        IList<LogAudit> searchedAudits = _logAuditsContext.SelectBySearch(searchJson, logDatabase.Server, logDatabase.Database);
+                        // The filters come from searchJson, the page and its size from the
+                        // recalculated searchData (the procedure takes no offset).
+                        IList<LogAudit> searchedAudits = _logAuditsContext.SelectBySearch(searchJson, logDatabase.Server, logDatabase.Database, searchData.NumberOfItems, searchData.Page);
 
                         if (searchedAudits != null)
                         {

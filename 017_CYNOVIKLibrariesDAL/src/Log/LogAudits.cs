@@ -21,15 +21,15 @@ namespace CYNOVIK.Libraries.DAL.Log
         }
 
         /// <summary>
-        /// Adds paging and ordering to the shared filters; CountBySearch uses the same filters
-        /// without paging for totals.
+        /// Adds paging (the page and its size within this log database) and ordering to the shared
+        /// filters; CountBySearch uses the same filters without paging for totals.
         /// </summary>
-        public List<LogAudit> SelectBySearch(LogAuditSearchJson searchJson, string server, string database)
+        public List<LogAudit> SelectBySearch(LogAuditSearchJson searchJson, string server, string database, long numberOfItems, long page)
         {
             var p = CreateDefaultParameters(searchJson, server, database);
 
-            p.Add("@numberOfItems", searchJson.NumberOfItems);
-            p.Add("@page", searchJson.Page);
+            p.Add("@numberOfItems", numberOfItems);
+            p.Add("@page", page);
             p.Add("@orderBy", searchJson.OrderBy);
 
             return Query(p, "Log_LogAudits_SelectBySearch").ToList();
