@@ -179,6 +179,18 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
         }
 
         [Fact]
+        public void HealthCheckWithoutTheManagementDatabaseRatesTheRefCountsUnavailable()
+        {
+            IServiceSettings settings = new Models.ExtendedServiceSettings { ServiceName = "BizTalk", ConnectionString = "Data Source=127.0.0.1,1;Initial Catalog=BizTalkMgmtDb;User ID=biztalk;Password=biztalk;Connect Timeout=2" };
+
+            var resources = new HealthCheckHelper(ref settings).DoHealthCheck();
+
+            Assert.Equal(5, resources.Count);
+            Assert.Equal(ResourceStatusCode.Unavailable, resources.First(r => r.Name == "Messages with negative ref count").StatusCode);
+            Assert.Equal(ResourceStatusCode.Unavailable, resources.First(r => r.Name == "Messages without ref count").StatusCode);
+        }
+
+        [Fact]
         public void ConfigurationWithABadFilterIsRefused()
         {
             var settings = JObject.Parse((string)FirstItem(_agent.Get("exportconfiguration")));

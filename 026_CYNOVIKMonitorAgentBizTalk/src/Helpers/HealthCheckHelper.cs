@@ -252,14 +252,14 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             String logText = string.Empty;
             Int32 result = 0;
             ResourceStatusCode status = ResourceStatusCode.Ok;
-            // Unlike the count queries, this lookup is outside the try, so a management database
-            // failure escapes the health check instead of giving SystemFailure.
-            List<SqlConnectionStringBuilder> listOfMsgBoxConnectionStrings = GetMsgBoxDbConnectionStrings();
             Resource resource;
 
 
             try
             {
+                // The message box lookup is inside the try as well, so a management database
+                // failure gives Unavailable like a failed count.
+                List<SqlConnectionStringBuilder> listOfMsgBoxConnectionStrings = GetMsgBoxDbConnectionStrings();
                 foreach (var builder in listOfMsgBoxConnectionStrings)
                 {
                     // Counts from all message boxes are summed before the thresholds are checked.
@@ -302,11 +302,11 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Helpers
             String logText = string.Empty;
             Int32 result = 0;
             ResourceStatusCode status = ResourceStatusCode.Ok;
-            List<SqlConnectionStringBuilder> listOfMsgBoxConnectionStrings = GetMsgBoxDbConnectionStrings();
             Resource resource;
 
             try
             {
+                List<SqlConnectionStringBuilder> listOfMsgBoxConnectionStrings = GetMsgBoxDbConnectionStrings();
                 foreach (var builder in listOfMsgBoxConnectionStrings)
                 {
                     result += CountSqlQuery("MsgBox_ViewCountofMessagesWithNegativeRefCount", builder.ConnectionString);
