@@ -32,6 +32,11 @@ namespace CYNOVIK.MonitorAgent.BizTalk
     {
         public CYNOVIK.Libraries.Model.Api.v2.ApiCollection BizTalkGroupInformation(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+            {
+                return Response_Unauthorized();
+            }
+
             try
             {
                 VALRITO.Libraries.Service.Contracts.IServiceSettings serviceSettings = this._settings;
@@ -157,6 +162,11 @@ namespace CYNOVIK.MonitorAgent.BizTalk
 
         public ApiCollection LoadDynamicValues(string dynamicValueActionJson)
         {
+            if (!IsAuthenticated())
+            {
+                return Response_Unauthorized();
+            }
+
             var dynamicValueAction = JsonConvert.DeserializeObject<DynamicValueAction>(dynamicValueActionJson);
             var serviceSettings = _settings;
 

@@ -87,6 +87,12 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
             return Send("POST", operation, body.ToString(Newtonsoft.Json.Formatting.None));
         }
 
+        /// <summary>A call as a caller without the key makes it: no X-ApiKey header.</summary>
+        public JObject SendWithoutKey(string method, string operation, JToken body = null)
+        {
+            return Send(method, operation, body?.ToString(Newtonsoft.Json.Formatting.None), null);
+        }
+
         /// <summary>The Data of the items of an answer.</summary>
         public static JToken[] Items(JObject answer)
         {
@@ -96,9 +102,14 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
 
         private JObject Send(string method, string operation, string body)
         {
+            return Send(method, operation, body, _key);
+        }
+
+        private JObject Send(string method, string operation, string body, string key)
+        {
             var request = (HttpWebRequest)WebRequest.Create(Url + operation);
             request.Method = method;
-            request.Headers["X-ApiKey"] = _key;
+            if (key != null) request.Headers["X-ApiKey"] = key;
             request.KeepAlive = false;
             if (body != null)
             {

@@ -119,6 +119,26 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
         }
 
         [Fact]
+        public void GroupInformationWithoutTheKeyIsRefused()
+        {
+            var answer = _agent.SendWithoutKey("GET", "BizTalkGroupInformation" + Query("x", "Host Instance", ""));
+
+            Assert.Equal("401", (string)answer.SelectToken("Collection.Error.Code"));
+            Assert.Empty(BizTalkAgentFixture.Items(answer));
+        }
+
+        [Fact]
+        public void DynamicValuesWithoutTheKeyAreRefused()
+        {
+            var action = new JObject { ["Categories"] = new JArray(new JObject { ["Name"] = "Suspended instance(s) (resumable)", ["Action"] = "SuspendedInstancesCount", ["Resources"] = new JArray(new JObject { ["ResourceId"] = 7, ["Name"] = "Suspended instance(s) (resumable)", ["ApplicationName"] = "Orders" }) }) };
+
+            var answer = _agent.SendWithoutKey("POST", "LoadDynamicValues", new JValue(action.ToString()));
+
+            Assert.Equal("401", (string)answer.SelectToken("Collection.Error.Code"));
+            Assert.Empty(BizTalkAgentFixture.Items(answer));
+        }
+
+        [Fact]
         public void SavedTrackingIsReadBack()
         {
             var tracking = new JObject { ["PortName"] = "Orders.SendToArchive", ["BeforeSendPipeline"] = true, ["TrackPropertiesAfterSendPipeline"] = true };
