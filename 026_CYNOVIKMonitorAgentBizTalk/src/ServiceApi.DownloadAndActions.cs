@@ -33,6 +33,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
     {
         public ApiCollection Download(string resourceName, string categoryName, string applicationName, string identifier)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
+
             // A placeholder application name is treated as no application, and an empty name is
             // passed on to the instance lookup.
             if (applicationName.IndexOf("Missing Application Name") > -1)

@@ -25,6 +25,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
     {
         public ApiCollection SaveBizTalkTracking(string resourceName, string categoryName, string applicationName, string data)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
+
             try
             {
                 StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
@@ -223,6 +226,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
         /// </summary>
         public ApiCollection Edit(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
+
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
             try
             {

@@ -412,6 +412,10 @@ namespace CYNOVIK.MonitorAgent.BizTalk
 
         public ApiCollection Metrics_Graph(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+            {
+                return Response_Unauthorized();
+            }
 
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
 

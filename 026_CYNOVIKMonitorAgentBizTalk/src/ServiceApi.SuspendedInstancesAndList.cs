@@ -26,6 +26,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
 
         public ApiCollection RepairRefCountsForAllMessages(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
+
             // The message is attached to the response item before it is filled in. Later
             // assignments, including those in the catch block, still reach the returned
             // collection.

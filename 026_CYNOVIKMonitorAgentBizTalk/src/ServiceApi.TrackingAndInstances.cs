@@ -85,6 +85,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
         }
         public ApiCollection SaveTracking(string resourceName, string categoryName, string applicationName, string data)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
+
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
             var colJson = new Collection();
             colJson.Items = new List<Item>();
@@ -137,6 +140,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
         }
         public ApiCollection SaveSuspendedInstances(string resourceName, string categoryName, string applicationName, string data)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
+
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
 
             var colJson = new Collection();
@@ -285,6 +291,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
         }
         public ApiCollection SaveActiveInstances(string resourceName, string categoryName, string applicationName, string data)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
+
             StandardUrlEncoded(ref resourceName, ref categoryName, ref applicationName);
             
 
@@ -556,6 +565,9 @@ namespace CYNOVIK.MonitorAgent.BizTalk
         }
         public ApiCollection RemoveOrphanedInstances(string resourceName, string categoryName, string applicationName)
         {
+            if (!IsAuthenticated())
+                return Response_Unauthorized();
+
             var colJson = new Collection();
             colJson.Items = new List<Item>();
 

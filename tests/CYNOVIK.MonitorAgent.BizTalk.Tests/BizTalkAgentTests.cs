@@ -127,6 +127,25 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
             Assert.Empty(BizTalkAgentFixture.Items(answer));
         }
 
+        [Theory]
+        [InlineData("GET", "Download")]
+        [InlineData("GET", "Edit")]
+        [InlineData("GET", "Metrics_Graph")]
+        [InlineData("POST", "SaveBizTalkTracking")]
+        [InlineData("POST", "SaveTracking")]
+        [InlineData("POST", "SaveSuspendedInstances")]
+        [InlineData("POST", "SaveActiveInstances")]
+        [InlineData("POST", "RemoveOrphanedInstances")]
+        [InlineData("POST", "RepairRefCountsForAllMessages")]
+        public void ResourceCallsWithoutTheKeyAreRefused(string method, string operation)
+        {
+            var answer = method == "GET"
+                ? _agent.SendWithoutKey(method, operation + Query("x", "x", "x") + "&identifier=%5B%5D")
+                : _agent.SendWithoutKey(method, operation, Target("x", "x", "x", "{}"));
+
+            Assert.Equal("401", (string)answer.SelectToken("Collection.Error.Code"));
+        }
+
         [Fact]
         public void DynamicValuesWithoutTheKeyAreRefused()
         {
