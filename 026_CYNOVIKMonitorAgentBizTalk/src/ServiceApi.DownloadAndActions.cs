@@ -347,7 +347,7 @@ namespace CYNOVIK.MonitorAgent.BizTalk
                     list.Add(new Action { ActionId = Guid.Parse("0B3525E3-2C19-46CC-BF15-97F212A0EC70"), DisplayName = "Enable Tracking", Name = "Enable", Description = "Enable tracking for the pipeline", Method = "POST", Fields = new List<Mustache.Fields.Field> { resourceName, categoryName, applicationName } });
                     list.Add(new Action { ActionId = Guid.Parse("0B3525E3-2C19-46CC-BF15-97F212A0EC71"), DisplayName = "Enable Full Tracking", Name = "EnableFull", Description = "Enable full tracking for the pipeline", Method = "POST", Fields = new List<Mustache.Fields.Field> { resourceName, categoryName, applicationName } });
                     list.Add(new Action { ActionId = Guid.Parse("DE5E442C-A9C7-4321-A837-8C3F282F5133"), DisplayName = "Disable Tracking", Name = "Disable", Description = "Disable tracking for the pipeline", Method = "POST", Fields = new List<Mustache.Fields.Field> { resourceName, categoryName, applicationName } });
-                    list.Add(new Action { ActionId = Guid.Parse("DE5E442C-A9C7-4321-A837-8C3F282F5133"), DisplayName = "Disable Full Tracking", Name = "DisableFull", Description = "Disable tracking for the pipeline", Method = "POST", Fields = new List<Mustache.Fields.Field> { resourceName, categoryName, applicationName } });
+                    list.Add(new Action { ActionId = Guid.Parse("DE5E442C-A9C7-4321-A837-8C3F282F5134"), DisplayName = "Disable Full Tracking", Name = "DisableFull", Description = "Disable tracking for the pipeline", Method = "POST", Fields = new List<Mustache.Fields.Field> { resourceName, categoryName, applicationName } });
 
                     break;
             }

@@ -297,6 +297,15 @@ namespace CYNOVIK.MonitorAgent.BizTalk.Tests
         }
 
         [Fact]
+        public void PipelineActionsHaveOneIdEach()
+        {
+            var ids = BizTalkAgentFixture.Items(_agent.Get("Actions?filter=Pipeline")).Select(a => (string)a["ActionId"]).ToList();
+
+            Assert.Equal(4, ids.Count);
+            Assert.Equal(ids.Count, ids.Distinct().Count());
+        }
+
+        [Fact]
         public void InstallerOutputIsReadWhenItWritesMuchToStandardError()
         {
             var script = Path.Combine(Path.GetTempPath(), "biztalk-installer-" + Guid.NewGuid().ToString("N") + ".sh");
