@@ -39,7 +39,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
     ""ExcludeFilters"": [ { ""Filter"": ""^(?!" + _prefix + @")"" } ] } ],
   ""MSMQs"": [ { ""Name"": """ + _prefix + @""", ""ConnectionString"": """ + _prefix + @""", ""ListPrivateQueues"": true, ""ListSystemQueues"": true, ""Enabled"": true,
     ""WarningLimit"": 2, ""ErrorLimit"": 4, ""WarningTimeSpan"": ""01:00:00"", ""ErrorTimeSpan"": ""1.00:00:00"", ""WarningQuota"": 60, ""ErrorQuota"": 80,
-    ""SpecificQueues"": [ { ""Name"": ""private$\\big"", ""EvaluationType"": 1 } ], ""ExcludeFilters"": [] } ],
+    ""SpecificQueues"": [ { ""Name"": ""private$\\big"", ""EvaluationType"": 1 },
+      { ""Name"": ""private$\\quota"", ""EvaluationType"": 1, ""WarningLimit"": 2, ""ErrorLimit"": 4, ""WarningTimeSpan"": ""01:00:00"", ""ErrorTimeSpan"": ""1.00:00:00"", ""WarningQuota"": 60, ""ErrorQuota"": 80 } ], ""ExcludeFilters"": [] } ],
   ""ServiceBuses"": []
 }");
             IServiceSettings settings = new ServiceSettings { ServiceName = "Message Queue", Environment = "Test", DefaultCacheTime = 0 };
@@ -201,6 +202,16 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
             Assert.Equal(2, (int)resources["private$\\error"]["StatusCode"]);
             Assert.Equal(2, (int)resources["private$\\old"]["StatusCode"]);
             Assert.Equal("Quota exceeded, the allocated size is above the configured error threshold", (string)resources["private$\\big"]["LogText"]);
+        }
+
+        [Fact]
+        public void MsmqQuotaIsTheQueueSizeAgainstItsMaximumInKilobytes()
+        {
+            Post("quota", false, new string('x', 900 * 1024));
+            File.WriteAllText(Path.Combine(MsmqMachine, "private$", "quota", "queue.json"), "{\"MaximumQueueSize\":1024}");
+
+            var quota = JObject.Parse(AgentHost.Call("GET", _url + "source", null))["Resources"].Single(r => (string)r["Name"] == "private$\\quota");
+            Assert.Equal("Quota exceeded, the allocated size is above the configured error threshold", (string)quota["LogText"]);
         }
 
         [Fact]

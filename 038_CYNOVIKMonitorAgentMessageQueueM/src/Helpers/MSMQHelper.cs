@@ -1239,16 +1239,16 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                         // replaced by a quota status.
                         if (resource.StatusCode != ResourceStatusCode.Warning && !(resource.StatusCode == ResourceStatusCode.Critical))
                         {
-                            // BytesinQueue is scaled to megabytes (divided by 1024 twice) and
-                            // compared with a percentage of MaxSizeInBytes. With ErrorQuota 80 and
-                            // MaxSizeInBytes 1024, the status changes once the queue holds more
-                            // than 819.2 MB. Crossing the error quota gives Warning, not Critical.
-                            if (((pd.BytesinQueue / 1024F) / 1024F) > ((limit.ErrorQuota / 100F) * queue.MaxSizeInBytes))
+                            // BytesinQueue is scaled to kilobytes, the unit of MaxSizeInBytes (MSMQ's
+                            // MaximumQueueSize), and compared with a percentage of it. With ErrorQuota 80 and
+                            // MaxSizeInBytes 1024, the status changes once the queue holds more than 819.2 KB.
+                            // Crossing the error quota gives Warning, not Critical.
+                            if ((pd.BytesinQueue / 1024F) > ((limit.ErrorQuota / 100F) * queue.MaxSizeInBytes))
                             {
                                 resource.StatusCode = ResourceStatusCode.Warning;
                                 resource.LogText = "Quota exceeded, the allocated size is above the configured error threshold";
                             }
-                            else if (((pd.BytesinQueue / 1024F) / 1024F) > ((limit.WarningQuota / 100F) * queue.MaxSizeInBytes))
+                            else if ((pd.BytesinQueue / 1024F) > ((limit.WarningQuota / 100F) * queue.MaxSizeInBytes))
                             {
                                 resource.StatusCode = ResourceStatusCode.Warning;
                                 resource.LogText = "Quota exceeded, the allocated size is above the configured warning threshold";
