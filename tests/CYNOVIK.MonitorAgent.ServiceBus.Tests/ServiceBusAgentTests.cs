@@ -107,6 +107,28 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
         }
 
         [Fact]
+        public void ASizeOnlyEvaluationLeavesTheDepthAlone()
+        {
+            File.WriteAllText("servicebus.tests.settings.json", File.ReadAllText("servicebus.tests.settings.json").Replace("\"EvaluationType\": 3", "\"EvaluationType\": 1"));
+            Fill("sized", 3, TimeSpan.Zero);
+
+            var sized = JObject.Parse(AgentHost.Call("GET", Url + "source", null))["Resources"].Single(r => (string)r["Name"] == "sized");
+            Assert.Equal(0, (int)sized["StatusCode"]);
+        }
+
+        [Fact]
+        public void AWarningQuotaKeepsAnErrorFromTheDepth()
+        {
+            Fill("full", 5, TimeSpan.Zero);
+            File.WriteAllText(Path.Combine(_namespace, "full", "queue.json"), "{\"MaxSizeInMegabytes\":1}");
+            foreach (var file in Directory.GetFiles(Path.Combine(_namespace, "full", "messages")))
+                File.WriteAllText(file, File.ReadAllText(file).Replace("\"message ", "\"" + new string('x', 170000)));
+
+            var full = JObject.Parse(AgentHost.Call("GET", Url + "source", null))["Resources"].Single(r => (string)r["Name"] == "full");
+            Assert.Equal(2, (int)full["StatusCode"]);
+        }
+
+        [Fact]
         public void MessagesAreListedWithDeadLettersAsErrors()
         {
             Fill("list", 2, TimeSpan.Zero);

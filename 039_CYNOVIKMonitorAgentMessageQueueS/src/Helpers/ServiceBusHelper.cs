@@ -363,8 +363,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                     {
                         timeLimitDefinition = specificQueue;
                     }
-                    if (sbOptions.EvaluationType != EvaluationType.Time ||
-                        sbOptions.EvaluationType != EvaluationType.Size)
+                    if (sbOptions.EvaluationType != EvaluationType.Size)
                     {
                         string logText;
                         item.StatusCode = EvaluateMessages(timeLimitDefinition, DateTime.MaxValue,
@@ -374,10 +373,10 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                         item.LogText = logText;
                     }
 
-                    if ((item.StatusCode != ResourceStatusCode.Error ||
+                    if ((item.StatusCode != ResourceStatusCode.Error &&
                          item.StatusCode != ResourceStatusCode.Unavailable) &&
-                        sbOptions.EvaluationType == EvaluationType.Both ||
-                        sbOptions.EvaluationType == EvaluationType.Size)
+                        (sbOptions.EvaluationType == EvaluationType.Both ||
+                        sbOptions.EvaluationType == EvaluationType.Size))
                     {
                         // The size is converted from bytes to megabytes before it is compared with
                         // a percentage of MaxSizeInMegaBytes. For example, 5,242,880 bytes / 1024
