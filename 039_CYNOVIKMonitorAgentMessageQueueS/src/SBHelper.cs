@@ -478,8 +478,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
 
         /// <summary>
         /// Reads every message on the queue: dead letters first, then active messages. Each batch
-        /// holds up to 25 messages. With peek set to false, the dead-letter batches are received
-        /// and removed rather than peeked.
+        /// holds up to 25 messages. With peek set to false, the batches are received under a lock
+        /// rather than peeked, and the message with the identifier is completed.
         /// </summary>
         public static List<QueueMessage> GetQueueMessagesOnQueue(ServiceBusOption sbOption, string queueName, string @namespace, string identifier = null, bool peek = true)
         {
@@ -504,7 +504,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                 if (peek)
                     queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
                 else
-                    queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.ReceiveAndDelete);
+                    queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
                 try
                 {
 
@@ -551,9 +551,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                         try
                         {
                             var messagesRead = 0;
-                            // The active queue is always peeked, even when peek is false. The
-                            // receive mode chosen above does not affect this loop.
-                            var messages = queueClient.PeekBatch(25);
+                            // With peek set to false, the active messages are received under a
+                            // lock, so the one with the identifier can be completed.
+                            var messages = peek ? queueClient.PeekBatch(25) : queueClient.ReceiveBatch(25);
                             // An empty batch means the end of the queue has been reached.
                             if (messages != null && messages.Count() == 0)
                                 break;

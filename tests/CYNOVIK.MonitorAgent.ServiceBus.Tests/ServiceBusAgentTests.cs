@@ -201,5 +201,15 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
 
             Assert.Equal(new[] { "1.json" }, Directory.GetFiles(Path.Combine(_namespace, "purge", "$DeadLetterQueue", "messages")).Select(Path.GetFileName));
         }
+
+        [Fact]
+        public void AnActiveMessageIsDeleted()
+        {
+            Fill("remove", 2, TimeSpan.Zero);
+
+            AgentHost.Call("POST", Url + "DeleteMessage", "{\"resourceName\":\"remove\",\"categoryName\":\"Service Bus Queue\",\"applicationName\":\"" + Application + "\",\"identifier\":\"remove-0\"}");
+
+            Assert.Equal(new[] { "1.json" }, Directory.GetFiles(Path.Combine(_namespace, "remove", "messages")).Select(Path.GetFileName));
+        }
     }
 }

@@ -585,12 +585,12 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                 var deadLetterCount = queueDescription.MessageCountDetails.DeadLetterMessageCount;
 
                 QueueClient queueClient = null;
-                // With peek false, messages are removed from the queue as soon as they are
-                // received (ReceiveAndDelete).
+                // With peek false, messages are received under a lock (PeekLock), so that only
+                // the one with the identifier is completed and removed.
                 if (peek)
                     queueClient = QueueClient.CreateFromConnectionString(policy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
                 else
-                    queueClient = QueueClient.CreateFromConnectionString(policy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.ReceiveAndDelete);
+                    queueClient = QueueClient.CreateFromConnectionString(policy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
                 try
                 {
                 #region Deadletter
@@ -650,8 +650,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                         try
                         {
                             var messagesRead = 0;
-                            var incomingMessages = queueClient.PeekBatch(25);
-                            // An empty batch means the peek has passed the last message, and ends
+                            var incomingMessages = peek ? queueClient.PeekBatch(25) : queueClient.ReceiveBatch(25);
+                            // An empty batch means the read has passed the last message, and ends
                             // the loop.
                             if (incomingMessages != null && incomingMessages.Count() == 0)
                             {
