@@ -201,7 +201,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
             Assert.Equal(1, (int)resources["private$\\warning"]["StatusCode"]);
             Assert.Equal(2, (int)resources["private$\\error"]["StatusCode"]);
             Assert.Equal(2, (int)resources["private$\\old"]["StatusCode"]);
-            Assert.Equal("Quota exceeded, the allocated size is above the configured error threshold", (string)resources["private$\\big"]["LogText"]);
+            // big is rated Error by its age and depth (its limits are 0); its size above the quota does not lower that.
+            Assert.Equal(2, (int)resources["private$\\big"]["StatusCode"]);
+            Assert.DoesNotContain("Quota exceeded", (string)resources["private$\\big"]["LogText"]);
         }
 
         [Fact]

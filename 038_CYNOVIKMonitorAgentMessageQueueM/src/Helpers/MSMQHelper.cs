@@ -1235,9 +1235,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     if (pd != null)
                     {
                         // Quota is only checked when the time and depth evaluation has not already
-                        // raised the resource to Warning or Critical. A worse status is never
+                        // raised the resource to Warning, Error or Critical. A worse status is never
                         // replaced by a quota status.
-                        if (resource.StatusCode != ResourceStatusCode.Warning && !(resource.StatusCode == ResourceStatusCode.Critical))
+                        if (resource.StatusCode != ResourceStatusCode.Warning && !(resource.StatusCode == ResourceStatusCode.Critical || resource.StatusCode == ResourceStatusCode.Error))
                         {
                             // BytesinQueue is scaled to kilobytes, the unit of MaxSizeInBytes (MSMQ's
                             // MaximumQueueSize), and compared with a percentage of it. With ErrorQuota 80 and
