@@ -500,11 +500,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                 var queueMessageCount = queue.MessageCount;
                 var deadLetterCount = queue.MessageCountDetails.DeadLetterMessageCount;
 
-                QueueClient queueClient = null;
-                if (peek)
-                    queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
-                else
-                    queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
+                QueueClient queueClient = QueueClient.CreateFromConnectionString(serviceBusPolicy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
                 try
                 {
 

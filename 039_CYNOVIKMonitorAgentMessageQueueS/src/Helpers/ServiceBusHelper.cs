@@ -584,13 +584,9 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                 var queueCount = queueDescription.MessageCount;
                 var deadLetterCount = queueDescription.MessageCountDetails.DeadLetterMessageCount;
 
-                QueueClient queueClient = null;
-                // With peek false, messages are received under a lock (PeekLock), so that only
-                // the one with the identifier is completed and removed.
-                if (peek)
-                    queueClient = QueueClient.CreateFromConnectionString(policy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
-                else
-                    queueClient = QueueClient.CreateFromConnectionString(policy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
+                // Peeked or received, messages are read under a lock (PeekLock), so that with peek
+                // false only the one with the identifier is completed and removed.
+                QueueClient queueClient = QueueClient.CreateFromConnectionString(policy.ConnectionStringFromPrimaryKey, queueName, ReceiveMode.PeekLock);
                 try
                 {
                 #region Deadletter
