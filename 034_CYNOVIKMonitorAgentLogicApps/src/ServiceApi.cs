@@ -255,8 +255,8 @@ namespace CYNOVIK.MonitorAgent.LogicApps
 
 
         /// <summary>
-        /// SaveConfiguration returns its own response and never throws, and that response is not
-        /// inspected. The file is then reread and applied again to the in-memory settings.
+        /// SaveConfiguration returns its own response and never throws; a failed save answers with
+        /// that response. Otherwise the file is reread and applied again to the in-memory settings.
         /// </summary>
         public Collection_Json.ApiCollection ImportConfiguration(string settings)
         {
