@@ -213,6 +213,18 @@ namespace CYNOVIK.MonitorAgent.SQL.Tests
         }
 
         [Fact]
+        public void SizeChecksOfAConnectionThatCannotOpenAreReported()
+        {
+            var settings = JObject.Parse(SqlAgentFixture.Settings);
+            settings["Connections"][0]["ConnectionString"] = "Server=127.0.0.1,9359;Database=Sales;User Id=monitor;Password=stand-in;Enlist=false;Connect Timeout=3";
+            File.WriteAllText(SqlAgentFixture.SettingsFile, settings.ToString());
+
+            var size = _client.Get("source")["Resources"].Single(r => (string)r["Name"] == "SQL Size checks");
+            Assert.Equal(3, (int)size["CategoryId"]);
+            Assert.Equal(1, (int)size["StatusCode"]);
+        }
+
+        [Fact]
         public void AzureSizeCheckNamedApartFromItsDatabaseIsEditedAndSaved()
         {
             var settings = JObject.Parse(SqlAgentFixture.Settings);

@@ -437,10 +437,10 @@ WHERE  DB_NAME(mf.database_id) <> 'TEMPDB'
 group by mf.database_id, mf.type_Desc, [recovery_model_desc],[collation_name], db.[state_desc], [user_access_desc] 
 ORDER BY DatabaseName, SizeMB DESC";
 
-            // This placeholder gives the catch blocks an object to write into before any row is
-            // read. After rows are read, the catch blocks update the last row's resource, which is
-            // already in the source.
-            Resource resource = new Resource();
+            // This is the connection-level summary resource. When the check fails before any row
+            // is read, the catch blocks add it to the source. After rows are read, the catch blocks
+            // update the last row's resource instead, which is already in the source.
+            Resource resource = new Resource { CategoryId = 3, ApplicationId = connection.SizeCheck.ApplicationId, Name = "SQL Size checks", StatusCode = ResourceStatusCode.Unknown };
 
             try
             {
@@ -579,6 +579,10 @@ ORDER BY DatabaseName, SizeMB DESC";
 
                 resource.LogText = $"Failed to evaluate SQL Size checks for connection '{connection.Name}'. Exception: '{se.Message}'";
                 resource.LogText = resource.ToString();
+                if (!source.Resources.Contains(resource))
+                {
+                    source.Resources.Add(resource);
+                }
             }
             catch (Exception e)
             {
@@ -586,6 +590,10 @@ ORDER BY DatabaseName, SizeMB DESC";
                 resource.StatusCode = ResourceStatusCode.Critical;
                 resource.LogText = $"Failed to evaluate SQL Size checks for connection '{connection.Name}'. Exception: '{e.Message}'";
                 resource.LogText = resource.ToString();
+                if (!source.Resources.Contains(resource))
+                {
+                    source.Resources.Add(resource);
+                }
             }
         }
 
