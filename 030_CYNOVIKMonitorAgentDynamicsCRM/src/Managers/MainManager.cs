@@ -495,6 +495,7 @@ namespace CYNOVIK.MonitorAgent.DynamicsCRM.Managers
                 Count = workflowOptions.HistorySize > 0 ? workflowOptions.HistorySize : 100,
                 PageNumber = 1
             };
+            queryExpression.AddOrder("createdon", OrderType.Descending);
 
             queryExpression.ColumnSet = new ColumnSet("startedon", "createdon", "modifiedon", "completedon", "statecode", "statuscode",
                                                         "primaryentitytype", "regardingobjectid", "friendlymessage", "message");
