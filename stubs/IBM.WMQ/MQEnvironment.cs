@@ -9,6 +9,7 @@ namespace IBM.WMQ
     {
         public static string Channel { get; set; }
         public static string Hostname { get; set; }
+        public static int Port { get; set; }
         public static int SharingConversations { get; set; }
     }
 }

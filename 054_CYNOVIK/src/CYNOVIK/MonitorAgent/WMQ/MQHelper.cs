@@ -52,9 +52,10 @@ namespace CYNOVIK.MonitorAgent.WMQ
             Hashtable connectionProperties;
 
             connectionProperties = new Hashtable();
-            // These properties and the MQEnvironment values are filled in, but the connection
-            // itself is opened through ConnectionParameters with user name, password, channel, host
-            // name and queue manager only.
+            // These properties are filled in but not used: the connection is opened through
+            // ConnectionParameters with user name, password, channel, host name and queue manager,
+            // and the client takes the port from MQEnvironment.Port, set below. SSL, XA and CCDT
+            // are not applied; the only caller passes false for them.
             connectionProperties.Add(MQC.PORT_PROPERTY, port);
             if (!string.IsNullOrEmpty(channelName))
             {
@@ -75,6 +76,7 @@ namespace CYNOVIK.MonitorAgent.WMQ
 
             MQEnvironment.Channel = channelName;
             MQEnvironment.Hostname = hostName;
+            MQEnvironment.Port = port;
 
             try
             {
