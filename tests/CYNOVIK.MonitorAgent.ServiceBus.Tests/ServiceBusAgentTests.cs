@@ -88,13 +88,15 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
         }
 
         [Fact]
-        public void SourceGivesEachQueueAStatusFromDepthAgeAndDeadLetters()
+        public void SourceGivesEachQueueAStatusFromDepthAgeAndDeadLettersAndADisabledQueueKeepsAnError()
         {
             Fill("ok", 1, TimeSpan.Zero);
             Fill("deep", 3, TimeSpan.Zero);
             Fill("old", 1, TimeSpan.FromDays(3));
             Fill("dead", 1, TimeSpan.Zero);
             Fill("dead/$DeadLetterQueue", 1, TimeSpan.Zero);
+            Fill("off", 5, TimeSpan.Zero);
+            File.WriteAllText(Path.Combine(_namespace, "off", "queue.json"), "{\"Status\":\"Disabled\"}");
 
             var resources = JObject.Parse(AgentHost.Call("GET", Url + "source", null))["Resources"]
                 .ToDictionary(r => (string)r["Name"], r => (int)r["StatusCode"]);
@@ -103,6 +105,7 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
             Assert.Equal(1, resources["deep"]);
             Assert.Equal(2, resources["old"]);
             Assert.Equal(2, resources["dead"]);
+            Assert.Equal(2, resources["off"]);
             Assert.Equal(0, resources[_name]);
         }
 

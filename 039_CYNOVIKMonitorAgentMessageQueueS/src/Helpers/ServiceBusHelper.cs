@@ -395,11 +395,13 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                                 "Quota exceeded, the allocated size is above the configured warning threshold";
                         }
                     }
-                    if ((item.StatusCode != ResourceStatusCode.Error || item.StatusCode != ResourceStatusCode.Unavailable) &&
-                        queue.status.ToLower() == "disabled")
+                    if (queue.status.ToLower() == "disabled")
                     {
-                        item.StatusCode = ResourceStatusCode.Warning;
-                        item.LogText = $"Queue is {queue.status}";
+                        if (item.StatusCode != ResourceStatusCode.Error && item.StatusCode != ResourceStatusCode.Unavailable)
+                        {
+                            item.StatusCode = ResourceStatusCode.Warning;
+                            item.LogText = $"Queue is {queue.status}";
+                        }
                     }
                     else
                     {
