@@ -604,7 +604,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                 queueMessages.Add(queueMessage);
 
                 // When receiving rather than peeking, the matching message is completed so it is
-                // removed. Any failure here is ignored and iteration still stops.
+                // removed. A failure here is rethrown, so the caller reports it.
                 if (!peek && identifier == queueMessage.MessageId)
                 {
                     try
@@ -617,7 +617,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                     }
                     catch (Exception)
                     {
-
+                        throw;
                     }
                     break;
                 }

@@ -716,8 +716,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                 queueMessages.Add(message);
 
                 // When not peeking and the id matches, the message is completed and reading of
-                // this batch stops. Failures while completing are ignored, and the loop stops
-                // either way.
+                // this batch stops. A failure while completing is rethrown, so the caller reports
+                // it.
                 if (!peek && identifier == message.MessageId)
                 {
                     try
@@ -727,7 +727,8 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                     break;
                     }
                     catch
-                    {                         
+                    {
+                        throw;
                     }
                     break;
                 }
