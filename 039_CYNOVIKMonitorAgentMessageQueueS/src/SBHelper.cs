@@ -303,7 +303,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
 
             var downLoad = new Transfer();
             downLoad.ContentType = "application/octet-stream";
-            downLoad.Format = FileFormat.Binary;
+            downLoad.Format = FileFormat.GZIP;
             var filename = pathContentMapping.First().Key;
             // Characters that are not allowed in file names are replaced with '_'. For example, an
             // id of "a/b:c" becomes "a_b_c".

@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Models;
+using VALRITO.Models.Generic.File;
 using Xunit;
 
 namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
@@ -180,7 +181,7 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
         }
 
         [Fact]
-        public void AMessageIsDownloaded()
+        public void AMessageIsDownloadedGzipped()
         {
             Fill("download", 2, TimeSpan.Zero);
             var properties = WebUtility.UrlEncode(JsonConvert.SerializeObject(new { identifier = "download-1", encoding = "UTF-8", formatterName = "" }));
@@ -193,6 +194,7 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
                     gzip.CopyTo(output);
                 Assert.Equal("message 1", System.Text.Encoding.UTF8.GetString(output.ToArray()));
             }
+            Assert.Equal(FileFormat.GZip, (FileFormat)(int)file["Format"]);
         }
 
         [Fact]

@@ -283,7 +283,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
             }
             else
             {
-                File.Format = FileFormat.Raw;
+                File.Format = FileFormat.GZIP;
                 File.Name = fileName;
             }
 
