@@ -181,7 +181,7 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
         }
 
         [Fact]
-        public void AMessageIsDownloadedGzipped()
+        public void AMessageIsDownloadedGzippedAndAllAsAZip()
         {
             Fill("download", 2, TimeSpan.Zero);
             var properties = WebUtility.UrlEncode(JsonConvert.SerializeObject(new { identifier = "download-1", encoding = "UTF-8", formatterName = "" }));
@@ -195,6 +195,11 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
                 Assert.Equal("message 1", System.Text.Encoding.UTF8.GetString(output.ToArray()));
             }
             Assert.Equal(FileFormat.GZip, (FileFormat)(int)file["Format"]);
+
+            properties = WebUtility.UrlEncode(JsonConvert.SerializeObject(new { identifier = "", encoding = "UTF-8", formatterName = "" }));
+            file = JObject.Parse(Query("DownloadMessage", "download", "&identifier=" + properties))["Collection"]["Items"][0]["Data"];
+            using (var zip = new ZipArchive(new GZipStream(new MemoryStream(Convert.FromBase64String((string)file["Content"])), CompressionMode.Decompress)))
+                Assert.Equal(2, zip.Entries.Count);
         }
 
         [Fact]

@@ -9,6 +9,7 @@ using VALRITO.Models.Generic.File;
 //TMPusing VALRITO.Libraries.Common.Mustache;
 using CYNOVIK.MonitorAgent.MessageQueue.Helpers;
 using CYNOVIK.MonitorAgent.MessageQueue.Models.Data;
+using CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers;
 using Microsoft.ServiceBus;
 using Microsoft.ServiceBus.Messaging;
 using System;
@@ -293,7 +294,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                 // final compressed block and footer, and without it the output would be truncated.
                 using (GZipStream gs = new GZipStream(ms, CompressionMode.Compress))
                 {
-                    using (MemoryStream m = new MemoryStream(fileGroup.First().Value))
+                    using (Stream m = messages.Count > 1 ? MSMQHelper.MessagePackageStream(fileGroup) : new MemoryStream(fileGroup.First().Value))
                     {
                         try
                         {
