@@ -133,7 +133,7 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
         }
 
         [Fact]
-        public void MessagesAreListedWithDeadLettersAsErrors()
+        public void MessagesAreListedWithDeadLettersAsErrorsAndTheirAgeOffUtc()
         {
             Fill("list", 2, TimeSpan.Zero);
             Fill("list/$DeadLetterQueue", 1, TimeSpan.FromMinutes(5));
@@ -141,7 +141,9 @@ namespace CYNOVIK.MonitorAgent.ServiceBus.Tests
             var list = JObject.Parse(Query("ListMessages", "list", "&page=1"))["Collection"]["Items"][0]["Data"];
 
             Assert.Equal(3, (int)list["Pagination"]["TotalNumberOfItemsAvailable"]);
-            Assert.Equal(2, (int)list["Messages"].Single(m => (string)m["MessageId"] == "list.dead-0")["StatusCode"]);
+            var dead = list["Messages"].Single(m => (string)m["MessageId"] == "list.dead-0");
+            Assert.Equal(2, (int)dead["StatusCode"]);
+            Assert.Equal("5 minutes", (string)dead["Overtime"]);
         }
 
         [Fact]

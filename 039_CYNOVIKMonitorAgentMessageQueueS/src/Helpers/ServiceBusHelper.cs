@@ -516,7 +516,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                 queueListing.Pagination.NumberOfItems = numberOfItems;
                 queueListing.Pagination.Page = page;
 
-                var now = DateTime.Now;
+                var now = DateTime.UtcNow;
                 foreach (QueueMessage m in messages)
                 {
                     ListMessagesRowViewModel listMessagesRowViewModel = new ListMessagesRowViewModel();
