@@ -217,7 +217,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
         }
 
         [Fact]
-        public void MsmqMessagesAreListedDownloadedDeletedAndPurgedAndTheDeadLetterQueuePurges()
+        public void MsmqMessagesAreListedDownloadedDeletedAndPurgedAndTheSystemQueuesDownloadAndPurge()
         {
             Post("orders", true, "first", "second", "third");
 
@@ -236,6 +236,11 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
 
             var dead = Directory.CreateDirectory(Path.Combine(MsmqMachine, "SYSTEM$;DEADLETTER")).FullName;
             File.Copy(Directory.GetFiles(Path.Combine(MsmqMachine, "private$", "orders"), "*.message")[0], Path.Combine(dead, "1.message"));
+            File.Copy(Path.Combine(dead, "1.message"), Path.Combine(Directory.CreateDirectory(Path.Combine(MsmqMachine, "SYSTEM$;JOURNAL")).FullName, "1.message"));
+            var all = WebUtility.UrlEncode("{\"identifier\":\"\",\"encoding\":\"UTF-8\",\"formatterName\":\"NoneMessageFormatter\"}");
+            var journal = JObject.Parse(AgentHost.Call("GET", _url + "DownloadMessage?resourceName=Journal&categoryName=MSMQ%20System%20Queue&applicationName=" + _prefix + "&identifier=" + all, null));
+            using (var zip = new ZipArchive(new MemoryStream(Gunzip(Convert.FromBase64String((string)journal["Collection"]["Items"][0]["Data"]["Content"])))))
+                Assert.Single(zip.Entries);
             AgentHost.Call("POST", _url + "Purge", JsonConvert.SerializeObject(new { body.resourceName, body.categoryName, body.applicationName }));
             Assert.Equal(0, (int)Msmq("ListMessages", "orders", "&page=1")["Pagination"]["TotalNumberOfItemsAvailable"]);
 

@@ -764,13 +764,14 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
 
         private static Dictionary<string, byte[]> GetQueueMessagesData(MsmqOption msmqOption, MessagePropertyFilter filter, string uniqueName, string encoding, string formatterName, string messageId = null)
         {
-            var queueName = $"{ReplaceLocalhost(msmqOption.ConnectionString)}\\{uniqueName}";
+            var queueName = GetQueuePath(msmqOption.ConnectionString, uniqueName).QueuePath;
             var result = new Dictionary<string, byte[]>();
 
             switch (uniqueName)
             {
                 // These keys are the lowercase "system$" forms, not the display names used by
-                // GetQueuePath. Any other name, display names included, is opened as "host\name".
+                // GetQueuePath. Any other name is opened by the path GetQueuePath builds, so a
+                // display name addresses its system queue by direct format name.
                 case ("system$;DEADXACT"):
                     queueName = $@"FORMATNAME:DIRECT=OS:{ReplaceLocalhost(msmqOption.ConnectionString)}\SYSTEM$;DeadXact";
                     break;
