@@ -217,7 +217,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
         }
 
         [Fact]
-        public void MsmqMessagesAreListedDownloadedDeletedAndPurgedAndTheSystemQueuesDownloadAndPurge()
+        public void MsmqMessagesArePostedListedDownloadedDeletedAndPurgedAndTheSystemQueuesDownloadAndPurge()
         {
             Post("orders", true, "first", "second", "third");
 
@@ -246,6 +246,12 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.Tests
 
             AgentHost.Call("POST", _url + "Purge", JsonConvert.SerializeObject(new { resourceName = "Dead-letter", categoryName = "MSMQ System Queue", body.applicationName }));
             Assert.Empty(Directory.GetFiles(dead, "*.message"));
+
+            var xml = new { server = _prefix, queueName = "private$\\orders", label = "order", message = Encoding.UTF8.GetBytes("fourth"), isTransactional = true, formatterName = "XmlMessageFormatter", encoding = "UTF-16" };
+            AgentHost.Call("POST", _url + "PostMessage", JsonConvert.SerializeObject(new { resourceName = "orders", body.categoryName, body.applicationName, data = JsonConvert.SerializeObject(xml) }));
+            id = (string)Msmq("ListMessages", "orders", "&page=1")["Messages"][0]["MessageId"];
+            file = Msmq("DownloadMessage", "orders", "&identifier=" + WebUtility.UrlEncode("{\"identifier\":\"" + id + "\",\"encoding\":\"UTF-16\",\"formatterName\":\"XmlMessageFormatter\"}"));
+            Assert.Contains("<string>fourth</string>", Encoding.Unicode.GetString(Gunzip(Convert.FromBase64String((string)file["Content"]))));
         }
 
         [Fact]

@@ -601,13 +601,13 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     switch (encoding)
                     {
                         case "ISO-8859-1":
-                            message.Body = Encoding.GetEncoding("ISO-8859-1").GetString(Encoding.UTF8.GetBytes(messageBody));
+                            message.Body = Encoding.GetEncoding("ISO-8859-1").GetString(Encoding.GetEncoding("ISO-8859-1").GetBytes(messageBody));
                             break;
                         case "Windows-1252":
-                            message.Body = Encoding.GetEncoding("1252").GetString(Encoding.UTF8.GetBytes(messageBody));
+                            message.Body = Encoding.GetEncoding("1252").GetString(Encoding.GetEncoding("1252").GetBytes(messageBody));
                             break;
                         case "EBCDIC (IBM037)":
-                            message.Body = Encoding.GetEncoding("IBM037").GetString(Encoding.UTF8.GetBytes(messageBody));
+                            message.Body = Encoding.GetEncoding("IBM037").GetString(Encoding.GetEncoding("IBM037").GetBytes(messageBody));
                             break;
                         case "ASCII":
                             message.Body = Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(messageBody));
@@ -616,7 +616,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                             message.Body = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(messageBody));
                             break;
                         case "UTF-16":
-                            message.Body = Encoding.Unicode.GetString(Encoding.UTF8.GetBytes(messageBody));
+                            message.Body = Encoding.Unicode.GetString(Encoding.Unicode.GetBytes(messageBody));
                             break;
                         default:
                             message.Body = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(messageBody));
