@@ -369,7 +369,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     Overtime = TimeSpans.Floor(now.Subtract(m.Timestamp), 1).ToReadableString(1),
                     DateTime = m.Timestamp,
                     Size = Doubles.ConvertByteSizeToString(m.Size, 1),
-                    StatusCode = QueueEvaluationHelper.EvaluateMessages(limit, m.Timestamp, messages.Count, out string logText, "{0} the message arrival on the queue is older than the threshold of {1}", "{0} the queue depth is above the threshold of {1} message(s)"),
+                    StatusCode = QueueEvaluationHelper.EvaluateMessages(limit, m.Timestamp.ToUniversalTime(), messages.Count, out string logText, "{0} the message arrival on the queue is older than the threshold of {1}", "{0} the queue depth is above the threshold of {1} message(s)"),
                     LogText = logText
                 });
             }
@@ -1329,7 +1329,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                     break;
             }
 
-            return QueueEvaluationHelper.EvaluateMessages(limit, queue.MinTimestamp, queue.QueueDepth, out logText, "{0} the 1st message arrival on the queue is older than the threshold of {1}", "{0} the queue depth is above the threshold of {1} message(s)");
+            return QueueEvaluationHelper.EvaluateMessages(limit, queue.MinTimestamp?.ToUniversalTime(), queue.QueueDepth, out logText, "{0} the 1st message arrival on the queue is older than the threshold of {1}", "{0} the queue depth is above the threshold of {1} message(s)");
         }
 
         private static QuotaTimeLimit GetLimitForQueue(MsmqOption settings, string name)
