@@ -590,38 +590,16 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
                 };
                 var transactionType = isTransactional ? MessageQueueTransactionType.Automatic : MessageQueueTransactionType.None;
                 // These two formatters are built with the chosen encoding themselves, so the text
-                // is passed unchanged. The other formatters receive the text re-read according to
-                // the switch below.
+                // is passed unchanged. The other formatters receive the text round-tripped through
+                // the chosen encoding.
                 if (messageFormatter.GetType() == typeof(NoneMessageFormatter) || messageFormatter.GetType() == typeof(JsonMessageFormatter))
                 {
                     message.Body = messageBody;
                 }
                 else
                 {
-                    switch (encoding)
-                    {
-                        case "ISO-8859-1":
-                            message.Body = Encoding.GetEncoding("ISO-8859-1").GetString(Encoding.GetEncoding("ISO-8859-1").GetBytes(messageBody));
-                            break;
-                        case "Windows-1252":
-                            message.Body = Encoding.GetEncoding("1252").GetString(Encoding.GetEncoding("1252").GetBytes(messageBody));
-                            break;
-                        case "EBCDIC (IBM037)":
-                            message.Body = Encoding.GetEncoding("IBM037").GetString(Encoding.GetEncoding("IBM037").GetBytes(messageBody));
-                            break;
-                        case "ASCII":
-                            message.Body = Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(messageBody));
-                            break;
-                        case "UTF-8":
-                            message.Body = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(messageBody));
-                            break;
-                        case "UTF-16":
-                            message.Body = Encoding.Unicode.GetString(Encoding.Unicode.GetBytes(messageBody));
-                            break;
-                        default:
-                            message.Body = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(messageBody));
-                            break;
-                    }
+                    var bodyEncoding = GetEncoding(encoding);
+                    message.Body = bodyEncoding.GetString(bodyEncoding.GetBytes(messageBody));
                 }
                 if (messageLabel == null)
                 {
@@ -646,7 +624,7 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.MSMQ.Helpers
         }
 
         /// <summary>
-        /// Unknown or null names fall back to UTF-8, as in the default case of the send switch.
+        /// Unknown or null names fall back to UTF-8.
         /// </summary>
         private static Encoding GetEncoding(string encoding)
         {
