@@ -604,21 +604,12 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus
                 queueMessages.Add(queueMessage);
 
                 // When receiving rather than peeking, the matching message is completed so it is
-                // removed. A failure here is rethrown, so the caller reports it.
+                // removed. A failure here reaches the caller, which reports it.
                 if (!peek && identifier == queueMessage.MessageId)
                 {
-                    try
-                    {
-                        // TimeToLive is set to one tick, the smallest TimeSpan above zero.
-                        message.TimeToLive = new TimeSpan(1);
-                        message.Complete();
-                        break;
-
-                    }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
+                    // TimeToLive is set to one tick, the smallest TimeSpan above zero.
+                    message.TimeToLive = new TimeSpan(1);
+                    message.Complete();
                     break;
                 }
 

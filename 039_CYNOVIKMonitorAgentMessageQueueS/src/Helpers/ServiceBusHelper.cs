@@ -717,20 +717,12 @@ namespace CYNOVIK.MonitorAgent.MessageQueue.ServiceBus.Helpers
                 queueMessages.Add(message);
 
                 // When not peeking and the id matches, the message is completed and reading of
-                // this batch stops. A failure while completing is rethrown, so the caller reports
+                // this batch stops. A failure while completing reaches the caller, which reports
                 // it.
                 if (!peek && identifier == message.MessageId)
                 {
-                    try
-                    {
                     nextMessage.TimeToLive = new TimeSpan(1);
                     nextMessage.Complete();
-                    break;
-                    }
-                    catch
-                    {
-                        throw;
-                    }
                     break;
                 }
                 // In peek mode a matching id also stops this batch after the message has been
